@@ -1,0 +1,31 @@
+using UnityEngine;
+
+
+namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control.PlayOptions
+{
+    /// <summary>
+    /// Placeholder play: units assigned here are held and given no orders.
+    /// </summary>
+    public class PlayOptionFormUp : PlayOption
+    {
+        public PlayOptionFormUp()
+            : base(PlayType.FormUp)
+        {
+        }
+
+
+        internal override void OrderUnits()
+        {
+        }
+
+
+        /// <summary>
+        /// Only records the assignment; OrderUnits issues nothing.
+        /// </summary>
+        internal override void AssignUnit(BattleUnit bu)
+        {
+            AssignedUnits.Add(bu);                      // add the unit to my list                      
+            bu.AssignedTo = this;                       // flag the unit as assigned                        
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Irrelevant.Assets.Scripts.CoreGame
+{
+    public enum MapDisplayMode
+    {
+        Normal,
+        TerrainType,
+        ClimateType
+    }
+}

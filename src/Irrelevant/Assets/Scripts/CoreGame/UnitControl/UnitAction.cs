@@ -1,0 +1,18 @@
+using UnityEngine;
+using Debug = UnityEngine.Debug;
+
+using ik.globalization;
+
+using RR = Irrelevant.Assets.Scripts.Data_Management.Terms;
+
+namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl
+{
+    // Unit Actions
+    public enum UnitAction
+    {
+        /// <summary>
+        /// Num is the number of unit actions and must stay last.
+        /// </summary>
+        Idle, Advance, Charge, RunTo, Wheel, Turn180, Flee, FormUp, Shoot, ComplexMove, ChangeFormation, Num
+    }
+}

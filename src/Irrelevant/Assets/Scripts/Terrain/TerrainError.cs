@@ -1,0 +1,4 @@
+namespace Irrelevant.Assets.Scripts.Terrain
+{
+    public enum TerrainError { None, NotEnoughUpdateBuffers, NotEnoughMeshBuffers };
+}

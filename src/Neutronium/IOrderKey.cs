@@ -1,0 +1,10 @@
+namespace Neutronium
+{
+    public interface IOrderKey
+    {
+        /// <summary>
+        /// The key objects are ordered by.
+        /// </summary>
+        int OrderKey { get; }
+    }
+}

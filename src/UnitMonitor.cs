@@ -1,0 +1,8 @@
+using System;
+using Irrelevant.Assets.Scripts.CoreGame;
+using UnityEngine;
+
+[Serializable]
+class UnitMonitor : MonoBehaviour
+{
+}
