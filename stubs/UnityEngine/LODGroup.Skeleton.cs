@@ -1,0 +1,7 @@
+// Skeleton stand-in, generated from the members the project calls; to be replaced by the real stand-in.
+namespace UnityEngine
+{
+	public partial class LODGroup : Component
+	{
+	}
+}
