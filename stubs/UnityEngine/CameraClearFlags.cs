@@ -1,0 +1,5 @@
+// Stands in for Unity's UnityEngine.CameraClearFlags.
+namespace UnityEngine
+{
+	public enum CameraClearFlags { Color, Nothing, SolidColor }
+}

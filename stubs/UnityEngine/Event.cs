@@ -1,0 +1,19 @@
+// Stands in for Unity's UnityEngine.Event: the GUI event that OnGUI code reads. The host or a test sets
+// Event.current (a click is a MouseUp at mousePosition, in GUI coordinates with y down; typing is a
+// KeyDown with keyCode and character); by default it is a Layout event, which is neither.
+namespace UnityEngine
+{
+	public partial class Event
+	{
+		public static UnityEngine.Event current { get; set; } = new Event();
+		public UnityEngine.EventType type { get; set; } = EventType.Layout;
+		public UnityEngine.EventType rawType => type;
+		public UnityEngine.KeyCode keyCode { get; set; }
+		public char character { get; set; }
+		public UnityEngine.EventModifiers modifiers { get; set; }
+		public UnityEngine.Vector2 mousePosition { get; set; }
+		public int button { get; set; }
+		public bool isKey => type == EventType.KeyDown;
+		public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp;
+	}
+}

@@ -1,0 +1,6 @@
+// Stands in for Unity's UnityEngine.EventType, with Unity's numbers; Layout is what an event is
+// when nothing was pressed (the type of the default Event.current).
+namespace UnityEngine
+{
+	public enum EventType { MouseDown = 0, MouseUp = 1, KeyDown = 4, Layout = 8 }
+}

@@ -1,0 +1,5 @@
+// Stands in for Unity's UnityEngine.LightShadows.
+namespace UnityEngine
+{
+	public enum LightShadows { None }
+}

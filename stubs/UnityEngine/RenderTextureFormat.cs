@@ -1,0 +1,5 @@
+// Stands in for Unity's UnityEngine.RenderTextureFormat.
+namespace UnityEngine
+{
+	public enum RenderTextureFormat { ARGB32 }
+}

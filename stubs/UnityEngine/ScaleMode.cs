@@ -1,0 +1,5 @@
+// Stands in for Unity's UnityEngine.ScaleMode.
+namespace UnityEngine
+{
+	public enum ScaleMode { StretchToFill }
+}

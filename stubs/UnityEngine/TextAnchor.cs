@@ -1,0 +1,5 @@
+// Stands in for Unity's UnityEngine.TextAnchor.
+namespace UnityEngine
+{
+	public enum TextAnchor { UpperCenter }
+}
