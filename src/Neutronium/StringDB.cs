@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using orientalempires;
 
 namespace Neutronium
 {

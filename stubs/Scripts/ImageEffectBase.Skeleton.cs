@@ -1,5 +1,0 @@
-// Skeleton stand-in, generated from the members the project calls; to be replaced by the real stand-in.
-public partial class ImageEffectBase : UnityEngine.MonoBehaviour
-{
-	public UnityEngine.Material material { get { throw null; } set { } }
-}

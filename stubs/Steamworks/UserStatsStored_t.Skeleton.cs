@@ -1,9 +1,0 @@
-// Skeleton stand-in, generated from the members the project calls; to be replaced by the real stand-in.
-namespace Steamworks
-{
-	public partial struct UserStatsStored_t
-	{
-		public Steamworks.EResult m_eResult;
-		public ulong m_nGameID;
-	}
-}
