@@ -1,0 +1,46 @@
+// Stands in for Unity's UnityEngine.Input: keys, mouse buttons, named buttons and axes are state that
+// the host or a test sets (SetKey, SetMouseButton, SetButton, SetAxis, mousePosition). A press shows
+// in GetKeyDown in the first frame that runs with it held, a release in GetKeyUp likewise.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+	public partial class Input
+	{
+		static HashSet<object> s_held = new HashSet<object>(), s_heldLastFrame = new HashSet<object>();
+		static readonly Dictionary<string, float> s_axes = new Dictionary<string, float>();
+
+		public static UnityEngine.Vector3 mousePosition { get; set; }
+		public static bool mousePresent { get; set; } = true;
+		public static int touchCount { get; set; }
+
+		public static void SetKey(UnityEngine.KeyCode k, bool held) { Set(k, held); }
+		public static void SetMouseButton(int b, bool held) { Set(b, held); }
+		public static void SetButton(string n, bool held) { Set(n, held); }
+		public static void SetAxis(string n, float value) { s_axes[n] = value; }
+
+		public static float GetAxis(string n) { float v; return s_axes.TryGetValue(n, out v) ? v : 0f; }
+		public static bool GetButtonUp(string n) { return Up(n); }
+		public static bool GetKey(UnityEngine.KeyCode k) { return s_held.Contains(k); }
+		public static bool GetKeyDown(UnityEngine.KeyCode k) { return Down(k); }
+		public static bool GetKeyUp(UnityEngine.KeyCode k) { return Up(k); }
+		public static bool GetMouseButton(int b) { return s_held.Contains(b); }
+		public static bool GetMouseButtonDown(int b) { return Down(b); }
+		public static bool GetMouseButtonUp(int b) { return Up(b); }
+
+		static void Set(object input, bool held) { if (held) s_held.Add(input); else s_held.Remove(input); }
+		static bool Down(object input) { return s_held.Contains(input) && !s_heldLastFrame.Contains(input); }
+		static bool Up(object input) { return !s_held.Contains(input) && s_heldLastFrame.Contains(input); }
+
+		internal static void EndFrame() { s_heldLastFrame = new HashSet<object>(s_held); }
+
+		internal static void Reset()
+		{
+			s_held.Clear();
+			s_heldLastFrame.Clear();
+			s_axes.Clear();
+			mousePosition = default(Vector3);
+			touchCount = 0;
+		}
+	}
+}

@@ -1,5 +1,0 @@
-// Skeleton stand-in, generated from the members the project calls; to be replaced by the real stand-in.
-namespace UnityEngine
-{
-	public enum KeyCode { A, B, BackQuote, D, DownArrow, Escape, F1, F11, F12, G, L, LeftAlt, LeftArrow, LeftCommand, LeftControl, LeftShift, None, O, P, PageDown, PageUp, Return, RightAlt, RightArrow, RightCommand, RightControl, RightShift, S, Space, U, UpArrow, W, X, Z }
-}

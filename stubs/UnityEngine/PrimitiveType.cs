@@ -1,0 +1,5 @@
+// Stands in for Unity's UnityEngine.PrimitiveType: the shapes GameObject.CreatePrimitive makes.
+namespace UnityEngine
+{
+	public enum PrimitiveType { Cylinder }
+}

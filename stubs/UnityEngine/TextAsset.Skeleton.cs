@@ -1,9 +1,0 @@
-// Skeleton stand-in, generated from the members the project calls; to be replaced by the real stand-in.
-namespace UnityEngine
-{
-	public partial class TextAsset : Object
-	{
-		public byte[] bytes { get { throw null; } set { } }
-		public string text { get { throw null; } set { } }
-	}
-}

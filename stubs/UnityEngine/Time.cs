@@ -1,0 +1,39 @@
+// Stands in for Unity's UnityEngine.Time. UnityHost.RunFrame advances it: deltaTime is the real time
+// since the last frame (at most 1/3 s), or 1/captureFramerate when that is set, times timeScale.
+// realtimeSinceStartup is the real clock.
+using System.Diagnostics;
+
+namespace UnityEngine
+{
+	public partial class Time
+	{
+		static readonly Stopwatch s_clock = Stopwatch.StartNew();
+		static float s_lastFrame;
+		/// <summary>Game time (scaled) and the frame number; coroutines wait on them.</summary>
+		internal static float time;
+		internal static int frameCount;
+
+		public static int captureFramerate { get; set; }
+		public static float deltaTime { get; private set; }
+		public static float fixedDeltaTime { get; set; } = 0.02f;
+		public static float realtimeSinceStartup { get { return (float)s_clock.Elapsed.TotalSeconds; } }
+		public static float timeScale { get; set; } = 1f;
+
+		internal static void Advance()
+		{
+			float now = realtimeSinceStartup;
+			deltaTime = (captureFramerate > 0 ? 1f / captureFramerate : System.Math.Min(now - s_lastFrame, 1f / 3f)) * timeScale;
+			s_lastFrame = now;
+			time += deltaTime;
+			frameCount++;
+		}
+
+		internal static void Reset()
+		{
+			s_lastFrame = realtimeSinceStartup;
+			time = deltaTime = 0f;
+			frameCount = captureFramerate = 0;
+			timeScale = 1f;
+		}
+	}
+}
