@@ -1243,6 +1243,11 @@ public class InputManager
         HotKey = 50,
     }
 
+    /// <summary>
+    /// Button numbers of Input.GetMouseButton.
+    /// </summary>
+    public enum MouseButtons { Left, Right, Middle }
+
     public interface IAutoRepeatKeyConsumer
     {
         bool OnKey(Irrelevant.Assets.Scripts.UI.HotKey.HotKeyCommand command, bool down);

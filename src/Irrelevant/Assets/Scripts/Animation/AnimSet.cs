@@ -64,6 +64,11 @@ namespace Irrelevant.Assets.Scripts.Animation {
 			Num,
 		}
 
+		/// <summary>
+		/// Indices into Animations of the poses used to find a model's firing point.
+		/// </summary>
+		public enum PrimaryAnim { Attack = AnimAction.AttackCenter, Attack_Ready = AnimAction.Fire }
+
 		// Simplified animation set for choosing sprites
 		public enum SpriteAnim {
 			AtEase,

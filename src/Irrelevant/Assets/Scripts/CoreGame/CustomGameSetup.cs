@@ -174,7 +174,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
         		// Only reached when too few positions passed the separation test; the emergency
         		// routine takes over and its result is returned as is, skipping the improvement
         		// loop below.
-        		return AddEmergencyStartPositions(trialPositions, numHerdingPositionsNeeded, numHerdingPositionsNeeded);
+        		return AddEmergencyStartPositions(trialPositions, numFarmingPositionsNeeded, numHerdingPositionsNeeded);
         	}
         	
         	List<SPos> nonFarmingApts = new List<SPos>(mapData.FarmerSettlementPositions);

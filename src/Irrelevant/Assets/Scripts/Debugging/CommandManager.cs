@@ -453,5 +453,22 @@ namespace Irrelevant.Assets.Scripts.Debugging
 			args = args.Substring(list.Count).Trim();
 			return true;
 		}
+
+		/// <summary>
+		/// Reads three integers R G B, 0 to 255; on failure args is unchanged.
+		/// </summary>
+		public static bool TryReadColor(ref string args, out Color value)
+		{
+			value = Color.black;
+			string text = args;
+			int r, g, b;
+			if (!TryReadInt(ref text, out r) || !TryReadInt(ref text, out g) || !TryReadInt(ref text, out b))
+			{
+				return false;
+			}
+			value = new Color(r / 255f, g / 255f, b / 255f);
+			args = text;
+			return true;
+		}
 	}
 }

@@ -59,6 +59,10 @@ namespace Irrelevant.Assets.Scripts.Terrain {
         public int generation;
         public bool Active;
 
+        /// <summary>
+        /// Outer indices of the edge resolution arrays, as in PatchLevelCreationData.
+        /// </summary>
+        public const int NORTH_EDGE_INDEX = 0, EAST_EDGE_INDEX = 1, SOUTH_EDGE_INDEX = 2, WEST_EDGE_INDEX = 3;
         public byte[][] PotentialEdgeResolutions;
         public byte[][] ActualEdgeResolutions;
 

@@ -1,4 +1,5 @@
 using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.Data_Management;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy
 {
@@ -14,6 +15,18 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy
 		}
 
 		protected NegotiationLiftTradeEmbargo()
+		{
+		}
+
+		public override string Text
+		{
+			get {return TextManager.TranslateFormatted("NEG Lift Trade Embargo", Turns);}
+		}
+
+		/// <summary>
+		/// Nothing else in the game keeps track of this item, so carrying it out changes nothing.
+		/// </summary>
+		public override void Execute(Negotiation neg)
 		{
 		}
 

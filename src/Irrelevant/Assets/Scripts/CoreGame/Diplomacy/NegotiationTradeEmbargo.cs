@@ -1,4 +1,5 @@
 using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.Data_Management;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy
 {
@@ -13,6 +14,18 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy
 		}
 
 		protected NegotiationTradeEmbargo()
+		{
+		}
+
+		public override string Text
+		{
+			get {return TextManager.Translate("NEG Trade Embargo");}
+		}
+
+		/// <summary>
+		/// Nothing else in the game keeps track of this item, so carrying it out changes nothing.
+		/// </summary>
+		public override void Execute(Negotiation neg)
 		{
 		}
 

@@ -1,4 +1,5 @@
 using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.Data_Management;
 using System;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy
@@ -15,6 +16,18 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy
 		}
 
 		protected NegotiationUltimatum()
+		{
+		}
+
+		public override string Text
+		{
+			get {return TextManager.Translate("NEG Ultimatum");}
+		}
+
+		/// <summary>
+		/// Nothing else in the game keeps track of this item, so carrying it out changes nothing.
+		/// </summary>
+		public override void Execute(Negotiation neg)
 		{
 		}
 

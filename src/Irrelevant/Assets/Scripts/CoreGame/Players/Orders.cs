@@ -4,6 +4,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
     using System.Collections.Generic;
 
     using Irrelevant.Assets.Scripts.CoreGame;
+    using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
     using Irrelevant.Assets.Scripts.CoreGame.HexMovement;
     using Irrelevant.Assets.Scripts.CoreGame.Serialization;
     using Irrelevant.Assets.Scripts.CoreGame.Settlements;
@@ -50,7 +51,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
             ChangeFacing,
             Embark,
             Disembark,
-            AcceptEncounter
+            AcceptEncounter,
+            Negotiation // the response type is in intParam
         };
 
         private static List<Orders> localOrders = new List<Orders>();
@@ -321,6 +323,14 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
             HandleNewOrder(ord);
         }
 
+        internal static void AddNegotiationOrder(Player p, Negotiation neg, Response.ResponseType answer)
+        {
+            Orders ord = new Orders(Type.Negotiation, p);
+            ord.negotiation = neg;
+            ord.intParam = (int)answer;
+            HandleNewOrder(ord);
+        }
+
         #endregion
 
         #region "Instance stuff"
@@ -337,6 +347,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
         private string stringParam;
         private float floatParam;
         private HexMovePath path;
+        private Negotiation negotiation;
 
         private List<int> unitIDsOrTypeHashes;
         private bool executedLocally;
@@ -491,6 +502,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
                         break;
                     case Type.AcceptEncounter:
                         ExecuteAcceptEncounter();
+                        break;
+                    case Type.Negotiation:
+                        negotiation.Conclude(intParam == (int)Response.ResponseType.Accept);
                         break;
                     default:
                         MyDebug.Error("Orders", "Unknown order type " + ToString());

@@ -297,8 +297,8 @@ namespace Irrelevant.Assets.Scripts.Terrain.MapGeneration {
 			for (int y = 0; y < height; y++) {
 				int yOffset = y * width;
 				for (int x = 0; x < width; x++) {
-					// Any hex with at least one sea neighbour, including sea hexes themselves, is
-					// a candidate, but only ocean hexes are changed.
+					// Any hex without sea on all six sides (so next to land, or on the map
+					// edge) is a candidate, but only ocean hexes are changed.
 					if (coastalBytes[yOffset + x] != (byte)CoastBits.Any) {
 						//It's a coast hex
 						if (map.GetTerrain(x, y) == ocean) {
