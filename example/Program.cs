@@ -1,17 +1,31 @@
 using System;
+using System.Collections.Generic;
+using UnityEngine;
 
 namespace Example
 {
 	/// <summary>
-	/// The start: does the Unity scene's part (creates the objects that the code finds by name or type,
-	/// then the TerrainTest component that starts AppController) and runs frames.
+	/// The start: loads the scene (see <see cref="Scene"/>) and runs frames, as the engine would.
+	/// Arguments are Name=value: Frames=N sets how many frames run (default 300); the others set
+	/// public fields of TerrainTest and ScenarioTest.
 	/// </summary>
 	public static class Program
 	{
 		public static int Main(string[] args)
 		{
-			Console.WriteLine("The start is not joined up yet: the game's scripts are still being brought into the build.");
-			return 0;
+			Dictionary<string, string> settings = Scene.ParseArgs(args);
+			int frames = settings.TryGetValue("Frames", out string f) ? int.Parse(f) : 300;
+			int errors = 0;
+			UnityHost.Logged += (text, type) =>
+			{
+				if (type == LogType.Exception || type == LogType.Error) errors++;
+			};
+			Scene.Load(settings);
+			for (int i = 0; i < frames && !UnityHost.QuitRequested; i++)
+				UnityHost.RunFrame();
+			UnityHost.Quit();
+			Console.WriteLine("Ran " + frames + " frames; " + errors + " errors logged.");
+			return errors == 0 ? 0 : 1;
 		}
 	}
 }

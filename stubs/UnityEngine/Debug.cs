@@ -16,6 +16,7 @@ namespace UnityEngine
 			(type == LogType.Log ? Console.Out : Console.Error).WriteLine(text);
 			Application.LogCallback callback = Application.s_logCallback;
 			if (callback != null) callback(text, Environment.StackTrace, type);
+			UnityHost.OnLogged(text, type);
 		}
 	}
 }

@@ -51,7 +51,7 @@ namespace UnityEngine
 
 		/// <summary>Adds first the components that [RequireComponent] asks for and that are missing.</summary>
 		public T AddComponent<T>() { return (T)(object)AddComponent(typeof(T)); }
-		internal Component AddComponent(System.Type type)
+		public Component AddComponent(System.Type type)
 		{
 			foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
 				if (GetComponent(r.m_Type0) == null) AddComponent(r.m_Type0);

@@ -17,6 +17,10 @@ namespace UnityEngine
 		internal static readonly List<Object> PendingDestroy = new List<Object>();
 		static readonly Dictionary<(Type, string), MethodInfo> s_methods = new Dictionary<(Type, string), MethodInfo>();
 
+		/// <summary>Every message logged, for the host (as the editor's console sees them), whatever handler the game registers.</summary>
+		public static event Action<string, LogType> Logged;
+		internal static void OnLogged(string text, LogType type) { Logged?.Invoke(text, type); }
+
 		/// <summary>Set by Application.Quit: the host should call Quit and stop running frames.</summary>
 		public static bool QuitRequested { get; internal set; }
 
