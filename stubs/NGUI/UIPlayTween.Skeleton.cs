@@ -1,5 +1,0 @@
-// Skeleton stand-in, generated from the members the project calls; to be replaced by the real stand-in.
-public partial class UIPlayTween : UnityEngine.MonoBehaviour
-{
-	public void Play(bool forward) { throw null; }
-}
