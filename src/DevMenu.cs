@@ -2,7 +2,7 @@ using System;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.UI;
-using Irrelevant.Assets.Scripts.UI.HotKey;
+using static Irrelevant.Assets.Scripts.UI.HotKey;
 using UnityEngine;
 
 /// <summary>

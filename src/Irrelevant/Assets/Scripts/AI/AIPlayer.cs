@@ -7,7 +7,7 @@ using Irrelevant.Assets.Scripts.CoreGame.Intelligence;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreScenario.Victory;
-using Irrelevant.Assets.Scripts.CoreTypes.MapEncounter;
+using static Irrelevant.Assets.Scripts.CoreTypes.MapEncounter;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Terrain;
 using ProtoBuf;

@@ -5,7 +5,7 @@ using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
-using Irrelevant.Assets.Scripts.CoreGame.Rules.MovementRules;
+using static Irrelevant.Assets.Scripts.CoreGame.Rules.MovementRules;
 
 namespace Irrelevant.Assets.Scripts.AI
 {

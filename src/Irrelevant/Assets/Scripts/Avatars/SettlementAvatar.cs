@@ -10,7 +10,7 @@ using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.UnityUtils;
 using Irrelevant.Assets.Scripts.Environment.AmbientCreatures;
-using Irrelevant.Assets.Scripts.Terrain.EnvironmentSet;
+using static Irrelevant.Assets.Scripts.Terrain.EnvironmentSet;
 using Irrelevant.Assets.Scripts.CoreGame;
 
 namespace Irrelevant.Assets.Scripts.Avatars

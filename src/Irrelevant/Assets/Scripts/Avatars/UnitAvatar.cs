@@ -12,7 +12,6 @@ using Irrelevant.Assets.Scripts.Models;
 using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.UI.Misc;
 using Irrelevant.Assets.Scripts.Animation;
-using Irrelevant.Assets.Scripts.Animation.AnimSet;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI.HUD;

@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 
 using Irrelevant.Assets.Scripts.Animation;
-using Irrelevant.Assets.Scripts.Animation.AnimSet;
+using static Irrelevant.Assets.Scripts.Animation.AnimSet;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.CoreGame.ElementControl;
 using Irrelevant.Assets.Scripts.Models;

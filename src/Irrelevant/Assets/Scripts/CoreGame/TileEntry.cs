@@ -10,6 +10,5 @@ using Profiler = global::Profiler;
 namespace Irrelevant.Assets.Scripts.CoreGame
 {
 	using Data_Management;
-	using Graphics;
     using Terrain;
 }

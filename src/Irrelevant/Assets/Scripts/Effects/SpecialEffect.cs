@@ -9,7 +9,6 @@ namespace Irrelevant.Assets.Scripts.Effects
 {
 	using Terrain;
 	using CoreTypes;
-    using Graphics;
 	using UnityUtils;
 	using CoreGame;
 	using CoreGame.Battle;

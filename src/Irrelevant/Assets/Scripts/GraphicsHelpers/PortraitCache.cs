@@ -3,7 +3,7 @@ using System.Threading;
 using System.IO;
 using UnityEngine;
 
-using Irrelevant.Assets.Scripts.CoreGame.Leader;
+using static Irrelevant.Assets.Scripts.CoreGame.Leader;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Settings;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using Irrelevant.Assets.Scripts.Animation.AnimSet;
+using static Irrelevant.Assets.Scripts.Animation.AnimSet;
 using Irrelevant.Assets.Scripts.CoreGame.ElementControl;
-using Irrelevant.Assets.Scripts.CoreTypes.UnitType;
+using static Irrelevant.Assets.Scripts.CoreTypes.UnitType;
 using Irrelevant.Assets.Scripts.Debugging;
 
 namespace Irrelevant.Assets.Scripts.Sound

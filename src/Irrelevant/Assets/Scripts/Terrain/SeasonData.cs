@@ -6,7 +6,6 @@ namespace Irrelevant.Assets.Scripts.Terrain {
     using Irrelevant.Assets.Scripts.Debugging;
     using Irrelevant.Assets.Scripts.Terrain;
 
-    using MapEditor;
 
     using UnityEngine;
 

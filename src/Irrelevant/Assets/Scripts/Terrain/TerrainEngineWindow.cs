@@ -8,7 +8,6 @@ using Profiler = global::Profiler;
 
 namespace Irrelevant.Assets.Scripts.Terrain
 {	
-	using Graphics;
 	using UnityUtils;
 	using IO;
 	using Data_Management;

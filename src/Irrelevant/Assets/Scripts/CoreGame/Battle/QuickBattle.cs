@@ -9,7 +9,7 @@ using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Debugging;
-using Irrelevant.Assets.Scripts.Models.WallProxy;
+using Irrelevant.Assets.Scripts.Models;
 using Irrelevant.Assets.Scripts.Terrain;
 using UnityEngine;
 

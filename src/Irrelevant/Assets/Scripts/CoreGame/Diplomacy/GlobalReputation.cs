@@ -1,5 +1,5 @@
 namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy {
-    using Irrelevant.Assets.Scripts.AI.RelationshipManager;
+    using static Irrelevant.Assets.Scripts.AI.RelationshipManager;
     using Irrelevant.Assets.Scripts.CoreGame.Players;
 
     public static class GlobalReputation {

@@ -1,5 +1,5 @@
 using System;
-using Irrelevant.Assets.Scripts.AI.RelationshipManager;
+using static Irrelevant.Assets.Scripts.AI.RelationshipManager;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.Data_Management;
 

@@ -1,5 +1,4 @@
 using Irrelevant.Assets.Scripts.Animation;
-using Irrelevant.Assets.Scripts.Animation.AnimSet;
 using UnityEngine;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl

@@ -1,12 +1,12 @@
 using Irrelevant.Assets.Scripts.Animation;
-using Irrelevant.Assets.Scripts.Animation.AnimSet;
-using Irrelevant.Assets.Scripts.Animation.Skeleton;
+using static Irrelevant.Assets.Scripts.Animation.AnimSet;
+using static Irrelevant.Assets.Scripts.Animation.Skeleton;
 using Irrelevant.Assets.Scripts.Avatars;
 using Irrelevant.Assets.Scripts.Battle.Models;
 using Irrelevant.Assets.Scripts.CoreGame.Battle;
 using Irrelevant.Assets.Scripts.CoreGame.UnitControl;
 using Irrelevant.Assets.Scripts.CoreTypes;
-using Irrelevant.Assets.Scripts.CoreTypes.UnitType;
+using static Irrelevant.Assets.Scripts.CoreTypes.UnitType;
 using Irrelevant.Assets.Scripts.Save;
 using System;
 using UnityEngine;

@@ -1,7 +1,7 @@
 using Irrelevant.Assets.Scripts.Animation;
 using Irrelevant.Assets.Scripts.Avatars;
 using Irrelevant.Assets.Scripts.CoreGame.Battle;
-using Irrelevant.Assets.Scripts.CoreTypes.UnitType;
+using static Irrelevant.Assets.Scripts.CoreTypes.UnitType;
 using Irrelevant.Assets.Scripts.Models;
 using Irrelevant.Assets.Scripts.UnityUtils;
 using UnityEngine;

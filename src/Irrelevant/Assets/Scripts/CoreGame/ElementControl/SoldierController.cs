@@ -7,7 +7,7 @@ using Irrelevant.Assets.Scripts.CoreGame.MovementControl;
 using Irrelevant.Assets.Scripts.CoreGame.Battle;
 using Irrelevant.Assets.Scripts.Animation;
 using Irrelevant.Assets.Scripts.Sound;
-using Irrelevant.Assets.Scripts.Animation.Skeleton;
+using static Irrelevant.Assets.Scripts.Animation.Skeleton;
 using Irrelevant.Assets.Scripts.CoreGame.Data;
 using Irrelevant.Assets.Scripts.Avatars;
 using Irrelevant.Assets.Scripts.CoreGame.Battle.Debug;

@@ -10,11 +10,11 @@ using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.Environment.Effects;
 using Irrelevant.Assets.Scripts.CoreGame.ShadowControl;
 using Irrelevant.Assets.Scripts.Animation;
-using Irrelevant.Assets.Scripts.Animation.Skeleton;
+using static Irrelevant.Assets.Scripts.Animation.Skeleton;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Models;
 using Irrelevant.Assets.Scripts.CoreGame.Battle.Projectiles;
-using Irrelevant.Assets.Scripts.Animation.AnimSet;
+using static Irrelevant.Assets.Scripts.Animation.AnimSet;
 using Irrelevant.Assets.Scripts.CoreTypes;
 
 

@@ -2,8 +2,6 @@ namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl
 {
 	using Irrelevant.Assets.Scripts.Assets;
 	using Irrelevant.Assets.Scripts.Animation;
-	using Irrelevant.Assets.Scripts.Animation.Skeleton;
-	using Irrelevant.Assets.Scripts.Animation.AnimSet;
 	using Irrelevant.Assets.Scripts.CoreGame;
 	using Irrelevant.Assets.Scripts.CoreGame.Battle;
 	using Irrelevant.Assets.Scripts.CoreGame.ElementControl;

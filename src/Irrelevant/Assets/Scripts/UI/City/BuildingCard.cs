@@ -1,5 +1,5 @@
 using Custom.NGUI;
-using Irrelevant.Assets.Scripts.CoreGame.Settlements.BuildingQueue;
+using static Irrelevant.Assets.Scripts.CoreGame.Settlements.BuildingQueue;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Graphics;
 using Irrelevant.Assets.Scripts.Models.ActionState;

@@ -8,7 +8,7 @@ using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.Settings;
 using Irrelevant.Assets.Scripts.Avatars;
-using HotKey;
+using static Irrelevant.Assets.Scripts.UI.HotKey;
 using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.UI.HUD;
 

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.Terrain;
-using Irrelevant.Assets.Scripts.Terrain.MapPatchLevel;
+using static Irrelevant.Assets.Scripts.Terrain.MapPatchLevel;
 
 namespace Irrelevant.Assets.Scripts.UI.Markers {
     internal class TerritoryBorderPatch {

@@ -1,4 +1,4 @@
-using QuickBattle;
+using static Irrelevant.Assets.Scripts.CoreGame.Battle.QuickBattle;
 using UnityEngine;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Terrain;

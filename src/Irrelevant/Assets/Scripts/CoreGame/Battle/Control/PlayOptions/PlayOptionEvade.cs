@@ -4,7 +4,7 @@ using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Pathfinding;
 using Irrelevant.Assets.Scripts.Terrain;
-using Irrelevant.Assets.Scripts.CoreGame.Rules.MovementRules;
+using static Irrelevant.Assets.Scripts.CoreGame.Rules.MovementRules;
 using UnityEngine;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control.PlayOptions
