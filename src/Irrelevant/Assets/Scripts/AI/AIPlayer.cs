@@ -201,7 +201,7 @@ namespace Irrelevant.Assets.Scripts.AI
 					AISettlementManager.BuildFarms(this, ths);
 				// Construction runs only for settlements with a focus set; farming follows the
 				// player's automation flag alone.
-				if (ths.AutoManagement != Settlement.FOCUS.NONE)
+				if (ths.AutoManagement != AutoManageSetting.None)
 					AISettlementManager.DoConstruction(this, ths, constructionBudget, totalUpkeepBudget);
 			}
 			ProductionManager.ApproveProduction(this, productionRequests, ref constructionBudget, ref totalUpkeepBudget);
@@ -211,7 +211,7 @@ namespace Irrelevant.Assets.Scripts.AI
 		internal bool WillAcceptEncounter(MapEncounterInstance enc, Leader ldr)
 		{
 			// On this difficulty the AI never accepts encounters.
-			if (GameData.Current.DifficultyLevel == GameData.Difficulty.TradeWinds)
+			if (GameData.Current.DifficultyLevel == CoreGame.Rules.DifficultyLevel.Easy)
 				return false;
 			// Only encounters that add units to the army are gated by turn, strategy and upkeep
 			// budget; all others are accepted.

@@ -65,7 +65,7 @@ namespace Irrelevant.Assets.Scripts.AI
       {
         // The capture choice is taken before the turmoil check, so a settlement still in turmoil
         // gets its capture action resolved even though it skips building this turn.
-        if (set.CaptureAction != CaptureAction.None)
+        if (set.CaptureAction != SettlementCaptureAction.Resolved)
           DoSettlementCaptureAction(set);
         if (set.TurmoilTurnsLeft > 0)
           continue;

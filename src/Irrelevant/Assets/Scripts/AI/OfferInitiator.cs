@@ -490,7 +490,7 @@ namespace Irrelevant.Assets.Scripts.AI
                     && GameController.MultiplayerType != GameController.GameType.LAN)
                     {
                     // We're in the AI thread
-                    while (UIManager.CurrentScreen != UIManager.Screen.GameOverlay)
+                    while (UIManager.CurrentScreen != UIManager.Screen.Game)
                         {
                         // Better not to be very low priority, or a multiproc issue can cause the thread to never return
                         System.Threading.Thread.Sleep(100);
@@ -503,7 +503,7 @@ namespace Irrelevant.Assets.Scripts.AI
                         System.Threading.Thread.Sleep(100);
                         }
 
-                    while (UIManager.CurrentScreen != UIManager.Screen.GameOverlay)
+                    while (UIManager.CurrentScreen != UIManager.Screen.Game)
                         {
                         System.Threading.Thread.Sleep(100);
                         }

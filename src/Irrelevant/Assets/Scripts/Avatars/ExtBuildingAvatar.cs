@@ -369,7 +369,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
         protected void CreateExternalGeneralProxy(ExternalBuilding building, FastRandom generalRand, Vector3 tfPos, Quaternion tfRot, GeneralProxy gpDesc)
         {
             Settlement s = building.Settlement;
-            ArchitectureData archData = s.Founder.Faction.Architecture;
+            ArchitecturalStyle archData = s.Founder.Faction.Architecture;
 
             GameObject replacementPrefab = gpDesc.GetRandomReplacement(generalRand, archData);
 

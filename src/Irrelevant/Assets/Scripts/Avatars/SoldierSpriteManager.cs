@@ -1038,7 +1038,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
                     if (s == 0) s = 1;
                     framePositions[i] = new float[s * 2];
                 }
-                if (el.Type == Element.ElementType.Centre)
+                if (el.Type == UnitType.ElementType.Centre)
                     rotation = 0;
                 else
                     rotation = 45;

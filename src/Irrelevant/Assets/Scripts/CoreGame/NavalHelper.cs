@@ -177,7 +177,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame {
 			landingStack.ArrangeUnits();
 
 			// An avatar is only created where the landing hex is at least discovered.
-			if ((int)VisibilityHelper.GetVisibilityForHex(landingHex)>=(int)VisibilityType.Discovered && landingStack.Avatar==null)
+			if ((int)VisibilityHelper.GetVisibilityForHex(landingHex)>=(int)VisibilityHelper.VisibilityLevel.PartlyVisible && landingStack.Avatar==null)
 				landingStack.CreateAvatar();
 
 			landingStack.UpdateAvatar();

@@ -12,7 +12,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
         /// <summary>
         /// Num is the effect count; keep it after every real effect.
         /// </summary>
-        Cost, PeasantUnrest, NobleUnrest, FoodProduction, Culture, Authority, Trade, BattleMorale,
+        None, Cost, PeasantUnrest, NobleUnrest, FoodProduction, Culture, Authority, Trade, BattleMorale,
             MilitiaAvailability, MilitiaSkill, CollectAgricultureTax, AddLeader, TaxCollection, SpecialPopulationTax, AdvanceEra,
         Recruitment, Income, ImmediateIncome, Num,
     }

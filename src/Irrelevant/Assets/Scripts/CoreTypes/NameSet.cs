@@ -49,7 +49,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
             nextName = XmlHelper.GetAttributeValue(xr, "Next");
             foreach (IXMLNode z in xr.Children)
             {
-                if (z.type == IXMLNode.NodeType.Text)
+                if (z.type == XMLNodeType.Text)
                 {
                     char[] sep = { ',' };
                     string v = z.value;

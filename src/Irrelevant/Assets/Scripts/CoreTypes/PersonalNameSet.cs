@@ -34,7 +34,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
 
 			foreach (IXMLNode xn in xr.Children)
 			{
-				if (xn.type != IXMLNode.NodeTypes.Element)
+				if (xn.type != XMLNodeType.Element)
 					XmlErrorHelper.UnexpectedElement (xn, "PersonalNameSet");
 				else
 				{

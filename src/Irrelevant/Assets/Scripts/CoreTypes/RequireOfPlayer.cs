@@ -70,9 +70,9 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
         public override RequirementError Evaluate(Player p)
         {
             if (p.Capabilities.Level(this.Type) >= Level)
-                return Requirement.RequirementError.None;
+                return RequirementError.None;
             else
-                return Requirement.RequirementError.NoCapability;
+                return RequirementError.NoCapability;
         }
 
         /// <summary>

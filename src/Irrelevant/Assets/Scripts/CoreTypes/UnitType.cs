@@ -964,7 +964,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes {
 			Cavalry,
 			Vehicle,
 			ArtilleryEngine,
-			Ship
+			Ship, Centre, None
 		}
 
 		public enum FormationStyle {

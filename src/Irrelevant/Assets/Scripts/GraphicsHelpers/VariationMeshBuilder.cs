@@ -447,7 +447,7 @@ namespace Irrelevant.Assets.Scripts.GraphicsHelpers
         private static List<List<CombineInstanceEx>> GetVariationParts(GameObject[] obj, SoldierModel sModel)
         {
             //  First intermediate storage 
-            List<CombineInstanceEx>[] intermediates = new List<CombineInstanceEx>[(int)SoldierModel.PartSpec.PartType.NumTypes];
+            List<CombineInstanceEx>[] intermediates = new List<CombineInstanceEx>[(int)SoldierModel.PartType.Num];
 
             for (int i = 0; i < obj.Length; i++)
             {
@@ -493,7 +493,7 @@ namespace Irrelevant.Assets.Scripts.GraphicsHelpers
             //  Move Intemdediate stuff into a list so we miss out slots lacking a part
             //
             List<List<CombineInstanceEx>> parts = new List<List<CombineInstanceEx>>();
-            for (int i = 0; i < (int)SoldierModel.PartSpec.PartType.NumTypes; i++)
+            for (int i = 0; i < (int)SoldierModel.PartType.Num; i++)
             {
                 if (intermediates[i] != null)
                 {

@@ -173,7 +173,7 @@ namespace Irrelevant.Assets.Scripts.HelpAndAdvice {
 
                 case "OvercrowdingUnrest": {
                     if (TriggerHelper.HasSettlement(trigger)) {
-                        return delegate(TriggerEnvironment x) { return x.Settlement.Unrest.PeasantFactors[(int) PeasantUnrestCause.Overcrowding]; };
+                        return delegate(TriggerEnvironment x) { return x.Settlement.Unrest.PeasantFactors[(int) UnrestManager.PeasantUnrestFactors.Population]; };
                     }
 
                     break;
@@ -181,7 +181,7 @@ namespace Irrelevant.Assets.Scripts.HelpAndAdvice {
 
                 case "WorkUnrest": {
                     if (TriggerHelper.HasSettlement(trigger)) {
-                        return delegate(TriggerEnvironment x) { return x.Settlement.Unrest.PeasantFactors[(int) PeasantUnrestCause.WorkAvailability]; };
+                        return delegate(TriggerEnvironment x) { return x.Settlement.Unrest.PeasantFactors[(int) UnrestManager.PeasantUnrestFactors.LaborService]; };
                     }
 
                     break;
@@ -189,7 +189,7 @@ namespace Irrelevant.Assets.Scripts.HelpAndAdvice {
 
                 case "FoodShortageUnrest": {
                     if (TriggerHelper.HasSettlement(trigger)) {
-                        return delegate(TriggerEnvironment x) { return x.Settlement.Unrest.PeasantFactors[(int) PeasantUnrestCause.Food]; };
+                        return delegate(TriggerEnvironment x) { return x.Settlement.Unrest.PeasantFactors[(int) UnrestManager.PeasantUnrestFactors.FoodSupply]; };
                     }
 
                     break;
@@ -197,7 +197,7 @@ namespace Irrelevant.Assets.Scripts.HelpAndAdvice {
 
                 case "LackOfAuthorityUnrest": {
                     if (TriggerHelper.HasSettlement(trigger)) {
-                        return delegate(TriggerEnvironment x) { return x.Settlement.Unrest.NobleFactors[(int) NobleUnrestCause.Authority]; };
+                        return delegate(TriggerEnvironment x) { return x.Settlement.Unrest.NobleFactors[(int) UnrestManager.NobleUnrestFactors.Authority]; };
                     }
 
                     break;

@@ -1357,7 +1357,7 @@ namespace Irrelevant.Assets.Scripts.Terrain
 
             mld.subMeshCount = 0;
             mld.SetTriangles(ind, 0);
-            mld.sharedMaterial = global::MapBorder.BorderMat;
+            mld.sharedMaterial = MapBorder.BorderMat;
       
             return mld;
         }

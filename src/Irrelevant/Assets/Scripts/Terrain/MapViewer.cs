@@ -156,7 +156,7 @@ namespace Irrelevant.Assets.Scripts.Terrain {
         private void AdjustPatches(List<SPos> pList) {
             // Distances are squared once so each patch is compared with sqrMagnitude, with no
             // square root.
-            float[] idstances = Irrelevant.Assets.Scripts.Terrain.TerrainGlobalSettings.Instance._MapPatchLODDistances;
+            float[] idstances = TerrainGlobalSettings.Instance._MapPatchLODDistances;
             float[] sqrDistances = new float[idstances.Length];
             for (int i = 0; i < sqrDistances.Length; ++i) {
                 sqrDistances[i] = idstances[i] * idstances[i];

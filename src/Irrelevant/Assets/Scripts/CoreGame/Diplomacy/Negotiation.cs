@@ -229,7 +229,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy {
         /// </summary>
         public void Conclude(bool accepted) {
             Response.ResponseType responseType = accepted ?
-                Response.ResponseType.Affirm : Response.ResponseType.Reject;
+                Response.ResponseType.Accept : Response.ResponseType.Decline;
 
             Listener.AIPlayer.AIRelations.NegotiationConcluded(this, responseType);
             Proposer.AIPlayer.AIRelations.NegotiationConcluded(this, responseType);

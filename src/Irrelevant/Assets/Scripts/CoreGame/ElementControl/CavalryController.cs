@@ -791,7 +791,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl
 		/// </summary>
 		protected override void ReactToNonFatalAttack(ElementController striker, bool highAttack, DirBits direction, CoreAnimation hitAnim)
 		{
-			if (striker.Element.Type == UnitType.Element.ElementType.None)
+			if (striker.Element.Type == UnitType.ElementType.None)
 				return;
 
 			// Kill damage has already been done outside (so we see the reaction as soon as the attack hits us).

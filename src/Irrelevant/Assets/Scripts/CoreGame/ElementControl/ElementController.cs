@@ -158,7 +158,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl {
         }
 
         bool IActorController.TurnToFaceProjectileTarget() {
-            ProjectileInfo pInfo = Element.Projectile;
+            UnitType.ProjectileInfo pInfo = Element.Projectile;
             ProjectileType ammoType = ProjectileManager.ChooseAmmo(Unit.CreatingPlayer,  pInfo, Unit.TargetUnit);
             Vector3 target = Unit.GetShootingTargetPoint(this, ammoType.LaunchVelocity);
             Vector2 target2 = target.ToPos2();
@@ -1740,7 +1740,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl {
             if (enable) {
                 // Turning dust on respects the player setting and a minimum quality level. Turning
                 // it off always stops any existing emitter.
-                if (!PlayerSettings.Instance.Dust || QualityManager.CurrentLevel < QualityLevel.Medium) {
+                if (!PlayerSettings.Instance.Dust || QualityManager.CurrentLevel < QualityManager.QualityLevel.Simple) {
                     return;
                 }
                 if (Avatar.ParticleEffect == null) {

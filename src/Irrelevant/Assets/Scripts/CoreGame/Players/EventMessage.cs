@@ -95,7 +95,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 			Sound2D.PlayUI("DefaultButton");
 			// The camera moves only on the main screen and for a position on the map; the message
 			// is still selected otherwise.
-			if (UIManager.CurrentScreen == UIManager.Screen.Main) {
+			if (UIManager.CurrentScreen == UIManager.Screen.Game) {
 				if (SMap.Current.OnMap(Position)) {
 					Vector3 worldSq = SMap.SquareCenterToWorld(Position);
 					// The map centre has no height, so it is taken from the heightmap before the

@@ -28,7 +28,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 
         public override void OnDoubleClick()
         {
-            if (UIManager.CurrentScreen == UIManager.Screen.GlobalMap || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+            if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
             {
                 Display();
             }
@@ -40,7 +40,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
         /// </summary>
         public override void OnClick()
         {
-            if (UIManager.CurrentScreen == UIManager.Screen.GlobalMap || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+            if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
             {
                 Display();
                 Assets.Scripts.HelpAndAdvice.TriggerHelper.MessageOpened(this);

@@ -41,7 +41,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
         /// </summary>
         public override void OnDoubleClick()
         {
-            if (UIManager.CurrentScreen == UIManager.Screen.GlobalMap || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+            if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
             {
                 Display();
             }

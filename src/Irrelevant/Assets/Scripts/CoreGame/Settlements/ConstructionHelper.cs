@@ -285,7 +285,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
                 RequireBuilding rb = req as RequireBuilding;
                 if (rb != null)
                 {
-                    if (rb.Evaluate(set) != RequirementError.NO_ERROR)
+                    if (rb.Evaluate(set) != RequirementError.None)
                     {
                         if (rb.RequireTrue)
                         {
@@ -356,7 +356,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
                 RequireBuilding rb = req as RequireBuilding;
                 if (rb != null)
                 {
-                    if (rb.Evaluate(set) != RequirementError.NO_ERROR)
+                    if (rb.Evaluate(set) != RequirementError.None)
                     {
                         if (rb.RequireTrue)
                         {

@@ -407,7 +407,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements {
             var foodFromResources = 0f;
 
             foreach (var res in Settlement.Territory.claimedResources)
-                if (res.Resource.UseType == ResourceUseType.Food)
+                if (res.Resource.UseType == MapResource.Use.Food)
                     foodFromResources += res.Resource.Value;
 
             return foodFromResources;

@@ -636,7 +636,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
                 stack.ArrangeUnits();
                 // An avatar is created only when the hex is at least previously seen. This avoids
                 // showing units in hexes the viewer has never seen.
-                if (stack.Avatar == null && VisibilityHelper.GetVisibilityForHex(squareForSettlers) >= VisibilityLevels.Previous)
+                if (stack.Avatar == null && VisibilityHelper.GetVisibilityForHex(squareForSettlers) >= VisibilityHelper.VisibilityLevel.PartlyVisible)
                 {
                     stack.CreateAvatar();
                 }

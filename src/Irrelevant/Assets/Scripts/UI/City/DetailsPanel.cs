@@ -721,22 +721,22 @@ namespace Irrelevant.Assets.Scripts.UI.City {
 				AddLineItem(peasantUnrest, "DP Local Factors", localFactors, null, TextManager.Translate("TT DP Peasant Local Factors"));
 			}
 
-			int milServiceUnrest = Mathf.RoundToInt(factors[(int) UnrestManager.PeasantUnrestFactors.MilService]);
+			int milServiceUnrest = Mathf.RoundToInt(factors[(int) UnrestManager.PeasantUnrestFactors.MilitaryService]);
 			if (milServiceUnrest != 0) {
 				AddLineItem(peasantUnrest, "DP Military Service", milServiceUnrest, null, TextManager.Translate("TT DP Peasant Military Service"));
 			}
 
-			int laborUnrest = Mathf.RoundToInt(factors[(int) UnrestManager.PeasantUnrestFactors.Labour]);
+			int laborUnrest = Mathf.RoundToInt(factors[(int) UnrestManager.PeasantUnrestFactors.LaborService]);
 			if (laborUnrest != 0) {
 				AddLineItem(peasantUnrest, "DP Labor Service", laborUnrest, null, TextManager.Translate("TT DS Labor Service"));
 			}
 
-			int foodShortUnrest = Mathf.RoundToInt(factors[(int) UnrestManager.PeasantUnrestFactors.FoodShortage]);
+			int foodShortUnrest = Mathf.RoundToInt(factors[(int) UnrestManager.PeasantUnrestFactors.FoodSupply]);
 			if (foodShortUnrest > 0) {
 				AddLineItem(peasantUnrest, "DP Food Shortage", foodShortUnrest, null, TextManager.Translate("TT DS Food Shortage"));
 			}
 
-			int crowding = Mathf.RoundToInt(factors[(int) UnrestManager.PeasantUnrestFactors.Overcrowding]);
+			int crowding = Mathf.RoundToInt(factors[(int) UnrestManager.PeasantUnrestFactors.Population]);
 			if (crowding > 0) {
 				AddLineItem(peasantUnrest, "DP Overcrowding Unrest", crowding, null, TextManager.Translate("TT DP Overcrowding"));
 			}
@@ -745,7 +745,7 @@ namespace Irrelevant.Assets.Scripts.UI.City {
 			if (prevGrievances != 0) {
 				AddLineItem(peasantUnrest, "DP Previous Grievances", prevGrievances, null, TextManager.Translate("TT DP Previous Grievences"));
 			}
-			int factionModifier = Mathf.RoundToInt(factors[(int) UnrestManager.PeasantUnrestFactors.FactionEffect]);
+			int factionModifier = Mathf.RoundToInt(factors[(int) UnrestManager.PeasantUnrestFactors.Faction]);
 			if (factionModifier > 0) {
 				AddLineItem(peasantUnrest, "DP Faction Effect", factionModifier, null, TextManager.Translate("DP TT Peasant Unrest Faction Effect"));
 			}
@@ -755,7 +755,7 @@ namespace Irrelevant.Assets.Scripts.UI.City {
 
 			// Happiness factors are stored as negative values, so they are negated to be shown as
 			// positive amounts.
-			int leaderUnrest = -Mathf.RoundToInt(factors[(int) UnrestManager.PeasantUnrestFactors.LocalLeadership]);
+			int leaderUnrest = -Mathf.RoundToInt(factors[(int) UnrestManager.PeasantUnrestFactors.Leaders]);
 			if (leaderUnrest != 0) {
 				AddLineItem(peasantHappy, "DP Leadership", leaderUnrest, null, TextManager.Translate("TT DP Peasant Leader Unrest"));
 			}
@@ -770,11 +770,11 @@ namespace Irrelevant.Assets.Scripts.UI.City {
 			}
 			// A negative food shortage factor means a surplus, which is shown under happiness as a
 			// positive number. A positive value was listed as unrest above.
-			int foodShortage = Mathf.RoundToInt(factors[(int) UnrestManager.PeasantUnrestFactors.FoodShortage]);
+			int foodShortage = Mathf.RoundToInt(factors[(int) UnrestManager.PeasantUnrestFactors.FoodSupply]);
 			if (foodShortage < 0) {
 				AddLineItem(peasantHappy, "DP Food Surplus", -foodShortage, null, TextManager.Translate("TT DP Food Surplus"));
 			}
-			int factionEffect = -Mathf.RoundToInt(factors[(int) UnrestManager.PeasantUnrestFactors.FactionEffect]);
+			int factionEffect = -Mathf.RoundToInt(factors[(int) UnrestManager.PeasantUnrestFactors.Faction]);
 			if (factionEffect > 0) {
 				AddLineItem(peasantHappy, "DP Faction Effect", factionEffect, null, TextManager.Translate("DP TT Peasant Happiness Faction Effect"));
 			}
@@ -913,17 +913,17 @@ namespace Irrelevant.Assets.Scripts.UI.City {
 				AddLineItem(nobleUnrest, "DP Local Factors", localFactors, null, TextManager.Translate("TT DP Noble Local Factors"));
 			}
 
-			int distanceToCap = Mathf.RoundToInt(factors[(int) UnrestManager.NobleUnrestFactors.CapitalDistance]);
+			int distanceToCap = Mathf.RoundToInt(factors[(int) UnrestManager.NobleUnrestFactors.DistanceToCapital]);
 			if (distanceToCap != 0) {
 				AddLineItem(nobleUnrest, "DP Distance To Capital", distanceToCap, null, TextManager.Translate("TT DP Noble Distance To Capital"));
 			}
 
-			int noAuthority = Mathf.RoundToInt(factors[(int) UnrestManager.NobleUnrestFactors.LowAuthority]);
+			int noAuthority = Mathf.RoundToInt(factors[(int) UnrestManager.NobleUnrestFactors.InsufficientAuthority]);
 			if (noAuthority != 0) {
 				AddLineItem(nobleUnrest, "DP Insufficient Authority", noAuthority, null, TextManager.Translate("TT DP Insufficient Authoriy"));
 			}
 
-			int milServiceUnrest = Mathf.RoundToInt(factors[(int) UnrestManager.NobleUnrestFactors.MilService]);
+			int milServiceUnrest = Mathf.RoundToInt(factors[(int) UnrestManager.NobleUnrestFactors.MilitaryService]);
 			if (milServiceUnrest != 0) {
 				AddLineItem(nobleUnrest, "DP Military Service", milServiceUnrest, null, TextManager.Translate("TT DP Noble Military Service"));
 			}
@@ -933,7 +933,7 @@ namespace Irrelevant.Assets.Scripts.UI.City {
 				AddLineItem(nobleUnrest, "DP Previous Grievances", prevGrievances, null, TextManager.Translate("TT DP Previous Grievences"));
 			}
 
-			int factionmodifier = Mathf.RoundToInt(factors[(int) UnrestManager.NobleUnrestFactors.FactionEffect]);
+			int factionmodifier = Mathf.RoundToInt(factors[(int) UnrestManager.NobleUnrestFactors.Faction]);
 			if (factionmodifier > 0) {
 				AddLineItem(nobleUnrest, "DP Faction Effect", factionmodifier, null, TextManager.Translate("TT DP Faction Unrest Penalty"));
 			}
@@ -941,12 +941,12 @@ namespace Irrelevant.Assets.Scripts.UI.City {
 				AddEventEffectsInt(nobleUnrest, EventEffectType.NobleUnrest, false, false);
 			}
 
-			int leadership = -Mathf.RoundToInt(factors[(int) UnrestManager.NobleUnrestFactors.LocalLeadership]);
+			int leadership = -Mathf.RoundToInt(factors[(int) UnrestManager.NobleUnrestFactors.Leaders]);
 			if (leadership != 0) {
 				AddLineItem(nobleHappy, "DP Leadership", leadership, null, TextManager.Translate("TT DP Noble Leader Effect"));
 			}
 
-			int luxury = -Mathf.RoundToInt(factors[(int) UnrestManager.NobleUnrestFactors.Luxury]);
+			int luxury = -Mathf.RoundToInt(factors[(int) UnrestManager.NobleUnrestFactors.LuxuryItems]);
 			if (luxury != 0) {
 				// The count of luxury items is the happiness amount divided by
 				// NobleUnrestLuxuryFactor, rounded. For example, 6 with a factor of 2 gives 3.
@@ -964,7 +964,7 @@ namespace Irrelevant.Assets.Scripts.UI.City {
 			if (homeless != 0) {
 				AddLineItem(nobleHappy, "DP New Home", homeless, null, true);
 			}
-			int factionEffect = -Mathf.RoundToInt(factors[(int) UnrestManager.NobleUnrestFactors.FactionEffect]);
+			int factionEffect = -Mathf.RoundToInt(factors[(int) UnrestManager.NobleUnrestFactors.Faction]);
 			if (factionEffect > 0) {
 				AddLineItem(nobleHappy, "DP Faction Effect", factionEffect, null,TextManager.Translate("TT DP New Home"), true);
 			}

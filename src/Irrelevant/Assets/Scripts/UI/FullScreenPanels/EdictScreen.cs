@@ -671,7 +671,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
                 if (ef.Turns != 0)
                     continue;
 
-                if (ef.EffectType == Edict.Effect.EffectTypeEnum.None)
+                if (ef.EffectType == EdictEffectType.None)
                     continue;
 
                 if (sb.Length != 0)
@@ -722,7 +722,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
                 if (e.Turns == 0)
                     continue;
 
-                if (e.EffectType == Edict.Effect.EffectTypeEnum.None)
+                if (e.EffectType == EdictEffectType.None)
                     continue;
 
                 var turnsLeft = e.Turns - turnsSoFar;

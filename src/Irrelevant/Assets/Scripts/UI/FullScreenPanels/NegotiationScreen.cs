@@ -424,7 +424,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels {
                     EnablePanels(false);
                     // The map view comes back only when leaving for the map or a settlement. Other
                     // screens keep it off.
-                    if (next == UIManager.Screen.Map || next == UIManager.Screen.Settlement)
+                    if (next == UIManager.Screen.Game || next == UIManager.Screen.Settlement)
                         UIManager.MapDisplayEnabled = true;
 
                     open = false;

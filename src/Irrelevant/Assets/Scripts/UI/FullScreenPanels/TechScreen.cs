@@ -707,7 +707,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
             Vector2 end = link.endPos;
 
             int length;
-            if (link.direction == TechDisplayFormatter.Link.Direction.Vert)
+            if (link.direction == TechDisplayFormatter.Link.Direction.Vertical)
             {
                 // A vertical link's length is its start y plus 2, minus its end y. A horizontal
                 // link's length is its end x plus 1, minus its start x.
@@ -731,7 +731,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
             s.pivot = UIWidget.Pivot.TopLeft;
 
             s.transform.localPosition = new Vector3(x, y, 0);
-            if (dir == TechDisplayFormatter.Link.Direction.Vert)
+            if (dir == TechDisplayFormatter.Link.Direction.Vertical)
             {
                 s.width = 2;
                 s.height = (int)length;

@@ -269,7 +269,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
         {
             Close();
             Sound2D.PlayUI("DefaultClosePanel");
-            if (UIManager.CurrentScreen == UIManager.Screen.Map)
+            if (UIManager.CurrentScreen == UIManager.Screen.Game)
             {
                 Vector3 location = SMap.SquareCenterToWorld(LeaderPosition);
                 location.y = HeightMapManager.GetHeightAtPoint(location.x, location.z);

@@ -45,7 +45,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
 
         public static void EnableForScreen(UIManager.Screen sc)
         {
-            if (sc == UIManager.Screen.Map)
+            if (sc == UIManager.Screen.Game)
             {
                 SetActive(true);
             }

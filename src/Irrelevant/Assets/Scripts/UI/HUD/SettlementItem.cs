@@ -396,7 +396,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
         /// </summary>
         void ClickHandler(GameObject go)
         {
-            if (UIManager.CurrentScreen == UIManager.Screen.Main)
+            if (UIManager.CurrentScreen == UIManager.Screen.Game)
             {
                 if (Input.GetMouseButtonUp(1))
                 {
@@ -429,7 +429,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
         /// </summary>
         void DoubleClickHandler(GameObject go)
         {
-            if (UIManager.CurrentScreen == UIManager.Screen.Main)
+            if (UIManager.CurrentScreen == UIManager.Screen.Game)
                 CityCommon.OpenForSettlement(Settlement);
         }
 

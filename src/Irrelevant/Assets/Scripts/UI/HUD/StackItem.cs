@@ -353,8 +353,8 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
 
         private void ClickHandler(GameObject go)
         {
-            // Clicks only act on the Menus screen; elsewhere they are ignored.
-            if (UIManager.CurrentScreen == UIManager.Screen.Menus)
+            // Clicks only act on the Game screen; elsewhere they are ignored.
+            if (UIManager.CurrentScreen == UIManager.Screen.Game)
             {
                 ListDisplay.SelectStack(Stack);
                 Sound2D.PlayUI("DefaultButton");
