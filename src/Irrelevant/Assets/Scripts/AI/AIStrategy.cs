@@ -46,7 +46,7 @@ namespace Irrelevant.Assets.Scripts.AI {
         public static void ReadData() {
             SerializeByID.SetSerializtionData(typeof(AIStrategy), "AIStrategy", GetByID);
             // Default is the only strategy built here; it is core, targets three techs and accepts
-            // every mode from First up to but not including ENUM_END.
+            // every mode from First up to but not including Num.
             Default = new AIStrategy("Default");
             Default.Core = true;
             Default.Lookahead = 40;
@@ -54,9 +54,9 @@ namespace Irrelevant.Assets.Scripts.AI {
             Default.TargetTechs.Add(Technology.GetItem("Flaming Pitch"));
             Default.TargetTechs.Add(Technology.GetItem("Gunpowder"));
             Default.Modes = new List<GlobalDirector.StrategyMode>();
-            // Relies on the enum values between First and ENUM_END being contiguous; any gap would
+            // Relies on the enum values between First and Num being contiguous; any gap would
             // be added as an unnamed mode.
-            for (GlobalDirector.StrategyMode i = GlobalDirector.StrategyMode.First; i < GlobalDirector.StrategyMode.ENUM_END; i++) {
+            for (GlobalDirector.StrategyMode i = GlobalDirector.StrategyMode.First; i < GlobalDirector.StrategyMode.Num; i++) {
                 Default.Modes.Add(i);
             }
         }

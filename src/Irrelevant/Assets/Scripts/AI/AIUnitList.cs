@@ -45,7 +45,7 @@ namespace Irrelevant.Assets.Scripts.AI
 
         internal HexMovePath GetMovementPath(Player p, SPos targetPos, out float facing, bool allowUnexplored) {
             HexMovePath.MovementRestriction movRestriction = allowUnexplored ? HexMovePath.MovementRestriction.AllowUnexplored
-                : HexMovePath.MovementRestriction.DoNotLeaveKnownPath;
+                : HexMovePath.MovementRestriction.None;
             HexMoveCaps caps = new HexMoveCaps(Units);
             // The search buffer scales with the slowest good-going time, e.g. GoodGoingTime 3
             // gives a buffer of 300.

@@ -117,7 +117,7 @@ namespace Irrelevant.Assets.Scripts.AI {
          foreach (NegotiationItem keyItem in keyItems) {
             bool found = false;
             foreach (NegotiationItem item in items) {
-               if (item.Compare(keyItem) >= NegotiationItem.Comparison.Similar) {
+               if (item.Compare(keyItem) >= NegotiationItem.Comparison.Less) {
                   found = true;
                   break;
                }
@@ -157,7 +157,7 @@ namespace Irrelevant.Assets.Scripts.AI {
          if (extraNeeded > 0) {
             return false;
          }
-         if (neg.OfferStyle == Negotiation.OfferStyleType.Offer && ValueOfItemSet(neg.ItemsOffered, this.player, false, true) < 1f) {
+         if (neg.OfferStyle == Negotiation.OfferStyleType.Normal && ValueOfItemSet(neg.ItemsOffered, this.player, false, true) < 1f) {
             reason = DipSpeech.DeclineOfferOfNoValue(this.player, neg);
             return false;
          }

@@ -60,6 +60,9 @@ namespace Irrelevant.Assets.Scripts.Animation {
 			WalkBack,		// 51
 			RowForwards,	// 52
 			RowBackwards,	// 53
+			Aim,			// 54
+			AimLevel,		// 55
+			FireLevel,		// 56
 			// num
 			Num,
 		}

@@ -267,7 +267,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
                     // adding to one list without the others breaks this lookup.
                     switch (particleSystemProxies[i].Use)
                     {
-                        case ParticleProxy.EffectUse.Allways:
+                        case ParticleProxy.EffectUse.Default:
                         default:
                             activate = visible;
                             break;
@@ -524,7 +524,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
             var posProxy = pd as PositionProxy;
             switch (posProxy.Type)
             {
-                case PositionProxy.PositionType.BannerPosition:
+                case PositionProxy.PositionType.GarrisonBanner:
                     // Only the banner position changes the settlement. Firing and passable-area
                     // positions are accepted here but have no effect.
                     sa.SetNewBannerPos(tfPos);

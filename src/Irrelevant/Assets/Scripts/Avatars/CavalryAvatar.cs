@@ -341,7 +341,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
             RiderConfig = el.Soldier.Model.DefaultConfig;
             this.CurrentRiderAnim = Element.Soldier.GetAnimSet(RiderConfig).IdlePose;
             this.CurrentMountAnim = Element.Mount.GetAnimSet(MountConfig).IdlePose;
-            this.riderAnimMode = this.mountAnimMode = Skeleton.AnimMode.Cycle;
+            this.riderAnimMode = this.mountAnimMode = Skeleton.AnimMode.Loop;
         }
 
         private void Released(UnitType ut, int elementIndex, int colorIndex)

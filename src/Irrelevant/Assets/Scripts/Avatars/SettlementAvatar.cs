@@ -279,9 +279,9 @@ namespace Irrelevant.Assets.Scripts.Avatars
                 {
                     ProxyRef pR = positions[p];
                     PositionProxy pP = pR.Description as PositionProxy;
-                    // Each Camp proxy moves the garrison banner, so the last Camp proxy in the
+                    // Each GarrisonBanner proxy moves the garrison banner, so the last one in the
                     // list decides its position.
-                    if (pP.Type == PositionProxy.PositionType.Camp)
+                    if (pP.Type == PositionProxy.PositionType.GarrisonBanner)
                     {
                         Vector3 pos = pR.Placeholder.transform.position;
                         pos += set.WorldPos;

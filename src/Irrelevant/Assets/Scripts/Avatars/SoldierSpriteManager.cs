@@ -280,7 +280,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
                         // 0.
                         if (frame >= numFrames)
                         {
-                            if (anim == (int)Animation.AnimSet.SpriteAnim.Death)
+                            if (anim == (int)Animation.AnimSet.SpriteAnim.Die)
                                 frame = (byte)(numFrames - 1);
                             else
                                 frame = 0;
@@ -1141,7 +1141,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
                         if (anim == null)
                         {
                         }
-                        else if (i == (int)AnimSet.SpriteAnim.StaticIdle || i == (int)AnimSet.SpriteAnim.MoveIdle)
+                        else if (i == (int)AnimSet.SpriteAnim.AtEase || i == (int)AnimSet.SpriteAnim.Ready)
                         {
                             if (maxduration < 0) maxduration = 0;
                         }

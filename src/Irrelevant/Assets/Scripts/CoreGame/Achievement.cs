@@ -405,7 +405,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 					if (!ach_sonOfHeaven.Achieved)
 						ach_sonOfHeaven.UnlockAndNotify();
 				}
-				else if (vt == VPCounter.VictoryType.TerritorialSupremacy)
+				else if (vt == VPCounter.VictoryType.Conquest)
 				{
 					// A faction tagged both Farmers and Herders gets only Dragon.
 					if (p.Faction.Tags.ContainsKey("Farmers"))

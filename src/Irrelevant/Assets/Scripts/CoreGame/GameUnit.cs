@@ -400,7 +400,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame {
             if(UnitType.Category == UnitType.UnitCategory.Naval) {
                 controller = new ShipDrillController(this);
             }
-            else if(UnitType.Formation == Formation.FormationStyle.Ordered) {
+            else if(UnitType.Formation == UnitType.FormationStyle.Block) {
                 if(UnitType.Elements[0].Vehicle != null) {
                     controller = new VehicleDrillController(this);
                 }
@@ -668,7 +668,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame {
 
             if(controller != null) {
                 if(newWidth == 0) {
-                    if(controller.FormationStyle != Formation.FormationStyle.Ordered) {
+                    if(controller.FormationStyle != Formation.FormationStyle.Standard) {
                         controller.OnFormationChanged();
                         formationChangedSinceLastMove = true;
                     }
@@ -1039,7 +1039,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame {
         /// immediate, the change waits in the queue behind earlier orders.
         /// </summary>
         internal void ChangeFormation(Position p, float maxWidth, bool immediate = true) {
-            Formation.FormationStyle fs = maxWidth == 0 ? Formation.FormationStyle.Ordered : Formation.FormationStyle.Skirmish;
+            Formation.FormationStyle fs = maxWidth == 0 ? Formation.FormationStyle.Standard : Formation.FormationStyle.Packed;
             if(Elements == null) {
                 Destination = p;
                 this.WorldPos = p.Pos3;
@@ -1602,7 +1602,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame {
 
             // For a settled ordered formation the unit centre is aimed at, 1.6 above the ground,
             // and leading uses the first live element's velocity.
-            if(target.NumLiveElements == 0 || (target.UnitType.Formation == Formation.FormationStyle.Ordered && !target.PositionUncertain)) {
+            if(target.NumLiveElements == 0 || (target.UnitType.Formation == UnitType.FormationStyle.Block && !target.PositionUncertain)) {
                 Vector3 p = target.WorldPos;
                 p.y += 1.6f;
                 if(leadingVel != 0f && target.NumLiveElements > 0) {
@@ -1670,7 +1670,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame {
         public Vector2 GetTargetPosition() {
             // An ordered formation in a known position is represented by its centre. Otherwise the
             // first live element stands in.
-            if(UnitType.Formation == Formation.FormationStyle.Ordered && !PositionUncertain) {
+            if(UnitType.Formation == UnitType.FormationStyle.Block && !PositionUncertain) {
                 return WorldPos2;
             }
             foreach(ElementController el in Elements) {

@@ -174,7 +174,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 
       switch (type)
       {
-        case MapEncounter.CostType.Knowledge:
+        case MapEncounter.CostType.Money:
           return TextManager.TranslateFormatted("ENC Cost Money", valAsInt);
       }
 
@@ -193,7 +193,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 
         switch (type)
         {
-          case MapEncounter.CostType.Knowledge:
+          case MapEncounter.CostType.Money:
             // One failing cost makes the whole offer unaffordable.
             if (ldr.Player.Money < valAsInt)
               return false;
@@ -214,7 +214,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 
         switch (type)
         {
-          case MapEncounter.CostType.Knowledge:
+          case MapEncounter.CostType.Money:
             ldr.Player.SpendMoney(ExpenseSummary.Category.Unknown, valAsInt);
             CreateHUD.UpdateMoneyDisplay(ldr.Player);
             break;

@@ -1258,7 +1258,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 				if (gu.UnitType.NonCombat)
 					continue;
 				UnitBattlePlan plan = gu.BattlePlan;
-				if (plan == UnitBattlePlan.Default || plan == UnitBattlePlan.Attack || plan == UnitBattlePlan.Harass || plan == UnitBattlePlan.Outflank)
+				if (plan == UnitBattlePlan.Auto || plan == UnitBattlePlan.Attack || plan == UnitBattlePlan.Harass || plan == UnitBattlePlan.Outflank)
 					return true;
 			}
 			return false;

@@ -1917,7 +1917,7 @@ namespace Irrelevant.Assets.Scripts.Terrain {
 					overlayOrders[py + 1, px + 1] = tt.OverlayOrder;
 					if (water) {
 						if (tt.IsWater) {
-							if(displayMode == MapDisplayMode.Terrain) {
+							if(displayMode == MapDisplayMode.Normal) {
 								materials[py + 1, px + 1] = tt.WaterMaterialIndices[(int)CurrentSeason];
 							} else {
 								int mat = TMatManager.GetMateiralForSquare(qPos, CurrentSeason, displayMode, true);
@@ -1927,7 +1927,7 @@ namespace Irrelevant.Assets.Scripts.Terrain {
 							materials[py + 1, px + 1] = -1;
 						}
 					} else {
-						if (displayMode == MapDisplayMode.Terrain) {
+						if (displayMode == MapDisplayMode.Normal) {
 							materials[py + 1, px + 1] = tt.MaterialIndices[(int)CurrentSeason];
 						} else {
 							int mat = TMatManager.GetMateiralForSquare(qPos, CurrentSeason, displayMode, false);

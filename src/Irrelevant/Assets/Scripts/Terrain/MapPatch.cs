@@ -1202,7 +1202,7 @@ namespace Irrelevant.Assets.Scripts.Terrain
                 if (sMap.OnMap(mp.Pos))
                 {
                     tType = sMap.GetTerrain(mp.Pos);
-                    if (GameWorldController.CurrentMapDisplayMode == MapDisplayMode.Terrain)
+                    if (GameWorldController.CurrentMapDisplayMode == MapDisplayMode.Normal)
                         matIndex = tType.MaterialIndices[(int) GameWorldController.CurrentSeason];
                     else
                         matIndex = TMatManager
@@ -1237,7 +1237,7 @@ namespace Irrelevant.Assets.Scripts.Terrain
                 mcd = lph.CreateMeshData();
 
                 //Wouldn't need the lod < 4 if we had avoided creating too many things and so were out of memory, but it can happen with very high triangle counlt devices.
-                if (GameWorldController.CurrentMapDisplayMode == MapDisplayMode.Terrain && lod <= 3)		//lod 4 not licensed to carry random items
+                if (GameWorldController.CurrentMapDisplayMode == MapDisplayMode.Normal && lod <= 3)		//lod 4 not licensed to carry random items
                     lph.GetEnvironmentalAndAmbientItems(out envItems, out ambientItems);
 
                 // The edge resolution this level can provide is recorded here. Neighbours read it

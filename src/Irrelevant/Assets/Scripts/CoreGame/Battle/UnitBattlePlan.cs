@@ -15,6 +15,6 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
 		/// Plans are used as contiguous indices from 0 up to Num, so don't insert explicit values
 		/// or gaps.
 		/// </summary>
-		Charge, Attack, Harass, Outflank, Ambush, Defend, Reserve, Withdraw, Num        
+		Charge, Attack, Harass, Outflank, Ambush, Defend, Reserve, Withdraw, Auto, Num        
 	}
 }

@@ -750,7 +750,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl {
             CoreAnimation move = animSet.Animations[(int) speed];
             if (move == null) {
                 if (speed == AnimAction.Run) {
-                    move = animSet.Animations[(int) AnimAction.Run2];
+                    move = animSet.Animations[(int) AnimAction.Jog];
                     if (move == null) {
                         move = animSet.Animations[(int) AnimAction.Walk];
                     }
@@ -1081,7 +1081,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl {
         }
 
         protected float StartDelayedBlock(bool highAttack, CoreAnimation hitAnim) {
-            AnimAction blockAnim = highAttack ? AnimAction.BlockHigh : AnimAction.BlockLow;
+            AnimAction blockAnim = highAttack ? AnimAction.BlockHigh : AnimAction.Block;
             float blockTime = float.MinValue;
             CoreAnimation anim = GetBlockAnim(blockAnim);
             if (anim != null && anim.NumTriggerTimes > 0)

@@ -260,7 +260,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
             capability_reduce += Player.Capabilities.Level(rct);
 
             //the primitive capability also slows research in the war and knowledge branches
-            if (ti.TechBranch == Technology.Branch.War || ti.TechBranch == Technology.Branch.Knowledge) {
+            if (ti.TechBranch == Technology.Branch.Power || ti.TechBranch == Technology.Branch.Knowledge) {
                 capability_reduce += Player.Capabilities.Level(CapabilityType.Primitive);
             }
 

@@ -124,7 +124,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 
             foreach (GameUnit u in this.unitsInMotion)
             {
-                if (u.CurrentAction == UnitControl.UnitAction.Move)
+                if (u.CurrentAction == UnitControl.UnitAction.Advance)
                 {
                     // Once a unit is moving it is hidden and its avatar released, so it visually
                     // vanishes as it heads inside.

@@ -167,9 +167,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl {
             jitterBase = (int) GameController.GameRandom.Next();
             xJitter = spacingX * 0.04f;
             yJitter = spacingY * 0.03f;
-            // Neat is the loosest setting (1.5x sideways, 2x forward), WellFormed is half, and Mob
+            // PoorlyFormed is the loosest setting (1.5x sideways, 2x forward), WellFormed is half, and Mob
             // is 2x sideways and 4x forward.
-            if(forming == UnitType.FormingStyle.Neat) {
+            if(forming == UnitType.FormingStyle.PoorlyFormed) {
                 xJitter *= 1.5f;
                 yJitter *= 2;
             } else if(forming == UnitType.FormingStyle.WellFormed) {

@@ -669,7 +669,7 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
         private static bool PlayerCanSelect(Faction f)
         {
             // A player may always select
-            if (f.Selection.Selection == Faction.SelectionInfo.SelectionType.SelectableNow)
+            if (f.Selection.Selection == Faction.SelectionInfo.SelectionType.Any)
             {
                 return true;
             }

@@ -186,7 +186,7 @@ public class RoutePatchData
         public Dir6 GetFirstExitDir()
         {
             // The scan starts at None, so index None of the seven-slot arrays is checked as well.
-            for (Dir6 exitDir = Dir6.None; exitDir <= Dir6.NW; exitDir++)
+            for (Dir6 exitDir = Dir6.None; exitDir <= Dir6.West; exitDir++)
             {
                 if (ExitStyle[(int)exitDir] != null)
                     return exitDir;

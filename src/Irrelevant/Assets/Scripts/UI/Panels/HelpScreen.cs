@@ -132,7 +132,7 @@ namespace Irrelevant.Assets.Scripts.UI.Panels
                         pageID = "Recruitment";
                     else if (CityCommon.CurrentMode == CityCommon.Mode.Building)
                         pageID = "Internal Construction";
-                    else if (CityCommon.CurrentMode == CityCommon.Mode.Improve)
+                    else if (CityCommon.CurrentMode == CityCommon.Mode.MapModification)
                         pageID = "Terrain Improvement";
                     else if (CityCommon.CurrentMode == CityCommon.Mode.Details)
                         if (DetailsPanel.CurrentDetailSet() == DetailsPanel.DetailSet.PeasantUnrest)
@@ -141,7 +141,7 @@ namespace Irrelevant.Assets.Scripts.UI.Panels
                             pageID = "Unrest";
                         else if (DetailsPanel.CurrentDetailSet() == DetailsPanel.DetailSet.Food)
                             pageID = "Food Production";
-                        else if (DetailsPanel.CurrentDetailSet() == DetailsPanel.DetailSet.Production)
+                        else if (DetailsPanel.CurrentDetailSet() == DetailsPanel.DetailSet.Money)
                             pageID = "Settlement Basics";
                         else if (DetailsPanel.CurrentDetailSet() == DetailsPanel.DetailSet.Population)
                             pageID = "Settlement Basics";

@@ -392,7 +392,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control
 			// If we were already attacking this breach and we are doing something, finish.
 			if( LastAssignedTo is PlayOptionAttackBreach &&
 			   ((PlayOptionAttackBreach)LastAssignedTo).Breach == breach &&
-			    (Unit.CurrentAction != UnitAction.Default || Unit.AnyInCombat) )
+			    (Unit.CurrentAction != UnitAction.Idle || Unit.AnyInCombat) )
 			{
 				SoundManager.StartSetIfNotPlaying("BattleAction", fade:false);
 				return;
@@ -414,7 +414,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control
 
 			if( gu.GetFinalDestination() != null )
 			{
-				if( gu.CurrentAction != UnitAction.Default )
+				if( gu.CurrentAction != UnitAction.Idle )
 				{
 					// If we appear to already be heading to this breach, carry on
 					if( gu.GetFinalDestination().Pos2 == breachDest )
@@ -572,7 +572,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control
 			bool isThere = false;
 			
 			UnitAction action = Unit.CurrentAction;
-			if( action == UnitAction.Default || action == UnitAction.Shoot )
+			if( action == UnitAction.Idle || action == UnitAction.Shoot )
 			{
 				if( (Unit.WorldPos2 - targetPos).magnitude <= deltaPos && 
 				   Mathf.DeltaAngle(Unit.Facing, targetFacing ) <= deltaFacing )
@@ -737,7 +737,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control
 		{
 			// Apart from Default and Advance, only a Charge at some other unit, or a Shoot, lets
 			// new attack orders through.
-			if( Unit.CurrentAction != UnitAction.Default && Unit.CurrentAction != UnitAction.Advance)
+			if( Unit.CurrentAction != UnitAction.Idle && Unit.CurrentAction != UnitAction.Advance)
 			{
 				if( Unit.CurrentAction == UnitAction.Charge)
 				{
@@ -747,7 +747,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control
 				else if( Unit.CurrentAction != UnitAction.Shoot)
 					return;
 			}
-			else if (Unit.CurrentAction == UnitAction.Default && Unit.NeedsToReform())
+			else if (Unit.CurrentAction == UnitAction.Idle && Unit.NeedsToReform())
 			{
 				return;
 			}
@@ -771,7 +771,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control
 						Unit.PokeCombat();	
 					}
 				}
-				else if( Unit.CurrentAction == UnitAction.Default || Unit.CurrentAction == UnitAction.Advance )
+				else if( Unit.CurrentAction == UnitAction.Idle || Unit.CurrentAction == UnitAction.Advance )
 				{
 					Unit.Charge(TargetUnit.Unit);
 				}
@@ -818,7 +818,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control
 				// A route is only recomputed when the approach point moves more than 5 units or
 				// the facing changes more than 15 degrees, which stops constant re-pathing.
 				if( Unit.Destination == null || 
-				   Unit.CurrentAction == UnitAction.Default ||
+				   Unit.CurrentAction == UnitAction.Idle ||
 				   (approachPos - Unit.GetFinalDestination().Pos3).magnitude > 5.0f ||
 				   Mathf.Abs(Mathf.DeltaAngle(Unit.Destination.Facing, finalFacing)) > 15.0f
 				  )
