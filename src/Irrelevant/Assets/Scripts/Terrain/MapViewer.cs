@@ -115,10 +115,10 @@ namespace Irrelevant.Assets.Scripts.Terrain {
             }
             visibleAreaBounds = new Rect(minX, minY, maxX - minX, maxY - minY);
             // Grows the box by one square on each side so patches at the edge are not dropped.
-            visibleAreaBounds.xMin -= SMap.unitsPerSquareX;
-            visibleAreaBounds.yMin -= SMap.unitsPerSquareZ;
-            visibleAreaBounds.width += 2 * SMap.unitsPerSquareX;
-            visibleAreaBounds.height += 2 * SMap.unitsPerSquareZ;
+            visibleAreaBounds.xMin -= MapPatch.SquareWidth;
+            visibleAreaBounds.yMin -= MapPatch.SquareHeight;
+            visibleAreaBounds.width += 2 * MapPatch.SquareWidth;
+            visibleAreaBounds.height += 2 * MapPatch.SquareHeight;
 
         }
 
@@ -127,10 +127,10 @@ namespace Irrelevant.Assets.Scripts.Terrain {
         /// one-square border.
         /// </summary>
         private List<SPos> GetVisiblePatches(Rect bounds) {
-            int x = (int)(Mathf.Floor(bounds.xMin / (SPos.width * SPos.xUnitsPerSquare)));
-            int y = (int)(Mathf.Floor(bounds.yMin / (SPos.height * SPos.zUnitsPerSquare)));
-            int x2 = (int)(Mathf.Ceil(bounds.xMax / (SPos.width * SPos.xUnitsPerSquare)));
-            int y2 = (int)(Mathf.Ceil(bounds.yMax / (SPos.height * SPos.zUnitsPerSquare)));
+            int x = (int)(Mathf.Floor(bounds.xMin / (MapPatch.WidthInSquares * MapPatch.SquareWidth)));
+            int y = (int)(Mathf.Floor(bounds.yMin / (MapPatch.DepthInSquares * MapPatch.SquareHeight)));
+            int x2 = (int)(Mathf.Ceil(bounds.xMax / (MapPatch.WidthInSquares * MapPatch.SquareWidth)));
+            int y2 = (int)(Mathf.Ceil(bounds.yMax / (MapPatch.DepthInSquares * MapPatch.SquareHeight)));
 
             List<SPos> pList = new List<SPos>();
 
@@ -140,7 +140,7 @@ namespace Irrelevant.Assets.Scripts.Terrain {
                     int y1 = j * 4;
                     if (!SMap.OnMap(x1, y1)) continue;
 
-                    if (TestPatchVisible(x1 - 1, y1 - 1, SPos.width + borderWidthSquares * 2, SPos.height + borderWidthSquares * 2))
+                    if (TestPatchVisible(x1 - 1, y1 - 1, MapPatch.WidthInSquares + borderWidthSquares * 2, MapPatch.DepthInSquares + borderWidthSquares * 2))
                         pList.Add(new SPos(x1, y1));
                 }
             }
@@ -167,8 +167,8 @@ namespace Irrelevant.Assets.Scripts.Terrain {
             MapPatch.OnPreVisibilityTest();
             foreach (SPos sp in pList) {
                 Vector3 pos = SMap.SquareToWorld(sp);
-                pos.x += SPos.width * SMap.unitsPerSquareX / 2;
-                pos.z += SPos.height * SMap.unitsPerSquareZ / 2;
+                pos.x += MapPatch.WidthInSquares * MapPatch.SquareWidth / 2;
+                pos.z += MapPatch.DepthInSquares * MapPatch.SquareHeight / 2;
                 float sqrDist = (camPos - pos).sqrMagnitude;
                 int lod = 0;
                 for (; lod < sqrDistances.Length; ++lod) {
@@ -183,10 +183,10 @@ namespace Irrelevant.Assets.Scripts.Terrain {
 
         private bool TestPatchVisible(int x, int y, int w, int h) {
 
-            float X = x * SMap.unitsPerSquareX;
-            float W = w * SMap.unitsPerSquareX;
-            float Z = y * SMap.unitsPerSquareZ;
-            float H = h * SMap.unitsPerSquareZ;
+            float X = x * MapPatch.SquareWidth;
+            float W = w * MapPatch.SquareWidth;
+            float Z = y * MapPatch.SquareHeight;
+            float H = h * MapPatch.SquareHeight;
 
             Vector3 a = new Vector3(X, 0, Z);
             Vector3 b = new Vector3(X + W, 0, Z);

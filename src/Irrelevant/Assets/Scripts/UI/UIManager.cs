@@ -333,7 +333,7 @@ namespace Irrelevant.Assets.Scripts.UI
 			// no stack display is reopened at startup.
 			_mapDisplayEnabled = true;
 
-            InputManager.RegisterForHotKeyEvents(this, HotKey.KeyConsumerPriority.UIManager);
+            InputManager.RegisterForHotKeyEvents(this, (int)InputManager.Priority.UIController);
 		}
 
 		private void Update()

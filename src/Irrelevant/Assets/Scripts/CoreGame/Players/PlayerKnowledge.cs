@@ -45,11 +45,11 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
 			int left = Math.Max(0, center.X-radius);
 			int right = Math.Min(SMap.CurWidth-1, center.X+radius);
 			
-			int p_left = left/SMap.LoResPatchWidth;
-			int p_right = right/SMap.LoResPatchWidth;
+			int p_left = left/MapPatch.WidthInSquares;
+			int p_right = right/MapPatch.WidthInSquares;
 			
-			int p_bottom = bottom/SMap.LoResPatchWidth;
-			int p_top = top/SMap.LoResPatchWidth;
+			int p_bottom = bottom/MapPatch.WidthInSquares;
+			int p_top = top/MapPatch.WidthInSquares;
 			for (int p_y = p_bottom; p_y <= p_top; p_y++)
 			{
 				
@@ -60,15 +60,15 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
 						continue;
 					}
 					bool break_me_loose = false;
-					// Patch origin uses a fixed 4 while the bounds use LoResPatchWidth; the two
+					// Patch origin uses a fixed 4 while the bounds use MapPatch.WidthInSquares; the two
 					// must agree or the scan covers the wrong cells.
 					int start_x = p_x*4;
 					int start_y = p_y*4;
 					// The flag lets the outer loop stop after the inner break, so one explored
 					// cell ends the scan of this patch.
-					for (int y = start_y; y < start_y+SMap.LoResPatchWidth && !break_me_loose; y++)
+					for (int y = start_y; y < start_y+MapPatch.WidthInSquares && !break_me_loose; y++)
 					{
-						for (int x = start_x; x < start_x+SMap.LoResPatchWidth; x++)
+						for (int x = start_x; x < start_x+MapPatch.WidthInSquares; x++)
 						{
 							if (explorationMask.Set(new SPos(x,y)))
 							{
@@ -85,8 +85,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
 		
 		internal bool MapPatchCompletelyUnexplored(int x, int y)
 		{
-			int p_x = x/SMap.LoResPatchWidth;
-			int p_y = y/SMap.LoResPatchWidth;
+			int p_x = x/MapPatch.WidthInSquares;
+			int p_y = y/MapPatch.WidthInSquares;
 			return !exploredPatches[p_y*patchWidth+p_x];
 		}
 		/// <summary>
@@ -108,8 +108,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
 					}
 					// Rounds down to the patch origin, e.g. with width 4 cell (9,6) maps to (8,4),
 					// so each patch is listed once.
-					int p_x = (pos.X/SMap.LoResPatchWidth)*SMap.LoResPatchWidth;
-					int p_y = (pos.Y/SMap.LoResPatchWidth)*SMap.LoResPatchWidth;
+					int p_x = (pos.X/MapPatch.WidthInSquares)*MapPatch.WidthInSquares;
+					int p_y = (pos.Y/MapPatch.WidthInSquares)*MapPatch.WidthInSquares;
 					
 					SPos unexplored_patch = new SPos(p_x,p_y);
 					if(!patches_whole_list.Contains(unexplored_patch))

@@ -1647,11 +1647,11 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
                 // updates.
                 if (set.TurmoilTurnsLeft == 0)
                 {
-                    set.InternalBuildQueue.Update(allocation[(int)PopulationManager.WorkerJob.Craftsmen]);
-                    set.ExternalBuildQueue.Update(allocation[(int)PopulationManager.WorkerJob.Construction]);
-                    set.FarmImprovementQueue.Update(allocation[(int)PopulationManager.WorkerJob.FarmImprovement]);
-                    set.RoadImprovementQueue.Update(allocation[(int)PopulationManager.WorkerJob.RoadImprovement]);
-                    set.ClearanceImprovementQueue.Update(allocation[(int)PopulationManager.WorkerJob.ClearanceImprovement]);
+                    set.InternalBuildQueue.Update(allocation[(int)PopulationManager.LabourTask.InternalConstruction]);
+                    set.ExternalBuildQueue.Update(allocation[(int)PopulationManager.LabourTask.ExternalConstruction]);
+                    set.FarmImprovementQueue.Update(allocation[(int)PopulationManager.LabourTask.FarmImprovements]);
+                    set.RoadImprovementQueue.Update(allocation[(int)PopulationManager.LabourTask.RoadConstruction]);
+                    set.ClearanceImprovementQueue.Update(allocation[(int)PopulationManager.LabourTask.Clearing]);
                 }
                 set.PopManager.TurnUpdate();
                 if (set.TurmoilTurnsLeft == 0)

@@ -941,11 +941,11 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
             short[] labourAlloc = Settlement.PopManager.GetLaborAllocation();
 
             int totalLabour =
-                labourAlloc[(int)PopAssignment.PublicWorks] +
-                labourAlloc[(int)PopAssignment.Mining] +
-                labourAlloc[(int)PopAssignment.NavalConstruction] +
-                labourAlloc[(int)PopAssignment.ArmyTraining] +
-                labourAlloc[(int)PopAssignment.Terraforming];
+                labourAlloc[(int)PopulationManager.LabourTask.FarmImprovements] +
+                labourAlloc[(int)PopulationManager.LabourTask.Clearing] +
+                labourAlloc[(int)PopulationManager.LabourTask.RoadConstruction] +
+                labourAlloc[(int)PopulationManager.LabourTask.ExternalConstruction] +
+                labourAlloc[(int)PopulationManager.LabourTask.InternalConstruction];
 
             peasantLabourThisTurn = totalLabour;
         }

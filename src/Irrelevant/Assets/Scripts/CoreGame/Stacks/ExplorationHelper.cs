@@ -109,13 +109,13 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
         /// </summary>
         public static List<SPos> GetTotallyUnexploredPatches(Player player)
         {
-            // compute the set of unexplored patches that are within the range of the explored map (+MapPatch.Width)
+            // compute the set of unexplored patches that are within the range of the explored map (+MapPatch.WidthInSquares)
             Rectangle explored = player.Knowledge.GetLimitsOfExploredArea();
 
-            int left = explored.X - MapPatch.Width;
-            int right = explored.Right + MapPatch.Width;
-            int top = explored.Y - MapPatch.Height;
-            int bottom = explored.Bottom + MapPatch.Height;
+            int left = explored.X - MapPatch.WidthInSquares;
+            int right = explored.Right + MapPatch.WidthInSquares;
+            int top = explored.Y - MapPatch.DepthInSquares;
+            int bottom = explored.Bottom + MapPatch.DepthInSquares;
 
             if (left < 0) left = 0;
             if (top < 0) top = 0;
@@ -123,15 +123,15 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
             if (bottom >= SMap.CurHeight) bottom = SMap.CurHeight - 1;
 
             // move to be aligned with the patch grid
-            left -= left % MapPatch.Width;
-            right -= right % MapPatch.Width;
-            top -= top % MapPatch.Height;
-            bottom -= bottom % MapPatch.Height;
+            left -= left % MapPatch.WidthInSquares;
+            right -= right % MapPatch.WidthInSquares;
+            top -= top % MapPatch.DepthInSquares;
+            bottom -= bottom % MapPatch.DepthInSquares;
 
             List<SPos> unexploredPatches = new List<SPos>();
-            for (int y = top; y <= bottom; y += MapPatch.Height)
+            for (int y = top; y <= bottom; y += MapPatch.DepthInSquares)
             {
-                for (int x = left; x <= right; x += MapPatch.Width)
+                for (int x = left; x <= right; x += MapPatch.WidthInSquares)
                 {
                     if (player.Knowledge.MapPatchCompletelyUnexplored(x, y))
                     {
@@ -243,8 +243,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
         private static HexMovePath FindMoveHexTowardsPatch(Player player, SPos startPos, HexMoveCaps moveCaps, SPos targetPatch)
         {
             // The centre offset of 2 and patchSearchOffsets assume 4x4 patches.
-            MyDebug.Assert(MapPatch.Width == 4, "Unsupported map patch width");
-            MyDebug.Assert(MapPatch.Height == 4, "Unsupported map patch depth");
+            MyDebug.Assert(MapPatch.WidthInSquares == 4, "Unsupported map patch width");
+            MyDebug.Assert(MapPatch.DepthInSquares == 4, "Unsupported map patch depth");
 
             // we have a target patch - look for suitable walkable terrain in the middle of the patch, where possible
             SPos target = new SPos(targetPatch.X + 2, targetPatch.Y + 2);
@@ -311,14 +311,14 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
             for (int i = -range; i <= range; i++)
             {
                 // add in the top and bottom lines
-                int py = centerPatch.Y + i * MapPatch.Height;
+                int py = centerPatch.Y + i * MapPatch.DepthInSquares;
                 // Top and bottom rows take every column; middle rows take only the two end
                 // columns, so no patch is listed twice.
                 if (i == -range || i == range)
                 {
                     for (int j = -range; j <= range; j++)
                     {
-                        int px = centerPatch.X + j * MapPatch.Width;
+                        int px = centerPatch.X + j * MapPatch.WidthInSquares;
                         SPos p = new SPos(px, py);
                         if (SMap.Current.OnMap(p) && !player.Knowledge.MapPatchCompletelyUnexplored(px, py))
                         {
@@ -329,14 +329,14 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
                 else
                 {
                     // add in the left and right sides
-                    int px = centerPatch.X - range * MapPatch.Width;
+                    int px = centerPatch.X - range * MapPatch.WidthInSquares;
                     SPos p = new SPos(px, py);
                     if (SMap.Current.OnMap(p) && !player.Knowledge.MapPatchCompletelyUnexplored(px, py))
                     {
                         ret.Add(p);
                     }
 
-                    px = centerPatch.X + range * MapPatch.Width;
+                    px = centerPatch.X + range * MapPatch.WidthInSquares;
                     p = new SPos(px, py);
                     if (SMap.Current.OnMap(p) && !player.Knowledge.MapPatchCompletelyUnexplored(px, py))
                     {
@@ -373,14 +373,14 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
         }
 
         /// <summary>
-        /// Removes the patch holding start and its eight neighbours. The step uses MapPatch.Width
+        /// Removes the patch holding start and its eight neighbours. The step uses MapPatch.WidthInSquares
         /// for both axes, which matches while patches are square.
         /// </summary>
         private static void RemovePatchAndAdjacent(List<SPos> unexploredPatches, SPos start)
         {
-            for (int yo = -MapPatch.Width; yo <= MapPatch.Width; yo += MapPatch.Width)
+            for (int yo = -MapPatch.WidthInSquares; yo <= MapPatch.WidthInSquares; yo += MapPatch.WidthInSquares)
             {
-                for (int xo = -MapPatch.Width; xo <= MapPatch.Width; xo += MapPatch.Width)
+                for (int xo = -MapPatch.WidthInSquares; xo <= MapPatch.WidthInSquares; xo += MapPatch.WidthInSquares)
                 {
                     SPos pos = new SPos(start.X + xo, start.Y + yo);
                     SPos patch = MapPatch.SquareToPatchTopLeft(pos);

@@ -25,6 +25,7 @@ using System;
 using UnityEngine;
 using System.Collections.Generic;
 using System.Text;
+using LabourType = Irrelevant.Assets.Scripts.CoreGame.Settlements.PopulationManager.LabourTask;
 
 namespace Irrelevant.Assets.Scripts.UI.City
 {
@@ -797,12 +798,12 @@ namespace Irrelevant.Assets.Scripts.UI.City
 
                 short[] labourPools = CurrentSettlement.PopManager.GetLaborAllocation();
                 short farming = labourPools[(int)LabourType.Farming];
-                short herding = labourPools[(int)LabourType.Herding];
-                short military = labourPools[(int)LabourType.Military];
-                short idle = labourPools[(int)LabourType.Unemployed];
-                int construction = labourPools[(int)LabourType.Weapons] + labourPools[(int)LabourType.Cloth]
-                                    + labourPools[(int)LabourType.Construction] + labourPools[(int)LabourType.Fortifications]
-                                    + labourPools[(int)LabourType.Great];
+                short herding = labourPools[(int)LabourType.Grazing];
+                short military = labourPools[(int)LabourType.MilitaryService];
+                short idle = labourPools[(int)LabourType.None];
+                int construction = labourPools[(int)LabourType.FarmImprovements] + labourPools[(int)LabourType.Clearing]
+                                    + labourPools[(int)LabourType.ExternalConstruction] + labourPools[(int)LabourType.InternalConstruction]
+                                    + labourPools[(int)LabourType.RoadConstruction];
 
                 // Each line is written only when its count is above zero, and a line break goes in
                 // only after text already written. An empty allocation therefore shows an empty
@@ -1042,16 +1043,16 @@ namespace Irrelevant.Assets.Scripts.UI.City
             // Each share should fall in 0..1 and the shares should sum to about 1 when the pools
             // cover the whole population.
             percentages[(int)LabourUse.Farming] = pools[(int)LabourType.Farming] / pop;
-            percentages[(int)LabourUse.Herding] = pools[(int)LabourType.Herding] / pop;
-            percentages[(int)LabourUse.Military] = pools[(int)LabourType.Military] / pop;
+            percentages[(int)LabourUse.Herding] = pools[(int)LabourType.Grazing] / pop;
+            percentages[(int)LabourUse.Military] = pools[(int)LabourType.MilitaryService] / pop;
 
-            // Weapons, cloth, construction, fortifications and great works are all shown together
+            // Improvements, clearing, construction and roads are all shown together
             // as Building. The tooltip in LabourIconsTTHandler groups them the same way.
-            int def = pools[(int)LabourType.Weapons] + pools[(int)LabourType.Cloth] +
-                    pools[(int)LabourType.Construction] + pools[(int)LabourType.Fortifications] +
-                    pools[(int)LabourType.Great];
+            int def = pools[(int)LabourType.FarmImprovements] + pools[(int)LabourType.Clearing] +
+                    pools[(int)LabourType.ExternalConstruction] + pools[(int)LabourType.InternalConstruction] +
+                    pools[(int)LabourType.RoadConstruction];
             percentages[(int)LabourUse.Building] = def / pop;
-            percentages[(int)LabourUse.Unemployed] = pools[(int)LabourType.Unemployed] / pop;
+            percentages[(int)LabourUse.Unemployed] = pools[(int)LabourType.None] / pop;
 
             // Convert to indexes order - rounding oddities
             int numUsed = 0;

@@ -316,22 +316,22 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			case TerrainImprovement.Type.Farm:
 				setImprovementHexes = set.FarmImprovements;
 				constructionQ = set.FarmImprovementQueue;
-				laborForConstruction = laborAllocation[ (int) PopulationManager.JobID.Workers ];
+				laborForConstruction = laborAllocation[ (int) PopulationManager.LabourTask.FarmImprovements ];
 				break;
 			case TerrainImprovement.Type.Clearing:
 				setImprovementHexes = set.ClearanceImprovements;
 				constructionQ = set.ClearanceImprovementQueue;
-				laborForConstruction = laborAllocation[ (int) PopulationManager.JobID.CityDev ];
+				laborForConstruction = laborAllocation[ (int) PopulationManager.LabourTask.Clearing ];
 				break;
 			case TerrainImprovement.Type.Road:
 				setImprovementHexes = set.RoadImprovements;
 				constructionQ = set.RoadImprovementQueue;
-				laborForConstruction = laborAllocation[ (int) PopulationManager.JobID.RoadBuilding ];
+				laborForConstruction = laborAllocation[ (int) PopulationManager.LabourTask.RoadConstruction ];
 				break;
 			case TerrainImprovement.Type.Building:
 				setImprovementHexes = new List< SPos >();
 				constructionQ = set.ExternalBuildQueue;
-				laborForConstruction = laborAllocation[ (int) PopulationManager.JobID.Construction ];
+				laborForConstruction = laborAllocation[ (int) PopulationManager.LabourTask.ExternalConstruction ];
 				break;
 			}
 			
