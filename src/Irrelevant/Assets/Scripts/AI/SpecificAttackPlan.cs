@@ -276,7 +276,7 @@ namespace Irrelevant.Assets.Scripts.AI
 				if (set.Hex != this.TargetPos)
 				{
 					float time;
-					HexMovement.HexMovePath path = set.GetMovementPath(this.player, this.TargetPos, out time);
+					CoreGame.HexMovement.HexMovePath path = set.GetMovementPath(this.player, this.TargetPos, out time);
 					if (path != null)
 					{
 						set.OrderMove(this.player, path, time);

@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using Irrelevant.Assets.Scripts.Animation.Rendering;
 using Irrelevant.Assets.Scripts.Data_Management;

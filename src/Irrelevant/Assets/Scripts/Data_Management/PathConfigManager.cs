@@ -41,7 +41,7 @@ namespace Irrelevant.Assets.Scripts.Data_Management
         static PathConfigManager()
         {
         	string dataFolder = Application.persistentDataPath;
-        	string localDocumentsFolder = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+        	string localDocumentsFolder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments);
         	
         	// LOCAL ROOT FOLDER ////////////////////
         	string initialGameDataFolder = Application.persistentDataPath;

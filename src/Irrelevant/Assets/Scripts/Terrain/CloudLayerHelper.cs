@@ -17,7 +17,6 @@
 */
 
 using UnityEngine;
-using Neutronium = global::Neutronium.Neutronium;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Neutronium = global::Neutronium.Neutronium;
 using Irrelevant.Assets.Scripts.Debugging;
 
 namespace Irrelevant.Assets.Scripts.Terrain {

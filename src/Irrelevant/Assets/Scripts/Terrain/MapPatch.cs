@@ -2552,7 +2552,7 @@ namespace Irrelevant.Assets.Scripts.Terrain
 
         #region HELPERS
 
-        private static Predicate<EnvironmentSet.ItemPlacement> chs;
+        private static System.Predicate<EnvironmentSet.ItemPlacement> chs;
 
         #endregion HELPERS
     }

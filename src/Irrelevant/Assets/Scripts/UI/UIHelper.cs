@@ -98,7 +98,7 @@ namespace Irrelevant.Assets.Scripts.UI
                 return;
             }
 
-            HexMovement.HexMoveCaps caps;
+            CoreGame.HexMovement.HexMoveCaps caps;
             SMap map = SMap.Current;
             if (activeSplit != -1)
             {

@@ -554,7 +554,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.HexMovement {
 
             int width = sMap.Width;
             int height = sMap.Height;
-            int t1 = Environment.TickCount;
+            int t1 = System.Environment.TickCount;
             int numOpened = 1;
 
             bool exploring = (mre & MovementRestriction.AllowUnexplored) == MovementRestriction.AllowUnexplored;
@@ -683,7 +683,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.HexMovement {
             if (closedTag == 0) {
                 ResetClosedNodes();
             }
-            int time = Environment.TickCount - t1;
+            int time = System.Environment.TickCount - t1;
             stats.totalAStarTime += time;
             if (time > stats.maxAStarTime) {
                 stats.maxAStarTime = time;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Terrain;

@@ -66,7 +66,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
 		private static float extBuildingPanelHeight;
 		private static float extBuildingPanelOffset;
 
-		private static Predicate< Requirement > ckr = null;
+		private static System.Predicate< Requirement > ckr = null;
 
 		private static bool advancedDetailsOpen;
 

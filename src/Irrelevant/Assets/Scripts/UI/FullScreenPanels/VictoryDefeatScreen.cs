@@ -8,7 +8,6 @@ using Custom.System;
 using Irrelevant.Assets.Scripts.UI.HUD;
 using Irrelevant.Assets.Scripts.UI.FrontEnd;
 
-using Sound = Irrelevant.Assets.Scripts.Sound.Sound2D;
 using PathConfig = Irrelevant.Assets.Scripts.Data_Management.PathConfigManager;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.CoreGame;
@@ -20,6 +19,7 @@ using Irrelevant.Assets.Scripts.UnityUtils;
 
 namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
 {
+    using Sound = Irrelevant.Assets.Scripts.Sound.Sound2D;
     /// <summary>
     /// Static controller for the end-of-game screen. Panels are built lazily on the first switch to
     /// the VictoryDefeat screen, and after that they are only shown and hidden again.
