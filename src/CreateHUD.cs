@@ -1,9 +1,7 @@
 using UnityEngine;
 using Irrelevant.Assets.Scripts.Debugging;
-using Irrelevant.Assets.Scripts.Events;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
-using Irrelevant.Assets.Scripts.Pathfinding;
 using Irrelevant.Assets.Scripts.UI.FullScreenPanels;
 using Irrelevant.Assets.Scripts.UI.HUD;
 using Irrelevant.Assets.Scripts.UI.BattleHUD;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.GUIWindowBase;
-using Irrelevant.Assets.Utility;
 
 //GUIManager is mono behaviour so that we will able to make connection to
 //gameobject and monobehaviour scripts and then  we can show them out here.

@@ -1,6 +1,4 @@
-using Irrelevant.Assets.Scripts.Data;
 using Irrelevant.Assets.Scripts.Debugging;
-using Irrelevant.Assets.Scripts.MacrosAndConstants;
 using Irrelevant.Assets.Scripts.Models;
 using Irrelevant.Assets.Scripts.Terrain;
 using UnityEngine;

@@ -1,9 +1,4 @@
 using UnityEngine;
-using Irrelevant.Utils;
-using Irrelevant.Core.Settings.Client;
-using Custom.Math;
-using Irrelevant.WorldGenerator.Core.Generators.Heightmap;
-using Irrelevant.Core.Settings.Global;
 using System;
 
 /// <summary>

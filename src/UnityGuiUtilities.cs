@@ -1,14 +1,8 @@
 using UnityEngine;
 using Debug = UnityEngine.Debug;
 
-using GTUtil = Irrelevant.Assets.Scripts.GameTypeUtilities;
-using Egg = Irrelevant.Assets.Scripts.UIControls.Egg;
-using EggType = Irrelevant.Assets.Scripts.UIControls.Egg.EggType;
 
-using RR = Irrelevant.Assets.Scripts.Data_Management.Terms;
-using MinimapArrow = Irrelevant.Assets.Scripts.UI_Map.MinimapArrow;
 
-using UD = Irrelevant.Assets.Scripts.UIControls.UIDander;
 
 internal enum GuiWindowState
 {

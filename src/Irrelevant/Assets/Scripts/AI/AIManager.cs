@@ -6,7 +6,6 @@ using Irrelevant.Assets.Scripts.AI;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
-using Irrelevant.Assets.Scripts.CoreScenario.Victory;
 using Irrelevant.Assets.Scripts.UI.BattleHUD;
 using Neutronium;
 using System.Threading;

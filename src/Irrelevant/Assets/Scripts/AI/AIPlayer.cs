@@ -3,14 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
-using Irrelevant.Assets.Scripts.CoreGame.Intelligence;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
-using Irrelevant.Assets.Scripts.CoreScenario.Victory;
 using static Irrelevant.Assets.Scripts.CoreTypes.MapEncounter;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Terrain;
-using ProtoBuf;
 using UnityEngine;
 using Neutronium;
 

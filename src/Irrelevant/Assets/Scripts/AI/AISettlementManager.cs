@@ -2,18 +2,12 @@ using System;
 using System.Collections.Generic;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
-using Irrelevant.Assets.Scripts.CoreGame.Planning;
-using Irrelevant.Assets.Scripts.CoreGame.Planning.Requests;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
-using Irrelevant.Assets.Scripts.CoreGame.Producers;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
-using Irrelevant.Assets.Scripts.CoreGame.Settlements.ExpansionBuilders.Old;
-using Irrelevant.Assets.Scripts.CoreGame.Settlements.Queues;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Terrain;
 using Neutronium;
-using Region = Irrelevant.Assets.Scripts.CoreGame.Settlements.Region;
 using Settlement = Irrelevant.Assets.Scripts.CoreGame.Settlements.Settlement;
 
 namespace Irrelevant.Assets.Scripts.AI

@@ -2,9 +2,7 @@ using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.Data_Management;
-using Irrelevant.Assets.Scripts.Diplomacy;
 using System;
-using Irrelevant.Assets.Scripts.Unity.UI_Components;
 namespace Irrelevant.Assets.Scripts.AI {
     /// <summary>
     /// Maps diplomatic situations to translated reply text. Most replies ignore their player and

@@ -1,15 +1,11 @@
 using UnityEngine;
 using Debug = UnityEngine.Debug;
 
-using ik.globalization;
 
 using Irrelevant.Assets.Scripts;
 using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
 
-using World = Irrelevant.Assets.Scripts.CoreGame.World;
 
-using RR = Irrelevant.Assets.Scripts.Data_Management.Terms;
-using GTUtil = Irrelevant.Assets.Scripts.GameTypeUtilities;
 
 namespace Irrelevant.Assets.Scripts.AI
 {

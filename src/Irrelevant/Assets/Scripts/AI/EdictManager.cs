@@ -2,21 +2,15 @@ using System;
 using System.Collections.Generic;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreTypes;
-using Irrelevant.Assets.Scripts.Attributes;
 using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.Data_Management;
-using Irrelevant.Assets.Scripts.Assets.Definitions;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Neutronium;
 using Irrelevant.Assets.Scripts.CoreGame.HexMovement;
-using Irrelevant.Assets.Scripts.CoreGame.Politics;
 using Irrelevant.Assets.Scripts.CoreGame.Stacks;
-using Irrelevant.Assets.Scripts.Unity;
-using Irrelevant.Assets.Scripts.Save_Management;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
-using Irrelevant.Assets.Scripts.CoreGame.Dynastic;
 using Irrelevant.Assets.Scripts.Debugging;
 
 namespace Irrelevant.Assets.Scripts.AI {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.HexMovement;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
-using Irrelevant.Assets.Scripts.CoreGame.UnitPurposes;
 using Irrelevant.Assets.Scripts.Terrain;
 using Neutronium;
 using System;

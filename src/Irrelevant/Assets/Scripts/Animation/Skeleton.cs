@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using Irrelevant.Assets.Scripts.Animation.Rendering;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Debugging;
 using UnityEngine;

@@ -8,12 +8,10 @@ using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Environment.AmbientCreatures;
 using Irrelevant.Assets.Scripts.Models;
-using Irrelevant.Assets.Scripts.Pooling;
 using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UnityUtils;
 using Neutronium;
-using Neutronium.Core;
 using UnityEngine;
 using Time = UnityEngine.Time;
 #endregion

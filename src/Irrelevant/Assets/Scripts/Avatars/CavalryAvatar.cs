@@ -1,6 +1,5 @@
 using Irrelevant.Assets.Scripts.Models;
 using Irrelevant.Assets.Scripts.Animation;
-using Irrelevant.Assets.Scripts.Animation.Renderer;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using UnityEngine;
 

@@ -5,7 +5,6 @@ using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Models;
-using Irrelevant.Assets.Scripts.Frontend;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.Environment.AmbientCreatures;
 using UnityEngine;

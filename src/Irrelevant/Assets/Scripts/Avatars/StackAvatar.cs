@@ -6,8 +6,6 @@ using Irrelevant.Assets.Scripts.GraphicsHelpers;
 using Irrelevant.Assets.Scripts.Models;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
-using Irrelevant.Assets.Scripts.UI.Map;
-using Irrelevant.Assets.Scripts.Units;
 using Irrelevant.Assets.Scripts.UnityUtils;
 using UnityEngine;
 

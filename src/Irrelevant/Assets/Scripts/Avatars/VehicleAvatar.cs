@@ -8,7 +8,6 @@ using static Irrelevant.Assets.Scripts.Animation.AnimSet;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.CoreGame.ElementControl;
 using Irrelevant.Assets.Scripts.Models;
-using Irrelevant.Assets.Scripts.Models.Settings;
 using Irrelevant.Assets.Scripts.Debugging;
 
 namespace Irrelevant.Assets.Scripts.Avatars

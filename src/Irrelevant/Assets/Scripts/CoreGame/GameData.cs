@@ -1,7 +1,6 @@
 using System;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.CoreGame.Serialization;
-using Irrelevant.Assets.Scripts.CoreTypes.EmpireBuilding;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.CoreGame.Players;

@@ -4,13 +4,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame
     using System.Collections.Generic;
 
     using Irrelevant.Assets.Scripts.CoreGame.Battle;
-    using Irrelevant.Assets.Scripts.CoreGame.LogicStates;
-    using Irrelevant.Assets.Scripts.CoreGame.Orders;
     using Irrelevant.Assets.Scripts.CoreGame.Players;
     using Irrelevant.Assets.Scripts.CoreGame.Rules;
     using Irrelevant.Assets.Scripts.CoreGame.Serialization;
     using Irrelevant.Assets.Scripts.CoreGame.Stacks;
-    using Irrelevant.Assets.Scripts.CoreGame.WorldMap;
     using Irrelevant.Assets.Scripts.CoreTypes;
     using Irrelevant.Assets.Scripts.Data_Management;
     using Irrelevant.Assets.Scripts.Debugging;
@@ -18,7 +15,6 @@ namespace Irrelevant.Assets.Scripts.CoreGame
     using Irrelevant.Assets.Scripts.Terrain;
     using Irrelevant.Assets.Scripts.UI.HUD;
 
-    using MapHeuristics;
 
     using Neutronium;
 

@@ -11,10 +11,6 @@ using Irrelevant.Assets.Scripts.CoreGame.HexMovement;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 
 using Neutronium;
-using Neutronium.Lang;
-using Neutronium.Math;
-using Neutronium.Optimisation;
-using Neutronium.Geography;
 
 using Irrelevant.Assets.Scripts.CoreGame.Serialization;
 

@@ -11,7 +11,6 @@ using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreGame.Stacks;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Debugging;
-using Irrelevant.Assets.Scripts.Graphical;
 using Irrelevant.Assets.Scripts.Terrain;
 using Neutronium;
 using System;

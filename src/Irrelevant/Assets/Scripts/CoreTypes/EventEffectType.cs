@@ -1,9 +1,6 @@
 using UnityEngine;
-using ik.globalization;
 using Debug = UnityEngine.Debug;
 
-using RR = Irrelevant.Assets.Scripts.Data_Management.Terms;
-using GTUtil = Irrelevant.Assets.Scripts.GameTypeUtilities;
 
 namespace Irrelevant.Assets.Scripts.CoreTypes
 {

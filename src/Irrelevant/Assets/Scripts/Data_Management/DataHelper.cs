@@ -13,8 +13,6 @@ using Irrelevant.Assets.Scripts.HelpAndAdvice;
 using Irrelevant.Assets.Scripts.Models;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.Terrain.MapGeneration;
-using Irrelevant.Assets.Scripts.CoreTypes.Initialization;
-using Irrelevant.Assets.Scripts.Screens;
 using Neutronium;
 
 #endregion

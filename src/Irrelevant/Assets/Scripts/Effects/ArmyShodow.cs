@@ -1,12 +1,7 @@
 using UnityEngine;
-using ik.globalization;
 using Debug = UnityEngine.Debug;
 
-using RR = Irrelevant.Assets.Scripts.Data_Management.Terms;
-using GTUtil = Irrelevant.Assets.Scripts.GameTypeUtilities;
 
-using Squad = Irrelevant.Assets.Scripts.CoreGame.Squad;
-using World = Irrelevant.Assets.Scripts.CoreGame.World;
 
 namespace Irrelevant.Assets.Scripts.Effects
 {

@@ -1,11 +1,8 @@
 using System.Collections.Generic;
 
 using UnityEngine;
-using ik.globalization;
 using Debug = UnityEngine.Debug;
 
-using RR = Irrelevant.Assets.Scripts.Data_Management.Terms;
-using GTUtil = Irrelevant.Assets.Scripts.GameTypeUtilities;
 
 namespace Irrelevant.Assets.Scripts.GraphicsHelpers
 {

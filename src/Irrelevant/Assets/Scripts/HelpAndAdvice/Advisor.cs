@@ -3,12 +3,9 @@ using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.CoreGame;
-using Irrelevant.Assets.Scripts.CoreGame.Politics;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Battle;
-using Irrelevant.Assets.Scripts.CoreGame.Montag;
-using Irrelevant.Assets.Scripts.Graphics;
 using Irrelevant.Assets.Scripts.CoreTypes;
 
 namespace Irrelevant.Assets.Scripts.HelpAndAdvice {

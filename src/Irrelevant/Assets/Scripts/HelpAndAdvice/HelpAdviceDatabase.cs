@@ -1,7 +1,6 @@
 using UnityEngine;
 using Debug = UnityEngine.Debug;
 
-using ik.globalization;
 
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.CoreTypes;
@@ -10,10 +9,7 @@ using Irrelevant.Assets.Scripts.CoreGame;
 
 using MapDisplayMode = Irrelevant.Assets.Scripts.CoreGame.MapDisplayMode;
 
-using World = Irrelevant.Assets.Scripts.CoreGame.World;
 
-using RR = Irrelevant.Assets.Scripts.Data_Management.Terms;
-using GTUtil = Irrelevant.Assets.Scripts.GameTypeUtilities;
 
 namespace Irrelevant.Assets.Scripts.HelpAndAdvice
 {

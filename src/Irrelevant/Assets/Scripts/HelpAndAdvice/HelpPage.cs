@@ -1,4 +1,3 @@
-using Irrelevant.Assets.Scripts.CoreGame.UI;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Debugging;
 using System.Collections.Generic;

@@ -3,7 +3,6 @@ using Irrelevant.Assets.Scripts.Data_Management;
 using UnityEngine;
 using Irrelevant.Assets.Scripts.Models;
 using Irrelevant.Assets.Scripts.CoreTypes;
-using Irrelevant.Assets.Scripts.Util;
 using System.Collections.Generic;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.Debugging;

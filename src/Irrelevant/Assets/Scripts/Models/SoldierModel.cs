@@ -10,7 +10,6 @@ using Neutronium;
 using Irrelevant.Assets.Scripts.GraphicsHelpers;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Data_Management;
-using Irrelevant.Assets.Scripts.Simulation;
 
 namespace Irrelevant.Assets.Scripts.Models {
 	public class SoldierModel {

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Tasks;
 using Neutronium;
 using Irrelevant.Assets.Scripts.CoreGame;
-using Irrelevant.Utilities;
-using Irrelevant.Utilities.Threading;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.Models;

@@ -6,10 +6,6 @@ using Irrelevant.Assets.Scripts.UnityUtils;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.Terrain.MapGeneration;
-using Irrelevant.Assets.Scripts.AssetManagement;
-using Irrelevant.Assets.Scripts.HUD;
-using Irrelevant.Assets.Scripts.Simulation.GameState;
-using Irrelevant.Assets.Scripts.Simulation.GameActions;
 using System.Linq;
 using System.IO;
 

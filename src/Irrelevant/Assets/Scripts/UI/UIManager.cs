@@ -6,17 +6,12 @@ using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Serialization;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Debugging;
-using Irrelevant.Assets.Scripts.GameTypes;
 using Irrelevant.Assets.Scripts.HelpAndAdvice;
 using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI.BattleHUD;
-using Irrelevant.Assets.Scripts.UI.Diplomacy;
-using Irrelevant.Assets.Scripts.UI.Ending;
-using Irrelevant.Assets.Scripts.UI.FinanceScreen;
 using Irrelevant.Assets.Scripts.UI.FullScreenPanels;
 using Irrelevant.Assets.Scripts.UI.HUD;
-using Irrelevant.Assets.Scripts.UI.MainMenu;
 using Irrelevant.Assets.Scripts.UI.Panels;
 
 namespace Irrelevant.Assets.Scripts.UI

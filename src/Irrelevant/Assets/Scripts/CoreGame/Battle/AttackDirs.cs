@@ -3,7 +3,6 @@ using System;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
 
-using ik.globalization;
 
 using CT = Irrelevant.Assets.Scripts.CoreTypes;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Irrelevant.Assets.Scripts.CoreTypes.Buildings;
 using UnityEngine;
 
 /// <summary>

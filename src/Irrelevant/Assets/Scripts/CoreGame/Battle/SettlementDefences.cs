@@ -3,14 +3,11 @@ using System.Collections.Generic;
 using Neutronium;
 using Irrelevant.Assets.Scripts.CoreGame.Battle.Control;
 using Irrelevant.Assets.Scripts.CoreGame.Battle.Projectiles;
-using Irrelevant.Assets.Scripts.CoreGame.Data;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
-using Irrelevant.Assets.Scripts.CoreGame.World;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Models;
-using Irrelevant.Assets.Scripts.Renderers.Sound;
 using Irrelevant.Assets.Scripts.Terrain;
 using UnityEngine;
 

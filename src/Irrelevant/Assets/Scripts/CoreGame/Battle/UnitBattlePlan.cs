@@ -1,10 +1,8 @@
 using UnityEngine;
 using Debug=UnityEngine.Debug;
 
-using ik.globalization;
 
 using CT = Irrelevant.Assets.Scripts.CoreTypes;
-using RR = Irrelevant.Assets.Scripts.Data_Management.Terms;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Battle
 {

@@ -1,18 +1,12 @@
 using UnityEngine;
 using Debug = UnityEngine.Debug;
 
-using ik.globalization;
 
 using Irrelevant.Assets.Scripts;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 
-using RR = Irrelevant.Assets.Scripts.Data_Management.Terms;
-using GTUtil = Irrelevant.Assets.Scripts.GameTypeUtilities;
 
-using Player = Irrelevant.Assets.Scripts.CoreGame.Players.SettlementPlayer;
 
-using World = Irrelevant.Assets.Scripts.CoreGame.World;
-using Profiler = global::Profiler;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy
 {

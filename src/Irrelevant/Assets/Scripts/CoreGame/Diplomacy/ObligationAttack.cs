@@ -1,6 +1,5 @@
 using Irrelevant.Assets.Scripts.AI;
 using static Irrelevant.Assets.Scripts.AI.RelationshipManager;
-using Irrelevant.Assets.Scripts.AI.Tasks;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.Data_Management;
 using System;

@@ -10,7 +10,6 @@ using Irrelevant.Assets.Scripts.CoreGame.UnitControl;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Models;
-using Irrelevant.Assets.Scripts.Rendering;
 using Irrelevant.Assets.Scripts.Terrain;
 using Neutronium;
 using UnityEngine;

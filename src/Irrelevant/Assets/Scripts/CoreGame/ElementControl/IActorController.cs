@@ -1,17 +1,12 @@
 using UnityEngine;
 using Debug = UnityEngine.Debug;
 
-using ik.globalization;
 
 using Irrelevant.Assets.Scripts.CoreGame.Battle;
 using Irrelevant.Assets.Scripts.Terrain;
-using Irrelevant.Assets.Scripts.Animation.AvatarSync;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.ElementControl;
 
-using RR = Irrelevant.Assets.Scripts.Data_Management.Terms;
-using GTUtil = Irrelevant.Assets.Scripts.GameTypeUtilities;
-using Profiler = global::Profiler;
 
 using CT = Irrelevant.Assets.Scripts.CoreTypes;
 using Battle=Irrelevant.Assets.Scripts.CoreGame.Battle;

@@ -3,14 +3,11 @@ using System.Collections.Generic;
 using UnityEngine;
 using Neutronium;
 using Irrelevant.Assets.Scripts.CoreTypes;
-using Irrelevant.Assets.Scripts.CoreGame.MovementControl;
 using Irrelevant.Assets.Scripts.CoreGame.Battle;
 using Irrelevant.Assets.Scripts.Animation;
 using Irrelevant.Assets.Scripts.Sound;
 using static Irrelevant.Assets.Scripts.Animation.Skeleton;
-using Irrelevant.Assets.Scripts.CoreGame.Data;
 using Irrelevant.Assets.Scripts.Avatars;
-using Irrelevant.Assets.Scripts.CoreGame.Battle.Debug;
 using Irrelevant.Assets.Scripts.Models;
 using Irrelevant.Assets.Scripts.Debugging;
 

@@ -1,12 +1,8 @@
 using Irrelevant.Assets.Scripts.CoreGame.Battle;
-using Irrelevant.Assets.Scripts.CoreGame.Buildings;
 using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
-using Irrelevant.Assets.Scripts.CoreGame.HexMovement.Experimental;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreGame.Stacks;
-using Irrelevant.Assets.Scripts.CoreGame.Towns;
-using Irrelevant.Assets.Scripts.CoreGame.Turns;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Terrain;
 using System.Collections.Generic;

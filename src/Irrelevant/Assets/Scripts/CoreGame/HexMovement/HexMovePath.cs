@@ -7,7 +7,6 @@ using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
-using Irrelevant.Assets.Scripts.CoreGame.Units;
 using Neutronium;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.HexMovement {

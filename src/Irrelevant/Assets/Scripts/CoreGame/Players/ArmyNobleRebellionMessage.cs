@@ -1,12 +1,9 @@
 using System;
-using Irrelevant.Assets.Scripts.Actions;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Data_Management;
-using Irrelevant.Assets.Scripts.Gui;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
-using Irrelevant.Assets.Scripts.UI.End_Screens;
 using Irrelevant.Assets.Scripts.UI.FullScreenPanels;
 using Irrelevant.Assets.Scripts.UI.HUD;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;

@@ -6,7 +6,6 @@ using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.UI.City;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
-using Neutronium.Optimisation;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.CoreTypes;

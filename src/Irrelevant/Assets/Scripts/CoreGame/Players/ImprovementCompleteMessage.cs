@@ -1,22 +1,14 @@
 using System;
-using Irrelevant.Assets.Scripts.Actions;
 using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Debugging;
-using Irrelevant.Assets.Scripts.Gui;
-using Irrelevant.Assets.Scripts.LocatorArrows;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
-using Irrelevant.Assets.Scripts.UI.Bespoke_Components;
-using Irrelevant.Assets.Scripts.UI.Bespoke_Components.StatusInfoPanelSections;
-using Irrelevant.Assets.Scripts.UI.End_Screens;
 using Irrelevant.Assets.Scripts.UI.FullScreenPanels;
 using Irrelevant.Assets.Scripts.UI.Panels;
-using Irrelevant.Assets.Scripts.Helpers;
 using Irrelevant.Assets.Scripts.UI.HUD;
-using Irrelevant.Buildings;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Players

@@ -7,9 +7,7 @@ using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.UI.FullScreenPanels;
 using Irrelevant.Assets.Scripts.UI.HUD;
 using Irrelevant.Assets.Scripts.UI.Panels;
-using Irrelevant.Core;
 using Irrelevant.Assets.Scripts.Terrain;
-using Irrelevant.Assets.Scripts.CoreGame.Battle.Algorithms;
 using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Players

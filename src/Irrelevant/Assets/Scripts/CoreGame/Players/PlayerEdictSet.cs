@@ -7,7 +7,6 @@ using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.UI.Panels;
-using Irrelevant.Assets.Scripts.CoreGame.Actors;
 
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Players {

@@ -4,9 +4,7 @@ using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.UI.Panels;
-using Irrelevant.Core;
 using Irrelevant.Assets.Scripts.Terrain;
-using Irrelevant.Assets.Scripts.CoreGame.Battle.Algorithms;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Players
 {

@@ -9,7 +9,6 @@ using static Irrelevant.Assets.Scripts.CoreTypes.UnitType;
 using Irrelevant.Assets.Scripts.CoreGame.Battle;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.ElementControl;
-using AoE;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Rules {
 	/// <summary>

@@ -1,10 +1,8 @@
 using UnityEngine;
-using ik.globalization;
 using Debug = UnityEngine.Debug;
 
 using Irrelevant.Assets.Scripts.CoreTypes;
 
-using Tp = Irrelevant.Assets.Scripts.Data_Management.Terms;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 {

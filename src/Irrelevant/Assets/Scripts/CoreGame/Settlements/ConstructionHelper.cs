@@ -3,16 +3,13 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 	using System;
 	using System.Collections.Generic;
 	using System.Linq;
-	using Facilities;
 	using Neutronium;
 	using Stacks;
 	using Terrain;
-	using Terrain.Region;
 	using CoreTypes;
 	using Data_Management;
 	using HexMovement;
 	using Players;
-	using Lib.Util;
 
     /// <summary>
     ///  Data about settlement construction 

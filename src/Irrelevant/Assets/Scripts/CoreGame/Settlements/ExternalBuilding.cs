@@ -1,11 +1,9 @@
 using System;
 using Irrelevant.Assets.Scripts.Avatars;
-using Irrelevant.Assets.Scripts.CoreGame.Contexts;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.EnvironmentInfo;
-using Irrelevant.Assets.Scripts.Truncated.HexMap;
 using UnityEngine;
 using Irrelevant.Assets.Scripts.Terrain;
 

@@ -1,11 +1,7 @@
 using System.Collections.Generic;
-using Irrelevant.Assets.Scripts.CoreGame.Contexts;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
-using Irrelevant.Assets.Scripts.CoreGame.World;
-using Irrelevant.Assets.Scripts.CoreGame.World.Supply;
 using Irrelevant.Assets.Scripts.CoreTypes;
-using Irrelevant.Assets.Scripts.Truncated.HexMap;
 using UnityEngine;
 using Irrelevant.Assets.Scripts.Terrain;
 

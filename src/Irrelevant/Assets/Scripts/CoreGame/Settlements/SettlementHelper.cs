@@ -8,24 +8,15 @@ using Irrelevant.Assets.Scripts.CoreGame.Stacks;
 
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Terrain;
-using Irrelevant.Assets.Scripts.Terrain.TerrainFeatures;
 using Irrelevant.Assets.Scripts.Models;
-using Irrelevant.Assets.Scripts.Models.BuildingModels;
-using Irrelevant.Assets.Scripts.Models.GameMenuModels.Menus;
-using Irrelevant.Assets.Scripts.Models.TerrainModels;
 
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
-using Irrelevant.Assets.Scripts.CoreGame.Combat;
 using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
 using Irrelevant.Assets.Scripts.CoreGame.HexMovement;
 
 using Irrelevant.Assets.Scripts.UI.HUD;
 using Irrelevant.Assets.Scripts.Data_Management;
-using Irrelevant.Assets.Scripts.Choices;
 
-using OrientalEmpires.Assets.Scripts.Networking.Messages;
-using OrientalEmpires.Assets.Scripts.Networking.Messages.World;
-using OrientalEmpires.Assets.Scripts.Networking;
 using System;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Settlements

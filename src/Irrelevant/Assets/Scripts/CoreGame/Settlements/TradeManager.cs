@@ -7,10 +7,7 @@ using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
 using Irrelevant.Assets.Scripts.CoreGame.HexMovement;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
-using Irrelevant.Assets.Scripts.CoreGame.Saving;
 using Irrelevant.Assets.Scripts.CoreTypes;
-using Irrelevant.Assets.Scripts.Game.Orders;
-using Irrelevant.Assets.Scripts.Game.Terrain;
 using Irrelevant.Assets.Scripts.Terrain;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Settlements

@@ -8,7 +8,6 @@ using Irrelevant.Assets.Scripts.Avatars;
 using UnityEngine;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.Environment.Effects;
-using Irrelevant.Assets.Scripts.CoreGame.ShadowControl;
 using Irrelevant.Assets.Scripts.Animation;
 using static Irrelevant.Assets.Scripts.Animation.Skeleton;
 using Irrelevant.Assets.Scripts.Debugging;

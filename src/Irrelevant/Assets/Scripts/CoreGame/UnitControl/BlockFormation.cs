@@ -3,12 +3,10 @@ using System.Diagnostics;
 using Irrelevant.Assets.Scripts.CoreGame.ElementControl;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Debugging;
-using Irrelevant.Assets.Scripts.TextDatabase;
 using Neutronium;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
 
-using Rect = Irrelevant.Assets.Scripts.UnityUtils.Rect;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl {
     /// <summary>

@@ -5,7 +5,6 @@ using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Terrain;
 using Neutronium;
 using UnityEngine;
-using Rect = Irrelevant.Assets.Scripts.UnityUtils.Rect;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl {
     internal abstract class DrillControllerBase {

@@ -7,7 +7,6 @@ using Irrelevant.Assets.Scripts.Terrain;
 using Neutronium;
 using UnityEngine;
 
-using Rect = Irrelevant.Assets.Scripts.UnityUtils.Rect;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl {
     /// <summary>

@@ -1,7 +1,5 @@
 using Debug = UnityEngine.Debug;
 
-using RR = Irrelevant.Assets.Scripts.Data_Management.Terms;
-using GTUtil = Irrelevant.Assets.Scripts.GameTypeUtilities;
 
 using ElementController = Irrelevant.Assets.Scripts.CoreGame.ElementControl.ElementController;
 using BuildingCollider = Irrelevant.Assets.Scripts.CoreGame.Battle.BuildingCollisionObject;

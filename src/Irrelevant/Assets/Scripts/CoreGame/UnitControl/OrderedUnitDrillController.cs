@@ -1,6 +1,5 @@
 namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl
 {
-	using Irrelevant.Assets.Scripts.Assets;
 	using Irrelevant.Assets.Scripts.Animation;
 	using static Irrelevant.Assets.Scripts.Animation.AnimSet;
 	using Irrelevant.Assets.Scripts.CoreGame;

@@ -1,6 +1,5 @@
 namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl
 {
-	using Irrelevant.Assets.Scripts.Assets;
 	using Irrelevant.Assets.Scripts.Animation;
 	using Irrelevant.Assets.Scripts.CoreGame;
 	using Irrelevant.Assets.Scripts.CoreGame.Battle;

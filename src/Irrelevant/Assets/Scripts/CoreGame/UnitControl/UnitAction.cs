@@ -1,9 +1,7 @@
 using UnityEngine;
 using Debug = UnityEngine.Debug;
 
-using ik.globalization;
 
-using RR = Irrelevant.Assets.Scripts.Data_Management.Terms;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl
 {

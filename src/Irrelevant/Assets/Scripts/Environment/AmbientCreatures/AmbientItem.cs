@@ -1,5 +1,4 @@
 using Irrelevant.Assets.Scripts.Data_Management;
-using Irrelevant.Assets.Scripts.UnitActions;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -6,11 +6,8 @@ using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.EnvironmentInfo;
 using Irrelevant.Assets.Scripts.Models;
-using Irrelevant.Assets.Scripts.Models.Action;
 using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.Terrain;
-using Irrelevant.Assets.Scripts.Terrain.TileClusters;
-using Irrelevant.Assets.Scripts.UI.InGame;
 using UnityEngine;
 using Neutronium;
 

@@ -3,7 +3,6 @@ namespace Irrelevant.Assets.Scripts.UI.BattleHUD
     using Custom.NGUI;
     using CoreGame.Battle;
     using CoreGame.Players;
-    using CoreGame.Units;
     using Data_Management;
     using UI.NGUI;
     using UnityEngine;

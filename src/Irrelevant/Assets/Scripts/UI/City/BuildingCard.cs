@@ -1,8 +1,6 @@
 using Custom.NGUI;
 using static Irrelevant.Assets.Scripts.CoreGame.Settlements.BuildingQueue;
 using Irrelevant.Assets.Scripts.CoreTypes;
-using Irrelevant.Assets.Scripts.Graphics;
-using Irrelevant.Assets.Scripts.Models.ActionState;
 using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.UI.HUD;
 using Irrelevant.Assets.Scripts.UI.NGUI;

@@ -4,8 +4,6 @@ using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreGame.Stacks;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
-using Irrelevant.Assets.Scripts.CoreGame.Production;
-using Irrelevant.Assets.Scripts.CoreGame.Events;
 using Irrelevant.Assets.Scripts.CoreTypes;
 
 using Irrelevant.Assets.Scripts.Data_Management;
@@ -16,7 +14,6 @@ using Irrelevant.Assets.Scripts.UnityUtils;
 using Irrelevant.Assets.Scripts.HelpAndAdvice;
 using Irrelevant.Assets.Scripts.UI.HUD;
 using Irrelevant.Assets.Scripts.UI.Panels;
-using Irrelevant.Assets.Scripts.UI.Misc;
 using Irrelevant.Assets.Scripts.UI.Markers;
 using Irrelevant.Assets.Scripts.UI.NGUI;
 using Custom.NGUI;

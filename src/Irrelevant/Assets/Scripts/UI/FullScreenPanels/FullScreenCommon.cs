@@ -1,5 +1,4 @@
 using Custom.NGUI;
-using EnumeratedPlayer;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Sound;

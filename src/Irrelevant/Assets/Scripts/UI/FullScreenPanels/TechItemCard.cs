@@ -1,4 +1,3 @@
-using Irrelevant.Assets.Scripts.ExtensionMethods;
 using Irrelevant.Assets.Scripts.UI.NGUI;
 using Irrelevant.Assets.Scripts.UnityUtils;
 using Irrelevant.Assets.Scripts.CoreGame;

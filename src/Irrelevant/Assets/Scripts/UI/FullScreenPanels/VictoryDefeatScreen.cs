@@ -3,7 +3,6 @@ using System.IO;
 using UnityEngine;
 
 using Custom.NGUI;
-using Custom.System;
 
 using Irrelevant.Assets.Scripts.UI.HUD;
 using Irrelevant.Assets.Scripts.UI.FrontEnd;
@@ -14,7 +13,6 @@ using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.Settings;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
-using Irrelevant.Assets.Scripts.UI.MainDisplay;
 using Irrelevant.Assets.Scripts.UnityUtils;
 
 namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels

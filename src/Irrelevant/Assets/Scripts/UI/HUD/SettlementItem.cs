@@ -3,14 +3,12 @@ using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Data_Management;
-using Irrelevant.Assets.Scripts.Helpers;
 using Irrelevant.Assets.Scripts.Models;
 using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.UI.City;
 using Irrelevant.Assets.Scripts.UI.NGUI;
 using Irrelevant.Assets.Scripts.UnityUtils;
 using UnityEngine;
-using DateTime = Irrelevant.Assets.Scripts.Data_Management.DateTime;
 
 namespace Irrelevant.Assets.Scripts.UI.HUD
 {

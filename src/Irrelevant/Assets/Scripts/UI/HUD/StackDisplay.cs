@@ -15,7 +15,6 @@ using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.UI.Panels;
 using Irrelevant.Assets.Scripts.UI.Markers;
 using Irrelevant.Assets.Scripts.UI.NGUI;
-using Irrelevant.Assets.Scripts.UI.Map;
 using Irrelevant.Assets.Scripts.UnityUtils;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Debugging;

@@ -9,7 +9,6 @@ using Irrelevant.Assets.Scripts.UnityUtils;
 using Irrelevant.Assets.Scripts.UI.NGUI;
 using Irrelevant.Assets.Scripts.Settings;
 using Irrelevant.Assets.Scripts.Data_Management;
-using SerializableGame;
 using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.Debugging;
 

@@ -6,12 +6,10 @@ using Custom.NGUI;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.UnityUtils;
 using Irrelevant.Assets.Scripts.UI.NGUI;
-using Irrelevant.Assets.Scripts.UI.Sound;
 using Irrelevant.Assets.Scripts.UI.HUD;
 using Irrelevant.Assets.Scripts.UI.City;
 using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.HelpAndAdvice;
-using Irrelevant.Assets.Scripts.UI.Sound.Debug;
 using Irrelevant.Assets.Scripts.Debugging;
 
 namespace Irrelevant.Assets.Scripts.UI.Panels

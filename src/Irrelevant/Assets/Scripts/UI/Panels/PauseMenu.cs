@@ -1,5 +1,4 @@
 using UnityEngine;
-using Custom.Commons;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Debugging;

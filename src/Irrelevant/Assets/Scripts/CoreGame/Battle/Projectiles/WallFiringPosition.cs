@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Irrelevant.Assets.Scripts.Avatars;
 using Irrelevant.Assets.Scripts.CoreGame.ElementControl;
 using Irrelevant.Assets.Scripts.CoreTypes;
-using Irrelevant.Assets.Scripts.CoreTypes.Buildings;
 using UnityEngine;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Projectiles {

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.Debugging;
-using Irrelevant.Assets.Scripts.Pathfinding;
 using Irrelevant.Assets.Scripts.Terrain;
 using static Irrelevant.Assets.Scripts.CoreGame.Rules.MovementRules;
 using UnityEngine;

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Irrelevant.Assets.Scripts.CoreGame.Battle.Projectiles;
-using Irrelevant.Assets.Scripts.Pathfinding;
 using UnityEngine;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control.PlayOptions
