@@ -32,7 +32,7 @@ namespace Neutronium
         /// Returns the first item with the smallest score. It returns null for empty data or when
         /// no score is below float.MaxValue.
         /// </summary>
-        public static T FindBestMin<T>(IEnumerable<T> data, PriorityDelegate<T> func) where T : class
+        public static T FindBestMin<T>(this IEnumerable<T> data, PriorityDelegate<T> func) where T : class
         {
             T best = null;
             float priority = float.MaxValue;

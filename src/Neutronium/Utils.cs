@@ -16,7 +16,7 @@ namespace Neutronium
         /// <param name="numerator"></param>
         /// <param name="divisor"></param>
         /// <returns></returns>
-        public static int DivideRoundingUp(int numerator, int divisor)
+        public static int DivideRoundingUp(this int numerator, int divisor)
         {
             // Adding divisor-1 before integer division rounds up: 7 and 3 give 9/3 = 3.
             return ((numerator + divisor - 1)/ divisor);
@@ -276,13 +276,13 @@ namespace Neutronium
             second = temp;
         }
 
-        public static bool IsOdd(int x)
+        public static bool IsOdd(this int x)
         {
             // Works for negatives too: -3 & 1 is 1.
             return (x & 1) > 0;
         }
 
-        public static bool IsEven(int x)
+        public static bool IsEven(this int x)
         {
             return (x & 1) == 0;
         }
@@ -455,7 +455,7 @@ namespace Neutronium
         #endregion
 
         
-        public static List<List<T>> Group<T>(IEnumerable<T> items, Matches<T> func)
+        public static List<List<T>> Group<T>(this IEnumerable<T> items, Matches<T> func)
         {
             var result = new List<List<T>>();
 

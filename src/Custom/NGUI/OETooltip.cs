@@ -623,4 +623,15 @@ namespace Custom.NGUI {
 		#endregion //template system
 
 	} // OETooltip
+
+	/// <summary>
+	/// Extension forms of the OETooltip registration methods; OETooltip is a MonoBehaviour and
+	/// cannot host them.
+	/// </summary>
+	internal static class OETooltipExtensions {
+		public static void AddSimpleToolTipToObject(this GameObject target, string untranslatedText) { OETooltip.AddSimpleToolTipToObject(target, untranslatedText); }
+		public static void AddHeaderToolTipToObject(this GameObject target, string untranslatedText) { OETooltip.AddHeaderToolTipToObject(target, untranslatedText); }
+		public static void AddTooltipHandler(this GameObject parent, string componentName, UIEventListener.BoolDelegate handler) { OETooltip.AddTooltipHandler(parent, componentName, handler); }
+		public static void AddSimpleToolTipToLabel(this UILabel lab, string tt) { OETooltip.AddSimpleToolTipToLabel(lab, tt); }
+	}
 }

@@ -12,7 +12,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
         /// <summary>
         /// Return the unsigned angle between the two facings
         /// </summary>
-        public static float UnsignedTurnAmount(float fromFacing, float toFacing)
+        public static float UnsignedTurnAmount(this float fromFacing, float toFacing)
         {
             // DeltaAngle wraps, so 350 to 10 gives 20, not 340.
             float turnAmount = Mathf.DeltaAngle(fromFacing, toFacing);
@@ -50,7 +50,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
         /// <summary>
         /// Return the inverse of given facing
         /// </summary>
-        internal static float ReverseFacing(float f)
+        internal static float ReverseFacing(this float f)
         {
             // A negative input stays negative: -90 gives 90, but -270 gives -90.
             return (f + 180f) % 360f;
@@ -111,7 +111,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
         /// <summary>
         /// Convert a Vector2 to a facing where 0 is North
         /// </summary>
-        public static float Vec2ToFacing(Vector2 v)
+        public static float Vec2ToFacing(this Vector2 v)
         {
             // Atan2(y, x) is the math angle; 90 - angle turns it into a facing. Vector (1, 0)
             // gives 90, (0, -1) gives 180, (-1, 1) gives -45.
@@ -214,7 +214,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
             return targetPos + velocity;
         }
 
-        internal static Vector2 ToPos2(Vector3 v)
+        internal static Vector2 ToPos2(this Vector3 v)
         {
             return new Vector2(v.x, v.z);
         }

@@ -17,14 +17,14 @@ namespace Irrelevant.Assets.Scripts.Data_Management
             currentFile = fileName;
         }
 
-        internal static void UnexpectedElement(IXMLNode el, string p)
+        internal static void UnexpectedElement(this IXMLNode el, string p)
         {
             string info = currentFile + " Unexpected element " + el.value + " in " + p;
             
             MyDebug.Error("XML", info);
         }
 
-        internal static void UnexpectedAttribute(XMLAttribute at, string p)
+        internal static void UnexpectedAttribute(this XMLAttribute at, string p)
         {
             string info = currentFile + " Unexpected Attribute " + at.name + " in " + p;
             

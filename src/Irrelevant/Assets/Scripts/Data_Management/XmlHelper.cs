@@ -162,7 +162,7 @@ namespace Irrelevant.Assets.Scripts.Data_Management
 		/// <param name="xr"></param>
 		/// <param name="attributeName"></param>
 		/// <returns></returns>
-		static public string GetAttributeValue(IXMLNode xr, string attributeName)
+		static public string GetAttributeValue(this IXMLNode xr, string attributeName)
 		{
 			foreach (var att in xr.Attributes)
 			{

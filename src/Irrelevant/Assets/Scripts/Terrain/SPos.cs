@@ -647,4 +647,14 @@ namespace Irrelevant.Assets.Scripts.Terrain {
             return new SPos(left.X / n, left.Y / n);
         }
     }
+
+    /// <summary>
+    /// Extension forms of the SPos direction helpers; SPos is a struct and cannot host them.
+    /// </summary>
+    public static class SPosExtensions {
+        public static float DirToFacing(this Dir6 dir) { return SPos.DirToFacing(dir); }
+        public static Dir6 GetOppositeDir(this Dir6 d) { return SPos.GetOppositeDir(d); }
+        public static Dir6 GetNextCW(this Dir6 d) { return SPos.GetNextCW(d); }
+        public static Dir6 GetNextCCW(this Dir6 d) { return SPos.GetNextCCW(d); }
+    }
 }

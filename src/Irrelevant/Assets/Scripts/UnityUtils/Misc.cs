@@ -21,7 +21,7 @@ namespace Irrelevant.Assets.Scripts.UnityUtils
             return false;
         }
 
-        public static bool IsInvalid(Vector2 v)
+        public static bool IsInvalid(this Vector2 v)
         {
             if (float.IsNaN(v.x) || float.IsNaN(v.y))
             {
@@ -31,7 +31,7 @@ namespace Irrelevant.Assets.Scripts.UnityUtils
             return false;
         }
 
-        public static bool IsInvalid(Vector3 v)
+        public static bool IsInvalid(this Vector3 v)
         {
             if (float.IsNaN(v.x) || float.IsNaN(v.y) || float.IsNaN(v.z))
             {
@@ -63,7 +63,7 @@ namespace Irrelevant.Assets.Scripts.UnityUtils
         /// Alpha is ignored and channels are truncated, so Color(1, 0.5, 0) gives "FF7F00".
         /// Channels are expected in 0..1.
         /// </summary>
-        public static string RGBToHex(Color color)
+        public static string RGBToHex(this Color color)
         {
             string hex = string.Empty;
 

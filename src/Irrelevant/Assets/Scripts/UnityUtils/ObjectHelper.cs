@@ -42,7 +42,7 @@ namespace Irrelevant.Assets.Scripts.UnityUtils
         }
 
         //Will destroy all of the supplied objects children recursively
-        public static void DestroyAllChildren(GameObject obj)
+        public static void DestroyAllChildren(this GameObject obj)
         {
             //Destroy all children with recursion
             foreach (Transform child in obj.transform)
@@ -56,7 +56,7 @@ namespace Irrelevant.Assets.Scripts.UnityUtils
         /// The list is depth-first, each child followed by its descendants, and obj itself is
         /// excluded. For A with children B (holding C) and D, the result is [B, C, D].
         /// </summary>
-        public static List<GameObject> GetListOfChildren(GameObject obj, bool recursive)
+        public static List<GameObject> GetListOfChildren(this GameObject obj, bool recursive = false)
         {
             List<GameObject> childList = new List<GameObject>();
 
@@ -98,7 +98,7 @@ namespace Irrelevant.Assets.Scripts.UnityUtils
         /// its descendants, but a match under an earlier sibling wins over a later sibling. Returns
         /// null when nothing matches.
         /// </summary>
-        public static GameObject GetChildByName(GameObject obj, string name, bool recursive)
+        public static GameObject GetChildByName(this GameObject obj, string name, bool recursive = true)
         {
             foreach (Transform trans in obj.transform)
             {
@@ -136,7 +136,7 @@ namespace Irrelevant.Assets.Scripts.UnityUtils
         /// <summary>
         /// Returns null both when no child has the name and when that child lacks T.
         /// </summary>
-        public static T GetComponentInChild<T>(GameObject obj, string name, bool recursive) where T : Component
+        public static T GetComponentInChild<T>(this GameObject obj, string name, bool recursive = true) where T : Component
         {
             GameObject foundChild = GetChildByName(obj, name, recursive);
 
@@ -152,7 +152,7 @@ namespace Irrelevant.Assets.Scripts.UnityUtils
         /// obj's own components are skipped, and with recursive false only direct children are
         /// searched.
         /// </summary>
-        public static T GetComponentInChild<T>(GameObject obj, bool recursive) where T : Component
+        public static T GetComponentInChild<T>(this GameObject obj, bool recursive = true) where T : Component
         {
             foreach (Transform child in obj.transform)
             {
@@ -220,7 +220,7 @@ namespace Irrelevant.Assets.Scripts.UnityUtils
             t.localPosition = new Vector3(newX, oldPos.y, oldPos.z);
         }
 
-        public static void SetLocalZ(GameObject g, float newZ)
+        public static void SetLocalZ(this GameObject g, float newZ)
         {
             Transform t = g.transform;
 
@@ -229,7 +229,7 @@ namespace Irrelevant.Assets.Scripts.UnityUtils
             t.localPosition = new Vector3(oldPos.x, oldPos.y, newZ);
         }
 
-        public static void SetLocalY(GameObject g, float newY)
+        public static void SetLocalY(this GameObject g, float newY)
         {
             Transform t = g.transform;
 
@@ -260,7 +260,7 @@ namespace Irrelevant.Assets.Scripts.UnityUtils
             t.localScale = new Vector3(newX, oldScale.y, oldScale.z);
         }
 
-        public static void SetScaleY(GameObject g, float newY)
+        public static void SetScaleY(this GameObject g, float newY)
         {
             Transform t = g.transform;
 
@@ -269,17 +269,17 @@ namespace Irrelevant.Assets.Scripts.UnityUtils
             t.localScale = new Vector3(oldScale.x, newY, oldScale.z);
         }
 
-        public static void Deactivate(GameObject obj)
+        public static void Deactivate(this GameObject obj)
         {
             obj.SetActive(false);
         }
 
-        public static void Activate(GameObject obj)
+        public static void Activate(this GameObject obj)
         {
             obj.SetActive(true);
         }
 
-        public static void Activate(GameObject obj, bool state)
+        public static void Activate(this GameObject obj, bool state)
         {
             obj.SetActive(state);
         }
@@ -306,7 +306,7 @@ namespace Irrelevant.Assets.Scripts.UnityUtils
         /// <summary>
         /// activeSelf ignores parents, so this is true for an object whose parent is inactive.
         /// </summary>
-        internal static bool IsActive(GameObject obj)
+        internal static bool IsActive(this GameObject obj)
         {
             return obj.activeSelf;
         }

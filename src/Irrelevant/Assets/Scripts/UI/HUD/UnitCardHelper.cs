@@ -331,14 +331,14 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
 				// loop above.
 				card = dummyObj.AddCardItem(smallCardBaseTemplate, "Base");
 				widgetList.Add(card);
-				dummyObj.OffsetWidgetPositions(widgetList, SmallCardOffset);
+				NGUIUtils.OffsetWidgetPositions(widgetList, SmallCardOffset);
 
 			}
 			else
 			{
 				card = dummyObj.AddCardItem(cardBaseTemplate, "Base");
 				widgetList.Add(card);
-				dummyObj.OffsetWidgetPositions(widgetList, CardOffset);
+				NGUIUtils.OffsetWidgetPositions(widgetList, CardOffset);
 			}
 
 			if (depth != -1)

@@ -187,7 +187,7 @@ namespace Irrelevant.Assets.Scripts.UI.NGUI
             return heirarchy;
         }
 
-        public static void SizeFromAtlas(UISprite s)
+        public static void SizeFromAtlas(this UISprite s)
         {
             UISpriteData sd = s.GetAtlasSprite();
             // Full size includes the atlas padding, e.g. 32 wide with 2 padding each side gives
@@ -196,7 +196,7 @@ namespace Irrelevant.Assets.Scripts.UI.NGUI
             s.height = sd.height + sd.paddingTop + sd.paddingBottom;
         }
 
-        public static void EnableObjectAndSprites(GameObject obj, bool toggle)
+        public static void EnableObjectAndSprites(this GameObject obj, bool toggle)
         {
             var sprites = obj.GetComponentsInChildren<UISprite>(true);
             foreach (UISprite p in sprites)
@@ -209,7 +209,7 @@ namespace Irrelevant.Assets.Scripts.UI.NGUI
             obj.SetActive(toggle);
         }
 
-        public static UISprite AddCardItem(GameObject parent, UISprite template, string objName)
+        public static UISprite AddCardItem(this GameObject parent, UISprite template, string objName)
         {
             var sprite = NGUITools.AddChild<UISprite>(parent);
             NGUIUtils.CopySpriteInfo(template, sprite);
@@ -278,14 +278,14 @@ namespace Irrelevant.Assets.Scripts.UI.NGUI
             target.text = template.text;
         }
 
-        public static void SetSpritePerfectly(UISprite sp, string newSpriteName)
+        public static void SetSpritePerfectly(this UISprite sp, string newSpriteName)
         {
             sp.spriteName = newSpriteName;
             NGUIUtils.SizeFromAtlas(sp);
             sp.MakePixelPerfect();
         }
 
-        public static void SetDepths<T>(GameObject g, int depth) where T : UIWidget
+        public static void SetDepths<T>(this GameObject g, int depth) where T : UIWidget
         {
             var widgets = g.GetComponentsInChildren<T>(true);
             foreach (var widget in widgets)
@@ -375,7 +375,7 @@ namespace Irrelevant.Assets.Scripts.UI.NGUI
             dragObj.scrollView = sv;
         }
 
-        public static void AddCollider(GameObject go)
+        public static void AddCollider(this GameObject go)
         {
             var collider = go.GetComponent<BoxCollider>();
             if (collider == null)
