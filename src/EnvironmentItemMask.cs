@@ -73,7 +73,7 @@ public class EnvironmentItemMask
         RoadPatch.AddToEnvironmentItemMask(existingMask, pos, pos);
 
         // Now masking off near neighbours. 
-        SPos[] neighbours = pos.Neighbours(SMap.CurWidth, SMap.CurHeight);
+        SPos[] neighbours = pos.GetNeighbourList(SMap.CurWidth, SMap.CurHeight).ToArray();
         foreach (SPos nbr in neighbours)
         {
             // Same-column neighbours are skipped so only east and west neighbour roads get masked.

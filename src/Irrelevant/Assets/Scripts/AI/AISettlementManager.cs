@@ -54,7 +54,7 @@ namespace Irrelevant.Assets.Scripts.AI
       // Must run before any ValueBuilding call, which reads recruitmentCapabilitiesModifiers and
       // the priority unit lists built here.
       DoRecruitmentPoolAnalysis(aiPlayer);
-      List<Settlement> setList = Settlement.OfPlayer(aiPlayer.Player);
+      List<Settlement> setList = new List<Settlement>(Settlement.OfPlayer(aiPlayer.Player));
       foreach (Settlement set in setList)
       {
         // The capture choice is taken before the turmoil check, so a settlement still in turmoil
@@ -191,7 +191,7 @@ namespace Irrelevant.Assets.Scripts.AI
       {
         if (mostValuableItem.InSettlement)
         {
-          ProductionRequest req = new ProductionRequest(set, mostValuableItem, mostValuableValue);
+          ProductionRequest req = new ProductionRequest(set, mostValuableItem, mostValuableValue, null);
           aiPlayer.AddProductionRequest(req);
         }
         else
@@ -200,7 +200,7 @@ namespace Irrelevant.Assets.Scripts.AI
           // first hex listed for the chosen type.
           Pair<SPos, BuildingType> p = allowableExternalBuildings.Find(delegate(Pair<SPos, BuildingType> x) { return x.second == mostValuableItem; });
           SPos pos = p.first;
-          ProductionRequest req = new ProductionRequest(set, mostValuableItem, mostValuableValue, pos);
+          ProductionRequest req = new ProductionRequest(set, mostValuableItem, mostValuableValue, pos, null);
           aiPlayer.AddProductionRequest(req);
         }
       }

@@ -31,9 +31,9 @@ namespace Irrelevant.Assets.Scripts.AI
                     if (budget > 0 && pr.Upkeep <= upkeepIncrease
                                 && pr.Cost < intialBudget * aiPlayer.FinanceManager.MaxTurnsToSaveForItem)
                         {
-                        int offsetPayment = aiPlayer.FinanceManager.OffsetForFuture(pr.Cost);
+                        int offsetPayment = aiPlayer.FinanceManager.OffsetForFuture(pr.Cost, aiPlayer.FinanceManager.MaxTurnsToSaveForItem);
                         budget = budget - offsetPayment;
-                        int offsetUpkeep = aiPlayer.FinanceManager.OffsetForFuture(pr.Upkeep);
+                        int offsetUpkeep = aiPlayer.FinanceManager.OffsetForFuture(pr.Upkeep, aiPlayer.FinanceManager.MaxTurnsToSaveForItem);
                         upkeepIncrease = upkeepIncrease - offsetUpkeep;
                         }
                     }

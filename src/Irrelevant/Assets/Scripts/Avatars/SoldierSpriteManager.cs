@@ -119,7 +119,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
         }
 
         // Returns the index to the sprite page to render from
-        public static int RequestSpritePage(UnitType ut, int elementIndex, int symbolIndex, int number)
+        public static int RequestSpritePage(UnitType ut, int elementIndex, int symbolIndex, int number = 1)
         {
             for (int i = 0; i < frameContents.Length; ++i)
             {

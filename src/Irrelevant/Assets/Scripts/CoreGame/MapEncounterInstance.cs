@@ -950,7 +950,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
           return hex;
       }
 
-      List<SPos> surr = hex.Neighbours(SMap.CurWidth, SMap.CurHeight);
+      List<SPos> surr = hex.GetNeighbourList(SMap.CurWidth, SMap.CurHeight);
       foreach (var surrHex in surr)
       {
         if (!hmc.CanEndIn(surrHex))

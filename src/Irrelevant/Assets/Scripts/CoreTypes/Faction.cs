@@ -1018,7 +1018,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes {
                             continue;
                         }
 
-                        GameUnit gu = new GameUnit(player, u.Type, sq);
+                        GameUnit gu = new GameUnit(player, u.Type, sq, -1);
                         if (u.Leader != null) {
                             u.Leader.Create(gu);
                         }

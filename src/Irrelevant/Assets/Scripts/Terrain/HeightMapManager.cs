@@ -1278,7 +1278,7 @@ namespace Irrelevant.Assets.Scripts.Terrain
         /// </summary>
         private static void CreateHeightMapCaches()
         {
-            var lens = new int[4] {120, 120, 240, 480};
+            var lens = new short[4] {120, 120, 240, 480};
             hmCaches = new RefCountedFixedSizeLRUArray<float[,]>[4];
             for (var lev = 0; lev < 4; lev++)
             {

@@ -1420,7 +1420,7 @@ namespace Irrelevant.Assets.Scripts.Terrain {
 			matTriIndices[matIdx] = triangleIndex;
 		}
 		static void CreateQTrisWithEdge(int sx, int sy, VertPositions edgeVertInfo, int matIdx, TriangleConstructionInfo tri, int[] matTriIndices, int[][] triangles) {
-			int x, y;
+			int x, y, currBL, currBR;
 			int triangleIndex = matTriIndices[matIdx];
 			int[] triIndices = triangles[matIdx];
 			int ppq = edgeVertInfo.PointsPerQuarter;
@@ -1430,11 +1430,11 @@ namespace Irrelevant.Assets.Scripts.Terrain {
 			for (int py = 1; py < TLlim; ++py) {
 				int currTL = section1TL;
 				section1TL += edgeVertInfo.stride;
-				int currBL = currTL + edgeVertInfo.stride;
+				currBL = currTL + edgeVertInfo.stride;
 				x = sx * ppq + 1;
 				for (int px = 1; px < ppq - 1; ++px) {
 					int currTR = currTL + 1;
-					int currBR = currBL + 1;
+					currBR = currBL + 1;
 					triIndices[triangleIndex++] = currTL;
 					triIndices[triangleIndex++] = currBR;
 					triIndices[triangleIndex++] = currTR;
@@ -1473,7 +1473,6 @@ namespace Irrelevant.Assets.Scripts.Terrain {
 			topleft += diff;
 			--adj;
 			for (int px = 0; px < toplim; ++px) {
-				int currBR;
 				if (adj <= 2) {
 					currBR = edgeVertInfo.topRight;
 				} else {
@@ -1509,7 +1508,6 @@ namespace Irrelevant.Assets.Scripts.Terrain {
 			}
 			y = sy * 8;
 			x = sx * 8;
-			int currBL;
 			if (adj <= 2) {
 				currBL = edgeVertInfo.bottomLeft;
 			} else {
@@ -1566,7 +1564,6 @@ namespace Irrelevant.Assets.Scripts.Terrain {
 			}
 			y = sy * 8;
 			x = sx * 8 + 8 - 1;
-			int currBR;
 			if (adj <= 2) {
 				currBR= edgeVertInfo.bottomRight;
 			} else {

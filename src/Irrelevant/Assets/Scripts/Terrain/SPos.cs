@@ -72,7 +72,7 @@ namespace Irrelevant.Assets.Scripts.Terrain {
         /// Yields all six neighbours in a fixed order: E, the two on Y+1, W, the two on Y-1. The
         /// results can be off the map or negative.
         /// </summary>
-        public System.Collections.IEnumerable Neighbours() {
+        public IEnumerable<SPos> Neighbours() {
             yield return new SPos(X + 1, Y);
             if ((Y & 1) == 0) {
                 yield return new SPos(X, Y + 1);
@@ -94,7 +94,7 @@ namespace Irrelevant.Assets.Scripts.Terrain {
         /// Same order as Neighbours(), but drops any hex outside 0..w-1 by 0..h-1. Edge and corner
         /// hexes yield fewer than six.
         /// </summary>
-        public System.Collections.IEnumerable Neighbours(int w, int h) {
+        public IEnumerable<SPos> Neighbours(int w, int h) {
             if (X < w - 1) yield return new SPos(X + 1, Y);
             if (Y < h - 1) {
                 if ((Y & 1) == 0) {

@@ -140,7 +140,7 @@ namespace Irrelevant.Assets.Scripts.Terrain
 				return false;
 			// A negative composite index means no combined material exists for this pair, so the
 			// overlay must be drawn separately.
-			short matIdx = TMatManager.GetCompositeMaterialIndex(baseMat, ov1Mat);
+			int matIdx = TMatManager.GetCompositeMaterialIndex(baseMat, ov1Mat);
 			return (matIdx < 0);
 		}
 		

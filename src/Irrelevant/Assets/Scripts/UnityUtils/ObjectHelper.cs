@@ -12,7 +12,7 @@ namespace Irrelevant.Assets.Scripts.UnityUtils
             g.SetActive(state);
         }
 
-        public static void Destroy(GameObject g)
+        public static void Destroy(this GameObject g)
         {
             if (g.GetComponent<LODGroup>() != null)
             {

@@ -341,7 +341,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
                 {
                     // For a stack that stays put, the battle's seed is the enemy's hex, not the
                     // stack's own hex.
-                    List<UnitStack> allEnemyStacksInvolved = HexAccessManager.GetAllMovingThrough(nb);
+                    List<UnitStack> allEnemyStacksInvolved = new List<UnitStack>(HexAccessManager.GetAllMovingThrough(nb));
                     List<Player> enemies = GetSeparateEnemies(allEnemyStacksInvolved, st.Player);
                     foreach (Player em in enemies)
                     {
@@ -357,7 +357,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
             {
                 if (HexAccessManager.EnemyWillMoveThroughHex(st.Player, nb))
                 {
-                    List<UnitStack> allEnemyStacksInvolved = HexAccessManager.GetAllMovingThrough(nb);
+                    List<UnitStack> allEnemyStacksInvolved = new List<UnitStack>(HexAccessManager.GetAllMovingThrough(nb));
                     List<Player> enemies = GetSeparateEnemies(allEnemyStacksInvolved, st.Player);
                     foreach (Player em in enemies)
                     {
@@ -394,7 +394,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
         /// </summary>
         private static void CreatePossibleBattle(Player attacker, Player defender, SPos seedHex, SPos fromHex, SPos targetHex)
         {
-            BattleInstance bi = new BattleInstance(seedHex, true);
+            BattleInstance bi = new BattleInstance(seedHex, true, false);
             bi.IncludeHex(fromHex);
             // Includes the two hexes and the hexes next to both, so the battle starts as a small
             // connected area.
@@ -407,7 +407,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
 
             CurrentBattles.Add(bi);
 
-            List<UnitStack> atks = HexAccessManager.GetAllMovingThrough(targetHex);
+            List<UnitStack> atks = new List<UnitStack>(HexAccessManager.GetAllMovingThrough(targetHex));
             foreach (UnitStack st in atks)
             {
                 if (st.Player == defender)
@@ -416,7 +416,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
                 }
             }
 
-            List<UnitStack> defs = HexAccessManager.GetAllMovingThrough(fromHex);
+            List<UnitStack> defs = new List<UnitStack>(HexAccessManager.GetAllMovingThrough(fromHex));
             foreach (UnitStack st in defs)
             {
                 if (st.Player == attacker)
@@ -446,7 +446,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
             List<SPos> adjHexes = new List<SPos>();
             foreach (SPos s in b.Hexes)
             {
-                List<UnitStack> army = HexAccessManager.GetAllMovingThroughOrAdjacent(s);
+                List<UnitStack> army = new List<UnitStack>(HexAccessManager.GetAllMovingThroughOrAdjacent(s));
                 foreach (UnitStack st in army)
                 {
                     if (b.IncludesStack(st))
@@ -487,7 +487,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
                 additionalHexes.Clear();
                 foreach (SPos s in hexesToCheck)
                 {
-                    List<UnitStack> army = HexAccessManager.GetAllMovingThrough(s);
+                    List<UnitStack> army = new List<UnitStack>(HexAccessManager.GetAllMovingThrough(s));
                     foreach (UnitStack st in army)
                     {
                         if (b.IncludesStack(st))

@@ -553,32 +553,32 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
         /// Cells are checked in h1 to h4 order, and the first hit is returned. This may create
         /// empty holders as a side effect.
         /// </summary>
-        public CollidableItem GetCollidingEnemyOrBlocker(CollidableItem el, Vector2 pos, float radius, bool testBlocker)
+        public CollidableItem GetCollidingEnemyOrBlocker(CollidableItem el, Vector2 pos, float radius, bool testBlockers = true)
         {
             ProxyHolder h1 = null, h2 = null, h3 = null, h4 = null;
             GetOrCreate4CornerHolders(pos, radius, out h1, out h2, out h3, out h4);
             int alliance = el.GetElement().Unit.BattleAlliance;
             if (h1 != null)
             {
-                CollidableItem s1 = h1.GetCollidingEnemyOrBlocker(el, pos, radius, alliance, testBlocker);
+                CollidableItem s1 = h1.GetCollidingEnemyOrBlocker(el, pos, radius, alliance, testBlockers);
                 if (s1 != null) 
                     return s1;
 
                 if (h2 != null)
                 {
-                    s1 = h2.GetCollidingEnemyOrBlocker(el, pos, radius, alliance, testBlocker);
+                    s1 = h2.GetCollidingEnemyOrBlocker(el, pos, radius, alliance, testBlockers);
                     if (s1 != null)
                         return s1;
 
                     if (h3 != null)
                     {
-                        s1 = h3.GetCollidingEnemyOrBlocker(el, pos, radius, alliance, testBlocker);
+                        s1 = h3.GetCollidingEnemyOrBlocker(el, pos, radius, alliance, testBlockers);
                         if (s1 != null)
                             return s1;
 
                         if (h4 != null)
                         {
-                            s1 = h4.GetCollidingEnemyOrBlocker(el, pos, radius, alliance, testBlocker);
+                            s1 = h4.GetCollidingEnemyOrBlocker(el, pos, radius, alliance, testBlockers);
                             if (s1 != null)
                                 return s1;
                         }

@@ -496,8 +496,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl
 			var riderAnimAction = possibleRiderAnims[chosenFacing];
 
 			// Separate seeds for rider and mount - random, but with predictable values.
-			int riderVariationSeed = FastRandom.Next(ref randomSeed);
-			int mountVariationSeed = FastRandom.Next(ref randomSeed);
+			uint riderVariationSeed = FastRandom.Next(ref randomSeed);
+			uint mountVariationSeed = FastRandom.Next(ref randomSeed);
 
 			var mountAnimAction = AnimSet.AnimAction.Idle;
 

@@ -438,7 +438,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl {
             BeginMoveToAction(target, targetFacing, action);
         }
 
-        public void BeginActionPath(ActionPath p, int finalSeg, float finalPosParam, bool skipFirstSegment) {
+        public void BeginActionPath(ActionPath p, int finalSeg, float finalPosParam, bool skipFirstSegment = false) {
             currentPath = p;
             // A segment value of 255 means the path has not started yet. StartNewPathSegment turns
             // it into 0, or skipFirstSegment sets it to 0 directly so that the first increment

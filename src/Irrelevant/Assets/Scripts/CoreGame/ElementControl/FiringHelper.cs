@@ -119,7 +119,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl {
                             // The seed is built from formation column and row so each soldier gets
                             // a stable but different offset. Example: column 2, row 3 gives seed
                             // 2003.
-                            uint seed = (el.FormationColumn * 1000) + el.FormationRow;
+                            uint seed = (uint)((el.FormationColumn * 1000) + el.FormationRow);
                             waitTime = FastRandom.NextFloat(ref seed);
                             // The random value is divided by Param1. With Param1 = 1 the threshold
                             // is just the random 0..1 value.

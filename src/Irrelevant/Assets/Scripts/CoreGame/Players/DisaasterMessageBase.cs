@@ -11,7 +11,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 	/// Event message for a disaster at a map hex; shows a picture with already translated title and
 	/// text.
 	/// </summary>
-	public class DisaasterMessageBase : Players.LocationMessage
+	internal class DisaasterMessageBase : Players.LocationMessage
 	{
 		protected string msgTitle;
 		protected string msgText;

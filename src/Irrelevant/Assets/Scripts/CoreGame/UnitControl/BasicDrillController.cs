@@ -143,7 +143,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl {
         /// <summary>
         /// Calling this while already reversed resets to standard order and ignores reverseRows.
         /// </summary>
-        public void SetReversedPositionsInFormation(bool reverseRows) {
+        public void SetReversedPositionsInFormation(bool reverseRows = true) {
             if(formationReversed) {
                 SetPositionsInFormation();
                 return;

@@ -985,7 +985,7 @@ namespace Irrelevant.Assets.Scripts.Terrain.MapGeneration
                             SetAnyTerrainToTT(hex, subClimate.HeadlandTerrain);
                             if (subClimate.HeadlandBackingTerrain != null)
                             {
-                                List<SPos> neighbours = hex.Neighbours(width, height);
+                                List<SPos> neighbours = hex.GetNeighbourList(width, height);
                                 foreach (SPos p in neighbours)
                                 {
                                     if (map.GetTerrain(p).IsWater == false)
@@ -1375,7 +1375,7 @@ namespace Irrelevant.Assets.Scripts.Terrain.MapGeneration
             }
 
             // check immediate area is okay
-            List<SPos> adjacent = testPos.Neighbours(width, height);
+            List<SPos> adjacent = testPos.GetNeighbourList(width, height);
             foreach (SPos p in adjacent)
             {
                 if (!map.GetTerrain(p).AllowAdjacentSettlement)

@@ -391,8 +391,8 @@ namespace Irrelevant.Assets.Scripts.UI.BattleHUD {
 
             // Live faction markers are created at the placeholders' positions, then the
             // placeholders are hidden.
-            attackerFactionMarker = FactionSymbolTemplate.Create(battleScorePanel, attackerFaction.transform.localPosition);
-            defenderFactionMarker = FactionSymbolTemplate.Create(battleScorePanel, defenderFaction.transform.localPosition);
+            attackerFactionMarker = FactionSymbolTemplate.Create(battleScorePanel, attackerFaction.transform.localPosition, true);
+            defenderFactionMarker = FactionSymbolTemplate.Create(battleScorePanel, defenderFaction.transform.localPosition, true);
 
             NGUITools.SetActive(attackerFaction.gameObject, false);
             NGUITools.SetActive(defenderFaction.gameObject, false);

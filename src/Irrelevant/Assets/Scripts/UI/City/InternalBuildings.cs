@@ -224,7 +224,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			UIButton componentInChild = centralPanel.GetComponentInChild<UIButton>("Button Exit", true);
 			CityCommon.SetAsCloseCenterPanelButton(componentInChild);
 			constructionScrollPanel = constructionPanel.GetChildByName("Scroll Panel", true);
-			List<GameObject> listOfChildren = constructionScrollPanel.GetListOfChildren(includeDeepChildren: false);
+			List<GameObject> listOfChildren = constructionScrollPanel.GetListOfChildren(false);
 			UIPanel component = constructionScrollPanel.GetComponent<UIPanel>();
 			clippedArea = component.finalClipRegion;
 			scrollPanel2 = constructionPanel.GetChildByName("Scroll Panel 2", true);
@@ -396,10 +396,10 @@ namespace Irrelevant.Assets.Scripts.UI.City
 				gameObject.transform.localPosition = queueBlanks[i].transform.localPosition;
 				BoxCollider boxCollider = gameObject.AddComponent<BoxCollider>();
 				boxCollider.size = new Vector3(BuildingCardHelper.CardWidth, BuildingCardHelper.CardHeight, 0f);
-				gameObject.AddCardSprites(15, includeCollider: true);
+				BuildingCardHelper.AddCardSprites(gameObject, 15, true);
 				queueCardDummies[i] = gameObject;
 				BuildingCard buildingCard = gameObject.AddComponent<BuildingCard>();
-				buildingCard.Init(queueCard: true);
+				buildingCard.Init(true);
 				buildingCard.DefaultDropReceiver = DefaultCardDropped;
 				buildingCard.CanDrag = true;
 				buildingCard.Clicked += bc_Clicked;
@@ -445,7 +445,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			Settlement currentSettlement = CityCommon.CurrentSettlement;
 			int numSlotBuildingsAllowed = currentSettlement.SettlementDescription.NumSlotBuildingsAllowed;
 			MyDebug.Assert(numSlotBuildingsAllowed <= slotMarkers.Count, "UI", "Not enough slot markers");
-			int numFreeSlots = currentSettlement.GetNumFreeSlots(withQueueItems: true);
+			int numFreeSlots = currentSettlement.GetNumFreeSlots(true);
 			for (int i = 0; i < slotMarkers.Count; i++)
 			{
 				if (i < numSlotBuildingsAllowed)
@@ -629,7 +629,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			// is ever highlighted.
 			if (selectedGroupIndex != -1)
 			{
-				activePools[selectedGroupIndex].SetCardSelected(selectedTypeIndex, on: false);
+				activePools[selectedGroupIndex].SetCardSelected(selectedTypeIndex, false);
 			}
 			if (num != -1)
 			{
@@ -1210,7 +1210,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
 					OETooltip.ShowText(TextManager.Translate("TT Begin Construction"));
 					return;
 				}
-				List<string> resaonsBuildingCantBeConstructed = ConstructionHelper.GetResaonsBuildingCantBeConstructed(buildingType, CityCommon.CurrentSettlement, available: true);
+				List<string> resaonsBuildingCantBeConstructed = ConstructionHelper.GetResaonsBuildingCantBeConstructed(buildingType, CityCommon.CurrentSettlement, true);
 				string text = null;
 				foreach (string item in resaonsBuildingCantBeConstructed)
 				{
@@ -1369,7 +1369,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
 				{
 					// Tooltips use the same split as the colouring: indices at or past (allowed -
 					// free) are free slots.
-					if (num >= currentSettlement.SettlementDescription.NumSlotBuildingsAllowed - currentSettlement.GetNumFreeSlots(withQueueItems: true))
+					if (num >= currentSettlement.SettlementDescription.NumSlotBuildingsAllowed - currentSettlement.GetNumFreeSlots(true))
 					{
 						text = "TT Free Building Slot";
 					}

@@ -288,10 +288,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
 				else
 				{
 					int turnsUntilNextPoolUnitAvailableIn = CityCommon.CurrentSettlement.PopManager.GetTurnsUntilNextPoolUnitAvailableIn(this.PoolIndex);
-					this.nextAvailableLabel.text = Data_Management.TextManager.TranslateFormatted("UI Next Available In", new object[]
-					{
-						turnsUntilNextPoolUnitAvailableIn
-					});
+					this.nextAvailableLabel.text = Data_Management.TextManager.TranslateFormatted("UI Next Available In", turnsUntilNextPoolUnitAvailableIn);
 					this.nextAvailableLabel.enabled = true;
 					this.nextAvailableTurns.enabled = true;
 				}

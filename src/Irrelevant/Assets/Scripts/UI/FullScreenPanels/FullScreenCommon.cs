@@ -80,7 +80,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
 
             // The priority 50 sets where this handler sits among the other hotkey handlers that
             // also want Escape.
-            InputManager.RegisterForHotKeyEvents(EscKeyHandler, 50);
+            InputManager.RegisterForHotKeyEvents(new UIHelper.ConditionalEscapeKeyHandler(EscKeyHandler), 50);
         }
 
         private static void Initialize()

@@ -115,7 +115,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
         /// </summary>
         public static void Open(Leader ldr, SPos lastPosition, string title, string text)
         {            
-            InputManager.AddModalKeyHandler(() => Close());
+            InputManager.AddModalKeyHandler(new UIHelper.ConditionalEscapeKeyHandler(() => { Close(); return true; }));
             ModalDimmer.Dim();
             
             CurrentLeader = ldr;

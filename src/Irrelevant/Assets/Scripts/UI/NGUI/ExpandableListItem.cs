@@ -27,7 +27,7 @@ namespace Irrelevant.Assets.Scripts.UI.NGUI
 
         protected UITable Table;
 
-        protected GameObject GameObject;
+        internal GameObject GameObject;
 
         protected GameObject ExpandingObject;
 

@@ -15,7 +15,7 @@ namespace Irrelevant.Assets.Scripts.UI.NGUI {
 
 		public UITabBase ActiveTab { get; private set; }
 
-		public void AddTab(UITabBase tabController, GameObject panel) {
+		public void AddTab(UITabBase tabController, GameObject panel = null) {
 			tabs.Add(tabController);
 			tabPanels.Add(panel);
 

@@ -394,7 +394,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control
 			   ((PlayOptionAttackBreach)LastAssignedTo).Breach == breach &&
 			    (Unit.CurrentAction != UnitAction.Idle || Unit.AnyInCombat) )
 			{
-				SoundManager.StartSetIfNotPlaying("BattleAction", fade:false);
+				SoundManager.StartSetIfNotPlaying("BattleAction", false, true);
 				return;
 			}
 
