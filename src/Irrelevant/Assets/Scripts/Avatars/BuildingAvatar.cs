@@ -8,12 +8,10 @@ using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Environment.AmbientCreatures;
 using Irrelevant.Assets.Scripts.Models;
-using Irrelevant.Assets.Scripts.Pooling;
 using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UnityUtils;
 using Neutronium;
-using Neutronium.Core;
 using UnityEngine;
 using Time = UnityEngine.Time;
 #endregion
@@ -267,7 +265,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
                     // adding to one list without the others breaks this lookup.
                     switch (particleSystemProxies[i].Use)
                     {
-                        case ParticleProxy.EffectUse.Allways:
+                        case ParticleProxy.EffectUse.Default:
                         default:
                             activate = visible;
                             break;
@@ -524,7 +522,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
             var posProxy = pd as PositionProxy;
             switch (posProxy.Type)
             {
-                case PositionProxy.PositionType.BannerPosition:
+                case PositionProxy.PositionType.GarrisonBanner:
                     // Only the banner position changes the settlement. Firing and passable-area
                     // positions are accepted here but have no effect.
                     sa.SetNewBannerPos(tfPos);

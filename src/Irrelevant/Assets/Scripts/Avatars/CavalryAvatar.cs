@@ -1,6 +1,5 @@
 using Irrelevant.Assets.Scripts.Models;
 using Irrelevant.Assets.Scripts.Animation;
-using Irrelevant.Assets.Scripts.Animation.Renderer;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using UnityEngine;
 
@@ -341,7 +340,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
             RiderConfig = el.Soldier.Model.DefaultConfig;
             this.CurrentRiderAnim = Element.Soldier.GetAnimSet(RiderConfig).IdlePose;
             this.CurrentMountAnim = Element.Mount.GetAnimSet(MountConfig).IdlePose;
-            this.riderAnimMode = this.mountAnimMode = Skeleton.AnimMode.Cycle;
+            this.riderAnimMode = this.mountAnimMode = Skeleton.AnimMode.Loop;
         }
 
         private void Released(UnitType ut, int elementIndex, int colorIndex)

@@ -5,7 +5,6 @@ using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Models;
-using Irrelevant.Assets.Scripts.Frontend;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.Environment.AmbientCreatures;
 using UnityEngine;
@@ -369,7 +368,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
         protected void CreateExternalGeneralProxy(ExternalBuilding building, FastRandom generalRand, Vector3 tfPos, Quaternion tfRot, GeneralProxy gpDesc)
         {
             Settlement s = building.Settlement;
-            ArchitectureData archData = s.Founder.Faction.Architecture;
+            ArchitecturalStyle archData = s.Founder.Faction.Architecture;
 
             GameObject replacementPrefab = gpDesc.GetRandomReplacement(generalRand, archData);
 

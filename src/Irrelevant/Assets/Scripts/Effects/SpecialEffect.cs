@@ -1,15 +1,11 @@
 using UnityEngine;
-using ik.globalization;
 using Debug = UnityEngine.Debug;
 
-using RR = Irrelevant.Assets.Scripts.Data_Management.Terms;
-using GTUtil = Irrelevant.Assets.Scripts.GameTypeUtilities;
 
 namespace Irrelevant.Assets.Scripts.Effects
 {
 	using Terrain;
 	using CoreTypes;
-    using Graphics;
 	using UnityUtils;
 	using CoreGame;
 	using CoreGame.Battle;

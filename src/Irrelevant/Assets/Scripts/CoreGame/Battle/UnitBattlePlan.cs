@@ -1,10 +1,8 @@
 using UnityEngine;
 using Debug=UnityEngine.Debug;
 
-using ik.globalization;
 
 using CT = Irrelevant.Assets.Scripts.CoreTypes;
-using RR = Irrelevant.Assets.Scripts.Data_Management.Terms;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Battle
 {
@@ -15,6 +13,6 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
 		/// Plans are used as contiguous indices from 0 up to Num, so don't insert explicit values
 		/// or gaps.
 		/// </summary>
-		Charge, Attack, Harass, Outflank, Ambush, Defend, Reserve, Withdraw, Num        
+		Charge, Attack, Harass, Outflank, Ambush, Defend, Reserve, Withdraw, Auto, Num        
 	}
 }

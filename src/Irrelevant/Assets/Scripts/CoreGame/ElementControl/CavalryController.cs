@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Irrelevant.Assets.Scripts.Animation;
-using Irrelevant.Assets.Scripts.Animation.Skeleton;
+using static Irrelevant.Assets.Scripts.Animation.Skeleton;
 using Irrelevant.Assets.Scripts.Avatars;
 using Irrelevant.Assets.Scripts.CoreGame.Battle;
 using Irrelevant.Assets.Scripts.CoreGame.Battle.Projectiles;
@@ -10,7 +10,6 @@ using Irrelevant.Assets.Scripts.CoreGame.UnitControl;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Models;
-using Irrelevant.Assets.Scripts.Rendering;
 using Irrelevant.Assets.Scripts.Terrain;
 using Neutronium;
 using UnityEngine;
@@ -497,8 +496,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl
 			var riderAnimAction = possibleRiderAnims[chosenFacing];
 
 			// Separate seeds for rider and mount - random, but with predictable values.
-			int riderVariationSeed = FastRandom.Next(ref randomSeed);
-			int mountVariationSeed = FastRandom.Next(ref randomSeed);
+			uint riderVariationSeed = FastRandom.Next(ref randomSeed);
+			uint mountVariationSeed = FastRandom.Next(ref randomSeed);
 
 			var mountAnimAction = AnimSet.AnimAction.Idle;
 
@@ -791,7 +790,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl
 		/// </summary>
 		protected override void ReactToNonFatalAttack(ElementController striker, bool highAttack, DirBits direction, CoreAnimation hitAnim)
 		{
-			if (striker.Element.Type == UnitType.Element.ElementType.None)
+			if (striker.Element.Type == UnitType.ElementType.None)
 				return;
 
 			// Kill damage has already been done outside (so we see the reaction as soon as the attack hits us).

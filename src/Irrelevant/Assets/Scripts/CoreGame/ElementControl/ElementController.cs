@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using Irrelevant.Assets.Scripts.Animation;
-using Irrelevant.Assets.Scripts.Animation.AnimSet;
-using Irrelevant.Assets.Scripts.Animation.Skeleton;
+using static Irrelevant.Assets.Scripts.Animation.AnimSet;
+using static Irrelevant.Assets.Scripts.Animation.Skeleton;
 using Irrelevant.Assets.Scripts.Avatars;
 using Irrelevant.Assets.Scripts.CoreGame.Battle;
 using Irrelevant.Assets.Scripts.CoreGame.Battle.Projectiles;
@@ -158,7 +158,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl {
         }
 
         bool IActorController.TurnToFaceProjectileTarget() {
-            ProjectileInfo pInfo = Element.Projectile;
+            UnitType.ProjectileInfo pInfo = Element.Projectile;
             ProjectileType ammoType = ProjectileManager.ChooseAmmo(Unit.CreatingPlayer,  pInfo, Unit.TargetUnit);
             Vector3 target = Unit.GetShootingTargetPoint(this, ammoType.LaunchVelocity);
             Vector2 target2 = target.ToPos2();
@@ -438,7 +438,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl {
             BeginMoveToAction(target, targetFacing, action);
         }
 
-        public void BeginActionPath(ActionPath p, int finalSeg, float finalPosParam, bool skipFirstSegment) {
+        public void BeginActionPath(ActionPath p, int finalSeg, float finalPosParam, bool skipFirstSegment = false) {
             currentPath = p;
             // A segment value of 255 means the path has not started yet. StartNewPathSegment turns
             // it into 0, or skipFirstSegment sets it to 0 directly so that the first increment
@@ -750,7 +750,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl {
             CoreAnimation move = animSet.Animations[(int) speed];
             if (move == null) {
                 if (speed == AnimAction.Run) {
-                    move = animSet.Animations[(int) AnimAction.Run2];
+                    move = animSet.Animations[(int) AnimAction.Jog];
                     if (move == null) {
                         move = animSet.Animations[(int) AnimAction.Walk];
                     }
@@ -1081,7 +1081,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl {
         }
 
         protected float StartDelayedBlock(bool highAttack, CoreAnimation hitAnim) {
-            AnimAction blockAnim = highAttack ? AnimAction.BlockHigh : AnimAction.BlockLow;
+            AnimAction blockAnim = highAttack ? AnimAction.BlockHigh : AnimAction.Block;
             float blockTime = float.MinValue;
             CoreAnimation anim = GetBlockAnim(blockAnim);
             if (anim != null && anim.NumTriggerTimes > 0)
@@ -1740,7 +1740,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl {
             if (enable) {
                 // Turning dust on respects the player setting and a minimum quality level. Turning
                 // it off always stops any existing emitter.
-                if (!PlayerSettings.Instance.Dust || QualityManager.CurrentLevel < QualityLevel.Medium) {
+                if (!PlayerSettings.Instance.Dust || QualityManager.CurrentLevel < QualityManager.QualityLevel.Simple) {
                     return;
                 }
                 if (Avatar.ParticleEffect == null) {
