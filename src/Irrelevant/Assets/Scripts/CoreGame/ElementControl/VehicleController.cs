@@ -332,7 +332,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl
 
 					// Any single proxy overlapping an enemy or blocker makes the whole position
 					// unclear.
-					ElementCollisionProxy collidingSoldier = soldierGrid.GetCollidingEnemyOrBlocker(this, proxyPos, Radius, true);
+					CollidableItem collidingSoldier = soldierGrid.GetCollidingEnemyOrBlocker(this, proxyPos, Radius, true);
 
 					if (collidingSoldier != null)
 					{
