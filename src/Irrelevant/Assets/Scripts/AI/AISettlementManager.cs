@@ -2,19 +2,12 @@ using System;
 using System.Collections.Generic;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
-using Irrelevant.Assets.Scripts.CoreGame.Planning;
-using Irrelevant.Assets.Scripts.CoreGame.Planning.Requests;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
-using Irrelevant.Assets.Scripts.CoreGame.Players.Orders;
-using Irrelevant.Assets.Scripts.CoreGame.Producers;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
-using Irrelevant.Assets.Scripts.CoreGame.Settlements.ExpansionBuilders.Old;
-using Irrelevant.Assets.Scripts.CoreGame.Settlements.Queues;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Terrain;
 using Neutronium;
-using Region = Irrelevant.Assets.Scripts.CoreGame.Settlements.Region;
 using Settlement = Irrelevant.Assets.Scripts.CoreGame.Settlements.Settlement;
 
 namespace Irrelevant.Assets.Scripts.AI
@@ -61,12 +54,12 @@ namespace Irrelevant.Assets.Scripts.AI
       // Must run before any ValueBuilding call, which reads recruitmentCapabilitiesModifiers and
       // the priority unit lists built here.
       DoRecruitmentPoolAnalysis(aiPlayer);
-      List<Settlement> setList = Settlement.OfPlayer(aiPlayer.Player);
+      List<Settlement> setList = new List<Settlement>(Settlement.OfPlayer(aiPlayer.Player));
       foreach (Settlement set in setList)
       {
         // The capture choice is taken before the turmoil check, so a settlement still in turmoil
         // gets its capture action resolved even though it skips building this turn.
-        if (set.CaptureAction != CaptureAction.None)
+        if (set.CaptureAction != SettlementCaptureAction.Resolved)
           DoSettlementCaptureAction(set);
         if (set.TurmoilTurnsLeft > 0)
           continue;
@@ -198,7 +191,7 @@ namespace Irrelevant.Assets.Scripts.AI
       {
         if (mostValuableItem.InSettlement)
         {
-          ProductionRequest req = new ProductionRequest(set, mostValuableItem, mostValuableValue);
+          ProductionRequest req = new ProductionRequest(set, mostValuableItem, mostValuableValue, null);
           aiPlayer.AddProductionRequest(req);
         }
         else
@@ -207,7 +200,7 @@ namespace Irrelevant.Assets.Scripts.AI
           // first hex listed for the chosen type.
           Pair<SPos, BuildingType> p = allowableExternalBuildings.Find(delegate(Pair<SPos, BuildingType> x) { return x.second == mostValuableItem; });
           SPos pos = p.first;
-          ProductionRequest req = new ProductionRequest(set, mostValuableItem, mostValuableValue, pos);
+          ProductionRequest req = new ProductionRequest(set, mostValuableItem, mostValuableValue, pos, null);
           aiPlayer.AddProductionRequest(req);
         }
       }

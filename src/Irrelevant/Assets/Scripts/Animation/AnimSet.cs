@@ -60,9 +60,17 @@ namespace Irrelevant.Assets.Scripts.Animation {
 			WalkBack,		// 51
 			RowForwards,	// 52
 			RowBackwards,	// 53
+			Aim,			// 54
+			AimLevel,		// 55
+			FireLevel,		// 56
 			// num
 			Num,
 		}
+
+		/// <summary>
+		/// Indices into Animations of the poses used to find a model's firing point.
+		/// </summary>
+		public enum PrimaryAnim { Attack = AnimAction.AttackCenter, Attack_Ready = AnimAction.Fire }
 
 		// Simplified animation set for choosing sprites
 		public enum SpriteAnim {

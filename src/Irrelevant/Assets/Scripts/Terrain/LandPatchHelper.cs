@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Tasks;
 using Neutronium;
 using Irrelevant.Assets.Scripts.CoreGame;
-using Irrelevant.Utilities;
-using Irrelevant.Utilities.Threading;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.Models;
@@ -1423,7 +1420,7 @@ namespace Irrelevant.Assets.Scripts.Terrain {
 			matTriIndices[matIdx] = triangleIndex;
 		}
 		static void CreateQTrisWithEdge(int sx, int sy, VertPositions edgeVertInfo, int matIdx, TriangleConstructionInfo tri, int[] matTriIndices, int[][] triangles) {
-			int x, y;
+			int x, y, currBL, currBR;
 			int triangleIndex = matTriIndices[matIdx];
 			int[] triIndices = triangles[matIdx];
 			int ppq = edgeVertInfo.PointsPerQuarter;
@@ -1433,11 +1430,11 @@ namespace Irrelevant.Assets.Scripts.Terrain {
 			for (int py = 1; py < TLlim; ++py) {
 				int currTL = section1TL;
 				section1TL += edgeVertInfo.stride;
-				int currBL = currTL + edgeVertInfo.stride;
+				currBL = currTL + edgeVertInfo.stride;
 				x = sx * ppq + 1;
 				for (int px = 1; px < ppq - 1; ++px) {
 					int currTR = currTL + 1;
-					int currBR = currBL + 1;
+					currBR = currBL + 1;
 					triIndices[triangleIndex++] = currTL;
 					triIndices[triangleIndex++] = currBR;
 					triIndices[triangleIndex++] = currTR;
@@ -1476,7 +1473,6 @@ namespace Irrelevant.Assets.Scripts.Terrain {
 			topleft += diff;
 			--adj;
 			for (int px = 0; px < toplim; ++px) {
-				int currBR;
 				if (adj <= 2) {
 					currBR = edgeVertInfo.topRight;
 				} else {
@@ -1512,7 +1508,6 @@ namespace Irrelevant.Assets.Scripts.Terrain {
 			}
 			y = sy * 8;
 			x = sx * 8;
-			int currBL;
 			if (adj <= 2) {
 				currBL = edgeVertInfo.bottomLeft;
 			} else {
@@ -1569,7 +1564,6 @@ namespace Irrelevant.Assets.Scripts.Terrain {
 			}
 			y = sy * 8;
 			x = sx * 8 + 8 - 1;
-			int currBR;
 			if (adj <= 2) {
 				currBR= edgeVertInfo.bottomRight;
 			} else {
@@ -1917,7 +1911,7 @@ namespace Irrelevant.Assets.Scripts.Terrain {
 					overlayOrders[py + 1, px + 1] = tt.OverlayOrder;
 					if (water) {
 						if (tt.IsWater) {
-							if(displayMode == MapDisplayMode.Terrain) {
+							if(displayMode == MapDisplayMode.Normal) {
 								materials[py + 1, px + 1] = tt.WaterMaterialIndices[(int)CurrentSeason];
 							} else {
 								int mat = TMatManager.GetMateiralForSquare(qPos, CurrentSeason, displayMode, true);
@@ -1927,7 +1921,7 @@ namespace Irrelevant.Assets.Scripts.Terrain {
 							materials[py + 1, px + 1] = -1;
 						}
 					} else {
-						if (displayMode == MapDisplayMode.Terrain) {
+						if (displayMode == MapDisplayMode.Normal) {
 							materials[py + 1, px + 1] = tt.MaterialIndices[(int)CurrentSeason];
 						} else {
 							int mat = TMatManager.GetMateiralForSquare(qPos, CurrentSeason, displayMode, false);

@@ -7,7 +7,6 @@ using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
-using Irrelevant.Assets.Scripts.CoreGame.Units;
 using Neutronium;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.HexMovement {
@@ -554,7 +553,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.HexMovement {
 
             int width = sMap.Width;
             int height = sMap.Height;
-            int t1 = Environment.TickCount;
+            int t1 = System.Environment.TickCount;
             int numOpened = 1;
 
             bool exploring = (mre & MovementRestriction.AllowUnexplored) == MovementRestriction.AllowUnexplored;
@@ -683,7 +682,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.HexMovement {
             if (closedTag == 0) {
                 ResetClosedNodes();
             }
-            int time = Environment.TickCount - t1;
+            int time = System.Environment.TickCount - t1;
             stats.totalAStarTime += time;
             if (time > stats.maxAStarTime) {
                 stats.maxAStarTime = time;

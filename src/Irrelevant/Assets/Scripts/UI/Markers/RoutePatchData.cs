@@ -3,10 +3,8 @@ using System.Collections.Generic;
 
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
-using Irrelevant.Assets.Scripts.UI.Misc;
 
 using Irrelevant.Assets.Scripts.Terrain;
-using Irrelevant.Assets.Scripts.CoreGame.Factions;
 
 using Irrelevant.Assets.Scripts.GraphicsHelpers;
 using Irrelevant.Assets.Scripts.Debugging;
@@ -186,7 +184,7 @@ public class RoutePatchData
         public Dir6 GetFirstExitDir()
         {
             // The scan starts at None, so index None of the seven-slot arrays is checked as well.
-            for (Dir6 exitDir = Dir6.None; exitDir <= Dir6.NW; exitDir++)
+            for (Dir6 exitDir = Dir6.None; exitDir <= Dir6.West; exitDir++)
             {
                 if (ExitStyle[(int)exitDir] != null)
                     return exitDir;

@@ -6,12 +6,10 @@ using Custom.NGUI;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.UnityUtils;
 using Irrelevant.Assets.Scripts.UI.NGUI;
-using Irrelevant.Assets.Scripts.UI.Sound;
 using Irrelevant.Assets.Scripts.UI.HUD;
 using Irrelevant.Assets.Scripts.UI.City;
 using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.HelpAndAdvice;
-using Irrelevant.Assets.Scripts.UI.Sound.Debug;
 using Irrelevant.Assets.Scripts.Debugging;
 
 namespace Irrelevant.Assets.Scripts.UI.Panels
@@ -132,7 +130,7 @@ namespace Irrelevant.Assets.Scripts.UI.Panels
                         pageID = "Recruitment";
                     else if (CityCommon.CurrentMode == CityCommon.Mode.Building)
                         pageID = "Internal Construction";
-                    else if (CityCommon.CurrentMode == CityCommon.Mode.Improve)
+                    else if (CityCommon.CurrentMode == CityCommon.Mode.MapModification)
                         pageID = "Terrain Improvement";
                     else if (CityCommon.CurrentMode == CityCommon.Mode.Details)
                         if (DetailsPanel.CurrentDetailSet() == DetailsPanel.DetailSet.PeasantUnrest)
@@ -141,7 +139,7 @@ namespace Irrelevant.Assets.Scripts.UI.Panels
                             pageID = "Unrest";
                         else if (DetailsPanel.CurrentDetailSet() == DetailsPanel.DetailSet.Food)
                             pageID = "Food Production";
-                        else if (DetailsPanel.CurrentDetailSet() == DetailsPanel.DetailSet.Production)
+                        else if (DetailsPanel.CurrentDetailSet() == DetailsPanel.DetailSet.Money)
                             pageID = "Settlement Basics";
                         else if (DetailsPanel.CurrentDetailSet() == DetailsPanel.DetailSet.Population)
                             pageID = "Settlement Basics";
