@@ -119,7 +119,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
         }
 
         // Returns the index to the sprite page to render from
-        public static int RequestSpritePage(UnitType ut, int elementIndex, int symbolIndex, int number)
+        public static int RequestSpritePage(UnitType ut, int elementIndex, int symbolIndex, int number = 1)
         {
             for (int i = 0; i < frameContents.Length; ++i)
             {
@@ -280,7 +280,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
                         // 0.
                         if (frame >= numFrames)
                         {
-                            if (anim == (int)Animation.AnimSet.SpriteAnim.Death)
+                            if (anim == (int)Animation.AnimSet.SpriteAnim.Die)
                                 frame = (byte)(numFrames - 1);
                             else
                                 frame = 0;
@@ -1038,7 +1038,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
                     if (s == 0) s = 1;
                     framePositions[i] = new float[s * 2];
                 }
-                if (el.Type == Element.ElementType.Centre)
+                if (el.Type == UnitType.ElementType.Centre)
                     rotation = 0;
                 else
                     rotation = 45;
@@ -1141,7 +1141,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
                         if (anim == null)
                         {
                         }
-                        else if (i == (int)AnimSet.SpriteAnim.StaticIdle || i == (int)AnimSet.SpriteAnim.MoveIdle)
+                        else if (i == (int)AnimSet.SpriteAnim.AtEase || i == (int)AnimSet.SpriteAnim.Ready)
                         {
                             if (maxduration < 0) maxduration = 0;
                         }

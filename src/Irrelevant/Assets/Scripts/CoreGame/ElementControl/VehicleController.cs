@@ -7,13 +7,13 @@ using Irrelevant.Assets.Scripts.CoreGame.Battle.Projectiles;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.CoreGame.UnitControl;
 using Irrelevant.Assets.Scripts.Debugging;
-using Irrelevant.Assets.Scripts.Models.SoldierModel;
+using static Irrelevant.Assets.Scripts.Models.SoldierModel;
 using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.CoreTypes;
-using Irrelevant.Assets.Scripts.CoreTypes.UnitType;
+using static Irrelevant.Assets.Scripts.CoreTypes.UnitType;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.Animation;
-using Irrelevant.Assets.Scripts.Animation.Skeleton;
+using static Irrelevant.Assets.Scripts.Animation.Skeleton;
 using Neutronium;
 using AnimAction = Irrelevant.Assets.Scripts.Animation.AnimSet.AnimAction;
 using SpriteAnim = Irrelevant.Assets.Scripts.Animation.AnimSet.SpriteAnim;
@@ -332,7 +332,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl
 
 					// Any single proxy overlapping an enemy or blocker makes the whole position
 					// unclear.
-					ElementCollisionProxy collidingSoldier = soldierGrid.GetCollidingEnemyOrBlocker(this, proxyPos, Radius, true);
+					CollidableItem collidingSoldier = soldierGrid.GetCollidingEnemyOrBlocker(this, proxyPos, Radius, true);
 
 					if (collidingSoldier != null)
 					{

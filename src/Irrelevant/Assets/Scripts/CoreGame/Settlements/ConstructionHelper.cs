@@ -3,16 +3,13 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 	using System;
 	using System.Collections.Generic;
 	using System.Linq;
-	using Facilities;
 	using Neutronium;
 	using Stacks;
 	using Terrain;
-	using Terrain.Region;
 	using CoreTypes;
 	using Data_Management;
 	using HexMovement;
 	using Players;
-	using Lib.Util;
 
     /// <summary>
     ///  Data about settlement construction 
@@ -285,7 +282,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
                 RequireBuilding rb = req as RequireBuilding;
                 if (rb != null)
                 {
-                    if (rb.Evaluate(set) != RequirementError.NO_ERROR)
+                    if (rb.Evaluate(set) != RequirementError.None)
                     {
                         if (rb.RequireTrue)
                         {
@@ -356,7 +353,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
                 RequireBuilding rb = req as RequireBuilding;
                 if (rb != null)
                 {
-                    if (rb.Evaluate(set) != RequirementError.NO_ERROR)
+                    if (rb.Evaluate(set) != RequirementError.None)
                     {
                         if (rb.RequireTrue)
                         {

@@ -7,9 +7,7 @@ using Irrelevant.Assets.Scripts.UnityUtils;
 using Irrelevant.Assets.Scripts.UI.NGUI;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.UI.Panels;
-using Irrelevant.Assets.Scripts.CoreGame.Papers;
 using Irrelevant.Assets.Scripts.Terrain;
-using Irrelevant.Assets.Scripts.GameUnits;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Settings;
 using Irrelevant.Assets.Scripts.CoreGame;
@@ -66,7 +64,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
 		private static float extBuildingPanelHeight;
 		private static float extBuildingPanelOffset;
 
-		private static Predicate< Requirement > ckr = null;
+		private static System.Predicate< Requirement > ckr = null;
 
 		private static bool advancedDetailsOpen;
 
@@ -316,22 +314,22 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			case TerrainImprovement.Type.Farm:
 				setImprovementHexes = set.FarmImprovements;
 				constructionQ = set.FarmImprovementQueue;
-				laborForConstruction = laborAllocation[ (int) PopulationManager.JobID.Workers ];
+				laborForConstruction = laborAllocation[ (int) PopulationManager.LabourTask.FarmImprovements ];
 				break;
 			case TerrainImprovement.Type.Clearing:
 				setImprovementHexes = set.ClearanceImprovements;
 				constructionQ = set.ClearanceImprovementQueue;
-				laborForConstruction = laborAllocation[ (int) PopulationManager.JobID.CityDev ];
+				laborForConstruction = laborAllocation[ (int) PopulationManager.LabourTask.Clearing ];
 				break;
 			case TerrainImprovement.Type.Road:
 				setImprovementHexes = set.RoadImprovements;
 				constructionQ = set.RoadImprovementQueue;
-				laborForConstruction = laborAllocation[ (int) PopulationManager.JobID.RoadBuilding ];
+				laborForConstruction = laborAllocation[ (int) PopulationManager.LabourTask.RoadConstruction ];
 				break;
 			case TerrainImprovement.Type.Building:
 				setImprovementHexes = new List< SPos >();
 				constructionQ = set.ExternalBuildQueue;
-				laborForConstruction = laborAllocation[ (int) PopulationManager.JobID.Construction ];
+				laborForConstruction = laborAllocation[ (int) PopulationManager.LabourTask.ExternalConstruction ];
 				break;
 			}
 			
