@@ -86,7 +86,7 @@ namespace Irrelevant.Assets.Scripts.AI
             // target is a position.
             if (numBreachersNeeded > 0 && targetSettlement.WallLevel>0)
             {
-                if (SettlementHelper.CanBreachWalls(targetSettlement, ut, aiPlayer.Player))
+                if (SettlementHelper.CanBreachWalls(targetSettlement, ut, aiPlayer.Player, false))
                 {
                     // The large bonuses make wall breakers outrank ordinary units while any are
                     // still needed.
@@ -138,7 +138,7 @@ namespace Irrelevant.Assets.Scripts.AI
                 meleeAllocated++;
             
             // A breacher also counts towards the burner quota.
-            if (numBreachersNeeded>0 && SettlementHelper.CanBreachWalls(targetSettlement, ut, aiPlayer.Player))
+            if (numBreachersNeeded>0 && SettlementHelper.CanBreachWalls(targetSettlement, ut, aiPlayer.Player, false))
             {
                 numBreachersNeeded--;
                 if (numBurnersNeeded > 0)

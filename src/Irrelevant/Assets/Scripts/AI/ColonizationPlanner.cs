@@ -262,7 +262,7 @@ namespace Irrelevant.Assets.Scripts.AI
                 }
 
                 //check there is a path to it
-                HexMovePath path = HexMovePath.GetPath(st.Hex, dest, player, moveCaps, bestRestriction);
+                HexMovePath path = HexMovePath.GetPath(st.Hex, dest, player, moveCaps, bestRestriction, int.MaxValue);
                 if (path == null)
                 {
                     continue;
@@ -534,7 +534,7 @@ namespace Irrelevant.Assets.Scripts.AI
                     {
                         //get settler there eventually
                         float turns;
-                        HexMovePath path = set.GetMovementPath(player, TargetPos, out turns, moveEvenIfNeedNextTurn: true);
+                        HexMovePath path = set.GetMovementPath(player, TargetPos, out turns);
                         if (path != null)
                         {
                             set.OrderMove(player, path, turns);

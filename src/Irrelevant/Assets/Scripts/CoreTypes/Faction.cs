@@ -1504,7 +1504,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes {
                 }
 
                 Settlement settlement = Settlement.PlaceTestSettlement(Description, player, sq, TiledRoof,
-                                                                        WallLevel, WallTechLevel, TowerUpgradeLevel);
+                                                                        WallLevel, WallTechLevel, TowerUpgradeLevel, false);
                 settlement.Name = Name;
                 settlement.PopManager.AddPopulation(Population);
                 settlement.PopManager.AddFlocks(Flocks);

@@ -152,7 +152,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy {
 
         internal static void SetToPeace(Player player1, Player player2) {
             // Trade is resumed right after peace so the pair's trade matches their new relation.
-            player1.Relations.SetAtPeace(player2, fromControl: true);
+            player1.Relations.SetAtPeace(player2, true);
 
             TradeManager.OnTradeResumed(player1, player2);
         }

@@ -134,7 +134,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
             HandleNewOrder(ord);
         }
 
-        internal static void FoundSettlement(Player p, SPos stackPos, int split)
+        internal static void FoundSettlement(Player p, SPos stackPos, int split = -1)
         {
             Orders ord = new Orders(Type.FoundSettlement, p);
             ord.indexParam = split;

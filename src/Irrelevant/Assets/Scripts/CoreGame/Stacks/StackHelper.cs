@@ -672,20 +672,14 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 				{
 					if (array2[player.Index] > 0)
 					{
-						string desc = TextManager.TranslateFormatted("EV Hexes Pillaged Msg", new object[]
-						{
-							array2[player.Index]
-						});
+						string desc = TextManager.TranslateFormatted("EV Hexes Pillaged Msg", array2[player.Index]);
 						string title = TextManager.Translate("EV Hexes Pillaged Title");
 						PlayerEventMessage message = new PlayerEventMessage(title, title, desc, "OE_Event_PillagedFarm_01", false);
 						player.AddMessage(message);
 					}
 					if (array[player.Index] > 0)
 					{
-						string desc2 = TextManager.TranslateFormatted("EV Loot Gained Msg", new object[]
-						{
-							array[player.Index]
-						});
+						string desc2 = TextManager.TranslateFormatted("EV Loot Gained Msg", array[player.Index]);
 						string title2 = TextManager.Translate("EV Loot Gained Title");
 						PlayerEventMessage message = new PlayerEventMessage(title2, title2, desc2, "OE_Event_PillagedFarm_01", true);
 						player.AddMessage(message);

@@ -91,7 +91,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			
 			// Cards are parented to their own UIPanel under the centre anchor, so they can be
 			// shown and hidden apart from the button panels.
-			worldPanel = CreateHUD.anchor_CC.AddChild();
+			worldPanel = NGUITools.AddChild(CreateHUD.anchor_CC);
 			worldPanel.AddComponent< UIPanel >();
 		
 			initialized = true;

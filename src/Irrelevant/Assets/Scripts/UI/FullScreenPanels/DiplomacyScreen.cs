@@ -806,7 +806,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels {
 				Faction = faction;
 				factionName.text = faction.Faction.FullName;
 
-				FactionSymbolTemplate.CustomizeLarge(factionSymbolObject, faction.SymbolSet);
+				FactionSymbolTemplate.CustomizeLarge(factionSymbolObject, faction.SymbolSet, faction == GameController.CurrentPlayer);
 				FactionSymbolTemplate.EnableRelationshipHighlight(factionSymbolObject, faction, GameController.CurrentPlayer, true);
 				FactionSymbolTemplate.SetStandardTooltip(factionSymbolObject, faction);
 				
@@ -848,7 +848,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels {
 				// is ever shown.
 				if (faction.Relations.OverlordIndex != -1) {
 					var overlord = Player.Players[faction.Relations.OverlordIndex];
-					FactionSymbolTemplate.CustomizeSmall(overlordFactionSymbol, overlord.SymbolSet);
+					FactionSymbolTemplate.CustomizeSmall(overlordFactionSymbol, overlord.SymbolSet, overlord == GameController.CurrentPlayer);
 					FactionSymbolTemplate.SetStandardTooltip(overlordFactionSymbol, overlord);
 					FactionSymbolTemplate.EnableRelationshipHighlight(overlordFactionSymbol, overlord, faction, true);
 
@@ -856,7 +856,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels {
 				} else if (faction.Relations.RecognizedEmperorIndex != -1) {
 					var emperor = Player.Players[faction.Relations.RecognizedEmperorIndex];
 
-					FactionSymbolTemplate.CustomizeSmall(overlordFactionSymbol, emperor.SymbolSet);
+					FactionSymbolTemplate.CustomizeSmall(overlordFactionSymbol, emperor.SymbolSet, emperor == GameController.CurrentPlayer);
 					FactionSymbolTemplate.SetStandardTooltip(overlordFactionSymbol, emperor);
 					FactionSymbolTemplate.EnableRelationshipHighlight(overlordFactionSymbol, emperor, faction, true);
 
