@@ -11,7 +11,6 @@ using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreGame.Stacks;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Debugging;
-using Irrelevant.Assets.Scripts.Graphical;
 using Irrelevant.Assets.Scripts.Terrain;
 using Neutronium;
 using System;
@@ -1258,7 +1257,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 				if (gu.UnitType.NonCombat)
 					continue;
 				UnitBattlePlan plan = gu.BattlePlan;
-				if (plan == UnitBattlePlan.Default || plan == UnitBattlePlan.Attack || plan == UnitBattlePlan.Harass || plan == UnitBattlePlan.Outflank)
+				if (plan == UnitBattlePlan.Auto || plan == UnitBattlePlan.Attack || plan == UnitBattlePlan.Harass || plan == UnitBattlePlan.Outflank)
 					return true;
 			}
 			return false;

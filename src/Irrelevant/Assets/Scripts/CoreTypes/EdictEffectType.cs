@@ -1,9 +1,6 @@
 using UnityEngine;
-using ik.globalization;
 using Debug = UnityEngine.Debug;
 
-using RR = Irrelevant.Assets.Scripts.Data_Management.Terms;
-using GTUtil = Irrelevant.Assets.Scripts.GameTypeUtilities;
 
 namespace Irrelevant.Assets.Scripts.CoreTypes
 {
@@ -12,7 +9,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
         /// <summary>
         /// Num is the effect count; keep it after every real effect.
         /// </summary>
-        Cost, PeasantUnrest, NobleUnrest, FoodProduction, Culture, Authority, Trade, BattleMorale,
+        None, Cost, PeasantUnrest, NobleUnrest, FoodProduction, Culture, Authority, Trade, BattleMorale,
             MilitiaAvailability, MilitiaSkill, CollectAgricultureTax, AddLeader, TaxCollection, SpecialPopulationTax, AdvanceEra,
         Recruitment, Income, ImmediateIncome, Num,
     }

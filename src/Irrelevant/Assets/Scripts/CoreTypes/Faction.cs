@@ -1018,7 +1018,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes {
                             continue;
                         }
 
-                        GameUnit gu = new GameUnit(player, u.Type, sq);
+                        GameUnit gu = new GameUnit(player, u.Type, sq, -1);
                         if (u.Leader != null) {
                             u.Leader.Create(gu);
                         }
@@ -1504,7 +1504,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes {
                 }
 
                 Settlement settlement = Settlement.PlaceTestSettlement(Description, player, sq, TiledRoof,
-                                                                        WallLevel, WallTechLevel, TowerUpgradeLevel);
+                                                                        WallLevel, WallTechLevel, TowerUpgradeLevel, false);
                 settlement.Name = Name;
                 settlement.PopManager.AddPopulation(Population);
                 settlement.PopManager.AddFlocks(Flocks);

@@ -4,10 +4,8 @@ using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreTypes;
-using Irrelevant.Assets.Scripts.CoreUI;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Debugging;
-using Irrelevant.Assets.Scripts.Misc;
 using Irrelevant.Assets.Scripts.Terrain;
 using System;
 
@@ -154,7 +152,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy {
 
         internal static void SetToPeace(Player player1, Player player2) {
             // Trade is resumed right after peace so the pair's trade matches their new relation.
-            player1.Relations.SetAtPeace(player2, fromControl: true);
+            player1.Relations.SetAtPeace(player2, true);
 
             TradeManager.OnTradeResumed(player1, player2);
         }

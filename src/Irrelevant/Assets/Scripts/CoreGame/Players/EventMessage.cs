@@ -6,7 +6,6 @@ using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.UI.City;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
-using Neutronium.Optimisation;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.CoreTypes;
@@ -95,7 +94,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 			Sound2D.PlayUI("DefaultButton");
 			// The camera moves only on the main screen and for a position on the map; the message
 			// is still selected otherwise.
-			if (UIManager.CurrentScreen == UIManager.Screen.Main) {
+			if (UIManager.CurrentScreen == UIManager.Screen.Game) {
 				if (SMap.Current.OnMap(Position)) {
 					Vector3 worldSq = SMap.SquareCenterToWorld(Position);
 					// The map centre has no height, so it is taken from the heightmap before the

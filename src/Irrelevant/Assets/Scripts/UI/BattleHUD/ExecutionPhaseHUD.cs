@@ -4,7 +4,6 @@ using Custom.NGUI;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Battle;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
-using Irrelevant.Assets.Scripts.CoreGame.Worldmap;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.Terrain;
@@ -392,8 +391,8 @@ namespace Irrelevant.Assets.Scripts.UI.BattleHUD {
 
             // Live faction markers are created at the placeholders' positions, then the
             // placeholders are hidden.
-            attackerFactionMarker = FactionSymbolTemplate.Create(battleScorePanel, attackerFaction.transform.localPosition);
-            defenderFactionMarker = FactionSymbolTemplate.Create(battleScorePanel, defenderFaction.transform.localPosition);
+            attackerFactionMarker = FactionSymbolTemplate.Create(battleScorePanel, attackerFaction.transform.localPosition, true);
+            defenderFactionMarker = FactionSymbolTemplate.Create(battleScorePanel, defenderFaction.transform.localPosition, true);
 
             NGUITools.SetActive(attackerFaction.gameObject, false);
             NGUITools.SetActive(defenderFaction.gameObject, false);

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Stacks;
-using Irrelevant.Assets.Scripts.CoreTypes.UnitType;
+using static Irrelevant.Assets.Scripts.CoreTypes.UnitType;
 using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.UI.NGUI;
 using Irrelevant.Assets.Scripts.UnityUtils;
@@ -353,8 +353,8 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
 
         private void ClickHandler(GameObject go)
         {
-            // Clicks only act on the Menus screen; elsewhere they are ignored.
-            if (UIManager.CurrentScreen == UIManager.Screen.Menus)
+            // Clicks only act on the Game screen; elsewhere they are ignored.
+            if (UIManager.CurrentScreen == UIManager.Screen.Game)
             {
                 ListDisplay.SelectStack(Stack);
                 Sound2D.PlayUI("DefaultButton");
