@@ -1,4 +1,3 @@
-using System.Reflection;
 using Irrelevant.Assets.Scripts.UI.NGUI;
 using UnityEngine;
 using Xunit;
@@ -8,15 +7,13 @@ namespace Game.Tests
 	public class UiTests
 	{
 		[Fact]
-		public void ClickMessageReachesTheEventListenerHandler()
+		public void ClickReachesTheEventListenerHandler()
 		{
 			var button = new GameObject("Button");
 			GameObject clicked = null;
 			button.Get().onClick += go => clicked = go;
 
-			// NGUI delivers a click as the message OnClick sent to the object's components.
-			typeof(EventListenerEx).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)
-				.Invoke(EventListenerEx.Get(button), null);
+			UICamera.Notify(button, "OnClick", null);
 
 			Assert.Same(button, clicked);
 		}
