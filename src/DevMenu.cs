@@ -65,7 +65,7 @@ internal class DevMenu: MonoBehaviour
         }
         else if (currentMode == RunMode.ActionTest)
         {
-            if (!Irrelevant.Assets.Scripts.UI.TestHelpers.ActionTester.Active)
+            if (!Irrelevant.Assets.Scripts.UI.TestHelpers.DrillTester.Active)
             {
                 currentMode = RunMode.Normal;
                 ExitEditor();
@@ -112,7 +112,7 @@ internal class DevMenu: MonoBehaviour
             else if (GUI.Button(new Rect(x, y + 74, 100, 20), "Action Test"))
             {
                 currentMode = RunMode.ActionTest;
-                Irrelevant.Assets.Scripts.UI.TestHelpers.ActionTester.Open();
+                Irrelevant.Assets.Scripts.UI.TestHelpers.DrillTester.Open();
                 EnterEditor();
             }
             else if (GUI.Button(new Rect(x, y + 124, 100, 20), TextManager.Translate("Quit Game")))

@@ -7,9 +7,7 @@ namespace Irrelevant.Assets.Scripts.UI.TestHelpers
 
 	using Irrelevant.Assets.Scripts.CoreGame;
 	using Irrelevant.Assets.Scripts.Data_Management;
-	using Irrelevant.Assets.Scripts.MainGame;
 	using Irrelevant.Assets.Scripts.Terrain;
-	using Irrelevant.Assets.Scripts.Terrain.Paths;
 	using Irrelevant.Assets.Scripts.UI.Markers;
 
 	using UnityEngine;
