@@ -30,7 +30,7 @@ namespace Irrelevant.Assets.Scripts.UI
 
 		public static string WrapTextInColor(this string text, Color color)
 		{
-			return "[" + Misc.RGBToHex(color) + "]" + text + "[-]";
+			return "[" + UnityUtils.Misc.RGBToHex(color) + "]" + text + "[-]";
 		}
 
 		public static Color32 GetColorForRelationship(Player viewer, Player other)

@@ -628,7 +628,7 @@ namespace Irrelevant.Assets.Scripts.UI.Markers {
 			} else {
 				//Skew start towards end direction and vice versa
 				Vector2 intersection;
-				Misc.GetLineIntersection(new Vector2(startPoint.x, startPoint.z), new Vector2(endPoint.x, endPoint.z),
+				UnityUtils.Misc.GetLineIntersection(new Vector2(startPoint.x, startPoint.z), new Vector2(endPoint.x, endPoint.z),
 										  new Vector2(startDir.x, startDir.z), new Vector2(endDir.x, endDir.z), out intersection);
 				//extra angle point
 				Vector3 extraAnglePoint = new Vector3(intersection.x, 0f, intersection.y);
