@@ -25,7 +25,9 @@ namespace Example
 				UnityHost.RunFrame();
 			UnityHost.Quit();
 			Console.WriteLine("Ran " + frames + " frames; " + errors + " errors logged.");
-			return errors == 0 ? 0 : 1;
+			// The engine ends the process when the player quits, worker threads and all.
+			Environment.Exit(errors == 0 ? 0 : 1);
+			return 0;
 		}
 	}
 }
