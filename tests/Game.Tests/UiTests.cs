@@ -4,6 +4,7 @@ using Xunit;
 
 namespace Game.Tests
 {
+	[Collection("Game")]
 	public class UiTests
 	{
 		[Fact]

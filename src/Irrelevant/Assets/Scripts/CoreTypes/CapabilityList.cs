@@ -11,6 +11,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
 	[System.Serializable]
 	public class CapabilityList : List<Capability>
 	{
+		private CapabilityList() { }
 		public CapabilityList(int reserve)
 			: base(reserve)
 		{ }

@@ -34,6 +34,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Serialization
 		protected override JsonContract CreateContract(Type objectType)
 		{
 			JsonContract jc = base.CreateContract(objectType);
+			// Json.NET cannot read an array back as a preserved reference, so arrays are written by value.
+			if (objectType.IsArray)
+				jc.IsReference = false;
 			return jc;
 		}
 	}
