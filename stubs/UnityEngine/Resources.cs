@@ -2,8 +2,9 @@
 // Application.dataPath, named by their path there without extension (any case). .xml/.txt/.bytes...
 // give a TextAsset, .png a Texture2D (Texture2D.LoadPngFile), .prefab a GameObject template built from
 // the plain XML form (see LoadPrefab). For Material, Shader, AudioClip, Mesh and other types, a file of
-// the name with any extension gives a blank object of the asked type. No file gives null. An asset is
-// loaded once and the same object is returned after.
+// the name with any extension gives a blank object of the asked type; a .mat file's text, if it has
+// any, is the name of its material's shader (the one thing of a material the code reads back). No
+// file gives null. An asset is loaded once and the same object is returned after.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -93,7 +94,11 @@ namespace UnityEngine
 			if (type == typeof(TextAsset)) return new TextAsset { bytes = File.ReadAllBytes(file) };
 			if (type == typeof(Texture2D) || type == typeof(Texture))
 				return Path.GetExtension(file).ToLowerInvariant() == ".png" ? Texture2D.LoadPngFile(file) : new Texture2D(1, 1);
-			if (type == typeof(Material)) return new Material((Shader)null);
+			if (type == typeof(Material))
+			{
+				string shader = Path.GetExtension(file).ToLowerInvariant() == ".mat" ? File.ReadAllText(file).Trim() : "";
+				return new Material(shader.Length > 0 ? Shader.Find(shader) : null);
+			}
 			return (Object)Activator.CreateInstance(type, true);
 		}
 
