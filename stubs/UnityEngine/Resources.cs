@@ -108,7 +108,8 @@ namespace UnityEngine
 		/// component, found by type name (short or full) among the loaded assemblies; an element for a
 		/// component the object already has (its Transform, one added by [RequireComponent]) sets that
 		/// one. A component's attributes set its public fields or properties: string, bool, int, float,
-		/// enum, Vector2/Vector3 "x,y[,z]", Color "r,g,b[,a]". The result is a template: its scripts
+		/// enum, Vector2/Vector3 "x,y[,z]", Color "r,g,b[,a]", an asset (Material, Mesh, Texture...) by
+		/// its Resources path, an array of assets by paths separated by ','. The result is a template: its scripts
 		/// run only in the copies that Instantiate makes.
 		/// </summary>
 		static GameObject LoadPrefab(string file)
@@ -180,6 +181,14 @@ namespace UnityEngine
 		static object Parse(Type type, string s)
 		{
 			if (type == typeof(string)) return s;
+			if (typeof(Object).IsAssignableFrom(type)) return Load(s, type);
+			if (type.IsArray && typeof(Object).IsAssignableFrom(type.GetElementType()))
+			{
+				string[] paths = s.Split(',');
+				Array assets = Array.CreateInstance(type.GetElementType(), paths.Length);
+				for (int i = 0; i < paths.Length; i++) assets.SetValue(Load(paths[i], type.GetElementType()), i);
+				return assets;
+			}
 			if (type.IsEnum) return Enum.Parse(type, s, true);
 			if (type == typeof(Vector2) || type == typeof(Vector3) || type == typeof(Color))
 			{
