@@ -28,6 +28,7 @@ internal class ScenarioTest : MonoBehaviour
 		// Order matters: the map is initialised, then the world and game state are cleared before
 		// any player is created.
 		GameWorldController.InitForNewMap(SeasonType.Spring);
+		GameData.CreateForCustom();
 		GameWorldController.ClearForNewGame();
 		GameController.ResetForNewGame();
 		if (CreatePlayers)
