@@ -157,7 +157,7 @@ namespace UnityEngine
 
 		static bool Serializable(Type t)
 		{
-			return t.IsPrimitive || t.IsEnum || t == typeof(string) || t.Namespace == "UnityEngine"
+			return t.IsPrimitive || t.IsEnum || t == typeof(string) || t.Namespace == "UnityEngine" || typeof(UnityEngine.Object).IsAssignableFrom(t)
 				|| t.IsArray && t.GetArrayRank() == 1 && Serializable(t.GetElementType())
 				|| t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) && Serializable(t.GetGenericArguments()[0])
 				|| t.IsDefined(typeof(SerializableAttribute), false) && !t.IsGenericType && !t.IsAbstract && t.Assembly != typeof(object).Assembly;
