@@ -109,8 +109,11 @@ namespace UnityEngine
 		/// component the object already has (its Transform, one added by [RequireComponent]) sets that
 		/// one. A component's attributes set its public fields or properties: string, bool, int, float,
 		/// enum, Vector2/Vector3 "x,y[,z]", Color "r,g,b[,a]", an asset (Material, Mesh, Texture...) by
-		/// its Resources path, an array of assets by paths separated by ','. The result is a template: its scripts
-		/// run only in the copies that Instantiate makes.
+		/// its Resources path, a component by the Resources path of the prefab that holds it, an array
+		/// of assets by paths separated by ','. An element inside a component's element, named as a
+		/// list member of it, adds one item to that list, its attributes setting the item's fields (an
+		/// atlas's sprites). The result is a template: its scripts run only in the copies that
+		/// Instantiate makes.
 		/// </summary>
 		static GameObject LoadPrefab(string file)
 		{
@@ -141,6 +144,14 @@ namespace UnityEngine
 				claimed.Add(c);
 				foreach (XAttribute a in child.Attributes())
 					SetMember(c, a.Name.LocalName, a.Value);
+				foreach (XElement item in child.Elements())
+				{
+					System.Collections.IList list = (System.Collections.IList)c.GetType().GetField(item.Name.LocalName).GetValue(c);
+					object o = Activator.CreateInstance(list.GetType().GetGenericArguments()[0]);
+					foreach (XAttribute a in item.Attributes())
+						SetMember(o, a.Name.LocalName, a.Value);
+					list.Add(o);
+				}
 			}
 			return go;
 		}
@@ -164,7 +175,7 @@ namespace UnityEngine
 			return type;
 		}
 
-		static void SetMember(Component c, string name, string value)
+		static void SetMember(object c, string name, string value)
 		{
 			FieldInfo field = c.GetType().GetField(name);
 			PropertyInfo property = field == null ? c.GetType().GetProperty(name) : null;
@@ -181,6 +192,7 @@ namespace UnityEngine
 		static object Parse(Type type, string s)
 		{
 			if (type == typeof(string)) return s;
+			if (typeof(Component).IsAssignableFrom(type)) return (Load(s, typeof(GameObject)) as GameObject)?.GetComponent(type);
 			if (typeof(Object).IsAssignableFrom(type)) return Load(s, type);
 			if (type.IsArray && typeof(Object).IsAssignableFrom(type.GetElementType()))
 			{
