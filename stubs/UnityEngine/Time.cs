@@ -1,7 +1,9 @@
 // Stands in for Unity's UnityEngine.Time. UnityHost.RunFrame advances it: deltaTime is the real time
-// since the last frame (at most 1/3 s), or 1/captureFramerate when that is set, times timeScale.
-// realtimeSinceStartup is the real clock.
+// since the last frame (at most 1/3 s), or 1/captureFramerate when that is set, times timeScale. As
+// the player does, a frame waits until 1/Application.targetFrameRate has passed since the last one
+// when that is set. realtimeSinceStartup is the real clock.
 using System.Diagnostics;
+using System.Threading;
 
 namespace UnityEngine
 {
@@ -21,6 +23,8 @@ namespace UnityEngine
 
 		internal static void Advance()
 		{
+			if (Application.targetFrameRate > 0 && captureFramerate <= 0)
+				while (realtimeSinceStartup - s_lastFrame < 1f / Application.targetFrameRate) Thread.Sleep(1);
 			float now = realtimeSinceStartup;
 			deltaTime = (captureFramerate > 0 ? 1f / captureFramerate : System.Math.Min(now - s_lastFrame, 1f / 3f)) * timeScale;
 			s_lastFrame = now;
