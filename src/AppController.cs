@@ -114,7 +114,10 @@ public class AppController : MonoBehaviour
 
 	public void LateUpdate()
 	{
-		GameWorldController.LateUpdate();
+		// As in Update: the map's view is only worked out while the map is displayed (the front
+		// end has no map).
+		if (UIManager.MapDisplayEnabled)
+			GameWorldController.LateUpdate();
 	}
 
 	private void OnApplicationQuit()
