@@ -2,8 +2,9 @@
 // Application.dataPath, named by their path there without extension (any case). .xml/.txt/.bytes...
 // give a TextAsset, .png a Texture2D (Texture2D.LoadPngFile), .prefab a GameObject template built from
 // the plain XML form (see LoadPrefab). For Material, Shader, AudioClip, Mesh and other types, a file of
-// the name with any extension gives a blank object of the asked type. No file gives null. An asset is
-// loaded once and the same object is returned after.
+// the name with any extension gives a blank object of the asked type; a .mat file's text, if it has
+// any, is the name of its material's shader (the one thing of a material the code reads back). No
+// file gives null. An asset is loaded once and the same object is returned after.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -93,7 +94,11 @@ namespace UnityEngine
 			if (type == typeof(TextAsset)) return new TextAsset { bytes = File.ReadAllBytes(file) };
 			if (type == typeof(Texture2D) || type == typeof(Texture))
 				return Path.GetExtension(file).ToLowerInvariant() == ".png" ? Texture2D.LoadPngFile(file) : new Texture2D(1, 1);
-			if (type == typeof(Material)) return new Material((Shader)null);
+			if (type == typeof(Material))
+			{
+				string shader = Path.GetExtension(file).ToLowerInvariant() == ".mat" ? File.ReadAllText(file).Trim() : "";
+				return new Material(shader.Length > 0 ? Shader.Find(shader) : null);
+			}
 			return (Object)Activator.CreateInstance(type, true);
 		}
 
@@ -103,8 +108,12 @@ namespace UnityEngine
 		/// component, found by type name (short or full) among the loaded assemblies; an element for a
 		/// component the object already has (its Transform, one added by [RequireComponent]) sets that
 		/// one. A component's attributes set its public fields or properties: string, bool, int, float,
-		/// enum, Vector2/Vector3 "x,y[,z]", Color "r,g,b[,a]". The result is a template: its scripts
-		/// run only in the copies that Instantiate makes.
+		/// enum, Vector2/Vector3 "x,y[,z]", Color "r,g,b[,a]", an asset (Material, Mesh, Texture...) by
+		/// its Resources path, a component by the Resources path of the prefab that holds it, an array
+		/// of assets by paths separated by ','. An element inside a component's element, named as a
+		/// list member of it, adds one item to that list, its attributes setting the item's fields (an
+		/// atlas's sprites). The result is a template: its scripts run only in the copies that
+		/// Instantiate makes.
 		/// </summary>
 		static GameObject LoadPrefab(string file)
 		{
@@ -135,6 +144,14 @@ namespace UnityEngine
 				claimed.Add(c);
 				foreach (XAttribute a in child.Attributes())
 					SetMember(c, a.Name.LocalName, a.Value);
+				foreach (XElement item in child.Elements())
+				{
+					System.Collections.IList list = (System.Collections.IList)c.GetType().GetField(item.Name.LocalName).GetValue(c);
+					object o = Activator.CreateInstance(list.GetType().GetGenericArguments()[0]);
+					foreach (XAttribute a in item.Attributes())
+						SetMember(o, a.Name.LocalName, a.Value);
+					list.Add(o);
+				}
 			}
 			return go;
 		}
@@ -158,7 +175,7 @@ namespace UnityEngine
 			return type;
 		}
 
-		static void SetMember(Component c, string name, string value)
+		static void SetMember(object c, string name, string value)
 		{
 			FieldInfo field = c.GetType().GetField(name);
 			PropertyInfo property = field == null ? c.GetType().GetProperty(name) : null;
@@ -175,6 +192,15 @@ namespace UnityEngine
 		static object Parse(Type type, string s)
 		{
 			if (type == typeof(string)) return s;
+			if (typeof(Component).IsAssignableFrom(type)) return (Load(s, typeof(GameObject)) as GameObject)?.GetComponent(type);
+			if (typeof(Object).IsAssignableFrom(type)) return Load(s, type);
+			if (type.IsArray && typeof(Object).IsAssignableFrom(type.GetElementType()))
+			{
+				string[] paths = s.Split(',');
+				Array assets = Array.CreateInstance(type.GetElementType(), paths.Length);
+				for (int i = 0; i < paths.Length; i++) assets.SetValue(Load(paths[i], type.GetElementType()), i);
+				return assets;
+			}
 			if (type.IsEnum) return Enum.Parse(type, s, true);
 			if (type == typeof(Vector2) || type == typeof(Vector3) || type == typeof(Color))
 			{
