@@ -7,7 +7,7 @@ using Xunit;
 namespace Game.Tests
 {
 	[Collection("Game")]
-	public class UiTests : IClassFixture<GameWorldFixture>
+	public class UiTests
 	{
 		[Fact]
 		public void ClickReachesTheEventListenerHandler()
@@ -21,6 +21,16 @@ namespace Game.Tests
 			Assert.Same(button, clicked);
 		}
 
+		[Fact]
+		public void TextWrappedInAColourCarriesNguiColourMarkup()
+		{
+			Assert.Equal("[FF0033]Spear[-]", "Spear".WrapTextInColor(new Color(1f, 0f, 0.2f)));
+		}
+	}
+
+	[Collection("Game")]
+	public class CameraTests : IClassFixture<GameWorldFixture>
+	{
 		[Fact]
 		public void TheCameraLooksAtASettlementAndGoesBackToWhereItWas()
 		{
@@ -46,12 +56,6 @@ namespace Game.Tests
 			Assert.Equal(CameraController.Mode.Normal, camera.CurrentMode);
 			Assert.True((startPos - t.position).magnitude < 0.01f);
 			Assert.True((startRot * Vector3.forward - t.rotation * Vector3.forward).magnitude < 0.001f);
-		}
-
-		[Fact]
-		public void TextWrappedInAColourCarriesNguiColourMarkup()
-		{
-			Assert.Equal("[FF0033]Spear[-]", "Spear".WrapTextInColor(new Color(1f, 0f, 0.2f)));
 		}
 	}
 }
