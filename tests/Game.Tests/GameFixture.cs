@@ -1,8 +1,4 @@
-using System.Collections.Generic;
-using Irrelevant.Assets.Scripts.Data_Management;
-using Irrelevant.Assets.Scripts.Settings;
 using Irrelevant.Assets.Scripts.Terrain;
-using UnityEngine;
 using Xunit;
 
 namespace Game.Tests
@@ -13,26 +9,13 @@ namespace Game.Tests
 	{
 	}
 
-	/// <summary>
-	/// The example's scene with its scripts started, but not TerrainTest, which would start the whole
-	/// game; then the data and the map loaded as AppController.Init loads them, and the height map that
-	/// stacks stand on, as GameWorldController sets it.
-	/// </summary>
+	/// <summary>The game world of <see cref="GameWorldFixture"/> on the start's map, with the height map that stacks stand on.</summary>
 	public sealed class GameDataFixture
 	{
 		public GameDataFixture()
 		{
-			UnityHost.Reset();
-			Example.Scene.Load(new Dictionary<string, string>());
-			GameObject.Find("TerrainTest").SetActive(false);
-			UnityHost.RunFrame();
-
-			QualityManager.InitGame();
-			ResourceManager.Init(new List<string>());
-			DataHelper.LoadDataPreGameStart();
+			new GameWorldFixture();
 			SMap.SetCurrent(new SMap("Maps/China"));
-			TerrainGlobalSettings tgs = TerrainGlobalSettings.Instance;
-			HeightMapManager.Init(tgs.HeightMapScale, tgs.WaterLevel, tgs.DefaultLandHeight);
 			HeightMapManager.SetMap(SMap.Current);
 		}
 	}
