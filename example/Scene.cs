@@ -56,6 +56,8 @@ namespace Example
 					else
 						go.AddComponent(type);
 				}
+				// The inspector's asset reference: the file dialog's skin, whose popup styles the debug console takes.
+				if (name == "UIObjects") go.GetComponent<FileBrowser>().guiSkin = (GUISkin)Resources.Load("UI/GUIDebug/Amiga500GUISkin");
 			}
 		}
 
