@@ -1,0 +1,206 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Irrelevant.Assets.Scripts.ArtTest;
+using Irrelevant.Assets.Scripts.CoreGame;
+using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.CoreGame.Settlements;
+using Irrelevant.Assets.Scripts.CoreTypes;
+using Irrelevant.Assets.Scripts.Data_Management;
+using Irrelevant.Assets.Scripts.Debugging;
+using Irrelevant.Assets.Scripts.DebuggingInfo;
+using Irrelevant.Assets.Scripts.Models;
+using Irrelevant.Assets.Scripts.Terrain;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+	/// <summary>The player's hand on the IMGUI overlays: each event is one frame's GUI event.</summary>
+	static class Gui
+	{
+		public static void Send(Event e)
+		{
+			Event.current = e;
+			UnityHost.RunFrame();
+			Event.current = new Event();
+		}
+
+		/// <summary>A left click at a point in GUI coordinates (y down), with the mouse button as Input sees it.</summary>
+		public static void Click(float x, float y)
+		{
+			Input.mousePosition = new Vector3(x, Screen.height - y, 0f);
+			Input.SetMouseButton(0, true);
+			Send(new Event { type = EventType.MouseUp, mousePosition = new Vector2(x, y), button = 0 });
+			Input.SetMouseButton(0, false);
+			UnityHost.RunFrame();
+		}
+
+		public static void Type(string text)
+		{
+			foreach (char c in text)
+				Send(new Event { type = EventType.KeyDown, character = c });
+		}
+
+		public static void Key(KeyCode key)
+		{
+			Input.SetKey(key, true);
+			UnityHost.RunFrame();
+			Input.SetKey(key, false);
+			UnityHost.RunFrame();
+		}
+	}
+
+	/// <summary>The debug console (GUIManager's CommandMode page) as the player types into it.</summary>
+	static class Console
+	{
+		/// <summary>The CommandMode tab of the overlay, which opens in DebugMode.</summary>
+		public static void Open()
+		{
+			Gui.Click(180f, 245f);
+		}
+
+		/// <summary>Types a line and presses Enter; gives the console's reply.</summary>
+		public static string Run(string line)
+		{
+			Gui.Type(line);
+			Gui.Send(new Event { type = EventType.KeyDown, keyCode = KeyCode.Return, character = '\n' });
+			return CommandManager.m_msg;
+		}
+	}
+
+	[Collection("Game")]
+	public class ConsoleJobTests : IClassFixture<StartedGame>
+	{
+		readonly StartedGame game;
+
+		public ConsoleJobTests(StartedGame game)
+		{
+			this.game = game;
+		}
+
+		static Player Human => Player.Players.Single(p => p.IsHuman);
+
+		/// <summary>A settlement of the human player, of the tests' own description (the data ships none).</summary>
+		static Settlement NewVillage()
+		{
+			var baseModel = (GameObject)Resources.Load("Test/SettlementBase");
+			baseModel.GetComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { new Vector3(-30f, 0f, -25f), new Vector3(30f, 0f, 25f) } };
+			if (!SettlementDescription.Models.ContainsKey("Test Village"))
+				Assert.True(SettlementDescription.ReadDataFromResource("Test/Settlements"));
+			return new Settlement(SettlementDescription.FindFromID("Test Village"), new SPos(60, 60), Human);
+		}
+
+		[Fact]
+		public void SteamCommandsFailWhileSteamIsNotRunningAndTheAchievementStaysLocked() => game.Run(() =>
+		{
+			Console.Open();
+
+			Assert.Equal("Steam not initialized", Console.Run("UnlockAchievement ACH_Settler"));
+			Assert.Equal("Steam not initialized", Console.Run("SetSteamStat BattlesWon 10"));
+
+			Assert.False(Achievement.GetFromID("ACH_Settler").Achieved);
+			Assert.Equal(0, Achievement.GetFromID("ACH_GreatGeneral").Progress);
+			Assert.Empty(StartedGame.Errors);
+		});
+
+		[Fact]
+		public void VideoCaptureIsEnabledFromTheConsoleAndStartedWithF12() => game.Run(() =>
+		{
+			var capture = Camera.main.gameObject.AddComponent<FrameCapture>();
+			capture.enabled = false;
+			Console.Open();
+
+			Assert.Equal("Video capture enabled. Use key F12 to start and stop recording", Console.Run("EnableVideoCapture Siege"));
+			Gui.Key(KeyCode.F12);
+
+			Assert.Equal("Siege", capture.seqName);
+			Assert.True(capture.IsActive());
+			Assert.True(Directory.Exists(capture.folder));
+			Gui.Key(KeyCode.F12);
+			Assert.False(capture.IsActive());
+			Time.captureFramerate = 30;
+			Assert.Empty(StartedGame.Errors);
+		});
+
+		[Fact]
+		public void AddMoneyGivesTheCurrentPlayerMoneyAndTheHudShowsIt() => game.Run(() =>
+		{
+			int money = Human.Money;
+			Console.Open();
+
+			Console.Run("AddMoney 250");
+
+			Assert.Equal(money + 250, Human.Money);
+			Assert.Equal(Human.Money.ToString(), GameObject.Find("Label Money").GetComponent<UILabel>().text);
+			Assert.Empty(StartedGame.Errors);
+		});
+
+		[Fact]
+		public void SetPeasantLocalUnrestActsOnTheSettlement() => game.Run(() =>
+		{
+			Settlement village = NewVillage();
+			Console.Open();
+
+			Assert.Equal("Peasant unrest set to 7", Console.Run("SetPeasantLocalUnrest 7"));
+
+			Assert.Equal(7f, village.Unrest.PeasantFactors[(int)UnrestManager.PeasantUnrestFactors.LocalFactors]);
+			Assert.Empty(StartedGame.Errors);
+		});
+
+		[Fact]
+		public void DoEventMakesTheEventHappenInTheNamedSettlement() => game.Run(() =>
+		{
+			Settlement village = NewVillage();
+			RandomEvent flood = RandomEvent.GetFromID("Flood");
+			Console.Open();
+
+			Console.Run("DoEvent Flood " + village.Name);
+
+			Assert.Equal(flood.Effects.Select(e => e.Type), village.EventEffects.Select(r => r.Effect));
+			Assert.All(village.EventEffects, r => Assert.Same(flood, r.Event));
+			Assert.Empty(StartedGame.Errors);
+		});
+	}
+
+	[Collection("Game")]
+	public class DebugOverlayJobTests : IClassFixture<StartedGame>
+	{
+		readonly StartedGame game;
+
+		public DebugOverlayJobTests(StartedGame game)
+		{
+			this.game = game;
+		}
+
+		[Fact]
+		public void TheBackquoteKeyReopensTheClosedOverlayAndATypedCommandRuns() => game.Run(() =>
+		{
+			Console.Open();
+			Gui.Click(690f, 222f);   // the close icon of the 715-wide command window
+			string before = CommandManager.m_msg;
+			Console.Run("CountWords");
+			Assert.Equal(before, CommandManager.m_msg);
+
+			Gui.Key(KeyCode.BackQuote);
+
+			Assert.StartsWith("Total Word Count = ", Console.Run("CountWords"));
+			Assert.Equal("CountWords ", File.ReadLines(Path.Combine(PathConfigManager.ConfigDataFolder, "RecentCmd.txt")).First());
+			Assert.Empty(StartedGame.Errors);
+		});
+
+		[Fact]
+		public void AWarningTheEngineLogsIsListedInTheLogViewerCutBeforeItsFileName() => game.Run(() =>
+		{
+			int warnings = MyDebug.m_numWarning;
+
+			Debug.LogWarning("Texture not found File Terrain/Grass.png");
+
+			Assert.Equal(warnings + 1, MyDebug.m_numWarning);
+			DebugInfo entry = MyDebug.m_globalDebugList.Last();
+			Assert.Equal("Texture not found ", entry.m_msg);
+			Assert.Equal("Unity Debug", entry.m_area);
+			Assert.Equal("Warning", entry.m_type);
+		});
+	}
+}
