@@ -32,6 +32,21 @@ namespace UnityEngine
 		static bool Down(object input) { return s_held.Contains(input) && !s_heldLastFrame.Contains(input); }
 		static bool Up(object input) { return !s_held.Contains(input) && s_heldLastFrame.Contains(input); }
 
+		/// <summary>The GUI events of the keys pressed and released since the last frame, with the modifier keys held.</summary>
+		internal static List<Event> KeyEvents()
+		{
+			EventModifiers m = (GetKey(KeyCode.LeftShift) || GetKey(KeyCode.RightShift) ? EventModifiers.Shift : 0)
+				| (GetKey(KeyCode.LeftControl) || GetKey(KeyCode.RightControl) ? EventModifiers.Control : 0)
+				| (GetKey(KeyCode.LeftAlt) || GetKey(KeyCode.RightAlt) ? EventModifiers.Alt : 0)
+				| (GetKey(KeyCode.LeftCommand) || GetKey(KeyCode.RightCommand) ? EventModifiers.Command : 0);
+			var events = new List<Event>();
+			foreach (object input in s_held)
+				if (input is KeyCode k && Down(k)) events.Add(new Event { type = EventType.KeyDown, keyCode = k, modifiers = m });
+			foreach (object input in s_heldLastFrame)
+				if (input is KeyCode k && Up(k)) events.Add(new Event { type = EventType.KeyUp, keyCode = k, modifiers = m });
+			return events;
+		}
+
 		internal static void EndFrame() { s_heldLastFrame = new HashSet<object>(s_held); }
 
 		internal static void Reset()

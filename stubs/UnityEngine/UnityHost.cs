@@ -26,8 +26,8 @@ namespace UnityEngine
 
 		/// <summary>
 		/// One frame: Time advances; Start for scripts that have not started, Update, coroutines,
-		/// LateUpdate, OnGUI, coroutines waiting for the end of the frame, then the Destroy calls of the
-		/// frame take effect.
+		/// LateUpdate, OnGUI (once with each key event of the frame, then with Event.current),
+		/// coroutines waiting for the end of the frame, then the Destroy calls of the frame take effect.
 		/// </summary>
 		public static void RunFrame()
 		{
@@ -43,6 +43,14 @@ namespace UnityEngine
 			ResumeCoroutines(false);
 			foreach (MonoBehaviour mb in Behaviours.ToArray())
 				if (Runs(mb) && mb.m_started) Send(mb, "LateUpdate");
+			foreach (Event key in Input.KeyEvents())
+			{
+				Event current = Event.current;
+				Event.current = key;
+				foreach (MonoBehaviour mb in Behaviours.ToArray())
+					if (Runs(mb) && mb.m_started) Send(mb, "OnGUI");
+				Event.current = current;
+			}
 			foreach (MonoBehaviour mb in Behaviours.ToArray())
 				if (Runs(mb) && mb.m_started) Send(mb, "OnGUI");
 			ResumeCoroutines(true);
