@@ -18,7 +18,8 @@ namespace Game.Tests
 	/// </summary>
 	public sealed class StartedGame
 	{
-		static readonly string[] Fresh = { "Game", "Stubs", "Example", "Game.Tests", "Newtonsoft.Json" };
+		/// <summary>BinaryFormatter too: it keeps the types it has resolved by name.</summary>
+		static readonly string[] Fresh = { "Game", "Stubs", "Example", "Game.Tests", "Newtonsoft.Json", "System.Runtime.Serialization.Formatters" };
 
 		/// <summary>The errors and exceptions logged in this run (read from a body run in it).</summary>
 		public static readonly List<string> Errors = new List<string>();

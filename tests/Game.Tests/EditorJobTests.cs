@@ -1,0 +1,134 @@
+using System.IO;
+using System.Threading;
+using Irrelevant.Assets.Scripts.CoreGame;
+using Irrelevant.Assets.Scripts.Data_Management;
+using Irrelevant.Assets.Scripts.Terrain;
+using Irrelevant.Assets.Scripts.UI;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+	/// <summary>The dev menu and the editors it opens, as a developer uses them in the started game.</summary>
+	static class Dev
+	{
+		/// <summary>The dev menu, a component of the developers' scene.</summary>
+		public static void AddMenu()
+		{
+			new GameObject("DevMenu").AddComponent<DevMenu>();
+			UnityHost.RunFrame();
+		}
+
+		/// <summary>Ctrl+Alt+D.</summary>
+		public static void ToggleMenu()
+		{
+			Input.SetKey(KeyCode.LeftControl, true);
+			Input.SetKey(KeyCode.LeftAlt, true);
+			Gui.Key(KeyCode.D);
+			Input.SetKey(KeyCode.LeftControl, false);
+			Input.SetKey(KeyCode.LeftAlt, false);
+			UnityHost.RunFrame();
+		}
+
+		/// <summary>A tap on the map at a screen point, after the double-tap interval has passed since the last click.</summary>
+		public static void Tap(Vector3 screenPos)
+		{
+			Thread.Sleep(350);
+			Input.mousePosition = screenPos;
+			Input.SetMouseButton(0, true);
+			UnityHost.RunFrame();
+			Input.SetMouseButton(0, false);
+			UnityHost.RunFrame();
+		}
+
+		/// <summary>The file dialog's Save or Open button.</summary>
+		public static void ConfirmFileDialog()
+		{
+			Gui.Click(100f, 415f);
+		}
+	}
+
+	[Collection("Game")]
+	public class DevMenuJobTests : IClassFixture<StartedGame>
+	{
+		readonly StartedGame game;
+
+		public DevMenuJobTests(StartedGame game)
+		{
+			this.game = game;
+		}
+
+		[Fact]
+		public void CtrlAltDHidesAndShowsTheMenuWhoseButtonsOpenAnEditorAndQuit() => game.Run(() =>
+		{
+			Dev.AddMenu();
+
+			Dev.ToggleMenu();
+			Gui.Click(360f, 50f);   // Map Editor, while hidden
+			Assert.False(MapEditor.Active);
+			Dev.ToggleMenu();
+			Gui.Click(360f, 50f);
+			Assert.True(MapEditor.Active);
+			Assert.False(GameController.InGame);
+
+			Gui.Click(20f, 232f);   // the map editor's Exit Editor
+			Assert.False(MapEditor.Active);
+			Assert.True(GameController.InGame);
+
+			Gui.Click(360f, 144f);  // Quit Game
+			Assert.True(UnityHost.QuitRequested);
+			Assert.Empty(StartedGame.Errors);
+		});
+	}
+
+	[Collection("Game")]
+	public class MapEditorJobTests : IClassFixture<StartedGame>
+	{
+		readonly StartedGame game;
+
+		public MapEditorJobTests(StartedGame game)
+		{
+			this.game = game;
+		}
+
+		[Fact]
+		public void TerrainPaintedByTapIsUndoneRedoneSavedLoadedAndExported() => game.Run(() =>
+		{
+			// The file dialog opens in the working folder (the tests' output folder); the export goes to the saved games.
+			File.Delete("ChinaEdited.bytes");
+			string png = Path.Combine(PathConfigManager.SaveGameFolder, "ChinaEdited.png");
+			File.Delete(png);
+			Dev.AddMenu();
+			Gui.Click(360f, 50f);   // Map Editor
+			var screenPos = new Vector3(800f, 400f, 0f);
+			SPos square = SMap.Current.GetRayIntersectionSquare(Camera.main.ScreenPointToRay(screenPos));
+			TerrainType before = SMap.Current.GetTerrain(square), brush = TerrainType.DefaultTypes[1];
+			Assert.NotSame(before, brush);
+
+			Dev.Tap(screenPos);
+			Assert.Same(brush, SMap.Current.GetTerrain(square));
+			Gui.Click(1080f, 640f);  // Undo
+			Assert.Same(before, SMap.Current.GetTerrain(square));
+			Gui.Click(1080f, 670f);  // Redo
+			Assert.Same(brush, SMap.Current.GetTerrain(square));
+
+			Gui.Click(60f, 112f);    // Save Map: the dialog offers the map's name
+			Gui.Type("Edited");
+			Dev.ConfirmFileDialog();
+			Assert.True(File.Exists("ChinaEdited.bytes"));
+			Gui.Click(60f, 142f);    // Load Map
+			int index = System.Array.IndexOf(Directory.GetFiles(".", "*.bytes"), Path.Combine(".", "ChinaEdited.bytes"));
+			Gui.Click(100f, 87f + 25f * index);
+			Dev.ConfirmFileDialog();
+			Assert.Equal("ChinaEdited.bytes", SMap.Current.Name);
+			Assert.Same(brush, SMap.Current.GetTerrain(square));
+
+			Gui.Click(60f, 202f);    // Export to Image
+			Texture2D image = Texture2D.LoadPngFile(png);
+			Assert.Equal(SMap.Current.Width, image.width);
+			Color32 pixel = image.GetPixel(square.X, square.Y);
+			Assert.Equal(brush.MapColor, pixel.r << 16 | pixel.g << 8 | pixel.b);
+			Assert.Empty(StartedGame.Errors);
+		});
+	}
+}
