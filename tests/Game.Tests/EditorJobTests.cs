@@ -131,4 +131,46 @@ namespace Game.Tests
 			Assert.Empty(StartedGame.Errors);
 		});
 	}
+
+	[Collection("Game")]
+	public class ObjectEditorJobTests : IClassFixture<StartedGame>
+	{
+		readonly StartedGame game;
+
+		public ObjectEditorJobTests(StartedGame game)
+		{
+			this.game = game;
+		}
+
+		[Fact]
+		public void AUnitPlacedByTapMakesAStackThatTheSavedObjectsHold() => game.Run(() =>
+		{
+			// The file dialog opens in the default scenario folder, under the tests' output folder here.
+			string saved = Path.Combine(PathConfigManager.DefaultScenarioFolder, "DefaultObjects.xml");
+			File.Delete(saved);
+			// Far enough that soldiers show as banners: the soldier models are not among the views.
+			CameraController.Instance.LookAt(SMap.SquareCenterToWorld(new SPos(50, 60)), Vector3.zero, 1500f, true);
+			Dev.AddMenu();
+			Gui.Click(360f, 72f);    // Object Editor
+			Assert.True(ObjectEditor.Active);
+			Gui.Click(200f, 82f);    // Units: the first unit type is chosen
+			var screenPos = new Vector3(800f, 400f, 0f);
+			SPos square = SMap.Current.GetRayIntersectionSquare(Camera.main.ScreenPointToRay(screenPos));
+			Assert.Null(UnitStack.GetStackAt(square));
+
+			Dev.Tap(screenPos);
+			UnitStack stack = UnitStack.GetStackAt(square);
+			Assert.NotNull(stack);
+			string unitType = Assert.Single(stack.Units).UnitType.ID;
+
+			Gui.Click(60f, 82f);     // Save Objects
+			Dev.ConfirmFileDialog();
+			string xml = File.ReadAllText(saved);
+			Assert.Contains("<Force X = \"" + square.X + "\" Y = \"" + square.Y + "\"", xml);
+			Assert.Contains("<Unit Type = \"" + unitType + "\"/>", xml);
+			Gui.Click(60f, 142f);    // Exit Editor
+			Assert.False(ObjectEditor.Active);
+			Assert.Empty(StartedGame.Errors);
+		});
+	}
 }
