@@ -1,0 +1,278 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Irrelevant.Assets.Scripts.Debugging;
+using Irrelevant.Assets.Scripts.Environment.Effects;
+using Irrelevant.Assets.Scripts.Settings;
+using Irrelevant.Assets.Scripts.Terrain;
+using Irrelevant.Assets.Scripts.UI;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+	/// <summary>What a scene's inspector sets on a script, and what an overlay shows, where the script keeps it to itself.</summary>
+	static class Inspector
+	{
+		public static void Set(object script, string field, object value)
+		{
+			script.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).SetValue(script, value);
+		}
+
+		public static T Get<T>(object script, string field)
+		{
+			return (T)script.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(script);
+		}
+
+		public static void Frames(int n)
+		{
+			for (int i = 0; i < n; i++)
+				UnityHost.RunFrame();
+		}
+	}
+
+	/// <summary>The developers' test and tool components, each placed on an object of the started game as a scene would hold it.</summary>
+	[Collection("Game")]
+	public class ToolJobTests : IClassFixture<StartedGame>
+	{
+		readonly StartedGame game;
+
+		public ToolJobTests(StartedGame game)
+		{
+			this.game = game;
+		}
+
+		[Fact]
+		public void TheBattleDebugWindowCommandOpensAndClosesTheWindow() => game.Run(() =>
+		{
+			// No key is bound to the command: the hotkey consumer is given it as a bound key would give it.
+			var ui = (InputManager.IHotKeyConsumer)Object.FindObjectOfType<UIManager>();
+
+			Assert.True(ui.OnKey(HotKey.HotKeyCommand.BattleDebugWindow, false));
+			Inspector.Frames(5);
+			var window = GameObject.Find("UIObject").GetComponent<BattleDebugWindow>();
+			Assert.True(window.enabled);
+			ui.OnKey(HotKey.HotKeyCommand.BattleDebugWindow, false);
+			Assert.False(window.enabled);
+			Assert.Empty(StartedGame.Errors);
+		});
+
+		[Fact]
+		public void PointerInfoNamesTheSquareUnderTheMouseAndThePatchOverlayShowsThePatches() => game.Run(() =>
+		{
+			var pointer = Camera.main.gameObject.AddComponent<PointerInfo>();
+			var patches = new GameObject("Patches").AddComponent<VisualizeMapPatches>();
+			var screenPos = new Vector3(800f, 400f, 0f);
+			SPos square = SMap.Current.GetRayIntersectionSquare(Camera.main.ScreenPointToRay(screenPos));
+			Input.mousePosition = screenPos;
+
+			Inspector.Frames(2);
+
+			Assert.StartsWith(square.X + ", " + square.Y + "\n" + SMap.Current.GetTerrain(square).ID + "\n", Inspector.Get<string>(pointer, "currentToolTipText"));
+			var colors = new Color[MapPatch.patchesWide * MapPatch.patchesDeep];
+			MapPatch.GetDebugColorArray(colors);
+			Texture2D tex = Inspector.Get<Texture2D>(patches, "tex");
+			Assert.Equal(colors[0], tex.GetPixel((64 - MapPatch.patchesWide) / 2, (64 - MapPatch.patchesDeep) / 2));
+			Assert.Empty(StartedGame.Errors);
+		});
+
+		[Fact]
+		public void TheFpsLabelShowsTheFrameRateEveryHalfSecondAndTheMonitorsRunTheirFrames() => game.Run(() =>
+		{
+			var fps = new GameObject("FPS");
+			UILabel label = fps.AddComponent<UILabel>();
+			fps.AddComponent<HUDFPSNGUI>();
+			var monitors = new GameObject("Monitors");
+			monitors.AddComponent<TerrainMonitor>();
+			monitors.AddComponent<UnitMonitor>();
+			Time.captureFramerate = 40;
+
+			Inspector.Frames(21);
+
+			Assert.Equal("40.00 FPS", label.text);
+			Assert.Equal(Color.green, label.color);
+			Time.captureFramerate = 30;
+			Assert.Empty(StartedGame.Errors);
+		});
+	}
+
+	/// <summary>A script that takes the FingerGestures toolbox messages, as a scene's script on the same object does.</summary>
+	class ToolboxListener : MonoBehaviour
+	{
+		public readonly List<string> Received = new List<string>();
+
+		void OnTap(TBTap t) { Received.Add("Tap " + t.FingerPos); }
+		void OnFingerDown(TBFingerDown t) { Received.Add("Down " + t.FingerPos); }
+		void OnFingerUp(TBFingerUp t) { Received.Add("Up " + t.TimeHeldDown); }
+		void OnLongPress(TBLongPress t) { Received.Add("LongPress " + t.FingerPos); }
+	}
+
+	/// <summary>The scene's visual helper scripts (J50), each on an object of the started game, running its frames.</summary>
+	[Collection("Game")]
+	public class SceneHelperJobTests : IClassFixture<StartedGame>
+	{
+		readonly StartedGame game;
+
+		public SceneHelperJobTests(StartedGame game)
+		{
+			this.game = game;
+		}
+
+		[Fact]
+		public void ObjectRotationTurnsTheObjectAtItsSpeed() => game.Run(() =>
+		{
+			var rotation = new GameObject("Windmill").AddComponent<ObjectRotation>();
+			Inspector.Set(rotation, "m_rotationSpeed", new Vector3(0f, 90f, 0f));
+
+			Inspector.Frames(30);
+
+			Assert.Equal(90f, rotation.transform.eulerAngles.y, 2);
+			Assert.Empty(StartedGame.Errors);
+		});
+
+		[Fact]
+		public void AnimateTextureStepsThroughTheFramesOfItsSheet() => game.Run(() =>
+		{
+			var go = new GameObject("Marker");
+			go.AddComponent<MeshRenderer>().material = new Material((Shader)null) { mainTexture = new Texture2D(256, 128) };
+			var anim = go.AddComponent<AnimateTexture>();
+			anim.fps = 10f;
+			anim.frameSize = new Vector2(64f, 64f);
+			anim.randomStartFrame = false;
+			UnityHost.RunFrame();   // Start: not played on awake, so it waits for Animate
+			anim.Animate();
+
+			Inspector.Frames(30);
+
+			Material m = go.renderer.material;
+			Assert.Equal(new Vector2(0.25f, 0.5f), m.mainTextureScale);
+			Assert.InRange(anim.frame, 1, 7);
+			Assert.Equal(new Vector2(anim.frame % 4 * 0.25f, anim.frame / 4 * 0.5f), m.mainTextureOffset);
+			Assert.Empty(StartedGame.Errors);
+		});
+
+		[Fact]
+		public void DistanceFaderFadesOutNearTheCameraAndBackInFarFromIt() => game.Run(() =>
+		{
+			var go = new GameObject("Cloud");
+			go.transform.position = Camera.main.transform.position;
+			go.AddComponent<MeshRenderer>().material = new Material((Shader)null) { color = Color.white };
+			var fader = go.AddComponent<DistanceFader>();
+			fader.fadeOutDistance = 50f;
+			fader.fadeInDistance = 100f;
+			fader.fadeRate = 0.5f;
+
+			Inspector.Frames(20);
+			Assert.Equal(0f, go.renderer.material.color.a);
+			go.transform.position += new Vector3(500f, 0f, 0f);
+			Inspector.Frames(20);
+			Assert.Equal(Color.white, go.renderer.material.color);
+			Assert.Empty(StartedGame.Errors);
+		});
+
+		[Fact]
+		public void BillboardLeavesGivesTheTreeABillboardMesh() => game.Run(() =>
+		{
+			var quad = new Mesh { vertices = new[] { new Vector3(0f, 0f, 0f), new Vector3(2f, 0f, 0f), new Vector3(2f, 2f, 2f), new Vector3(0f, 2f, 2f) }, uv = new Vector2[4] };
+			quad.SetTriangles(new[] { 0, 1, 2, 0, 2, 3 }, 0);
+			var tree = new GameObject("Tree");
+			tree.AddComponent<MeshFilter>().sharedMesh = quad;
+			tree.AddComponent<MeshRenderer>().sharedMaterials = new[] { new Material((Shader)null) };
+			tree.AddComponent<BillboardLeaves>();
+
+			UnityHost.RunFrame();
+
+			Mesh billboard = tree.GetComponent<MeshFilter>().sharedMesh;
+			Assert.NotSame(quad, billboard);
+			Assert.All(billboard.vertices, v => Assert.Equal(new Vector3(1f, 1f, 1f), v));
+			Assert.Equal(new Vector2(-1f, -1f), billboard.uv2[0]);
+			Assert.Empty(StartedGame.Errors);
+		});
+
+		[Fact]
+		public void MoveToFingerPutsTheObjectUnderTheFingerWhereItGoesDown() => game.Run(() =>
+		{
+			var go = new GameObject("Cursor");
+			go.transform.position = Camera.main.transform.position + new Vector3(0f, 0f, 100f);
+			go.AddComponent<MoveToFinger>();
+			Input.mousePosition = new Vector3(800f, 400f, 0f);
+
+			Input.SetMouseButton(0, true);
+			UnityHost.RunFrame();
+			Input.SetMouseButton(0, false);
+			UnityHost.RunFrame();
+
+			Assert.Equal(Camera.main.ScreenToWorldPoint(new Vector3(800f, 400f, 100f)), go.transform.position);
+			Assert.Empty(StartedGame.Errors);
+		});
+
+		[Fact]
+		public void ToolboxGesturesSendTheirMessagesToTheObjectsScripts() => game.Run(() =>
+		{
+			var go = new GameObject("Button3D");
+			var listener = go.AddComponent<ToolboxListener>();
+
+			// The toolbox's input manager (not among the project's scripts) raises these on the object under the finger.
+			go.AddComponent<TBFingerDown>().RaiseFingerDown(0, new Vector2(5f, 6f));
+			go.AddComponent<TBFingerUp>().RaiseFingerUp(0, new Vector2(5f, 6f), 0.25f);
+			go.AddComponent<TBTap>().RaiseTap(0, new Vector2(5f, 6f));
+			go.AddComponent<TBLongPress>().RaiseLongPress(0, new Vector2(7f, 8f));
+			UnityHost.RunFrame();
+
+			Assert.Equal(new[] { "Down (5.0, 6.0)", "Up 0.25", "Tap (5.0, 6.0)", "LongPress (7.0, 8.0)" }, listener.Received);
+			Assert.Empty(StartedGame.Errors);
+		});
+
+		[Fact]
+		public void TheTerrainCameraRendersTheMainCameraToItsTextureWhileEnabled() => game.Run(() =>
+		{
+			var go = new GameObject("Terrain Camera");
+			go.AddComponent<Camera>();
+			var terrainCamera = go.AddComponent<TerrainCamera>();
+			go.AddComponent<TerrainUnexploredManager>();
+
+			Inspector.Frames(200);   // the unexplored overlay's texture moves once in five seconds
+
+			RenderTexture target = Camera.main.targetTexture;
+			Assert.Equal(TerrainGlobalSettings.Instance.RenderTextureWidth, target.width);
+			Assert.Equal(TerrainGlobalSettings.Instance.RenderTextureHeight, target.height);
+			Assert.True(go.camera.enabled);
+			terrainCamera.enabled = false;
+			Assert.Null(Camera.main.targetTexture);
+			Assert.Empty(StartedGame.Errors);
+		});
+
+		[Fact]
+		public void TheParticleMonitorTellsWhenTheEffectHasPlayedOut() => game.Run(() =>
+		{
+			var effect = new GameObject("Dust");
+			var sparks = new GameObject("Sparks");
+			sparks.transform.parent = effect.transform;
+			ParticleSystem system = sparks.AddComponent<ParticleSystem>();
+			sparks.AddComponent<MeshRenderer>();   // the renderer it draws its particles with
+			var monitor = effect.AddComponent<ParticleEffectMonitor>();
+
+			Inspector.Frames(3);
+			Assert.False(monitor.done);
+			Assert.False(system.loop);
+			system.Stop();   // its particles are spent
+			UnityHost.RunFrame();
+
+			Assert.True(monitor.done);
+			Assert.Empty(StartedGame.Errors);
+		});
+
+		[Fact]
+		public void TheSettingsManagerReadsItsProfileThatUpdatesTheSettingsScripts() => game.Run(() =>
+		{
+			TerrainGlobalSettings.Instance._distanceFadeMax = 0f;
+
+			new GameObject("Settings Manager").AddComponent<SettingsManager>();
+			// The editor updates the scripts from the profile: nothing at run time does.
+			SettingsManager.UpdateValues();
+
+			Assert.Equal(0.8f, TerrainGlobalSettings.Instance._distanceFadeMax);
+			Assert.Empty(StartedGame.Errors);
+		});
+	}
+}
