@@ -6,6 +6,7 @@ using Irrelevant.Assets.Scripts.Environment.Effects;
 using Irrelevant.Assets.Scripts.Settings;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
+using Irrelevant.Assets.Scripts.UnityUtils;
 using UnityEngine;
 using Xunit;
 
@@ -54,6 +55,26 @@ namespace Game.Tests
 			Assert.True(window.enabled);
 			ui.OnKey(HotKey.HotKeyCommand.BattleDebugWindow, false);
 			Assert.False(window.enabled);
+			Assert.Empty(StartedGame.Errors);
+		});
+
+		[Fact]
+		public void CreatePanelsBuildsTheFrontEndPanelsWhoseNewGameButtonAnswers() => game.Run(() =>
+		{
+			var logged = new List<string>();
+			UnityHost.Logged += (text, type) => logged.Add(text);
+
+			new GameObject("Front End").AddComponent<CreatePanels>();
+			UnityHost.RunFrame();
+
+			Transform main = GameObject.Find("Panel_FrontEndMain").transform, center = main.parent;
+			Assert.Equal("Anchor CC", center.name);
+			Assert.Same(Object.FindObjectOfType<UICamera>().transform, center.parent);
+			Assert.False(center.gameObject.GetChildByName("Panel_FrontEndNewGame", false).activeSelf);
+			Assert.False(center.gameObject.GetChildByName("Panel_FrontEndGameOptions", false).activeSelf);
+			Assert.Equal(5f, center.gameObject.GetChildByName("Panel_FrontEndBG", false).transform.localPosition.z);
+			UICamera.Notify(GameObject.Find("Image Button NewGame"), "OnClick", null);
+			Assert.Contains("New Game Button Pressed", logged);
 			Assert.Empty(StartedGame.Errors);
 		});
 
