@@ -81,14 +81,10 @@ namespace Game.Tests
 
 		static Player Human => Player.Players.Single(p => p.IsHuman);
 
-		/// <summary>A settlement of the human player, of the tests' own description (the data ships none).</summary>
-		static Settlement NewVillage()
+		/// <summary>A town of the human player.</summary>
+		static Settlement NewTown()
 		{
-			var baseModel = (GameObject)Resources.Load("Test/SettlementBase");
-			baseModel.GetComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { new Vector3(-30f, 0f, -25f), new Vector3(30f, 0f, 25f) } };
-			if (!SettlementDescription.Models.ContainsKey("Test Village"))
-				Assert.True(SettlementDescription.ReadDataFromResource("Test/Settlements"));
-			return new Settlement(SettlementDescription.FindFromID("Test Village"), new SPos(60, 60), Human);
+			return new Settlement(SettlementDescription.FindFromID("Chinese Town"), new SPos(60, 60), Human);
 		}
 
 		[Fact]
@@ -139,26 +135,26 @@ namespace Game.Tests
 		[Fact]
 		public void SetPeasantLocalUnrestActsOnTheSettlement() => game.Run(() =>
 		{
-			Settlement village = NewVillage();
+			Settlement town = NewTown();
 			Console.Open();
 
 			Assert.Equal("Peasant unrest set to 7", Console.Run("SetPeasantLocalUnrest 7"));
 
-			Assert.Equal(7f, village.Unrest.PeasantFactors[(int)UnrestManager.PeasantUnrestFactors.LocalFactors]);
+			Assert.Equal(7f, town.Unrest.PeasantFactors[(int)UnrestManager.PeasantUnrestFactors.LocalFactors]);
 			Assert.Empty(StartedGame.Errors);
 		});
 
 		[Fact]
 		public void DoEventMakesTheEventHappenInTheNamedSettlement() => game.Run(() =>
 		{
-			Settlement village = NewVillage();
+			Settlement town = NewTown();
 			RandomEvent flood = RandomEvent.GetFromID("Flood");
 			Console.Open();
 
-			Console.Run("DoEvent Flood " + village.Name);
+			Console.Run("DoEvent Flood " + town.Name);
 
-			Assert.Equal(flood.Effects.Select(e => e.Type), village.EventEffects.Select(r => r.Effect));
-			Assert.All(village.EventEffects, r => Assert.Same(flood, r.Event));
+			Assert.Equal(flood.Effects.Select(e => e.Type), town.EventEffects.Select(r => r.Effect));
+			Assert.All(town.EventEffects, r => Assert.Same(flood, r.Event));
 			Assert.Empty(StartedGame.Errors);
 		});
 	}

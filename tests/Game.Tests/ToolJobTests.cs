@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Environment.Effects;
 using Irrelevant.Assets.Scripts.Settings;
@@ -76,6 +78,69 @@ namespace Game.Tests
 			UICamera.Notify(GameObject.Find("Image Button NewGame"), "OnClick", null);
 			Assert.Contains("New Game Button Pressed", logged);
 			Assert.Empty(StartedGame.Errors);
+		});
+
+		[Fact]
+		public void SpriteGenTestSetsUpItsSpriteCameraAndShowsTheSpritePage() => game.Run(() =>
+		{
+			var go = new GameObject("Sprite Gen");
+			go.AddComponent<SpriteGenTest>();
+
+			Inspector.Frames(3);
+
+			Camera spriteCamera = go.camera;
+			Assert.True(spriteCamera.orthographic);
+			Assert.False(spriteCamera.enabled);
+			Assert.Equal(1 << LayerMask.NameToLayer("SpriteGenLayer"), spriteCamera.cullingMask);
+			Assert.Equal(512, spriteCamera.targetTexture.width);
+			Assert.Empty(StartedGame.Errors);
+		});
+
+		[Fact]
+		public void LodTestShowsTheCopyForTheCamerasDistance() => game.Run(() =>
+		{
+			var lods = new GameObject[4];
+			for (int i = 0; i < 4; i++)
+				lods[i] = new GameObject("Tower LOD" + (i + 1));
+			var tower = new GameObject("Tower");
+			LODTest lod = tower.AddComponent<LODTest>();
+			lod.LOD1 = lods[0];
+			lod.LOD2 = lods[1];
+			lod.LOD3 = lods[2];
+			lod.LOD4 = lods[3];
+			Transform cam = Camera.main.transform;
+			tower.transform.position = cam.position + cam.forward * 300f;
+
+			Inspector.Frames(2);
+
+			Assert.False(tower.activeSelf);
+			GameObject shown = GameObject.Find("Tower LOD1(Clone)");
+			Assert.Equal(tower.transform.position, shown.transform.position);
+			shown.transform.position = cam.position + cam.forward * 700f;
+			Inspector.Frames(2);
+			Assert.False(shown.activeSelf);
+			Assert.True(GameObject.Find("Tower LOD3(Clone)").activeSelf);
+			Assert.Empty(StartedGame.Errors);
+		});
+
+		[Fact]
+		public void SettlementAtMousePlacesASettlementWhereFire1IsReleased() => game.Run(() =>
+		{
+			var placer = Camera.main.gameObject.AddComponent<SettlementAtMouse>();
+			placer.SettlementTypeName = "Chinese Town";
+			var screenPos = new Vector3(800f, 400f, 0f);
+			SPos square = SMap.Current.GetRayIntersectionSquare(Camera.main.ScreenPointToRay(screenPos));
+			Input.mousePosition = screenPos;
+
+			Input.SetButton("Fire1", true);
+			UnityHost.RunFrame();
+			Input.SetButton("Fire1", false);
+			UnityHost.RunFrame();
+
+			Settlement placed = Settlement.Map.Get(square);
+			Assert.Equal("Chinese Town", placed.SettlementDescription.ID);
+			Assert.Same(Player.Players[0], placed.Owner);
+			Assert.True(StartedGame.Errors.Count == 0, string.Join("\n", StartedGame.Errors));
 		});
 
 		[Fact]
