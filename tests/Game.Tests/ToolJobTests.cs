@@ -81,6 +81,19 @@ namespace Game.Tests
 		});
 
 		[Fact]
+		public void AnimationTestMovesTheBonePartsOfItsSkeletonByTheTestClip() => game.Run(() =>
+		{
+			new GameObject("Animation Test").AddComponent<AnimationTest>();
+
+			Inspector.Frames(15);   // half a second into the clip's quarter turn of the elbow
+
+			Transform elbow = GameObject.Find("bone_Relbow").transform;
+			Assert.Equal(45f, elbow.rotation.eulerAngles.z, 0);
+			Assert.True((new Vector3(0.3f, 1.6f, 0f) - elbow.position).magnitude < 0.001f);
+			Assert.Empty(StartedGame.Errors);
+		});
+
+		[Fact]
 		public void SpriteGenTestSetsUpItsSpriteCameraAndShowsTheSpritePage() => game.Run(() =>
 		{
 			var go = new GameObject("Sprite Gen");
