@@ -52,7 +52,7 @@ namespace Game.Tests
 	}
 
 	/// <summary>The debug console (GUIManager's CommandMode page) as the player types into it.</summary>
-	static class Console
+	static class DebugConsole
 	{
 		/// <summary>The CommandMode tab of the overlay, which opens in DebugMode.</summary>
 		public static void Open()
@@ -90,10 +90,10 @@ namespace Game.Tests
 		[Fact]
 		public void SteamCommandsFailWhileSteamIsNotRunningAndTheAchievementStaysLocked() => game.Run(() =>
 		{
-			Console.Open();
+			DebugConsole.Open();
 
-			Assert.Equal("Steam not initialized", Console.Run("UnlockAchievement ACH_Settler"));
-			Assert.Equal("Steam not initialized", Console.Run("SetSteamStat BattlesWon 10"));
+			Assert.Equal("Steam not initialized", DebugConsole.Run("UnlockAchievement ACH_Settler"));
+			Assert.Equal("Steam not initialized", DebugConsole.Run("SetSteamStat BattlesWon 10"));
 
 			Assert.False(Achievement.GetFromID("ACH_Settler").Achieved);
 			Assert.Equal(0, Achievement.GetFromID("ACH_GreatGeneral").Progress);
@@ -105,9 +105,9 @@ namespace Game.Tests
 		{
 			var capture = Camera.main.gameObject.AddComponent<FrameCapture>();
 			capture.enabled = false;
-			Console.Open();
+			DebugConsole.Open();
 
-			Assert.Equal("Video capture enabled. Use key F12 to start and stop recording", Console.Run("EnableVideoCapture Siege"));
+			Assert.Equal("Video capture enabled. Use key F12 to start and stop recording", DebugConsole.Run("EnableVideoCapture Siege"));
 			Gui.Key(KeyCode.F12);
 
 			Assert.Equal("Siege", capture.seqName);
@@ -123,9 +123,9 @@ namespace Game.Tests
 		public void AddMoneyGivesTheCurrentPlayerMoneyAndTheHudShowsIt() => game.Run(() =>
 		{
 			int money = Human.Money;
-			Console.Open();
+			DebugConsole.Open();
 
-			Console.Run("AddMoney 250");
+			DebugConsole.Run("AddMoney 250");
 
 			Assert.Equal(money + 250, Human.Money);
 			Assert.Equal(Human.Money.ToString(), GameObject.Find("Label Money").GetComponent<UILabel>().text);
@@ -136,9 +136,9 @@ namespace Game.Tests
 		public void SetPeasantLocalUnrestActsOnTheSettlement() => game.Run(() =>
 		{
 			Settlement town = NewTown();
-			Console.Open();
+			DebugConsole.Open();
 
-			Assert.Equal("Peasant unrest set to 7", Console.Run("SetPeasantLocalUnrest 7"));
+			Assert.Equal("Peasant unrest set to 7", DebugConsole.Run("SetPeasantLocalUnrest 7"));
 
 			Assert.Equal(7f, town.Unrest.PeasantFactors[(int)UnrestManager.PeasantUnrestFactors.LocalFactors]);
 			Assert.Empty(StartedGame.Errors);
@@ -149,9 +149,9 @@ namespace Game.Tests
 		{
 			Settlement town = NewTown();
 			RandomEvent flood = RandomEvent.GetFromID("Flood");
-			Console.Open();
+			DebugConsole.Open();
 
-			Console.Run("DoEvent Flood " + town.Name);
+			DebugConsole.Run("DoEvent Flood " + town.Name);
 
 			Assert.Equal(flood.Effects.Select(e => e.Type), town.EventEffects.Select(r => r.Effect));
 			Assert.All(town.EventEffects, r => Assert.Same(flood, r.Event));
@@ -172,15 +172,15 @@ namespace Game.Tests
 		[Fact]
 		public void TheBackquoteKeyReopensTheClosedOverlayAndATypedCommandRuns() => game.Run(() =>
 		{
-			Console.Open();
+			DebugConsole.Open();
 			Gui.Click(690f, 222f);   // the close icon of the 715-wide command window
 			string before = CommandManager.m_msg;
-			Console.Run("CountWords");
+			DebugConsole.Run("CountWords");
 			Assert.Equal(before, CommandManager.m_msg);
 
 			Gui.Key(KeyCode.BackQuote);
 
-			Assert.StartsWith("Total Word Count = ", Console.Run("CountWords"));
+			Assert.StartsWith("Total Word Count = ", DebugConsole.Run("CountWords"));
 			Assert.Equal("CountWords ", File.ReadLines(Path.Combine(PathConfigManager.ConfigDataFolder, "RecentCmd.txt")).First());
 			Assert.Empty(StartedGame.Errors);
 		});
