@@ -8,17 +8,20 @@ namespace UnityEngine
 	public partial class Camera : Behaviour
 	{
 		float? fixedAspect;
+		static Camera s_main;
 
 		/// <summary>The enabled camera on the object named "Main Camera", else the first enabled camera.</summary>
 		public static UnityEngine.Camera main
 		{
 			get
 			{
+				// The one found last time while it still qualifies (billboards ask every frame, each).
+				if (s_main != null && s_main.enabled && s_main.gameObject.Live && s_main.gameObject.name == "Main Camera") return s_main;
 				Camera first = null;
 				foreach (Camera c in FindObjectsOfType(typeof(Camera)))
 				{
 					if (!c.enabled) continue;
-					if (c.gameObject.name == "Main Camera") return c;
+					if (c.gameObject.name == "Main Camera") return s_main = c;
 					first ??= c;
 				}
 				return first;
