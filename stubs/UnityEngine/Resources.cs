@@ -2,8 +2,9 @@
 // Application.dataPath, named by their path there without extension (any case). .xml/.txt/.bytes...
 // give a TextAsset, .png a Texture2D (Texture2D.LoadPngFile), .prefab a GameObject template built from
 // the plain XML form (see LoadPrefab). For Material, Shader, AudioClip, Mesh and other types, a file of
-// the name with any extension gives a blank object of the asked type; a .mat file's text, if it has
-// any, is the name of its material's shader (the one thing of a material the code reads back). No
+// the name with any extension gives a blank object of the asked type; a .mat file's first line, if it
+// has one, is the name of its material's shader, and each further line a texture property and the
+// Resources path of its texture ("_MainTex UI/Atlases/Icons": an atlas's size is read back). No
 // file gives null. An asset is loaded once and the same object is returned after.
 using System;
 using System.Collections.Generic;
@@ -11,6 +12,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Loader;
 using System.Xml.Linq;
 
 namespace UnityEngine
@@ -96,8 +98,14 @@ namespace UnityEngine
 				return Path.GetExtension(file).ToLowerInvariant() == ".png" ? Texture2D.LoadPngFile(file) : new Texture2D(1, 1);
 			if (type == typeof(Material))
 			{
-				string shader = Path.GetExtension(file).ToLowerInvariant() == ".mat" ? File.ReadAllText(file).Trim() : "";
-				return new Material(shader.Length > 0 ? Shader.Find(shader) : null);
+				string[] lines = (Path.GetExtension(file).ToLowerInvariant() == ".mat" ? File.ReadAllText(file) : "").Trim().Split('\n');
+				Material m = new Material(lines[0].Trim().Length > 0 ? Shader.Find(lines[0].Trim()) : null);
+				foreach (string line in lines.Skip(1).Select(l => l.Trim()))
+				{
+					int space = line.IndexOf(' ');
+					m.SetTexture(line.Substring(0, space), (Texture)Load(line.Substring(space + 1), typeof(Texture2D)));
+				}
+				return m;
 			}
 			return (Object)Activator.CreateInstance(type, true);
 		}
@@ -105,7 +113,7 @@ namespace UnityEngine
 		/// <summary>
 		/// The plain XML prefab form: a &lt;GameObject name="..." [active="false"] [layer="5"]&gt;
 		/// element is an object, GameObject elements inside it its children, and any other element a
-		/// component, found by type name (short or full) among the loaded assemblies; an element for a
+		/// component, found by type name (short or full) in this load context's assemblies; an element for a
 		/// component the object already has (its Transform, one added by [RequireComponent]) sets that
 		/// one. A component's attributes set its public fields or properties: string, bool, int, float,
 		/// enum, Vector2/Vector3 "x,y[,z]", Color "r,g,b[,a]", an asset (Material, Mesh, Texture...) by
@@ -162,7 +170,8 @@ namespace UnityEngine
 			if (s_componentTypes == null || !s_componentTypes.TryGetValue(name, out type))
 			{
 				s_componentTypes = new Dictionary<string, Type>();
-				foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
+				// The scripts beside this engine: a host may load second copies of both in a context of its own.
+				foreach (Assembly asm in AssemblyLoadContext.GetLoadContext(typeof(Component).Assembly).Assemblies)
 					if (asm == typeof(Component).Assembly || !asm.IsDynamic && asm.GetReferencedAssemblies().Any(n => n.Name == typeof(Component).Assembly.GetName().Name))
 						foreach (Type t in asm.GetTypes())
 							if (typeof(Component).IsAssignableFrom(t))
