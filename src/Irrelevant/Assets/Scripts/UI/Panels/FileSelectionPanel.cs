@@ -329,9 +329,10 @@ namespace Irrelevant.Assets.Scripts.UI.Panels
                 pos += itemOffset;
             }
 
-            // GetFiles returns paths that already include the folder. An empty folder leaves only
-            // the editable row, or no rows at all.
-            string[] filenames = Directory.GetFiles(currentFolder, currentSearchPattern);
+            // GetFiles returns paths that already include the folder, so only the names are kept:
+            // the callers combine the chosen name with the folder again (a relative folder would
+            // appear twice). An empty folder leaves only the editable row, or no rows at all.
+            string[] filenames = Array.ConvertAll(Directory.GetFiles(currentFolder, currentSearchPattern), Path.GetFileName);
             foreach (string fn in filenames)
             {
                 string path = Path.Combine(currentFolder, fn);
