@@ -16,7 +16,7 @@ namespace Game.Tests
 	/// </summary>
 	sealed class FreshProgram : AssemblyLoadContext
 	{
-		static readonly string[] Own = { "Game", "Stubs", "Example", "Game.Tests", "Newtonsoft.Json" };
+		static readonly string[] Own = { "Game", "Stubs", "Example", "Game.Tests", "Newtonsoft.Json", "System.Runtime.Serialization.Formatters" };
 		static readonly string Folder = Path.GetDirectoryName(typeof(FreshProgram).Assembly.Location);
 
 		FreshProgram() : base("Fresh program") { }
