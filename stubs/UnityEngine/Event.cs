@@ -1,6 +1,7 @@
 // Stands in for Unity's UnityEngine.Event: the GUI event that OnGUI code reads. The host or a test sets
 // Event.current (a click is a MouseUp at mousePosition, in GUI coordinates with y down; typing is a
-// KeyDown with keyCode and character); by default it is a Layout event, which is neither.
+// KeyDown with keyCode and character); by default it is a Layout event, which is neither. A key that
+// Input.SetKey presses or releases gives a KeyDown or KeyUp event of its own in that frame (UnityHost).
 namespace UnityEngine
 {
 	public partial class Event
@@ -13,7 +14,7 @@ namespace UnityEngine
 		public UnityEngine.EventModifiers modifiers { get; set; }
 		public UnityEngine.Vector2 mousePosition { get; set; }
 		public int button { get; set; }
-		public bool isKey => type == EventType.KeyDown;
+		public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
 		public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp;
 	}
 }

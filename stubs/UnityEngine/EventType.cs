@@ -2,5 +2,5 @@
 // when nothing was pressed (the type of the default Event.current).
 namespace UnityEngine
 {
-	public enum EventType { MouseDown = 0, MouseUp = 1, KeyDown = 4, Layout = 8 }
+	public enum EventType { MouseDown = 0, MouseUp = 1, KeyDown = 4, KeyUp = 5, Layout = 8 }
 }

@@ -32,6 +32,18 @@ namespace UnityEngine
 		static bool Down(object input) { return s_held.Contains(input) && !s_heldLastFrame.Contains(input); }
 		static bool Up(object input) { return !s_held.Contains(input) && s_heldLastFrame.Contains(input); }
 
+		/// <summary>The keys pressed (true) or released (false) this frame, with the modifier keys held.</summary>
+		internal static IEnumerable<Event> KeyEvents()
+		{
+			EventModifiers m = EventModifiers.None;
+			if (GetKey(KeyCode.LeftShift) || GetKey(KeyCode.RightShift)) m |= EventModifiers.Shift;
+			if (GetKey(KeyCode.LeftControl) || GetKey(KeyCode.RightControl)) m |= EventModifiers.Control;
+			if (GetKey(KeyCode.LeftAlt) || GetKey(KeyCode.RightAlt)) m |= EventModifiers.Alt;
+			if (GetKey(KeyCode.LeftCommand) || GetKey(KeyCode.RightCommand)) m |= EventModifiers.Command;
+			foreach (object k in s_held) if (k is KeyCode && !s_heldLastFrame.Contains(k)) yield return new Event { type = EventType.KeyDown, keyCode = (KeyCode)k, modifiers = m };
+			foreach (object k in s_heldLastFrame) if (k is KeyCode && !s_held.Contains(k)) yield return new Event { type = EventType.KeyUp, keyCode = (KeyCode)k, modifiers = m };
+		}
+
 		internal static void EndFrame() { s_heldLastFrame = new HashSet<object>(s_held); }
 
 		internal static void Reset()

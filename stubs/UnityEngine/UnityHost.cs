@@ -26,7 +26,8 @@ namespace UnityEngine
 
 		/// <summary>
 		/// One frame: Time advances; Start for scripts that have not started, Update, coroutines,
-		/// LateUpdate, OnGUI, coroutines waiting for the end of the frame, then the Destroy calls of the
+		/// LateUpdate, OnGUI (once for each key pressed or released in the frame, with that key's event
+		/// as Event.current, then once with the host's Event.current), coroutines waiting for the end of the frame, then the Destroy calls of the
 		/// frame take effect.
 		/// </summary>
 		public static void RunFrame()
@@ -43,6 +44,14 @@ namespace UnityEngine
 			ResumeCoroutines(false);
 			foreach (MonoBehaviour mb in Behaviours.ToArray())
 				if (Runs(mb) && mb.m_started) Send(mb, "LateUpdate");
+			Event current = Event.current;
+			foreach (Event key in Input.KeyEvents())
+			{
+				Event.current = key;
+				foreach (MonoBehaviour mb in Behaviours.ToArray())
+					if (Runs(mb) && mb.m_started) Send(mb, "OnGUI");
+			}
+			Event.current = current;
 			foreach (MonoBehaviour mb in Behaviours.ToArray())
 				if (Runs(mb) && mb.m_started) Send(mb, "OnGUI");
 			ResumeCoroutines(true);
