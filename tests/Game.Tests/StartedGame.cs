@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Runtime.Loader;
+using UnityEngine;
+
+namespace Game.Tests
+{
+	/// <summary>
+	/// The game started as the example starts it (the scene, then two seconds of frames at 30 a
+	/// second), in a load context of its own: the game, the stand-ins, the example and these tests are
+	/// loaded again there, so every static starts over, as in a new run of the program. The game keeps
+	/// statics for a whole run (the HUD is built once, banners are pooled), so a second start over the
+	/// same statics would find them built for the first scene's objects. A test class takes one as its
+	/// fixture and runs its test bodies in it with <see cref="Run"/>.
+	/// </summary>
+	public sealed class StartedGame
+	{
+		/// <summary>BinaryFormatter too: it keeps the types it has resolved by name.</summary>
+		static readonly string[] Fresh = { "Game", "Stubs", "Example", "Game.Tests", "Newtonsoft.Json", "System.Runtime.Serialization.Formatters" };
+
+		/// <summary>The errors and exceptions logged in this run (read from a body run in it).</summary>
+		public static readonly List<string> Errors = new List<string>();
+
+		sealed class Context : AssemblyLoadContext
+		{
+			protected override Assembly Load(AssemblyName name)
+			{
+				return Array.IndexOf(Fresh, name.Name) < 0 ? null
+					: LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll"));
+			}
+		}
+
+		readonly Context context = new Context();
+		readonly Module tests;
+
+		public StartedGame()
+		{
+			tests = context.LoadFromAssemblyName(typeof(StartedGame).Assembly.GetName()).ManifestModule;
+			Run(Start);
+		}
+
+		static void Start()
+		{
+			UnityHost.Logged += (text, type) =>
+			{
+				if (type == LogType.Error || type == LogType.Exception) Errors.Add(text);
+			};
+			UnityHost.Reset();
+			Example.Scene.Load(new Dictionary<string, string>());
+			Time.captureFramerate = 30;
+			for (int i = 0; i < 60; i++)
+				UnityHost.RunFrame();
+		}
+
+		/// <summary>Runs <paramref name="body"/> (a method of these tests, or a lambda that captures nothing) in this run.</summary>
+		public void Run(Action body)
+		{
+			MethodBase method = tests.ResolveMethod(body.Method.MetadataToken);
+			using (context.EnterContextualReflection())
+			{
+				try { method.Invoke(method.IsStatic ? null : Activator.CreateInstance(method.DeclaringType), null); }
+				catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
+			}
+		}
+	}
+}
