@@ -1,0 +1,95 @@
+using System.Linq;
+using System.Threading;
+using Irrelevant.Assets.Scripts.CoreGame;
+using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
+using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.UI;
+using Irrelevant.Assets.Scripts.UI.FullScreenPanels;
+using Irrelevant.Assets.Scripts.UnityUtils;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+	/// <summary>J26: diplomacy and negotiation with a computer faction, from the HUD of the started game.</summary>
+	[Collection("Game")]
+	public class DiplomacyJobTests : IClassFixture<StartedGame>
+	{
+		readonly StartedGame game;
+
+		public DiplomacyJobTests(StartedGame game)
+		{
+			this.game = game;
+		}
+
+		[Fact]
+		public void AGiftOfferedToAFactionChosenOnTheDiplomacyScreenIsAcceptedAndPaid() => game.Run(() =>
+		{
+			Player human = GameController.CurrentPlayer;
+			Hud.Click("Image Button Diplomacy");
+			Assert.Equal(UIManager.Screen.Diplomacy, UIManager.CurrentScreen);
+			Hud.Click(GameObject.Find("Dummy_DiplomacyFactionButtonTemplate(Clone)").GetChildByName("ButtonBG", true));
+			Player other = Player.Players.Single(p => p.Faction.FullName == Hud.Label("Panel_CenterDiplomacyBG(Clone)", "Label (Faction Name)"));
+			Hud.Click("Image Button IssueEdict");
+			Assert.Equal(UIManager.Screen.Negotiation, UIManager.CurrentScreen);
+
+			int money = human.Money, theirMoney = other.Money;
+			Component payment = GameObject.Find("Trade Scroll SidePanel Left").GetComponentsInChildren<Component>(true)
+				.First(c => c.GetType().Name == "PotentialOfferItem" && c.GetType().GetField("OfferItem").GetValue(c) is OfferSinglePayment);
+			Hud.Click(payment.gameObject.GetChildByName("SlicedSprite (G_SlicedScrollPosition)"));
+			Hud.Click("Image Button Propose");
+
+			int paid = money - human.Money;
+			Assert.True(paid > 0);
+			Assert.Equal(theirMoney + paid, other.Money);
+			Assert.Equal(human.Money.ToString(), GameObject.Find("Label Money").GetComponent<UILabel>().text);
+			Assert.NotNull(GameObject.Find("Image Button NewOffer"));
+
+			Hud.Click("Image Button Tick");
+			Assert.Equal(UIManager.Screen.Diplomacy, UIManager.CurrentScreen);
+			Hud.Click("Image Button Tick");
+			Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
+		});
+
+		/// <summary>
+		/// The computer's offer as OfferInitiator.SendOffer makes it on the AI thread (which only
+		/// offers from turn 2 on): it waits for the map screen, has the screen opened on the main
+		/// thread, waits for the answer and for the map again, then reads the answer.
+		/// </summary>
+		[Fact]
+		public void AComputerOfferFromTheAiThreadIsShownAndTheAnswerReachesThatThread() => game.Run(() =>
+		{
+			Player human = GameController.CurrentPlayer;
+			Player ai = Player.Players.First(p => p.IsAI && human.Relations.Known(p));
+			var neg = new Negotiation(ai, human);
+			neg.AddOfferItem(new NegotiationSinglePayment(250, ai, human));
+			neg.Message = "A gift";
+			Response answer = null;
+			var aiThread = new Thread(() =>
+			{
+				while (UIManager.CurrentScreen != UIManager.Screen.Game) Thread.Sleep(10);
+				NegotiationScreen.OpenForThreadedAIOfferToPlayer(neg);
+				while (!NegotiationScreen.AIOfferResolved) Thread.Sleep(10);
+				while (UIManager.CurrentScreen != UIManager.Screen.Game) Thread.Sleep(10);
+				answer = NegotiationScreen.LastResponse;
+			});
+			int money = human.Money;
+
+			aiThread.Start();
+			for (int i = 0; i < 500 && UIManager.CurrentScreen != UIManager.Screen.Negotiation; i++)
+			{
+				UnityHost.RunFrame();
+				Thread.Sleep(1);
+			}
+			Hud.Frames(30);
+			Assert.Equal("A gift", GameObject.Find("Panel_TradeSpeechBox(Clone)").GetComponentInChildren<UILabel>().text);
+			Hud.Click("Image Button Accept");
+			Assert.Equal(money + 250, human.Money);
+			Hud.Click("Image Button Tick");
+
+			Assert.True(aiThread.Join(5000));
+			Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
+			Assert.Equal(Response.ResponseType.Accept, answer.Answer);
+		});
+	}
+}

@@ -1,0 +1,57 @@
+using Irrelevant.Assets.Scripts.UnityUtils;
+using UnityEngine;
+
+namespace Game.Tests
+{
+	/// <summary>The player's hand on the game's screens: NGUI clicks, keys, frames.</summary>
+	static class Hud
+	{
+		public static void Frames(int n)
+		{
+			for (int i = 0; i < n; i++)
+				UnityHost.RunFrame();
+		}
+
+		/// <summary>A click on the object, then a second of frames for the screen change it may start.</summary>
+		public static void Click(GameObject go)
+		{
+			UICamera.Notify(go, "OnClick", null);
+			Frames(30);
+		}
+
+		public static void Click(string name)
+		{
+			Click(GameObject.Find(name));
+		}
+
+		/// <summary>A click on the named child of a panel found by name.</summary>
+		public static void Click(string panel, string child)
+		{
+			Click(GameObject.Find(panel).GetChildByName(child, true));
+		}
+
+		public static string Label(string panel, string child)
+		{
+			return GameObject.Find(panel).GetComponentInChild<UILabel>(child, true).text;
+		}
+
+		/// <summary>A key pressed and released, with a modifier key held around it if one is given.</summary>
+		public static void Key(KeyCode key, KeyCode modifier = KeyCode.None)
+		{
+			if (modifier != KeyCode.None)
+			{
+				Input.SetKey(modifier, true);
+				UnityHost.RunFrame();
+			}
+			Input.SetKey(key, true);
+			UnityHost.RunFrame();
+			Input.SetKey(key, false);
+			UnityHost.RunFrame();
+			if (modifier != KeyCode.None)
+			{
+				Input.SetKey(modifier, false);
+				UnityHost.RunFrame();
+			}
+		}
+	}
+}
