@@ -286,7 +286,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
         {
             if (GameController.CurrentPlayer.HasMessages)
             {
-                messageTab.enabled = true;
+                messageTab.isEnabled = true;
                 if (activeTab != messageTab)
                 {
                     tabs.SetActiveTab(messageTab);
