@@ -1,0 +1,74 @@
+using System.Linq;
+using Irrelevant.Assets.Scripts.CoreGame;
+using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.UI.HUD;
+using Irrelevant.Assets.Scripts.UI.NGUI;
+using Irrelevant.Assets.Scripts.UnityUtils;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+	/// <summary>J28: the HUD's message list and the message panels, in the started game.</summary>
+	[Collection("Game")]
+	public class MessageJobTests : IClassFixture<StartedGame>
+	{
+		readonly StartedGame game;
+
+		public MessageJobTests(StartedGame game)
+		{
+			this.game = game;
+		}
+
+		/// <summary>On turn 1 the player has met the other factions: one message each.</summary>
+		[Fact]
+		public void AMessageClickedInTheListOpensItsPanelWhichStepsToTheNextAndClosesOnEsc() => game.Run(() =>
+		{
+			Player human = GameController.CurrentPlayer;
+			Hud.Click("Tab_Events");
+			GameObject[] rows = GameObject.Find("Panel_LeftList(Clone)").GetComponentsInChildren<Transform>()
+				.Where(t => t.name == "ButtonBG").Select(t => t.gameObject).ToArray();
+			Assert.Equal(human.Messages.Count(), rows.Length);
+			Assert.True(rows.Length > 1);
+			Assert.True(GameObject.Find("Sprite_MessageGlow") != null);
+
+			Hud.Click(rows[0]);
+			Assert.True(FactionMessagePanel.IsOpen());
+			const string panel = "Panel_CenterNotificationFactionEvent(Clone)";
+			Assert.Equal(human.Messages.First().Name, Hud.Label(panel, "Label NotificationHeader"));
+			string first = Hud.Label(panel, "Faction Label 1");
+			Assert.Contains(Player.Players, p => p.Faction.FullName == first);
+			Hud.Click(panel, "Button Message Next");
+			Assert.True(FactionMessagePanel.IsOpen());
+			Assert.NotEqual(first, Hud.Label(panel, "Faction Label 1"));
+
+			Hud.Key(KeyCode.Escape);
+			Assert.False(FactionMessagePanel.IsOpen());
+		});
+
+		/// <summary>
+		/// A turn with no messages while the messages tab shows disables the tab; the next turn's
+		/// messages enable it again. The two calls are the ones the game makes at each turn's start
+		/// (GameController.UpdateDisplayForPlayer).
+		/// </summary>
+		[Fact]
+		public void TheMessagesTabIsEnabledAgainWhenMessagesCome() => game.Run(() =>
+		{
+			Player human = GameController.CurrentPlayer;
+			var tab = GameObject.Find("Tab_Events").GetComponent<UIColorTab>();
+			Hud.Click(tab.gameObject);
+			EventMessage[] messages = human.Messages.ToArray();
+			foreach (EventMessage m in messages)
+				human.RemoveMessage(m);
+			ListDisplay.UpdateMessages();
+			ListDisplay.ShowMessagesIfAny();
+			Assert.False(tab.isEnabled);
+
+			foreach (EventMessage m in messages)
+				human.AddMessage(m);
+			ListDisplay.UpdateMessages();
+			ListDisplay.ShowMessagesIfAny();
+			Assert.True(tab.isEnabled);
+		});
+	}
+}
