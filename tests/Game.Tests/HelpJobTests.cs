@@ -1,0 +1,54 @@
+using Irrelevant.Assets.Scripts.HelpAndAdvice;
+using Irrelevant.Assets.Scripts.UI.HUD;
+using Irrelevant.Assets.Scripts.UI.Panels;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+	/// <summary>J32: the help screen and the advisor, in the started game.</summary>
+	[Collection("Game")]
+	public class HelpJobTests : IClassFixture<StartedGame>
+	{
+		readonly StartedGame game;
+
+		public HelpJobTests(StartedGame game)
+		{
+			this.game = game;
+		}
+
+		static string Title()
+		{
+			return Hud.Label("Panel_HelpScreen(Clone)", "Label Title");
+		}
+
+		[Fact]
+		public void F1OpensTheMapsHelpPageWhoseLinkBackForwardAndContentsMoveBetweenPages() => game.Run(() =>
+		{
+			Hud.Key(KeyCode.F1);
+			Assert.True(HelpScreen.IsOpen);
+			Assert.Contains("HPTitle MapUI", Title());
+			Hud.Click("Label Link Template(Clone)");
+			Assert.Contains("HPTitle Armies", Title());
+			Hud.Click("Button Back");
+			Assert.Contains("HPTitle MapUI", Title());
+			Hud.Click("Button Forward");
+			Assert.Contains("HPTitle Armies", Title());
+			Hud.Click("Button Contents");
+			Assert.Contains("HPTitle Contents", Title());
+			Hud.Key(KeyCode.F1);
+			Assert.False(HelpScreen.IsOpen);
+		});
+
+		/// <summary>The Welcome advice comes once, when the map first opens (if no earlier run showed it).</summary>
+		[Fact]
+		public void TheAdvisorWelcomesThePlayerAndSpaceHidesTheSpeech() => game.Run(() =>
+		{
+			Assert.True(AdvisorControl.SpeechWindowVisible);
+			Assert.Equal("Welcome", Advisor.LastItem.ID);
+			Assert.Contains(Advisor.LastItem.Text, GameObject.Find("Label Speech").GetComponent<UILabel>().text);
+			Hud.Key(KeyCode.Space);
+			Assert.False(AdvisorControl.SpeechWindowVisible);
+		});
+	}
+}
