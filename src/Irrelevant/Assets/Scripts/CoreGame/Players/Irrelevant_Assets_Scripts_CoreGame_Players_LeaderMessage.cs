@@ -42,7 +42,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 		{
 			// Opens only from the main map, unlike most messages, which also open from the
 			// settlement screen.
-			if (UIManager.CurrentScreen == UIManager.Screen.None)
+			if (UIManager.CurrentScreen == UIManager.Screen.Game)
 				Display();
 		}
 
