@@ -71,4 +71,42 @@ namespace Game.Tests
 			Assert.True(tab.isEnabled);
 		});
 	}
+
+	/// <summary>J28: a leader's message (a game of its own: it adds a message the other tests would see first).</summary>
+	[Collection("Game")]
+	public class LeaderMessageJobTests : IClassFixture<StartedGame>
+	{
+		readonly StartedGame game;
+
+		public LeaderMessageJobTests(StartedGame game)
+		{
+			this.game = game;
+		}
+
+		/// <summary>
+		/// The new faction leader comes with turn 2; the two calls are those of the turn's start
+		/// (GameController.StartNewTurn, UpdateDisplayForPlayer), since ending a turn takes some 2000
+		/// frames here. A single click on a leader's message only moves the camera to him; a
+		/// double-click on the map opens his panel.
+		/// </summary>
+		[Fact]
+		public void ALeadersMessageDoubleClickedOnTheMapOpensHisPanel() => game.Run(() =>
+		{
+			GameHelper.CheckAndAddNewLeaders();
+			ListDisplay.UpdateMessages();
+			Leader leader = Leader.GetFactionLeader(GameController.CurrentPlayer);
+			Hud.Click("Tab_Events");
+			EventMessage message = GameController.CurrentPlayer.Messages.OfType<LeaderMessage>().Single();
+			GameObject row = GameObject.Find("Panel_LeftList(Clone)").GetComponentsInChildren<UILabel>()
+				.Single(l => l.name == "Label (Event Type)" && l.text == message.Name).transform.parent.gameObject;
+
+			UICamera.Notify(row.GetChildByName("ButtonBG"), "OnDoubleClick", null);
+			Hud.Frames(5);
+			const string panel = "Panel_CenterNotificationLeader(Clone)";
+			Assert.NotNull(GameObject.Find(panel));
+			Assert.Equal(leader.Name, Hud.Label(panel, "Label NotificationHeader"));
+			Hud.Click(panel, "Image Button PaperTick");
+			Assert.Null(GameObject.Find(panel));
+		});
+	}
 }
