@@ -35,7 +35,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 		{
 			// Opens only from the main map or the settlement screen, so it never stacks over
 			// another full screen.
-			if (UIManager.CurrentScreen == UIManager.Screen.None || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+			if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
 				Display();
 		}
 

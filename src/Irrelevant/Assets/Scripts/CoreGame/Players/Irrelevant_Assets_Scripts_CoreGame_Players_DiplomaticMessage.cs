@@ -59,7 +59,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 
 		public override void OnDoubleClick()
 		{
-			if (UIManager.CurrentScreen == UIManager.Screen.None || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+			if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
 				Display();
 		}
 
@@ -104,7 +104,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 
 		public override void OnDoubleClick()
 		{
-			if (UIManager.CurrentScreen == UIManager.Screen.None || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+			if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
 				Display();
 		}
 
@@ -217,7 +217,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 
 		public override void OnDoubleClick()
 		{
-			if (UIManager.CurrentScreen == UIManager.Screen.None || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+			if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
 				Display();
 		}
 
@@ -339,7 +339,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 
 		public override void OnDoubleClick()
 		{
-			if (UIManager.CurrentScreen == UIManager.Screen.None || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+			if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
 				Display();
 		}
 
@@ -382,7 +382,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 
 		public override void OnDoubleClick()
 		{
-			if (UIManager.CurrentScreen == UIManager.Screen.None || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+			if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
 				Display();
 		}
 
@@ -416,7 +416,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 
 		public override void OnDoubleClick()
 		{
-			if (UIManager.CurrentScreen == UIManager.Screen.None || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+			if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
 				Display();
 		}
 
@@ -454,7 +454,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 		public override void OnDoubleClick()
 		{
 			// Opens only from the main map, not from the settlement screen.
-			if (UIManager.CurrentScreen == UIManager.Screen.None)
+			if (UIManager.CurrentScreen == UIManager.Screen.Game)
 				Display();
 		}
 
@@ -489,7 +489,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 
 		public override void OnDoubleClick()
 		{
-			if (UIManager.CurrentScreen == UIManager.Screen.None || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+			if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
 				Display();
 		}
 
@@ -534,7 +534,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 
 		public override void OnDoubleClick()
 		{
-			if (UIManager.CurrentScreen == UIManager.Screen.None || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+			if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
 				Display();
 		}
 

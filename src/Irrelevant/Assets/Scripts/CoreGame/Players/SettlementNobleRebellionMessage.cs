@@ -33,7 +33,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 
 		public override void OnDoubleClick()
 		{
-			if (UIManager.CurrentScreen == UIManager.Screen.None || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+			if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
 				Display();
 		}
 
