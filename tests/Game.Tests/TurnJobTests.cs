@@ -19,8 +19,14 @@ namespace Game.Tests
 		/// </summary>
 		public static void End()
 		{
-			int turn = GameController.CurrentTurn;
 			UICamera.Notify(GameObject.Find("Image Button EndTurn"), "OnClick", null);
+			PlayOut();
+		}
+
+		/// <summary>The rest of <see cref="End"/>, once End Turn is clicked.</summary>
+		public static void PlayOut()
+		{
+			int turn = GameController.CurrentTurn;
 			for (int i = 0; i < 3000 && !(GameController.CurrentTurn > turn && GameController.CurrentPhase == GameController.GamePhase.PlayerTurn); i++)
 			{
 				GameObject yes = GameObject.Find("Image Button PaperTick");
@@ -115,6 +121,47 @@ namespace Game.Tests
 			List<Player> ai = Player.Players.Where(p => p.IsAI && !p.Eliminated).ToList();
 			Assert.NotEmpty(ai);
 			Assert.All(ai, p => Assert.False(TechHelper.HasUnusedTechResearchSlot(p), p.Faction.ID));
+			Assert.DoesNotContain(Turn.LoggedErrors(), e => e.StartsWith("AI:"));
+		});
+	}
+
+	[Collection("Game")]
+	public class AutomationJobTests : IClassFixture<StartedGame>
+	{
+		readonly StartedGame game;
+
+		public AutomationJobTests(StartedGame game)
+		{
+			this.game = game;
+		}
+
+		static void Click(string name)
+		{
+			UICamera.Notify(GameObject.Find(name), "OnClick", null);
+			for (int i = 0; i < 60; i++)
+				UnityHost.RunFrame();
+		}
+
+		[Fact]
+		public void WithResearchAutomatedEndTurnAsksOnlyAboutIdleArmiesAndTheResearchIsChosen() => game.Run(() =>
+		{
+			Player human = GameController.CurrentPlayer;
+			Assert.True(TechHelper.HasUnusedTechResearchSlot(human));
+			// The empire screen's automation tab.
+			Click("Image Button Summary");
+			Click("Tab Automation");
+			Click("Toggle Tech");
+			Click("Image Button Tick");
+			Assert.True(human.Automation.ManageTech);
+
+			UICamera.Notify(GameObject.Find("Image Button EndTurn"), "OnClick", null);
+
+			Assert.Null(GameObject.Find("Panel_ConfirmationOptionLrg(Clone)"));
+			Assert.NotNull(GameObject.Find("Panel_ConfirmationOptionLrgDontShow(Clone)"));
+			Turn.PlayOut();
+			Assert.Equal(2, GameController.CurrentTurn);
+			Assert.False(TechHelper.HasUnusedTechResearchSlot(human));
+			// The automanage phase has run the AI's worker for the human player too.
 			Assert.DoesNotContain(Turn.LoggedErrors(), e => e.StartsWith("AI:"));
 		});
 	}
