@@ -1,0 +1,115 @@
+using System;
+using System.IO;
+using System.Linq;
+using Irrelevant.Assets.Scripts.CoreGame;
+using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.CoreGame.Rules;
+using Irrelevant.Assets.Scripts.CoreGame.Serialization;
+using Irrelevant.Assets.Scripts.Data_Management;
+using Irrelevant.Assets.Scripts.UI;
+using Irrelevant.Assets.Scripts.UI.Panels;
+using Irrelevant.Assets.Scripts.UnityUtils;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+	[Collection("Game")]
+	public class SaveJobTests
+	{
+		/// <summary>Who plays, the turn, each player's money and each stack's place and units.</summary>
+		static string GameState()
+		{
+			return "turn " + GameController.CurrentTurn + "; " + string.Join("; ", Player.Players.Select(p =>
+				p.Faction.ID + (p.IsHuman ? " (human)" : "") + " " + p.Money + " [" +
+				string.Join(", ", UnitStack.OfPlayer(p).Select(s => s.LastMapPos + " " + string.Join("+", s.Units.Select(u => u.UnitType.ID)))) + "]"));
+		}
+
+		[Fact]
+		public void TheGameSavedFromThePauseMenuLoadsBack() { FreshProgram.Run(typeof(SaveJobTests), nameof(SaveAndLoad)); }
+
+		static void SaveAndLoad()
+		{
+			Playing.Start();
+			string name = GameData.Current.GetSuggestedGameName();
+			string path = Path.GetFullPath(Path.Combine(PathConfigManager.SaveGameFolder, name + ".oesave"));
+			Assert.StartsWith(AppContext.BaseDirectory, path);   // under the test output (the current folder), not in the repo
+			File.Delete(path);
+			string saved = GameState();
+
+			Playing.Key(KeyCode.Escape);
+			Playing.Click("Image Button Save");
+			Assert.Equal(name, Playing.Shown("Label Name").GetComponent<UIInput>().value);
+			Playing.Click("Image Button LoadSave");
+
+			Assert.StartsWith(SavedGame.MAGIC_STRING, File.ReadLines(path).First());
+			Player.Players.Single(p => p.IsHuman).AddMoney(IncomeSummary.Source.Starting, 1000);
+			Assert.NotEqual(saved, GameState());
+
+			Playing.Key(KeyCode.Escape);
+			Playing.Click("Image Button Load");
+			Playing.Click(ObjectHelper.GetChildByName(Playing.Label("Label Name", name).transform.parent.gameObject, "ButtonBG"));
+			Playing.Click("Image Button LoadSave");
+
+			Assert.Equal(saved, GameState());
+			Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
+		}
+
+		[Fact]
+		public void ContinueLoadsTheAutosaveOfTheGameLeft() { FreshProgram.Run(typeof(SaveJobTests), nameof(Continue)); }
+
+		static void Continue()
+		{
+			Playing.Start("SkipFrontEnd=false", "UseDemoFrontEnd=false");
+			Playing.Click("Image Button Single Player");
+			Playing.Click("Image Button GrandCampaign");
+			Playing.Click("Image Button PlayGame");
+			string left = GameState();
+
+			Playing.Key(KeyCode.Escape);
+			Playing.Click("Image Button Quit");
+			Playing.Click("Image Button PaperTick");
+			Assert.Equal(UIManager.Screen.FE_MainMenu, UIManager.CurrentScreen);
+			Assert.True(File.Exists(PathConfigManager.AutosaveFilePath));
+			Player.Players.Single(p => p.IsHuman).AddMoney(IncomeSummary.Source.Starting, 1000);
+
+			Playing.Click("Image Button Continue");
+
+			Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
+			Assert.True(UIManager.MapDisplayEnabled);
+			Assert.Equal(left, GameState());
+		}
+
+		[Fact]
+		public void EscapeOpensThePauseMenuWhoseButtonsLeadOn() { FreshProgram.Run(typeof(SaveJobTests), nameof(PauseMenuButtons)); }
+
+		static void PauseMenuButtons()
+		{
+			Playing.Start("SkipFrontEnd=false", "UseDemoFrontEnd=false");
+			Playing.Click("Image Button Single Player");
+			Playing.Click("Image Button GrandCampaign");
+			Playing.Click("Image Button PlayGame");
+
+			Playing.Key(KeyCode.Escape);
+			Assert.True(PauseMenu.IsOpen);
+			Assert.NotNull(Playing.Shown("Panel_PauseMenu(Clone)"));
+			Playing.Click("Image Button ContinueGame");
+			Assert.Null(Playing.Shown("Panel_PauseMenu(Clone)"));
+
+			Playing.Key(KeyCode.Escape);
+			Playing.Click("Image Button Settings");
+			Assert.Null(Playing.Shown("Panel_PauseMenu(Clone)"));
+			Assert.NotNull(Playing.Shown("Panel_SettingsMenu(Clone)"));
+			Playing.Key(KeyCode.Escape);
+			Assert.Null(Playing.Shown("Panel_SettingsMenu(Clone)"));
+			Assert.False(PauseMenu.IsOpen);
+
+			Playing.Key(KeyCode.Escape);
+			Playing.Click("Image Button Quit");
+			Playing.Click("Image Button PaperTick");
+			Assert.Equal(UIManager.Screen.FE_MainMenu, UIManager.CurrentScreen);
+			Assert.False(UIManager.MapDisplayEnabled);
+			Assert.NotNull(Playing.Shown("Image Button Continue"));
+		}
+	}
+}
