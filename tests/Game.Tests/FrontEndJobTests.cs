@@ -44,6 +44,9 @@ namespace Game.Tests
 
 		public static void Click(string name) { Click(Shown(name)); }
 
+		/// <summary>The button of that name on the shown panel of that name (another panel may have one of the name).</summary>
+		public static void Click(string panel, string name) { Click(ObjectHelper.GetChildByName(Shown(panel), name)); }
+
 		public static void Click(GameObject button)
 		{
 			Assert.NotNull(button);

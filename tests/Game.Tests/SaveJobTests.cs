@@ -68,7 +68,7 @@ namespace Game.Tests
 
 			Playing.Key(KeyCode.Escape);
 			Playing.Click("Image Button Quit");
-			Playing.Click("Image Button PaperTick");
+			Playing.Click("Panel_ConfirmationOption(Clone)", "Image Button PaperTick");
 			Assert.Equal(UIManager.Screen.FE_MainMenu, UIManager.CurrentScreen);
 			Assert.True(File.Exists(PathConfigManager.AutosaveFilePath));
 			Player.Players.Single(p => p.IsHuman).AddMoney(IncomeSummary.Source.Starting, 1000);
@@ -106,7 +106,7 @@ namespace Game.Tests
 
 			Playing.Key(KeyCode.Escape);
 			Playing.Click("Image Button Quit");
-			Playing.Click("Image Button PaperTick");
+			Playing.Click("Panel_ConfirmationOption(Clone)", "Image Button PaperTick");
 			Assert.Equal(UIManager.Screen.FE_MainMenu, UIManager.CurrentScreen);
 			Assert.False(UIManager.MapDisplayEnabled);
 			Assert.NotNull(Playing.Shown("Image Button Continue"));
