@@ -107,7 +107,7 @@ namespace UnityEngine
 		/// element is an object, GameObject elements inside it its children, and any other element a
 		/// component, found by type name (short or full) among the loaded assemblies; an element for a
 		/// component the object already has (its Transform, one added by [RequireComponent]) sets that
-		/// one. A component's attributes set its public fields or properties: string, bool, int, float,
+		/// one. A component's attributes set its public fields or properties, or its [SerializeField] fields: string, bool, int, float,
 		/// enum, Vector2/Vector3 "x,y[,z]", Color "r,g,b[,a]", an asset (Material, Mesh, Texture...) by
 		/// its Resources path, a component by the Resources path of the prefab that holds it, an array
 		/// of assets by paths separated by ','. An element inside a component's element, named as a
@@ -178,6 +178,9 @@ namespace UnityEngine
 		static void SetMember(object c, string name, string value)
 		{
 			FieldInfo field = c.GetType().GetField(name);
+			for (Type t = c.GetType(); field == null && t != null; t = t.BaseType)
+				field = t.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+			if (field != null && !field.IsPublic && !field.IsDefined(typeof(SerializeField), false)) field = null;
 			PropertyInfo property = field == null ? c.GetType().GetProperty(name) : null;
 			if (field == null && property == null)
 			{
