@@ -29,6 +29,15 @@ namespace Example
 			("TerrainTest", new[] { "TerrainTest" }),
 		};
 
+		/// <summary>Inspector values that the scene gives its scripts: the map markers' prefabs.</summary>
+		static readonly Dictionary<string, Dictionary<string, string>> Inspector = new Dictionary<string, Dictionary<string, string>>
+		{
+			{ "UISettings", new Dictionary<string, string> {
+				{ "pathMarkerPrefab", "UI/Prefabs/Misc/PathArrow" },
+				{ "successMarkerPrefab", "UI/Prefabs/Misc/MoveSuccess" },
+				{ "failedMarkerPrefab", "UI/Prefabs/Misc/MoveFailed" } } },
+		};
+
 		/// <summary>Creates the scene's objects. Settings are Name=value pairs for TerrainTest and ScenarioTest fields.</summary>
 		public static void Load(IDictionary<string, string> settings)
 		{
@@ -45,12 +54,12 @@ namespace Example
 					Type type = game.GetType(typeName) ?? engine.GetType(typeName);
 					if (type == null)
 						throw new InvalidOperationException("The scene's script " + typeName + " is not in the build.");
-					if (typeName == "TerrainTest" || typeName == "ScenarioTest")
+					if (typeName == "TerrainTest" || typeName == "ScenarioTest" || Inspector.ContainsKey(typeName))
 					{
 						// A scene sets the inspector values before the script wakes up.
 						go.SetActive(false);
 						Component c = go.AddComponent(type);
-						Configure(c, settings);
+						Configure(c, Inspector.ContainsKey(typeName) ? Inspector[typeName] : settings);
 						go.SetActive(true);
 					}
 					else
