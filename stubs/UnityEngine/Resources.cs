@@ -2,8 +2,9 @@
 // Application.dataPath, named by their path there without extension (any case). .xml/.txt/.bytes...
 // give a TextAsset, .png a Texture2D (Texture2D.LoadPngFile), .prefab a GameObject template built from
 // the plain XML form (see LoadPrefab). For Material, Shader, AudioClip, Mesh and other types, a file of
-// the name with any extension gives a blank object of the asked type; a .mat file's text, if it has
-// any, is the name of its material's shader (the one thing of a material the code reads back). No
+// the name with any extension gives a blank object of the asked type; a .mat file's first line, if it
+// has any, is the name of its material's shader, a second line the Resources path of its main texture
+// (the things of a material the code reads back). No
 // file gives null. An asset is loaded once and the same object is returned after.
 using System;
 using System.Collections.Generic;
@@ -96,8 +97,11 @@ namespace UnityEngine
 				return Path.GetExtension(file).ToLowerInvariant() == ".png" ? Texture2D.LoadPngFile(file) : new Texture2D(1, 1);
 			if (type == typeof(Material))
 			{
-				string shader = Path.GetExtension(file).ToLowerInvariant() == ".mat" ? File.ReadAllText(file).Trim() : "";
-				return new Material(shader.Length > 0 ? Shader.Find(shader) : null);
+				string[] lines = Path.GetExtension(file).ToLowerInvariant() == ".mat" ? File.ReadAllLines(file) : new string[0];
+				string shader = lines.Length > 0 ? lines[0].Trim() : "";
+				Material mat = new Material(shader.Length > 0 ? Shader.Find(shader) : null);
+				if (lines.Length > 1) mat.mainTexture = (Texture)Load(lines[1].Trim(), typeof(Texture2D));
+				return mat;
 			}
 			return (Object)Activator.CreateInstance(type, true);
 		}
