@@ -503,7 +503,7 @@ internal class CreateHUD {
 	#endregion
 	
 	private static void EndTurnButtonHandler(GameObject go) {
-		if (UIManager.CurrentScreen == UIManager.Screen.None &&
+		if (UIManager.CurrentScreen == UIManager.Screen.Game &&
 			GameController.CurrentPhase == GameController.GamePhase.PlayerTurn &&
 			GameController.InGame) 
 		{			
