@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Irrelevant.Assets.Scripts.CoreGame;
+using Irrelevant.Assets.Scripts.CoreGame.Battle;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI.HUD;
@@ -80,6 +81,46 @@ namespace Game.Tests
 			EndTurn();
 			Assert.Equal(2, GameController.CurrentTurn);
 			Assert.Equal(target, stack.LastMapPos);
+		}
+			static int Soldiers(UnitStack st) { return st.Units.Sum(u => u.NumLiveElements); }
+
+		[Fact]
+		public void AnAttackOrderStartsARealTimeBattleThatPausesAndPlaysOnFromTheBattleHud()
+		{
+			Player human = StartGame();
+			UnitStack stack = UnitStack.OfPlayer(human).First(s => s.LastMapPos == new SPos(80, 100));
+			UnitStack enemy = UnitStack.Map.GetFirst(new SPos(79, 98));
+			LookAt(stack.WorldPos);
+			Click(stack.Avatar.GetBannerWorldPos(), 0);
+			Click(Ground(enemy.LastMapPos), 1);
+			// Attacking a faction at peace asks to declare war.
+			UICamera.Notify(GameObject.Find("Image Button PaperTick"), "OnClick", null);
+			Assert.True(human.Relations.AtWar(enemy.Player));
+			Assert.Equal(enemy.LastMapPos, stack.DestinationSquare);
+
+			UICamera.Notify(GameObject.Find("Image Button EndTurn"), "OnClick", null);
+			for (GameObject yes; (yes = GameObject.Find("Image Button PaperTick")) != null; )
+				UICamera.Notify(yes, "OnClick", null);
+			for (int i = 0; i < 600 && BattleManager.CurrentBattles.Count == 0; i++)
+				UnityHost.RunFrame();
+			BattleInstance battle = Assert.Single(BattleManager.CurrentBattles);
+			Assert.False(battle.IsQuickBattle);
+			int ours = Soldiers(stack), theirs = Soldiers(enemy);
+
+			UICamera.Notify(GameObject.Find("Image Button BattlePauseButton"), "OnClick", null);
+			for (int i = 0; i < 60; i++)
+				UnityHost.RunFrame();
+			Assert.True(GameController.IsPaused);
+			Assert.Equal(ours, Soldiers(stack));
+			Assert.Equal(theirs, Soldiers(enemy));
+
+			UICamera.Notify(GameObject.Find("Image Button BattlePlayButton"), "OnClick", null);
+			for (int i = 0; i < 3000 && GameController.CurrentPhase == GameController.GamePhase.OrderExecution; i++)
+				UnityHost.RunFrame();
+			Assert.False(GameController.IsPaused);
+			Assert.Empty(BattleManager.CurrentBattles);
+			// The player gets the battle's report.
+			Assert.NotEmpty(human.Messages.OfType<BattleReportMessage>());
 		}
 	}
 }
