@@ -82,7 +82,36 @@ namespace Game.Tests
 			Assert.Equal(2, GameController.CurrentTurn);
 			Assert.Equal(target, stack.LastMapPos);
 		}
-			static int Soldiers(UnitStack st) { return st.Units.Sum(u => u.NumLiveElements); }
+			/// <summary>A button of the stack display (the menus' choices are hidden until their button opens them).</summary>
+		static void Press(string name)
+		{
+			UICamera.Notify(GameObject.Find(name), "OnClick", null);
+			UnityHost.RunFrame();
+		}
+
+		[Fact]
+		public void TheArmyPanelCancelsTheMoveSetsTheBattlePlanAndPutsTheStackToSleep()
+		{
+			Player human = StartGame();
+			UnitStack stack = UnitStack.OfPlayer(human).First(s => s.LastMapPos == new SPos(80, 100));
+			LookAt(stack.WorldPos);
+			Click(stack.Avatar.GetBannerWorldPos(), 0);
+			Click(Ground(new SPos(83, 100)), 1);
+			Assert.NotNull(stack.HexPath);
+
+			Press("Image Button Cancel");
+			Assert.Null(stack.HexPath);
+
+			Press("Image Button Battle Plan");
+			Press("Defend Button");
+			Assert.All(stack.Units, u => Assert.Equal(UnitBattlePlan.Defend, u.BattlePlan));
+
+			Press("Image Button Command");
+			Press("Sleep");
+			Assert.True(stack.Sleep);
+		}
+
+		static int Soldiers(UnitStack st) { return st.Units.Sum(u => u.NumLiveElements); }
 
 		[Fact]
 		public void AnAttackOrderStartsARealTimeBattleThatPausesAndPlaysOnFromTheBattleHud()
