@@ -47,11 +47,7 @@ namespace Game.Tests
 		public void AnEventThatIsSureToHappenRecordsItsEffectsOnTheSettlement()
 		{
 			GameWorldFixture.NewGame();
-			// The plain prefab form holds no mesh: the settlement base gets one here.
-			var baseModel = (GameObject)Resources.Load("Test/SettlementBase");
-			baseModel.GetComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { new Vector3(-30f, 0f, -25f), new Vector3(30f, 0f, 25f) } };
-			Assert.True(SettlementDescription.ReadDataFromResource("Test/Settlements"));
-			var village = new Settlement(SettlementDescription.FindFromID("Test Village"), new SPos(5, 5), Player.Players[1]);
+			var village = new Settlement(SettlementDescription.FindFromID("Chinese Town"), new SPos(5, 5), Player.Players[1]);
 			RandomEvent flood = RandomEvent.GetFromID("Flood");
 			foreach (RandomEvent ev in RandomEvent.Events)
 				ev.Chance = ev == flood ? 1f : 0f;
