@@ -12,10 +12,16 @@ public partial class EventDelegate
 	public bool oneShot;
 
 	Callback mCall;
-	MonoBehaviour mTarget;
-	string mMethodName;
+	[SerializeField] MonoBehaviour mTarget;
+	[SerializeField] string mMethodName;
+
+	/// <summary>A delegate whose target and method are set afterwards, as a prefab's inspector sets them.</summary>
+	public EventDelegate() { }
 
 	public EventDelegate(Callback call) { mCall = call; }
+
+	public MonoBehaviour target { get { return mTarget; } set { mTarget = value; } }
+	public string methodName { get { return mMethodName; } set { mMethodName = value; } }
 
 	/// <summary>The method is found by name on the target, whatever its access, and called without arguments.</summary>
 	public EventDelegate(MonoBehaviour target, string methodName)

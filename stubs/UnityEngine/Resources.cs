@@ -112,12 +112,30 @@ namespace UnityEngine
 		/// its Resources path, a component by the Resources path of the prefab that holds it, an array
 		/// of assets by paths separated by ','. An element inside a component's element, named as a
 		/// list member of it, adds one item to that list, its attributes setting the item's fields (an
-		/// atlas's sprites). The result is a template: its scripts run only in the copies that
-		/// Instantiate makes.
+		/// atlas's sprites). A value "#Object[:Type]" is a component of the object so named in the same
+		/// prefab, of the member's type or of the type named (an inspector's event target). The result
+		/// is a template: its scripts run only in the copies that Instantiate makes.
 		/// </summary>
 		static GameObject LoadPrefab(string file)
 		{
-			return Build(XDocument.Load(file).Root, null);
+			var (outerRoot, outerRefs) = (s_root, s_inPrefab);
+			var refs = s_inPrefab = new List<(object, string, string)>();
+			GameObject root = Build(XDocument.Load(file).Root, null);
+			s_root = root;
+			foreach (var (o, name, value) in refs)
+				SetMember(o, name, value);
+			(s_root, s_inPrefab) = (outerRoot, outerRefs);
+			return root;
+		}
+
+		/// <summary>The prefab being built, and its members that name an object of it, set once it is whole.</summary>
+		static GameObject s_root;
+		static List<(object, string, string)> s_inPrefab;
+
+		static void Set(object c, string name, string value)
+		{
+			if (value.StartsWith("#")) s_inPrefab.Add((c, name, value));
+			else SetMember(c, name, value);
 		}
 
 		static GameObject Build(XElement e, Transform parent)
@@ -143,13 +161,13 @@ namespace UnityEngine
 				Component c = go.m_components.FirstOrDefault(x => x.GetType() == type && !claimed.Contains(x)) ?? go.AddComponent(type);
 				claimed.Add(c);
 				foreach (XAttribute a in child.Attributes())
-					SetMember(c, a.Name.LocalName, a.Value);
+					Set(c, a.Name.LocalName, a.Value);
 				foreach (XElement item in child.Elements())
 				{
 					System.Collections.IList list = (System.Collections.IList)c.GetType().GetField(item.Name.LocalName).GetValue(c);
 					object o = Activator.CreateInstance(list.GetType().GetGenericArguments()[0]);
 					foreach (XAttribute a in item.Attributes())
-						SetMember(o, a.Name.LocalName, a.Value);
+						Set(o, a.Name.LocalName, a.Value);
 					list.Add(o);
 				}
 			}
@@ -192,6 +210,12 @@ namespace UnityEngine
 		static object Parse(Type type, string s)
 		{
 			if (type == typeof(string)) return s;
+			if (s.StartsWith("#"))
+			{
+				string[] part = s.Substring(1).Split(':');
+				GameObject go = s_root.GetComponentsInChildren<Transform>(true).First(t => t.name == part[0]).gameObject;
+				return go.GetComponent(part.Length > 1 ? ComponentType(part[1]) : type);
+			}
 			if (typeof(Component).IsAssignableFrom(type)) return (Load(s, typeof(GameObject)) as GameObject)?.GetComponent(type);
 			if (typeof(Object).IsAssignableFrom(type)) return Load(s, type);
 			if (type.IsArray && typeof(Object).IsAssignableFrom(type.GetElementType()))
