@@ -17,8 +17,6 @@ namespace Game.Tests
 		/// <summary>The game as the start makes it: turn 1, the human's test stacks from ScenarioTest.</summary>
 		static Player StartGame()
 		{
-			Player.ClearForNewGame();
-			UnityHost.Reset();
 			Example.Scene.Load(new Dictionary<string, string>());
 			Time.captureFramerate = 30;
 			for (int i = 0; i < 60; i++)
@@ -68,6 +66,11 @@ namespace Game.Tests
 		[Fact]
 		public void AStackTappedAndRightClickedToAHexMovesThereWhenTheTurnEnds()
 		{
+			FreshProgram.Run(typeof(ArmyJobTests), nameof(MoveAStack));
+		}
+
+		static void MoveAStack()
+		{
 			Player human = StartGame();
 			UnitStack stack = UnitStack.OfPlayer(human).First(s => s.LastMapPos == new SPos(80, 100));
 			LookAt(stack.WorldPos);
@@ -92,6 +95,11 @@ namespace Game.Tests
 		[Fact]
 		public void TheArmyPanelCancelsTheMoveSetsTheBattlePlanAndPutsTheStackToSleep()
 		{
+			FreshProgram.Run(typeof(ArmyJobTests), nameof(UseTheArmyPanel));
+		}
+
+		static void UseTheArmyPanel()
+		{
 			Player human = StartGame();
 			UnitStack stack = UnitStack.OfPlayer(human).First(s => s.LastMapPos == new SPos(80, 100));
 			LookAt(stack.WorldPos);
@@ -115,6 +123,11 @@ namespace Game.Tests
 
 		[Fact]
 		public void AnAttackOrderStartsARealTimeBattleThatPausesAndPlaysOnFromTheBattleHud()
+		{
+			FreshProgram.Run(typeof(ArmyJobTests), nameof(AttackAndWatchTheBattle));
+		}
+
+		static void AttackAndWatchTheBattle()
 		{
 			Player human = StartGame();
 			UnitStack stack = UnitStack.OfPlayer(human).First(s => s.LastMapPos == new SPos(80, 100));

@@ -13,10 +13,12 @@ namespace Game.Tests
 	/// screens once in a program's life (CreateHUD, CityCommon... keep an initialized flag, pools
 	/// of scene objects and hooks on UIManager's events); UnityHost.Reset destroys the scene's
 	/// objects but not those statics, so a second start in one process works on destroyed objects.
+	/// Json.NET and the BinaryFormatter are loaded afresh too: both keep the game's types by name for
+	/// the whole process, so a second run would read its saves and animation paks as the first run's types.
 	/// </summary>
 	sealed class FreshProgram : AssemblyLoadContext
 	{
-		static readonly string[] Own = { "Game", "Stubs", "Example", "Game.Tests" };
+		static readonly string[] Own = { "Game", "Stubs", "Example", "Game.Tests", "Newtonsoft.Json", "System.Runtime.Serialization.Formatters" };
 		static readonly string Folder = Path.GetDirectoryName(typeof(FreshProgram).Assembly.Location);
 
 		FreshProgram() : base("Fresh program") { }
