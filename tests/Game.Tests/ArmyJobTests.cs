@@ -3,6 +3,7 @@ using System.Linq;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Battle;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI.HUD;
 using UnityEngine;
@@ -117,6 +118,26 @@ namespace Game.Tests
 			Press("Image Button Command");
 			Press("Sleep");
 			Assert.True(stack.Sleep);
+		}
+
+		[Fact]
+		public void TheArmyPanelsSettlementButtonFoundsASettlementWhereTheSpearmenStand()
+		{
+			FreshProgram.Run(typeof(ArmyJobTests), nameof(FoundASettlement));
+		}
+
+		static void FoundASettlement()
+		{
+			Player human = StartGame();
+			UnitStack stack = UnitStack.OfPlayer(human).First(s => s.LastMapPos == new SPos(80, 100));
+			LookAt(stack.WorldPos);
+			Click(stack.Avatar.GetBannerWorldPos(), 0);
+
+			Press("Image Button Settlement");
+			Settlement settlement = Settlement.Map.Get(new SPos(80, 100));
+			Assert.NotNull(settlement);
+			Assert.Same(human, settlement.Owner);
+			Assert.Same(settlement.GarrisonStack, StackUIManager.SelectedStack);
 		}
 
 		static int Soldiers(UnitStack st) { return st.Units.Sum(u => u.NumLiveElements); }
