@@ -54,7 +54,7 @@ public partial class FingerGestures : MonoBehaviour
 	public float MoveTolerance = 5f;
 	/// <summary>Seconds a press must be held still to be a long press, which is then no tap.</summary>
 	public float LongPressDuration = 1f;
-	/// <summary>Seconds within which a second tap is a double tap instead of a tap.</summary>
+	/// <summary>Seconds within which a second tap of the same finger (mouse button) is a double tap instead of a tap.</summary>
 	public float DoubleTapInterval = 0.3f;
 
 	Finger[] fingers = { new Finger(0), new Finger(1) };
@@ -62,6 +62,7 @@ public partial class FingerGestures : MonoBehaviour
 	float gestureStart, lastTapTime = float.MinValue;
 	bool moved, longPressed, dragging;
 	Vector2 gesturePos;
+	int gestureFinger, lastTapFinger = -1;	// the finger (mouse button) of the gesture and of the last tap
 
 	public int MaxFingers
 	{
@@ -186,6 +187,7 @@ public partial class FingerGestures : MonoBehaviour
 				gestureFingers = touches.Count;
 			Finger f = touches[0];
 			gesturePos = f.Position;
+			gestureFinger = f.Index;
 			moved |= touches.GetAverageDistanceFromStart() > MoveTolerance;
 			if (moved && gestureFingers == 1)
 			{
@@ -208,9 +210,11 @@ public partial class FingerGestures : MonoBehaviour
 			else if (!moved && !longPressed)
 			{
 				TapEventHandler handler = OnTwoFingerTap;
+				bool second = now - lastTapTime <= DoubleTapInterval && gestureFinger == lastTapFinger;
 				if (gestureFingers == 1)
-					handler = now - lastTapTime <= DoubleTapInterval ? OnDoubleTap : OnTap;
-				lastTapTime = gestureFingers == 1 && now - lastTapTime > DoubleTapInterval ? now : float.MinValue;
+					handler = second ? OnDoubleTap : OnTap;
+				lastTapTime = gestureFingers == 1 && !second ? now : float.MinValue;
+				lastTapFinger = gestureFinger;
 				handler?.Invoke(gesturePos);
 			}
 			gestureFingers = 0;
