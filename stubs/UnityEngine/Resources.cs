@@ -108,7 +108,7 @@ namespace UnityEngine
 		/// component, found by type name (short or full) among the loaded assemblies; an element for a
 		/// component the object already has (its Transform, one added by [RequireComponent]) sets that
 		/// one. A component's attributes set its public fields or properties: string, bool, int, float,
-		/// enum, Vector2/Vector3 "x,y[,z]", Color "r,g,b[,a]", an asset (Material, Mesh, Texture...) by
+		/// enum, Vector2/Vector3 "x,y[,z]", Vector4 "x,y,z,w", Color "r,g,b[,a]", an asset (Material, Mesh, Texture...) by
 		/// its Resources path, a component by the Resources path of the prefab that holds it, an array
 		/// of assets by paths separated by ','. An element inside a component's element, named as a
 		/// list member of it, adds one item to that list, its attributes setting the item's fields (an
@@ -226,11 +226,12 @@ namespace UnityEngine
 				return assets;
 			}
 			if (type.IsEnum) return Enum.Parse(type, s, true);
-			if (type == typeof(Vector2) || type == typeof(Vector3) || type == typeof(Color))
+			if (type == typeof(Vector2) || type == typeof(Vector3) || type == typeof(Vector4) || type == typeof(Color))
 			{
 				float[] f = s.Split(',').Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray();
 				if (type == typeof(Vector2)) return new Vector2(f[0], f[1]);
 				if (type == typeof(Vector3)) return new Vector3(f[0], f[1], f.Length > 2 ? f[2] : 0f);
+				if (type == typeof(Vector4)) return new Vector4(f[0], f[1], f[2], f[3]);
 				return new Color(f[0], f[1], f[2], f.Length > 3 ? f[3] : 1f);
 			}
 			return Convert.ChangeType(s, type, CultureInfo.InvariantCulture);
