@@ -1,0 +1,278 @@
+using System.Collections.Generic;
+using System.Linq;
+using Irrelevant.Assets.Scripts.CoreGame;
+using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.CoreGame.Settlements;
+using Irrelevant.Assets.Scripts.CoreTypes;
+using Irrelevant.Assets.Scripts.Terrain;
+using Irrelevant.Assets.Scripts.UI;
+using Irrelevant.Assets.Scripts.UI.City;
+using Irrelevant.Assets.Scripts.UI.FullScreenPanels;
+using Irrelevant.Assets.Scripts.UI.HUD;
+using Irrelevant.Assets.Scripts.UnityUtils;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+	[Collection("Game")]
+	public class CityJobTests
+	{
+		/// <summary>The game started as the example starts it, on the map screen of the first turn.</summary>
+		static void Start()
+		{
+			Example.Scene.Load(new Dictionary<string, string>());
+			Time.captureFramerate = 30;
+			Frames(60);
+		}
+
+		/// <summary>
+		/// The start gives the players stacks but no settlements: the human's first stack that may
+		/// found a settlement founds one, as the stack panel's settlement button does.
+		/// </summary>
+		static Settlement StartWithASettlement()
+		{
+			Start();
+			Player human = Player.Players.Single(p => p.IsHuman);
+			UnitStack stack = UnitStack.Stacks.First(s => s.Player == human && SettlementHelper.CanFoundSettlement(human, s.LastMapPos));
+			Settlement settlement = SettlementHelper.FoundSettlement(stack, -1);
+			ListDisplay.UpdateSettlements();
+			ListDisplay.UpdateStacks();
+			UnityHost.RunFrame();
+			return settlement;
+		}
+
+		/// <summary>The row of the settlement in the HUD's list of settlements (its cities tab).</summary>
+		static GameObject ListRow(Settlement settlement)
+		{
+			UICamera.Notify(GameObject.Find("Tab_Cities"), "OnClick", null);
+			UILabel name = Object.FindObjectsOfType(typeof(UILabel)).Cast<UILabel>().Single(l => l.name == "Label (Settlement Name)" && l.text == settlement.Name);
+			return name.transform.parent.gameObject.GetChildByName("ButtonBG");
+		}
+
+		static void Frames(int n)
+		{
+			for (int i = 0; i < n; i++)
+				UnityHost.RunFrame();
+		}
+
+		static void Click(string name)
+		{
+			UICamera.Notify(GameObject.Find(name), "OnClick", null);
+			UnityHost.RunFrame();
+		}
+
+		/// <summary>Double-clicks the settlement's row in the HUD's list, as the player opens it, and waits for the screen.</summary>
+		static void Open(Settlement settlement)
+		{
+			UICamera.Notify(ListRow(settlement), "OnDoubleClick", null);
+			Frames(60);
+		}
+
+		/// <summary>The human's second settlement, founded by its other stack that may found one.</summary>
+		static Settlement FoundAnother(Player human)
+		{
+			UnitStack stack = UnitStack.Stacks.First(s => s.Player == human && !s.InGarrison && SettlementHelper.CanFoundSettlement(human, s.LastMapPos));
+			Settlement settlement = SettlementHelper.FoundSettlement(stack, -1);
+			ListDisplay.UpdateSettlements();
+			UnityHost.RunFrame();
+			return settlement;
+		}
+
+		static string Text(string label)
+		{
+			return GameObject.Find(label).GetComponent<UILabel>().text;
+		}
+
+		[Fact]
+		public void ASettlementOpenedFromTheListIsSteppedToRenamedAutomanagedAndDetailed()
+		{
+			FreshProgram.Run(typeof(CityJobTests), nameof(ManageASettlement));
+		}
+
+		static void ManageASettlement()
+		{
+			Settlement capital = StartWithASettlement();
+			Settlement town = FoundAnother(capital.Owner);
+
+			Open(capital);
+			Assert.Equal(UIManager.Screen.Settlement, UIManager.CurrentScreen);
+			Assert.Equal(capital.Name, Text("Label SettlementName"));
+
+			Click("Image Button SettlementRight");
+			Frames(60);
+			Assert.Same(town, CityCommon.CurrentSettlement);
+			Assert.Equal(town.Name, Text("Label SettlementName"));
+
+			GameObject.Find("Label SettlementName").GetComponent<UIInput>().value = "Riverside";
+			Assert.Equal("Riverside", town.Name);
+			Assert.NotNull(ListRow(town));
+
+			AutoManageSetting before = town.AutoManagement;
+			Click("Image Button ManageRight");
+			Assert.Equal(before + 1, town.AutoManagement);
+
+			Click("Button Money");
+			Assert.Equal(CityCommon.Mode.Details, CityCommon.CurrentMode);
+
+			Click("Image Button Tick");
+			Frames(60);
+			Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
+		}
+
+		[Fact]
+		public void ADisbandedTownLeavesItsSettlersOnItsHex()
+		{
+			FreshProgram.Run(typeof(CityJobTests), nameof(DisbandATown));
+		}
+
+		static void DisbandATown()
+		{
+			Settlement capital = StartWithASettlement();
+			Settlement town = FoundAnother(capital.Owner);
+			Open(town);
+
+			Click("Image Button Relocate");
+			Click("Image Button PaperTick");
+			Frames(60);
+
+			Assert.DoesNotContain(town, Settlement.Settlements);
+			UnitStack settlers = Assert.Single(UnitStack.Stacks, s => s.LastMapPos == town.Square);
+			Assert.Same(capital.Owner, settlers.Player);
+			Assert.Contains(settlers.Units, u => u.UnitType.Has(CapabilityType.FoundSettlement));
+			Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
+		}
+
+		static BuildingCard Card(string buildingID)
+		{
+			return Object.FindObjectsOfType(typeof(BuildingCard)).Cast<BuildingCard>().First(c => c.Building != null && c.Building.ID == buildingID);
+		}
+
+		[Fact]
+		public void ABuildingIsQueuedFromTheConstructionPanelAndCancelledFromTheQueue()
+		{
+			FreshProgram.Run(typeof(CityJobTests), nameof(ConstructAndCancel));
+		}
+
+		static void ConstructAndCancel()
+		{
+			Settlement capital = StartWithASettlement();
+			Player human = capital.Owner;
+			int money = human.Money;
+			Open(capital);
+			Click("Button Construction");
+
+			UICamera.Notify(Card("Barracks").gameObject, "OnClick", null);
+			Frames(30);
+			Click("Image Button BuildBuilding");
+			BuildingQueue.QueueItem item = Assert.Single(capital.InternalBuildQueue.Items);
+			Assert.Equal("Barracks", item.Building.ID);
+			Assert.Equal(money - item.Building.ConstructionCost, human.Money);
+
+			BuildingCard queued = Object.FindObjectsOfType(typeof(BuildingCard)).Cast<BuildingCard>().Single(c => c.QueueItem == item);
+			UICamera.currentTouchID = -2;   // the right button
+			UICamera.Notify(queued.gameObject, "OnClick", null);
+			UICamera.currentTouchID = -1;
+			Assert.Empty(capital.InternalBuildQueue.Items);
+			Assert.Equal(money, human.Money);
+		}
+
+		static List<ImprovementCard> ImprovementCards()
+		{
+			return Object.FindObjectsOfType(typeof(ImprovementCard)).Cast<ImprovementCard>().ToList();
+		}
+
+		static SPos Hex(ImprovementCard card)
+		{
+			return SMap.WorldToSquare(card.WorldPos.x, card.WorldPos.z);
+		}
+
+		[Fact]
+		public void AFarmAndAnExternalBuildingAreQueuedOnTheMapAroundTheSettlementAndCancelled()
+		{
+			FreshProgram.Run(typeof(CityJobTests), nameof(ImproveTheLand));
+		}
+
+		static void ImproveTheLand()
+		{
+			Settlement capital = StartWithASettlement();
+			Open(capital);
+
+			// The screen opens on the farms: a card on each hex that may be farmed.
+			ImprovementCard farm = ImprovementCards().First();
+			SPos farmHex = Hex(farm);
+			UICamera.Notify(farm.gameObject, "OnClick", null);
+			BuildingQueue.QueueItem queued = Assert.Single(capital.FarmImprovementQueue.Items);
+			Assert.Equal(farmHex, queued.Pos);
+			Assert.Equal(TerrainImprovement.Type.Farm, queued.Improvement.ImprovementType);
+			farm = ImprovementCards().Single(c => Hex(c) == farmHex);
+			Assert.Equal(ImprovementCard.Status.Queued, farm.CurrentStatus);
+			UICamera.Notify(farm.gameObject, "OnClick", null);
+			Assert.Empty(capital.FarmImprovementQueue.Items);
+
+			Click("Image Button Buildings");
+			ImprovementCard site = ImprovementCards().First(c => c.Building != null);
+			SPos siteHex = Hex(site);
+			UICamera.Notify(site.gameObject, "OnClick", null);
+			Click("Image Button BuildBuilding");
+			queued = Assert.Single(capital.ExternalBuildQueue.Items);
+			Assert.Equal(siteHex, queued.Pos);
+			Assert.Equal("Watchtower", queued.Building.ID);
+			UICamera.Notify(ImprovementCards().Single(c => Hex(c) == siteHex && c.CurrentStatus == ImprovementCard.Status.Queued).gameObject, "OnClick", null);
+			Click("Image Button Destroy");
+			Assert.Empty(capital.ExternalBuildQueue.Items);
+		}
+
+		[Fact]
+		public void TheTechScreenSetsTheChosenTechnologyResearching()
+		{
+			FreshProgram.Run(typeof(CityJobTests), nameof(ResearchATechnology));
+		}
+
+		static void ResearchATechnology()
+		{
+			Start();
+			Click("Image Button Tech");
+			Frames(60);
+			Assert.Equal(UIManager.Screen.Tech, UIManager.CurrentScreen);
+
+			Technology agriculture = Technology.Items.Find(t => t.ID == "Agriculture");
+			UISprite icon = Object.FindObjectsOfType(typeof(UISprite)).Cast<UISprite>().Single(s => s.name == "Sprite (TechIcon)" && s.spriteName == agriculture.IconName);
+			UICamera.Notify(icon.transform.parent.gameObject.GetChildByName("Sprite (TechCardBG)"), "OnClick", null);
+			Click("Image Button Select tech");
+
+			Assert.Same(agriculture, GameController.CurrentPlayer.TechManager.GetCurrentItem(agriculture.TechBranch));
+		}
+
+		/// <summary>The edict screen's row of the edict, in its list of available or issued edicts.</summary>
+		static GameObject EdictRow(Edict edict)
+		{
+			UILabel name = Object.FindObjectsOfType(typeof(UILabel)).Cast<UILabel>().Single(l => l.name == "Label (Edict)" && l.text == edict.ScreenName);
+			return name.transform.parent.gameObject.GetChildByName("ButtonBG");
+		}
+
+		[Fact]
+		public void AnEdictIsIssuedAndCancelledFromTheEdictScreen()
+		{
+			FreshProgram.Run(typeof(CityJobTests), nameof(IssueAndCancelAnEdict));
+		}
+
+		static void IssueAndCancelAnEdict()
+		{
+			Start();
+			Player human = GameController.CurrentPlayer;
+			Click("Image Button Edicts");
+			Frames(60);
+			Assert.Equal(UIManager.Screen.Edicts, UIManager.CurrentScreen);
+
+			Edict festival = Edict.GetFromID("Festival");
+			UICamera.Notify(EdictRow(festival), "OnClick", null);
+			Click("Image Button IssueEdict");
+			Assert.Contains(festival, human.Edicts.IssuedEdicts);
+
+			UICamera.Notify(EdictRow(festival), "OnClick", null);
+			Click("Image Button CancelEdict");
+			Assert.DoesNotContain(festival, human.Edicts.IssuedEdicts);
+		}
+	}
+}
