@@ -18,23 +18,14 @@ namespace Game.Tests
 	[Collection("Game")]
 	public class CityJobTests
 	{
-		/// <summary>The game started as the example starts it, on the map screen of the first turn.</summary>
-		static void Start()
-		{
-			Example.Scene.Load(new Dictionary<string, string>());
-			Time.captureFramerate = 30;
-			Frames(60);
-		}
-
 		/// <summary>
-		/// The start gives the players stacks but no settlements: the human's first stack that may
+		/// The start gives the players stacks but no settlements: the human's next stack that may
 		/// found a settlement founds one, as the stack panel's settlement button does.
 		/// </summary>
-		static Settlement StartWithASettlement()
+		static Settlement Found()
 		{
-			Start();
-			Player human = Player.Players.Single(p => p.IsHuman);
-			UnitStack stack = UnitStack.Stacks.First(s => s.Player == human && SettlementHelper.CanFoundSettlement(human, s.LastMapPos));
+			Player human = GameController.CurrentPlayer;
+			UnitStack stack = UnitStack.Stacks.First(s => s.Player == human && !s.InGarrison && SettlementHelper.CanFoundSettlement(human, s.LastMapPos));
 			Settlement settlement = SettlementHelper.FoundSettlement(stack, -1);
 			ListDisplay.UpdateSettlements();
 			ListDisplay.UpdateStacks();
@@ -69,16 +60,6 @@ namespace Game.Tests
 			Frames(60);
 		}
 
-		/// <summary>The human's second settlement, founded by its other stack that may found one.</summary>
-		static Settlement FoundAnother(Player human)
-		{
-			UnitStack stack = UnitStack.Stacks.First(s => s.Player == human && !s.InGarrison && SettlementHelper.CanFoundSettlement(human, s.LastMapPos));
-			Settlement settlement = SettlementHelper.FoundSettlement(stack, -1);
-			ListDisplay.UpdateSettlements();
-			UnityHost.RunFrame();
-			return settlement;
-		}
-
 		static string Text(string label)
 		{
 			return GameObject.Find(label).GetComponent<UILabel>().text;
@@ -87,13 +68,13 @@ namespace Game.Tests
 		[Fact]
 		public void ASettlementOpenedFromTheListIsSteppedToRenamedAutomanagedAndDetailed()
 		{
-			FreshProgram.Run(typeof(CityJobTests), nameof(ManageASettlement));
+			new StartedGame().Run(ManageASettlement);
 		}
 
 		static void ManageASettlement()
 		{
-			Settlement capital = StartWithASettlement();
-			Settlement town = FoundAnother(capital.Owner);
+			Settlement capital = Found();
+			Settlement town = Found();
 
 			Open(capital);
 			Assert.Equal(UIManager.Screen.Settlement, UIManager.CurrentScreen);
@@ -123,17 +104,17 @@ namespace Game.Tests
 		[Fact]
 		public void ADisbandedTownLeavesItsSettlersOnItsHex()
 		{
-			FreshProgram.Run(typeof(CityJobTests), nameof(DisbandATown));
+			new StartedGame().Run(DisbandATown);
 		}
 
 		static void DisbandATown()
 		{
-			Settlement capital = StartWithASettlement();
-			Settlement town = FoundAnother(capital.Owner);
+			Settlement capital = Found();
+			Settlement town = Found();
 			Open(town);
 
 			Click("Image Button Relocate");
-			Click("Image Button PaperTick");
+			Click("Panel_ConfirmationOptionLrg(Clone)/Image Button PaperTick");
 			Frames(60);
 
 			Assert.DoesNotContain(town, Settlement.Settlements);
@@ -151,12 +132,12 @@ namespace Game.Tests
 		[Fact]
 		public void ABuildingIsQueuedFromTheConstructionPanelAndCancelledFromTheQueue()
 		{
-			FreshProgram.Run(typeof(CityJobTests), nameof(ConstructAndCancel));
+			new StartedGame().Run(ConstructAndCancel);
 		}
 
 		static void ConstructAndCancel()
 		{
-			Settlement capital = StartWithASettlement();
+			Settlement capital = Found();
 			Player human = capital.Owner;
 			int money = human.Money;
 			Open(capital);
@@ -190,12 +171,12 @@ namespace Game.Tests
 		[Fact]
 		public void AFarmAndAnExternalBuildingAreQueuedOnTheMapAroundTheSettlementAndCancelled()
 		{
-			FreshProgram.Run(typeof(CityJobTests), nameof(ImproveTheLand));
+			new StartedGame().Run(ImproveTheLand);
 		}
 
 		static void ImproveTheLand()
 		{
-			Settlement capital = StartWithASettlement();
+			Settlement capital = Found();
 			Open(capital);
 
 			// The screen opens on the farms: a card on each hex that may be farmed.
@@ -226,12 +207,11 @@ namespace Game.Tests
 		[Fact]
 		public void TheTechScreenSetsTheChosenTechnologyResearching()
 		{
-			FreshProgram.Run(typeof(CityJobTests), nameof(ResearchATechnology));
+			new StartedGame().Run(ResearchATechnology);
 		}
 
 		static void ResearchATechnology()
 		{
-			Start();
 			Click("Image Button Tech");
 			Frames(60);
 			Assert.Equal(UIManager.Screen.Tech, UIManager.CurrentScreen);
@@ -242,6 +222,7 @@ namespace Game.Tests
 			Click("Image Button Select tech");
 
 			Assert.Same(agriculture, GameController.CurrentPlayer.TechManager.GetCurrentItem(agriculture.TechBranch));
+			Assert.Empty(StartedGame.Errors);
 		}
 
 		/// <summary>The edict screen's row of the edict, in its list of available or issued edicts.</summary>
@@ -254,12 +235,11 @@ namespace Game.Tests
 		[Fact]
 		public void AnEdictIsIssuedAndCancelledFromTheEdictScreen()
 		{
-			FreshProgram.Run(typeof(CityJobTests), nameof(IssueAndCancelAnEdict));
+			new StartedGame().Run(IssueAndCancelAnEdict);
 		}
 
 		static void IssueAndCancelAnEdict()
 		{
-			Start();
 			Player human = GameController.CurrentPlayer;
 			Click("Image Button Edicts");
 			Frames(60);
@@ -273,6 +253,7 @@ namespace Game.Tests
 			UICamera.Notify(EdictRow(festival), "OnClick", null);
 			Click("Image Button CancelEdict");
 			Assert.DoesNotContain(festival, human.Edicts.IssuedEdicts);
+			Assert.Empty(StartedGame.Errors);
 		}
 	}
 }
