@@ -255,5 +255,42 @@ namespace Game.Tests
 			Assert.DoesNotContain(festival, human.Edicts.IssuedEdicts);
 			Assert.Empty(StartedGame.Errors);
 		}
+
+
+		static UnitCard UnitCard(System.Func<UnitCard, bool> which)
+		{
+			return Object.FindObjectsOfType(typeof(UnitCard)).Cast<UnitCard>().Single(which);
+		}
+
+		[Fact]
+		public void AUnitRecruitedInASettlementJoinsItsGarrisonAndIsCancelledFromItsCard()
+		{
+			new StartedGame().Run(RecruitAndCancel);
+		}
+
+		static void RecruitAndCancel()
+		{
+			Settlement capital = Found();
+			Player human = capital.Owner;
+			int money = human.Money, population = capital.PopManager.TotalPopulation, units = capital.GarrisonStack.NumUnits;
+			Open(capital);
+			Click("Button Recruitment");
+
+			UICamera.Notify(UnitCard(c => c.name == "Recruitable Type Card 0").gameObject, "OnClick", null);
+			Frames(30);
+			Click("Image Button BuildUnit");
+			GameUnit recruit = capital.GarrisonStack.Units.Last();
+			Assert.Equal(units + 1, capital.GarrisonStack.NumUnits);
+			Assert.Equal(GameController.CurrentTurn, recruit.TurnRecruited);
+			Assert.True(human.Money < money);
+			Assert.Equal(population - recruit.UnitType.PopulationCost, capital.PopManager.TotalPopulation);
+
+			UICamera.currentTouchID = -2;   // the right button
+			UICamera.Notify(UnitCard(c => c.Unit == recruit).gameObject, "OnClick", null);
+			UICamera.currentTouchID = -1;
+			Assert.Equal(units, capital.GarrisonStack.NumUnits);
+			Assert.Equal(money, human.Money);
+			Assert.Equal(population, capital.PopManager.TotalPopulation);
+		}
 	}
 }
