@@ -1,0 +1,189 @@
+using System.Collections.Generic;
+using System.Linq;
+using Irrelevant.Assets.Scripts.CoreGame;
+using Irrelevant.Assets.Scripts.CoreGame.Battle;
+using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.CoreGame.Settlements;
+using Irrelevant.Assets.Scripts.Terrain;
+using Irrelevant.Assets.Scripts.UI.HUD;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+	/// <summary>The armies on the map (jobs J14 to J19), played from the start as the player does.</summary>
+	[Collection("Game")]
+	public class ArmyJobTests
+	{
+		/// <summary>The game as the start makes it: turn 1, the human's test stacks from ScenarioTest.</summary>
+		static Player StartGame()
+		{
+			Example.Scene.Load(new Dictionary<string, string>());
+			Time.captureFramerate = 30;
+			for (int i = 0; i < 60; i++)
+				UnityHost.RunFrame();
+			return Player.Players.Single(p => p.IsHuman);
+		}
+
+		/// <summary>
+		/// The player brings the view over a point, high enough that soldiers show as banners (the soldier
+		/// models are not among the views).
+		/// </summary>
+		static void LookAt(Vector3 world)
+		{
+			CameraController.Instance.LookAt(world, Vector3.zero, 1500f, true);
+			UnityHost.RunFrame();
+		}
+
+		/// <summary>A mouse click (button 0 left, 1 right) on the screen point over a world point.</summary>
+		static void Click(Vector3 world, int button)
+		{
+			Input.mousePosition = Camera.main.WorldToScreenPoint(world);
+			UnityHost.RunFrame();
+			Input.SetMouseButton(button, true);
+			UnityHost.RunFrame();
+			Input.SetMouseButton(button, false);
+			UnityHost.RunFrame();
+		}
+
+		static Vector3 Ground(SPos square)
+		{
+			Vector3 w = SMap.SquareCenterToWorld(square);
+			w.y = HeightMapManager.GetHeightAtPoint(w.x, w.z);
+			return w;
+		}
+
+		/// <summary>End Turn, yes to each warning, then frames until the player's next turn.</summary>
+		static void EndTurn()
+		{
+			int turn = GameController.CurrentTurn;
+			UICamera.Notify(GameObject.Find("Image Button EndTurn"), "OnClick", null);
+			for (GameObject yes; (yes = GameObject.Find("Image Button PaperTick")) != null; )
+				UICamera.Notify(yes, "OnClick", null);
+			for (int i = 0; i < 5000 && !(GameController.CurrentTurn > turn && GameController.CurrentPhase == GameController.GamePhase.PlayerTurn); i++)
+				UnityHost.RunFrame();
+		}
+
+		[Fact]
+		public void AStackTappedAndRightClickedToAHexMovesThereWhenTheTurnEnds()
+		{
+			FreshProgram.Run(typeof(ArmyJobTests), nameof(MoveAStack));
+		}
+
+		static void MoveAStack()
+		{
+			Player human = StartGame();
+			UnitStack stack = UnitStack.OfPlayer(human).First(s => s.LastMapPos == new SPos(80, 100));
+			LookAt(stack.WorldPos);
+
+			Click(stack.Avatar.GetBannerWorldPos(), 0);
+			Assert.Same(stack, StackUIManager.SelectedStack);
+			var target = new SPos(83, 100);
+			Click(Ground(target), 1);
+			Assert.Equal(target, stack.DestinationSquare);
+
+			EndTurn();
+			Assert.Equal(2, GameController.CurrentTurn);
+			Assert.Equal(target, stack.LastMapPos);
+		}
+			/// <summary>A button of the stack display (the menus' choices are hidden until their button opens them).</summary>
+		static void Press(string name)
+		{
+			UICamera.Notify(GameObject.Find(name), "OnClick", null);
+			UnityHost.RunFrame();
+		}
+
+		[Fact]
+		public void TheArmyPanelCancelsTheMoveSetsTheBattlePlanAndPutsTheStackToSleep()
+		{
+			FreshProgram.Run(typeof(ArmyJobTests), nameof(UseTheArmyPanel));
+		}
+
+		static void UseTheArmyPanel()
+		{
+			Player human = StartGame();
+			UnitStack stack = UnitStack.OfPlayer(human).First(s => s.LastMapPos == new SPos(80, 100));
+			LookAt(stack.WorldPos);
+			Click(stack.Avatar.GetBannerWorldPos(), 0);
+			Click(Ground(new SPos(83, 100)), 1);
+			Assert.NotNull(stack.HexPath);
+
+			Press("Image Button Cancel");
+			Assert.Null(stack.HexPath);
+
+			Press("Image Button Battle Plan");
+			Press("Defend Button");
+			Assert.All(stack.Units, u => Assert.Equal(UnitBattlePlan.Defend, u.BattlePlan));
+
+			Press("Image Button Command");
+			Press("Sleep");
+			Assert.True(stack.Sleep);
+		}
+
+		[Fact]
+		public void TheArmyPanelsSettlementButtonFoundsASettlementWhereTheSpearmenStand()
+		{
+			FreshProgram.Run(typeof(ArmyJobTests), nameof(FoundASettlement));
+		}
+
+		static void FoundASettlement()
+		{
+			Player human = StartGame();
+			UnitStack stack = UnitStack.OfPlayer(human).First(s => s.LastMapPos == new SPos(80, 100));
+			LookAt(stack.WorldPos);
+			Click(stack.Avatar.GetBannerWorldPos(), 0);
+
+			Press("Image Button Settlement");
+			Settlement settlement = Settlement.Map.Get(new SPos(80, 100));
+			Assert.NotNull(settlement);
+			Assert.Same(human, settlement.Owner);
+			Assert.Same(settlement.GarrisonStack, StackUIManager.SelectedStack);
+		}
+
+		static int Soldiers(UnitStack st) { return st.Units.Sum(u => u.NumLiveElements); }
+
+		[Fact]
+		public void AnAttackOrderStartsARealTimeBattleThatPausesAndPlaysOnFromTheBattleHud()
+		{
+			FreshProgram.Run(typeof(ArmyJobTests), nameof(AttackAndWatchTheBattle));
+		}
+
+		static void AttackAndWatchTheBattle()
+		{
+			Player human = StartGame();
+			UnitStack stack = UnitStack.OfPlayer(human).First(s => s.LastMapPos == new SPos(80, 100));
+			UnitStack enemy = UnitStack.Map.GetFirst(new SPos(79, 98));
+			LookAt(stack.WorldPos);
+			Click(stack.Avatar.GetBannerWorldPos(), 0);
+			Click(Ground(enemy.LastMapPos), 1);
+			// Attacking a faction at peace asks to declare war.
+			UICamera.Notify(GameObject.Find("Image Button PaperTick"), "OnClick", null);
+			Assert.True(human.Relations.AtWar(enemy.Player));
+			Assert.Equal(enemy.LastMapPos, stack.DestinationSquare);
+
+			UICamera.Notify(GameObject.Find("Image Button EndTurn"), "OnClick", null);
+			for (GameObject yes; (yes = GameObject.Find("Image Button PaperTick")) != null; )
+				UICamera.Notify(yes, "OnClick", null);
+			for (int i = 0; i < 600 && BattleManager.CurrentBattles.Count == 0; i++)
+				UnityHost.RunFrame();
+			BattleInstance battle = Assert.Single(BattleManager.CurrentBattles);
+			Assert.False(battle.IsQuickBattle);
+			int ours = Soldiers(stack), theirs = Soldiers(enemy);
+
+			UICamera.Notify(GameObject.Find("Image Button BattlePauseButton"), "OnClick", null);
+			for (int i = 0; i < 60; i++)
+				UnityHost.RunFrame();
+			Assert.True(GameController.IsPaused);
+			Assert.Equal(ours, Soldiers(stack));
+			Assert.Equal(theirs, Soldiers(enemy));
+
+			UICamera.Notify(GameObject.Find("Image Button BattlePlayButton"), "OnClick", null);
+			for (int i = 0; i < 3000 && GameController.CurrentPhase == GameController.GamePhase.OrderExecution; i++)
+				UnityHost.RunFrame();
+			Assert.False(GameController.IsPaused);
+			Assert.Empty(BattleManager.CurrentBattles);
+			// The player gets the battle's report.
+			Assert.NotEmpty(human.Messages.OfType<BattleReportMessage>());
+		}
+	}
+}
