@@ -25,6 +25,27 @@ namespace Game.Tests
 				string.Join(", ", UnitStack.OfPlayer(p).Select(s => s.LastMapPos + " " + string.Join("+", s.Units.Select(u => u.UnitType.ID)))) + "]"));
 		}
 
+		/// <summary>
+		/// Once the player's turn has come, End Turn, yes to its warnings, fast forward through the
+		/// orders, until the next turn's planning.
+		/// </summary>
+		static void EndTurn()
+		{
+			int turn = GameController.CurrentTurn;
+			for (int i = 0; i < 600 && GameController.CurrentPhase != GameController.GamePhase.PlayerTurn; i++)
+				Playing.Frames(1);
+			UICamera.Notify(Playing.Shown("Image Button EndTurn"), "OnClick", null);
+			for (int i = 0; i < 3000 && !(GameController.CurrentTurn > turn && GameController.CurrentPhase == GameController.GamePhase.PlayerTurn); i++)
+			{
+				foreach (string warning in new[] { "Panel_ConfirmationOptionLrg(Clone)", "Panel_ConfirmationOptionLrgDontShow(Clone)" })
+					if (Playing.Shown(warning) != null)
+						UICamera.Notify(ObjectHelper.GetChildByName(Playing.Shown(warning), "Image Button PaperTick"), "OnClick", null);
+				if (UIManager.CurrentScreen == UIManager.Screen.OrderExecution && GameController.GameSpeed == 0)
+					UICamera.Notify(Playing.Shown("Image Button BattleFastForwardButton"), "OnClick", null);
+				Playing.Frames(1);
+			}
+		}
+
 		[Fact]
 		public void TheGameSavedFromThePauseMenuLoadsBack() { FreshProgram.Run(typeof(SaveJobTests), nameof(SaveAndLoad)); }
 
@@ -56,7 +77,7 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void ContinueLoadsTheAutosaveOfTheGameLeft() { FreshProgram.Run(typeof(SaveJobTests), nameof(Continue)); }
+		public void ContinueLoadsTheAutosaveOfTheGameLeftAtTurnTwo() { FreshProgram.Run(typeof(SaveJobTests), nameof(Continue)); }
 
 		static void Continue()
 		{
@@ -64,13 +85,17 @@ namespace Game.Tests
 			Playing.Click("Image Button Single Player");
 			Playing.Click("Image Button GrandCampaign");
 			Playing.Click("Image Button PlayGame");
+			File.Delete(PathConfigManager.AutosaveFilePath);
+			EndTurn();
+			Assert.Equal(2, GameController.CurrentTurn);
+			Assert.True(File.Exists(PathConfigManager.AutosaveFilePath));   // the new turn's
 			string left = GameState();
 
 			Playing.Key(KeyCode.Escape);
 			Playing.Click("Image Button Quit");
 			Playing.Click("Panel_ConfirmationOption(Clone)", "Image Button PaperTick");
 			Assert.Equal(UIManager.Screen.FE_MainMenu, UIManager.CurrentScreen);
-			Assert.True(File.Exists(PathConfigManager.AutosaveFilePath));
+			Assert.True(File.Exists(Path.ChangeExtension(PathConfigManager.AutosaveFilePath, null) + "~1.oesave"));   // quitting's, the turn's kept
 			Player.Players.Single(p => p.IsHuman).AddMoney(IncomeSummary.Source.Starting, 1000);
 
 			Playing.Click("Image Button Continue");
