@@ -2,10 +2,14 @@ using System.Collections.Generic;
 using System.Linq;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Battle;
+using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
+using Irrelevant.Assets.Scripts.CoreGame.Stacks;
 using Irrelevant.Assets.Scripts.Terrain;
+using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.UI.HUD;
+using Irrelevant.Assets.Scripts.UnityUtils;
 using UnityEngine;
 using Xunit;
 
@@ -61,7 +65,13 @@ namespace Game.Tests
 			for (GameObject yes; (yes = GameObject.Find("Image Button PaperTick")) != null; )
 				UICamera.Notify(yes, "OnClick", null);
 			for (int i = 0; i < 5000 && !(GameController.CurrentTurn > turn && GameController.CurrentPhase == GameController.GamePhase.PlayerTurn); i++)
+			{
 				UnityHost.RunFrame();
+				// An AI's offer (peace after a war declaration) waits for the player's answer.
+				GameObject decline = GameObject.Find("Image Button Decline");
+				if (decline != null)
+					UICamera.Notify(decline, "OnClick", null);
+			}
 		}
 
 		[Fact]
@@ -138,6 +148,58 @@ namespace Game.Tests
 			Assert.NotNull(settlement);
 			Assert.Same(human, settlement.Owner);
 			Assert.Same(settlement.GarrisonStack, StackUIManager.SelectedStack);
+		}
+
+		[Fact]
+		public void AnUndefendedTownTakenByAnArmyIsSackedFromTheCapturePanel()
+		{
+			FreshProgram.Run(typeof(ArmyJobTests), nameof(CaptureATown));
+		}
+
+		static void CaptureATown()
+		{
+			Player human = StartGame();
+			UnitStack stack = UnitStack.OfPlayer(human).First(s => s.LastMapPos == new SPos(80, 100));
+			// Yan's stack beside it founds the town its orders for the turn aim at, and disbands the
+			// garrison, as its owner's commands would.
+			Settlement town = SettlementHelper.FoundSettlement(UnitStack.Map.GetFirst(new SPos(81, 99)), -1);
+			foreach (GameUnit gu in town.GarrisonStack.Units.ToList())
+				StackHelper.DisbandUnit(gu, false);
+			// War is declared as the diplomacy screen declares it (its screen is another job's).
+			human.Relations.DeclareWar(town.Owner, town.Square, WarRecord.Reason.Attack);
+			LookAt(stack.WorldPos);
+			Click(stack.Avatar.GetBannerWorldPos(), 0);
+			Click(Ground(town.Square), 1);
+			Assert.Equal(town.Square, stack.DestinationSquare);
+
+			EndTurn();
+			Assert.Equal(2, GameController.CurrentTurn);
+			Assert.Same(human, town.Owner);
+			Assert.Equal(SettlementCaptureAction.Undecided, town.CaptureAction);
+
+			// Holding the world's one settlement wins the game on this small data: the player plays on.
+			for (int i = 0; i < 120 && UIManager.CurrentScreen != UIManager.Screen.VictoryDefeat; i++)
+				UnityHost.RunFrame();
+			UICamera.Notify(GameObject.Find("Image Button Carry on Playing"), "OnClick", null);
+			for (int i = 0; i < 60; i++)
+				UnityHost.RunFrame();
+			// The town opened from the HUD's list of settlements (a double click on its row) shows the
+			// capture choice.
+			UICamera.Notify(GameObject.Find("Tab_Cities"), "OnClick", null);
+			UILabel row = Object.FindObjectsOfType(typeof(UILabel)).Cast<UILabel>().Single(l => l.name == "Label (Settlement Name)" && l.text == town.Name);
+			UICamera.Notify(row.transform.parent.gameObject.GetChildByName("ButtonBG"), "OnDoubleClick", null);
+			for (int i = 0; i < 60; i++)
+				UnityHost.RunFrame();
+			// The capture panel's tick (the city screen has others).
+			int money = human.Money;
+			GameObject sack = GameObject.Find("Checkbox_Sack");
+			Transform panel = sack.transform;
+			while (panel.gameObject.GetChildByName("Image Button PaperTick") == null)
+				panel = panel.parent;
+			UICamera.Notify(sack, "OnClick", null);
+			UICamera.Notify(panel.gameObject.GetChildByName("Image Button PaperTick"), "OnClick", null);
+			Assert.Equal(SettlementCaptureAction.Resolved, town.CaptureAction);
+			Assert.True(human.Money > money);
 		}
 
 		static int Soldiers(UnitStack st) { return st.Units.Sum(u => u.NumLiveElements); }
