@@ -26,6 +26,11 @@ namespace Game.Tests
 			Time.captureFramerate = 30;
 			for (int i = 0; i < 60; i++)
 				UnityHost.RunFrame();
+			// The player closes the advisor's welcome, which has a tick button as the confirmations do.
+			GameObject advice = GameObject.Find("Image Button PaperTick");
+			if (advice != null)
+				UICamera.Notify(advice, "OnClick", null);
+			UnityHost.RunFrame();
 			return Player.Players.Single(p => p.IsHuman);
 		}
 
