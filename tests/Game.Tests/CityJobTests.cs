@@ -124,13 +124,14 @@ namespace Game.Tests
 			Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
 		}
 
+		/// <summary>The building's card in the construction panel's groups (not in its queue).</summary>
 		static BuildingCard Card(string buildingID)
 		{
-			return Object.FindObjectsOfType(typeof(BuildingCard)).Cast<BuildingCard>().First(c => c.Building != null && c.Building.ID == buildingID);
+			return Object.FindObjectsOfType(typeof(BuildingCard)).Cast<BuildingCard>().Single(c => c.QueueItem == null && c.Building != null && c.Building.ID == buildingID);
 		}
 
 		[Fact]
-		public void ABuildingIsQueuedFromTheConstructionPanelAndCancelledFromTheQueue()
+		public void ABuildingIsQueuedFromTheConstructionPanelCancelledFromTheQueueAndOnceBuiltDemolished()
 		{
 			new StartedGame().Run(ConstructAndCancel);
 		}
@@ -156,6 +157,20 @@ namespace Game.Tests
 			UICamera.currentTouchID = -1;
 			Assert.Empty(capital.InternalBuildQueue.Items);
 			Assert.Equal(money, human.Money);
+
+			// Built over the turns: the settlements' part of each turn builds (a whole End Turn also
+			// runs the AI players' turns and battles, minutes of frames here).
+			Click("Image Button BuildBuilding");
+			for (int turn = 0; turn < 10 && capital.InternalBuildQueue.Items.Count > 0; turn++)
+				Settlement.StartTurnUpdateForAll();
+			Facility barracks = Assert.Single(capital.Facilities, f => f.Type.ID == "Barracks");
+			Click("Constructed Tab");
+			UICamera.Notify(Card("Barracks").gameObject, "OnClick", null);
+			Frames(30);
+			Click("Image Button BuildBuilding");
+			Click("Panel_ConfirmationOption(Clone)/Image Button PaperTick");
+			Assert.DoesNotContain(barracks, capital.Facilities);
+			Assert.DoesNotContain(barracks, capital.SlotUsage);
 		}
 
 		static List<ImprovementCard> ImprovementCards()
@@ -292,5 +307,6 @@ namespace Game.Tests
 			Assert.Equal(money, human.Money);
 			Assert.Equal(population, capital.PopManager.TotalPopulation);
 		}
+
 	}
 }
