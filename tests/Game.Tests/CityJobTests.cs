@@ -184,7 +184,7 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void AFarmAndAnExternalBuildingAreQueuedOnTheMapAroundTheSettlementAndCancelled()
+		public void AFarmAndAnExternalBuildingAreQueuedOnTheMapAroundTheSettlementCancelledAndBuilt()
 		{
 			new StartedGame().Run(ImproveTheLand);
 		}
@@ -194,8 +194,9 @@ namespace Game.Tests
 			Settlement capital = Found();
 			Open(capital);
 
-			// The screen opens on the farms: a card on each hex that may be farmed.
-			ImprovementCard farm = ImprovementCards().First();
+			// The screen opens on the farms: a card on each hex that may be farmed (one clear of the
+			// other players' stacks, which stop the work).
+			ImprovementCard farm = ImprovementCards().First(c => UnitStack.GetStackAt(Hex(c)) == null);
 			SPos farmHex = Hex(farm);
 			UICamera.Notify(farm.gameObject, "OnClick", null);
 			BuildingQueue.QueueItem queued = Assert.Single(capital.FarmImprovementQueue.Items);
@@ -206,8 +207,18 @@ namespace Game.Tests
 			UICamera.Notify(farm.gameObject, "OnClick", null);
 			Assert.Empty(capital.FarmImprovementQueue.Items);
 
+			// Queued again and worked over the settlements' turns (see the construction test), the
+			// hex becomes farmland.
+			UICamera.Notify(ImprovementCards().Single(c => Hex(c) == farmHex).gameObject, "OnClick", null);
+			TerrainType farmland = queued.Improvement.GetNewType(SMap.Current.GetTerrain(farmHex));
+			for (int turn = 0; turn < 10 && capital.FarmImprovementQueue.Items.Count > 0; turn++)
+				Settlement.StartTurnUpdateForAll();
+			Assert.Contains(farmHex, capital.FarmImprovements);
+			Assert.Same(farmland, SMap.Current.GetTerrain(farmHex));
+			Assert.Equal("Farmland", farmland.ID);
+
 			Click("Image Button Buildings");
-			ImprovementCard site = ImprovementCards().First(c => c.Building != null);
+			ImprovementCard site = ImprovementCards().First(c => c.Building != null && UnitStack.GetStackAt(Hex(c)) == null);
 			SPos siteHex = Hex(site);
 			UICamera.Notify(site.gameObject, "OnClick", null);
 			Click("Image Button BuildBuilding");
@@ -217,6 +228,13 @@ namespace Game.Tests
 			UICamera.Notify(ImprovementCards().Single(c => Hex(c) == siteHex && c.CurrentStatus == ImprovementCard.Status.Queued).gameObject, "OnClick", null);
 			Click("Image Button Destroy");
 			Assert.Empty(capital.ExternalBuildQueue.Items);
+
+			UICamera.Notify(ImprovementCards().Single(c => Hex(c) == siteHex).gameObject, "OnClick", null);
+			Click("Image Button BuildBuilding");
+			for (int turn = 0; turn < 10 && capital.ExternalBuildQueue.Items.Count > 0; turn++)
+				Settlement.StartTurnUpdateForAll();
+			Facility watchtower = Assert.Single(capital.Facilities, f => f.Type.ID == "Watchtower");
+			Assert.Equal(siteHex, watchtower.ExtBuilding.Square);
 		}
 
 		[Fact]
