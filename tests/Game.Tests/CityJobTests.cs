@@ -102,7 +102,7 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void ADisbandedTownLeavesItsSettlersOnItsHex()
+		public void ATownButNotTheCapitalIsDisbandedIntoSettlersOnItsHex()
 		{
 			new StartedGame().Run(DisbandATown);
 		}
@@ -111,8 +111,14 @@ namespace Game.Tests
 		{
 			Settlement capital = Found();
 			Settlement town = Found();
-			Open(town);
 
+			// The capital may not be disbanded: its button asks nothing.
+			Open(capital);
+			Click("Image Button Relocate");
+			Assert.Null(GameObject.Find("Panel_ConfirmationOptionLrg(Clone)"));
+
+			Click("Image Button SettlementRight");
+			Frames(60);
 			Click("Image Button Relocate");
 			Click("Panel_ConfirmationOptionLrg(Clone)/Image Button PaperTick");
 			Frames(60);
