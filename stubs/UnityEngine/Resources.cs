@@ -3,8 +3,8 @@
 // give a TextAsset, .png a Texture2D (Texture2D.LoadPngFile), .prefab a GameObject template built from
 // the plain XML form (see LoadPrefab). For Material, Shader, AudioClip, Mesh and other types, a file of
 // the name with any extension gives a blank object of the asked type; a .mat file's first line, if it
-// has any, is the name of its material's shader, a second line the Resources path of its main texture
-// (the things of a material the code reads back). No
+// has one, is the name of its material's shader, and each further line a texture property and the
+// Resources path of its texture ("_MainTex UI/Atlases/Icons": an atlas's size is read back). No
 // file gives null. An asset is loaded once and the same object is returned after.
 using System;
 using System.Collections.Generic;
@@ -12,6 +12,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Loader;
 using System.Xml.Linq;
 
 namespace UnityEngine
@@ -97,11 +98,14 @@ namespace UnityEngine
 				return Path.GetExtension(file).ToLowerInvariant() == ".png" ? Texture2D.LoadPngFile(file) : new Texture2D(1, 1);
 			if (type == typeof(Material))
 			{
-				string[] lines = Path.GetExtension(file).ToLowerInvariant() == ".mat" ? File.ReadAllLines(file) : new string[0];
-				string shader = lines.Length > 0 ? lines[0].Trim() : "";
-				Material mat = new Material(shader.Length > 0 ? Shader.Find(shader) : null);
-				if (lines.Length > 1) mat.mainTexture = (Texture)Load(lines[1].Trim(), typeof(Texture2D));
-				return mat;
+				string[] lines = (Path.GetExtension(file).ToLowerInvariant() == ".mat" ? File.ReadAllText(file) : "").Trim().Split('\n');
+				Material m = new Material(lines[0].Trim().Length > 0 ? Shader.Find(lines[0].Trim()) : null);
+				foreach (string line in lines.Skip(1).Select(l => l.Trim()))
+				{
+					int space = line.IndexOf(' ');
+					m.SetTexture(line.Substring(0, space), (Texture)Load(line.Substring(space + 1), typeof(Texture2D)));
+				}
+				return m;
 			}
 			return (Object)Activator.CreateInstance(type, true);
 		}
@@ -109,7 +113,7 @@ namespace UnityEngine
 		/// <summary>
 		/// The plain XML prefab form: a &lt;GameObject name="..." [active="false"] [layer="5"]&gt;
 		/// element is an object, GameObject elements inside it its children, and any other element a
-		/// component, found by type name (short or full) among the loaded assemblies; an element for a
+		/// component, found by type name (short or full) in this load context's assemblies; an element for a
 		/// component the object already has (its Transform, one added by [RequireComponent]) sets that
 		/// one. A component's attributes set its public fields or properties, or its [SerializeField] fields: string, bool, int, float,
 		/// enum, Vector2/Vector3 "x,y[,z]", Vector4 "x,y,z,w", Color "r,g,b[,a]", an asset (Material, Mesh, Texture...) by
@@ -184,7 +188,8 @@ namespace UnityEngine
 			if (s_componentTypes == null || !s_componentTypes.TryGetValue(name, out type))
 			{
 				s_componentTypes = new Dictionary<string, Type>();
-				foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
+				// The scripts beside this engine: a host may load second copies of both in a context of its own.
+				foreach (Assembly asm in AssemblyLoadContext.GetLoadContext(typeof(Component).Assembly).Assemblies)
 					if (asm == typeof(Component).Assembly || !asm.IsDynamic && asm.GetReferencedAssemblies().Any(n => n.Name == typeof(Component).Assembly.GetName().Name))
 						foreach (Type t in asm.GetTypes())
 							if (typeof(Component).IsAssignableFrom(t))
