@@ -102,7 +102,7 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void ADisbandedTownLeavesItsSettlersOnItsHex()
+		public void ATownButNotTheCapitalIsDisbandedIntoSettlersOnItsHex()
 		{
 			new StartedGame().Run(DisbandATown);
 		}
@@ -111,8 +111,14 @@ namespace Game.Tests
 		{
 			Settlement capital = Found();
 			Settlement town = Found();
-			Open(town);
 
+			// The capital may not be disbanded: its button asks nothing.
+			Open(capital);
+			Click("Image Button Relocate");
+			Assert.Null(GameObject.Find("Panel_ConfirmationOptionLrg(Clone)"));
+
+			Click("Image Button SettlementRight");
+			Frames(60);
 			Click("Image Button Relocate");
 			Click("Panel_ConfirmationOptionLrg(Clone)/Image Button PaperTick");
 			Frames(60);
@@ -124,13 +130,14 @@ namespace Game.Tests
 			Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
 		}
 
+		/// <summary>The building's card in the construction panel's groups (not in its queue).</summary>
 		static BuildingCard Card(string buildingID)
 		{
-			return Object.FindObjectsOfType(typeof(BuildingCard)).Cast<BuildingCard>().First(c => c.Building != null && c.Building.ID == buildingID);
+			return Object.FindObjectsOfType(typeof(BuildingCard)).Cast<BuildingCard>().Single(c => c.QueueItem == null && c.Building != null && c.Building.ID == buildingID);
 		}
 
 		[Fact]
-		public void ABuildingIsQueuedFromTheConstructionPanelAndCancelledFromTheQueue()
+		public void ABuildingIsQueuedFromTheConstructionPanelCancelledFromTheQueueAndOnceBuiltDemolished()
 		{
 			new StartedGame().Run(ConstructAndCancel);
 		}
@@ -156,6 +163,20 @@ namespace Game.Tests
 			UICamera.currentTouchID = -1;
 			Assert.Empty(capital.InternalBuildQueue.Items);
 			Assert.Equal(money, human.Money);
+
+			// Built over the turns: the settlements' part of each turn builds (a whole End Turn also
+			// runs the AI players' turns and battles, minutes of frames here).
+			Click("Image Button BuildBuilding");
+			for (int turn = 0; turn < 10 && capital.InternalBuildQueue.Items.Count > 0; turn++)
+				Settlement.StartTurnUpdateForAll();
+			Facility barracks = Assert.Single(capital.Facilities, f => f.Type.ID == "Barracks");
+			Click("Constructed Tab");
+			UICamera.Notify(Card("Barracks").gameObject, "OnClick", null);
+			Frames(30);
+			Click("Image Button BuildBuilding");
+			Click("Panel_ConfirmationOption(Clone)/Image Button PaperTick");
+			Assert.DoesNotContain(barracks, capital.Facilities);
+			Assert.DoesNotContain(barracks, capital.SlotUsage);
 		}
 
 		static List<ImprovementCard> ImprovementCards()
@@ -169,7 +190,7 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void AFarmAndAnExternalBuildingAreQueuedOnTheMapAroundTheSettlementAndCancelled()
+		public void AFarmAndAnExternalBuildingAreQueuedOnTheMapAroundTheSettlementCancelledAndBuilt()
 		{
 			new StartedGame().Run(ImproveTheLand);
 		}
@@ -179,8 +200,9 @@ namespace Game.Tests
 			Settlement capital = Found();
 			Open(capital);
 
-			// The screen opens on the farms: a card on each hex that may be farmed.
-			ImprovementCard farm = ImprovementCards().First();
+			// The screen opens on the farms: a card on each hex that may be farmed (one clear of the
+			// other players' stacks, which stop the work).
+			ImprovementCard farm = ImprovementCards().First(c => UnitStack.GetStackAt(Hex(c)) == null);
 			SPos farmHex = Hex(farm);
 			UICamera.Notify(farm.gameObject, "OnClick", null);
 			BuildingQueue.QueueItem queued = Assert.Single(capital.FarmImprovementQueue.Items);
@@ -191,8 +213,18 @@ namespace Game.Tests
 			UICamera.Notify(farm.gameObject, "OnClick", null);
 			Assert.Empty(capital.FarmImprovementQueue.Items);
 
+			// Queued again and worked over the settlements' turns (see the construction test), the
+			// hex becomes farmland.
+			UICamera.Notify(ImprovementCards().Single(c => Hex(c) == farmHex).gameObject, "OnClick", null);
+			TerrainType farmland = queued.Improvement.GetNewType(SMap.Current.GetTerrain(farmHex));
+			for (int turn = 0; turn < 10 && capital.FarmImprovementQueue.Items.Count > 0; turn++)
+				Settlement.StartTurnUpdateForAll();
+			Assert.Contains(farmHex, capital.FarmImprovements);
+			Assert.Same(farmland, SMap.Current.GetTerrain(farmHex));
+			Assert.Equal("Farmland", farmland.ID);
+
 			Click("Image Button Buildings");
-			ImprovementCard site = ImprovementCards().First(c => c.Building != null);
+			ImprovementCard site = ImprovementCards().First(c => c.Building != null && UnitStack.GetStackAt(Hex(c)) == null);
 			SPos siteHex = Hex(site);
 			UICamera.Notify(site.gameObject, "OnClick", null);
 			Click("Image Button BuildBuilding");
@@ -202,6 +234,13 @@ namespace Game.Tests
 			UICamera.Notify(ImprovementCards().Single(c => Hex(c) == siteHex && c.CurrentStatus == ImprovementCard.Status.Queued).gameObject, "OnClick", null);
 			Click("Image Button Destroy");
 			Assert.Empty(capital.ExternalBuildQueue.Items);
+
+			UICamera.Notify(ImprovementCards().Single(c => Hex(c) == siteHex).gameObject, "OnClick", null);
+			Click("Image Button BuildBuilding");
+			for (int turn = 0; turn < 10 && capital.ExternalBuildQueue.Items.Count > 0; turn++)
+				Settlement.StartTurnUpdateForAll();
+			Facility watchtower = Assert.Single(capital.Facilities, f => f.Type.ID == "Watchtower");
+			Assert.Equal(siteHex, watchtower.ExtBuilding.Square);
 		}
 
 		[Fact]
@@ -292,5 +331,6 @@ namespace Game.Tests
 			Assert.Equal(money, human.Money);
 			Assert.Equal(population, capital.PopManager.TotalPopulation);
 		}
+
 	}
 }
