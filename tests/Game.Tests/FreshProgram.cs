@@ -21,7 +21,7 @@ namespace Game.Tests
 		static readonly string[] Own = { "Game", "Stubs", "Example", "Game.Tests", "Newtonsoft.Json", "System.Runtime.Serialization.Formatters" };
 		static readonly string Folder = Path.GetDirectoryName(typeof(FreshProgram).Assembly.Location);
 
-		FreshProgram() : base("Fresh program") { }
+		internal FreshProgram() : base("Fresh program") { }
 
 		protected override Assembly Load(AssemblyName name)
 		{

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
-using System.Runtime.Loader;
 using UnityEngine;
 
 namespace Game.Tests
@@ -18,22 +16,10 @@ namespace Game.Tests
 	/// </summary>
 	public sealed class StartedGame
 	{
-		/// <summary>BinaryFormatter too: it keeps the types it has resolved by name.</summary>
-		static readonly string[] Fresh = { "Game", "Stubs", "Example", "Game.Tests", "Newtonsoft.Json", "System.Runtime.Serialization.Formatters" };
-
 		/// <summary>The errors and exceptions logged in this run (read from a body run in it).</summary>
 		public static readonly List<string> Errors = new List<string>();
 
-		sealed class Context : AssemblyLoadContext
-		{
-			protected override Assembly Load(AssemblyName name)
-			{
-				return Array.IndexOf(Fresh, name.Name) < 0 ? null
-					: LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll"));
-			}
-		}
-
-		readonly Context context = new Context();
+		readonly FreshProgram context = new FreshProgram();
 		readonly Module tests;
 
 		public StartedGame()
