@@ -1,11 +1,18 @@
 // Stands in for UnityEngine.AudioSource: holds its settings and whether it plays; makes no sound.
-// isPlaying stays true from Play to Stop, as if every clip lasted until stopped.
+// As in Unity, a source plays from Play until Stop, or, unless it loops, until its clip's length has
+// passed in the frames' time (faster or slower by its pitch); with no clip it does not play.
 namespace UnityEngine
 {
 	public partial class AudioSource : Behaviour
 	{
+		bool m_playing;
+		float m_started;
+
 		public AudioClip clip { get; set; }
-		public bool isPlaying { get; set; }
+		public bool isPlaying
+		{
+			get { return m_playing && clip != null && (loop || (Time.time - m_started) * pitch < clip.m_length); }
+		}
 		public bool loop { get; set; }
 		public bool playOnAwake { get; set; } = true;
 		public float volume { get; set; } = 1;
@@ -15,7 +22,11 @@ namespace UnityEngine
 		public int priority { get; set; } = 128;
 		public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
 
-		public void Play() { isPlaying = true; }
-		public void Stop() { isPlaying = false; }
+		public void Play()
+		{
+			m_playing = true;
+			m_started = Time.time;
+		}
+		public void Stop() { m_playing = false; }
 	}
 }

@@ -2,7 +2,8 @@
 // Application.dataPath, named by their path there without extension (any case). .xml/.txt/.bytes...
 // give a TextAsset, .png a Texture2D (Texture2D.LoadPngFile), .prefab a GameObject template built from
 // the plain XML form (see LoadPrefab). For Material, Shader, AudioClip, Mesh and other types, a file of
-// the name with any extension gives a blank object of the asked type; a .mat file's first line, if it
+// the name with any extension gives a blank object of the asked type (an AudioClip of the file's length,
+// see AudioClip.Read); a .mat file's first line, if it
 // has one, is the name of its material's shader, and each further line a texture property and the
 // Resources path of its texture ("_MainTex UI/Atlases/Icons": an atlas's size is read back). No
 // file gives null. An asset is loaded once and the same object is returned after.
@@ -107,6 +108,7 @@ namespace UnityEngine
 				}
 				return m;
 			}
+			if (type == typeof(AudioClip)) return AudioClip.Read(file);
 			return (Object)Activator.CreateInstance(type, true);
 		}
 

@@ -1,6 +1,6 @@
 // Stands in for Unity's UnityEngine.WWW, for the file:// URLs the code uses: the file is there at once
 // (isDone is true from the start). The texture is read from the .png file; an audio clip is a
-// placeholder that plays nothing.
+// placeholder that plays nothing, of the file's length (AudioClip.Read).
 using System.IO;
 
 namespace UnityEngine
@@ -24,7 +24,7 @@ namespace UnityEngine
 		}
 		public UnityEngine.AudioClip GetAudioClip(bool threeD, bool stream, UnityEngine.AudioType audioType)
 		{
-			return new AudioClip { name = Path.GetFileNameWithoutExtension(m_path) };
+			return AudioClip.Read(m_path);
 		}
 		public void Dispose() { }
 	}

@@ -1,4 +1,5 @@
 using System.Linq;
+using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Sound;
 using UnityEngine;
 using Xunit;
@@ -22,6 +23,42 @@ namespace Game.Tests
 				.Count(s => s.gameObject.name == "Sound Instance" && s.enabled && s.isPlaying && s.clip != null);
 		}
 
+		static AudioSource Music()
+		{
+			return Object.FindObjectsOfType(typeof(AudioSource)).Cast<AudioSource>()
+				.Single(s => s.gameObject.name.StartsWith("Music") && s.enabled && s.isPlaying);
+		}
+
+		[Fact]
+		public void TheMusicMovesOnAndChangesWithTheScreenAndEveryClickPlaysASound() { FreshProgram.Run(typeof(SoundJobTests), nameof(MusicAndClicks)); }
+
+		static void MusicAndClicks()
+		{
+			Playing.Start("SkipFrontEnd=false", "UseDemoFrontEnd=false");
+			Assert.Equal("OpenningMenu", SoundManager.CurrentMusicSet.Name);
+			// A track (of a blank clip's second) ends and the set's next one starts.
+			AudioClip track = Music().clip;
+			Playing.Frames(45);
+			Assert.NotSame(track, Music().clip);
+
+			// Each click takes a source from the pool, and each finished sound gives it back.
+			for (int i = 0; i < 60; i++)
+			{
+				int playing = PlayingUISounds();
+				UICamera.Notify(Playing.Shown(i % 2 == 0 ? "Image Button Options" : "Image Button Back"), "OnClick", null);
+				Assert.True(PlayingUISounds() > playing, "click " + i);
+				Playing.Frames(30);
+			}
+
+			Playing.Click("Image Button Single Player");
+			Playing.Click("Image Button GrandCampaign");
+			Playing.Click("Image Button PlayGame");
+			Playing.Frames(90);
+			Assert.Equal("Ambient", SoundManager.CurrentMusicSet.Name);
+			Assert.True(PlayerSettings.Instance.fogOfWar);
+			Assert.DoesNotContain(MyDebug.m_EffList.Concat(MyDebug.m_WarnList).SelectMany(l => l), e => e.m_area == "Sound");
+		}
+
 		[Fact]
 		public void ThePlayersTurnPlaysTheAmbientSetAndAClickPlaysItsSoundUnlessMuted() => game.Run(() =>
 		{
@@ -30,14 +67,16 @@ namespace Game.Tests
 				s => s.gameObject.name.StartsWith("Music") && s.enabled && s.isPlaying && s.clip != null);
 
 			int playing = PlayingUISounds();
-			Hud.Click("Image Button Diplomacy");
+			UICamera.Notify(GameObject.Find("Image Button Diplomacy"), "OnClick", null);
 			Assert.Equal(playing + 1, PlayingUISounds());
+			Hud.Frames(30);
 			Hud.Click("Image Button Tick");
 
 			Hud.Key(KeyCode.F11);
 			playing = PlayingUISounds();
-			Hud.Click("Image Button Diplomacy");
+			UICamera.Notify(GameObject.Find("Image Button Diplomacy"), "OnClick", null);
 			Assert.Equal(playing, PlayingUISounds());
+			Hud.Frames(30);
 			Hud.Click("Image Button Tick");
 			Hud.Key(KeyCode.F11);
 		});

@@ -540,7 +540,7 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
 		//--------------------------------------------------------
 		static private void ScreenResChangeHandler()
 		{
-			Sound2D.PlayUI("Default Button");
+			Sound2D.PlayUI("DefaultButton");
 			
 			Resolution newRes;
 			if( StringToRes(screenResolutionList.value,out newRes ) == false )
@@ -575,7 +575,7 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
 	            // FillDropsDowns.
 	            QualityManager.QualityLevel newQL = (QualityManager.QualityLevel) qualityIndex;
 
-				Sound2D.PlayUI("Default Button");
+				Sound2D.PlayUI("DefaultButton");
 
 				if( newQL != QualityManager.CurrentLevel )
 				{

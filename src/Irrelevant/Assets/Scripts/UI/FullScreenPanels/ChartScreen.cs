@@ -272,7 +272,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
         /// </summary>
         private static void StatCategoryButtonHandler(GameObject go)
         {
-            Sound2D.PlayUI("Default Button");
+            Sound2D.PlayUI("DefaultButton");
             StatsRecorder.Stat newCategory = StatsRecorder.Stat.Num;
 
             if (go == gloryPointsStatsButton)
@@ -390,7 +390,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
             // draw happens when the screen opens.
             if (initialized)
             {
-                Sound2D.PlayUI("Default Button");
+                Sound2D.PlayUI("DefaultButton");
                 SetCurrentCategory(currentStatCategory);
             }
         }

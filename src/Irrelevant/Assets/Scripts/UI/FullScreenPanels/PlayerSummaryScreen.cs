@@ -737,7 +737,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
 			if(autoSettings.ManageTech != autoTechToggle.value)
 			{
 				autoSettings.ManageTech = autoTechToggle.value;
-				Sound.Sound2D.PlayUI("Default Button");
+				Sound.Sound2D.PlayUI("DefaultButton");
 			}
 		}
 
@@ -748,7 +748,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
 			if(autoSettings.AutomanageNewSettlements != autoNewSettlementsToggle.value)
 			{
 				autoSettings.AutomanageNewSettlements = autoNewSettlementsToggle.value;
-				Sound.Sound2D.PlayUI("Default Button");
+				Sound.Sound2D.PlayUI("DefaultButton");
 			}
 		}
 
@@ -759,7 +759,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
 			if(autoSettings.ManageFarming != autoFarmingToggle.value)
 			{
 				autoSettings.ManageFarming = autoFarmingToggle.value;
-				Sound.Sound2D.PlayUI("Default Button");
+				Sound.Sound2D.PlayUI("DefaultButton");
 			}
 		}
 
