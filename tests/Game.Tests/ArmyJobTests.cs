@@ -6,6 +6,7 @@ using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreGame.Stacks;
+using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.UI.HUD;
@@ -235,6 +236,7 @@ namespace Game.Tests
 				UnityHost.RunFrame();
 			BattleInstance battle = Assert.Single(BattleManager.CurrentBattles);
 			Assert.False(battle.IsQuickBattle);
+			Assert.Equal("BattleTension", SoundManager.CurrentMusicSet.Name);
 			int ours = Soldiers(stack), theirs = Soldiers(enemy);
 
 			UICamera.Notify(GameObject.Find("Image Button BattlePauseButton"), "OnClick", null);
