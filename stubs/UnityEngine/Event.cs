@@ -1,7 +1,8 @@
 // Stands in for Unity's UnityEngine.Event: the GUI event that OnGUI code reads. The host or a test sets
-// Event.current (a click is a MouseUp at mousePosition, in GUI coordinates with y down; typing is a
-// KeyDown with keyCode and character); by default it is a Layout event, which is neither. Keys pressed
-// and released through Input also come to OnGUI as KeyDown and KeyUp events (see UnityHost.RunFrame).
+// Event.current (a click is a MouseUp at mousePosition, in GUI coordinates with y down, which GUI gives
+// in a group's, scroll view's or window's own coordinates while its controls run; typing is a KeyDown
+// with keyCode and character); by default it is a Layout event, which is neither. Keys pressed and
+// released through Input also come to OnGUI as KeyDown and KeyUp events (see UnityHost.RunFrame).
 namespace UnityEngine
 {
 	public partial class Event

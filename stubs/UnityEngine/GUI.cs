@@ -1,16 +1,24 @@
 // Stands in for Unity's UnityEngine.GUI (immediate-mode GUI): nothing is drawn. Controls answer the
 // current Event: a button is pressed, and a toggle flips, when Event.current is a MouseUp inside its
-// rect; a text field adds the character of a KeyDown. Groups, scroll views and windows move the
-// origin of the rects inside them, as in Unity. Everything else returns its input.
+// rect; a slider takes the value at the point clicked. Groups, scroll views and windows give the
+// controls inside them, and Event.current.mousePosition while they run, their own coordinates, as in
+// Unity. A text field takes the keyboard focus when clicked, with the cursor after its text (no glyphs
+// are laid out); the focused one uses up each KeyDown: Backspace and Delete remove a character, a
+// typed character goes in at the cursor (a new line only in a TextArea). Text fields are numbered in
+// drawing order in each event (UnityHost begins one before each round of OnGUI calls); the focus is
+// lost in an event that does not draw the focused one. Everything else returns its input.
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
 	public partial class GUI
 	{
-		static readonly Stack<Vector2> origins = new Stack<Vector2>();
-		static Vector2 origin;
+		static readonly Stack<Vector2> offsets = new Stack<Vector2>();
 		static GUISkin defaultSkin;
+		static int lastId;	// the last number given to a text field in this event
+		static bool focusDrawn;
+		static string nextName;
+		static readonly Dictionary<int, string> names = new Dictionary<int, string>();
 
 		public delegate void WindowFunction(int id);
 
@@ -18,28 +26,51 @@ namespace UnityEngine
 		public static bool enabled { get; set; } = true;
 		public static UnityEngine.GUISkin skin { get => defaultSkin ??= new GUISkin(); set => defaultSkin = value; }
 
-		static void Push(float x, float y) { origins.Push(origin); origin = origin + new Vector2(x, y); }
-		static void Pop() { origin = origins.Pop(); }
+		static void Push(float x, float y) { Vector2 o = new Vector2(x, y); offsets.Push(o); Event.current.mousePosition -= o; }
+		static void Pop() { Event.current.mousePosition += offsets.Pop(); }
 
-		static bool Clicked(Rect r)
+		internal static void BeginEvent()
 		{
-			Event e = Event.current;
-			return enabled && e != null && e.type == EventType.MouseUp && new Rect(r.x + origin.x, r.y + origin.y, r.width, r.height).Contains(e.mousePosition);
+			if (!focusDrawn) GUIUtility.keyboardControl = 0;
+			focusDrawn = false;
+			lastId = 0;
 		}
 
-		static string Typed(string text, int maxLength)
+		internal static bool Clicked(Rect r)
 		{
 			Event e = Event.current;
-			if (!enabled || e == null || e.type != EventType.KeyDown || e.character == '\0' || text.Length >= maxLength) return text;
-			TextEditor editor = (TextEditor)GUIUtility.GetStateObject(typeof(TextEditor), GUIUtility.keyboardControl);
-			editor.text = text + e.character;
-			editor.selectPos = editor.text.Length;
-			return editor.text;
+			return enabled && e != null && e.type == EventType.MouseUp && r.Contains(e.mousePosition);
+		}
+
+		static string Edit(Rect r, string text, int maxLength, bool multiline)
+		{
+			int id = ++lastId;
+			names[id] = nextName;
+			nextName = null;
+			TextEditor editor = (TextEditor)GUIUtility.GetStateObject(typeof(TextEditor), id);
+			if (Clicked(r))
+			{
+				GUIUtility.keyboardControl = id;
+				editor.selectPos = text.Length;
+			}
+			if (GUIUtility.keyboardControl != id) return text;
+			focusDrawn = true;
+			editor.text = text;
+			Event e = Event.current;
+			if (!enabled || e.type != EventType.KeyDown) return text;
+			int pos = Mathf.Clamp(editor.selectPos, 0, text.Length);
+			if (e.keyCode == KeyCode.Backspace && pos > 0) text = text.Remove(--pos, 1);
+			else if (e.keyCode == KeyCode.Delete && pos < text.Length) text = text.Remove(pos, 1);
+			else if (e.character != '\0' && (multiline || e.character != '\n') && text.Length < maxLength) text = text.Insert(pos++, e.character.ToString());
+			editor.text = text;
+			editor.selectPos = pos;
+			e.type = EventType.Used;
+			return text;
 		}
 
 		public static void BeginGroup(UnityEngine.Rect r) { Push(r.x, r.y); }
 		public static void EndGroup() { Pop(); }
-		public static UnityEngine.Vector2 BeginScrollView(UnityEngine.Rect pos, UnityEngine.Vector2 scroll, UnityEngine.Rect view) { Push(pos.x - scroll.x, pos.y - scroll.y); return scroll; }
+		public static UnityEngine.Vector2 BeginScrollView(UnityEngine.Rect pos, UnityEngine.Vector2 scroll, UnityEngine.Rect view) { Push(pos.x - scroll.x - view.x, pos.y - scroll.y - view.y); return scroll; }
 		public static void EndScrollView() { Pop(); }
 		public static UnityEngine.Rect Window(int id, UnityEngine.Rect r, UnityEngine.GUI.WindowFunction f, string text, UnityEngine.GUIStyle s)
 		{
@@ -56,10 +87,10 @@ namespace UnityEngine
 		public static bool Button(UnityEngine.Rect r, string text) { return Clicked(r); }
 		public static bool Button(UnityEngine.Rect r, UnityEngine.Texture t) { return Clicked(r); }
 		public static bool Toggle(UnityEngine.Rect r, bool v, string text) { return Clicked(r) ? !v : v; }
-		public static string TextField(UnityEngine.Rect r, string text, int maxLength) { return Typed(text, maxLength); }
-		public static string TextField(UnityEngine.Rect r, string text) { return Typed(text, int.MaxValue); }
-		public static string TextArea(UnityEngine.Rect r, string text) { return Typed(text, int.MaxValue); }
-		public static float VerticalSlider(UnityEngine.Rect r, float v, float t, float b) { return v; }
+		public static string TextField(UnityEngine.Rect r, string text, int maxLength) { return Edit(r, text, maxLength, false); }
+		public static string TextField(UnityEngine.Rect r, string text) { return Edit(r, text, int.MaxValue, false); }
+		public static string TextArea(UnityEngine.Rect r, string text) { return Edit(r, text, int.MaxValue, true); }
+		public static float VerticalSlider(UnityEngine.Rect r, float v, float t, float b) { return Clicked(r) ? Mathf.Lerp(t, b, (Event.current.mousePosition.y - r.y) / r.height) : v; }
 
 		public static void Box(UnityEngine.Rect r, string text) { }
 		public static void Label(UnityEngine.Rect r, string text, UnityEngine.GUIStyle s) { }
@@ -68,8 +99,9 @@ namespace UnityEngine
 		public static void DrawTexture(UnityEngine.Rect r, UnityEngine.Texture t, UnityEngine.ScaleMode m, bool alphaBlend) { }
 		public static void DrawTexture(UnityEngine.Rect r, UnityEngine.Texture t) { }
 
-		/// <summary>No control keeps the keyboard focus here, so no name is focused.</summary>
-		public static string GetNameOfFocusedControl() { return ""; }
-		public static void SetNextControlName(string n) { }
+		/// <summary>The name given (SetNextControlName) to the text field that has the keyboard focus, or "".</summary>
+		public static string GetNameOfFocusedControl() { string n; return names.TryGetValue(GUIUtility.keyboardControl, out n) && n != null ? n : ""; }
+		/// <summary>Names the next text field drawn.</summary>
+		public static void SetNextControlName(string n) { nextName = n; }
 	}
 }

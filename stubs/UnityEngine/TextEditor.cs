@@ -1,5 +1,5 @@
-// Stands in for Unity's UnityEngine.TextEditor: the cursor of the text being typed (GUI.TextField and
-// GUI.TextArea keep `text` and put the cursor at its end).
+// Stands in for Unity's UnityEngine.TextEditor: the cursor of the text being typed (the focused
+// GUI.TextField or GUI.TextArea keeps `text` and the cursor, selectPos, here).
 namespace UnityEngine
 {
 	public partial class TextEditor

@@ -47,10 +47,12 @@ namespace UnityEngine
 			{
 				Event current = Event.current;
 				Event.current = key;
+				GUI.BeginEvent();
 				foreach (MonoBehaviour mb in Behaviours.ToArray())
 					if (Runs(mb) && mb.m_started) Send(mb, "OnGUI");
 				Event.current = current;
 			}
+			GUI.BeginEvent();
 			foreach (MonoBehaviour mb in Behaviours.ToArray())
 				if (Runs(mb) && mb.m_started) Send(mb, "OnGUI");
 			ResumeCoroutines(true);

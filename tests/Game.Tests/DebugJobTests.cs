@@ -54,17 +54,21 @@ namespace Game.Tests
 	/// <summary>The debug console (GUIManager's CommandMode page) as the player types into it.</summary>
 	static class DebugConsole
 	{
-		/// <summary>The CommandMode tab of the overlay, which opens in DebugMode.</summary>
+		/// <summary>The CommandMode tab of the overlay, which opens in DebugMode, then a click in its text area.</summary>
 		public static void Open()
 		{
 			Gui.Click(180f, 245f);
+			Gui.Click(100f, 400f);
 		}
 
-		/// <summary>Types a line and presses Enter; gives the console's reply.</summary>
+		/// <summary>Types a line and presses Enter (the key's KeyDown brings the new line, its KeyUp runs the line); gives the console's reply.</summary>
 		public static string Run(string line)
 		{
 			Gui.Type(line);
+			Input.SetKey(KeyCode.Return, true);
 			Gui.Send(new Event { type = EventType.KeyDown, keyCode = KeyCode.Return, character = '\n' });
+			Input.SetKey(KeyCode.Return, false);
+			UnityHost.RunFrame();
 			return CommandManager.m_msg;
 		}
 	}
@@ -179,6 +183,7 @@ namespace Game.Tests
 			Assert.Equal(before, CommandManager.m_msg);
 
 			Gui.Key(KeyCode.BackQuote);
+			Gui.Click(100f, 400f);
 
 			Assert.StartsWith("Total Word Count = ", DebugConsole.Run("CountWords"));
 			Assert.Equal("CountWords ", File.ReadLines(Path.Combine(PathConfigManager.ConfigDataFolder, "RecentCmd.txt")).First());

@@ -113,6 +113,7 @@ namespace Game.Tests
 			Assert.Same(brush, SMap.Current.GetTerrain(square));
 
 			Gui.Click(60f, 112f);    // Save Map: the dialog offers the map's name
+			Gui.Click(100f, 377f);   // its file name field
 			Gui.Type("Edited");
 			Dev.ConfirmFileDialog();
 			Assert.True(File.Exists("ChinaEdited.bytes"));
