@@ -1,7 +1,10 @@
 // Stands in for FingerGestures' FingerGestures component (the gesture library can't be had here).
 // Each Update reads the mouse from Input, one finger per button (left 0, right 1), and raises the
-// finger and one-finger gesture events; the two-finger gestures come from the recognizers.
+// finger and one-finger gesture events; the two-finger gestures come from the recognizers. A finger
+// down or up, a tap, double tap or long press is also raised on the toolbox scripts (TB*) of the
+// object under the finger, as the library's toolbox does.
 using System.Collections.Generic;
+using System.Reflection;
 using UnityEngine;
 
 public partial class FingerGestures : MonoBehaviour
@@ -154,6 +157,7 @@ public partial class FingerGestures : MonoBehaviour
 					f.StartTime = now;
 					f.Phase = FingerPhase.PressDown;
 					OnFingerDown?.Invoke(f.Index, pos);
+					RaiseToolbox(pos, null, "RaiseFingerDown", f.Index, pos);
 				}
 				else
 					f.Phase = f.DeltaPosition == Vector2.zero ? FingerPhase.Stationary : FingerPhase.PressDown;
@@ -164,6 +168,7 @@ public partial class FingerGestures : MonoBehaviour
 				f.IsDown = false;
 				f.Phase = FingerPhase.Ended;
 				OnFingerUp?.Invoke(f.Index, f.Position, now - f.StartTime);
+				RaiseToolbox(f.Position, null, "RaiseFingerUp", f.Index, f.Position, now - f.StartTime);
 			}
 			else
 				f.Phase = FingerPhase.None;
@@ -201,6 +206,8 @@ public partial class FingerGestures : MonoBehaviour
 			{
 				longPressed = true;
 				(gestureFingers == 1 ? OnLongPress : OnTwoFingerLongPress)?.Invoke(f.Position);
+				if (gestureFingers == 1)
+					RaiseToolbox(f.Position, null, "RaiseLongPress", f.Index, f.Position);
 			}
 		}
 		else if (gestureFingers > 0)
@@ -216,8 +223,25 @@ public partial class FingerGestures : MonoBehaviour
 				lastTapTime = gestureFingers == 1 && !second ? now : float.MinValue;
 				lastTapFinger = gestureFinger;
 				handler?.Invoke(gesturePos);
+				if (gestureFingers == 1)
+					RaiseToolbox(gesturePos, second ? "DoubleTap" : "SingleTap", "RaiseTap", gestureFinger, gesturePos);
 			}
 			gestureFingers = 0;
+		}
+	}
+
+	// The toolbox scripts of the object whose collider a ray from the main camera through the finger hits
+	// get the gesture through their Raise method; a tap goes only to those whose tapMode is that kind of tap.
+	static void RaiseToolbox(Vector2 pos, string tapMode, string method, params object[] args)
+	{
+		RaycastHit hit;
+		if (Camera.main == null || !Physics.Raycast(Camera.main.ScreenPointToRay(pos), out hit)) return;
+		foreach (TBComponent c in hit.collider.GetComponents<TBComponent>())
+		{
+			MethodInfo raise = c.GetType().GetMethod(method);
+			FieldInfo mode = c.GetType().GetField("tapMode");
+			if (raise != null && (mode == null || mode.GetValue(c).ToString() == tapMode))
+				raise.Invoke(c, args);
 		}
 	}
 

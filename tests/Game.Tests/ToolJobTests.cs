@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.Debugging;
@@ -202,7 +203,7 @@ namespace Game.Tests
 
 		void OnTap(TBTap t) { Received.Add("Tap " + t.FingerPos); }
 		void OnFingerDown(TBFingerDown t) { Received.Add("Down " + t.FingerPos); }
-		void OnFingerUp(TBFingerUp t) { Received.Add("Up " + t.TimeHeldDown); }
+		void OnFingerUp(TBFingerUp t) { Received.Add("Up " + t.FingerPos); }
 		void OnLongPress(TBLongPress t) { Received.Add("LongPress " + t.FingerPos); }
 	}
 
@@ -306,19 +307,29 @@ namespace Game.Tests
 		});
 
 		[Fact]
-		public void ToolboxGesturesSendTheirMessagesToTheObjectsScripts() => game.Run(() =>
+		public void ToolboxGesturesOnTheObjectUnderTheFingerSendTheirMessagesToItsScripts() => game.Run(() =>
 		{
+			var screenPos = new Vector3(800f, 400f, 0f);
+			Ray ray = Camera.main.ScreenPointToRay(screenPos);
 			var go = new GameObject("Button3D");
+			go.transform.position = ray.origin + ray.direction * 10f;
+			go.AddComponent<BoxCollider>();
 			var listener = go.AddComponent<ToolboxListener>();
+			go.AddComponent<TBFingerDown>();
+			go.AddComponent<TBFingerUp>();
+			go.AddComponent<TBTap>();
+			go.AddComponent<TBLongPress>();
 
-			// The toolbox's input manager (not among the project's scripts) raises these on the object under the finger.
-			go.AddComponent<TBFingerDown>().RaiseFingerDown(0, new Vector2(5f, 6f));
-			go.AddComponent<TBFingerUp>().RaiseFingerUp(0, new Vector2(5f, 6f), 0.25f);
-			go.AddComponent<TBTap>().RaiseTap(0, new Vector2(5f, 6f));
-			go.AddComponent<TBLongPress>().RaiseLongPress(0, new Vector2(7f, 8f));
+			Dev.Tap(screenPos);
+			Input.SetMouseButton(0, true);
+			UnityHost.RunFrame();
+			Thread.Sleep(1100);
+			UnityHost.RunFrame();
+			Input.SetMouseButton(0, false);
 			UnityHost.RunFrame();
 
-			Assert.Equal(new[] { "Down (5.0, 6.0)", "Up 0.25", "Tap (5.0, 6.0)", "LongPress (7.0, 8.0)" }, listener.Received);
+			Assert.Equal(new[] { "Down (800.0, 400.0)", "Up (800.0, 400.0)", "Tap (800.0, 400.0)",
+				"Down (800.0, 400.0)", "LongPress (800.0, 400.0)", "Up (800.0, 400.0)" }, listener.Received);
 			Assert.Empty(StartedGame.Errors);
 		});
 
