@@ -68,6 +68,8 @@ namespace Example
 				// The inspector's asset reference: the file dialog's skin, whose popup styles the debug console takes.
 				if (name == "UIObjects") go.GetComponent<FileBrowser>().guiSkin = (GUISkin)Resources.Load("UI/GUIDebug/Amiga500GUISkin");
 			}
+			// The scene's misc objects, tagged "ObjectEditor", that the object editor lists and copies onto the map.
+			UnityEngine.Object.Instantiate(Resources.Load("Misc/Editor Objects"));
 		}
 
 		static void Configure(Component c, IDictionary<string, string> settings)

@@ -1,6 +1,6 @@
 // Stands in for Unity's UnityEngine.GameObject: a named object holding its components (the Transform
-// first), its own active flag and its layer. A component added to an object that is active in the
-// scene gets Awake and OnEnable at once; objects loaded from Resources are templates (assets) that
+// first), its own active flag, its layer and its tag. A component added to an object that is active in
+// the scene gets Awake and OnEnable at once; objects loaded from Resources are templates (assets) that
 // never run until they are instantiated.
 using System.Collections.Generic;
 using System.Linq;
@@ -13,6 +13,8 @@ namespace UnityEngine
 		internal bool m_activeSelf = true;
 		/// <summary>Set on the root of a template loaded from Resources, or of a copy while it is built.</summary>
 		internal bool m_asset;
+		/// <summary>The tag, "Untagged" unless the prefab's plain form gives one.</summary>
+		internal string m_tag = "Untagged";
 		Transform m_transform;
 
 		public GameObject() : this("New Game Object") { }
@@ -95,8 +97,8 @@ namespace UnityEngine
 			return true;
 		}
 
-		/// <summary>Tags come from scenes, and there are none here, so no object carries one.</summary>
-		public static UnityEngine.GameObject[] FindGameObjectsWithTag(string tag) { return new GameObject[0]; }
+		/// <summary>The active objects in the scene that carry the tag.</summary>
+		public static UnityEngine.GameObject[] FindGameObjectsWithTag(string tag) { return UnityHost.Objects.Where(go => !go.m_destroyed && go.Live && go.m_tag == tag).ToArray(); }
 
 		public T GetComponent<T>()
 		{

@@ -98,7 +98,7 @@ namespace UnityEngine
 		/// <summary>The copy's root is held as an asset while it is built, so nothing in it wakes early.</summary>
 		static GameObject CopyTree(GameObject src, Transform parent, Dictionary<UnityEngine.Object, UnityEngine.Object> map)
 		{
-			GameObject dst = new GameObject(src.name) { m_asset = parent == null, m_activeSelf = src.m_activeSelf, layer = src.layer };
+			GameObject dst = new GameObject(src.name) { m_asset = parent == null, m_activeSelf = src.m_activeSelf, layer = src.layer, m_tag = src.m_tag };
 			map[src] = dst;
 			map[src.transform] = dst.transform;
 			if (parent != null) dst.transform.SetParent(parent, false);

@@ -111,7 +111,7 @@ namespace UnityEngine
 		}
 
 		/// <summary>
-		/// The plain XML prefab form: a &lt;GameObject name="..." [active="false"] [layer="5"]&gt;
+		/// The plain XML prefab form: a &lt;GameObject name="..." [active="false"] [layer="5"] [tag="..."]&gt;
 		/// element is an object, GameObject elements inside it its children, and any other element a
 		/// component, found by type name (short or full) in this load context's assemblies; an element for a
 		/// component the object already has (its Transform, one added by [RequireComponent]) sets that
@@ -152,6 +152,7 @@ namespace UnityEngine
 			if (parent != null) go.transform.SetParent(parent, false);
 			go.m_activeSelf = (string)e.Attribute("active") != "false";
 			go.layer = (int?)e.Attribute("layer") ?? 0;
+			go.m_tag = (string)e.Attribute("tag") ?? go.m_tag;
 			HashSet<Component> claimed = new HashSet<Component>();
 			foreach (XElement child in e.Elements())
 			{

@@ -124,7 +124,7 @@ namespace Game.Tests
 		});
 
 		[Fact]
-		public void AddMoneyGivesTheCurrentPlayerMoneyAndTheHudShowsIt() => game.Run(() =>
+		public void AddMoneyRunsOnceGivingTheCurrentPlayerMoneyThatTheHudShowsAndItsEnterEndsNoTurn() => game.Run(() =>
 		{
 			int money = Human.Money;
 			DebugConsole.Open();
@@ -132,6 +132,7 @@ namespace Game.Tests
 			DebugConsole.Run("AddMoney 250");
 
 			Assert.Equal(money + 250, Human.Money);
+			Assert.Null(GameObject.Find("Panel_ConfirmationOptionLrg(Clone)"));   // End Turn's research warning
 			Assert.Equal(Human.Money.ToString(), GameObject.Find("Label Money").GetComponent<UILabel>().text);
 			Assert.Empty(StartedGame.Errors);
 		});
@@ -202,6 +203,35 @@ namespace Game.Tests
 			Assert.Equal("Texture not found ", entry.m_msg);
 			Assert.Equal("Unity Debug", entry.m_area);
 			Assert.Equal("Warning", entry.m_type);
+		});
+	}
+
+	[Collection("Game")]
+	public class LogViewerJobTests : IClassFixture<StartedGame>
+	{
+		readonly StartedGame game;
+
+		public LogViewerJobTests(StartedGame game)
+		{
+			this.game = game;
+		}
+
+		[Fact]
+		public void AClickedRowOfTheLogViewerShowsItsEntryAndTheMinimiseIconShrinksTheOverlay() => game.Run(() =>
+		{
+			Debug.LogWarning("Tower not found");
+			Debug.LogWarning("Wall not found");
+			GUIManager overlay = Object.FindObjectOfType<GUIManager>();
+			object page = Inspector.Get<object>(overlay, "m_curpage");
+
+			Gui.Click(200f, 337f);   // the second row of the list, 100 px down the window at (0, 200)
+
+			DebugInfo entry = MyDebug.m_globalDebugList[1];
+			Assert.Equal(1, Inspector.Get<int>(page, "m_hilightIndex"));
+			Assert.Equal(entry.m_msg + entry.m_debugdest, Inspector.Get<string>(page, "dest"));
+			Gui.Click(359f, 222f);   // the minimise icon
+			Assert.Equal(240f, overlay.m_guixsize);
+			Assert.Empty(StartedGame.Errors);
 		});
 	}
 }
