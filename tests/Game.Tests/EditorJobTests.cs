@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using Irrelevant.Assets.Scripts.CoreGame;
@@ -171,6 +172,66 @@ namespace Game.Tests
 			Assert.Contains("<Unit Type = \"" + unitType + "\"/>", xml);
 			Gui.Click(60f, 142f);    // Exit Editor
 			Assert.False(ObjectEditor.Active);
+			Assert.Empty(StartedGame.Errors);
+		});
+	}
+
+	[Collection("Game")]
+	public class MapEditorSeasonJobTests : IClassFixture<StartedGame>
+	{
+		readonly StartedGame game;
+
+		public MapEditorSeasonJobTests(StartedGame game)
+		{
+			this.game = game;
+		}
+
+		[Fact]
+		public void TheMapEditorsWinterButtonSetsTheSeasonAndItsBrushSliderTheBrushSize() => game.Run(() =>
+		{
+			Dev.AddMenu();
+			Gui.Click(360f, 50f);    // Map Editor
+			var screenPos = new Vector3(800f, 400f, 0f);
+			SPos square = SMap.Current.GetRayIntersectionSquare(Camera.main.ScreenPointToRay(screenPos));
+			var corner = new SPos(square.X + 2, square.Y + 2);
+			TerrainType before = SMap.Current.GetTerrain(corner);
+
+			Gui.Click(1200f, 632f);  // Winter, the top button of the season column
+			Gui.Click(177f, 656.5f); // the middle of the brush slider (5 at the top, 1 at the bottom): 3
+			Dev.Tap(screenPos);
+
+			Assert.Equal(SeasonType.Winter, GameWorldController.CurrentSeason);
+			Assert.NotSame(before, SMap.Current.GetTerrain(corner));   // a brush of 3 paints a 5-square block
+			Assert.Empty(StartedGame.Errors);
+		});
+	}
+
+	[Collection("Game")]
+	public class ObjectEditorSettingsJobTests : IClassFixture<StartedGame>
+	{
+		readonly StartedGame game;
+
+		public ObjectEditorSettingsJobTests(StartedGame game)
+		{
+			this.game = game;
+		}
+
+		[Fact]
+		public void TheObjectEditorsWallLevelIsTypedAndItsMiscObjectsAreTheTaggedOnes() => game.Run(() =>
+		{
+			Dev.AddMenu();
+			Gui.Click(360f, 72f);    // Object Editor
+			var editor = Object.FindObjectOfType<ObjectEditor>();
+			Gui.Click(200f, 52f);    // Settlements
+			Gui.Click(22f, 648f);    // the Wall Level field, which shows 2
+			Gui.Key(KeyCode.Backspace);   // the field, one digit long, is empty: the level reads 0
+			Assert.Equal(0, Inspector.Get<int>(editor, "WallLevel"));
+
+			Gui.Click(200f, 172f);   // Misc Objects
+			Assert.Equal(new[] { "Shrine", "Signpost" }, Inspector.Get<List<string>>(editor, "itemNames"));
+			Gui.Click(100f, 270f);   // Signpost
+			Dev.Tap(new Vector3(800f, 400f, 0f));
+			Assert.NotNull(GameObject.Find("Signpost(Clone)"));
 			Assert.Empty(StartedGame.Errors);
 		});
 	}
