@@ -54,17 +54,21 @@ namespace Game.Tests
 	/// <summary>The debug console (GUIManager's CommandMode page) as the player types into it.</summary>
 	static class DebugConsole
 	{
-		/// <summary>The CommandMode tab of the overlay, which opens in DebugMode.</summary>
+		/// <summary>The CommandMode tab of the overlay, which opens in DebugMode, then a click in its text area.</summary>
 		public static void Open()
 		{
 			Gui.Click(180f, 245f);
+			Gui.Click(100f, 400f);
 		}
 
-		/// <summary>Types a line and presses Enter; gives the console's reply.</summary>
+		/// <summary>Types a line and presses Enter (the key's KeyDown brings the new line, its KeyUp runs the line); gives the console's reply.</summary>
 		public static string Run(string line)
 		{
 			Gui.Type(line);
+			Input.SetKey(KeyCode.Return, true);
 			Gui.Send(new Event { type = EventType.KeyDown, keyCode = KeyCode.Return, character = '\n' });
+			Input.SetKey(KeyCode.Return, false);
+			UnityHost.RunFrame();
 			return CommandManager.m_msg;
 		}
 	}
@@ -120,7 +124,7 @@ namespace Game.Tests
 		});
 
 		[Fact]
-		public void AddMoneyGivesTheCurrentPlayerMoneyAndTheHudShowsIt() => game.Run(() =>
+		public void AddMoneyRunsOnceGivingTheCurrentPlayerMoneyThatTheHudShowsAndItsEnterEndsNoTurn() => game.Run(() =>
 		{
 			int money = Human.Money;
 			DebugConsole.Open();
@@ -128,6 +132,7 @@ namespace Game.Tests
 			DebugConsole.Run("AddMoney 250");
 
 			Assert.Equal(money + 250, Human.Money);
+			Assert.Null(GameObject.Find("Panel_ConfirmationOptionLrg(Clone)"));   // End Turn's research warning
 			Assert.Equal(Human.Money.ToString(), GameObject.Find("Label Money").GetComponent<UILabel>().text);
 			Assert.Empty(StartedGame.Errors);
 		});
@@ -179,6 +184,7 @@ namespace Game.Tests
 			Assert.Equal(before, CommandManager.m_msg);
 
 			Gui.Key(KeyCode.BackQuote);
+			Gui.Click(100f, 400f);
 
 			Assert.StartsWith("Total Word Count = ", DebugConsole.Run("CountWords"));
 			Assert.Equal("CountWords ", File.ReadLines(Path.Combine(PathConfigManager.ConfigDataFolder, "RecentCmd.txt")).First());
@@ -197,6 +203,35 @@ namespace Game.Tests
 			Assert.Equal("Texture not found ", entry.m_msg);
 			Assert.Equal("Unity Debug", entry.m_area);
 			Assert.Equal("Warning", entry.m_type);
+		});
+	}
+
+	[Collection("Game")]
+	public class LogViewerJobTests : IClassFixture<StartedGame>
+	{
+		readonly StartedGame game;
+
+		public LogViewerJobTests(StartedGame game)
+		{
+			this.game = game;
+		}
+
+		[Fact]
+		public void AClickedRowOfTheLogViewerShowsItsEntryAndTheMinimiseIconShrinksTheOverlay() => game.Run(() =>
+		{
+			Debug.LogWarning("Tower not found");
+			Debug.LogWarning("Wall not found");
+			GUIManager overlay = Object.FindObjectOfType<GUIManager>();
+			object page = Inspector.Get<object>(overlay, "m_curpage");
+
+			Gui.Click(200f, 337f);   // the second row of the list, 100 px down the window at (0, 200)
+
+			DebugInfo entry = MyDebug.m_globalDebugList[1];
+			Assert.Equal(1, Inspector.Get<int>(page, "m_hilightIndex"));
+			Assert.Equal(entry.m_msg + entry.m_debugdest, Inspector.Get<string>(page, "dest"));
+			Gui.Click(359f, 222f);   // the minimise icon
+			Assert.Equal(240f, overlay.m_guixsize);
+			Assert.Empty(StartedGame.Errors);
 		});
 	}
 }
