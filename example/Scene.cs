@@ -17,25 +17,27 @@ namespace Example
 		/// <summary>The scene's objects and the scripts on each, in the order a scene loads them.</summary>
 		static readonly (string name, string[] components)[] Objects =
 		{
-			("Main Camera", new[] { "UnityEngine.Camera", "UnityEngine.AudioListener", "CameraController", "BloomAndColorCorrection" }),
+			("Main Camera", new[] { "UnityEngine.Camera", "UnityEngine.AudioListener", "CameraController", "BloomAndColorCorrection", "CameraBookmarks", "Irrelevant.Assets.Scripts.ArtTest.FrameCapture" }),
 			("Directional light", new[] { "UnityEngine.Light" }),
 			("UI Root (2D)", new string[0]),
 			("Camera", new[] { "UnityEngine.Camera", "UICamera" }),
 			("UIObjects", new[] { "FileBrowser" }),
 			("Settings", new[] { "PlayerSettings", "TerrainGlobalSettings", "SoldierGlobalSettings", "UISettings" }),
-			("GUIManager", new[] { "GUIManager" }),
+			("GUIManager", new[] { "GUIManager", "DevMenu" }),
 			("MoveTest", new[] { "MoveTest" }),
 			("ScenarioTest", new[] { "ScenarioTest" }),
 			("TerrainTest", new[] { "TerrainTest" }),
 		};
 
-		/// <summary>Inspector values that the scene gives its scripts: the map markers' prefabs.</summary>
+		/// <summary>Inspector values that the scene gives its scripts: the map markers' prefabs, the camera effect's shader.</summary>
 		static readonly Dictionary<string, Dictionary<string, string>> Inspector = new Dictionary<string, Dictionary<string, string>>
 		{
 			{ "UISettings", new Dictionary<string, string> {
 				{ "pathMarkerPrefab", "UI/Prefabs/Misc/PathArrow" },
 				{ "successMarkerPrefab", "UI/Prefabs/Misc/MoveSuccess" },
 				{ "failedMarkerPrefab", "UI/Prefabs/Misc/MoveFailed" } } },
+			{ "BloomAndColorCorrection", new Dictionary<string, string> {
+				{ "shader", "Hidden/Combined Bloom And Color Correction (Ramp)" } } },
 		};
 
 		/// <summary>Creates the scene's objects. Settings are Name=value pairs for TerrainTest and ScenarioTest fields.</summary>
@@ -67,6 +69,8 @@ namespace Example
 				}
 				// The inspector's asset reference: the file dialog's skin, whose popup styles the debug console takes.
 				if (name == "UIObjects") go.GetComponent<FileBrowser>().guiSkin = (GUISkin)Resources.Load("UI/GUIDebug/Amiga500GUISkin");
+				// The capture script is unticked in the scene: the console's EnableVideoCapture ticks it.
+				if (name == "Main Camera") go.GetComponent<Irrelevant.Assets.Scripts.ArtTest.FrameCapture>().enabled = false;
 			}
 		}
 
@@ -77,6 +81,7 @@ namespace Example
 				FieldInfo f = c.GetType().GetField(s.Key, BindingFlags.Public | BindingFlags.Instance);
 				if (f == null) continue;
 				object v = f.FieldType.IsEnum ? Enum.Parse(f.FieldType, s.Value, true)
+					: f.FieldType == typeof(Shader) ? Shader.Find(s.Value)
 					: Convert.ChangeType(s.Value, f.FieldType, CultureInfo.InvariantCulture);
 				f.SetValue(c, v);
 			}

@@ -42,12 +42,11 @@ namespace Game.Tests
 			Assert.True(camera.position.y > start.y + 10f);
 		});
 
-		/// <summary>CameraBookmarks is put on the main camera, as its own comment says a scene would, and its first mark clicked.</summary>
+		/// <summary>CameraBookmarks is on the main camera, as its own comment says, and its first mark is clicked.</summary>
 		[Fact]
 		public void ABookmarkButtonPutsTheCameraAtTheMark() => game.Run(() =>
 		{
-			CameraBookmarks bookmarks = Camera.main.gameObject.AddComponent<CameraBookmarks>();
-			Hud.Frames(2);
+			CameraBookmarks bookmarks = Camera.main.GetComponent<CameraBookmarks>();
 			Input.mousePosition = new Vector3(60f, Screen.height - 340f, 0f);
 			Event.current = new Event { type = EventType.MouseUp, mousePosition = new Vector2(60f, 340f) };
 			UnityHost.RunFrame();

@@ -103,8 +103,8 @@ namespace Game.Tests
 		[Fact]
 		public void VideoCaptureIsEnabledFromTheConsoleAndStartedWithF12() => game.Run(() =>
 		{
-			var capture = Camera.main.gameObject.AddComponent<FrameCapture>();
-			capture.enabled = false;
+			var capture = Camera.main.GetComponent<FrameCapture>();
+			Assert.False(capture.enabled);
 			DebugConsole.Open();
 
 			Assert.Equal("Video capture enabled. Use key F12 to start and stop recording", DebugConsole.Run("EnableVideoCapture Siege"));
