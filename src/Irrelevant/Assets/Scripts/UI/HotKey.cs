@@ -97,6 +97,7 @@ namespace Irrelevant.Assets.Scripts.UI
                 CreateHotKey(HotKeyCommand.FirstDebugCommand, KeyCode.O, "^&", false, 0f);
             }
 
+            CreateHotKey(HotKeyCommand.BattleDebugWindow, KeyCode.B, "^&", false, 0f);
             CreateHotKey(HotKeyCommand.ToggleDevMenu, KeyCode.D, "^&", false, 0f);
         }
 
