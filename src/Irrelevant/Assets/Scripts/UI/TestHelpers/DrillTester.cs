@@ -87,7 +87,7 @@ namespace Irrelevant.Assets.Scripts.UI.TestHelpers
 
 		private void OnGUI ()
 		{
-			if (dialogOpen)
+			if (dialogOpen || !Active)
 				return;
 
 			SetGuiStyles ();
