@@ -55,15 +55,25 @@ namespace UnityEngine
 		/// <summary>Loads a .png file (used by the Resources stand-in).</summary>
 		public static Texture2D LoadPngFile(string path)
 		{
-			StbImageSharp.ImageResult img = StbImageSharp.ImageResult.FromMemory(File.ReadAllBytes(path), StbImageSharp.ColorComponents.RedGreenBlueAlpha);
-			Texture2D t = new Texture2D(img.Width, img.Height);
+			Texture2D t = new Texture2D(2, 2);
+			t.LoadImage(File.ReadAllBytes(path));
+			return t;
+		}
+
+		/// <summary>Decodes PNG or JPG data into this texture, which takes the image's size.</summary>
+		public bool LoadImage(byte[] data)
+		{
+			StbImageSharp.ImageResult img = StbImageSharp.ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha);
+			width = img.Width;
+			height = img.Height;
+			pixels = new UnityEngine.Color[width * height];
 			byte[] d = img.Data;
-			for (int i = 0; i < t.pixels.Length; i++)
+			for (int i = 0; i < pixels.Length; i++)
 			{
 				int s = ((img.Height - 1 - i / img.Width) * img.Width + i % img.Width) * 4;
-				t.pixels[i] = new UnityEngine.Color(d[s] / 255f, d[s + 1] / 255f, d[s + 2] / 255f, d[s + 3] / 255f);
+				pixels[i] = new UnityEngine.Color(d[s] / 255f, d[s + 1] / 255f, d[s + 2] / 255f, d[s + 3] / 255f);
 			}
-			return t;
+			return true;
 		}
 	}
 }

@@ -542,13 +542,45 @@ namespace Irrelevant.Assets.Scripts.UI {
             select = System.IO.Path.ChangeExtension(select, ".png");
             string path = System.IO.Path.Combine(PathConfigManager.SaveGameFolder, select);
             byte[] bytes = texture.EncodeToPNG();
-            // FileMode.CreateNew throws if a PNG of that name already exists in the save folder.
-            using (FileStream stream = new FileStream(path, FileMode.CreateNew)) {
+            using (FileStream stream = new FileStream(path, FileMode.Create)) {
                 stream.Write(bytes, 0, bytes.Length);
             }
         }
 
         void ImportMap() {
+            FileBrowser fileBrowser = FindObjectOfType(typeof(FileBrowser)) as FileBrowser;
+            if (fileBrowser != null) {
+                dialogOpen = true;
+                // Export to Image writes to the saved games folder.
+                fileBrowser.SetPath(PathConfigManager.SaveGameFolder);
+                fileBrowser.OpenFileWindow(new FileBrowser.FileNameSelected(ImportMapCallback), ".png");
+            }
+        }
+
+        /// <summary>
+        /// Reads back a PNG in the colours that ExportMap writes: each pixel whose colour is a
+        /// terrain type's MapColor sets that terrain, in the square's climate.
+        /// </summary>
+        void ImportMapCallback(string action, string filepath) {
+            if (!string.IsNullOrEmpty(filepath)) {
+                Texture2D texture = new Texture2D(2, 2);
+                texture.LoadImage(File.ReadAllBytes(filepath));
+                for (int y = 0; y < SMap.CurHeight; ++y) {
+                    for (int x = 0; x < SMap.CurWidth; ++x) {
+                        Color32 pixel = texture.GetPixel(x, y);
+                        int colorInt = pixel.r << 16 | pixel.g << 8 | pixel.b;
+                        TerrainType terrain = TerrainType.DefaultTypes.Find(t => t.MapColor == colorInt);
+                        if (terrain != null) {
+                            editTools.SetTerrain(terrain, new SPos(x, y), 1, true);
+                        }
+                    }
+                }
+                undoStack.Clear();
+                redoStack.Clear();
+            }
+
+            dialogOpen = false;
+            skipNextInput = true;
         }
 
         void LoadMap() {
