@@ -803,6 +803,8 @@ namespace Irrelevant.Assets.Scripts.UI
 
             // Now recreate the scenario objects based on the new data load
             CreateScenarioObjects(scenario);
+            scenario.CreateResources();
+            UIHelper.ShowSpriteMarkersForResources();
             // Extras are placed as scene objects first, then the factions are built from the same
             // scenario.
             Scenario.CreateAllFactions(scenario, false);
@@ -875,6 +877,11 @@ namespace Irrelevant.Assets.Scripts.UI
 
         private void ClearObjects()
         {
+            foreach (Settlement set in new List<Settlement>(Settlement.Settlements))
+                SettlementHelper.DestroySettlement(set);
+            UnitStack.ClearForNewGame();
+            MapResourceInstance.ClearForNewMap();
+            UIHelper.ShowSpriteMarkersForResources();
         }
 
         private void EnsureScenario()
