@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.UI.NGUI;
@@ -118,6 +119,9 @@ public class MakePanelPrefab : MonoBehaviour
 
         private void ConnectLink(Component sc, GameObject to, Component tc)
         {
+            // A link to the GameObject itself has no target component.
+            FieldInfo field = sc.GetType().GetField(this.sourceField);
+            field.SetValue(sc, tc != null ? (object)tc : to);
         }
     }
 
@@ -139,6 +143,27 @@ public class MakePanelPrefab : MonoBehaviour
 
     private void SaveLinks(GameObject obj)
     {
+        // The public fields of every component in the panel that refer to an object or component.
+        foreach (Component source in obj.GetComponents(typeof(Component)))
+        {
+            foreach (FieldInfo field in source.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
+            {
+                object value = field.GetValue(source);
+                if (value is GameObject)
+                {
+                    this.AddLinkIfOffPanel(source, (GameObject)value, field.Name);
+                }
+                else if (value is Component)
+                {
+                    this.AddLinkIfOffPanel(source, (Component)value, field.Name);
+                }
+            }
+        }
+
+        foreach (Transform child in obj.transform)
+        {
+            this.SaveLinks(child.gameObject);
+        }
     }
 
     public void ConnectLinks(List<GameObject> linkedObjects)
