@@ -21,5 +21,18 @@ class TerrainMonitor : MonoBehaviour
 
 	void Update()
 	{
+		int[] perClass = EnvironmentManager.numberPerItemClass;
+		NumTreeClusters = perClass[(int)EnvironmentItemType.ItemType.TreeCluster];
+		NumTrees = perClass[(int)EnvironmentItemType.ItemType.Tree];
+		NumRocks = perClass[(int)EnvironmentItemType.ItemType.Rock];
+		NumBushes = perClass[(int)EnvironmentItemType.ItemType.Bush];
+		NumGrass = perClass[(int)EnvironmentItemType.ItemType.Grass];
+		NumBuilding = perClass[(int)EnvironmentItemType.ItemType.Building];
+		largePatchBuffersAllocated = PatchBufferManager.largePatchBuffersAllocated;
+		largePatchBuffersFree = PatchBufferManager.numLargePatchBuffers - largePatchBuffersAllocated;
+		mediumPatchBuffersAllocated = PatchBufferManager.mediumPatchBuffersAllocated;
+		mediumPatchBuffersFree = PatchBufferManager.numMediumPatchBuffers - mediumPatchBuffersAllocated;
+		smallPatchBuffersAllocated = PatchBufferManager.smallPatchBuffersAllocated;
+		smallPatchBuffersFree = PatchBufferManager.numSmallPatchBuffers - smallPatchBuffersAllocated;
 	}
 }
