@@ -1,6 +1,9 @@
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Irrelevant.Assets.Scripts.CoreGame;
+using Irrelevant.Assets.Scripts.CoreGame.Settlements;
+using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
@@ -12,22 +15,34 @@ namespace Game.Tests
 	/// <summary>The dev menu and the editors it opens, as a developer uses them in the started game.</summary>
 	static class Dev
 	{
-		/// <summary>The dev menu, a component of the developers' scene.</summary>
-		public static void AddMenu()
-		{
-			new GameObject("DevMenu").AddComponent<DevMenu>();
-			UnityHost.RunFrame();
-		}
-
 		/// <summary>Ctrl+Alt+D.</summary>
 		public static void ToggleMenu()
 		{
+			CtrlAlt(KeyCode.D);
+		}
+
+		public static void CtrlAlt(KeyCode key)
+		{
 			Input.SetKey(KeyCode.LeftControl, true);
 			Input.SetKey(KeyCode.LeftAlt, true);
-			Gui.Key(KeyCode.D);
+			Gui.Key(key);
 			Input.SetKey(KeyCode.LeftControl, false);
 			Input.SetKey(KeyCode.LeftAlt, false);
 			UnityHost.RunFrame();
+		}
+
+		/// <summary>The file dialog's entry for a file of its folder.</summary>
+		public static void PickFile(string path)
+		{
+			string[] files = Directory.GetFiles(Path.GetDirectoryName(path), "*" + Path.GetExtension(path));
+			Gui.Click(100f, 87f + 25f * System.Array.IndexOf(files, path));
+		}
+
+		/// <summary>The terrain of every square, by its map colour.</summary>
+		public static int[] MapColors()
+		{
+			SMap map = SMap.Current;
+			return Enumerable.Range(0, map.Width * map.Height).Select(i => map.GetTerrain(i % map.Width, i / map.Width).MapColor).ToArray();
 		}
 
 		/// <summary>A tap on the map at a screen point, after the double-tap interval has passed since the last click.</summary>
@@ -61,8 +76,6 @@ namespace Game.Tests
 		[Fact]
 		public void CtrlAltDHidesAndShowsTheMenuWhoseButtonsOpenAnEditorAndQuit() => game.Run(() =>
 		{
-			Dev.AddMenu();
-
 			Dev.ToggleMenu();
 			Gui.Click(360f, 50f);   // Map Editor, while hidden
 			Assert.False(MapEditor.Active);
@@ -92,13 +105,12 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void TerrainPaintedByTapIsUndoneRedoneSavedLoadedAndExported() => game.Run(() =>
+		public void TerrainPaintedByTapIsUndoneRedoneSavedLoadedExportedAndImportedBack() => game.Run(() =>
 		{
 			// The file dialog opens in the working folder (the tests' output folder); the export goes to the saved games.
 			File.Delete("ChinaEdited.bytes");
 			string png = Path.Combine(PathConfigManager.SaveGameFolder, "ChinaEdited.png");
 			File.Delete(png);
-			Dev.AddMenu();
 			Gui.Click(360f, 50f);   // Map Editor
 			var screenPos = new Vector3(800f, 400f, 0f);
 			SPos square = SMap.Current.GetRayIntersectionSquare(Camera.main.ScreenPointToRay(screenPos));
@@ -117,17 +129,25 @@ namespace Game.Tests
 			Dev.ConfirmFileDialog();
 			Assert.True(File.Exists("ChinaEdited.bytes"));
 			Gui.Click(60f, 142f);    // Load Map
-			int index = System.Array.IndexOf(Directory.GetFiles(".", "*.bytes"), Path.Combine(".", "ChinaEdited.bytes"));
-			Gui.Click(100f, 87f + 25f * index);
+			Dev.PickFile(Path.Combine(".", "ChinaEdited.bytes"));
 			Dev.ConfirmFileDialog();
 			Assert.Equal("ChinaEdited.bytes", SMap.Current.Name);
 			Assert.Same(brush, SMap.Current.GetTerrain(square));
 
 			Gui.Click(60f, 202f);    // Export to Image
+			Gui.Click(60f, 202f);    // again, over the first image
 			Texture2D image = Texture2D.LoadPngFile(png);
 			Assert.Equal(SMap.Current.Width, image.width);
 			Color32 pixel = image.GetPixel(square.X, square.Y);
 			Assert.Equal(brush.MapColor, pixel.r << 16 | pixel.g << 8 | pixel.b);
+
+			int[] exported = Dev.MapColors();
+			Gui.Click(60f, 52f);     // Clear Map: all in the brush's terrain
+			Assert.NotEqual(exported, Dev.MapColors());
+			Gui.Click(60f, 172f);    // Import from Image: the dialog opens where the export went
+			Dev.PickFile(png);
+			Dev.ConfirmFileDialog();
+			Assert.Equal(exported, Dev.MapColors());
 			Assert.Empty(StartedGame.Errors);
 		});
 	}
@@ -150,7 +170,6 @@ namespace Game.Tests
 			File.Delete(saved);
 			// Far enough that soldiers show as banners: the soldier models are not among the views.
 			CameraController.Instance.LookAt(SMap.SquareCenterToWorld(new SPos(50, 60)), Vector3.zero, 1500f, true);
-			Dev.AddMenu();
 			Gui.Click(360f, 72f);    // Object Editor
 			Assert.True(ObjectEditor.Active);
 			Gui.Click(200f, 82f);    // Units: the first unit type is chosen
@@ -170,6 +189,39 @@ namespace Game.Tests
 			Assert.Contains("<Unit Type = \"" + unitType + "\"/>", xml);
 			Gui.Click(60f, 142f);    // Exit Editor
 			Assert.False(ObjectEditor.Active);
+			Assert.Empty(StartedGame.Errors);
+		});
+
+		[Fact]
+		public void ATownAtTheDefaultWallLevelAndAResourceAreClearedAndLoadedBack() => game.Run(() =>
+		{
+			string saved = Path.Combine(PathConfigManager.DefaultScenarioFolder, "DefaultObjects.xml");
+			File.Delete(saved);
+			Gui.Click(360f, 72f);    // Object Editor
+			Vector3 townPos = new Vector3(800f, 400f, 0f), resourcePos = new Vector3(1000f, 300f, 0f);
+			SPos townSquare = SMap.Current.GetRayIntersectionSquare(Camera.main.ScreenPointToRay(townPos));
+			SPos resourceSquare = SMap.Current.GetRayIntersectionSquare(Camera.main.ScreenPointToRay(resourcePos));
+
+			Gui.Click(200f, 52f);    // Settlements: the first type, at wall level 2
+			Dev.Tap(townPos);
+			Settlement town = Settlement.Map.Get(townSquare);
+			Assert.Equal(2, town.WallLevel);
+			Assert.NotNull(town.Avatar);
+			Gui.Click(200f, 142f);   // Resources: the first resource
+			Dev.Tap(resourcePos);
+			Assert.NotNull(MapResourceInstance.GetResourceInHex(resourceSquare));
+			Gui.Click(60f, 82f);     // Save Objects
+			Dev.ConfirmFileDialog();
+
+			Gui.Click(60f, 52f);     // Clear Objects
+			Assert.Empty(Settlement.Settlements);
+			Assert.Empty(UnitStack.Stacks);
+			Assert.Empty(MapResourceInstance.Resources);
+			Gui.Click(60f, 112f);    // Load Objects
+			Dev.PickFile(saved);
+			Dev.ConfirmFileDialog();
+			Assert.Same(MapResource.Resources[0], MapResourceInstance.GetResourceInHex(resourceSquare).Resource);
+			Gui.Click(60f, 142f);    // Exit Editor
 			Assert.Empty(StartedGame.Errors);
 		});
 	}

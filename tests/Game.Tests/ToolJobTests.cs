@@ -46,16 +46,13 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void TheBattleDebugWindowCommandOpensAndClosesTheWindow() => game.Run(() =>
+		public void CtrlAltBOpensAndClosesTheBattleDebugWindow() => game.Run(() =>
 		{
-			// No key is bound to the command: the hotkey consumer is given it as a bound key would give it.
-			var ui = (InputManager.IHotKeyConsumer)Object.FindObjectOfType<UIManager>();
-
-			Assert.True(ui.OnKey(HotKey.HotKeyCommand.BattleDebugWindow, false));
+			Dev.CtrlAlt(KeyCode.B);
 			Inspector.Frames(5);
 			var window = GameObject.Find("UIObject").GetComponent<BattleDebugWindow>();
 			Assert.True(window.enabled);
-			ui.OnKey(HotKey.HotKeyCommand.BattleDebugWindow, false);
+			Dev.CtrlAlt(KeyCode.B);
 			Assert.False(window.enabled);
 			Assert.Empty(StartedGame.Errors);
 		});
@@ -77,6 +74,27 @@ namespace Game.Tests
 			Assert.Equal(5f, center.gameObject.GetChildByName("Panel_FrontEndBG", false).transform.localPosition.z);
 			UICamera.Notify(GameObject.Find("Image Button NewGame"), "OnClick", null);
 			Assert.Contains("New Game Button Pressed", logged);
+			Assert.Empty(StartedGame.Errors);
+		});
+
+		[Fact]
+		public void MakePanelPrefabSavesTheLinksOutOfItsPanelByNameAndConnectsThemAgain() => game.Run(() =>
+		{
+			var panel = new GameObject("Panel_Options");
+			var prefab = panel.AddComponent<MakePanelPrefab>();
+			var button = new GameObject("Button Back");
+			button.transform.parent = panel.transform;
+			var play = button.AddComponent<UIPlayTween>();
+			var main = new GameObject("Panel_Main");
+			var title = new GameObject("Title");
+			title.transform.parent = main.transform;
+			play.tweenTarget = title;
+
+			prefab.SaveLinks();
+			play.tweenTarget = null;
+			prefab.ConnectLinks(new List<GameObject> { main });
+
+			Assert.Same(title, play.tweenTarget);
 			Assert.Empty(StartedGame.Errors);
 		});
 
@@ -137,10 +155,9 @@ namespace Game.Tests
 		});
 
 		[Fact]
-		public void SettlementAtMousePlacesASettlementWhereFire1IsReleased() => game.Run(() =>
+		public void SettlementAtMousePlacesItsDefaultTypeWhereFire1IsReleased() => game.Run(() =>
 		{
-			var placer = Camera.main.gameObject.AddComponent<SettlementAtMouse>();
-			placer.SettlementTypeName = "Chinese Town";
+			Camera.main.gameObject.AddComponent<SettlementAtMouse>();
 			var screenPos = new Vector3(800f, 400f, 0f);
 			SPos square = SMap.Current.GetRayIntersectionSquare(Camera.main.ScreenPointToRay(screenPos));
 			Input.mousePosition = screenPos;
@@ -151,7 +168,7 @@ namespace Game.Tests
 			UnityHost.RunFrame();
 
 			Settlement placed = Settlement.Map.Get(square);
-			Assert.Equal("Chinese Town", placed.SettlementDescription.ID);
+			Assert.Equal("Chinese City", placed.SettlementDescription.ID);
 			Assert.Same(Player.Players[0], placed.Owner);
 			Assert.True(StartedGame.Errors.Count == 0, string.Join("\n", StartedGame.Errors));
 		});
@@ -190,6 +207,9 @@ namespace Game.Tests
 
 			Assert.Equal("40.00 FPS", label.text);
 			Assert.Equal(Color.green, label.color);
+			var terrain = monitors.GetComponent<TerrainMonitor>();
+			Assert.Equal(EnvironmentManager.numberPerItemClass[(int)EnvironmentItemType.ItemType.Tree], terrain.NumTrees);
+			Assert.Equal(PatchBufferManager.numLargePatchBuffers - PatchBufferManager.largePatchBuffersAllocated, terrain.largePatchBuffersFree);
 			Time.captureFramerate = 30;
 			Assert.Empty(StartedGame.Errors);
 		});
@@ -216,6 +236,16 @@ namespace Game.Tests
 		{
 			this.game = game;
 		}
+
+		[Fact]
+		public void TheCamerasBloomEffectHasItsShaderAndTheSeasonsColourRamp() => game.Run(() =>
+		{
+			var bloom = Camera.main.GetComponent<BloomAndColorCorrection>();
+
+			Assert.True(bloom.Support());
+			Assert.Equal("Neutral", bloom.textureRamp.name);
+			Assert.Equal(256, bloom.textureRamp.width);
+		});
 
 		[Fact]
 		public void ObjectRotationTurnsTheObjectAtItsSpeed() => game.Run(() =>
