@@ -240,6 +240,20 @@ namespace Irrelevant.Assets.Scripts.UI.TestHelpers
 			// Ignored when no stack is selected.
 			if (selectedStack == null)
 				return;
+
+			// Each unit advances one map square, turns about, or halts where it stands. The other
+			// actions need a target unit or a pivot, which the tester does not choose.
+			foreach (GameUnit gu in selectedStack.Units) {
+				Vector2 pos = gu.WorldPos2;
+				float facing = gu.Facing;
+				if (ac == UnitAction.Advance)
+					pos += GameUtils.FacingToVec2 (facing) * 64f;
+				else if (ac == UnitAction.Turn180)
+					facing += 180f;
+				else if (ac != UnitAction.Idle)
+					continue;
+				gu.SetDestination (new GameUnit.Position (pos, facing));
+			}
 		}
 
 	}
