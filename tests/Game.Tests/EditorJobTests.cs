@@ -7,6 +7,7 @@ using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
+using Irrelevant.Assets.Scripts.UI.TestHelpers;
 using UnityEngine;
 using Xunit;
 
@@ -90,6 +91,39 @@ namespace Game.Tests
 
 			Gui.Click(360f, 144f);  // Quit Game
 			Assert.True(UnityHost.QuitRequested);
+			Assert.Empty(StartedGame.Errors);
+		});
+	}
+
+	[Collection("Game")]
+	public class ActionTestJobTests : IClassFixture<StartedGame>
+	{
+		readonly StartedGame game;
+
+		public ActionTestJobTests(StartedGame game)
+		{
+			this.game = game;
+		}
+
+		[Fact]
+		public void AStackSelectedInTheActionTestAdvancesAndItsClosedPaletteTakesNoClicks() => game.Run(() =>
+		{
+			UnitStack stack = UnitStack.Stacks.First(s => !s.InGarrison);
+			Vector3 world = SMap.SquareCenterToWorld(stack.LastMapPos);
+			CameraController.Instance.LookAt(world, Vector3.zero, 1500f, true);
+			Gui.Click(360f, 94f);    // Action Test
+			Dev.Tap(Camera.main.WorldToScreenPoint(world));
+			GameUnit unit = stack.Units[0];
+			Vector2 start = unit.WorldPos2;
+
+			Gui.Click(100f, 270f);   // Advance
+			Assert.Equal(64f, Vector2.Dot(unit.Destination.Pos2 - start, GameUtils.FacingToVec2(unit.Facing)), 1);
+
+			Gui.Click(75f, 182f);    // Exit Editor
+			Assert.False(DrillTester.Active);
+			Gui.Click(360f, 50f);    // Map Editor
+			Gui.Click(60f, 172f);    // its Import from Image, where the palette's Exit Editor was
+			Assert.False(GameController.InGame);
 			Assert.Empty(StartedGame.Errors);
 		});
 	}
