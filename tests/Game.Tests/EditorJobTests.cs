@@ -275,7 +275,6 @@ namespace Game.Tests
 		[Fact]
 		public void TheMapEditorsWinterButtonSetsTheSeasonAndItsBrushSliderTheBrushSize() => game.Run(() =>
 		{
-			Dev.AddMenu();
 			Gui.Click(360f, 50f);    // Map Editor
 			var screenPos = new Vector3(800f, 400f, 0f);
 			SPos square = SMap.Current.GetRayIntersectionSquare(Camera.main.ScreenPointToRay(screenPos));
@@ -305,7 +304,6 @@ namespace Game.Tests
 		[Fact]
 		public void TheObjectEditorsWallLevelIsTypedAndItsMiscObjectsAreTheTaggedOnes() => game.Run(() =>
 		{
-			Dev.AddMenu();
 			Gui.Click(360f, 72f);    // Object Editor
 			var editor = Object.FindObjectOfType<ObjectEditor>();
 			Gui.Click(200f, 52f);    // Settlements
