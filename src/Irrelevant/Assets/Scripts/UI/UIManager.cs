@@ -84,7 +84,8 @@ namespace Irrelevant.Assets.Scripts.UI
                 case (HotKey.HotKeyCommand.ToggleGrid):
                     if (CurrentScreen == Screen.Game || CurrentScreen == Screen.OrderExecution)
                     {
-                        MapPatch.SetGridEnabled(!MapPatch.GridEnabled);
+                        PlayerSettings.Instance.showHexGrid = !MapPatch.GridEnabled;
+                        MapPatch.SetGridEnabled(PlayerSettings.Instance.showHexGrid);
                     }
                     return true;
                 case (HotKey.HotKeyCommand.ToggleBanner):
