@@ -594,6 +594,7 @@ namespace Irrelevant.Assets.Scripts.UI.BattleHUD {
 
 
             Sound2D.PlayUI("DefaultButton");
+            PauseMenu.Open();
         }
 
         private static void HelpButtonHandler(GameObject go) {
