@@ -155,6 +155,32 @@ namespace Game.Tests
 
 			Assert.Equal(flood.Effects.Select(e => e.Type), town.EventEffects.Select(r => r.Effect));
 			Assert.All(town.EventEffects, r => Assert.Same(flood, r.Event));
+			Assert.DoesNotContain(MyDebug.m_WarnList.SelectMany(l => l), d => d.m_msg.StartsWith("Unsuitable event effect"));
+			Assert.Empty(StartedGame.Errors);
+		});
+
+		[Fact]
+		public void GridOnAfterAltGShowsTheGridAgain() => game.Run(() =>
+		{
+			Hud.Key(KeyCode.G, KeyCode.LeftAlt);
+			if (MapPatch.GridEnabled)   // it started off (a saved setting): Alt+G once more
+				Hud.Key(KeyCode.G, KeyCode.LeftAlt);
+			DebugConsole.Open();
+
+			Assert.Equal("Hex grid On", DebugConsole.Run("Grid On"));
+			Assert.True(MapPatch.GridEnabled);
+		});
+
+		[Fact]
+		public void PutBuildingOnPlacementDotsPlacesBuildingsOnTheGrasslandsDots() => game.Run(() =>
+		{
+			DebugConsole.Open();
+
+			string reply = DebugConsole.Run("PutBuildingOnPlacementDots Watchtower 255 0 0");
+
+			int placed = Object.FindObjectsOfType(typeof(GameObject)).Count(o => o.name == "Watchtower(Clone)");
+			Assert.NotEqual(0, placed);
+			Assert.Equal("Placed " + placed + " Items", reply);
 			Assert.Empty(StartedGame.Errors);
 		});
 	}
