@@ -101,6 +101,31 @@ namespace Game.Tests
 			Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
 		}
 
+		/// <summary>A click on the town's name tab on the map opens it; F1 there opens the settlement's help page.</summary>
+		[Fact]
+		public void AClickOnATownsTabOnTheMapOpensItAndF1ItsHelpPage()
+		{
+			new StartedGame().Run(OpenFromTheTab);
+		}
+
+		static void OpenFromTheTab()
+		{
+			Settlement town = Found();
+			CameraController.Instance.LookAt(town.WorldPos, Vector3.zero, 1500f, true);
+			Frames(2);
+			Input.mousePosition = Camera.main.WorldToScreenPoint(GameObject.Find("OE_UI_SettlementTab(Clone)").transform.position);
+			Frames(1);
+			Input.SetMouseButton(0, true);
+			Frames(1);
+			Input.SetMouseButton(0, false);
+			Frames(60);
+			Assert.Equal(UIManager.Screen.Settlement, UIManager.CurrentScreen);
+			Assert.Same(town, CityCommon.CurrentSettlement);
+
+			Hud.Key(KeyCode.F1);
+			Assert.Contains("HPTitle Terrain Improvement", Hud.Label("Panel_HelpScreen(Clone)", "Label Title"));   // the screen opens on the land around the town
+		}
+
 		[Fact]
 		public void ATownButNotTheCapitalIsDisbandedIntoSettlersOnItsHex()
 		{

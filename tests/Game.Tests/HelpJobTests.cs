@@ -1,4 +1,7 @@
+using System.Linq;
+using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.HelpAndAdvice;
+using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.UI.HUD;
 using Irrelevant.Assets.Scripts.UI.Panels;
 using UnityEngine;
@@ -39,6 +42,42 @@ namespace Game.Tests
 			Hud.Key(KeyCode.F1);
 			Assert.False(HelpScreen.IsOpen);
 		});
+
+		[Fact]
+		public void F1WithAnArmySelectedOpensTheUnitStacksPage() => game.Run(() =>
+		{
+			StackUIManager.SelectStack(UnitStack.OfPlayer(GameController.CurrentPlayer).First(s => !s.IsNaval));
+			Hud.Key(KeyCode.F1);
+			Assert.Contains("HPTitle UnitStacks", Title());
+			Assert.Contains("HPText UnitStacks", Hud.Label("Panel_HelpScreen(Clone)", "Label Paragraph Template(Clone)"));
+			Hud.Key(KeyCode.F1);
+			StackUIManager.SelectStack(null);
+		});
+
+		/// <summary>While the orders play out, F1 and the HUD's Esc-menu button open their panels.</summary>
+		[Fact]
+		public void InTheExecutionPhaseF1OpensItsPageAndTheEscMenuButtonThePauseMenu()
+		{
+			new StartedGame().Run(ExecutionPhase);
+		}
+
+		static void ExecutionPhase()
+		{
+			UICamera.Notify(GameObject.Find("Image Button EndTurn"), "OnClick", null);
+			for (int i = 0; i < 600 && UIManager.CurrentScreen != UIManager.Screen.OrderExecution; i++)
+			{
+				GameObject yes = GameObject.Find("Image Button PaperTick");
+				if (yes != null)
+					UICamera.Notify(yes, "OnClick", null);
+				Hud.Frames(1);
+			}
+			Hud.Key(KeyCode.F1);
+			Assert.Contains("HPTitle Execution Phase", Title());
+			Hud.Key(KeyCode.F1);
+
+			Hud.Click("Panel_BattleHudRightCorner(Clone)", "Image Button Pause");
+			Assert.True(PauseMenu.IsOpen);
+		}
 
 		/// <summary>The Welcome advice comes once, when the map first opens (if no earlier run showed it).</summary>
 		[Fact]
