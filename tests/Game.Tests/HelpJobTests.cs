@@ -4,6 +4,7 @@ using Irrelevant.Assets.Scripts.HelpAndAdvice;
 using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.UI.HUD;
 using Irrelevant.Assets.Scripts.UI.Panels;
+using Irrelevant.Assets.Scripts.UnityUtils;
 using UnityEngine;
 using Xunit;
 
@@ -63,14 +64,17 @@ namespace Game.Tests
 
 		static void ExecutionPhase()
 		{
+			for (int i = 0; i < 600 && GameController.CurrentPhase != GameController.GamePhase.PlayerTurn; i++)
+				Hud.Frames(1);
 			UICamera.Notify(GameObject.Find("Image Button EndTurn"), "OnClick", null);
 			for (int i = 0; i < 600 && UIManager.CurrentScreen != UIManager.Screen.OrderExecution; i++)
 			{
-				GameObject yes = GameObject.Find("Image Button PaperTick");
-				if (yes != null)
-					UICamera.Notify(yes, "OnClick", null);
+				foreach (string warning in new[] { "Panel_ConfirmationOptionLrg(Clone)", "Panel_ConfirmationOptionLrgDontShow(Clone)" })
+					if (GameObject.Find(warning) != null)
+						UICamera.Notify(GameObject.Find(warning).GetChildByName("Image Button PaperTick"), "OnClick", null);
 				Hud.Frames(1);
 			}
+			Assert.Equal(UIManager.Screen.OrderExecution, UIManager.CurrentScreen);
 			Hud.Key(KeyCode.F1);
 			Assert.Contains("HPTitle Execution Phase", Title());
 			Hud.Key(KeyCode.F1);
