@@ -35,11 +35,13 @@ public partial class UICamera : MonoBehaviour
 	/// OnDrag(Vector2), OnDragOver, OnDragOut...) is called whatever its access, with obj if it takes an
 	/// argument. While it runs, hoveredObject is the object and currentTouch, if not set, is a touch at
 	/// lastTouchPosition. Afterwards hoveredObject is back as before, except after OnHover: then it is the
-	/// object if obj is true, else null.
+	/// object if obj is true, else null. A disabled button gets nothing: NGUI turns its collider off, so no event reaches it.
 	/// </summary>
 	public static void Notify(GameObject go, string funcName, object obj)
 	{
 		if (go == null || !go.activeInHierarchy) return;
+		UIButton button = go.GetComponent<UIButton>();
+		if (button != null && !button.isEnabled) return;
 		GameObject hover = hoveredObject;
 		MouseOrTouch touch = currentTouch;
 		if (currentTouch == null) currentTouch = new MouseOrTouch { pos = lastTouchPosition };

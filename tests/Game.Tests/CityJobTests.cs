@@ -256,12 +256,23 @@ namespace Game.Tests
 			Assert.Equal(UIManager.Screen.Tech, UIManager.CurrentScreen);
 
 			Technology agriculture = Technology.Items.Find(t => t.ID == "Agriculture");
-			UISprite icon = Object.FindObjectsOfType(typeof(UISprite)).Cast<UISprite>().Single(s => s.name == "Sprite (TechIcon)" && s.spriteName == agriculture.IconName);
-			UICamera.Notify(icon.transform.parent.gameObject.GetChildByName("Sprite (TechCardBG)"), "OnClick", null);
-			Click("Image Button Select tech");
+			// The Power tab shows Agriculture only as another branch's card: its Select button is disabled and takes no click.
+			ClickCard(agriculture);
+			Assert.Null(GameController.CurrentPlayer.TechManager.GetCurrentItem(agriculture.TechBranch));
+
+			Click("Tab Craft");
+			ClickCard(agriculture);
 
 			Assert.Same(agriculture, GameController.CurrentPlayer.TechManager.GetCurrentItem(agriculture.TechBranch));
 			Assert.Empty(StartedGame.Errors);
+		}
+
+		/// <summary>The technology's card on the tech screen clicked, then its Select button.</summary>
+		static void ClickCard(Technology tech)
+		{
+			UISprite icon = Object.FindObjectsOfType(typeof(UISprite)).Cast<UISprite>().Single(s => s.name == "Sprite (TechIcon)" && s.spriteName == tech.IconName);
+			UICamera.Notify(icon.transform.parent.gameObject.GetChildByName("Sprite (TechCardBG)"), "OnClick", null);
+			Click("Image Button Select tech");
 		}
 
 		/// <summary>The edict screen's row of the edict, in its list of available or issued edicts.</summary>
