@@ -343,5 +343,34 @@ namespace Game.Tests
 			Assert.Equal(population, capital.PopManager.TotalPopulation);
 		}
 
+		[Fact]
+		public void SwordsmenAreRecruitedAfterTheBarracksWithTheLeadersBodyguardInTownAndTheGateIsNamed()
+		{
+			new StartedGame().Run(RecruitSwordsmen);
+		}
+
+		static void RecruitSwordsmen()
+		{
+			Settlement capital = Found();
+			// The new faction leader's bodyguard joins the capital's garrison, as at the start of turn 2.
+			GameHelper.AddNewRandomLeaderAt(capital.Owner, true, false, Leader.NewLeaderAbilities.FullRangeRandom, capital.Square);
+			Open(capital);
+			Click("Button Construction");
+			UICamera.Notify(Card("Barracks").gameObject, "OnClick", null);
+			Frames(30);
+			Click("Image Button BuildBuilding");
+			for (int turn = 0; turn < 10 && capital.InternalBuildQueue.Items.Count > 0; turn++)
+				Settlement.StartTurnUpdateForAll();
+
+			// The garrison is full (the starting stack and the bodyguard): the Swordsmen are recruited at the gate.
+			Click("Button Recruitment");
+			Click("Image Button CycleRecruitmentRight");
+			Assert.Contains(" : ### Missing Translations East Gate", Text("Label RecruitmentLocation"));
+			UICamera.Notify(UnitCard(c => c.name.StartsWith("Recruitable") && c.gameObject.GetComponentInChild<UISprite>("Type", false).spriteName == "Card_Swordsmen").gameObject, "OnClick", null);
+			Frames(30);
+			Click("Image Button BuildUnit");
+			SPos gate = capital.SettlementDescription.Gates[0].GetOutsidePosition(capital.Square);
+			Assert.Equal("Swordsmen", Assert.Single(UnitStack.GetStackAt(gate).Units).UnitType.ID);
+		}
 	}
 }
