@@ -54,8 +54,29 @@ namespace Game.Tests
 		/// <summary>
 		/// The computer's offer as OfferInitiator.SendOffer makes it on the AI thread (which only
 		/// offers from turn 2 on): it waits for the map screen, has the screen opened on the main
-		/// thread, waits for the answer and for the map again, then reads the answer.
+		/// thread, waits for the answer and for the map again, then reads the answer into answer[0].
+		/// Frames run until the screen shows the offer.
 		/// </summary>
+		static Thread SendFromTheAiThread(Negotiation neg, Response[] answer)
+		{
+			var aiThread = new Thread(() =>
+			{
+				while (UIManager.CurrentScreen != UIManager.Screen.Game) Thread.Sleep(10);
+				NegotiationScreen.OpenForThreadedAIOfferToPlayer(neg);
+				while (!NegotiationScreen.AIOfferResolved) Thread.Sleep(10);
+				while (UIManager.CurrentScreen != UIManager.Screen.Game) Thread.Sleep(10);
+				answer[0] = NegotiationScreen.LastResponse;
+			});
+			aiThread.Start();
+			for (int i = 0; i < 500 && UIManager.CurrentScreen != UIManager.Screen.Negotiation; i++)
+			{
+				UnityHost.RunFrame();
+				Thread.Sleep(1);
+			}
+			Hud.Frames(30);
+			return aiThread;
+		}
+
 		[Fact]
 		public void AComputerOfferFromTheAiThreadIsShownAndTheAnswerReachesThatThread() => game.Run(() =>
 		{
@@ -64,24 +85,10 @@ namespace Game.Tests
 			var neg = new Negotiation(ai, human);
 			neg.AddOfferItem(new NegotiationSinglePayment(250, ai, human));
 			neg.Message = "A gift";
-			Response answer = null;
-			var aiThread = new Thread(() =>
-			{
-				while (UIManager.CurrentScreen != UIManager.Screen.Game) Thread.Sleep(10);
-				NegotiationScreen.OpenForThreadedAIOfferToPlayer(neg);
-				while (!NegotiationScreen.AIOfferResolved) Thread.Sleep(10);
-				while (UIManager.CurrentScreen != UIManager.Screen.Game) Thread.Sleep(10);
-				answer = NegotiationScreen.LastResponse;
-			});
+			var answer = new Response[1];
 			int money = human.Money;
 
-			aiThread.Start();
-			for (int i = 0; i < 500 && UIManager.CurrentScreen != UIManager.Screen.Negotiation; i++)
-			{
-				UnityHost.RunFrame();
-				Thread.Sleep(1);
-			}
-			Hud.Frames(30);
+			Thread aiThread = SendFromTheAiThread(neg, answer);
 			Assert.Equal("A gift", GameObject.Find("Panel_TradeSpeechBox(Clone)").GetComponentInChildren<UILabel>().text);
 			Hud.Click("Image Button Accept");
 			Assert.Equal(money + 250, human.Money);
@@ -89,7 +96,31 @@ namespace Game.Tests
 
 			Assert.True(aiThread.Join(5000));
 			Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
-			Assert.Equal(Response.ResponseType.Accept, answer.Answer);
+			Assert.Equal(Response.ResponseType.Accept, answer[0].Answer);
+		});
+
+		/// <summary>The player counters the computer's offer and proposes the counter: unchanged, the computer accepts it.</summary>
+		[Fact]
+		public void AComputerOfferIsCounteredAndTheComputerAnswersTheCounter() => game.Run(() =>
+		{
+			Player human = GameController.CurrentPlayer;
+			Player ai = Player.Players.First(p => p.IsAI && human.Relations.Known(p));
+			var neg = new Negotiation(ai, human);
+			neg.AddOfferItem(new NegotiationSinglePayment(100, ai, human));
+			var answer = new Response[1];
+			int money = human.Money;
+
+			Thread aiThread = SendFromTheAiThread(neg, answer);
+			Hud.Click("Image Button Counter");
+			Hud.Click("Image Button Propose");
+			Assert.Equal(money + 100, human.Money);
+			Assert.NotNull(GameObject.Find("Image Button NewOffer"));
+			Hud.Click("Image Button Tick");
+
+			Assert.True(aiThread.Join(5000));
+			Assert.Equal(Response.ResponseType.Counter, answer[0].Answer);
+			Assert.Same(human, answer[0].CounterOffer.Proposer);
+			Assert.Same(neg, answer[0].CounterOffer.Previous);
 		});
 	}
 }

@@ -412,6 +412,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels {
 
                             SetSpeechText(currentNegotiation.Message);
                             EnableYesNo();
+                            NGUITools.SetActive(counterOfferButton.gameObject, true);
                             FullScreenCommon.EnableCloseButton(false);
                             break;
                     }
@@ -467,7 +468,9 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels {
                 NGUITools.SetActive(responseButtonPanel, true);
                 ClearOfferAndItems();
                 SlideOfferItemsOff();
-                currentNegotiation = null;
+                // The response buttons now answer the computer's counter-offer.
+                currentMode = Mode.AIProposal;
+                currentNegotiation = res.CounterOffer;
             }
 
             // These run after every outcome. The offer is cleared from view and the abacus is
@@ -530,7 +533,56 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels {
             }
         }
 
+        /// <summary>
+        /// The counter-offer is the offer on the table with the sides swapped. The thread that sent
+        /// a computer offer reads it as the answer. The player then changes it as a new offer and
+        /// proposes it, and the computer answers it as any proposal.
+        /// </summary>
         private static void CounterOfferButtonHandler(GameObject go) {
+            Sound2D.PlayUI("DefaultButton");
+
+            Negotiation counter = new Negotiation(currentNegotiation);
+            LastResponse = new CoreGame.Diplomacy.Response(counter, string.Empty);
+            LastCompletedNegotiation = currentNegotiation;
+            OnAIOfferResoloved(DipSpeech.GetNewOfferText(nonPlayerFaction, GameController.CurrentPlayer));
+
+            currentMode = Mode.Negotiation;
+            SlideOfferItemsOn();
+            ClearOfferAndItems();
+            currentNegotiation = counter;
+            SetOfferItems();
+            SetDemandItems();
+
+            // The player now proposes, so the items given sit under the offer heading, as
+            // AddItemToOffer places them.
+            if (counter.NumItemsOffered > 0) {
+                offerTradeHeader = NegotiationHeaderItem.Allocate(tradeHeaderTemplate, tradeItemsTable);
+                offerTradeHeader.SetText(TextManager.Translate("NEG Offer Items"));
+                offerTradeHeader.GameObject.name = "A Negotiation Header";
+
+                foreach (NegotiationItem nit in counter.ItemsOffered) {
+                    ActualOfferItem actualOfferItem = ActualOfferItem.Allocate(tradeItemTemplate, tradeItemsTable);
+                    actualOfferItem.SetDetails(nit);
+                    actualOfferItem.GameObject.name = "B Negotiation Item";
+                }
+            }
+
+            if (counter.NumItemsDemanded > 0) {
+                demandTradeHeader = NegotiationHeaderItem.Allocate(tradeHeaderTemplate, tradeItemsTable);
+                demandTradeHeader.SetText(TextManager.Translate("NEG Demand Items"));
+                demandTradeHeader.GameObject.name = "C Negotiation Header";
+
+                foreach (NegotiationItem nit in counter.ItemsDemanded) {
+                    ActualOfferItem actualOfferItem = ActualOfferItem.Allocate(tradeItemTemplate, tradeItemsTable);
+                    actualOfferItem.SetDetails(nit);
+                    actualOfferItem.GameObject.name = "D Negotiation Item";
+                }
+            }
+
+            EnableDisableItems();
+            NGUITools.SetActive(offerPanel, true);
+            NGUITools.SetActive(offerButtonPanel, counter.HasItems);
+            UpdateDealBalance();
         }
         #endregion
 
