@@ -372,5 +372,23 @@ namespace Game.Tests
 			SPos gate = capital.SettlementDescription.Gates[0].GetOutsidePosition(capital.Square);
 			Assert.Equal("Swordsmen", Assert.Single(UnitStack.GetStackAt(gate).Units).UnitType.ID);
 		}
+
+		[Fact]
+		public void TheMarketsCardSelectedOpensItsHint()
+		{
+			new StartedGame().Run(SelectTheMarket);
+		}
+
+		static void SelectTheMarket()
+		{
+			Settlement capital = Found();
+			capital.Owner.TechManager.AddTechnology(Technology.Items.Find(t => t.ID == "Agriculture"), TechManager.InventionRecord.InventionMethod.Invented);
+			Open(capital);
+			Click("Button Construction");
+			UICamera.Notify(Card("Market").gameObject, "OnClick", null);
+			Frames(30);
+			Assert.Equal("A market adds to the settlement's trade income.", Text("Panel_CenterNotificationHint(Clone)/Label Notification"));
+			Assert.IsType<HintMessage>(capital.Owner.Messages.Last());
+		}
 	}
 }
