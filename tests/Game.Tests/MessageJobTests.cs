@@ -1,6 +1,8 @@
 using System.Linq;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.CoreGame.Settlements;
+using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.UI.HUD;
 using Irrelevant.Assets.Scripts.UI.NGUI;
 using Irrelevant.Assets.Scripts.UnityUtils;
@@ -69,6 +71,29 @@ namespace Game.Tests
 			ListDisplay.UpdateMessages();
 			ListDisplay.ShowMessagesIfAny();
 			Assert.True(tab.isEnabled);
+		});
+
+		/// <summary>
+		/// A random event in a known computer faction's settlement (rolled at each turn's start) is
+		/// news for the player: its message opens the faction-news panel. A game of its own, as it
+		/// adds a settlement and a message.
+		/// </summary>
+		[Fact]
+		public void AnEventInAnotherFactionsSettlementOpensTheFactionNewsPanel() => new StartedGame().Run(() =>
+		{
+			Player human = GameController.CurrentPlayer;
+			Player ai = Player.Players.First(p => p.IsAI && human.Relations.Known(p));
+			UnitStack stack = UnitStack.Stacks.First(s => s.Player == ai && !s.InGarrison && SettlementHelper.CanFoundSettlement(ai, s.LastMapPos));
+			RandomEvent.GetFromID("Flood").Happen(SettlementHelper.FoundSettlement(stack, -1));
+			ListDisplay.UpdateMessages();
+			Hud.Click("Tab_Events");
+			EventMessage message = human.Messages.OfType<OtherFactionEventMessage>().Single();
+			GameObject row = GameObject.Find("Panel_LeftList(Clone)").GetComponentsInChildren<UILabel>()
+				.First(l => l.name == "Label (Event Type)" && l.text == message.Name).transform.parent.gameObject;
+
+			UICamera.Notify(row.GetChildByName("ButtonBG"), "OnDoubleClick", null);
+			Hud.Frames(5);
+			Assert.Equal(ai.Faction.FullName, Hud.Label("Panel_CenterNotificationEventTP(Clone)", "Faction Label 1"));
 		});
 	}
 

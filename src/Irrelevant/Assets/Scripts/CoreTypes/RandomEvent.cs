@@ -152,7 +152,8 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
 
 		/// <summary>
 		/// Adds the event's effects to the settlement (the Global effects to every settlement of its
-		/// owner) and tells a local human owner.
+		/// owner) and tells a local human owner; other local humans who know the owner get it as
+		/// news of another faction.
 		/// </summary>
 		public void Happen(Settlement set)
 		{
@@ -170,11 +171,16 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
 					set.AddEventEffect(new EventEffectRecord(this, eff.Type, eff.Value, eff.Turns));
 				}
 			}
+			string text = TextManager.Translate("EV " + ID + " Msg");
 			if (set.Owner.IsLocalHuman)
 			{
-				string text = TextManager.Translate("EV " + ID + " Msg");
 				set.Owner.AddMessage(Positive ? (EventMessage)new PositiveEventMessage(ScreenName, set.Square, ScreenName, text, Picture)
 					: new DisaasterMessageBase(ScreenName, set.Square, ScreenName, text, Picture));
+			}
+			foreach (Player p in Player.Players)
+			{
+				if (p != set.Owner && p.IsLocalHuman && p.Relations.Known(set.Owner))
+					p.AddMessage(new OtherFactionEventMessage(ScreenName, ScreenName, text, set.Square, Picture, set.Owner));
 			}
 		}
 
