@@ -2227,6 +2227,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame {
                     StartMovementSounds(AnimAction.Jog);
                     break;
                 case UnitAction.Flee:
+                    // As in StartNewAction: a unit whose last soldiers fell on the way has no
+                    // formation left to lay out at the next waypoint.
+                    if(this.NumLiveElements == 0) break;
                     Destination = ao.Target;
                     StillMovingLogically = true;
                     StillMovingGraphically = Avatar != null;
