@@ -281,12 +281,23 @@ namespace Game.Tests
 			Assert.Equal(UIManager.Screen.Tech, UIManager.CurrentScreen);
 
 			Technology agriculture = Technology.Items.Find(t => t.ID == "Agriculture");
-			UISprite icon = Object.FindObjectsOfType(typeof(UISprite)).Cast<UISprite>().Single(s => s.name == "Sprite (TechIcon)" && s.spriteName == agriculture.IconName);
-			UICamera.Notify(icon.transform.parent.gameObject.GetChildByName("Sprite (TechCardBG)"), "OnClick", null);
-			Click("Image Button Select tech");
+			// The Power tab shows Agriculture only as another branch's card: its Select button is disabled and takes no click.
+			ClickCard(agriculture);
+			Assert.Null(GameController.CurrentPlayer.TechManager.GetCurrentItem(agriculture.TechBranch));
+
+			Click("Tab Craft");
+			ClickCard(agriculture);
 
 			Assert.Same(agriculture, GameController.CurrentPlayer.TechManager.GetCurrentItem(agriculture.TechBranch));
 			Assert.Empty(StartedGame.Errors);
+		}
+
+		/// <summary>The technology's card on the tech screen clicked, then its Select button.</summary>
+		static void ClickCard(Technology tech)
+		{
+			UISprite icon = Object.FindObjectsOfType(typeof(UISprite)).Cast<UISprite>().Single(s => s.name == "Sprite (TechIcon)" && s.spriteName == tech.IconName);
+			UICamera.Notify(icon.transform.parent.gameObject.GetChildByName("Sprite (TechCardBG)"), "OnClick", null);
+			Click("Image Button Select tech");
 		}
 
 		/// <summary>The edict screen's row of the edict, in its list of available or issued edicts.</summary>
@@ -357,5 +368,52 @@ namespace Game.Tests
 			Assert.Equal(population, capital.PopManager.TotalPopulation);
 		}
 
+		[Fact]
+		public void SwordsmenAreRecruitedAfterTheBarracksWithTheLeadersBodyguardInTownAndTheGateIsNamed()
+		{
+			new StartedGame().Run(RecruitSwordsmen);
+		}
+
+		static void RecruitSwordsmen()
+		{
+			Settlement capital = Found();
+			// The new faction leader's bodyguard joins the capital's garrison, as at the start of turn 2.
+			GameHelper.AddNewRandomLeaderAt(capital.Owner, true, false, Leader.NewLeaderAbilities.FullRangeRandom, capital.Square);
+			Open(capital);
+			Click("Button Construction");
+			UICamera.Notify(Card("Barracks").gameObject, "OnClick", null);
+			Frames(30);
+			Click("Image Button BuildBuilding");
+			for (int turn = 0; turn < 10 && capital.InternalBuildQueue.Items.Count > 0; turn++)
+				Settlement.StartTurnUpdateForAll();
+
+			// The garrison is full (the starting stack and the bodyguard): the Swordsmen are recruited at the gate.
+			Click("Button Recruitment");
+			Click("Image Button CycleRecruitmentRight");
+			Assert.Contains(" : ### Missing Translations East Gate", Text("Label RecruitmentLocation"));
+			UICamera.Notify(UnitCard(c => c.name.StartsWith("Recruitable") && c.gameObject.GetComponentInChild<UISprite>("Type", false).spriteName == "Card_Swordsmen").gameObject, "OnClick", null);
+			Frames(30);
+			Click("Image Button BuildUnit");
+			SPos gate = capital.SettlementDescription.Gates[0].GetOutsidePosition(capital.Square);
+			Assert.Equal("Swordsmen", Assert.Single(UnitStack.GetStackAt(gate).Units).UnitType.ID);
+		}
+
+		[Fact]
+		public void TheMarketsCardSelectedOpensItsHint()
+		{
+			new StartedGame().Run(SelectTheMarket);
+		}
+
+		static void SelectTheMarket()
+		{
+			Settlement capital = Found();
+			capital.Owner.TechManager.AddTechnology(Technology.Items.Find(t => t.ID == "Agriculture"), TechManager.InventionRecord.InventionMethod.Invented);
+			Open(capital);
+			Click("Button Construction");
+			UICamera.Notify(Card("Market").gameObject, "OnClick", null);
+			Frames(30);
+			Assert.Equal("A market adds to the settlement's trade income.", Text("Panel_CenterNotificationHint(Clone)/Label Notification"));
+			Assert.IsType<HintMessage>(capital.Owner.Messages.Last());
+		}
 	}
 }
