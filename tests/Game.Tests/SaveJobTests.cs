@@ -27,7 +27,8 @@ namespace Game.Tests
 
 		/// <summary>
 		/// Once the player's turn has come, End Turn, yes to its warnings, fast forward through the
-		/// orders, until the next turn's planning.
+		/// orders, until the next turn's planning is on screen (the fade to the map may end after
+		/// the AI's turn: keys wait for it).
 		/// </summary>
 		static void EndTurn()
 		{
@@ -35,7 +36,8 @@ namespace Game.Tests
 			for (int i = 0; i < 600 && GameController.CurrentPhase != GameController.GamePhase.PlayerTurn; i++)
 				Playing.Frames(1);
 			UICamera.Notify(Playing.Shown("Image Button EndTurn"), "OnClick", null);
-			for (int i = 0; i < 3000 && !(GameController.CurrentTurn > turn && GameController.CurrentPhase == GameController.GamePhase.PlayerTurn); i++)
+			for (int i = 0; i < 3000 && !(GameController.CurrentTurn > turn && GameController.CurrentPhase == GameController.GamePhase.PlayerTurn
+				&& UIManager.CurrentScreen == UIManager.Screen.Game); i++)
 			{
 				foreach (string warning in new[] { "Panel_ConfirmationOptionLrg(Clone)", "Panel_ConfirmationOptionLrgDontShow(Clone)" })
 					if (Playing.Shown(warning) != null)
@@ -103,6 +105,25 @@ namespace Game.Tests
 			Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
 			Assert.True(UIManager.MapDisplayEnabled);
 			Assert.Equal(left, GameState());
+		}
+
+		[Fact]
+		public void AFileThatIsNoSaveLoadedFromTheMainMenuBringsTheMenuBack() { FreshProgram.Run(typeof(SaveJobTests), nameof(BrokenSaveFromMainMenu)); }
+
+		static void BrokenSaveFromMainMenu()
+		{
+			Playing.Start("SkipFrontEnd=false", "UseDemoFrontEnd=false");
+			File.WriteAllText(Path.Combine(PathConfigManager.SaveGameFolder, "Broken.oesave"), "not a save");
+
+			Playing.Click("Image Button Load");
+			Playing.Click(ObjectHelper.GetChildByName(Playing.Label("Label Name", "Broken").transform.parent.gameObject, "ButtonBG"));
+			Playing.Click("Image Button LoadSave");
+			Playing.Frames(30);
+
+			Assert.Equal(UIManager.Screen.FE_MainMenu, UIManager.CurrentScreen);
+			Assert.False(UIManager.MapDisplayEnabled);
+			Playing.Click("Image Button Single Player");
+			Assert.Equal(UIManager.Screen.FE_GameTypeSelect, UIManager.CurrentScreen);
 		}
 
 		[Fact]

@@ -340,7 +340,8 @@ namespace Irrelevant.Assets.Scripts.UI
 
 			// This is a two-step change. When a fade-out ends, ScreenOpening fires and a fade-in
 			// starts, which clears fadeOut. When that fade-in ends, NextScreen is committed and
-			// ScreenOpened fires.
+			// ScreenOpened fires. A handler that changes the screen again has begun a new fade-out,
+			// which goes on.
 			if (CurrentScreen != NextScreen && !FadeActive)
 			{
 				if (fadeOut)
@@ -350,7 +351,8 @@ namespace Irrelevant.Assets.Scripts.UI
                         ScreenOpening(NextScreen);
                     }
 
-					BeginFade(false, fadeTime);
+					if (!FadeActive)
+						BeginFade(false, fadeTime);
 				}
 				else
 				{
