@@ -1,7 +1,8 @@
 // Stands in for Unity's UnityEngine.Application. dataPath is the folder of the built program (the
 // game's Resources folder is copied there), streamingAssetsPath its StreamingAssets folder, and
 // persistentDataPath a writable folder under the user's local application data (named after the
-// program); the host or a test may set dataPath and persistentDataPath. Quit asks the host to stop.
+// program; both are created when missing, as Unity's always exists); the host or a test may set
+// dataPath and persistentDataPath. Quit asks the host to stop.
 using System;
 using System.IO;
 using System.Reflection;
@@ -23,7 +24,7 @@ namespace UnityEngine
 			{
 				if (s_persistentDataPath == null)
 				{
-					s_persistentDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Assembly.GetEntryAssembly().GetName().Name);
+					s_persistentDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), Assembly.GetEntryAssembly().GetName().Name);
 					Directory.CreateDirectory(s_persistentDataPath);
 				}
 				return s_persistentDataPath;

@@ -22,12 +22,19 @@ namespace Game.Tests
 	/// </summary>
 	static class Playing
 	{
+		static readonly string PlayerData = Path.Combine(AppContext.BaseDirectory, "Player data");
+
 		public static void Start(params string[] settings)
 		{
-			string playerData = Path.Combine(AppContext.BaseDirectory, "Player data");
-			if (Directory.Exists(playerData))
-				Directory.Delete(playerData, true);
-			Application.persistentDataPath = playerData;
+			if (Directory.Exists(PlayerData))
+				Directory.Delete(PlayerData, true);
+			Again(settings);
+		}
+
+		/// <summary>A new start that finds the player's data as the last run left it.</summary>
+		public static void Again(params string[] settings)
+		{
+			Application.persistentDataPath = PlayerData;
 			Example.Scene.Load(settings.ToDictionary(s => s.Split('=')[0], s => s.Split('=')[1]));
 			Time.captureFramerate = 30;
 			Frames(60);
@@ -153,7 +160,11 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void TheSettingsScreenChangesQualityResolutionVolumeAndGameOptions() { FreshProgram.Run(typeof(FrontEndJobTests), nameof(Settings)); }
+		public void TheSettingsScreenChangesQualityResolutionVolumeAndGameOptionsKeptForTheNextStart()
+		{
+			FreshProgram.Run(typeof(FrontEndJobTests), nameof(Settings));
+			FreshProgram.Run(typeof(FrontEndJobTests), nameof(SettingsKept));
+		}
 
 		static void Settings()
 		{
@@ -161,8 +172,8 @@ namespace Game.Tests
 			Playing.Click("Image Button Options");
 
 			UIPopupList quality = Playing.Shown("Drop Down Rendering").GetComponent<UIPopupList>();
-			quality.value = quality.items[(int)QualityManager.QualityLevel.Good];
-			Assert.Equal(QualityManager.QualityLevel.Good, QualityManager.CurrentLevel);
+			quality.value = quality.items[(int)QualityManager.QualityLevel.Fast];
+			Assert.Equal(QualityManager.QualityLevel.Fast, QualityManager.CurrentLevel);
 			UIPopupList resolution = Playing.Shown("Drop Down Resolution").GetComponent<UIPopupList>();
 			resolution.value = resolution.items.Last();
 			Assert.Equal(resolution.items.Last(), Screen.width + " x " + Screen.height);
@@ -182,6 +193,36 @@ namespace Game.Tests
 			Assert.Equal(0.25f, PlayerPrefs.GetFloat("SoundMasterVolume"));
 			Assert.Equal(0, PlayerPrefs.GetInt("DefaultShowGrid"));
 			Assert.Equal((int)DifficultyLevel.Easy, PlayerPrefs.GetInt("DefaultDifficulty"));
+		}
+
+		static void SettingsKept()
+		{
+			Playing.Again("SkipFrontEnd=false", "UseDemoFrontEnd=false");
+			Assert.Equal(QualityManager.QualityLevel.Fast, QualityManager.CurrentLevel);
+			Assert.Equal((1920, 1080), (Screen.width, Screen.height));
+		}
+
+		[Fact]
+		public void TheStartOnANewMachineWhoseHomeIsEmptyLogsNoError() { FreshProgram.Run(typeof(FrontEndJobTests), nameof(NewMachine)); }
+
+		static void NewMachine()
+		{
+			string home = Path.Combine(AppContext.BaseDirectory, "Empty home"), was = Environment.GetEnvironmentVariable("HOME");
+			if (Directory.Exists(home))
+				Directory.Delete(home, true);
+			Directory.CreateDirectory(home);
+			int errors = 0;
+			UnityHost.Logged += (text, type) => { if (type == LogType.Error || type == LogType.Exception) errors++; };
+			Environment.SetEnvironmentVariable("HOME", home);
+			try
+			{
+				Example.Scene.Load(new System.Collections.Generic.Dictionary<string, string>());
+				Time.captureFramerate = 30;
+				Playing.Frames(60);
+			}
+			finally { Environment.SetEnvironmentVariable("HOME", was); }
+			Assert.Equal(0, errors);
+			Assert.StartsWith(home, Application.persistentDataPath);
 		}
 
 		[Fact]
