@@ -1,7 +1,7 @@
 // Stands in for Unity's UnityEngine.Resources: assets are files under the Resources folder in
 // Application.dataPath, named by their path there without extension (any case). .xml/.txt/.bytes...
 // give a TextAsset, .png a Texture2D (Texture2D.LoadPngFile), .prefab a GameObject template built from
-// the plain XML form (see LoadPrefab). For Material, Shader, AudioClip, Mesh and other types, a file of
+// the plain XML form (see LoadPrefab), .mesh a Mesh (see LoadMesh). For Material, Shader, AudioClip, Mesh and other types, a file of
 // the name with any extension gives a blank object of the asked type; a .mat file's first line, if it
 // has one, is the name of its material's shader, and each further line a texture property and the
 // Resources path of its texture ("_MainTex UI/Atlases/Icons": an atlas's size is read back). No
@@ -27,6 +27,7 @@ namespace UnityEngine
 			{ ".png", typeof(Texture2D) }, { ".jpg", typeof(Texture2D) }, { ".jpeg", typeof(Texture2D) }, { ".tga", typeof(Texture2D) },
 			{ ".psd", typeof(Texture2D) }, { ".bmp", typeof(Texture2D) }, { ".tif", typeof(Texture2D) }, { ".exr", typeof(Texture2D) },
 			{ ".mat", typeof(Material) }, { ".shader", typeof(Shader) }, { ".guiskin", typeof(GUISkin) },
+			{ ".mesh", typeof(Mesh) },
 			{ ".ogg", typeof(AudioClip) }, { ".wav", typeof(AudioClip) }, { ".mp3", typeof(AudioClip) },
 		};
 		static Dictionary<string, List<string>> s_files;
@@ -93,6 +94,7 @@ namespace UnityEngine
 		static Object Create(string file, Type type)
 		{
 			if (type == typeof(GameObject)) return LoadPrefab(file);
+			if (type == typeof(Mesh) && Path.GetExtension(file).ToLowerInvariant() == ".mesh") return LoadMesh(file);
 			if (type == typeof(TextAsset)) return new TextAsset { bytes = File.ReadAllBytes(file) };
 			if (type == typeof(Texture2D) || type == typeof(Texture))
 				return Path.GetExtension(file).ToLowerInvariant() == ".png" ? Texture2D.LoadPngFile(file) : new Texture2D(1, 1);
@@ -118,7 +120,7 @@ namespace UnityEngine
 		/// one. A component's attributes set its public fields or properties, or its [SerializeField] fields: string, bool, int, float,
 		/// enum, Vector2/Vector3 "x,y[,z]", Vector4 "x,y,z,w", Color "r,g,b[,a]", an asset (Material, Mesh, Texture...) by
 		/// its Resources path, a component by the Resources path of the prefab that holds it, an array
-		/// of assets by paths separated by ','. An element inside a component's element, named as a
+		/// of assets (or of "#Object" components, a skinned mesh's bones) by paths separated by ','. An element inside a component's element, named as a
 		/// list member of it, adds one item to that list, its attributes setting the item's fields (an
 		/// atlas's sprites). A value "#Object[:Type]" is a component of the object so named in the same
 		/// prefab, of the member's type or of the type named (an inspector's event target). The result
@@ -222,7 +224,7 @@ namespace UnityEngine
 		static object Parse(Type type, string s)
 		{
 			if (type == typeof(string)) return s;
-			if (s.StartsWith("#"))
+			if (s.StartsWith("#") && !type.IsArray)
 			{
 				string[] part = s.Substring(1).Split(':');
 				GameObject go = s_root.GetComponentsInChildren<Transform>(true).First(t => t.name == part[0]).gameObject;
@@ -234,7 +236,7 @@ namespace UnityEngine
 			{
 				string[] paths = s.Split(',');
 				Array assets = Array.CreateInstance(type.GetElementType(), paths.Length);
-				for (int i = 0; i < paths.Length; i++) assets.SetValue(Load(paths[i], type.GetElementType()), i);
+				for (int i = 0; i < paths.Length; i++) assets.SetValue(paths[i].StartsWith("#") ? Parse(type.GetElementType(), paths[i]) : Load(paths[i], type.GetElementType()), i);
 				return assets;
 			}
 			if (type.IsEnum) return Enum.Parse(type, s, true);
