@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Irrelevant.Assets.Scripts.Avatars;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Battle;
 using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
@@ -34,10 +35,7 @@ namespace Game.Tests
 			return Player.Players.Single(p => p.IsHuman);
 		}
 
-		/// <summary>
-		/// The player brings the view over a point, high enough that soldiers show as banners (the soldier
-		/// models are not among the views).
-		/// </summary>
+		/// <summary>The player brings the view over a point, from high above.</summary>
 		static void LookAt(Vector3 world)
 		{
 			CameraController.Instance.LookAt(world, Vector3.zero, 1500f, true);
@@ -244,7 +242,19 @@ namespace Game.Tests
 			Assert.Equal(ours, Soldiers(stack));
 			Assert.Equal(theirs, Soldiers(enemy));
 
+			// The player jumps to the battle from its icon and watches it to its end close up, its
+			// soldiers shown as models; then the view goes back up while the turn's orders play out.
+			UICamera.Notify(battle.Indicator.InstanceObject, "OnClick", null);
 			UICamera.Notify(GameObject.Find("Image Button BattlePlayButton"), "OnClick", null);
+			int models = 0;
+			for (int i = 0; i < 3000 && BattleManager.CurrentBattles.Count > 0; i++)
+			{
+				UnityHost.RunFrame();
+				models = System.Math.Max(models, SoldierModelManager.ModelLevelCounts.Skip(1).Sum());
+			}
+			Assert.True((Camera.main.transform.position - Ground(battle.SeedPoint)).magnitude < 100f);
+			Assert.True(models > 0);
+			LookAt(stack.WorldPos);
 			for (int i = 0; i < 3000 && GameController.CurrentPhase == GameController.GamePhase.OrderExecution; i++)
 				UnityHost.RunFrame();
 			Assert.False(GameController.IsPaused);

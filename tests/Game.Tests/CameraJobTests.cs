@@ -1,3 +1,5 @@
+using System.Linq;
+using Irrelevant.Assets.Scripts.UnityUtils;
 using UnityEngine;
 using Xunit;
 
@@ -55,6 +57,26 @@ namespace Game.Tests
 
 			Assert.Equal(bookmarks.bookmark1Position, Camera.main.transform.position);
 			Assert.Equal(Quaternion.Euler(bookmarks.bookmark1Rotation), Camera.main.transform.rotation);
+		});
+
+		/// <summary>J14: an army found from the Units list, then zoomed in on with the wheel, shows its soldiers as models under their unit banners.</summary>
+		[Fact]
+		public void AnArmyFoundFromTheUnitsListShowsItsSoldiersAndBannersCloseUp() => game.Run(() =>
+		{
+			UICamera.Notify(GameObject.Find("Tab_Units"), "OnClick", null);
+			UnityHost.RunFrame();
+			UILabel row = Object.FindObjectsOfType(typeof(UILabel)).Cast<UILabel>().First(l => l.name == "Label (Stack Type)");
+			UICamera.Notify(row.transform.parent.gameObject.GetChildByName("ButtonBG"), "OnClick", null);
+			Hud.Frames(60);
+			Input.SetAxis("Mouse ScrollWheel", 1f);
+			Hud.Frames(30);
+			Input.SetAxis("Mouse ScrollWheel", 0f);
+			Hud.Frames(30);
+
+			MeshFilter[] shown = Object.FindObjectsOfType(typeof(MeshFilter)).Cast<MeshFilter>().Where(m => m.gameObject.activeInHierarchy).ToArray();
+			Assert.Contains(shown, m => m.name.StartsWith("Avatar Model") && m.sharedMesh.vertexCount > 0);
+			Assert.Contains(shown, m => m.name == "Banners/Prefabs/OE_Banner_Infantry" && m.sharedMesh.subMeshCount == 3);
+			Assert.Empty(StartedGame.Errors);
 		});
 	}
 }
