@@ -226,10 +226,10 @@ class LodFormationAtMouse : MonoBehaviour
                 Debug.LogWarning("Not Found: Soldier Model " + HighLODModel);
                 return false;
             }
-            // Only the first variation is used, and it must carry a SkinnedMeshRenderer.
+            // Only the first variation is used, with its mesh and material.
             GameObject gObj = soldierModel.GetVariation(0, 0);
-            highLODMesh = gObj.GetComponent<SkinnedMeshRenderer>().sharedMesh;
-            highLODMat = gObj.GetComponent<SkinnedMeshRenderer>().sharedMaterial;
+            highLODMesh = gObj.GetComponent<MeshFilter>().sharedMesh;
+            highLODMat = gObj.GetComponent<MeshRenderer>().sharedMaterial;
         }
 
         if (!string.IsNullOrEmpty(MediumLODModel))
@@ -241,8 +241,8 @@ class LodFormationAtMouse : MonoBehaviour
                 return false;
             }
             GameObject gObj = soldierModel.GetVariation(0, 0);
-            mediumLODMesh = gObj.GetComponent<SkinnedMeshRenderer>().sharedMesh;
-            mediumLODMat = gObj.GetComponent<SkinnedMeshRenderer>().sharedMaterial;
+            mediumLODMesh = gObj.GetComponent<MeshFilter>().sharedMesh;
+            mediumLODMat = gObj.GetComponent<MeshRenderer>().sharedMaterial;
         }
 
         if (!string.IsNullOrEmpty(LowLODModel))
@@ -254,8 +254,8 @@ class LodFormationAtMouse : MonoBehaviour
                 return false;
             }
             GameObject gObj = soldierModel.GetVariation(0, 0);
-            lowLODMesh = gObj.GetComponent<SkinnedMeshRenderer>().sharedMesh;
-            lowLODMat = gObj.GetComponent<SkinnedMeshRenderer>().sharedMaterial;
+            lowLODMesh = gObj.GetComponent<MeshFilter>().sharedMesh;
+            lowLODMat = gObj.GetComponent<MeshRenderer>().sharedMaterial;
         }
         
         // This is set only when every named model was found, so a failed lookup is attempted again

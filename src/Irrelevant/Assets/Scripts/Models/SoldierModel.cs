@@ -104,6 +104,10 @@ namespace Irrelevant.Assets.Scripts.Models {
 			Color col = SymbolSet.GetPrimaryColor(colIndex);
 			Color col2 = SymbolSet.GetSecondaryColor(colIndex);
 
+			if (variations == null)
+			{
+				CreateVariationMeshes( 10 );
+			}
 			GameObject[] objs = new GameObject[numToCreate];
 			for (int i = 0; i < numToCreate; i++) {
 				// Only LOD 0 meshes are cloned. The index wraps by the number of LOD levels, not
