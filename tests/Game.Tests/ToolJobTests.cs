@@ -109,6 +109,83 @@ namespace Game.Tests
 			Assert.Empty(StartedGame.Errors);
 		});
 
+		/// <summary>The view brought over the human's army, Fire1 released over the ground there; the ground point.</summary>
+		static Vector3 ReleaseFire1()
+		{
+			Vector3 ground = SMap.SquareCenterToWorld(new SPos(80, 100));
+			ground.y = HeightMapManager.GetHeightAtPoint(ground.x, ground.z);
+			CameraController.Instance.LookAt(ground, Vector3.zero, 200f, true);
+			UnityHost.RunFrame();
+			Input.mousePosition = Camera.main.WorldToScreenPoint(ground);
+			ground = SMap.Current.GetRayIntersection(Camera.main.ScreenPointToRay(Input.mousePosition));
+			Input.SetButton("Fire1", true);
+			UnityHost.RunFrame();
+			Input.SetButton("Fire1", false);
+			Inspector.Frames(2);
+			return ground;
+		}
+
+		/// <summary>The skinned models placed by the test components (the game's own have names).</summary>
+		static SetBoneWeights[] Skinned()
+		{
+			return Object.FindObjectsOfType(typeof(SetBoneWeights)).Cast<SetBoneWeights>().Where(m => m.name == "New Game Object").ToArray();
+		}
+
+		[Fact]
+		public void SkinningTestPlacesAnimatedSoldierModelsWhereFire1IsReleased() => game.Run(() =>
+		{
+			var test = new GameObject("Skinning Test").AddComponent<SkinningTest>();
+			test.Soldier_Model = "Spearman";
+			test.NumLowModels = 0;   // the Spearman model has one level of detail
+			SetBoneWeights[] before = Skinned();
+
+			Vector3 ground = ReleaseFire1();
+
+			SetBoneWeights[] placed = Skinned().Except(before).ToArray();
+			Assert.Equal(10, placed.Length);
+			Assert.Contains(placed, m => m.transform.position.x == ground.x && m.transform.position.z == ground.z);
+			Assert.All(placed, m => Assert.NotNull(m.skeleton));
+			Assert.All(placed, m => Assert.True(m.GetComponent<MeshFilter>().sharedMesh.vertexCount > 0));
+			Object.Destroy(test.gameObject);
+			Assert.Empty(StartedGame.Errors);
+		});
+
+		[Fact]
+		public void FormationAtMousePlacesRowsAndColumnsOfSoldierModelsWhereFire1IsReleased() => game.Run(() =>
+		{
+			var test = new GameObject("Formation Test").AddComponent<FormationAtMouse>();
+			test.SoldierModelName = "Swordsman";
+
+			Vector3 ground = ReleaseFire1();
+
+			// Columns along x and rows along z, one apart, from the click.
+			Vector3 first = GameObject.Find("Swordsman Inst0").transform.position, last = GameObject.Find("Swordsman Inst59").transform.position;
+			Assert.Equal((ground.x, ground.z), (first.x, first.z));
+			Assert.Equal((ground.x + 11f, ground.z + 4f), (last.x, last.z));
+			Assert.True(GameObject.Find("Swordsman Inst59").GetComponent<MeshFilter>().sharedMesh.vertexCount > 0);
+			Object.Destroy(test.gameObject);
+			Assert.Empty(StartedGame.Errors);
+		});
+
+		[Fact]
+		public void LodFormationAtMousePlacesBlocksOfItsThreeModelsWhereFire1IsReleased() => game.Run(() =>
+		{
+			var test = new GameObject("LOD Formation Test").AddComponent<LodFormationAtMouse>();
+			test.HighLODModel = "Spearman";
+			test.MediumLODModel = "Swordsman";
+			test.LowLODModel = "Spearman";
+			test.NumMediumModels = 20;
+			SetBoneWeights[] before = Skinned();
+
+			ReleaseFire1();
+
+			SetBoneWeights[] placed = Skinned().Except(before).ToArray();
+			Assert.Equal(120, placed.Length);
+			Assert.All(placed, m => Assert.True(m.GetComponent<MeshFilter>().sharedMesh.vertexCount > 0));
+			Object.Destroy(test.gameObject);
+			Assert.Empty(StartedGame.Errors);
+		});
+
 		[Fact]
 		public void LodTestShowsTheCopyForTheCamerasDistance() => game.Run(() =>
 		{
