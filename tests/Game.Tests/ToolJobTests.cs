@@ -235,7 +235,7 @@ namespace Game.Tests
 		[Fact]
 		public void SettlementAtMousePlacesItsDefaultTypeWhereFire1IsReleased() => game.Run(() =>
 		{
-			Camera.main.gameObject.AddComponent<SettlementAtMouse>();
+			var tool = Camera.main.gameObject.AddComponent<SettlementAtMouse>();
 			var screenPos = new Vector3(800f, 400f, 0f);
 			SPos square = SMap.Current.GetRayIntersectionSquare(Camera.main.ScreenPointToRay(screenPos));
 			Input.mousePosition = screenPos;
@@ -249,6 +249,7 @@ namespace Game.Tests
 			Assert.Equal("Chinese City", placed.SettlementDescription.ID);
 			Assert.Same(Player.Players[0], placed.Owner);
 			Assert.True(StartedGame.Errors.Count == 0, string.Join("\n", StartedGame.Errors));
+			Object.Destroy(tool);   // the other tools of this game take the next Fire1
 		});
 
 		[Fact]
