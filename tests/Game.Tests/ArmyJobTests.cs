@@ -246,6 +246,8 @@ namespace Game.Tests
 
 			// The player jumps to the battle from its icon and watches it to its end close up, its
 			// soldiers shown as models; then the view goes back up while the turn's orders play out.
+			var errors = new List<string>();
+			UnityHost.Logged += (text, type) => { if (type == LogType.Error || type == LogType.Exception) errors.Add(text); };
 			UICamera.Notify(battle.Indicator.InstanceObject, "OnClick", null);
 			UICamera.Notify(GameObject.Find("Image Button BattlePlayButton"), "OnClick", null);
 			int models = 0;
@@ -256,6 +258,7 @@ namespace Game.Tests
 			}
 			Assert.True((Camera.main.transform.position - Ground(battle.SeedPoint)).magnitude < 100f);
 			Assert.True(models > 0);
+			Assert.True(errors.Count == 0, string.Join("\n", errors.Distinct()));
 			LookAt(stack.WorldPos);
 			for (int i = 0; i < 3000 && GameController.CurrentPhase == GameController.GamePhase.OrderExecution; i++)
 				UnityHost.RunFrame();
