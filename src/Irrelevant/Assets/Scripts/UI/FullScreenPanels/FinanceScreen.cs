@@ -186,6 +186,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
 
         private static void AddEventHandlers()
         {
+            autoManageSpendingSlider.onChange.Add(new EventDelegate(AutoSpendChangeHandler));
         }
 
         #endregion Initialization
@@ -200,6 +201,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
                 }
 
                 EnablePanels(true);
+                autoManageSpendingSlider.value = GameController.CurrentPlayer.Automation.AutomanageSpending;
 
                 // On the first opening the tab change raises ActiveChanged, which fills the list;
                 // afterwards the list is refreshed directly to pick up new values.
@@ -221,6 +223,11 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
                 EnablePanels(false);
                 open = false;
             }
+        }
+
+        private static void AutoSpendChangeHandler()
+        {
+            GameController.CurrentPlayer.Automation.AutomanageSpending = autoManageSpendingSlider.value;
         }
 
         private static void tabs_ActiveChanged()
