@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Battle;
 using Irrelevant.Assets.Scripts.CoreGame.HexMovement;
@@ -831,11 +832,11 @@ namespace Irrelevant.Assets.Scripts.CoreGame
                 return true;
             }
 
-            // Applies only on exactly the turn limit. It picks the first player whose GloryRank is
-            // 1.
+            // Applies only on exactly the turn limit. It picks the best GloryRank among the
+            // players allowed to win.
             if (CurrentTurn == GameData.Current.TurnLimit)
             {
-                victoryPlayer = Player.Players.Find(x => x.VPCounter.GloryRank == 1);
+                victoryPlayer = Player.Players.Where(VPCounter.AllowedToWin).OrderBy(x => x.VPCounter.GloryRank).First();
                 if (victoryPlayer == CurrentPlayer)
                 {
                     VictoryDefeatScreen.PlayerVictory(VPCounter.VictoryType.Points);

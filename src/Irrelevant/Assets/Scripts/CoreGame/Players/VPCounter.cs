@@ -141,7 +141,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
             return false;
         }
 
-        private static bool AllowedToWin(Player p) {
+        internal static bool AllowedToWin(Player p) {
             if (p.Faction.IsBandit || p.Faction.IsPeasantRebel) {
                 return false;
             }
