@@ -252,5 +252,39 @@ namespace Game.Tests
 			// The player gets the battle's report.
 			Assert.NotEmpty(human.Messages.OfType<BattleReportMessage>());
 		}
+
+		[Fact]
+		public void AnEncountersPanelShowsItsDemandAndRewardAndAcceptPaysTheReward()
+		{
+			FreshProgram.Run(typeof(ArmyJobTests), nameof(AcceptAnEncounter));
+		}
+
+		/// <summary>
+		/// The faction leader comes as at a turn's start (GameController.StartNewTurn); an abandoned
+		/// camp lies on his hex, as a scenario's start places them; the next turn's start offers it.
+		/// </summary>
+		static void AcceptAnEncounter()
+		{
+			Player human = StartGame();
+			GameHelper.CheckAndAddNewLeaders();
+			Leader leader = Leader.GetFactionLeader(human);
+			MapEncounterInstance camp = MapEncounterInstance.Add(leader.Square, Irrelevant.Assets.Scripts.CoreTypes.MapEncounter.Encounters[0], new System.Random(1));
+			EndTurn();
+
+			Hud.Click("Tab_Events");
+			EventMessage message = human.Messages.OfType<EncounterMessage>().Single();
+			GameObject row = GameObject.Find("Panel_LeftList(Clone)").GetComponentsInChildren<UILabel>()
+				.First(l => l.name == "Label (Event Type)" && l.text == message.Name).transform.parent.gameObject;
+			UICamera.Notify(row.GetChildByName("ButtonBG"), "OnDoubleClick", null);
+			Hud.Frames(5);
+			const string panel = "Panel_CenterNotificationEncounter(Clone)";
+			Assert.Equal(Irrelevant.Assets.Scripts.Data_Management.TextManager.Translate("ENC Demands Heading"), Hud.Label(panel, "Label (DemandsTitle)"));
+			Assert.Equal(camp.GetEffectText(0, leader), Hud.Label(panel, "Label (MoneyReward)"));
+
+			int money = human.Money;
+			Hud.Click(panel, "Image Button PaperTick");
+			Assert.InRange(human.Money - money, 50, 150);
+			Assert.Null(MapEncounterInstance.GetEncounterInHex(camp.Hex));
+		}
 	}
 }

@@ -164,6 +164,19 @@ namespace Game.Tests
 			// The automanage phase has run the AI's worker for the human player too.
 			Assert.DoesNotContain(Turn.LoggedErrors(), e => e.StartsWith("AI:"));
 		});
+
+		[Fact]
+		public void TheFinanceScreensAutoSpendSliderShowsAndSetsTheAutomatedSpending() => game.Run(() =>
+		{
+			AutomationSettings automation = GameController.CurrentPlayer.Automation;
+			Hud.Click("Image Button Finance");
+			var slider = GameObject.Find("Sprite (Balance)").GetComponent<UISlider>();
+			Assert.Equal(automation.AutomanageSpending, slider.value);
+
+			slider.value = 0.9f;
+			Assert.Equal(0.9f, automation.AutomanageSpending);
+			Hud.Click("Image Button Tick");
+		});
 	}
 
 	[Collection("Game")]
@@ -195,6 +208,36 @@ namespace Game.Tests
 				UnityHost.RunFrame();
 			Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
 			Assert.False(VictoryDefeatScreen.Active);
+		});
+	}
+
+	[Collection("Game")]
+	public class PointsVictoryJobTests : IClassFixture<StartedGame>
+	{
+		readonly StartedGame game;
+
+		public PointsVictoryJobTests(StartedGame game)
+		{
+			this.game = game;
+		}
+
+		/// <summary>
+		/// With every faction's glory below the bandits' and rebels' (who keep 0), as a succession
+		/// crisis brings it, the points go to the best faction that may win, here the player.
+		/// </summary>
+		[Fact]
+		public void AtTheTurnLimitThePointsGoToTheBestFactionThatMayWin() => game.Run(() =>
+		{
+			GameData.Current.TurnLimit = 2;
+			foreach (Player p in Player.Players)
+				p.SuccessionCrisis = p.IsHuman ? -1000 : -2000;
+
+			Turn.End();
+			Hud.Frames(60);
+
+			Assert.Equal(UIManager.Screen.VictoryDefeat, UIManager.CurrentScreen);
+			Assert.Equal(Irrelevant.Assets.Scripts.Data_Management.TextManager.Translate("UI Victory Points Title"),
+				GameObject.Find("Panel_TopEndingHeadline(Clone)").GetComponentInChildren<UILabel>().text);
 		});
 	}
 }
