@@ -260,8 +260,10 @@ namespace Game.Tests
 		}
 
 		/// <summary>
-		/// The faction leader comes as at a turn's start (GameController.StartNewTurn); an abandoned
-		/// camp lies on his hex, as a scenario's start places them; the next turn's start offers it.
+		/// An abandoned camp lies on the faction leader's hex, as a scenario's start places them. The
+		/// leader and the offer come with the turn's start; the calls are those of the turn's start
+		/// (GameController.StartNewTurn, UpdateDisplayForPlayer), since what an ended turn brings
+		/// (AI offers, battles) varies from run to run.
 		/// </summary>
 		static void AcceptAnEncounter()
 		{
@@ -269,7 +271,8 @@ namespace Game.Tests
 			GameHelper.CheckAndAddNewLeaders();
 			Leader leader = Leader.GetFactionLeader(human);
 			MapEncounterInstance camp = MapEncounterInstance.Add(leader.Square, Irrelevant.Assets.Scripts.CoreTypes.MapEncounter.Encounters[0], new System.Random(1));
-			EndTurn();
+			MapEncounterInstance.Update();
+			ListDisplay.UpdateMessages();
 
 			Hud.Click("Tab_Events");
 			EventMessage message = human.Messages.OfType<EncounterMessage>().Single();

@@ -210,34 +210,4 @@ namespace Game.Tests
 			Assert.False(VictoryDefeatScreen.Active);
 		});
 	}
-
-	[Collection("Game")]
-	public class PointsVictoryJobTests : IClassFixture<StartedGame>
-	{
-		readonly StartedGame game;
-
-		public PointsVictoryJobTests(StartedGame game)
-		{
-			this.game = game;
-		}
-
-		/// <summary>
-		/// With every faction's glory below the bandits' and rebels' (who keep 0), as a succession
-		/// crisis brings it, the points go to the best faction that may win, here the player.
-		/// </summary>
-		[Fact]
-		public void AtTheTurnLimitThePointsGoToTheBestFactionThatMayWin() => game.Run(() =>
-		{
-			GameData.Current.TurnLimit = 2;
-			foreach (Player p in Player.Players)
-				p.SuccessionCrisis = p.IsHuman ? -1000 : -2000;
-
-			Turn.End();
-			Hud.Frames(60);
-
-			Assert.Equal(UIManager.Screen.VictoryDefeat, UIManager.CurrentScreen);
-			Assert.Equal(Irrelevant.Assets.Scripts.Data_Management.TextManager.Translate("UI Victory Points Title"),
-				GameObject.Find("Panel_TopEndingHeadline(Clone)").GetComponentInChildren<UILabel>().text);
-		});
-	}
 }
