@@ -164,6 +164,19 @@ namespace Game.Tests
 			// The automanage phase has run the AI's worker for the human player too.
 			Assert.DoesNotContain(Turn.LoggedErrors(), e => e.StartsWith("AI:"));
 		});
+
+		[Fact]
+		public void TheFinanceScreensAutoSpendSliderShowsAndSetsTheAutomatedSpending() => game.Run(() =>
+		{
+			AutomationSettings automation = GameController.CurrentPlayer.Automation;
+			Hud.Click("Image Button Finance");
+			var slider = GameObject.Find("Sprite (Balance)").GetComponent<UISlider>();
+			Assert.Equal(automation.AutomanageSpending, slider.value);
+
+			slider.value = 0.9f;
+			Assert.Equal(0.9f, automation.AutomanageSpending);
+			Hud.Click("Image Button Tick");
+		});
 	}
 
 	[Collection("Game")]
