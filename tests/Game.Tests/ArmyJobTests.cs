@@ -291,10 +291,7 @@ namespace Game.Tests
 
 			Hud.Click("Tab_Events");
 			EventMessage message = human.Messages.OfType<EncounterMessage>().Single();
-			GameObject row = GameObject.Find("Panel_LeftList(Clone)").GetComponentsInChildren<UILabel>()
-				.First(l => l.name == "Label (Event Type)" && l.text == message.Name).transform.parent.gameObject;
-			UICamera.Notify(row.GetChildByName("ButtonBG"), "OnDoubleClick", null);
-			Hud.Frames(5);
+			Hud.OpenMessage(message);
 			const string panel = "Panel_CenterNotificationEncounter(Clone)";
 			Assert.Equal(Irrelevant.Assets.Scripts.Data_Management.TextManager.Translate("ENC Demands Heading"), Hud.Label(panel, "Label (DemandsTitle)"));
 			Assert.Equal(camp.GetEffectText(0, leader), Hud.Label(panel, "Label (MoneyReward)"));

@@ -1,3 +1,5 @@
+using System.Linq;
+using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.UnityUtils;
 using UnityEngine;
 
@@ -28,6 +30,15 @@ namespace Game.Tests
 		public static void Click(string panel, string child)
 		{
 			Click(GameObject.Find(panel).GetChildByName(child, true));
+		}
+
+		/// <summary>The message's row in the HUD's Events list double-clicked, then frames for its panel to open.</summary>
+		public static void OpenMessage(EventMessage message)
+		{
+			GameObject row = GameObject.Find("Panel_LeftList(Clone)").GetComponentsInChildren<UILabel>()
+				.Single(l => l.name == "Label (Event Type)" && l.text == message.Name).transform.parent.gameObject;
+			UICamera.Notify(row.GetChildByName("ButtonBG"), "OnDoubleClick", null);
+			Frames(5);
 		}
 
 		public static string Label(string panel, string child)

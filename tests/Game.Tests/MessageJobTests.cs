@@ -88,11 +88,7 @@ namespace Game.Tests
 			ListDisplay.UpdateMessages();
 			Hud.Click("Tab_Events");
 			EventMessage message = human.Messages.OfType<OtherFactionEventMessage>().Single();
-			GameObject row = GameObject.Find("Panel_LeftList(Clone)").GetComponentsInChildren<UILabel>()
-				.First(l => l.name == "Label (Event Type)" && l.text == message.Name).transform.parent.gameObject;
-
-			UICamera.Notify(row.GetChildByName("ButtonBG"), "OnDoubleClick", null);
-			Hud.Frames(5);
+			Hud.OpenMessage(message);
 			Assert.Equal(ai.Faction.FullName, Hud.Label("Panel_CenterNotificationEventTP(Clone)", "Faction Label 1"));
 		});
 	}
@@ -122,11 +118,7 @@ namespace Game.Tests
 			Leader leader = Leader.GetFactionLeader(GameController.CurrentPlayer);
 			Hud.Click("Tab_Events");
 			EventMessage message = GameController.CurrentPlayer.Messages.OfType<LeaderMessage>().Single();
-			GameObject row = GameObject.Find("Panel_LeftList(Clone)").GetComponentsInChildren<UILabel>()
-				.Single(l => l.name == "Label (Event Type)" && l.text == message.Name).transform.parent.gameObject;
-
-			UICamera.Notify(row.GetChildByName("ButtonBG"), "OnDoubleClick", null);
-			Hud.Frames(5);
+			Hud.OpenMessage(message);
 			const string panel = "Panel_CenterNotificationLeader(Clone)";
 			Assert.NotNull(GameObject.Find(panel));
 			Assert.Equal(leader.Name, Hud.Label(panel, "Label NotificationHeader"));

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Custom.NGUI;
 using Neutronium;
 
@@ -555,29 +556,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels {
 
             // The player now proposes, so the items given sit under the offer heading, as
             // AddItemToOffer places them.
-            if (counter.NumItemsOffered > 0) {
-                offerTradeHeader = NegotiationHeaderItem.Allocate(tradeHeaderTemplate, tradeItemsTable);
-                offerTradeHeader.SetText(TextManager.Translate("NEG Offer Items"));
-                offerTradeHeader.GameObject.name = "A Negotiation Header";
-
-                foreach (NegotiationItem nit in counter.ItemsOffered) {
-                    ActualOfferItem actualOfferItem = ActualOfferItem.Allocate(tradeItemTemplate, tradeItemsTable);
-                    actualOfferItem.SetDetails(nit);
-                    actualOfferItem.GameObject.name = "B Negotiation Item";
-                }
-            }
-
-            if (counter.NumItemsDemanded > 0) {
-                demandTradeHeader = NegotiationHeaderItem.Allocate(tradeHeaderTemplate, tradeItemsTable);
-                demandTradeHeader.SetText(TextManager.Translate("NEG Demand Items"));
-                demandTradeHeader.GameObject.name = "C Negotiation Header";
-
-                foreach (NegotiationItem nit in counter.ItemsDemanded) {
-                    ActualOfferItem actualOfferItem = ActualOfferItem.Allocate(tradeItemTemplate, tradeItemsTable);
-                    actualOfferItem.SetDetails(nit);
-                    actualOfferItem.GameObject.name = "D Negotiation Item";
-                }
-            }
+            ShowTradeItems(counter.ItemsOffered, counter.ItemsDemanded, true);
 
             EnableDisableItems();
             NGUITools.SetActive(offerPanel, true);
@@ -619,36 +598,43 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels {
 
             // When the computer proposes, its demands are what the player gives. For that reason
             // ItemsDemanded appears under the player's offer heading, with the A and B names, and
-            // the reverse for ItemsOffered.
-            if (currentNegotiation.NumItemsDemanded > 0) {
-                offerTradeHeader = NegotiationHeaderItem.Allocate(tradeHeaderTemplate, tradeItemsTable);
-                offerTradeHeader.SetText(TextManager.Translate("NEG Offer Items"));
-                offerTradeHeader.GameObject.name = "A Negotiation Header";
-
-                foreach (NegotiationItem nit in nt.ItemsDemanded) {
-                    ActualOfferItem actualOfferItem = ActualOfferItem.Allocate(tradeItemTemplate, tradeItemsTable);
-                    // Items in a computer proposal are shown read-only. The amount spinners, input
-                    // and delete button are hidden.
-                    actualOfferItem.SetDetails(nit, false);
-                    actualOfferItem.GameObject.name = "B Negotiation Item";
-                }
-            }
-
-            if (currentNegotiation.NumItemsOffered > 0) {
-                demandTradeHeader = NegotiationHeaderItem.Allocate(tradeHeaderTemplate, tradeItemsTable);
-                demandTradeHeader.SetText(TextManager.Translate("NEG Demand Items"));
-                demandTradeHeader.GameObject.name = "C Negotiation Header";
-
-                foreach (NegotiationItem nit in nt.ItemsOffered) {
-                    ActualOfferItem actualOfferItem = ActualOfferItem.Allocate(tradeItemTemplate, tradeItemsTable);
-                    actualOfferItem.SetDetails(nit, false);
-                    actualOfferItem.GameObject.name = "D Negotiation Item";
-                }
-            }
+            // the reverse for ItemsOffered. Items in a computer proposal are shown read-only. The
+            // amount spinners, input and delete button are hidden.
+            ShowTradeItems(nt.ItemsDemanded, nt.ItemsOffered, false);
 
             NGUITools.SetActive(offerPanel, true);
 
             UpdateDealBalance();
+        }
+
+        /// <summary>
+        /// Lays out the trade table: the items given under the offer heading (A, B names), the items
+        /// asked for under the demand heading (C, D names); a heading only where it has items.
+        /// </summary>
+        private static void ShowTradeItems(IEnumerable<NegotiationItem> given, IEnumerable<NegotiationItem> asked, bool editable) {
+            if (given.Any()) {
+                offerTradeHeader = NegotiationHeaderItem.Allocate(tradeHeaderTemplate, tradeItemsTable);
+                offerTradeHeader.SetText(TextManager.Translate("NEG Offer Items"));
+                offerTradeHeader.GameObject.name = "A Negotiation Header";
+
+                foreach (NegotiationItem nit in given) {
+                    ActualOfferItem actualOfferItem = ActualOfferItem.Allocate(tradeItemTemplate, tradeItemsTable);
+                    actualOfferItem.SetDetails(nit, editable);
+                    actualOfferItem.GameObject.name = "B Negotiation Item";
+                }
+            }
+
+            if (asked.Any()) {
+                demandTradeHeader = NegotiationHeaderItem.Allocate(tradeHeaderTemplate, tradeItemsTable);
+                demandTradeHeader.SetText(TextManager.Translate("NEG Demand Items"));
+                demandTradeHeader.GameObject.name = "C Negotiation Header";
+
+                foreach (NegotiationItem nit in asked) {
+                    ActualOfferItem actualOfferItem = ActualOfferItem.Allocate(tradeItemTemplate, tradeItemsTable);
+                    actualOfferItem.SetDetails(nit, editable);
+                    actualOfferItem.GameObject.name = "D Negotiation Item";
+                }
+            }
         }
 
         private static void InitForNewOffer() {
