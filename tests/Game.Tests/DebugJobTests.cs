@@ -152,8 +152,10 @@ namespace Game.Tests
 		[Fact]
 		public void DoEventMakesTheEventHappenInTheNamedSettlement() => game.Run(() =>
 		{
-			Settlement town = NewTown();
+			Player ai = Player.Players.First(p => p.IsAI && Human.Relations.Known(p));
+			Settlement town = new Settlement(SettlementDescription.FindFromID("Chinese Town"), new SPos(62, 60), ai);
 			RandomEvent flood = RandomEvent.GetFromID("Flood");
+			Hud.Click("Tab_Events");
 			DebugConsole.Open();
 
 			DebugConsole.Run("DoEvent Flood " + town.Name);
@@ -161,6 +163,8 @@ namespace Game.Tests
 			Assert.Equal(flood.Effects.Select(e => e.Type), town.EventEffects.Select(r => r.Effect));
 			Assert.All(town.EventEffects, r => Assert.Same(flood, r.Event));
 			Assert.DoesNotContain(MyDebug.m_WarnList.SelectMany(l => l), d => d.m_msg.StartsWith("Unsuitable event effect"));
+			Hud.OpenMessage(Human.Messages.OfType<OtherFactionEventMessage>().Single());   // its row is in the list at once
+			Assert.Equal(ai.Faction.FullName, Hud.Label("Panel_CenterNotificationEventTP(Clone)", "Faction Label 1"));
 			Assert.Empty(StartedGame.Errors);
 		});
 

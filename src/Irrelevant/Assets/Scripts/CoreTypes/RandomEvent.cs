@@ -4,6 +4,7 @@ using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Debugging;
+using Irrelevant.Assets.Scripts.UI.HUD;
 
 namespace Irrelevant.Assets.Scripts.CoreTypes
 {
@@ -119,6 +120,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
 				return false;
 			}
 			ev.Happen(set);
+			ListDisplay.UpdateMessagesIfPlayerTurn();
 			msg = ev.ScreenName + " in " + set.Name;
 			return true;
 		}
