@@ -187,9 +187,10 @@ namespace Game.Tests
 
 			string reply = DebugConsole.Run("PutBuildingOnPlacementDots Watchtower 255 0 0");
 
-			int placed = Object.FindObjectsOfType(typeof(GameObject)).Count(o => o.name == "Watchtower(Clone)");
-			Assert.NotEqual(0, placed);
-			Assert.Equal("Placed " + placed + " Items", reply);
+			Vector3[] placed = Object.FindObjectsOfType(typeof(GameObject)).Cast<GameObject>().Where(o => o.name == "Watchtower(Clone)").Select(o => o.transform.position).ToArray();
+			Assert.NotEmpty(placed);
+			Assert.Equal(placed.Length, placed.Distinct().Count());   // one building per dot
+			Assert.Equal("Placed " + placed.Length + " Items", reply);
 			Assert.Empty(StartedGame.Errors);
 		});
 	}
