@@ -239,13 +239,18 @@ namespace Game.Tests
 			SPos resourceSquare = SMap.Current.GetRayIntersectionSquare(Camera.main.ScreenPointToRay(resourcePos));
 
 			Gui.Click(200f, 52f);    // Settlements: the first type, at wall level 2
+			Gui.Click(60f, 622f);    // Moat
 			Dev.Tap(townPos);
 			Settlement town = Settlement.Map.Get(townSquare);
 			Assert.Equal(2, town.WallLevel);
 			Assert.NotNull(town.Avatar);
+			Assert.Equal("Settlements/Prefabs/Town Moat Base", town.Base.MeshData.ID);
 			Gui.Click(200f, 142f);   // Resources: the first resource
 			Dev.Tap(resourcePos);
 			Assert.NotNull(MapResourceInstance.GetResourceInHex(resourceSquare));
+			Gui.Click(200f, 172f);   // Misc Objects: the Signpost
+			Gui.Click(100f, 270f);
+			Dev.Tap(new Vector3(600f, 500f, 0f));
 			Gui.Click(60f, 82f);     // Save Objects
 			Dev.ConfirmFileDialog();
 
@@ -253,10 +258,20 @@ namespace Game.Tests
 			Assert.Empty(Settlement.Settlements);
 			Assert.Empty(UnitStack.Stacks);
 			Assert.Empty(MapResourceInstance.Resources);
+			Assert.Null(GameObject.Find("Signpost(Clone)"));
 			Gui.Click(60f, 112f);    // Load Objects
 			Dev.PickFile(saved);
 			Dev.ConfirmFileDialog();
 			Assert.Same(MapResource.Resources[0], MapResourceInstance.GetResourceInHex(resourceSquare).Resource);
+			Assert.NotNull(GameObject.Find("Signpost(Clone)"));
+
+			Gui.Click(60f, 52f);     // Clear Objects, then Save Objects: the file keeps none of them
+			Gui.Click(60f, 82f);
+			Dev.ConfirmFileDialog();
+			string xml = File.ReadAllText(saved);
+			Assert.DoesNotContain("<MapResource", xml);
+			Assert.DoesNotContain("Signpost", xml);
+			Assert.DoesNotContain("<Settlement", xml);
 			Gui.Click(60f, 142f);    // Exit Editor
 			Assert.Empty(StartedGame.Errors);
 		});

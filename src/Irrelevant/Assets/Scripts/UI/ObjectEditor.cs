@@ -882,6 +882,18 @@ namespace Irrelevant.Assets.Scripts.UI
             UnitStack.ClearForNewGame();
             MapResourceInstance.ClearForNewMap();
             UIHelper.ShowSpriteMarkersForResources();
+            // The misc objects placed here and at Load are the tagged copies of the scene's originals.
+            foreach (GameObject go in GameObject.FindGameObjectsWithTag("ObjectEditor"))
+                if (go.name.EndsWith("(Clone)")) Destroy(go);
+
+            EnsureScenario();
+            scenario.Extras.Clear();
+            scenario.PresetResources.Clear();
+            foreach (Faction faction in scenario.Factions)
+            {
+                faction.Forces.Clear();
+                faction.Settlements.Clear();
+            }
         }
 
         private void EnsureScenario()
