@@ -1,7 +1,8 @@
 // Stands in for Unity's UnityEngine.Event: the GUI event that OnGUI code reads. The host or a test sets
 // Event.current (a click is a MouseUp at mousePosition, in GUI coordinates with y down, which GUI gives
 // in a group's, scroll view's or window's own coordinates while its controls run; typing is a KeyDown
-// with keyCode and character); by default it is a Layout event, which is neither. Keys pressed and
+// with keyCode and character; a turn of the mouse wheel is a ScrollWheel with its delta, a move with
+// the button held a MouseDrag); by default it is a Layout event, which is neither. Keys pressed and
 // released through Input also come to OnGUI as KeyDown and KeyUp events (see UnityHost.RunFrame).
 namespace UnityEngine
 {
@@ -14,8 +15,9 @@ namespace UnityEngine
 		public char character { get; set; }
 		public UnityEngine.EventModifiers modifiers { get; set; }
 		public UnityEngine.Vector2 mousePosition { get; set; }
+		public UnityEngine.Vector2 delta { get; set; }
 		public int button { get; set; }
 		public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-		public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp;
+		public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseDrag;
 	}
 }

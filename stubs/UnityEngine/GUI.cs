@@ -7,6 +7,12 @@
 // typed character goes in at the cursor (a new line only in a TextArea). Text fields are numbered in
 // drawing order in each event (UnityHost begins one before each round of OnGUI calls); the focus is
 // lost in an event that does not draw the focused one. Everything else returns its input.
+// A scroll view scrolls when a ScrollWheel event comes over it (by the event's delta times 20 pixels,
+// as Unity's, kept within the view rect's extent beyond the visible one; no scrollbars are drawn or
+// taken into account), and the controls inside it take no click outside its visible rect. A window
+// moves with the mouse while a MouseDown on its drag area (DragWindow, in the window's own
+// coordinates) is held: each MouseDrag moves the rect that Window returns by the mouse's movement,
+// until a MouseUp.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -19,6 +25,10 @@ namespace UnityEngine
 		static bool focusDrawn;
 		static string nextName;
 		static readonly Dictionary<int, string> names = new Dictionary<int, string>();
+		static readonly Stack<bool> hidden = new Stack<bool>();	// for each scroll view begun: the mouse is outside its visible rect
+		static Rect window;	// the rect of the window whose function runs, as Window will return it
+		static int windowId, dragged = -1;	// that window's id, and the id of the window held by its drag area (-1: none)
+		static Vector2 grip;	// where, in that window's own coordinates, the mouse holds it
 
 		public delegate void WindowFunction(int id);
 
@@ -39,7 +49,7 @@ namespace UnityEngine
 		internal static bool Clicked(Rect r)
 		{
 			Event e = Event.current;
-			return enabled && e != null && e.type == EventType.MouseUp && r.Contains(e.mousePosition);
+			return enabled && e != null && e.type == EventType.MouseUp && r.Contains(e.mousePosition) && !hidden.Contains(true);
 		}
 
 		static string Edit(Rect r, string text, int maxLength, bool multiline)
@@ -70,18 +80,48 @@ namespace UnityEngine
 
 		public static void BeginGroup(UnityEngine.Rect r) { Push(r.x, r.y); }
 		public static void EndGroup() { Pop(); }
-		public static UnityEngine.Vector2 BeginScrollView(UnityEngine.Rect pos, UnityEngine.Vector2 scroll, UnityEngine.Rect view) { Push(pos.x - scroll.x - view.x, pos.y - scroll.y - view.y); return scroll; }
-		public static void EndScrollView() { Pop(); }
+		public static UnityEngine.Vector2 BeginScrollView(UnityEngine.Rect pos, UnityEngine.Vector2 scroll, UnityEngine.Rect view)
+		{
+			Event e = Event.current;
+			hidden.Push(!pos.Contains(e.mousePosition));
+			if (e.type == EventType.ScrollWheel && !hidden.Peek())
+			{
+				scroll.x = Mathf.Max(0f, Mathf.Min(scroll.x + e.delta.x * 20f, view.width - pos.width));
+				scroll.y = Mathf.Max(0f, Mathf.Min(scroll.y + e.delta.y * 20f, view.height - pos.height));
+				e.type = EventType.Used;
+			}
+			Push(pos.x - scroll.x - view.x, pos.y - scroll.y - view.y);
+			return scroll;
+		}
+		public static void EndScrollView() { Pop(); hidden.Pop(); }
 		public static UnityEngine.Rect Window(int id, UnityEngine.Rect r, UnityEngine.GUI.WindowFunction f, string text, UnityEngine.GUIStyle s)
 		{
+			window = r;
+			windowId = id;
 			Push(r.x, r.y);
 			f(id);
 			Pop();
-			return r;
+			return window;
 		}
 		public static UnityEngine.Rect Window(int id, UnityEngine.Rect r, UnityEngine.GUI.WindowFunction f, string text) { return Window(id, r, f, text, null); }
-		public static void DragWindow() { }
-		public static void DragWindow(UnityEngine.Rect r) { }
+		public static void DragWindow() { DragWindow(new Rect(0, 0, 10000, 10000)); }
+		public static void DragWindow(UnityEngine.Rect r)
+		{
+			Event e = Event.current;
+			if (e.type == EventType.MouseDown && r.Contains(e.mousePosition) && new Rect(0, 0, window.width, window.height).Contains(e.mousePosition))
+			{
+				dragged = windowId;
+				grip = e.mousePosition;
+				e.type = EventType.Used;
+			}
+			else if (e.type == EventType.MouseDrag && dragged == windowId)
+			{
+				window.x += e.mousePosition.x - grip.x;
+				window.y += e.mousePosition.y - grip.y;
+				e.type = EventType.Used;
+			}
+			else if (e.type == EventType.MouseUp && dragged == windowId) dragged = -1;
+		}
 
 		public static bool Button(UnityEngine.Rect r, string text, UnityEngine.GUIStyle s) { return Clicked(r); }
 		public static bool Button(UnityEngine.Rect r, string text) { return Clicked(r); }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
+using Irrelevant.Assets.Scripts.CoreGame.UnitControl;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Terrain;
@@ -119,6 +120,17 @@ namespace Game.Tests
 
 			Gui.Click(100f, 270f);   // Advance
 			Assert.Equal(64f, Vector2.Dot(unit.Destination.Pos2 - start, GameUtils.FacingToVec2(unit.Facing)), 1);
+
+			// The palette shows rows down to y 558; the last two come up with the wheel turned over it
+			// (above the console window's own scroll views).
+			var tester = Object.FindObjectOfType<DrillTester>();
+			Gui.Click(100f, 580f);
+			Assert.Equal(UnitAction.Advance, Inspector.Get<UnitAction>(tester, "selectedAction"));
+			Gui.Send(new Event { type = EventType.ScrollWheel, mousePosition = new Vector2(100f, 230f), delta = new Vector2(0f, 6f) });
+			Gui.Click(100f, 480f);
+			Assert.Equal(UnitAction.ComplexMove, Inspector.Get<UnitAction>(tester, "selectedAction"));
+			Gui.Click(100f, 520f);
+			Assert.Equal(UnitAction.ChangeFormation, Inspector.Get<UnitAction>(tester, "selectedAction"));
 
 			Gui.Click(75f, 182f);    // Exit Editor
 			Assert.False(DrillTester.Active);

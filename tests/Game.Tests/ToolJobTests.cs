@@ -53,6 +53,10 @@ namespace Game.Tests
 			Inspector.Frames(5);
 			var window = GameObject.Find("UIObject").GetComponent<BattleDebugWindow>();
 			Assert.True(window.enabled);
+			Gui.Send(new Event { type = EventType.MouseDown, mousePosition = new Vector2(300f, 90f) });   // its title bar
+			Gui.Send(new Event { type = EventType.MouseDrag, mousePosition = new Vector2(400f, 150f) });
+			Gui.Send(new Event { type = EventType.MouseUp, mousePosition = new Vector2(400f, 150f) });
+			Assert.Equal(new Rect(180f, 140f, 600f, 600f), Inspector.Get<Rect>(window, "windowRect"));
 			Dev.CtrlAlt(KeyCode.B);
 			Assert.False(window.enabled);
 			Assert.Empty(StartedGame.Errors);
