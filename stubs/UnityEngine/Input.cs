@@ -32,7 +32,8 @@ namespace UnityEngine
 		static bool Down(object input) { return s_held.Contains(input) && !s_heldLastFrame.Contains(input); }
 		static bool Up(object input) { return !s_held.Contains(input) && s_heldLastFrame.Contains(input); }
 
-		/// <summary>The GUI events of the keys pressed and released since the last frame, with the modifier keys held.</summary>
+		/// <summary>The GUI events of the keys pressed and released since the last frame, with the modifier keys held
+		/// (a KeyDown with the character its key types).</summary>
 		internal static List<Event> KeyEvents()
 		{
 			EventModifiers m = (GetKey(KeyCode.LeftShift) || GetKey(KeyCode.RightShift) ? EventModifiers.Shift : 0)
@@ -41,10 +42,22 @@ namespace UnityEngine
 				| (GetKey(KeyCode.LeftCommand) || GetKey(KeyCode.RightCommand) ? EventModifiers.Command : 0);
 			var events = new List<Event>();
 			foreach (object input in s_held)
-				if (input is KeyCode k && Down(k)) events.Add(new Event { type = EventType.KeyDown, keyCode = k, modifiers = m });
+				if (input is KeyCode k && Down(k)) events.Add(new Event { type = EventType.KeyDown, keyCode = k, character = Character(k, m), modifiers = m });
 			foreach (object input in s_heldLastFrame)
 				if (input is KeyCode k && Up(k)) events.Add(new Event { type = EventType.KeyUp, keyCode = k, modifiers = m });
 			return events;
+		}
+
+		/// <summary>The character a key types, as its KeyDown carries it: its own for a printable key (a capital letter
+		/// with Shift), a new line for Return and the keypad Enter; none for other keys or with Control, Alt or Command held.</summary>
+		static char Character(KeyCode k, EventModifiers m)
+		{
+			int c = (int)k;
+			if ((m & (EventModifiers.Control | EventModifiers.Alt | EventModifiers.Command)) != 0) return '\0';
+			if (k == KeyCode.Return) return '\n';
+			if (c >= 256 && c <= 272) return "0123456789./*-+\n="[c - 256];
+			if (c < 32 || c > 126) return '\0';
+			return (m & EventModifiers.Shift) != 0 ? char.ToUpperInvariant((char)c) : (char)c;
 		}
 
 		internal static void EndFrame() { s_heldLastFrame = new HashSet<object>(s_held); }

@@ -62,13 +62,10 @@ namespace Game.Tests
 		}
 
 		/// <summary>Types a line and presses Enter (the key's KeyDown brings the new line, its KeyUp runs the line); gives the console's reply.</summary>
-		public static string Run(string line)
+		public static string Run(string line, KeyCode enter = KeyCode.Return)
 		{
 			Gui.Type(line);
-			Input.SetKey(KeyCode.Return, true);
-			Gui.Send(new Event { type = EventType.KeyDown, keyCode = KeyCode.Return, character = '\n' });
-			Input.SetKey(KeyCode.Return, false);
-			UnityHost.RunFrame();
+			Gui.Key(enter);
 			return CommandManager.m_msg;
 		}
 	}
@@ -124,12 +121,14 @@ namespace Game.Tests
 		});
 
 		[Fact]
-		public void AddMoneyRunsOnceGivingTheCurrentPlayerMoneyThatTheHudShowsAndItsEnterEndsNoTurn() => game.Run(() =>
+		public void ReturnOnAnEmptyLineRunsNothingAndAddMoneyRunsOnceByTheKeypadEnterGivingMoneyThatTheHudShowsAndEndingNoTurn() => game.Run(() =>
 		{
 			int money = Human.Money;
 			DebugConsole.Open();
+			Gui.Click(500f, 545f);   // Clear
+			Gui.Key(KeyCode.Return);   // on the empty line
 
-			DebugConsole.Run("AddMoney 250");
+			DebugConsole.Run("AddMoney 250", KeyCode.KeypadEnter);
 
 			Assert.Equal(money + 250, Human.Money);
 			Assert.Null(GameObject.Find("Panel_ConfirmationOptionLrg(Clone)"));   // End Turn's research warning
