@@ -61,7 +61,8 @@ namespace UnityEngine
 			int pos = Mathf.Clamp(editor.selectPos, 0, text.Length);
 			if (e.keyCode == KeyCode.Backspace && pos > 0) text = text.Remove(--pos, 1);
 			else if (e.keyCode == KeyCode.Delete && pos < text.Length) text = text.Remove(pos, 1);
-			else if (e.character != '\0' && (multiline || e.character != '\n') && text.Length < maxLength) text = text.Insert(pos++, e.character.ToString());
+			else if (e.character != '\0' && (multiline || e.character != '\n')) text = text.Insert(pos++, e.character.ToString());
+			if (text.Length > maxLength) text = text.Substring(0, maxLength);	// as Unity: inserted, then cut to the limit
 			editor.text = text;
 			editor.selectPos = pos;
 			e.type = EventType.Used;

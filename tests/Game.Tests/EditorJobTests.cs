@@ -302,7 +302,7 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void TheObjectEditorsWallLevelIsTypedAndItsMiscObjectsAreTheTaggedOnes() => game.Run(() =>
+		public void TheObjectEditorsWallLevelIsTypedForTheTownPlacedAndItsMiscObjectsAreTheTaggedOnes() => game.Run(() =>
 		{
 			Gui.Click(360f, 72f);    // Object Editor
 			var editor = Object.FindObjectOfType<ObjectEditor>();
@@ -310,6 +310,10 @@ namespace Game.Tests
 			Gui.Click(22f, 648f);    // the Wall Level field, which shows 2
 			Gui.Key(KeyCode.Backspace);   // the field, one digit long, is empty: the level reads 0
 			Assert.Equal(0, Inspector.Get<int>(editor, "WallLevel"));
+			Gui.Key(KeyCode.Alpha3);      // goes in before the 0, and the field is cut to its one digit
+			var townPos = new Vector3(1000f, 300f, 0f);
+			Dev.Tap(townPos);
+			Assert.Equal(3, Settlement.Map.Get(SMap.Current.GetRayIntersectionSquare(Camera.main.ScreenPointToRay(townPos))).WallLevel);
 
 			Gui.Click(200f, 172f);   // Misc Objects
 			Assert.Equal(new[] { "Shrine", "Signpost" }, Inspector.Get<List<string>>(editor, "itemNames"));
