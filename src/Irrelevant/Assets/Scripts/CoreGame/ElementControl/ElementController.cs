@@ -841,13 +841,16 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl {
                 return;
             }
 
-            // The normalised dot product gives the cosine of the wheel angle. It is clamped to 1
-            // because rounding can push it just over, and Acos would then return NaN.
+            // The normalised dot product gives the cosine of the wheel angle. It is clamped to -1..1
+            // because rounding can push it just past either end, and Acos would then return NaN.
             float arcAngle = Vector2.Dot(sourceOffset, targetOffset);
             arcAngle /= targetOffset.magnitude;
             arcAngle /= sourceOffset.magnitude;
             if (arcAngle >= 1.0f) {
                 arcAngle = 1.0f; // Moving a short distance can result in a tiny amount being added
+            }
+            else if (arcAngle <= -1.0f) {
+                arcAngle = -1.0f; // A wheel of 180 degrees can come out a tiny amount under
             }
             arcAngle = Mathf.Acos(arcAngle); // In radians
 
