@@ -155,13 +155,12 @@ namespace Game.Tests
 		{
 			var test = new GameObject("Skinning Test").AddComponent<SkinningTest>();
 			test.Soldier_Model = "Spearman";
-			test.NumLowModels = 0;   // the Spearman model has one level of detail
 			SetBoneWeights[] before = Skinned();
 
 			Vector3 ground = ReleaseFire1();
 
 			SetBoneWeights[] placed = Skinned().Except(before).ToArray();
-			Assert.Equal(10, placed.Length);
+			Assert.Equal(100, placed.Length);
 			Assert.Contains(placed, m => m.transform.position.x == ground.x && m.transform.position.z == ground.z);
 			Assert.All(placed, m => Assert.NotNull(m.skeleton));
 			Assert.All(placed, m => Assert.True(m.GetComponent<MeshFilter>().sharedMesh.vertexCount > 0));

@@ -110,9 +110,8 @@ namespace Irrelevant.Assets.Scripts.Models {
 			}
 			GameObject[] objs = new GameObject[numToCreate];
 			for (int i = 0; i < numToCreate; i++) {
-				// Only LOD 0 meshes are cloned. The index wraps by the number of LOD levels, not
-				// by the number of variations per level.
-				GameObject go = UnityEngine.Object.Instantiate( variations[0][ i % variations.Length ] ) as GameObject;
+				// Only LOD 0 meshes are cloned, the index wrapping by the number of variations.
+				GameObject go = UnityEngine.Object.Instantiate( variations[0][ i % variations[0].Length ] ) as GameObject;
                 go.name = ID + " Inst" + i;
 				objs[i] = go;
 				ObjectHelper.Activate(go);
