@@ -7,6 +7,7 @@ using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreGame.Stacks;
+using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
@@ -259,6 +260,7 @@ namespace Game.Tests
 			Assert.True((Camera.main.transform.position - Ground(battle.SeedPoint)).magnitude < 100f);
 			Assert.True(models > 0);
 			Assert.True(errors.Count == 0, string.Join("\n", errors.Distinct()));
+			Assert.DoesNotContain(MyDebug.m_WarnList.SelectMany(l => l), d => d.m_msg.StartsWith("Attempting to get trigger"));
 			LookAt(stack.WorldPos);
 			for (int i = 0; i < 3000 && GameController.CurrentPhase == GameController.GamePhase.OrderExecution; i++)
 				UnityHost.RunFrame();
