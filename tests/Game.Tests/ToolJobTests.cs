@@ -47,12 +47,16 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void CtrlAltBOpensAndClosesTheBattleDebugWindow() => game.Run(() =>
+		public void CtrlAltBOpensTheBattleDebugWindowWhoseGripDraggedDownMakesItTallerAndClosesIt() => game.Run(() =>
 		{
 			Dev.CtrlAlt(KeyCode.B);
 			Inspector.Frames(5);
 			var window = GameObject.Find("UIObject").GetComponent<BattleDebugWindow>();
 			Assert.True(window.enabled);
+			Gui.Send(new Event { type = EventType.MouseDown, mousePosition = new Vector2(670f, 670f) });	// the grip of the window at (80, 80), 600 by 600
+			Gui.Send(new Event { mousePosition = new Vector2(670f, 700f) });
+			Gui.Send(new Event { type = EventType.MouseUp, mousePosition = new Vector2(670f, 700f) });
+			Assert.Equal(630f, Inspector.Get<Rect>(window, "windowRect").height);
 			Dev.CtrlAlt(KeyCode.B);
 			Assert.False(window.enabled);
 			Assert.Empty(StartedGame.Errors);

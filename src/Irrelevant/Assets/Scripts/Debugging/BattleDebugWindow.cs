@@ -81,9 +81,7 @@ namespace Irrelevant.Assets.Scripts.Debugging
 			if (resizingWindow)
 			{
 				windowRect.width = Event.current.mousePosition.x - windowRect.x + 10f;
-				// GUI y runs down from the top, while this formula measures from the bottom of the
-				// screen.
-				windowRect.height = Screen.height - Event.current.mousePosition.y - windowRect.y + 10f;
+				windowRect.height = Event.current.mousePosition.y - windowRect.y + 10f;
 			}
 			windowRect = GUI.Window(0, windowRect, DoMyWindow, GetSelectedBattleName());
 		}
