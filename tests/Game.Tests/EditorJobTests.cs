@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
+using Irrelevant.Assets.Scripts.CoreGame.UnitControl;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Terrain;
@@ -107,11 +108,11 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void AStackSelectedInTheActionTestAdvancesAndItsClosedPaletteTakesNoClicks() => game.Run(() =>
+		public void AStackSelectedInTheActionTestAdvancesHaltsReformsAndItsClosedPaletteTakesNoClicks() => game.Run(() =>
 		{
 			UnitStack stack = UnitStack.Stacks.First(s => !s.InGarrison);
 			Vector3 world = SMap.SquareCenterToWorld(stack.LastMapPos);
-			CameraController.Instance.LookAt(world, Vector3.zero, 1500f, true);
+			CameraController.Instance.LookAt(world, Vector3.zero, 300f, true);	// close enough for its soldiers to march
 			Gui.Click(360f, 94f);    // Action Test
 			Dev.Tap(Camera.main.WorldToScreenPoint(world));
 			GameUnit unit = stack.Units[0];
@@ -119,6 +120,25 @@ namespace Game.Tests
 
 			Gui.Click(100f, 270f);   // Advance
 			Assert.Equal(64f, Vector2.Dot(unit.Destination.Pos2 - start, GameUtils.FacingToVec2(unit.Facing)), 1);
+			Gui.Click(100f, 434f);   // Turn180: facing more than 90 degrees off east, where a zero-length move turned about
+			for (int i = 0; i < 600 && unit.CurrentAction != UnitAction.Idle; i++)
+				UnityHost.RunFrame();
+			// Idle halts the marching unit where it is, as it faces; FormUp reforms it in place.
+			foreach (float y in new[] { 229f, 516f })
+			{
+				Gui.Click(100f, 270f);   // Advance
+				Inspector.Frames(60);
+				Vector2 halted = unit.WorldPos2;
+				float facing = unit.Facing;
+				Gui.Click(100f, y);
+				Assert.Equal(y == 229f ? UnitAction.Advance : UnitAction.FormUp, unit.CurrentAction);
+				for (int i = 0; i < 600 && unit.CurrentAction != UnitAction.Idle; i++)
+				{
+					UnityHost.RunFrame();
+					Assert.True(Mathf.Abs(Mathf.DeltaAngle(unit.Facing, facing)) < 45f);	// no turn about
+				}
+				Assert.True((unit.WorldPos2 - halted).magnitude < 1f);
+			}
 
 			Gui.Click(75f, 182f);    // Exit Editor
 			Assert.False(DrillTester.Active);

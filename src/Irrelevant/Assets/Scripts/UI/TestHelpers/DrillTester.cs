@@ -241,8 +241,9 @@ namespace Irrelevant.Assets.Scripts.UI.TestHelpers
 			if (selectedStack == null)
 				return;
 
-			// Each unit advances one map square, turns about, or halts where it stands. The other
-			// actions need a target unit or a pivot, which the tester does not choose.
+			// Each unit advances one map square, turns about, halts where it stands or reforms in
+			// place. The other actions need a target unit, a pivot or a battle to flee from, which
+			// the tester does not choose.
 			foreach (GameUnit gu in selectedStack.Units) {
 				Vector2 pos = gu.WorldPos2;
 				float facing = gu.Facing;
@@ -250,8 +251,13 @@ namespace Irrelevant.Assets.Scripts.UI.TestHelpers
 					pos += GameUtils.FacingToVec2 (facing) * 64f;
 				else if (ac == UnitAction.Turn180)
 					facing += 180f;
-				else if (ac != UnitAction.Idle)
+				else if (ac == UnitAction.Idle)
+					pos += GameUtils.FacingToVec2 (facing) * 0.5f;	// half a unit ahead halts without turning, as BattleUnit.StopMoving
+				else {
+					if (ac == UnitAction.FormUp)
+						gu.ReformAt (new GameUnit.Position (pos, facing));
 					continue;
+				}
 				gu.SetDestination (new GameUnit.Position (pos, facing));
 			}
 		}
