@@ -47,7 +47,7 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void CtrlAltBOpensAndClosesTheBattleDebugWindow() => game.Run(() =>
+		public void CtrlAltBOpensTheBattleDebugWindowThatItsTitleBarMovesAndItsGripDraggedDownMakesTallerAndClosesIt() => game.Run(() =>
 		{
 			Dev.CtrlAlt(KeyCode.B);
 			Inspector.Frames(5);
@@ -57,6 +57,10 @@ namespace Game.Tests
 			Gui.Send(new Event { type = EventType.MouseDrag, mousePosition = new Vector2(400f, 150f) });
 			Gui.Send(new Event { type = EventType.MouseUp, mousePosition = new Vector2(400f, 150f) });
 			Assert.Equal(new Rect(180f, 140f, 600f, 600f), Inspector.Get<Rect>(window, "windowRect"));
+			Gui.Send(new Event { type = EventType.MouseDown, mousePosition = new Vector2(770f, 730f) });	// its grip
+			Gui.Send(new Event { type = EventType.MouseDrag, mousePosition = new Vector2(770f, 760f) });
+			Gui.Send(new Event { type = EventType.MouseUp, mousePosition = new Vector2(770f, 760f) });
+			Assert.Equal(630f, Inspector.Get<Rect>(window, "windowRect").height);
 			Dev.CtrlAlt(KeyCode.B);
 			Assert.False(window.enabled);
 			Assert.Empty(StartedGame.Errors);
