@@ -1155,7 +1155,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame {
             // pending skips its element updates.
             bool hasAnyMovement = StillMovingLogically || Avatar != null || CurrentAction != UnitAction.Idle;
             if(hasAnyMovement) {
-                StillMovingLogically = false;
+                // A flight Flee has just ordered stays on until UpdateFleeing sends off its first element.
+                StillMovingLogically = StillMovingLogically && CurrentAction == UnitAction.Flee && !Array.Exists(Elements, el => el != null && el.Action == ElementAction.Flee);
                 foreach(ElementController el in Elements) {
                     if(el != null) {
                         StillMovingLogically |= el.LogicUpdate(deltaTime, soldierGrid);
@@ -2859,8 +2860,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame {
 
         #region Fleeing
         /// <summary>
-        /// Releases fleeing elements gradually: at least one, or one tenth of Elements.Length, per
-        /// call. all releases everyone at once for the end of a battle.
+        /// Releases fleeing elements gradually, checking at least one, or one tenth of Elements.Length, per
+        /// call (a check may release none). all releases everyone at once for the end of a battle.
         /// </summary>
         private void UpdateFleeing(bool all = false) {
             if(NumLiveElements == 0 || currentBattle == null) {
