@@ -4,9 +4,11 @@ using Irrelevant.Assets.Scripts.Avatars;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Battle;
 using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
+using Irrelevant.Assets.Scripts.CoreGame.ElementControl;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreGame.Stacks;
+using Irrelevant.Assets.Scripts.CoreGame.UnitControl;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.Terrain;
@@ -251,6 +253,17 @@ namespace Game.Tests
 			UnityHost.Logged += (text, type) => { if (type == LogType.Error || type == LogType.Exception) errors.Add(text); };
 			UICamera.Notify(battle.Indicator.InstanceObject, "OnClick", null);
 			UICamera.Notify(GameObject.Find("Image Button BattlePlayButton"), "OnClick", null);
+			// The developer sends the stack off through the Dev menu's Action Test: its soldiers run to
+			// the retreat point, the flight lasting until the last rank has gone.
+			Gui.Click(360f, 94f);    // Action Test
+			Dev.Tap(Camera.main.WorldToScreenPoint(Ground(stack.LastMapPos)));
+			Gui.Click(100f, 475f);   // Flee
+			GameUnit unit = stack.Units[0];
+			for (int i = 0; i < 300 && unit.Elements.Count(el => el.Action == ElementAction.Flee) < unit.NumLiveElements; i++)
+				UnityHost.RunFrame();
+			Assert.Equal(UnitAction.Flee, unit.CurrentAction);
+			Assert.Equal(unit.NumLiveElements, unit.Elements.Count(el => el.Action == ElementAction.Flee));
+			Gui.Click(75f, 182f);    // Exit Editor
 			int models = 0;
 			for (int i = 0; i < 3000 && BattleManager.CurrentBattles.Count > 0; i++)
 			{

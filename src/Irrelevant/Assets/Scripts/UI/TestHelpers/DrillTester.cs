@@ -241,9 +241,10 @@ namespace Irrelevant.Assets.Scripts.UI.TestHelpers
 			if (selectedStack == null)
 				return;
 
-			// Each unit advances one map square, turns about, halts where it stands or reforms in
-			// place. The other actions need a target unit, a pivot or a battle to flee from, which
-			// the tester does not choose.
+			// Each unit advances one map square, turns about, halts where it stands, reforms in
+			// place or, in a battle, flees to the stack's retreat point (GameUnit.Flee needs the
+			// stack's battle). The other actions need a target unit or a pivot, which the tester
+			// does not choose.
 			foreach (GameUnit gu in selectedStack.Units) {
 				Vector2 pos = gu.WorldPos2;
 				float facing = gu.Facing;
@@ -256,6 +257,8 @@ namespace Irrelevant.Assets.Scripts.UI.TestHelpers
 				else {
 					if (ac == UnitAction.FormUp)
 						gu.ReformAt (new GameUnit.Position (pos, facing));
+					else if (ac == UnitAction.Flee && selectedStack.CurrentBattle != null)
+						gu.Flee ();
 					continue;
 				}
 				gu.SetDestination (new GameUnit.Position (pos, facing));
