@@ -71,13 +71,23 @@ namespace Game.Tests
 			UICamera.Notify(GameObject.Find("Image Button EndTurn"), "OnClick", null);
 			for (GameObject yes; (yes = GameObject.Find("Image Button PaperTick")) != null; )
 				UICamera.Notify(yes, "OnClick", null);
+			PlayToTurnAfter(turn);
+		}
+
+		/// <summary>Frames until the player's turn after the given one.</summary>
+		static void PlayToTurnAfter(int turn)
+		{
 			for (int i = 0; i < 5000 && !(GameController.CurrentTurn > turn && GameController.CurrentPhase == GameController.GamePhase.PlayerTurn); i++)
 			{
 				UnityHost.RunFrame();
-				// An AI's offer (peace after a war declaration) waits for the player's answer.
+				// An AI's offer (peace after a war declaration) waits for the player's answer and for
+				// the screen, once open, to close.
 				GameObject decline = GameObject.Find("Image Button Decline");
-				if (decline != null)
+				if (decline != null && UIManager.CurrentScreen == UIManager.NextScreen)
+				{
 					UICamera.Notify(decline, "OnClick", null);
+					UICamera.Notify(GameObject.Find("Image Button Tick"), "OnClick", null);
+				}
 			}
 		}
 
@@ -248,7 +258,7 @@ namespace Game.Tests
 			Assert.Equal(theirs, Soldiers(enemy));
 
 			// The player jumps to the battle from its icon and watches it to its end close up, its
-			// soldiers shown as models; then the view goes back up while the turn's orders play out.
+			// soldiers shown as models; then the view goes back up while the turn plays out to the next.
 			var errors = new List<string>();
 			UnityHost.Logged += (text, type) => { if (type == LogType.Error || type == LogType.Exception) errors.Add(text); };
 			UICamera.Notify(battle.Indicator.InstanceObject, "OnClick", null);
@@ -263,24 +273,29 @@ namespace Game.Tests
 				UnityHost.RunFrame();
 			Assert.Equal(UnitAction.Flee, unit.CurrentAction);
 			Assert.Equal(unit.NumLiveElements, unit.Elements.Count(el => el.Action == ElementAction.Flee));
+			Assert.True(stack.GetRetreatHex(out SPos retreat));
 			Gui.Click(75f, 182f);    // Exit Editor
+			// With the stack gone from the field the battle ends, well before its time limit, and
+			// the stack stands on its retreat square.
 			int models = 0;
-			for (int i = 0; i < 3000 && BattleManager.CurrentBattles.Count > 0; i++)
+			for (int i = 0; i < 600 && BattleManager.CurrentBattles.Count > 0; i++)
 			{
 				UnityHost.RunFrame();
 				models = System.Math.Max(models, SoldierModelManager.ModelLevelCounts.Skip(1).Sum());
 			}
+			Assert.Empty(BattleManager.CurrentBattles);
+			Assert.Equal(retreat, stack.LastMapPos);
 			Assert.True((Camera.main.transform.position - Ground(battle.SeedPoint)).magnitude < 100f);
 			Assert.True(models > 0);
 			Assert.True(errors.Count == 0, string.Join("\n", errors.Distinct()));
 			Assert.DoesNotContain(MyDebug.m_WarnList.SelectMany(l => l), d => d.m_msg.StartsWith("Attempting to get trigger"));
-			LookAt(stack.WorldPos);
-			for (int i = 0; i < 3000 && GameController.CurrentPhase == GameController.GamePhase.OrderExecution; i++)
-				UnityHost.RunFrame();
-			Assert.False(GameController.IsPaused);
-			Assert.Empty(BattleManager.CurrentBattles);
-			// The player gets the battle's report.
+			// The player gets the battle's report, and the turn comes round to the player again.
 			Assert.NotEmpty(human.Messages.OfType<BattleReportMessage>());
+			LookAt(stack.WorldPos);
+			PlayToTurnAfter(1);
+			Assert.Equal(2, GameController.CurrentTurn);
+			Assert.Equal(GameController.GamePhase.PlayerTurn, GameController.CurrentPhase);
+			Assert.False(GameController.IsPaused);
 		}
 
 		[Fact]

@@ -227,6 +227,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame {
         int nextTypeToCheck;
         [System.NonSerialized]
         bool formationChangedSinceLastMove;
+        [System.NonSerialized]
+        bool fleeNotBegun;
 
         public GameUnit SecondaryTarget { get; private set; }
         public UnitAction SecondaryAction { get; private set; }
@@ -1155,8 +1157,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame {
             // pending skips its element updates.
             bool hasAnyMovement = StillMovingLogically || Avatar != null || CurrentAction != UnitAction.Idle;
             if(hasAnyMovement) {
-                // A flight Flee has just ordered stays on until UpdateFleeing sends off its first element.
-                StillMovingLogically = StillMovingLogically && CurrentAction == UnitAction.Flee && !Array.Exists(Elements, el => el != null && el.Action == ElementAction.Flee);
+                // A flight Flee has just ordered stays on until UpdateFleeing sends off its first
+                // element, and not once the unit is out of its battle.
+                fleeNotBegun &= StillMovingLogically && CurrentAction == UnitAction.Flee && currentBattle != null && !Array.Exists(Elements, el => el != null && el.Action == ElementAction.Flee);
+                StillMovingLogically = fleeNotBegun;
                 foreach(ElementController el in Elements) {
                     if(el != null) {
                         StillMovingLogically |= el.LogicUpdate(deltaTime, soldierGrid);
@@ -1784,7 +1788,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame {
                 TargetObject = null;
                 CurrentAction = UnitAction.Flee;
                 Destination = retreatTo;
-                StillMovingLogically = true;
+                StillMovingLogically = fleeNotBegun = true;
                 StillMovingGraphically = Avatar != null;
             }
             else {

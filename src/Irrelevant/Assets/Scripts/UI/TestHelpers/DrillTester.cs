@@ -242,9 +242,9 @@ namespace Irrelevant.Assets.Scripts.UI.TestHelpers
 				return;
 
 			// Each unit advances one map square, turns about, halts where it stands, reforms in
-			// place or, in a battle, flees to the stack's retreat point (GameUnit.Flee needs the
-			// stack's battle). The other actions need a target unit or a pivot, which the tester
-			// does not choose.
+			// place or, in a battle, routs to the stack's retreat point, the battle told first as
+			// GameUnit.CheckMorale does (GameUnit.Flee needs the stack's battle). The other actions
+			// need a target unit or a pivot, which the tester does not choose.
 			foreach (GameUnit gu in selectedStack.Units) {
 				Vector2 pos = gu.WorldPos2;
 				float facing = gu.Facing;
@@ -257,8 +257,10 @@ namespace Irrelevant.Assets.Scripts.UI.TestHelpers
 				else {
 					if (ac == UnitAction.FormUp)
 						gu.ReformAt (new GameUnit.Position (pos, facing));
-					else if (ac == UnitAction.Flee && selectedStack.CurrentBattle != null)
+					else if (ac == UnitAction.Flee && selectedStack.CurrentBattle != null) {
+						selectedStack.CurrentBattle.NotifyUnitRoutedOrDestroyed (gu);
 						gu.Flee ();
+					}
 					continue;
 				}
 				gu.SetDestination (new GameUnit.Position (pos, facing));
