@@ -4,6 +4,7 @@ using System.Linq;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
+using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Settings;
 using Irrelevant.Assets.Scripts.Terrain;
@@ -98,6 +99,15 @@ namespace Game.Tests
 			Assert.Equal(1, GameController.CurrentTurn);
 			Assert.Equal(Scenario.Current.Factions.Select(f => f.ID), Player.Players.Where(p => p.Active && !p.Faction.IsBandit).Select(p => p.Faction.ID));
 			Assert.Equal(Scenario.Current.Factions[0].ID, Player.Players.Single(p => p.IsHuman).Faction.ID);
+			Assert.Equal(Player.Players.Single(p => p.IsHuman), TownInView().Owner);
+		}
+
+		/// <summary>The town at the middle of the screen, shown on the map.</summary>
+		static Settlement TownInView()
+		{
+			Settlement town = Settlement.Map.Get(SMap.Current.GetRayIntersectionSquare(Camera.main.ScreenPointToRay(new Vector3(Screen.width / 2f, Screen.height / 2f, 0f))));
+			Assert.NotNull(town?.Avatar);
+			return town;
 		}
 
 		[Fact]
@@ -157,6 +167,13 @@ namespace Game.Tests
 			Assert.Equal(new[] { "Qin", "Chu", "Qi", "Yan" }, Player.Players.Where(p => p.Active && !p.Faction.IsBandit).Select(p => p.Faction.ID));
 			Assert.Equal(DifficultyLevel.Hard, GameData.Current.DifficultyLevel);
 			Assert.Equal(350, GameData.Current.TurnLimit);
+			Assert.Equal("Chu", TownInView().Owner.Faction.ID);
+
+			SaveJobTests.EndTurn();
+			Assert.Equal(2, GameController.CurrentTurn);
+			Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);   // no victory or defeat screen
+			Assert.False(GameData.Current.GameHasBeenWonOutright);
+			Assert.Equal(new[] { "Qin", "Chu", "Qi", "Yan" }, Settlement.Settlements.Select(s => s.Owner.Faction.ID).Distinct());
 		}
 
 		[Fact]

@@ -28,11 +28,9 @@ namespace Game.Tests
 		/// <summary>
 		/// Once the player's turn has come, End Turn, yes to its warnings, fast forward through the
 		/// orders, until the next turn's planning is on screen (the fade to the map may end after
-		/// the AI's turn: keys wait for it). The Grand Campaign starts with no towns: an AI that
-		/// alone founds one in the first turn holds all the people and wins by conquest; carry on
-		/// playing, as the end screen offers.
+		/// the AI's turn: keys wait for it).
 		/// </summary>
-		static void EndTurn()
+		internal static void EndTurn()
 		{
 			int turn = GameController.CurrentTurn;
 			for (int i = 0; i < 600 && GameController.CurrentPhase != GameController.GamePhase.PlayerTurn; i++)
@@ -44,8 +42,6 @@ namespace Game.Tests
 				foreach (string warning in new[] { "Panel_ConfirmationOptionLrg(Clone)", "Panel_ConfirmationOptionLrgDontShow(Clone)" })
 					if (Playing.Shown(warning) != null)
 						UICamera.Notify(ObjectHelper.GetChildByName(Playing.Shown(warning), "Image Button PaperTick"), "OnClick", null);
-				if (UIManager.CurrentScreen == UIManager.Screen.VictoryDefeat)
-					UICamera.Notify(Playing.Shown("Image Button Carry on Playing"), "OnClick", null);
 				if (UIManager.CurrentScreen == UIManager.Screen.OrderExecution && GameController.GameSpeed == 0)
 					UICamera.Notify(Playing.Shown("Image Button BattleFastForwardButton"), "OnClick", null);
 				Playing.Frames(1);
