@@ -1,9 +1,12 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreTypes;
+using Irrelevant.Assets.Scripts.Debugging;
+using Irrelevant.Assets.Scripts.Models;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.UI.City;
@@ -393,9 +396,12 @@ namespace Game.Tests
 			Assert.Contains(" : ### Missing Translations East Gate", Text("Label RecruitmentLocation"));
 			UICamera.Notify(UnitCard(c => c.name.StartsWith("Recruitable") && c.gameObject.GetComponentInChild<UISprite>("Type", false).spriteName == "Card_Swordsmen").gameObject, "OnClick", null);
 			Frames(30);
+			// The Spearmen's models are made at the start; the Swordsman variant still needs the Spearman prefab they share.
+			Assert.Contains("Soldiers/Prefabs/Spearman", (Dictionary<string, GameObject>)typeof(SoldierModel).GetField("prefabResources", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
 			Click("Image Button BuildUnit");
 			SPos gate = capital.SettlementDescription.Gates[0].GetOutsidePosition(capital.Square);
 			Assert.Equal("Swordsmen", Assert.Single(UnitStack.GetStackAt(gate).Units).UnitType.ID);
+			Assert.DoesNotContain(MyDebug.m_WarnList.SelectMany(l => l), d => d.m_msg == "Negative number of prefab requirements");
 		}
 
 		[Fact]

@@ -366,16 +366,7 @@ namespace Irrelevant.Assets.Scripts.Models {
 					string pf = xa.value;
 					PartPrefabNames.Add(pf);
 					PartPrefabTextureIndices.Add(0);
-					if (numNeedingPrefab.ContainsKey(pf))
-					{
-						int prevycount = numNeedingPrefab[pf];
-						prevycount++;
-						numNeedingPrefab[pf] = prevycount;
-					}
-					else
-					{
-						numNeedingPrefab.Add(pf, 1);
-					}
+					NeedPrefab(pf);
 					break;
 				case "LODLevels":
 					NumLODLevels = int.Parse( xa.value );
@@ -482,16 +473,17 @@ namespace Irrelevant.Assets.Scripts.Models {
 			
 			PartPrefabNames.Add(fName);
 			PartPrefabTextureIndices.Add(texIdx);
-			if (numNeedingPrefab.ContainsKey(fName))
-			{
-				int prevycount = numNeedingPrefab[fName];
-				prevycount++;
-				numNeedingPrefab[fName] = prevycount;
-			}
-			else
-			{
-				numNeedingPrefab.Add(fName, 1);
-			}
+			NeedPrefab(fName);
+		}
+		
+		/// <summary>
+		/// Counts one more model needing the prefab, so ReleasePrefabResourceReferences keeps it
+		/// cached until every model using it has made its variations.
+		/// </summary>
+		static void NeedPrefab(string pf) {
+			int num = 0;
+			numNeedingPrefab.TryGetValue(pf, out num);
+			numNeedingPrefab[pf] = num + 1;
 		}
 		
 		void ReadTest(IXMLNode el) {
@@ -732,6 +724,7 @@ namespace Irrelevant.Assets.Scripts.Models {
 			// adds entries rather than changing them.
 			PartSpecs.AddRange(template.PartSpecs);
 			PartPrefabNames.AddRange(template.PartPrefabNames);
+			template.PartPrefabNames.ForEach(NeedPrefab);
 			PartPrefabTextureIndices.AddRange(template.PartPrefabTextureIndices);
 			DefaultMaterial = template.DefaultMaterial;
 			Scale = template.Scale;
