@@ -64,8 +64,6 @@ namespace Game.Tests
 
 		static void ExecutionPhase()
 		{
-			for (int i = 0; i < 600 && GameController.CurrentPhase != GameController.GamePhase.PlayerTurn; i++)
-				Hud.Frames(1);
 			UICamera.Notify(GameObject.Find("Image Button EndTurn"), "OnClick", null);
 			for (int i = 0; i < 600 && UIManager.CurrentScreen != UIManager.Screen.OrderExecution; i++)
 			{

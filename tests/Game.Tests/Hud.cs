@@ -1,5 +1,7 @@
 using System.Linq;
+using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.UnityUtils;
 using UnityEngine;
 
@@ -11,6 +13,16 @@ namespace Game.Tests
 		public static void Frames(int n)
 		{
 			for (int i = 0; i < n; i++)
+				UnityHost.RunFrame();
+		}
+
+		/// <summary>
+		/// Frames until the player's turn has come on the map screen. The round's AI turns run on a
+		/// thread of their own (AIManager), which a busy machine may hold back for many frames.
+		/// </summary>
+		public static void UntilPlayerTurn()
+		{
+			for (int i = 0; i < 600 && !(GameController.CurrentPhase == GameController.GamePhase.PlayerTurn && UIManager.CurrentScreen == UIManager.Screen.Game); i++)
 				UnityHost.RunFrame();
 		}
 

@@ -58,6 +58,7 @@ namespace Game.Tests
 		static void SaveAndLoad()
 		{
 			Playing.Start();
+			Hud.UntilPlayerTurn();
 			string name = GameData.Current.GetSuggestedGameName();
 			string path = Path.GetFullPath(Path.Combine(PathConfigManager.SaveGameFolder, name + ".oesave"));
 			Assert.StartsWith(AppContext.BaseDirectory, path);   // under the test output (the current folder), not in the repo

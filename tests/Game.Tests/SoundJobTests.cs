@@ -53,7 +53,7 @@ namespace Game.Tests
 			Playing.Click("Image Button Single Player");
 			Playing.Click("Image Button GrandCampaign");
 			Playing.Click("Image Button PlayGame");
-			Playing.Frames(90);
+			Hud.UntilPlayerTurn();
 			Assert.Equal("Ambient", SoundManager.CurrentMusicSet.Name);
 			Assert.True(PlayerSettings.Instance.fogOfWar);
 			Assert.DoesNotContain(MyDebug.m_EffList.Concat(MyDebug.m_WarnList).SelectMany(l => l), e => e.m_area == "Sound");

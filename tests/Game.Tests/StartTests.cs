@@ -24,6 +24,7 @@ namespace Game.Tests
 			Time.captureFramerate = 30;
 			for (int i = 0; i < 60; i++)
 				UnityHost.RunFrame();
+			Hud.UntilPlayerTurn();
 
 			Assert.Equal(Faction.BaseFactions.Select(f => f.ID), Player.Players.Select(p => p.Faction.ID));
 			Player human = Assert.Single(Player.Players, p => p.IsHuman);

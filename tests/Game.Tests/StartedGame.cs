@@ -8,8 +8,9 @@ namespace Game.Tests
 {
 	/// <summary>
 	/// The game started as the example starts it (the scene, then two seconds of frames at 30 a
-	/// second), in a load context of its own: the game, the stand-ins, the example and these tests are
-	/// loaded again there, so every static starts over, as in a new run of the program. The game keeps
+	/// second, and more until the player's turn has come), in a load context of its own: the game,
+	/// the stand-ins, the example and these tests are loaded again there, so every static starts
+	/// over, as in a new run of the program. The game keeps
 	/// statics for a whole run (the HUD is built once, banners are pooled), so a second start over the
 	/// same statics would find them built for the first scene's objects. A test class takes one as its
 	/// fixture and runs its test bodies in it with <see cref="Run"/>.
@@ -39,6 +40,7 @@ namespace Game.Tests
 			Time.captureFramerate = 30;
 			for (int i = 0; i < 60; i++)
 				UnityHost.RunFrame();
+			Hud.UntilPlayerTurn();
 		}
 
 		/// <summary>Runs <paramref name="body"/> (a method of these tests, or a lambda that captures nothing) in this run.</summary>
