@@ -31,6 +31,7 @@ namespace Game.Tests
 			Time.captureFramerate = 30;
 			for (int i = 0; i < 60; i++)
 				UnityHost.RunFrame();
+			Hud.UntilPlayerTurn();
 			// The player closes the advisor's welcome, which has a tick button as the confirmations do.
 			GameObject advice = GameObject.Find("Image Button PaperTick");
 			if (advice != null)
