@@ -27,11 +27,7 @@ namespace Game.Tests
 		/// <summary>The game as the start makes it: turn 1, the human's test stacks from ScenarioTest.</summary>
 		static Player StartGame()
 		{
-			Example.Scene.Load(new Dictionary<string, string>());
-			Time.captureFramerate = 30;
-			for (int i = 0; i < 60; i++)
-				UnityHost.RunFrame();
-			Hud.UntilPlayerTurn();
+			Hud.StartGame();
 			// The player closes the advisor's welcome, which has a tick button as the confirmations do.
 			GameObject advice = GameObject.Find("Image Button PaperTick");
 			if (advice != null)

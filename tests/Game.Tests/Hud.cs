@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
@@ -14,6 +15,18 @@ namespace Game.Tests
 		{
 			for (int i = 0; i < n; i++)
 				UnityHost.RunFrame();
+		}
+
+		/// <summary>
+		/// The game started as the example starts it: the scene, two seconds of game time at a fixed
+		/// frame rate (however fast the frames run here), then frames until the player's turn has come.
+		/// </summary>
+		public static void StartGame()
+		{
+			Example.Scene.Load(new Dictionary<string, string>());
+			Time.captureFramerate = 30;
+			Frames(60);
+			UntilPlayerTurn();
 		}
 
 		/// <summary>

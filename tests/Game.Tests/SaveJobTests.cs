@@ -33,8 +33,7 @@ namespace Game.Tests
 		internal static void EndTurn()
 		{
 			int turn = GameController.CurrentTurn;
-			for (int i = 0; i < 600 && GameController.CurrentPhase != GameController.GamePhase.PlayerTurn; i++)
-				Playing.Frames(1);
+			Hud.UntilPlayerTurn();
 			UICamera.Notify(Playing.Shown("Image Button EndTurn"), "OnClick", null);
 			for (int i = 0; i < 3000 && !(GameController.CurrentTurn > turn && GameController.CurrentPhase == GameController.GamePhase.PlayerTurn
 				&& UIManager.CurrentScreen == UIManager.Screen.Game); i++)

@@ -19,12 +19,7 @@ namespace Game.Tests
 			Player.ClearForNewGame();
 			SMap before = SMap.Current;
 			UnityHost.Reset();
-			Example.Scene.Load(new Dictionary<string, string>());
-			// Two seconds of game time at a fixed frame rate, however fast the frames run here.
-			Time.captureFramerate = 30;
-			for (int i = 0; i < 60; i++)
-				UnityHost.RunFrame();
-			Hud.UntilPlayerTurn();
+			Hud.StartGame();
 
 			Assert.Equal(Faction.BaseFactions.Select(f => f.ID), Player.Players.Select(p => p.Faction.ID));
 			Player human = Assert.Single(Player.Players, p => p.IsHuman);

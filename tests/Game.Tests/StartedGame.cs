@@ -36,11 +36,7 @@ namespace Game.Tests
 				if (type == LogType.Error || type == LogType.Exception) Errors.Add(text);
 			};
 			UnityHost.Reset();
-			Example.Scene.Load(new Dictionary<string, string>());
-			Time.captureFramerate = 30;
-			for (int i = 0; i < 60; i++)
-				UnityHost.RunFrame();
-			Hud.UntilPlayerTurn();
+			Hud.StartGame();
 		}
 
 		/// <summary>Runs <paramref name="body"/> (a method of these tests, or a lambda that captures nothing) in this run.</summary>
