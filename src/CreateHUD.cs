@@ -641,9 +641,9 @@ internal class CreateHUD {
 		
 		topLeftPanelBG.SetActive(enable);
 		topRightPanel.SetActive(enable);
-		compassPanel.SetActive(enable);
+		compassPanel.SetActive(enable && !MiniMapOpen);
 		factionStatsPanel.SetActive(enable);
-		screenButtonMenu.SetActive(enable && !MiniMapOpen);
+		screenButtonMenu.SetActive(enable);
 	}
 	#endregion
 
