@@ -131,7 +131,7 @@ internal class DevMenu: MonoBehaviour
 
     private void EnterEditor()
     {
-        InputManager.RegisterUnityGUIArea(this, uiBox);
+        InputManager.ReleaseUnityGUIArea(this, uiBox);
         // The flag is cleared so the Normal branch registers the area again when the menu returns.
         uiBlockerRegistered = false;
         GameController.SetInEditor();
