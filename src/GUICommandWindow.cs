@@ -466,8 +466,8 @@ public class GUICommandWindow : Irrelevant.Assets.Scripts.GUIWindowBase.GUIWindo
                 }
                 // Enter at the end of the text runs what was typed since the last run (the text
                 // after prevcmd), with one trailing space or newline removed. If prevcmd is empty
-                // or not shorter than m_cmd, the whole text is used instead. These branches assume
-                // that m_cmd is not empty.
+                // or not shorter than m_cmd, the whole text is used instead, and an empty m_cmd
+                // leaves curline empty.
                 if(prevSelectPos == m_cmd.Length )
                 {
                     if ((prevcmd.Length < m_cmd.Length) && (prevcmd.Length > 0))
@@ -486,8 +486,8 @@ public class GUICommandWindow : Irrelevant.Assets.Scripts.GUIWindowBase.GUIWindo
                     else
                     {
                         curline = m_cmd;
-                        if (curline[curline.Length - 1] == '\n' ||
-                            curline[curline.Length - 1] == ' ')
+                        if (curline.Length > 0 && (curline[curline.Length - 1] == '\n' ||
+                            curline[curline.Length - 1] == ' '))
                         {
                             curline = curline.Substring(0, curline.Length - 1);
                         }
