@@ -258,6 +258,18 @@ public class GUIDebugWindow : GUIWindowBase
 	}
 	
 	/// <summary>
+	/// A left mouse event over the visible rows of the log list, not below them nor on its
+	/// scrollbars. The list's coordinates are the window's plus the scroll position.
+	/// </summary>
+	bool ListRowClicked()
+	{
+		return e.button == 0 && e.isMouse
+			&& e.mousePosition.y - scrollViewVector.y >= 100
+			&& e.mousePosition.y - scrollViewVector.y < 275 - GUI.skin.horizontalScrollbar.fixedHeight
+			&& e.mousePosition.x - scrollViewVector.x < m_guixsize - 25 - GUI.skin.verticalScrollbar.fixedWidth;
+	}
+	
+	/// <summary>
 	/// Shows every entry in arrival order. The highlight index is the position in
 	/// m_globalDebugList.
 	/// </summary>
@@ -307,7 +319,7 @@ public class GUIDebugWindow : GUIWindowBase
 				}
 				// A left click on a row copies its message plus detail into the detail pane and
 				// scrolls that pane back to the top.
-				if(e.button == 0 && e.isMouse)
+				if(ListRowClicked())
 				{
 					m_mousepos = e.mousePosition;
 					 if((m_mousepos.x >= 50) && (m_mousepos.x <= ((m_winRect.xMin+m_guixsize))) 
@@ -388,7 +400,7 @@ public class GUIDebugWindow : GUIWindowBase
 				{
 					GUI.Label(new Rect(50,sty,700,25), tmsg);
 				}
-				if(e.button == 0 && e.isMouse)
+				if(ListRowClicked())
 				{
 					m_mousepos = e.mousePosition;
 					 if((m_mousepos.x >= 50) && (m_mousepos.x <= ((m_winRect.xMin+m_guixsize))) 
@@ -466,7 +478,7 @@ public class GUIDebugWindow : GUIWindowBase
 						{
 							GUI.Label(new Rect(50,sty,2500,25), tmsg);
 						}
-						if(e.button == 0 && e.isMouse)
+						if(ListRowClicked())
 						{
 							m_mousepos = e.mousePosition;
 							 if((m_mousepos.x >= 50) && (m_mousepos.x <= ((m_winRect.xMin+m_guixsize))) 
@@ -521,7 +533,7 @@ public class GUIDebugWindow : GUIWindowBase
 						}
 						
 						GUI.Label(new Rect(50,sty,2500,25), tmsg);
-						if(e.button == 0 && e.isMouse)
+						if(ListRowClicked())
 						{
 							m_mousepos = e.mousePosition;
 							// Unlike the other hit tests, the left edge here is offset by

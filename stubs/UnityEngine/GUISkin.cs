@@ -7,6 +7,8 @@ namespace UnityEngine
 	{
 		readonly Dictionary<string, GUIStyle> styles = new Dictionary<string, GUIStyle>();
 
+		public UnityEngine.GUIStyle horizontalScrollbar { get; set; } = new GUIStyle();
+		public UnityEngine.GUIStyle verticalScrollbar { get; set; } = new GUIStyle();
 		public UnityEngine.GUIStyle FindStyle(string n) { return GetStyle(n); }
 		public UnityEngine.GUIStyle GetStyle(string n)
 		{

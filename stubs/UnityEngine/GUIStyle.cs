@@ -8,5 +8,7 @@ namespace UnityEngine
 		public UnityEngine.TextAnchor alignment { get; set; }
 		public UnityEngine.GUIStyleState normal { get; set; } = new UnityEngine.GUIStyleState();
 		public bool wordWrap { get; set; }
+		public float fixedWidth { get; set; }
+		public float fixedHeight { get; set; }
 	}
 }
