@@ -24,11 +24,11 @@ public class HUDFPSNGUI : MonoBehaviour
 	void Update()
 	{
 
-		timeleft -= Time.deltaTime;
+		timeleft -= Time.unscaledDeltaTime;
 		// Per-frame FPS scaled by timeScale is summed, then averaged. A 0.02 s frame and a 0.04 s
 		// frame give (50 + 25) / 2 = 37.5, not 2 / 0.06 = 33.3. With timeScale 0 the display reads
 		// 0.
-		accum += Time.timeScale / Time.deltaTime;
+		accum += Time.timeScale / Time.unscaledDeltaTime;
 		++frames;
 
 		// Interval ended, update UI

@@ -1,5 +1,5 @@
 // Stands in for Unity's UnityEngine.Time. UnityHost.RunFrame advances it: deltaTime is the real time
-// since the last frame (at most 1/3 s), or 1/captureFramerate when that is set, times timeScale. As
+// since the last frame (at most 1/3 s), or 1/captureFramerate when that is set (unscaledDeltaTime), times timeScale. As
 // the player does, a frame waits until 1/Application.targetFrameRate has passed since the last one
 // when that is set. realtimeSinceStartup is the real clock.
 using System.Diagnostics;
@@ -17,6 +17,7 @@ namespace UnityEngine
 
 		public static int captureFramerate { get; set; }
 		public static float deltaTime { get; private set; }
+		public static float unscaledDeltaTime { get; private set; }
 		public static float fixedDeltaTime { get; set; } = 0.02f;
 		public static float realtimeSinceStartup { get { return (float)s_clock.Elapsed.TotalSeconds; } }
 		public static float timeScale { get; set; } = 1f;
@@ -26,7 +27,8 @@ namespace UnityEngine
 			if (Application.targetFrameRate > 0 && captureFramerate <= 0)
 				while (realtimeSinceStartup - s_lastFrame < 1f / Application.targetFrameRate) Thread.Sleep(1);
 			float now = realtimeSinceStartup;
-			deltaTime = (captureFramerate > 0 ? 1f / captureFramerate : System.Math.Min(now - s_lastFrame, 1f / 3f)) * timeScale;
+			unscaledDeltaTime = captureFramerate > 0 ? 1f / captureFramerate : System.Math.Min(now - s_lastFrame, 1f / 3f);
+			deltaTime = unscaledDeltaTime * timeScale;
 			s_lastFrame = now;
 			time += deltaTime;
 			frameCount++;
@@ -35,7 +37,7 @@ namespace UnityEngine
 		internal static void Reset()
 		{
 			s_lastFrame = realtimeSinceStartup;
-			time = deltaTime = 0f;
+			time = deltaTime = unscaledDeltaTime = 0f;
 			frameCount = captureFramerate = 0;
 			timeScale = 1f;
 		}
