@@ -255,6 +255,37 @@ public class InputManager
         FingerGestures.OnLongPress += new FingerGestures.LongPressEventHandler(FingerGestures_OnLongPress);
     }
 
+    void OnDestroy()
+    {
+        if (instance != this)
+        {
+            return;
+        }
+        instance = null;
+
+        FingerGestures.OnDragBegin -= FingerGestures_OnDragBegin;
+        FingerGestures.OnDragMove -= FingerGestures_OnDragMove;
+        FingerGestures.OnDragEnd -= FingerGestures_OnDragEnd;
+
+        FingerGestures.OnRotationBegin -= FingerGestures_OnRotationBegin;
+        FingerGestures.OnRotationEnd -= FingerGestures_OnRotationEnd;
+        FingerGestures.OnRotationMove -= FingerGestures_OnRotationMove;
+
+        FingerGestures.OnPinchBegin -= FingerGestures_OnPinchBegin;
+        FingerGestures.OnPinchEnd -= FingerGestures_OnPinchEnd;
+        FingerGestures.OnPinchMove -= FingerGestures_OnPinchMove;
+
+        FingerGestures.OnTwoFingerDragBegin -= FingerGestures_OnTwoFingerDragBegin;
+        FingerGestures.OnTwoFingerDragEnd -= FingerGestures_OnTwoFingerDragEnd;
+        FingerGestures.OnTwoFingerDragMove -= FingerGestures_OnTwoFingerDragMove;
+
+        FingerGestures.OnTap -= FingerGestures_OnTap;
+        FingerGestures.OnDoubleTap -= FingerGestures_OnDoubleTap;
+        FingerGestures.OnTwoFingerTap -= FingerGestures_OnTwoFingerTap;
+        FingerGestures.OnTwoFingerLongPress -= FingerGestures_OnTwoFingerLongPress;
+        FingerGestures.OnLongPress -= FingerGestures_OnLongPress;
+    }
+
     // Initialise FingerGestures
     void InitFingerGestures()
     {
