@@ -59,6 +59,14 @@ namespace Irrelevant.Assets.Scripts.AI
             militaryStrengths = new int[Player.Players.Count];
             economicStrengths = new int[Player.Players.Count];
 
+            foreach (UnitStack stack in UnitStack.Stacks)
+            {
+                if (stack.NumUnits == 0)
+                    continue;
+
+                militaryStrengths[stack.Player.Index] += AIValuer.GetCombatValue(stack);
+            }
+
             foreach (Settlement set in Settlement.Settlements)
             {
                 // Entries are filed under the settlement's current owner, which is how
@@ -76,9 +84,6 @@ namespace Irrelevant.Assets.Scripts.AI
                     // Empty stacks add no strength and appear in no threat or support list.
                     if (stack.NumUnits == 0)
                         continue;
-
-                    militaryStrengths[stack.Player.Index] += AIValuer.GetCombatValue(stack);
-
 
                     int dist = set.Square.Distance(stack.LastMapPos);
                     // Own and allied stacks count as support; every other player's stack counts as
