@@ -41,6 +41,8 @@ namespace Irrelevant.Assets.Scripts.AI
 
 			if (i < Player.Players.Count)
 				BeginProcessingPlayer(i);
+			else
+				playerProcessingFinished = true;
 		}
 
 		public static void BeginAutomanagePhase()
@@ -133,6 +135,7 @@ namespace Irrelevant.Assets.Scripts.AI
 			while (true)
 			{
 				_Gate.WaitOne();
+				_Gate.Reset();
 				if (!playerProcessingFinished)
 				{
 					try
@@ -145,7 +148,6 @@ namespace Irrelevant.Assets.Scripts.AI
 					}
 					playerProcessingFinished = true;
 				}
-				_Gate.Reset();
 				Thread.Sleep(0);
 			}
 #endif
