@@ -100,7 +100,7 @@ namespace Irrelevant.Assets.Scripts.AI
                     interest += 200;
                 }
             }
-            else if(targetSettlement != null)
+            if(targetSettlement != null)
             {
                 // Never send units that might join rebels against a settlement held by such rebels
                 if (targetSettlement.Owner.Faction.IsPeasantRebel && ut.RecruitmentPool.WillJoingPeasentRebels)
