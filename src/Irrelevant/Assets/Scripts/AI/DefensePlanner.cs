@@ -161,9 +161,10 @@ namespace Irrelevant.Assets.Scripts.AI
                 bool isThreat = summary.ThreatenForces.Exists(x => x.CloseStrength > 0);
                 if (isThreat)
                 {
-                    // Can return null when the ID is gone. Nothing here checks for that before
-                    // using the settlement.
+                    // Can return null when the ID is gone. Such summaries are skipped.
                     Settlement set = Settlement.FindFromID(summary.SettlementID, false);
+                    if (set == null)
+                        continue;
                     //analize threat and make up the plan
                     List<ThreatGroup> threatGroups = FindThreatGroups(set);
 
