@@ -142,7 +142,7 @@ namespace Irrelevant.Assets.Scripts.AI {
                             ret -= 500;
                         } else if (sm == GlobalDirector.StrategyMode.Survival) {
                             ret += 0.1f * lookahead * (effect.Value - 1) * player.Stats.GetValue(StatsRecorder.Stat.OwnPopulation);
-                        } else if (sm == GlobalDirector.StrategyMode.Survival) {
+                        } else {
                             ret += 0.03f * lookahead * (effect.Value - 1) * player.Stats.GetValue(StatsRecorder.Stat.OwnPopulation);
                         }
                         break;
