@@ -160,9 +160,9 @@ namespace Irrelevant.Assets.Scripts.AI
                 // all or nothing
                 if (StrategicMode == StrategyMode.AllOutWar)
                 {
-                    // Staying in all-out war needs only one ratio above 1.4, while entering needs
+                    // Staying in all-out war needs only one ratio above 0.8, while entering needs
                     // both above 0.8.
-                    if (eecRatio > 1.4f || emilRatio > 1.4f)
+                    if (eecRatio > 0.8f || emilRatio > 0.8f)
                     {
                         return StrategyMode.AllOutWar;
                     }
