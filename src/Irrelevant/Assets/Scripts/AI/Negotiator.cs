@@ -63,7 +63,7 @@ namespace Irrelevant.Assets.Scripts.AI {
             return new Response(Response.ResponseType.Accept, DipSpeech.AcceptOffer(this.player, origNeg));
          }
          //AI will reject deal if it requires key items that the AI cnsiders that are missing
-         if (origNeg.Previous != null && origNeg.Previous.KeyItems != null && origNeg.KeyItems.Count > 0){
+         if (origNeg.Previous != null && origNeg.Previous.KeyItems != null && origNeg.Previous.KeyItems.Count > 0){
             if (!this.ContainsKeyItems(origNeg.ItemsOffered, origNeg.Previous.KeyItems)) {
                return new Response(origNeg.Previous, DipSpeech.KeyItemNotIncluded(this.player));
             }
@@ -252,9 +252,10 @@ namespace Irrelevant.Assets.Scripts.AI {
          foreach (NegotiationItem ni in neg.ItemsOffered) {
             if (ni is NegotiationAttackPlayer) {
                Player target = (ni as NegotiationAttackPlayer).Target;
-               // A target that is a vassal sets the reason but does not add the item.
+               // A target that is a vassal sets the reason and adds the item.
                if (target.Relations.IsDirectOrIndirectVassalOf(this.player)) {
                   reason = DipSpeech.OfferToAttackVassal(this.player);
+                  things.Add(ni);
                } else if (this.player.Relations.IsAlliedDefensively(target)) {
                   reason = DipSpeech.OfferToAttackAlly(this.player);
                   things.Add(ni);
@@ -613,8 +614,8 @@ namespace Irrelevant.Assets.Scripts.AI {
          float oB;
          float oA;
          float dB;
-         if (proposer) {
-            //other is the listener
+         if (!proposer) {
+            //other is the proposer
             dA = ValueOfItemSet(neg.ItemsOffered, this.player, false, false);
             oB = ValueOfItemSet(neg.ItemsDemanded, neg.Proposer, false, false);
             oA = ValueOfItemSet(neg.ItemsDemanded, this.player, true, false);
@@ -679,7 +680,7 @@ namespace Irrelevant.Assets.Scripts.AI {
          }
          //if there's regular payment in offers then increase number of years, make sure total payment is less than 10% of income
          if (OfferHelper.OfferListHasEnabledType(offerableItems, typeof(OfferRegularPayment))) {
-            NegotiationItem ni = neg.FindOfferItem(x => x.GetType() == typeof(OfferRegularPayment));
+            NegotiationItem ni = neg.FindOfferItem(x => x.GetType() == typeof(NegotiationRegularPayment));
             if (ni != null) {
                float have = OfferEvaluator.ValueOfReceivedItem(ni, neg.Listener, false);
                // The existing regular payment is replaced by one sized for its current value plus
@@ -720,7 +721,7 @@ namespace Irrelevant.Assets.Scripts.AI {
       }
       /// <summary>
       /// Returns the cash added, up to the shortfall and the money the proposer has. An existing
-      /// single payment is replaced by a fresh item holding only the added amount.
+      /// single payment is replaced by a fresh item holding its amount plus the added amount.
       /// </summary>
       private int AttempToAddCashToOffer(Negotiation neg, List<OfferItemBase> offerList, int amount) {
          int max = Math.Min(amount, neg.Proposer.Money);
@@ -732,7 +733,7 @@ namespace Irrelevant.Assets.Scripts.AI {
                max = Math.Min(amount, neg.Proposer.Money - ((NegotiationSinglePayment)pay).EditableAmount);
                if (max > 0) {
                   neg.DeleteItem(pay);
-                  this.AddOffer(neg, new NegotiationSinglePayment(max, neg.Proposer, neg.Listener), offerList);
+                  this.AddOffer(neg, new NegotiationSinglePayment(((NegotiationSinglePayment)pay).EditableAmount + max, neg.Proposer, neg.Listener), offerList);
                   amount -= max;
                } else {
                   max = 0;
