@@ -595,6 +595,11 @@ namespace Irrelevant.Assets.Scripts.AI
 			// 10*(1-0.99^50)/0.01, roughly 395.
 			float discountRate = .99f;
 			int turns = ni.NumTurns;
+			// Zero turns means an open-ended payment, costed up to the cap below.
+			if (turns == 0)
+			{
+				turns = int.MaxValue;
+			}
 			// don't allow techs to be relevant for beyond 50 turns since there is a 50-66 turn minimum between tech breakthroughs
 			Utils.ClampMax(ref turns, 50);
 			float rv = DiscountedValue(ni.EditableAmount, turns, discountRate);
