@@ -555,9 +555,11 @@ namespace Irrelevant.Assets.Scripts.AI
                 {
                 Orders.AddNegotiationOrder(player, neg, r.Answer);
                 }
-            // Concluding on the main thread happens in LAN games as well, straight after the order
-            // has been queued.
-            ConcludeNegotiationSafely(neg, r.Answer == Response.ResponseType.Accept);
+            // Outside LAN games the negotiation is concluded on the main thread straight away.
+            else
+                {
+                ConcludeNegotiationSafely(neg, r.Answer == Response.ResponseType.Accept);
+                }
             lastResponse = r;
             lastNegotiation = neg;
             }
