@@ -492,7 +492,7 @@ namespace Irrelevant.Assets.Scripts.AI
                 }
 
                 // Lets not fight our overlord
-                if (relations.IsDirectOrIndirectOverlordOf(p)) {
+                if (p.Relations.IsDirectOrIndirectOverlordOf(player)) {
                     continue;
                 }
 
