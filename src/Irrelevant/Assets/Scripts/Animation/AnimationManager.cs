@@ -171,6 +171,9 @@ namespace Irrelevant.Assets.Scripts.Animation
 		public static void LoadPak (string pakName)
 		{
 			AnimPak pak = AnimPak.LoadFromResource (pakName);
+			if (pak == null) {
+				return;
+			}
 			foreach (CoreAnimation anim in pak.Animations) {
 				// Dictionary.Add throws on a duplicate key, so two paks must not share an
 				// animation name.
