@@ -134,8 +134,8 @@ namespace Irrelevant.Assets.Scripts.Animation
 			{
 				TranslationTracks[i] = new TranslationTrack(ca.TranslationTracks[i]);
 			}
-			// FirstFrame starts at Duration, not zero, and Update never advances it.
-			if (mode == Skeleton.AnimMode.FirstFrame)
+			// FinalFrame starts at Duration, not zero, and Update never advances it.
+			if (mode == Skeleton.AnimMode.FinalFrame)
 				CurrentTime = Duration;
 		}
 
