@@ -83,8 +83,8 @@ namespace Irrelevant.Assets.Scripts.Animation
 			// reach the full angle.
 			float turnStrength = CurrentRotation / 2f;
 			Quaternion rot = Quaternion.AngleAxis(turnStrength, Vector3.forward);
-			boneRotations[0] = rot;
-			boneRotations[1] = rot;
+			boneRotations[0] = initialBoneRotations[0] * rot;
+			boneRotations[1] = initialBoneRotations[1] * rot;
 		}
 	}
 }
