@@ -531,13 +531,13 @@ public class Skeleton
             }
             // A clip authored for another skeleton has its bone indices remapped through a
             // name-based map; bones with no counterpart (-1) are dropped. The range check here is
-            // against this skeleton's bone count, not the other skeleton's.
+            // against the map's length, which covers the other skeleton's bones.
             CoreSkeleton animSkeleton = CoreSkeleton.GetSkeleton(RunningAnimation.CoreAnimation.DefaultSkeletonName);
             int[] otherToThisMap = CoreSkeleton.GetOrCreateBoneMapFromOther(animSkeleton);
             for (int i = 0; i < RunningAnimation.RotationTracks.Length; ++i)
             {
                 int idx = RunningAnimation.RotationTracks[i].TargetBoneIndex;
-                if (idx < 0 || idx >= numBones)
+                if (idx < 0 || idx >= otherToThisMap.Length)
                     continue;
                 idx = otherToThisMap[idx];
                 if (idx != -1)
@@ -546,7 +546,7 @@ public class Skeleton
             for (int i = 0; i < RunningAnimation.TranslationTracks.Length; ++i)
             {
                 int idx = RunningAnimation.TranslationTracks[i].TargetBoneIndex;
-                if (idx < 0 || idx >= numBones)
+                if (idx < 0 || idx >= otherToThisMap.Length)
                     continue;
                 idx = otherToThisMap[idx];
                 if (idx != -1)
