@@ -84,7 +84,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
                 // position and the settlement's world position are added. The result is a world
                 // position for the proxy.
                 var tfPos = parentRot * tgo.transform.localPosition + parentPos + set.WorldPos;
-                var tfRot = tgo.transform.localRotation*parentRot;
+                var tfRot = parentRot*tgo.transform.localRotation;
 
                 var pd = ProxyDescription.GetProxyDescription(tgo.name);
                 if (pd == null)
