@@ -285,8 +285,8 @@ namespace Irrelevant.Assets.Scripts.Avatars
             Vector3 riderPos = mountSkeleton.ModelSpaceBoneTranslations[riderPosBoneIndex];
             riderPos = mountTransform.rotation * riderPos;
             // Example: a saddle bone at (0,1.5,0) facing 90 degrees rotates to (0,1.5,0), then
-            // gets Pos plus the negated rider attach-bone offset added.
-            riderTransform.position = riderPos + Pos + riderOffset;
+            // gets Pos plus the rotated, negated rider attach-bone offset added.
+            riderTransform.position = riderPos + Pos + mountTransform.rotation * riderOffset;
         }
 
         internal override void PositionProjectile(ProjectileAvatar pa, int actorIndex)
