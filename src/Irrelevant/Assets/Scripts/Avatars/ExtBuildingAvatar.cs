@@ -70,7 +70,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
                 // Children are moved into world space using the parent's rotation, so nested
                 // general proxies compose correctly.
                 Vector3 childPos = (parentRot * obj.transform.localPosition) + WorldPos;
-                Quaternion childRot = obj.transform.localRotation * parentRot;
+                Quaternion childRot = parentRot * obj.transform.localRotation;
                 ProxyDescription proxy = ProxyDescription.GetProxyDescription(obj.name);
                 if (proxy == null)
                 {
