@@ -481,10 +481,14 @@ namespace Irrelevant.Assets.Scripts.Avatars
                 }
             }
             wallParts = null;
-            // This returns before the creature and tree lists are rebuilt, so they keep the
-            // removed walls' items until the next rebuild.
+            // The creature and tree lists are rebuilt before returning, so they drop the
+            // removed walls' items.
             if (newLevel == 0)
+            {
+                RebuildAmbientItemList();
+                RebuildEnviromentItemsList();
                 return;
+            }
 
             Settlement set = Settlement;
             SettlementDescription desc = set.SettlementDescription;
@@ -518,22 +522,24 @@ namespace Irrelevant.Assets.Scripts.Avatars
 
         /// <summary>
         /// Swaps one section between its normal and destroyed prefab and keeps the wall visibility
-        /// as it was. wallIndex is used both as a proxy index and as a wallParts index.
+        /// as it was. wallIndex is the proxy index; the matching wallParts index skips sections
+        /// with no replacement.
         /// </summary>
         internal void SetWallPartDestroyed(int wallIndex, bool isDestroyed)
         {
-            if (wallIndex >= wallParts.Count)
+            if (wallParts == null)
+            {
+                return;
+            }
+
+            List<ProxyRef> walls = Settlement.SettlementDescription.GetWallProxies(0);
+            int partIndex = walls != null ? GetWallPartIndex(walls, wallIndex) : wallIndex;
+            if (partIndex >= wallParts.Count)
             {
                 MyDebug.Warning("Settlements", "Attempting to change wall part index " + wallIndex + " but wall parts count is " + wallParts.Count);
                 return;
             }
 
-            if (wallParts != null)
-            {
-                wallParts[wallIndex].Destroy();
-            }
-
-            List<ProxyRef> walls = Settlement.SettlementDescription.GetWallProxies(0);
             if (walls != null)
             {
                 ProxyRef ph = walls[wallIndex];
@@ -543,25 +549,40 @@ namespace Irrelevant.Assets.Scripts.Avatars
                 if (replacement != null)
                 {
                     GameObject selection = isDestroyed ? replacement.DestroyedPrefab : replacement.Prefab;
-                    // Some levels may have no destroyed prefab. The old piece has already been
-                    // destroyed at this point.
+                    // Some levels may have no destroyed prefab. The old piece is then kept.
                     if (selection == null)
                     {
                         Debugging.MyDebug.Error("Settlements", "Attempted to set wall destroyed with null proxy " + ph.Description.PrefabName);
                         return;
                     }
-                    BuildingAvatar wall = new BuildingAvatar(selection, ph.Placeholder.transform, this, wallIndex);
-                    wallParts[wallIndex] = wall;
+                    wallParts[partIndex].Destroy();
+                    BuildingAvatar wall = new BuildingAvatar(selection, ph.Placeholder.transform, this, partIndex);
+                    wallParts[partIndex] = wall;
                     wall.SetVisible(wallsVisible);
                 }
             }
+        }
+
+        private int GetWallPartIndex(List<ProxyRef> walls, int wallIndex)
+        {
+            int partIndex = 0;
+            for (int w = 0; w < wallIndex && w < walls.Count; w++)
+            {
+                WallProxy wllPrx = (walls[w].Description as WallProxy);
+                if (wllPrx.GetLevelReplacement(Settlement.WallLevel, Settlement.WallTechLevel, Settlement.TowerUpgradeLevel) != null)
+                    partIndex++;
+            }
+            return partIndex;
         }
 
         internal void ShowWallPartDestroyedEffects(int wallIndex, bool visible)
         {
             if (wallParts != null)
             {
-                wallParts[wallIndex].SetShowDestroyedEffects(visible);
+                List<ProxyRef> walls = Settlement.SettlementDescription.GetWallProxies(0);
+                int partIndex = walls != null ? GetWallPartIndex(walls, wallIndex) : wallIndex;
+                if (partIndex < wallParts.Count)
+                    wallParts[partIndex].SetShowDestroyedEffects(visible);
             }
         }
 
@@ -761,8 +782,8 @@ namespace Irrelevant.Assets.Scripts.Avatars
                 if (bSP.Level > newFac.Type.SlotSize)
                 {
                     Vector3 pos = Vector3.zero;
-                    // The difference is taken as SlotSize minus Level and passed on as it stands.
-                    int numPieces = newFac.Type.SlotSize - bSP.Level;
+                    // The difference is taken as Level minus SlotSize and passed on as it stands.
+                    int numPieces = bSP.Level - newFac.Type.SlotSize;
                     if (bSP.Level == 2)
                     {
                         // This offset is in slot-local units and is turned by the slot rotation at
@@ -1264,11 +1285,13 @@ namespace Irrelevant.Assets.Scripts.Avatars
 
         private void RebuildEnviromentItemsList()
         {
-            // Items already shown are released before the list changes. UpdateView brings them
-            // back only on an LOD change, and lastPatchLODLevel is not reset here.
+            // Items already shown are released before the list changes. lastPatchLODLevel is
+            // reset here so the next UpdateView brings them back.
             if (envItemsVisible)
             {
                 EnvironmentManager.OwnerDestroyed(envManagerID);
+                envItemsVisible = false;
+                lastPatchLODLevel = -1;
             }
             if (environmentItems == null)
                 environmentItems = new List<ItemPlacement>();
