@@ -94,12 +94,13 @@ namespace Irrelevant.Assets.Scripts.Avatars
                 NumModels = 800;
             }
 
-            // Arrays are created once, sized by the NumModels of the first call. A later call at a
-            // higher quality level keeps the smaller arrays, so the loops below that run to
-            // NumModels would go past their end.
-            if (avatarModels == null)
+            // Arrays are created on the first call, and grown when a later call at a higher quality
+            // level needs more models. Existing model objects are carried over to the new array.
+            if (avatarModels == null || avatarModels.Length < NumModels)
             {
+                GameObject[] oldModels = avatarModels;
                 CreateDataArrays();
+                if (oldModels != null) Array.Copy(oldModels, avatarModels, oldModels.Length);
             }
 
             avatarSets.Clear();
