@@ -345,13 +345,13 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
                 }
                 else
                 {
-                    for (int i = 0; i < Players.Count; i++) // Units die in different frames, so this needs to be updated regardless
-                        UpdateForPlayer(i); // Assignment of tasks to units
+                    if (Players.Count > 0) // Units die in different frames, so this needs to be updated regardless
+                        UpdateForPlayer(0); // Assignment of tasks to units
 
                     if (Defences != null) Defences.Update(time); // Defence in depth
                 }
 
-                // stackAdded is cleared only after the per player loop has seen it, so every
+                // stackAdded is cleared only after the update has seen it, so every
                 // controller gets one forced RareUpdate in the frame after a stack joins.
                 stackAdded = false;
             }
@@ -586,7 +586,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
 
         private void UpdateForPlayer(int p)
         {
-            // One rare feed per second per player
+            // One rare feed per second
             bool rareUpdate = (p + GameController.PhaseLogicFrame) % 40 == 0;
 
             // Attackers and Defenders sides will never overlap
