@@ -241,7 +241,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
                             }
                         }
                     }
-                    us.ForceUseElements = needForceElements;
+                    us.ForceUseElements = us.ForceUseElements || needForceElements;
                 }
 
                 // Stationary stacks within 3 hexes of the seed point, or within 4 of the battle's
