@@ -490,9 +490,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control {
                         PlayOption po = playList.Find(x => (x is PlayOptionEvade) && ((PlayOptionEvade)x).EvadingUnit == bu);
                         if (po != null) {
                             po.AssignUnit(bu);
-                            // This break leaves the whole unit loop, so units after the first one
-                            // kept on its evade get no auto assignment this round.
-                            break;
+                            // Moves on to the next unit once this one is kept on its evade.
+                            continue;
                         }
                     }
                     continue;
