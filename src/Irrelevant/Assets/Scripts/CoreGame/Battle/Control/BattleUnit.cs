@@ -467,9 +467,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control
 
 			// Check if we need to form up a little way off to align ourselves with the breach
 			Vector2 leaderDelta = gu.WorldPos2 - startPos;
-			float visibleFacingDelta =Mathf.DeltaAngle(gu.Facing, visibleFacing);
-			// DeltaAngle is signed and is not passed through Abs here, so any negative difference
-			// also passes this test.
+			float visibleFacingDelta =Mathf.Abs(Mathf.DeltaAngle(gu.Facing, visibleFacing));
+			// DeltaAngle is signed, so it is passed through Abs before this test.
 			if( leaderDelta.magnitude < 3.0f && visibleFacingDelta < 1.0f )
 			{
 				gu.SetDestination(new GameUnit.Position(breachDest, visibleFacing) );
@@ -575,7 +574,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control
 			if( action == UnitAction.Idle || action == UnitAction.Shoot )
 			{
 				if( (Unit.WorldPos2 - targetPos).magnitude <= deltaPos && 
-				   Mathf.DeltaAngle(Unit.Facing, targetFacing ) <= deltaFacing )
+				   Mathf.Abs(Mathf.DeltaAngle(Unit.Facing, targetFacing )) <= deltaFacing )
 				{
 					isThere = true;
 				}
@@ -586,7 +585,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control
 				if( destination != null)
 				{
 					if( (destination.Pos2 - targetPos).magnitude <= deltaPos && 
-					   Mathf.DeltaAngle(destination.Facing, targetFacing ) <= deltaFacing )
+					   Mathf.Abs(Mathf.DeltaAngle(destination.Facing, targetFacing )) <= deltaFacing )
 					{
 						isThere = true;
 					}
