@@ -80,8 +80,8 @@ static class ProjectileManager {
         int lastIndex = freeProjectiles.Count - 1;
         Projectile result = freeProjectiles[lastIndex];
         freeProjectiles.RemoveAt(lastIndex);
-        // Also runs while LogicalUpdate is iterating, which would change activeProjectiles during
-        // the loop.
+        // Also runs while LogicalUpdate is iterating; that loop walks by index over the count it
+        // started with, so the new projectile is first updated on the next tick.
         activeProjectiles.Add(result);
         result.Initialize(positionCallback, pt, grid, firer);
         if (createAvatar) {
@@ -137,7 +137,9 @@ static class ProjectileManager {
         // The list is reused each tick to avoid allocation.
         toFree.Clear();
         projectileListLocked = true;
-        foreach (Projectile proj in activeProjectiles) {
+        int activeCount = activeProjectiles.Count;
+        for (int i = 0; i < activeCount; i++) {
+            Projectile proj = activeProjectiles[i];
             bool shouldBeFreed = proj.LogicalUpdate(deltaTime);
             if (shouldBeFreed)
                 toFree.Add(proj);
