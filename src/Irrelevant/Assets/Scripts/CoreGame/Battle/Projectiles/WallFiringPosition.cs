@@ -72,9 +72,10 @@ public class WallFiringPosition {
                 // Tell where to fire
                 Vector2 horz2 = target.Position - GameUtils.ToPos2(position);
                 horz2.Normalize();
-                // Mixing a unit horizontal vector with sin(angle) and then normalising gives a
-                // pitch of atan(sin θ), not θ. At 30° the shot leaves at about 26.6°.
-                Vector3 launchVec = new Vector3(horz2.x, Mathf.Sin(firingAngleRadians), horz2.y);
+                // Scaling the unit horizontal vector by cos(angle) and using sin(angle) for the
+                // vertical part gives a pitch of exactly θ.
+                float cosFiring = Mathf.Cos(firingAngleRadians);
+                Vector3 launchVec = new Vector3(horz2.x * cosFiring, Mathf.Sin(firingAngleRadians), horz2.y * cosFiring);
                 launchVec.Normalize();
                 launchVec *= Ammo.LaunchVelocity;
                 proj.Launch(position, launchVec);
