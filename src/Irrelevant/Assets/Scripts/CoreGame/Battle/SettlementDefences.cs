@@ -281,9 +281,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle {
 					if (rand == null)
 						rand = new FastRandom(index + 97 * set.UniqueID); // don't mind the 97, just picked at random
 					GameObject randPrefab = gp.GetRandomReplacement(rand, set.Founder.Faction.Architecture);
-					// The settlement position is taken off again because parentPos is in world
-					// space here and the recursive call adds offsets to it directly.
-					AddWall(newPos - set.WorldPos, newRot, wallData, randPrefab, index);
+					// parentPos is in world space here and the recursive call adds offsets to it
+					// directly.
+					AddWall(newPos, newRot, wallData, randPrefab, index);
 					continue;
 				}
 
