@@ -462,10 +462,14 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
                 if (gY == 0)
                 {
                     AddSharedHolder(ph, gridX - 1, gridY - 1, GRIDSIZE, GRIDSIZE);
+                    AddSharedHolder(ph, gridX - 1, gridY, GRIDSIZE, 0);
+                    AddSharedHolder(ph, gridX, gridY - 1, 0, GRIDSIZE);
                 }
                 else if (gY == GRIDSIZE)
                 {
                     AddSharedHolder(ph, gridX - 1, gridY + 1, GRIDSIZE, 0);
+                    AddSharedHolder(ph, gridX - 1, gridY, GRIDSIZE, GRIDSIZE);
+                    AddSharedHolder(ph, gridX, gridY + 1, 0, 0);
                 }
                 else
                 {
@@ -477,10 +481,14 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
                 if (gY == 0)
                 {
                     AddSharedHolder(ph, gridX + 1, gridY - 1, 0, GRIDSIZE);
+                    AddSharedHolder(ph, gridX + 1, gridY, 0, 0);
+                    AddSharedHolder(ph, gridX, gridY - 1, GRIDSIZE, GRIDSIZE);
                 }
                 else if (gY == GRIDSIZE)
                 {
                     AddSharedHolder(ph, gridX + 1, gridY + 1, 0, 0);
+                    AddSharedHolder(ph, gridX + 1, gridY, 0, GRIDSIZE);
+                    AddSharedHolder(ph, gridX, gridY + 1, GRIDSIZE, 0);
                 }
                 else
                 {
