@@ -43,8 +43,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy
 
 			// Each side stores its own half of the alliance, so either player's relations list
 			// shows it.
-			Giver.Relations.AddObligation(oblG);
-			Receiver.Relations.AddObligation(oblL);
+			neg.Proposer.Relations.AddObligation(oblG);
+			neg.Listener.Relations.AddObligation(oblL);
 		}
 
 		public override bool MutualObligation
