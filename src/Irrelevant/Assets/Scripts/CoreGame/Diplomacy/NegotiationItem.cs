@@ -8,6 +8,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy {
     /// Base of anything placed in a negotiation; players are stored as indices and cached as
     /// references, which are not serialized.
     /// </summary>
+    [Serializable]
     public abstract class NegotiationItem {
         public enum Comparison {
             NEquiv, Less, Equal, Greater,
