@@ -277,8 +277,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy
             if (bothHaveNonAggression)
             {
                 // TurnsSinceLastKeepPeaceTreaty returns the latest StartTurn of a treaty, not a
-                // count of elapsed turns. So this test only holds when that start turn is below 3.
-                int sinceLastTreaty = this.TurnsSinceLastKeepPeaceTreaty(target);
+                // count of elapsed turns, so the elapsed count is taken from the current turn.
+                int sinceLastTreaty = GameController.CurrentTurn - this.TurnsSinceLastKeepPeaceTreaty(target);
                 if (sinceLastTreaty < 3)
                 {
                     // made pact then broken quickly, huge repercussions
