@@ -86,9 +86,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl
         #endregion
 
         public void SetMovingLogically(bool value) {
-            // The value argument is ignored; this always marks the controller as still moving
-            // logically.
-            elController.StillMovingLogically = true;
+            // Marks whether the controller is still moving logically.
+            elController.StillMovingLogically = value;
         }
 
 		public void PositionProjectile(ProjectileAvatar pa) {
