@@ -1085,13 +1085,13 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl {
 
         protected float StartDelayedBlock(bool highAttack, CoreAnimation hitAnim) {
             AnimAction blockAnim = highAttack ? AnimAction.BlockHigh : AnimAction.Block;
-            float blockTime = float.MinValue;
+            float blockTime = 0;
             CoreAnimation anim = GetBlockAnim(blockAnim);
             if (anim != null && anim.NumTriggerTimes > 0)
                 blockTime = anim.GetTriggerTime(1);
             // The block is timed so that its trigger point lines up with the attack's contact
-            // trigger. When the block animation has no triggers, blockTime stays at float.MinValue
-            // and the delay becomes very large. A delay of 0 or less is raised to 1 ms.
+            // trigger. When the block animation has no triggers, blockTime stays at 0 and the
+            // delay is the contact time. A delay of 0 or less is raised to 1 ms.
             float delayTime = hitAnim.GetTriggerTime(2) - blockTime;
             if (delayTime <= 0) {
                 delayTime = 0.001f;
@@ -1520,7 +1520,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl {
             Vector2 straightForward = Position + myDir;
 
             // There's a special case where the attacker is behind a friendly fighting unit - move around the mass
-            CollidableItem col = soldierGrid.GetCollidingEnemyOrBlocker(this, target, Radius, true);
+            CollidableItem col = soldierGrid.GetCollidingEnemyOrBlocker(this, straightForward, Radius, true);
             bool fwdBlocked = false;
             if (col != null) {
                 // A path blocked by terrain or by a friend makes the element sidestep 45 degrees
