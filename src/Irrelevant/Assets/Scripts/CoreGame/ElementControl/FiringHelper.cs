@@ -263,7 +263,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl {
                 Vector2 v2 = GameUtils.FacingToVec2(ProjectileFlatFacing);
                 // Horizontal and vertical parts are combined then normalised, so speed is
                 // LaunchVelocity times the factor, independent of pitch.
-                Vector3 launchVelocity = new Vector3(v2.x, Mathf.Sin(newAngle), v2.y);
+                Vector3 launchVelocity = new Vector3(v2.x*Mathf.Cos(newAngle), Mathf.Sin(newAngle), v2.y*Mathf.Cos(newAngle));
                 launchVelocity.Normalize();
                 launchVelocity *= at.LaunchVelocity*firingAngleReductionFactor;
 
