@@ -49,9 +49,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl {
             this.centerYOffest = centerYOffset;
  
             // Spacing spreads the outer proxies edge to edge. Example: width 5, radius 1, 3
-            // proxies gives (5-2)/2 = 1.5. A single proxy divides by zero here.
-            this.proxySeparationX = ( el.Element.Width - proxyRadius * 2f) / (numProxiesWide - 1 ) ;
-            this.proxySeparationY = ( el.Element.Depth - proxyRadius * 2f ) / ( numProxiesLong - 1 ) ;
+            // proxies gives (5-2)/2 = 1.5. A single proxy gets zero spacing.
+            this.proxySeparationX = numProxiesWide > 1 ? ( el.Element.Width - proxyRadius * 2f) / (numProxiesWide - 1 ) : 0f ;
+            this.proxySeparationY = numProxiesLong > 1 ? ( el.Element.Depth - proxyRadius * 2f ) / ( numProxiesLong - 1 ) : 0f ;
 
             unit = el.Unit;
             element = el;
