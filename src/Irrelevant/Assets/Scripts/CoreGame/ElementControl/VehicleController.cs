@@ -324,10 +324,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl
 			{
 				for (int y = 0; y < numProxiesLong; ++y)
 				{
-					// GetProxyPosition already adds the current Position, so testPos is added on
-					// top as an offset rather than as an absolute point. The current Facing is
-					// used, not testFacing.
-					Vector2 proxyPos = GetProxyPosition(x, y);
+					// The current Position is taken off the proxy position and the offset is turned
+					// from the current Facing to testFacing before testPos is added.
+					Vector2 proxyPos = GameUtils.RotateAboutOrigin2DDegrees(GetProxyPosition(x, y) - Position, Facing - testFacing);
 					proxyPos += testPos;
 
 					// Any single proxy overlapping an enemy or blocker makes the whole position
@@ -1002,6 +1001,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl
 				}
 				else
 				{
+					actorConfigs[attackingCrewIndex] = Configuration.Melee;
 					if (avatar != null)
 					{
 						avatar.SetConfig(attackingCrewIndex, Configuration.Melee);
