@@ -103,8 +103,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.HexMovement
                 {
                     MyDebug.Error("Battle", "Removing army from hex it is not in " + hex);
                 }
-                // The hex entry stays even once its list is empty. IsClaimedByAny still reports
-                // the hex as claimed after that.
+                // The hex entry stays even once its list is empty. IsClaimedByAny treats an
+                // empty list as unclaimed.
                 stacksInHex.Remove(st);
             }
             else
@@ -532,9 +532,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.HexMovement
         {
             List<UnitStack> occupying;
             int hash = GetPositionHash(pos);
-            // True even when the list is empty, because ReleaseHex removes stacks but never
-            // removes the entry for the hex.
-            if (occupiedHexes.TryGetValue(hash, out occupying))
+            // ReleaseHex removes stacks but never removes the entry for the hex, so an empty
+            // list means the hex is not claimed.
+            if (occupiedHexes.TryGetValue(hash, out occupying) && occupying.Count > 0)
             {
                 return true;
             }
@@ -810,7 +810,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.HexMovement
                 // into the room left; stacks are never split.
                 if(s.CurrentPos == targetPos)
                 {
-                    if (s.Stack.NumUnits <= unitsThatCanFit)
+                    if (s.Stack.NumUnits <= unitsThatCanFit - unitsFreed)
                     {
                         unitsFreed += s.Stack.NumUnits;
                     }
