@@ -217,13 +217,13 @@ namespace Irrelevant.Assets.Scripts.CoreGame.HexMovement {
             }
             else {
                 // A straight route that is cut off on time still comes back from GetSimplePath, so
-                // its full time is checked here and the request fails if it is too slow. This
-                // branch reads p.Index, so p must not be null when a straight route is found.
+                // its full time is checked here and the request fails if it is too slow. A null
+                // p gives a player index of -1, as in the constructor.
                 if (maxTime != float.MaxValue && avp.GetTime() > maxTime) {
                     //not enough time to move
                     return null;
                 }
-                avp.PlayerIndex = p.Index;
+                avp.PlayerIndex = (p != null) ? p.Index : -1;
                 avp._restrictions = mre;
             }
 
