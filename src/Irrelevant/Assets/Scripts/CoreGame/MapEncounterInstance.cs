@@ -923,7 +923,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
       SPos addHex = GetHexWhereUnitsCanBeAdded(p, hex, ut, 1);
       if (addHex.X != -1)
       {
-        Leader.NewLeaderAbilities nla = Leader.NewLeaderAbilities.General;
+        Leader.NewLeaderAbilities nla = newLeaderAbilities;
         newLeader = GameHelper.AddNewRandomLeaderAt(p, false, false, nla, addHex);
 
         //	If that stack is viewable, show the change
