@@ -222,6 +222,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 			// from it below.
 			MapResourceInstance.Resources = sg.MapResources;
 			MapResourceInstance.Map.InitForNewMap();
+			ambientSetsForResources.Clear();
 
 			foreach (MapResourceInstance mr in MapResourceInstance.Resources) {
 				if (mr._owningSettlementID != -1) {
