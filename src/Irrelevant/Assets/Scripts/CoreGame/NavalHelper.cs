@@ -70,8 +70,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame {
 			}
 
 			// carryingUnits lines up by index with embarkingUnits, so unit i boards carrier i.
-			for (int i=0; i<embarkingUnits.Count; i++) {
-				GameUnit gu=embarkingUnits[i];
+			List<GameUnit> unitsToMove=new List<GameUnit>(embarkingUnits);
+			for (int i=0; i<unitsToMove.Count; i++) {
+				GameUnit gu=unitsToMove[i];
 				st.RemoveUnit(gu,false,false);
 				EmbarkUnit(gu,carryingUnits[i]);
 			}
