@@ -64,12 +64,12 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 						UpdateBorderStatus(n);
 					}
 				} else {
-					borderMap[idx] = true;
+					borderMap[idx2] = true;
 					isBorder = true;
 				}
 			}
 
-			// Overwrites the write above, so only the neighbour scan result counts.
+			// Only the neighbour scan result counts for this hex.
 			borderMap[idx] = isBorder;
 		}
 
@@ -102,7 +102,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 							UpdateBorderStatus(n);
 						}
 					} else {
-						borderMap[idx] = true;
+						borderMap[idx2] = true;
 						isBorder = true;
 					}
 				}
