@@ -727,15 +727,15 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
             {
                 // AddDestroyBuildingsOrder stores the facility type index through the
                 // constructor's index argument, which sets indexParam. This search compares
-                // against intParam instead.
-                Facility f = set.Facilities.Find(x => { return x.Type.Index == intParam; });
+                // against indexParam.
+                Facility f = set.Facilities.Find(x => { return x.Type.Index == indexParam; });
                 if (f != null)
                 {
                     set.DestroyBuilding(f);
                 }
                 else
                 {
-                    MyDebug.Error("Orders", "Ordering destruction of a building that doesn't exist at " + set.Name + " index " + intParam);
+                    MyDebug.Error("Orders", "Ordering destruction of a building that doesn't exist at " + set.Name + " index " + indexParam);
                 }
             }
             else // external building
