@@ -108,11 +108,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
                     return tot;
                 }
                 case Stat.OwnPlusVassalsPopulation: {
-                    foreach (var settlement in Settlements.Settlement.OfPlayer(Player)) {
-                        // Settlement.OfPlayer already limits the loop to this player's
-                        // settlements, so the overlord test adds nothing here and vassal
-                        // population is not counted live. StoreForStartOfTurn counts vassals in a
-                        // separate pass.
+                    foreach (var settlement in Settlements.Settlement.Settlements) {
+                        // All settlements are checked so that both this player's own settlements
+                        // and those of direct or indirect vassals are counted live.
                         if (settlement.Owner == Player || Player.Relations.IsDirectOrIndirectOverlordOf(settlement.Owner)) {
                             tot += settlement.PopManager.TotalPopulation;
                         }
@@ -252,6 +250,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
                 if (settlement.Owner == Player) {
                     stat_ary[(int)Stat.Settlements]++;
                     stat_ary[(int)Stat.OwnPopulation] += settlement.PopManager.TotalPopulation;
+                    stat_ary[(int)Stat.OwnPlusVassalsPopulation] += settlement.PopManager.TotalPopulation;
                     stat_ary[(int)Stat.NumberOfBuildings] += settlement.Facilities.Count;
                     foreach (var facility in settlement.Facilities) {
                         if (facility.ExtBuilding != null) {
@@ -264,8 +263,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
                         }
                     }
                 } else if (Player.Relations.IsDirectOrIndirectOverlordOf(settlement.Owner)) {
-                    // OwnPlusVassalsPopulation only gathers vassal settlements in this pass, and
-                    // the player's own population is not added to it.
+                    // Vassal settlements add to OwnPlusVassalsPopulation here; the player's own
+                    // population is added in the branch above.
                     stat_ary[(int)Stat.OwnPlusVassalsPopulation] += settlement.PopManager.TotalPopulation;
                 }
             }
