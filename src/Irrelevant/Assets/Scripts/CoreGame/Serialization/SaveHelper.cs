@@ -64,6 +64,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Serialization
 
 					MyDebug.Info("Progress", "Saved game as " + Path.GetFileName(filePath));
 				}
+				else
+				{
+					return false;
+				}
 			}
 			catch (Exception ex)
 			{
