@@ -395,7 +395,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
                 return isFree;
             }
             // Not external, palace or temple
-            if (GetNumFreeSlots(true) <= 0)
+            if (GetNumFreeSlots(checkBuildQueue) <= 0)
                 return false;
             int[] freeSlots = GetFreeSlotCounts(checkBuildQueue);
             int size = bt.SlotSize;
