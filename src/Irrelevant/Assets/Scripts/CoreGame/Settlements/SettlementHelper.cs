@@ -704,7 +704,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
             int range = 1;
             // The rings widen one step at a time from the garrison hex. The nearest free hex that
             // suits the group is used.
-            while (!foundMoveTarget)
+            while (!foundMoveTarget && range <= SMap.CurWidth + SMap.CurHeight)
             {
                 List<SPos> hexesWithinRangeN = garrisonStack.LastMapPos.GetHexesAtRange(range, SMap.CurWidth, SMap.CurHeight);
                 foreach (SPos nHex in hexesWithinRangeN)
@@ -727,6 +727,12 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
                     }
                 }
                 range++;
+            }
+
+            // No free hex anywhere on the map: leave them on the garrison's square
+            if (!foundMoveTarget)
+            {
+                moveTarget = garrisonStack.LastMapPos;
             }
 
             // Move them there
