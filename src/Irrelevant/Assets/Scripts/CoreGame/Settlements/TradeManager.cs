@@ -110,9 +110,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 		}
 
 		/// <summary>
-		/// Distances and levels only ever rise here, since each is kept as a running maximum and
-		/// never reset first. A lost or damaged building therefore never lowers them. The later
-		/// comparisons with the old values detect gains only.
+		/// Distances and levels are reset and then rebuilt as a running maximum over undamaged
+		/// facilities. A lost or damaged building therefore lowers them. The later comparisons
+		/// with the old values detect gains and losses.
 		/// </summary>
 		public void CheckCapabilities()
 		{
@@ -121,6 +121,12 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			int oldLevel = TradeLevel;
 			int oldWaterLevel = WaterTradeLevel;
 			bool oldForwards = OnwardTrade;
+
+			TradeDistance = 0;
+			WaterTradeDistance = 0;
+			TradeLevel = 0;
+			WaterTradeLevel = 0;
+			OnwardTrade = false;
 
 			foreach (Facility fac in Settlement.Facilities)
 			{
@@ -285,6 +291,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 					}
 				}
 			}
+
+			CheckSupplyForDemand();
 
 			// Both caches are invalidated unconditionally, so the next Get call recalculates.
 			IsUpToDate = InternalUpToDate = false;
@@ -893,11 +901,12 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 		}
 
 		/// <summary>
-		/// ItemsCurrentlySupplied is never cleared here, so it only grows across updates. Removals
-		/// happen only through the event handlers.
+		/// ItemsCurrentlySupplied is rebuilt here from ItemsSupplied on each full update. Between
+		/// updates it changes only through the event handlers.
 		/// </summary>
 		private void PostUpdate()
 		{
+			ItemsCurrentlySupplied.Clear();
 			ItemsCurrentlySupplied.AddRange(ItemsSupplied);
 			IsUpToDate = InternalUpToDate = true;
 		}
