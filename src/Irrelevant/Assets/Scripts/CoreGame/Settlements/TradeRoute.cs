@@ -211,8 +211,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
         {
             Destroyed = true;
 
-            Destination.RemoveIncomingRoute(this);
-            Source.RemoveOutgoingRoute(this);
+            if (Destination != null)
+                Destination.RemoveIncomingRoute(this);
+            if (Source != null)
+                Source.RemoveOutgoingRoute(this);
         }
 
         
@@ -222,7 +224,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
             // route's path.
             foreach (TradeRoute tradeRoute in Routes)
             {
-                if (tradeRoute.Destroyed)
+                if (tradeRoute.Destroyed && tradeRoute.Path != null)
                     RemoveFromPathPatches(tradeRoute);
             }
             // Destroyed routes leave the global list only here, not in Destroy.
