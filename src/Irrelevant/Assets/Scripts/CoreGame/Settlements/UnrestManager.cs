@@ -520,10 +520,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
         {
             float val = NobleUnrest;
 
-            // The Armies and Leaders factors are zero or negative, so adding them here lowers the
-            // value instead of removing their suppression.
-            val += NobleFactors[(int)NobleUnrestFactors.Armies];
-            val += NobleFactors[(int)NobleUnrestFactors.Leaders];
+            // The Armies and Leaders factors are zero or negative, so subtracting them here
+            // removes their suppression.
+            val -= NobleFactors[(int)NobleUnrestFactors.Armies];
+            val -= NobleFactors[(int)NobleUnrestFactors.Leaders];
 
             return val;
         }
@@ -532,8 +532,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
         {
             float val = PeasantUnrest;
 
-            val += PeasantFactors[(int)PeasantUnrestFactors.Armies];
-            val += PeasantFactors[(int)PeasantUnrestFactors.Leaders];
+            val -= PeasantFactors[(int)PeasantUnrestFactors.Armies];
+            val -= PeasantFactors[(int)PeasantUnrestFactors.Leaders];
 
             return val;
         }
