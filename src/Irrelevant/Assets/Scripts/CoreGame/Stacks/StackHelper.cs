@@ -175,9 +175,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 			if (flag)
 			{
 				StackHelper.CreateAvatarIfVisible(unitStack);
-				// This assumes CreateAvatarIfVisible made an avatar. If the hex is unexplored for
+				// CreateAvatarIfVisible may not make an avatar. If the hex is unexplored for
 				// the current player, Avatar stays null here.
-				if (UIManager.CurrentScreen == UIManager.Screen.Settlement)
+				if (UIManager.CurrentScreen == UIManager.Screen.Settlement && unitStack.Avatar != null)
 				{
 					unitStack.Avatar.Show(false);
 				}
