@@ -157,6 +157,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 				// Builds a new path from the stack's current position to the same end, keeping its
 				// caps and restrictions.
 				HexPath = new HexMovePath(st.LastMapPos, st.HexPath.End, st.Player, st.HexPath.MoveCaps, st.HexPath.Restrictions);
+				NextTurnStartStep = 0;
 			}
 			else
 			{
