@@ -183,11 +183,11 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks {
                 }
             }
             List<int> moveToRow;
-            if(newRow >= NumRows) {
+            if(newRow >= NumRows && NumRows < MAX_LINES) {
                 moveToRow = new List<int>();
                 prefRows.Add(moveToRow);
             } else {
-                moveToRow = prefRows[newRow];
+                moveToRow = prefRows[Mathf.Min(newRow, NumRows - 1)];
             }
             if(newPosInLine > moveToRow.Count) {
                 moveToRow.Add(unitIndex);
