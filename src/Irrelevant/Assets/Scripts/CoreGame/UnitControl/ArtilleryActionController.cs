@@ -151,12 +151,13 @@ namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl
         }
 
         /// <summary>
-        /// TargetUnit is not cleared here. A unit target still set from earlier is what the engines
-        /// aim at.
+        /// TargetUnit is cleared here, so the engines aim at the building rather than a unit target
+        /// set earlier.
         /// </summary>
         public override void BeginFiringAtBuilding(BuildingCollisionObject target, SoldierGridManager grid)
         {
             this.soldierGrid = grid;
+            this.TargetUnit = null;
             this.TargetObject = target;
             foreach (Engine e in engines)
             {
