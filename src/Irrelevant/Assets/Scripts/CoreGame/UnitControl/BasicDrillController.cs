@@ -69,9 +69,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl {
         /// </summary>
         public override GameUnit.Position[] GetElementPositionsAt(GameUnit.Position p) {
             var gamePositions = new GameUnit.Position[Elements.Length];
-            // Uses all element counts, not only live ones, so the grid matches the one used when
-            // slots were allocated.
-            Formation.SetIndexPositions(gameUnit.ElementCounts);
+            // Uses live element counts, so the grid matches the one used when slots were
+            // allocated.
+            Formation.SetIndexPositions(gameUnit.LiveElementCounts);
             Quaternion q = Quaternion.Euler(0, p.Facing, 0);
             foreach(int i in gameUnit.LiveElementIndices()) {
                 byte row = Elements[i].FormationRow;
