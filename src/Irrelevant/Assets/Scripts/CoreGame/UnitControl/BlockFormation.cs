@@ -132,7 +132,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl {
             }
             // For example, 23 soldiers in 5 columns gives 3 in the last row; a full last row is
             // stored as Columns, not 0.
-            NumInLastRow = (byte) (numElements % Columns);
+            NumInLastRow = (byte) (Columns == 0 ? 0 : numElements % Columns);
             if(NumInLastRow == 0) NumInLastRow = Columns;
             FindMaxElementDimensions(elementCounts);
             Width = (Columns - 1) * maxElementWidth;
