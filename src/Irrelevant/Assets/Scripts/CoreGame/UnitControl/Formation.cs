@@ -103,10 +103,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl {
             var corners = new Vector3[4];
             corners[0] = new Vector3(-Width / 2, 0, 0);
             corners[1] = new Vector3(Width / 2, 0, 0);
-            // Depth is added toward +z, while rows are laid out toward -y, so this box points the
-            // opposite way from the row offsets.
-            corners[2] = new Vector3(-Width / 2, 0, Depth);
-            corners[3] = new Vector3(Width / 2, 0, Depth);
+            // Depth is added toward -z, matching rows laid out toward -y, so this box points the
+            // same way as the row offsets.
+            corners[2] = new Vector3(-Width / 2, 0, -Depth);
+            corners[3] = new Vector3(Width / 2, 0, -Depth);
             var min = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue);
             var max = new Vector3(float.MinValue, float.MinValue, float.MinValue);
             Quaternion q = Quaternion.Euler(0, facing, 0);
