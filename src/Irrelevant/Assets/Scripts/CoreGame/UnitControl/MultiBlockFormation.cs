@@ -677,6 +677,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl
                 // last pick, and may get the entirety of the second Element in the block. 
 
                 int allEls = elementsLeft[elementIndex];
+                int startEls = allEls;
                 float totalWeight = 0f;
                 for (int i = 0; i < subBlockWeights.Count; i++)
                     totalWeight += subBlockWeights[i];
@@ -689,7 +690,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl
                     // Rounded down, so the shares never exceed the total. Example: 7 elements with
                     // weights 1 and 2 give 2 and 4, and the remaining 1 is dealt round-robin
                     // below.
-                    int amount = (int)Mathf.Floor(num * elementCounts[elementIndex]);
+                    int amount = (int)Mathf.Floor(num * startEls);
                     containingSubBlocks[j].AddElements(elementIndex, amount);
                     elementsLeft[elementIndex] -= amount;
                     allEls -= amount;
