@@ -142,7 +142,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl
 
 					// Keep left elements moving vaguely ahead of the middle, and stop the rightmost elements 
 					// turning on the spot for ages waiting for the last few to catch up.
-					float maxTurnTime = 1f - (relativeRightDistance / translationDist);
+					float maxTurnTime = translationDist > 0f ? 1f - (relativeRightDistance / translationDist) : 1f;
 
 					if ( maxTurnTime < 0f )
 						maxTurnTime = 0f;
