@@ -633,8 +633,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 			if (other.HexPath == null) 
 				createSplit = false;
 			else if (other.Order == this.Order) {
-				if (Order == StackOrder.Attack && other.TargetStack == TargetStack) {
-					if (TrackTarget == other.TrackTarget)
+				if (Order == StackOrder.Attack) {
+					if (other.TargetStack == TargetStack && TrackTarget == other.TrackTarget)
 						createSplit = false;
 				} else 	if (Order == StackOrder.Move) {
 					if (DestinationSquare == other.DestinationSquare)
