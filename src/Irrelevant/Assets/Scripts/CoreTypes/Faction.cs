@@ -254,7 +254,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes {
         }
 
         /// <summary>
-        /// Replaces leader names that are not valid in this faction's name set with unused random
+        /// Replaces leader names that are not valid in this faction's personal-name set with unused random
         /// names. Returns how many leaders were renamed, and 0 when there were none.
         /// </summary>
         public int ForceValidPersonalNames(Player player) {
@@ -264,7 +264,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes {
                     LeaderData ld = u.Leader;
                     if (ld == null) { continue; }
 
-                    if (!PersonalNameSet.IsValid(NameSetName, ld.FirstName, ld.LastName)) {
+                    if (!PersonalNameSet.IsValid(PersonalNames, ld.FirstName, ld.LastName)) {
                         GameHelper.GetUnusedRandomName(player, out string first, out string last);
                         ld.FirstName = first;
                         ld.LastName = last;
@@ -999,7 +999,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes {
                 UnitStack us = UnitStack.GetStackAt(sq);
                 if (us == null) {
                     // A new stack is naval if any unit in the force has a naval type.
-                    us = new UnitStack(player, sq, null, Units.Exists(x => x.Type.IsNaval));
+                    us = new UnitStack(player, sq, null, Units.Exists(x => x.Type != null && x.Type.IsNaval));
                 }
 
                 // and its units
