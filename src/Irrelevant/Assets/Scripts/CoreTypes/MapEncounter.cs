@@ -159,18 +159,21 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
             // a slot for an encounter that could occur if all terrain and climate and map
             // length conditions were correct, singly.
             GreatestChanceToOccur = BaseChance;
+            float maxTerrainMod = 1.0f;
+            float maxClimateMod = 1.0f;
             foreach (Pair<string, float> terrainmods in TerrainModifiers)
             {
-                // Only boosting modifiers are multiplied in: with BaseChance 10 and terrain
+                // Only the largest boosting modifier is multiplied in: with BaseChance 10 and terrain
                 // modifiers 3 and 0.5, the result is 30.
-                if (terrainmods.second > 1.0f) // web only want max values
-                    GreatestChanceToOccur *= terrainmods.second;
+                if (terrainmods.second > maxTerrainMod) // web only want max values
+                    maxTerrainMod = terrainmods.second;
             }
             foreach (Pair<string, float> climatemods in ClimateModifiers)
             {
-                if (climatemods.second > 1.0f)
-                    GreatestChanceToOccur *= climatemods.second;
+                if (climatemods.second > maxClimateMod)
+                    maxClimateMod = climatemods.second;
             }
+            GreatestChanceToOccur *= maxTerrainMod * maxClimateMod;
 
         }
         //=======================================================================
