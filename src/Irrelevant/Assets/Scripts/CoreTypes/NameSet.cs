@@ -46,6 +46,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
         private NameSet(IXMLNode xr)
         {
             SetName = XmlHelper.GetAttributeValue(xr, "Name");
+            ID = SetName;
             nextName = XmlHelper.GetAttributeValue(xr, "Next");
             foreach (IXMLNode z in xr.Children)
             {
