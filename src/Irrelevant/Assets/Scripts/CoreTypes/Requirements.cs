@@ -523,7 +523,8 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
                 }
 
                 Requirement req = Requirement.CreateFromXmlElement(child);
-                this.Add(req);
+                if (req != null)
+                    this.Add(req);
             }
         }
 
@@ -807,8 +808,8 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
 
             if (requirement == null)
             {
-                // An unknown element value yields null after reporting. ReadXMLElement still adds
-                // that null to the list.
+                // An unknown element value yields null after reporting. ReadXMLElement skips
+                // that null.
                 XmlErrorHelper.UnexpectedElement(xr, "Requirements");
             }
             else
