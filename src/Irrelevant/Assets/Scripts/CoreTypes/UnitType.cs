@@ -1033,6 +1033,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes {
 		public static void OnQualityLevelChanged() {
 			foreach (UnitType ut in Types.Values) {
 				foreach (Element el in ut.Elements) {
+					el.LODDistances = null;
 					el.SetLODDistances();
 				}
 			}
@@ -1739,7 +1740,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes {
 			string translatedCardTag = null;
 			string tags = null;
 			int minEra = 0;
-			int maxEra = 0;
+			int maxEra = int.MaxValue;
 
 			foreach (XMLAttribute a in xr.Attributes) {
 				switch (a.name) {
@@ -1790,7 +1791,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes {
 				newut.GetTranslatedText();
 			}
 			// Era bounds are always overwritten, so an era variant with no era attributes gets
-			// 0..0 rather than the base unit's range.
+			// 0 with no upper limit rather than the base unit's range.
 			newut.MinEra = minEra;
 			newut.MaxEra = maxEra;
 			if (unitSet != null) {
