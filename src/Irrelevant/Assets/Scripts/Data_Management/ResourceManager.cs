@@ -204,8 +204,8 @@ namespace Irrelevant.Assets.Scripts.Data_Management
             }
             else // unable to find the file in the external directory. Check internally.
             {
-                // The built-in fallback uses the original name, with any extension it has.
-                return Resources.Load(name) as AudioClip;
+                // The built-in fallback uses the original name without its extension.
+                return Resources.Load(Path.ChangeExtension(name, null)) as AudioClip;
             }
         }
         
