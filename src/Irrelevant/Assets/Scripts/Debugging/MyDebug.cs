@@ -202,6 +202,17 @@ namespace Irrelevant.Assets.Scripts.Debugging
 							{
 								flag2 = true;
 							}
+							else
+							{
+								for (int m = 0; m < count2; m++)
+								{
+									if (list[j][m].m_msg == msg)
+									{
+										flag2 = false;
+										break;
+									}
+								}
+							}
 							if (flag2)
 							{
 								m_timestamp++;
