@@ -72,6 +72,7 @@ namespace Irrelevant.Assets.Scripts.Effects {
 
 				if (obj.fadeAmount <= 0) {
 					obj.gameObject.SetActive(false);
+					obj.UseFadableMaterials(false);
 				} else if (obj.fadeAmount >= 1f) {
 					obj.UseFadableMaterials(false);
 				}
