@@ -49,9 +49,9 @@ namespace Irrelevant.Assets.Scripts.Effects {
 				m_fadeColor = m_defaultColor;
 				m_fadeColor.a = value;
 
-				// Uses renderer.material, which, for the object's current material, may be a
-				// per-object instance.
-				gameObject.renderer.material.color = m_fadeColor;
+				// Uses renderer.sharedMaterial, so the object's current material is changed
+				// directly rather than copied.
+				gameObject.renderer.sharedMaterial.color = m_fadeColor;
 			}
 		}
 
@@ -69,6 +69,7 @@ namespace Irrelevant.Assets.Scripts.Effects {
 					int index = m_freeMaterials.Count - 1;
 					mat = m_freeMaterials[index];
 					m_freeMaterials.RemoveAt(index);
+					mat.shader = m_defaultMat.shader;
 					mat.CopyPropertiesFromMaterial(m_defaultMat);
 				} else {
 					mat = new Material(m_defaultMat);
