@@ -451,9 +451,8 @@ namespace Irrelevant.Assets.Scripts.HelpAndAdvice {
             }
             if (reload) {
                 // On reload the previous items are kept aside so records survive; AdviceItems is
-                // cleared below, so this depends on the old dictionary being replaced rather than
-                // cleared in place.
-                oldAdviceItems = AdviceItems;
+                // cleared below, so a copy of the old dictionary is kept.
+                oldAdviceItems = new Dictionary<string, AdviceItem>(AdviceItems);
             } else {
                 oldAdviceItems = null;
             }
