@@ -238,8 +238,10 @@ namespace Irrelevant.Assets.Scripts.HelpAndAdvice
         public static void ReadData(bool reload)
         {
             // Order matters. The contents page is built from the pages loaded just above. The
-            // not-found page is added after it, so it is never listed. On a repeat call only the
-            // contents page is replaced; the XML pages and the not-found page are appended again.
+            // not-found page is added after it, so it is never listed. On a repeat call all pages
+            // are cleared first and then built again.
+            Pages.Clear();
+            contentsPage = null;
             ReadDataFromResource("XML/HelpPage");
             CreateContentsPage();
             CreateNotFoundPage();
