@@ -93,6 +93,7 @@ namespace Irrelevant.Assets.Scripts.Models
         {
             MeshRenderer rend = banner.GetComponent<MeshRenderer>();
             Material[] mats = rend.sharedMaterials;
+            Material oldPole = mats[0];
 
             if (distance == 0)
             {
@@ -116,6 +117,11 @@ namespace Irrelevant.Assets.Scripts.Models
             }
 
             rend.sharedMaterials = mats;
+
+            if (oldPole != null && oldPole != mats[0] && oldPole != commonPoleShaderNear && oldPole != commonPoleShaderFar && oldPole != commonPoleShaderFadable)
+            {
+                UnityEngine.Object.Destroy(oldPole);
+            }
         }
 
         public static GameObject AllocateUnitOrMiniBanner(Player p, String bannerName)
