@@ -726,7 +726,7 @@ namespace Irrelevant.Assets.Scripts.Models
                             }
                             wallLevels[i].prefab = wallPrefab;
 
-                            lst = ProcessWallProxies(wallPrefab);
+                            lst = (wallPrefab != null) ? ProcessWallProxies(wallPrefab) : new List<ProxyRef>();
                         }
                         else
                         {
