@@ -110,6 +110,8 @@ namespace Irrelevant.Assets.Scripts.Models
                     // The level from caps indexes replacementMats, so it must lie within
                     // 0..MaxLevel.
                     int level = caps.Level(tm.Capability);
+                    if (tm.replacementMats[level] == null)
+                        continue;
                     ret = tm.replacementMats[level];
                     MyDebug.Info("Resources", mat.name + " replaced with " + ret.name);
                     mat = ret;
