@@ -75,10 +75,9 @@ namespace Irrelevant.Assets.Scripts.Settings
 			System.Type t = target.GetType();
 
 			string prefix = string.Empty;
-			// The prefix comes only from the attribute on the concrete type, with inherit false.
-			// UpdateValues selects classes with inherit true, so a subclass that inherits the
-			// attribute gets an empty prefix and a warning.
-			object[] pfixes = t.GetCustomAttributes(typeof(SaveInSettings), false);
+			// The prefix comes from the attribute on the concrete type or, failing that, from the
+			// nearest base class that carries it, matching the inherit true used by UpdateValues.
+			object[] pfixes = t.GetCustomAttributes(typeof(SaveInSettings), true);
 			if (pfixes != null && pfixes.Length > 0)
 			{
 				var prux = pfixes[0] as SaveInSettings;
