@@ -168,10 +168,13 @@ namespace Irrelevant.Assets.Scripts.Sound
 
         public static void ClearAll()
         {
-            // Assumes every active entry has a live sound.
+            // Entries whose voice failed to start have no sound to stop.
             foreach (DynamicSoundSource ds in activeSounds)
             {
-                ds.sound.Stop();
+                if (ds.sound != null)
+                {
+                    ds.sound.Stop();
+                }
             }
             activeSounds.Clear();
 
