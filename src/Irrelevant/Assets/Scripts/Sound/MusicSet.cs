@@ -48,14 +48,14 @@ namespace Irrelevant.Assets.Scripts.Sound
             {
                 return null;
             }
-            if (TrackNames.Count == 1)
+            if (TrackNames.Count == 1 || TrackNames.TrueForAll(t => t == lastPlayed))
             {
                 lastPlayed = TrackNames[0];
                 return lastPlayed;
             }
 
             string track;
-            // Needs at least two distinct names. If every entry equals lastPlayed, this loop never
+            // At least one entry differs from lastPlayed here, so this loop
             // ends.
             do
             {
