@@ -424,6 +424,7 @@ namespace Irrelevant.Assets.Scripts.Sound
             soundInstance.Clip = clip;
             //position doesnt matter as its 2d
             soundInstance.Volume = PlayerSettings.Instance.SFXVolume * volume;
+            soundInstance.Looped = false;
             soundInstance.Play();
             managedSounds.Add(soundInstance);
         }
