@@ -175,7 +175,7 @@ namespace Irrelevant.Assets.Scripts.Terrain {
 
             // create vertices and triangles
             Vector3[] vertices = new Vector3[totalVertCount];
-            // Normals are left as zero vectors, and nothing here recalculates them.
+            // Normals are copied from each item's mesh.
             Vector3[] normals = new Vector3[totalVertCount];
             Vector2[] uvs = new Vector2[totalVertCount];
             Vector2[] uv2s = new Vector2[totalVertCount];
@@ -195,11 +195,13 @@ namespace Irrelevant.Assets.Scripts.Terrain {
                 Mesh m = envItem.LODs[(int)season][lod].meshes[0];
 
                 Vector3[] meshVerts = m.vertices;
+                Vector3[] meshNormals = m.normals;
                 Vector2[] meshUvs = m.uv;
                 Vector2[] meshUv2s = m.uv2;
 
                 for (int j = 0; j < m.vertexCount; j++) {
                     vertices[currV] = meshVerts[j] + posBackAdjust + itm.Pos;
+                    normals[currV] = meshNormals[j];
                     uvs[currV] = meshUvs[j];
                     uv2s[currV] = meshUv2s[j];
 
@@ -239,7 +241,7 @@ namespace Irrelevant.Assets.Scripts.Terrain {
             // maximumDistance + bounds.magnitude 
             // Force all ground cover items to ideally not pop.  Use custom sizing for those that need to pop
             // thus doing up to twice the draws is ok because we are fill-rate limited.
-            float distToAdd = Mathf.Sqrt(maxDistance) + mesh.bounds.extents.magnitude / 2;
+            float distToAdd = Mathf.Sqrt(data[0].Item.MaxDistance(lod, season)) + mesh.bounds.extents.magnitude / 2;
             maxDistance = distToAdd * distToAdd;
 
             Initialized = true;
@@ -277,7 +279,7 @@ namespace Irrelevant.Assets.Scripts.Terrain {
             // Force all ground cover items to ideally not pop.  Use custom sizing for those that need to pop
             // thus doing up to twice the draws is ok because we are fill-rate limited.
             // Add extra 10 units
-            float distToAdd = Mathf.Sqrt(maxDistance) + mesh.bounds.extents.magnitude / 2;
+            float distToAdd = Mathf.Sqrt(itemSet.Items[0].MaxDistance(lod, season)) + mesh.bounds.extents.magnitude / 2;
             distToAdd += 10;
             maxDistance = distToAdd * distToAdd;
 
