@@ -306,11 +306,12 @@ namespace Irrelevant.Assets.Scripts.Terrain
             {
                 ObjectHelper.Deactivate(objectList[i]);
                 freeObjects[i] = (ushort)i;
-                lodDetails[i].alive = false;
-                // After the first ClearAll, a slot keeps its item reference, so an item may be
-                // released again here even though OwnerDestroyed already released it.
-                if (lodDetails[i].item != null)
+                // Only a live slot still holds an unreleased item; dead slots had theirs released
+                // by OwnerDestroyed or an earlier ClearAll, and their stale reference is dropped.
+                if (lodDetails[i].alive && lodDetails[i].item != null)
                     lodDetails[i].item.Release();
+                lodDetails[i].item = null;
+                lodDetails[i].alive = false;
                 
             }
             nextLodToTest = 0;
