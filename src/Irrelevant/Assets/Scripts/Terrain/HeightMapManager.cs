@@ -303,9 +303,16 @@ namespace Irrelevant.Assets.Scripts.Terrain
                 rwl.ReadUnlock();
                 return rc[hIndex];
             }
-            // Another thread may also have missed on the same block; after the upgrade this code
-            // does not re-check cacheMaps and takes a fresh LRU slot regardless.
+            // Another thread may also have missed on the same block and filled it during the
+            // upgrade, so cacheMaps is checked again before a fresh LRU slot is taken.
             rwl.ChangeReadToWriteLock();
+            hIndex = cacheMaps[hmcmLev][hmX, hmY];
+            if (hIndex != -1)
+            {
+                rc.SetUsed(hIndex);
+                rwl.WriteUnlock();
+                return rc[hIndex];
+            }
             hIndex = hmCaches[hmcmLev].GetLeastRecentlyUsed();
             SPos spos = indexToPosition[hmcmLev][hIndex];
             // An X of -1 marks a slot that has never been assigned, so there is no old owner to
@@ -322,8 +329,14 @@ namespace Irrelevant.Assets.Scripts.Terrain
             cacheMaps[hmcmLev][hmX, hmY] = hIndex;
             indexToPosition[hmcmLev][hIndex] = new SPos(hmX, hmY);
             hm = rc[hIndex];
-            FillHeightsForPatch(hm, pos, pps);
-            rwl.WriteUnlock();
+            try
+            {
+                FillHeightsForPatch(hm, pos, pps);
+            }
+            finally
+            {
+                rwl.WriteUnlock();
+            }
             return hm;
         }
 
@@ -563,9 +576,8 @@ namespace Irrelevant.Assets.Scripts.Terrain
             var retVal = new byte[pixels.Length];
             for (var i = 0; i < retVal.Length; i++)
             {
-                // Alpha is scaled by 256, so a full alpha of 1.0 gives 256, which overflows the
-                // byte cast.
-                retVal[i] = (byte) (pixels[i].a * 256); // copy the alpha
+                // Alpha is scaled by 256 and capped at 255, so a full alpha of 1.0 fits the byte.
+                retVal[i] = (byte) Mathf.Min(pixels[i].a * 256, 255.0f); // copy the alpha
             }
             // these are needed for bitmask manipulation
             hmData[0] = t.width;
@@ -1421,10 +1433,10 @@ namespace Irrelevant.Assets.Scripts.Terrain
                         {
                             continue; // its inside
                         }
-                        // Each factor goes negative past its blend distance. If both go negative,
-                        // their product turns positive again, which the clamp does not remove.
-                        var bx = 1.0f - Mathf.Abs(((dx) / HeightMapManager.embeddedXBlendDist));
-                        var by = 1.0f - Mathf.Abs(((dy) / HeightMapManager.embeddedYBlendDist));
+                        // Each factor is floored at 0 past its blend distance, so the product
+                        // stays 0 there.
+                        var bx = Mathf.Max(0.0f, 1.0f - Mathf.Abs(((dx) / HeightMapManager.embeddedXBlendDist)));
+                        var by = Mathf.Max(0.0f, 1.0f - Mathf.Abs(((dy) / HeightMapManager.embeddedYBlendDist)));
                         var b = Utils.Clamp((bx * by), 0.0f, 1.0f);
                         var nH = (h * b) + (heights[i, j] * (1.0f - b));
                         heights[i, j] = nH;
