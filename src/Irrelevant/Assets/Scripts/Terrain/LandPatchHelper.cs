@@ -1784,8 +1784,8 @@ namespace Irrelevant.Assets.Scripts.Terrain {
 				width = QuarterVertIndices[sy, sx + 1][0].PointsPerQuarter;
 			}
 
-			float vIncr = (texV2 - texV1) / (float)height;
-			float uIncr = (texU2 - texU1) / (float)width;
+			float vIncr = (texV2 - texV1) / (float)width;
+			float uIncr = (texU2 - texU1) / (float)height;
 			for (int t = 0; t < width; ++t) {
 				int ind = edgeVertInfo.topRight + edgeVertInfo.rightEdgeStride * t;
 				uvs[ind] = new Vector2(texU2, texV1 + t * vIncr);
@@ -1887,7 +1887,7 @@ namespace Irrelevant.Assets.Scripts.Terrain {
 			SPos sPos = new SPos(squareX, squareY);
 			bool gotFow = false;
 			Irrelevant.Assets.Scripts.CoreGame.Players.PlayerKnowledge pk = null;
-			if (GameWorldController.ShouldShowFogOfWar()) {
+			if (GameWorldController.ShouldShowFogOfWar() && GameController.CurrentPlayer != null) {
 				gotFow = true;
 				pk = GameController.CurrentPlayer.Knowledge;
 			}
