@@ -54,9 +54,9 @@ namespace Irrelevant.Assets.Scripts.Terrain.MapGeneration
                 }
             }
 
-            // Needs ClimateType set here, so the ClimateType attribute must be present and known
-            // or this line dereferences null.
-            DefaultTerrainType = TerrainType.GetTerrainTypeFromID(defId, ClimateType.ID);
+            // Needs ClimateType set here; when the ClimateType attribute is missing or unknown the
+            // default terrain is left null and reported below.
+            DefaultTerrainType = ClimateType == null ? null : TerrainType.GetTerrainTypeFromID(defId, ClimateType.ID);
             if (DefaultTerrainType == null)
             {
                 XmlErrorHelper.UnknownReference(defId, "Terrain Type", "ClimateGeneratorData");
