@@ -194,9 +194,9 @@ namespace Irrelevant.Assets.Scripts.Terrain.MapGeneration
 
         public void CountLandHexes(SMap map)
         {
-            // Starts at one before counting any hex, so the result is one more than the land
+            // Starts at zero before counting any hex, so the result is the number of land
             // hexes.
-            NumLandHexes++;
+            NumLandHexes = 0;
             for (int i = 0; i < NumHexes; i++)
             {
                 SPos pos = hexes[i];
@@ -489,6 +489,21 @@ namespace Irrelevant.Assets.Scripts.Terrain.MapGeneration
                             {
                                 candidateNext = adjacent[i];
                                 break;
+                            }
+                        }
+                        if (candidateNext == -1)
+                        {
+                            for (int i=0; i < 3; i++)
+                            {
+                                if (adjacent[i] == previous || adjacent[i] == prevprevious)
+                                {
+                                    continue;
+                                }
+                                if (adjacents[adjacent[i]].Count == 1)
+                                {
+                                    candidateNext = adjacent[i];
+                                    break;
+                                }
                             }
                         }
                     }
