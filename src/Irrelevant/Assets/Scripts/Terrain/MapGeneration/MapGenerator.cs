@@ -258,6 +258,14 @@ namespace Irrelevant.Assets.Scripts.Terrain.MapGeneration
             for (int i = 0; i < climateSet.ClimateGeneratorUses.Count; i++)
             {
                 List<MapCell> cellsInClimate = cellsByClimate[i];
+                if (cellsInClimate.Count == 0)
+                {
+                    cellsInClimate = mapCells.FindAll(delegate (MapCell c) { return c.Seed.ClimateGeneratorIndex == i; });
+                }
+                if (cellsInClimate.Count == 0)
+                {
+                    continue;
+                }
 
                 ClimateGeneratorData cg = climateSet.ClimateGeneratorUses[i].ClimateGenerator;
                 int numSubClimates = cg.SubClimates.Count;
@@ -265,8 +273,8 @@ namespace Irrelevant.Assets.Scripts.Terrain.MapGeneration
                 // find the extremes of cell used by this climate group so that we can place
                 // trial centres within this boundary
                 int xMin = int.MaxValue;
-                // If a climate has no qualifying cells these bounds stay at int.MaxValue/MinValue,
-                // and rng.Next(min, max) then throws because min is above max.
+                // If a climate has no qualifying cells, all of its cells are used for these
+                // bounds instead.
                 int yMin = int.MaxValue;
                 int xMax = int.MinValue;
                 int yMax = int.MinValue;
@@ -1072,13 +1080,13 @@ namespace Irrelevant.Assets.Scripts.Terrain.MapGeneration
         /// <summary>
         /// Builds hex offsets for a blob: a horizontal core of coreLength hexes and rings around
         /// it, with each hex of the last ring kept with probability equal to the fractional part of
-        /// rings; offsets are then moved to center and those off the map dropped.
+        /// rings, or always when rings is whole; offsets are then moved to center and those off the map dropped.
         /// </summary>
         private static List<SPos> GetBlobPositions(SPos center, float rings, int coreLength)
         {
             List<SPos> positions = new List<SPos>();
             int fullRings = Mathf.CeilToInt(rings);
-            float partial = rings - Mathf.Floor(rings);
+            float partial = (rings == Mathf.Floor(rings)) ? 1f : rings - Mathf.Floor(rings);
 
             // create the core
             int half = coreLength / 2;
@@ -1102,8 +1110,8 @@ namespace Irrelevant.Assets.Scripts.Terrain.MapGeneration
                 for (int x = startX; x <= endX; x++)
                 {
                     // The last ring rolls for each hex, so with rings 2.3 each outer hex is kept
-                    // with probability 0.3; for a whole number the partial is 0, and the last ring
-                    // adds nothing.
+                    // with probability 0.3; for a whole number the partial is 1, and the last ring
+                    // is kept whole.
                     if (lastRing == false || rng.NextDouble() < partial)
                     {
                         positions.Add(new SPos(x, k));
