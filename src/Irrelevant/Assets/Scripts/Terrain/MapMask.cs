@@ -218,7 +218,7 @@ namespace Irrelevant.Assets.Scripts.Terrain
         internal void SetAllSquares()
         {
             for (int y = 0; y < height; ++y) {
-                LineMaskSegment seg = new LineMaskSegment(0, width, 0);
+                LineMaskSegment seg = new LineMaskSegment(0, width-1, 0);
                 lines[y] = seg;
             }
             nextArea = 1;
@@ -310,7 +310,7 @@ namespace Irrelevant.Assets.Scripts.Terrain
             int minY = 0;
             while (minY < lines.Length && lines[minY] == null) minY++;
             int maxY = minY;
-            while (maxY < lines.Length-1 && lines[maxY] != null) maxY++;
+            for (int y = minY; y < lines.Length; ++y) if (lines[y] != null) maxY = y;
             int minX = int.MaxValue;
             int maxX = int.MinValue;
             for (int y = minY; y < lines.Length; ++y) {
