@@ -177,6 +177,7 @@ namespace Irrelevant.Assets.Scripts.Terrain
             for (int i = 1; i <= threadCount; i++)
             {
                 Thread thread = new Thread(ProcessWorkRequests);
+                thread.IsBackground = true;
                 thread.Start();
             }
         }
@@ -789,9 +790,10 @@ namespace Irrelevant.Assets.Scripts.Terrain
                 DestroySubObjects();
 
             }
-            // Invalidating here makes sure the next visible frame resets this patch and increments
-            // Generation. Results queued before the destroy are then ignored.
+            // Invalidating here makes sure the next visible frame resets this patch. Generation is
+            // incremented now, so results queued before the destroy are then ignored.
             Invalidate();	//Not 100% sure if this helps stop the behaviour, but probably won't hurt
+            Generation++;
         }
 
         //Destroy objects that are self contained - don't have their own meshes etc.
