@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.IO;
 using UnityEngine;
@@ -366,11 +367,28 @@ namespace Irrelevant.Assets.Scripts.Terrain
 			}
 		}
 
+		private sealed class MapSaveBinder : SerializationBinder
+		{
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				if (typeName == typeof(MapSaveHelper).FullName)
+				{
+					return typeof(MapSaveHelper);
+				}
+				if (typeName.StartsWith("System.Collections.Generic.List`1[[System.String,", StringComparison.Ordinal))
+				{
+					return typeof(List<string>);
+				}
+				throw new SerializationException("Unexpected type in map data: " + typeName);
+			}
+		}
+
 		private void InitFromStream(Stream dataStream)
 		{
 			try
 			{
 				BinaryFormatter deserializer = new BinaryFormatter();
+				deserializer.Binder = new MapSaveBinder();
 				MapSaveHelper helper = (MapSaveHelper)deserializer.Deserialize(dataStream);
 				Width = helper.Width;
 				Height = helper.Height;
