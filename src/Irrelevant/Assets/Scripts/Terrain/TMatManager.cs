@@ -204,13 +204,13 @@ namespace Irrelevant.Assets.Scripts.Terrain
             TextureWidths = new List<float>(count);
             for (var i = 0; i < count; i++)
             {
-                // A material that fails to load is skipped, so later indices shift down by one and
-                // no longer match TerrainType.MaterialNames.
+                // A material that fails to load is replaced by a plain terrain material, so every
+                // index still matches TerrainType.MaterialNames.
                 var mat = (Material) Resources.Load(matNames[i], typeof(Material));
                 if (mat == null)
                 {
                     MyDebug.Error("Resources", "Material not found " + matNames[i]);
-                    continue;
+                    mat = new Material(Shader.Find(TERRAIN_SHADER));
                 }
                 // Base materials render in the terrain queue; overlays get the separate overlay
                 // queue in CreateOverlayMaterials.
@@ -234,8 +234,7 @@ namespace Irrelevant.Assets.Scripts.Terrain
             // Overlay materials
             overlayMaterials = new int[count];
             // Runs after the composites, so overlay indices come after them; count is the number
-            // of material names, which is larger than the number of loaded materials if any failed
-            // to load.
+            // of material names, which equals the number of base materials.
             CreateOverlayMaterials(count);
 
             // The colour materials are built last; the terrain ones read overlay indices for water
