@@ -112,6 +112,7 @@ namespace Irrelevant.Assets.Scripts.Terrain
 			IsSea = other.IsSea;
 			IsRiver = other.IsRiver;
 			IsLake = other.IsLake;
+			OffMap = other.OffMap;
 			// BaseType is set only for climate variants and stays null for default types. The
 			// material readers use it to tell which seasons a variant has overridden.
 			this.BaseType = other;
@@ -152,10 +153,9 @@ namespace Irrelevant.Assets.Scripts.Terrain
 			FoodProduction2 = other.FoodProduction2;
 			Grazing = other.Grazing;
 
-			// This shares the same list instance, not a copy. An Improvement element read in
-			// ReadChildElements for a variant is added to the base type's list and to every other
-			// variant of that type.
-			AllowedImprovements = other.AllowedImprovements;
+			// This is a copy of the list, not the same instance. An Improvement element read in
+			// ReadChildElements for a variant is added only to that variant's list.
+			AllowedImprovements = new List<ImprovementPotential>(other.AllowedImprovements);
 
 			Floods = other.Floods;
 			IsFlooded = other.IsFlooded;
