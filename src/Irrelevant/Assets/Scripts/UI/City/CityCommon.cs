@@ -379,6 +379,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
             EventListenerEx.Get(moneyButton.gameObject).onClick += ModeButtonHandler;
             EventListenerEx.Get(foodButton.gameObject).onClick += ModeButtonHandler;
             EventListenerEx.Get(populationButton.gameObject).onClick += ModeButtonHandler;
+            EventListenerEx.Get(growthButton.gameObject).onClick += ModeButtonHandler;
             EventListenerEx.Get(nobleUnrestButton.gameObject).onClick += ModeButtonHandler;
             EventListenerEx.Get(peasantUnrestButton.gameObject).onClick += ModeButtonHandler;
 
