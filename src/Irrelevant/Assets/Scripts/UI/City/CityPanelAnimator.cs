@@ -36,8 +36,12 @@ namespace Irrelevant.Assets.Scripts.UI.City
 		
 		public void Extend(float moveDist, float time)
 		{
-			// Extend shifts both the target and the span, so easing continues across the larger
-			// distance.
+			// Extend shifts both the target and the span, so a move under way eases across the
+			// larger distance; from rest the span starts at the new distance alone.
+			if (this.IDCurrent == this.IDTarget)
+			{
+				this.MoveDist = 0f;
+			}
 			this.IDTarget += moveDist;
 			this.MoveDist += moveDist;
 			this.iDMoveRate = Mathf.Abs(moveDist / time);
