@@ -1227,7 +1227,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			ConfirmationBox.YesNoDelegate onYesButton = DestroyBuildingCallback;
 			BuildingGroup buildingGroup = activePools[currentIDescriptionPool];
 			Facility facility = buildingGroup.Buildings[currentIDescriptionType];
-			if (CanBeDestroyed(facility))
+			if (CanBeDestroyed(facility) && CityCommon.CurrentSettlement.TurmoilTurnsLeft == 0)
 			{
 				Sound2D.PlayUI("DefaultButton");
 				string text = facility.Type.ScreenName;
