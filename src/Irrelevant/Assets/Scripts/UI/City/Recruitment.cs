@@ -1151,7 +1151,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			int num = 0;
 			foreach (Assets.Scripts.CoreTypes.UnitType unitType in pool.UnitTypes)
 			{
-				string text = unitType.Description;
+				string text = GameTextHelper.GetExtendedUnitDescription(unitType);
 				string toPrint;
 				NGUIText.WrapText(text, out toPrint);
 				int num2 = (int)NGUIText.CalculatePrintedSize(toPrint).y;
