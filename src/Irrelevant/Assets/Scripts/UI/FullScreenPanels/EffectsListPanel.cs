@@ -86,7 +86,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
         public void AddHeader(string translatedText)
         {
             GameObject go = NGUITools.AddChild(GameObject, headerTemplate);
-            // A header never advances currentPos, so the following item starts from the same y
+            // A header moves currentPos to its own y, so the following item starts from that y
             // plus headerToItemOffset.
             Vector3 newPos = currentPos;
             // The first header of a list sits exactly at firstItemPos; only later headers get the
@@ -96,6 +96,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
                 newPos.y += secondHeaderOffset;
             }
             go.transform.localPosition = newPos;
+            currentPos = newPos;
 
             // Marks the header so the next AddItem inserts the header-to-item gap.
             lastItemWasHeader = true;
