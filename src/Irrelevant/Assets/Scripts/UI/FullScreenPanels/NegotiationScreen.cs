@@ -1417,18 +1417,24 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels {
             }
 
             /// <summary>
-            /// Text that is not a number becomes 0, and values above the maximum are clamped and
-            /// written back. There is no lower bound here, unlike the spinner's minimum of 1.
+            /// Text that is not a number becomes 0, and values outside the spinner's minimum and
+            /// the maximum are clamped and written back.
             /// </summary>
             private void InputSubmitted() {
                 int entered;
                 if (int.TryParse(inputField.value, out entered)) {
                     // Various checks, but only offsets are relevant  here
                     int max = GetMaxValue();
+                    int min = GetMinValue();
 
                     if (entered > max) {
                         entered = max;
                         inputField.value = max.ToString();
+                        inputField.UpdateLabel();
+                    }
+                    if (entered < min) {
+                        entered = min;
+                        inputField.value = min.ToString();
                         inputField.UpdateLabel();
                     }
                 } else {
@@ -1455,6 +1461,9 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels {
 
                     if (entered > max) {
                         entered = max;
+                    }
+                    if (entered < GetMinValue()) {
+                        entered = GetMinValue();
                     }
                 } else {
                     // Non-number entered
