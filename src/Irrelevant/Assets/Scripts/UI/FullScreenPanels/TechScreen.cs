@@ -651,8 +651,8 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
         {
             // Remove the old cards
             ClearItemPanel(false);
-            // Cards go back to the pool through Release. The other children are only detached and
-            // hidden by ClearItemPanel.
+            // Cards go back to the pool through Release. ClearItemPanel destroys the link sprites
+            // and only detaches and hides the other children.
             ClearActiveCards();
             TechManager tm = GameController.CurrentPlayer.TechManager;
 
@@ -811,7 +811,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
             {
                 go.SetActive(false);
                 go.transform.parent = null;
-                if (destroyClearedItems)
+                if (destroyClearedItems || IsLinkSprite(go))
                 {
                     UnityEngine.Object.Destroy(go);
                 }
@@ -820,6 +820,12 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
                     NGUITools.SetActive(go, false);
                 }
             }
+        }
+
+        private static bool IsLinkSprite(GameObject go)
+        {
+            UISprite s = go.GetComponent<UISprite>();
+            return s != null && s.spriteName == "Solid White" && s.atlas == TechItemCard.Atlas;
         }
 
         #region Details panel methods
