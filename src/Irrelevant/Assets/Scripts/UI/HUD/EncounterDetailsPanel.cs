@@ -193,9 +193,9 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
 
         // if the player has enough gold, then the accept button is enabled
         this.acceptButton.isEnabled = me.CanMeetCosts(ldr);
-        // A must-accept encounter cannot be declined. The decline button is disabled and only the
-        // accept path remains.
-        this.dontAcceptButton.isEnabled = !(me.EncounterType.MustAccept);
+        // A must-accept encounter cannot be declined while its costs can be met. Then the decline
+        // button is disabled and only the accept path remains.
+        this.dontAcceptButton.isEnabled = !(me.EncounterType.MustAccept) || !this.acceptButton.isEnabled;
 
         // Determines whether the next and previous buttons can be used (default is that they can be used)
         if (me.EncounterType.MustAccept)
