@@ -43,8 +43,8 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
     /// </summary>
     protected string lastPicName;
     /// <summary>
-    /// Set by InstanceOpen and cleared by InstanceClose. It is not cleared when a screen change
-    /// hides the panel.
+    /// Set by InstanceOpen and cleared by InstanceClose. A screen change closes an open panel
+    /// through InstanceClose.
     /// </summary>
     protected bool isOpen;
 
@@ -174,8 +174,12 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
     // If the screen is changed then this message box is closed
     private void UIManager_ScreenOpening(UIManager.Screen next)
     {
-      // Only hides the panel. The dimmer, the key handler and isOpen are left as they were.
+      // Hides the panel, and if it is open, also releases the dimmer and the key handler.
       NGUITools.SetActive(this.eventPanel, false);
+      if (this.isOpen)
+      {
+        this.InstanceClose();
+      }
     }
 
     private void NextMessageButtonHandler(GameObject go)
