@@ -178,7 +178,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD {
             // widget only if missing.
             UnityEngine.Collider collider = obj.GetComponent<UnityEngine.Collider>();
             if (collider == null) {
-                collider = obj.AddComponent<UnityEngine.Collider>();
+                collider = obj.AddComponent<UnityEngine.BoxCollider>();
                 NGUITools.UpdateWidgetCollider(obj);
             }
             // Reuses an existing handler so repeated calls just change the player instead of
