@@ -56,16 +56,16 @@ namespace Irrelevant.Assets.Scripts.UI.HUD {
 
             // Passes no picture, so only title and text are shown.
             base.InstanceOpen(null, title);
-            // The handler is added on every open, so after n opens one click runs it n times and
-            // fires the hint-closed trigger n times.
+            // The handler is removed before being added, so it stays subscribed once across opens.
+            EventListenerEx.Get(closeButton.gameObject).onClick -= CloseButtonHandler;
             EventListenerEx.Get(closeButton.gameObject).onClick += CloseButtonHandler;
         }
 
         /// <summary>
-        /// Hides the base handler so closing a hint also notifies the trigger system.
+        /// Runs after the base handler that InitCommonItems added, which closes the panel, so
+        /// closing a hint also notifies the trigger system.
         /// </summary>
         private new void CloseButtonHandler(GameObject go) {
-            base.CloseButtonHandler(go);
             TriggerHelper.HintMessageClosed();
         }
         #endregion
