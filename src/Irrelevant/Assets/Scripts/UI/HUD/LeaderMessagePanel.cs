@@ -96,7 +96,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
             EventListenerEx.Get(previousMessageButton.gameObject).onClick += PreviousMessageButtonHandler;
             previousMessageButton.gameObject.AddSimpleToolTipToObject("TT Previous Message");
 
-            // Any screen change hides the panel directly, without undimming or popping the modal
+            // Any screen change closes the panel if it is open, undimming and popping the modal
             // key handler that Open pushed.
             UIManager.ScreenOpening += UIManager_ScreenOpening;
 
@@ -279,7 +279,10 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
         }
         static void UIManager_ScreenOpening(UIManager.Screen next)
         {
-            NGUITools.SetActive(eventPanel, false);
+            if (eventPanel.activeSelf)
+            {
+                Close();
+            }
         }
 
         /// <summary>
