@@ -150,6 +150,7 @@ namespace Irrelevant.Assets.Scripts.UI.Markers
                 v[i].y = h;
             }
             mesh.vertices = v;
+            mesh.RecalculateBounds();
 
             Vector3 posWorld = SMap.SquareCenterToWorld(MapPos);
             centerHeight = HeightMapManager.GetHeightAtPoint(posWorld.x, posWorld.z);
