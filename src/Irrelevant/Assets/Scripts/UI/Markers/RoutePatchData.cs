@@ -353,7 +353,7 @@ public class RoutePatchData
             }
 
             // routes of the same color set entering and exiting the same way share their data
-            int colorSetIndex = route.Owner.SymbolSet.ColorSetIndex;
+            int colorSetIndex = route.Owner.Faction.ColorSetIndex;
             int exitIndex = (int)exitDir;
             // Strands of different color sets never merge, even when they have the same entry and
             // exit directions.
