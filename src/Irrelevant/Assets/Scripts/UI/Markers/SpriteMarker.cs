@@ -231,9 +231,9 @@ namespace Irrelevant.Assets.Scripts.UI.Markers {
 
                 UnityEngine.Material m = null;
 
-                // One material per tint colour is cached and shared by all markers with that tint.
+                // One material per tint colour is cached and shared by markers with that tint and atlas texture.
                 // RemoveAll does not clear this cache.
-                if (m_materials.ContainsKey(tint))
+                if (m_materials.ContainsKey(tint) && m_materials[tint].mainTexture == atlas.spriteMaterial.mainTexture)
                 {
                     m = m_materials[tint];
                 }
@@ -242,7 +242,7 @@ namespace Irrelevant.Assets.Scripts.UI.Markers {
                     m = new UnityEngine.Material(atlas.spriteMaterial);
                     m.shader = UnityEngine.Shader.Find(MARKER_SHADER);
                     m.color = tint;
-                    m_materials.Add(tint, m);
+                    m_materials[tint] = m;
                 }
 
                 sm.material = m;
