@@ -387,12 +387,13 @@ namespace Irrelevant.Assets.Scripts.UI.Markers {
 					if (!ControlMap.IsBorder(pos))
 						continue;
 
-					// Only tiles owned by this player and explored by this player are drawn. This
-					// uses the player's own knowledge, not the viewing player's.
+					// Only tiles owned by this player and explored by the viewing player are drawn.
+					// With no current player, every tile counts as explored.
 					if (ControlMap.OwnerIndex(pos) != player.Index)
 						continue;
 
-                    if (!player.Knowledge.Explored(pos))
+                    if (GameController.CurrentPlayer != null &&
+                        !GameController.CurrentPlayer.Knowledge.Explored(pos))
 						continue;
 
 
