@@ -88,7 +88,7 @@ namespace Irrelevant.Assets.Scripts.UI.NGUI {
 
 		private void OnHover(bool isOver) {
 			if (isEnabled) {
-				Color c = isOver ? hoverColor : (m_Active) ? activeColor : inactiveColor;
+				Color c = (isOver && UseHoverColor) ? hoverColor : (m_Active) ? activeColor : inactiveColor;
 				if (spriteTarget) {
 					spriteTarget.color = c;
 				}
