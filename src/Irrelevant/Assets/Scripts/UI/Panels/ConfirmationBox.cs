@@ -42,9 +42,10 @@ namespace Irrelevant.Assets.Scripts.UI.Panels
 
         public static void OpenSmallYesNo(string translatedTitle, string translatedMessage, YesNoDelegate callBack)
         {
-            // The callback is stored even when a dialog is already open. A second call replaces
-            // the handler the open dialog will invoke, but its title and message are not shown.
+            // A call made while a dialog is already open is ignored, so the open dialog keeps
+            // the handler it was shown with.
             if(!initialized) Initialize();
+            if(open) return;
 
             //Setup Data
             yesNoHandler = callBack;
@@ -57,6 +58,7 @@ namespace Irrelevant.Assets.Scripts.UI.Panels
         public static void OpenLargeYesNo(string translatedTitle, string translatedMessage, YesNoDelegate callBack)
         {
             if(!initialized) Initialize();
+            if(open) return;
 
             //Setup Data
             yesNoHandler = callBack;
@@ -73,6 +75,7 @@ namespace Irrelevant.Assets.Scripts.UI.Panels
         public static void OpenOk(string translatedTitle, string translatedMessage, System.Action callBack)
         {
             if(!initialized) Initialize();
+            if(open) return;
 
             //Setup data.
             okHandler = callBack;
@@ -93,6 +96,7 @@ namespace Irrelevant.Assets.Scripts.UI.Panels
         public static void OpenSmallYesNoDontShow(string translatedTitle, string translatedMessage, YesNoDontShowDelegate callBack)
         {
             if (!initialized) Initialize();
+            if (open) return;
 
             //Setup Data
             yesNoDontShowHandler = callBack;
@@ -105,6 +109,7 @@ namespace Irrelevant.Assets.Scripts.UI.Panels
         public static void OpenLargeYesNoDontShow(string translatedTitle, string translatedMessage, YesNoDontShowDelegate callBack)
         {
             if (!initialized) Initialize();
+            if (open) return;
 
             //Setup Data
             yesNoDontShowHandler = callBack;
@@ -250,6 +255,7 @@ namespace Irrelevant.Assets.Scripts.UI.Panels
         private static void OkButtonHandler(GameObject go)
         {
             Sound.Sound2D.PlayUI("DefaultButton");
+            if(open) InputManager.PopModalKeyHandler();
             ClosePanel();
             if(okHandler != null) okHandler();
         }
@@ -335,15 +341,16 @@ namespace Irrelevant.Assets.Scripts.UI.Panels
         }
 
         /// <summary>
-        /// The Escape path closes the dialog without calling InputManager.BlockAllInput(false) or
-        /// okHandler, unlike OkButtonHandler.
+        /// The Escape path closes the dialog, restores input and calls okHandler, like OkButtonHandler.
         /// </summary>
         private static void CloseOkPanel()
         {
             InputManager.PopModalKeyHandler();
             ModalDimmer.UnDim();
             NGUITools.SetActive(currentActivePanel, false);
+            InputManager.BlockAllInput(false);
             open = false;            
+            if(okHandler != null) okHandler();
         }
 
 
