@@ -103,7 +103,7 @@ namespace Irrelevant.Assets.Scripts.UnityUtils
             {
                 ua = (p3.x - p1.x) / (p2.x - p1.x);
 
-                float y = (ua * (p2.x - p1.x)) + p1.y - p2.y;
+                float y = (ua * (p2.y - p1.y)) + p1.y - p3.y;
                 if (Mathf.Abs(y) > 0.0000001f)
                     return false;
 
@@ -126,6 +126,9 @@ namespace Irrelevant.Assets.Scripts.UnityUtils
             }
             else
             {
+                if (Mathf.Abs(p3.x - p1.x) > 0.0000001f)
+                    return false;
+
                 float min = Mathf.Min(p3.y, p4.y);
                 float max = Mathf.Max(p3.y, p4.y);
                 if (p1.y >= min && p1.y <= max)
