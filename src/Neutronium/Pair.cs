@@ -36,7 +36,9 @@ namespace Neutronium
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            int h1 = first == null ? 0 : first.GetHashCode();
+            int h2 = second == null ? 0 : second.GetHashCode();
+            return unchecked(h1 * 397) ^ h2;
         }
 
         public override string ToString()
