@@ -139,9 +139,9 @@ internal class ScenarioTest : MonoBehaviour
 				break;
 			}
 		}
-		// Fills the stack until it refuses more; if no non-test infantry type exists, utype stays
-		// null here.
-		while (stack.CanAddUnit(utype))
+		// Adds up to numUnits units, stopping early if the stack refuses more; if no non-test
+		// infantry type exists, utype stays null here.
+		for (var n = 0; n < numUnits && stack.CanAddUnit(utype); n++)
 		{
 			var newUnit = new GameUnit(player, utype, pos, -1);
 			stack.AddUnit(newUnit);
