@@ -11,6 +11,8 @@ public class TerrainCamera : MonoBehaviour
 	void Start()
 	{
 		TerrainGlobalSettings tgsInst = TerrainGlobalSettings.Instance;
+		if (null == tgsInst)
+			tgsInst = (TerrainGlobalSettings)FindObjectOfType(typeof(TerrainGlobalSettings));
 		// Depth buffer of 24 bits, so the off-screen terrain render keeps depth testing.
 		m_targetTexture = new RenderTexture(tgsInst.RenderTextureWidth, tgsInst.RenderTextureHeight, 24, RenderTextureFormat.ARGB32);
 		EnableRenderToTexture(true);
