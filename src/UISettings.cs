@@ -103,23 +103,23 @@ public class UISettings : MonoBehaviour
     /// <summary>
     /// The three-argument Color constructor sets alpha to 1.
     /// </summary>
-    [SaveInSettings] public Color PausedBattleBG = new Color(128f, 128f, 128f);
+    [SaveInSettings] public Color PausedBattleBG = new Color(128f / 255f, 128f / 255f, 128f / 255f);
 
-    [SaveInSettings] public Color PausedBattleFill = new Color(80f, 80f, 80f);
+    [SaveInSettings] public Color PausedBattleFill = new Color(80f / 255f, 80f / 255f, 80f / 255f);
 
-    [SaveInSettings] public Color PausedBattleSymbol = new Color(192f, 192f, 192f);
+    [SaveInSettings] public Color PausedBattleSymbol = new Color(192f / 255f, 192f / 255f, 192f / 255f);
 
-    [SaveInSettings] public Color ListSettlementDanger = new Color(84f, 23f, 20f);
+    [SaveInSettings] public Color ListSettlementDanger = new Color(84f / 255f, 23f / 255f, 20f / 255f);
 
-    [SaveInSettings] public Color ListSettlementWarning = new Color(77f, 26f, 57f);
+    [SaveInSettings] public Color ListSettlementWarning = new Color(77f / 255f, 26f / 255f, 57f / 255f);
 
-    [SaveInSettings] public Color ListSettlementNormal = new Color(23f, 84f, 20f);
+    [SaveInSettings] public Color ListSettlementNormal = new Color(23f / 255f, 84f / 255f, 20f / 255f);
 
-    [SaveInSettings] public Color ListStackGarrison = new Color(99f, 34f, 70f);
+    [SaveInSettings] public Color ListStackGarrison = new Color(99f / 255f, 34f / 255f, 70f / 255f);
 
-    [SaveInSettings] public Color ListStackNaval = new Color(34f, 70f, 99f);
+    [SaveInSettings] public Color ListStackNaval = new Color(34f / 255f, 70f / 255f, 99f / 255f);
 
-    [SaveInSettings] public Color ListStackLand = new Color(99f, 34f, 34f);
+    [SaveInSettings] public Color ListStackLand = new Color(99f / 255f, 34f / 255f, 34f / 255f);
 
     [SaveInSettings] public Color32 ListSettlementSmall = new Color32(255, 211, 76, 255);
 
@@ -127,61 +127,61 @@ public class UISettings : MonoBehaviour
 
     [SaveInSettings] public Color32 ListSettlementLarge = new Color32(161, 37, 35, 255);
 
-    [SaveInSettings] public Color ListMessageReadText = new Color(128, 128, 128);
+    [SaveInSettings] public Color ListMessageReadText = new Color(128f / 255f, 128f / 255f, 128f / 255f);
 
-    [SaveInSettings] public Color ListMessageDefault = new Color(70, 70, 70);
+    [SaveInSettings] public Color ListMessageDefault = new Color(70f / 255f, 70f / 255f, 70f / 255f);
 
-    [SaveInSettings] public Color ListMessageNews = new Color(151, 51, 105);
+    [SaveInSettings] public Color ListMessageNews = new Color(151f / 255f, 51f / 255f, 105f / 255f);
 
-    [SaveInSettings] public Color ListMessageBadNews = new Color(150, 34, 34);
+    [SaveInSettings] public Color ListMessageBadNews = new Color(150f / 255f, 34f / 255f, 34f / 255f);
 
-    [SaveInSettings] public Color ListMessageConstruction = new Color(99, 34, 70);
+    [SaveInSettings] public Color ListMessageConstruction = new Color(99f / 255f, 34f / 255f, 70f / 255f);
 
-    [SaveInSettings] public Color ListMessageTech = new Color(34, 70, 99);
+    [SaveInSettings] public Color ListMessageTech = new Color(34f / 255f, 70f / 255f, 99f / 255f);
 
-    [SaveInSettings] public Color ListMessageDiplomacy = new Color(99, 34, 99);
+    [SaveInSettings] public Color ListMessageDiplomacy = new Color(99f / 255f, 34f / 255f, 99f / 255f);
 
-    [SaveInSettings] public Color ListMessageBattle = new Color(99, 34, 34);
+    [SaveInSettings] public Color ListMessageBattle = new Color(99f / 255f, 34f / 255f, 34f / 255f);
 
-    [SaveInSettings] public Color ListMessageEncounter = new Color(197, 161, 71);
+    [SaveInSettings] public Color ListMessageEncounter = new Color(197f / 255f, 161f / 255f, 71f / 255f);
 
-    [SaveInSettings] public Color TechPowerIcon = new Color(150, 34, 34);
+    [SaveInSettings] public Color TechPowerIcon = new Color(150f / 255f, 34f / 255f, 34f / 255f);
 
-    [SaveInSettings] public Color TechCraftIcon = new Color(99, 34, 70);
+    [SaveInSettings] public Color TechCraftIcon = new Color(99f / 255f, 34f / 255f, 70f / 255f);
 
-    [SaveInSettings] public Color TechThoughtIcon = new Color(34, 70, 99);
+    [SaveInSettings] public Color TechThoughtIcon = new Color(34f / 255f, 70f / 255f, 99f / 255f);
 
-    [SaveInSettings] public Color TechKnowledgeIcon = new Color(34, 99, 34);
+    [SaveInSettings] public Color TechKnowledgeIcon = new Color(34f / 255f, 99f / 255f, 34f / 255f);
 
-    [SaveInSettings] public Color TechAreaMilitaryColor = new Color(200, 0, 0);
+    [SaveInSettings] public Color TechAreaMilitaryColor = new Color(200f / 255f, 0f, 0f);
 
-    [SaveInSettings] public Color TechAreaNavalColor = new Color(0, 0, 150);
+    [SaveInSettings] public Color TechAreaNavalColor = new Color(0f, 0f, 150f / 255f);
 
-    [SaveInSettings] public Color TechAreaAgricultureColor = new Color(0, 200, 0);
+    [SaveInSettings] public Color TechAreaAgricultureColor = new Color(0f, 200f / 255f, 0f);
 
-    [SaveInSettings] public Color TechAreaEconomyColor = new Color(200, 200, 0);
+    [SaveInSettings] public Color TechAreaEconomyColor = new Color(200f / 255f, 200f / 255f, 0f);
 
-    [SaveInSettings] public Color TechAreaCultureColor = new Color(150, 150, 150);
+    [SaveInSettings] public Color TechAreaCultureColor = new Color(150f / 255f, 150f / 255f, 150f / 255f);
 
     [SaveInSettings] public Color TechAreaAuthorityColor = new Color(000, 000, 000);
 
-    [SaveInSettings] public Color TechPowerFill = new Color(185, 110, 110);
+    [SaveInSettings] public Color TechPowerFill = new Color(185f / 255f, 110f / 255f, 110f / 255f);
 
     /// <summary>
     /// 128+26 is 154. The same offset appears in the Thought and Knowledge fills, each on a
     /// different channel.
     /// </summary>
-    [SaveInSettings] public Color TechCraftFill = new Color(128+26, 110, 130);
+    [SaveInSettings] public Color TechCraftFill = new Color((128+26) / 255f, 110f / 255f, 130f / 255f);
 
-    [SaveInSettings] public Color TechThoughtFill = new Color(110, 130, 128+26);
+    [SaveInSettings] public Color TechThoughtFill = new Color(110f / 255f, 130f / 255f, (128+26) / 255f);
 
-    [SaveInSettings] public Color TechKnowledgeFill = new Color(110, 128+26, 110);
+    [SaveInSettings] public Color TechKnowledgeFill = new Color(110f / 255f, (128+26) / 255f, 110f / 255f);
 
-    [SaveInSettings] public Color TechCardTabBonusColor = new Color(55, 109, 54);
+    [SaveInSettings] public Color TechCardTabBonusColor = new Color(55f / 255f, 109f / 255f, 54f / 255f);
     
-    [SaveInSettings] public Color TechCardTabPenaltyColor = new Color(109, 55, 54);
+    [SaveInSettings] public Color TechCardTabPenaltyColor = new Color(109f / 255f, 55f / 255f, 54f / 255f);
 
-    [SaveInSettings] public Color TechCardTabNeutralColor = new Color(100, 100, 100);
+    [SaveInSettings] public Color TechCardTabNeutralColor = new Color(100f / 255f, 100f / 255f, 100f / 255f);
 
     [SaveInSettings] public float TerritoryBorderWidth = 20f;
 
