@@ -207,6 +207,34 @@ namespace Game.Tests
 			Assert.DoesNotContain(barracks, capital.SlotUsage);
 		}
 
+		/// <summary>A settlement in turmoil (as after a capture) may not demolish a building: the delete button asks nothing.</summary>
+		[Fact]
+		public void NoBuildingIsDemolishedWhileTheSettlementIsInTurmoil()
+		{
+			new StartedGame().Run(DemolishInTurmoil);
+		}
+
+		static void DemolishInTurmoil()
+		{
+			Settlement capital = Found();
+			Open(capital);
+			Click("Button Construction");
+			UICamera.Notify(Card("Barracks").gameObject, "OnClick", null);
+			Frames(30);
+			Click("Image Button BuildBuilding");
+			for (int turn = 0; turn < 10 && capital.InternalBuildQueue.Items.Count > 0; turn++)
+				Settlement.StartTurnUpdateForAll();
+			Facility barracks = Assert.Single(capital.Facilities, f => f.Type.ID == "Barracks");
+
+			capital.TurmoilTurnsLeft = 2;
+			Click("Constructed Tab");
+			UICamera.Notify(Card("Barracks").gameObject, "OnClick", null);
+			Frames(30);
+			Click("Image Button BuildBuilding");
+			Assert.Null(GameObject.Find("Panel_ConfirmationOption(Clone)"));
+			Assert.Contains(barracks, capital.Facilities);
+		}
+
 		static List<ImprovementCard> ImprovementCards()
 		{
 			return Object.FindObjectsOfType(typeof(ImprovementCard)).Cast<ImprovementCard>().ToList();
