@@ -158,6 +158,35 @@ namespace Game.Tests
 			Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
 		}
 
+		/// <summary>
+		/// A settlement in turmoil says so in an OK box when opened. Once that box is closed with its
+		/// button, Escape on a later question (disbanding a town) leaves the question on screen.
+		/// </summary>
+		[Fact]
+		public void AfterTheTurmoilNoticeIsClosedEscapeLeavesTheNextQuestionOpen()
+		{
+			new StartedGame().Run(TurmoilNoticeThenQuestion);
+		}
+
+		static void TurmoilNoticeThenQuestion()
+		{
+			Settlement capital = Found();
+			Settlement town = Found();
+			capital.TurmoilTurnsLeft = 2;
+			Open(capital);
+			Click("Panel_ConfirmationOK(Clone)/Image Button PaperTick");
+			Assert.Null(GameObject.Find("Panel_ConfirmationOK(Clone)"));
+
+			Click("Image Button SettlementRight");
+			Frames(60);
+			Click("Image Button Relocate");
+			Hud.Key(KeyCode.Escape);
+			Assert.NotNull(GameObject.Find("Panel_ConfirmationOptionLrg(Clone)"));
+			Click("Panel_ConfirmationOptionLrg(Clone)/Image Button PaperTick");
+			Frames(60);
+			Assert.DoesNotContain(town, Settlement.Settlements);
+		}
+
 		/// <summary>The building's card in the construction panel's groups (not in its queue).</summary>
 		static BuildingCard Card(string buildingID)
 		{
