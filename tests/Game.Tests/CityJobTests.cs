@@ -104,6 +104,21 @@ namespace Game.Tests
 			Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
 		}
 
+		/// <summary>The growth button in the settlement's stats opens the details on the population page, where growth is.</summary>
+		[Fact]
+		public void TheGrowthButtonOpensTheGrowthDetails()
+		{
+			new StartedGame().Run(GrowthDetails);
+		}
+
+		static void GrowthDetails()
+		{
+			Open(Found());
+			Click("Button Growth");
+			Assert.Equal(CityCommon.Mode.Details, CityCommon.CurrentMode);
+			Assert.Equal(DetailsPanel.DetailSet.Population, DetailsPanel.CurrentDetailSet());
+		}
+
 		/// <summary>A click on the town's name tab on the map opens it; F1 there opens the settlement's help page.</summary>
 		[Fact]
 		public void AClickOnATownsTabOnTheMapOpensItAndF1ItsHelpPage()
