@@ -3,6 +3,7 @@ using System.Threading;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.UI.FullScreenPanels;
 using Irrelevant.Assets.Scripts.UnityUtils;
@@ -121,6 +122,29 @@ namespace Game.Tests
 			Assert.Equal(Response.ResponseType.Counter, answer[0].Answer);
 			Assert.Same(human, answer[0].CounterOffer.Proposer);
 			Assert.Same(neg, answer[0].CounterOffer.Previous);
+		});
+
+		/// <summary>
+		/// The computer offers a defensive alliance and the player counters it unchanged: the
+		/// alliance, now given by the counter's listener, binds each side to the other.
+		/// </summary>
+		[Fact]
+		public void ADefensiveAllianceCounteredUnchangedAlliesBothSides() => game.Run(() =>
+		{
+			Player human = GameController.CurrentPlayer;
+			Player ai = Player.Players.First(p => p.IsAI && human.Relations.Known(p) && !human.Relations.AtWar(p));
+			var neg = new Negotiation(ai, human);
+			neg.AddOfferItem(new NegotiationDefensiveAlliance(ai, human, neg, GeneralRules.LongAgreementTerm));
+			var answer = new Response[1];
+
+			Thread aiThread = SendFromTheAiThread(neg, answer);
+			Hud.Click("Image Button Counter");
+			Hud.Click("Image Button Propose");
+			Hud.Click("Image Button Tick");
+
+			Assert.True(aiThread.Join(5000));
+			Assert.True(human.Relations.IsAlliedDefensively(ai));
+			Assert.True(ai.Relations.IsAlliedDefensively(human));
 		});
 	}
 }
