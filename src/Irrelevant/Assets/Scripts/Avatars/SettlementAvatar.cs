@@ -638,7 +638,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
                 // Example: local (1,0,0), rotated 90° about y, at worldPos (100,0,50), gives about
                 // (100,0,49).
                 Vector3 pos = worldRot * xform.localPosition + worldPos;
-                Quaternion rot = xform.localRotation * worldRot;
+                Quaternion rot = worldRot * xform.localRotation;
                 ItemPlacement pl = new ItemPlacement(itemType, pos, rot);
                 environmentItemList.Add(pl);
 
@@ -656,7 +656,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
                 AmbientItem itemType = prox.PickRandom(rand);
                 Transform xform = item.Placeholder.transform;
                 Vector3 pos = worldRot * xform.localPosition + worldPos;
-                Quaternion rot = xform.localRotation * worldRot;
+                Quaternion rot = worldRot * xform.localRotation;
                 // The placement stores the yaw as a facing value, not as a rotation.
                 float facing = GameUtils.AngleToFacing(rot.eulerAngles.y);
                 AmbientManager.AmbientPlacement placement = new AmbientManager.AmbientPlacement() { Item = itemType, Pos = pos, Facing = facing };
