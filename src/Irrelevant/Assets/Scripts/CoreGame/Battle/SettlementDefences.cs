@@ -308,7 +308,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle {
 				BuildingCollisionObject bco = null;
 				if (weaponCollObj != null) {
 					Vector3 newPos = parentRot * weaponCollObj.transform.localPosition + parentPos;
-					Quaternion newRot = weaponCollObj.transform.localRotation * parentRot;
+					Quaternion newRot = parentRot * weaponCollObj.transform.localRotation;
 
 					newPos.y += HeightMapManager.GetHeightAtPoint(newPos);
 					bco = AddWallObject(caps, weaponCollObj, wallData, newPos, newRot);
@@ -334,7 +334,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle {
 					MeshFilter meshfilter = passableAreaCollObj.GetComponent<MeshFilter>();
 					if (meshfilter != null) {
 						Vector3 newPos = parentRot * passableAreaCollObj.transform.localPosition + parentPos;
-						Quaternion newRot = passableAreaCollObj.transform.localRotation * parentRot;
+						Quaternion newRot = parentRot * passableAreaCollObj.transform.localRotation;
 						bco.SetPassableAreaIfDestroyed(meshfilter.sharedMesh.bounds, newPos, newRot, passableAreaCollObj.transform.localScale);
 					}
 				}
@@ -346,7 +346,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle {
 					firingWallPieces.Add(fp);
 					foreach (GameObject fpProxy in firingPositions) {
 						Vector3 newPos = parentRot * fpProxy.transform.localPosition + parentPos;
-						Quaternion newRot = fpProxy.transform.localRotation * parentRot;
+						Quaternion newRot = parentRot * fpProxy.transform.localRotation;
 						newPos.y += HeightMapManager.GetHeightAtPoint(newPos);
 						fp.AddFiringPosition(new WallFiringPosition(bco, fpProxy, newPos, newRot));
 					}
