@@ -6,6 +6,7 @@ using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.CoreGame.Serialization;
 using Irrelevant.Assets.Scripts.Data_Management;
+using Irrelevant.Assets.Scripts.Settings;
 using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.UI.Panels;
 using Irrelevant.Assets.Scripts.UnityUtils;
@@ -68,6 +69,38 @@ namespace Game.Tests
 			Assert.StartsWith(SavedGame.MAGIC_STRING, File.ReadLines(path).First());
 			Player.Players.Single(p => p.IsHuman).AddMoney(IncomeSummary.Source.Starting, 1000);
 			Assert.NotEqual(saved, GameState());
+
+			Playing.Key(KeyCode.Escape);
+			Playing.Click("Image Button Load");
+			Playing.Click(ObjectHelper.GetChildByName(Playing.Label("Label Name", name).transform.parent.gameObject, "ButtonBG"));
+			Playing.Click("Image Button LoadSave");
+
+			Assert.Equal(saved, GameState());
+			Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
+		}
+
+		[Fact]
+		public void AGameLoadedAfterTheRenderingQualityWasRaisedInThePauseMenuLoadsBack() { FreshProgram.Run(typeof(SaveJobTests), nameof(LoadAfterQualityRaised)); }
+
+		/// <summary>The game's soldier models are pooled by quality level: Good keeps 500, Fantastic 800.</summary>
+		static void LoadAfterQualityRaised()
+		{
+			Playing.Start();
+			Hud.UntilPlayerTurn();
+			string name = GameData.Current.GetSuggestedGameName();
+			File.Delete(Path.Combine(PathConfigManager.SaveGameFolder, name + ".oesave"));
+			string saved = GameState();
+			Playing.Key(KeyCode.Escape);
+			Playing.Click("Image Button Save");
+			Playing.Click("Image Button LoadSave");
+
+			Playing.Key(KeyCode.Escape);
+			Playing.Click("Image Button Settings");
+			Playing.Click("Tab Video");
+			UIPopupList quality = Playing.Shown("Drop Down Rendering").GetComponent<UIPopupList>();
+			quality.value = quality.items[(int)QualityManager.QualityLevel.Fantastic];
+			Playing.Key(KeyCode.Escape);
+			Assert.Equal(QualityManager.QualityLevel.Fantastic, QualityManager.CurrentLevel);
 
 			Playing.Key(KeyCode.Escape);
 			Playing.Click("Image Button Load");
