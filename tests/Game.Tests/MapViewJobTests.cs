@@ -50,6 +50,23 @@ namespace Game.Tests
 		});
 
 		[Fact]
+		public void TheOpenMinimapKeepsTheCompassHiddenAndTheScreenButtonsShownBackOnTheMapScreen() => game.Run(() =>
+		{
+			Hud.Click("Panel_HudRightCorner(Clone)", "Checkbox Button Map");
+			Hud.Click("Image Button Tech");
+			Hud.Key(KeyCode.Escape);
+			Hud.Frames(30);
+			GameObject compass = GameObject.Find("Panel_HudCompass(Clone)");
+			GameObject techButton = GameObject.Find("Image Button Tech");
+			Hud.Click("Panel_HudRightCorner(Clone)", "Checkbox Button Map");
+
+			Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
+			Assert.Null(compass);
+			Assert.NotNull(techButton);
+			Assert.NotNull(GameObject.Find("Panel_HudCompass(Clone)"));
+		});
+
+		[Fact]
 		public void AMouseRestingOnAnArmyShowsItsTooltipAndMovingOffHidesIt() => game.Run(() =>
 		{
 			UnitStack stack = UnitStack.OfPlayer(GameController.CurrentPlayer).First();
