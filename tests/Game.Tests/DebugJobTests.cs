@@ -137,6 +137,20 @@ namespace Game.Tests
 		});
 
 		[Fact]
+		public void ReturnInTheNewConsoleBeforeItsTextAreaIsClickedRunsNothing()
+		{
+			new StartedGame().Run(ReturnInTheUnfocusedConsole);
+		}
+
+		static void ReturnInTheUnfocusedConsole()
+		{
+			Gui.Click(180f, 245f);   // the CommandMode tab; the text area is not clicked, so Return brings no new line
+			Gui.Key(KeyCode.Return);
+
+			Assert.Empty(StartedGame.Errors);
+		}
+
+		[Fact]
 		public void SetPeasantLocalUnrestActsOnTheSettlement() => game.Run(() =>
 		{
 			Settlement town = NewTown();
