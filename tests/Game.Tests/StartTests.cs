@@ -40,5 +40,20 @@ namespace Game.Tests
 			Assert.Equal(human.IncomeThisTurn.Total - human.ExpensesThisTurn.Total, human.Money);
 			Assert.Equal(human.Money.ToString(), GameObject.Find("Label Money").GetComponent<UILabel>().text);
 		}
+
+		[Fact]
+		public void TheTestStacksOfTheStartHoldTheNumbersOfUnitsAsked()
+		{
+			FreshProgram.Run(typeof(StartTests), nameof(CountTheTestStacks));
+		}
+
+		static void CountTheTestStacks()
+		{
+			Hud.StartGame();
+
+			Player human = Assert.Single(Player.Players, p => p.IsHuman);
+			Assert.Equal(2, UnitStack.OfPlayer(human).Single(s => s.LastMapPos == new SPos(50, 109)).NumUnits);
+			Assert.Equal(4, UnitStack.OfPlayer(human).Single(s => s.LastMapPos == new SPos(70, 134)).NumUnits);
+		}
 	}
 }
