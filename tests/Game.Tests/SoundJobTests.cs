@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Threading.Tasks;
+using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Sound;
 using UnityEngine;
@@ -79,6 +81,25 @@ namespace Game.Tests
 			Hud.Frames(30);
 			Hud.Click("Image Button Tick");
 			Hud.Key(KeyCode.F11);
+		});
+
+		[Fact]
+		public void AMusicSetThatListsOneTrackTwicePlaysItAgainWhenItEnds() => game.Run(() =>
+		{
+			// A set whose tracks are all one file: when the track ends, the next pick can only be that file.
+			var xml = new XMLParser("<Sounds><MusicSet Name=\"Twice\"><Track File=\"Music/Ambient\"/><Track File=\"Music/Ambient\"/></MusicSet></Sounds>");
+			xml.Parse();
+			MusicSet.ReadData(xml.XMLRootElement.Children.First(n => n.value == "MusicSet"));
+			SoundManager.StartMusicSet("Twice", false);
+
+			// Frames past the track's end (a blank clip's second), on a task so that a pick that never ends fails the test.
+			Task frames = Task.Run(() => Hud.Frames(90));
+			Assert.True(frames.Wait(System.TimeSpan.FromSeconds(60)), "the frame that picks the next track never ended");
+			Assert.Equal("Twice", SoundManager.CurrentMusicSet.Name);
+			Assert.NotNull(Music().clip);
+
+			SoundManager.StartMusicSet("Ambient", false);
+			Hud.Frames(30);
 		});
 	}
 }
