@@ -101,5 +101,19 @@ namespace Game.Tests
 			SoundManager.StartMusicSet("Ambient", false);
 			Hud.Frames(30);
 		});
+
+		[Fact]
+		public void AnEffectPlayedOnASourceThatLoopedBeforeEndsAndGivesTheSourceBack() => game.Run(() =>
+		{
+			int playing = PlayingUISounds();
+			// An ambient loop as AmbientLoopPlayer plays it, stopped: its source goes back to the pool and is the next one taken.
+			SoundManager.SoundInstance loop = SoundManager.Play2D(Sound2D.Get("AmbientUnexplored").ResourceName, true, 0);
+			loop.Stop();
+			Sound2D.PlaySFX("BattleBegins");
+			Assert.Equal(playing + 1, PlayingUISounds());
+
+			Hud.Frames(60);
+			Assert.Equal(playing, PlayingUISounds());
+		});
 	}
 }
