@@ -130,13 +130,12 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl {
         }
 
         /// <summary>
-        /// Tests the whole grid at the element's current position plus testPos, not at testPos
-        /// alone. testFacing is not used.
+        /// Tests the whole grid placed at testPos and turned to testFacing.
         /// </summary>
         internal bool IsPositionClear( SoldierGridManager soldierGrid, UE.Vector2 testPos, float testFacing ) {
             for ( int i = 0; i < numProxiesWide; i++ ) {
                 for ( int j = 0; j < numProxiesLong; j++ ) {
-                    UE.Vector2 proxyPos = GetProxyPosition( i, j );
+                    UE.Vector2 proxyPos = GameUtils.RotateAboutOrigin2DDegrees( GetProxyPosition( i, j ) - element.Position, element.Facing - testFacing );
                     proxyPos += testPos;
 
                     CollidableItem thingWithProxy = soldierGrid.GetCollidingEnemyOrBlocker( element, proxyPos, proxyRadius, true );
