@@ -2662,13 +2662,13 @@ namespace Irrelevant.Assets.Scripts.CoreGame {
                     el.BeginShieldedMove(targetPos, Facing);
                 }
                 else {
-                    if(Mathf.DeltaAngle(Facing, el.Facing) > 5) {
+                    if(Mathf.Abs(Mathf.DeltaAngle(Facing, el.Facing)) > 5) {
                         el.TurnToTargetFacing(Facing);
                     }
                 }
             }
             else {
-                if(Mathf.DeltaAngle(Facing, el.Facing) > 5) {
+                if(Mathf.Abs(Mathf.DeltaAngle(Facing, el.Facing)) > 5) {
                     el.TurnToTargetFacing(Facing);
                 }
             }
