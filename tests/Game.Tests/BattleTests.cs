@@ -105,6 +105,25 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void AWallPieceJustPastTheCornerOfFourGridBlocksIsFoundThere()
+		{
+			GameWorldFixture.NewGame();
+			// Blocks of the grid are 64 world units a side: hexes (1, 2) and (2, 2) bring in the four
+			// blocks that meet at (128, 128).
+			var grid = new SoldierGridManager();
+			grid.AddHex(new SPos(1, 2));
+			grid.AddHex(new SPos(2, 2));
+			// A piece 1 long stands from x 127.8 to 128.8, z 128.3 to 130.3: its circles start in the
+			// block west of the corner and reach over into the corner cell (128..130, 128..130).
+			BuildingCollisionObject wall = AddWall(grid, 128.3f, 129.3f, 1f);
+
+			Assert.Contains(wall, grid.GetAllInRadius(new Vector2(128.3f, 129f), 0.1f));
+			// A shot from the east inside the corner cell hits it.
+			float y = wall.Pos3.y + 1f;
+			Assert.Same(wall, grid.GetFirstIntersectionOnLine(new Vector3(129.5f, y, 129f), new Vector3(128.1f, y, 129f), null));
+		}
+
+		[Fact]
 		public void AWallShotDownToNoHitPointsFallsAndOpensItsPassableArea()
 		{
 			GameWorldFixture.NewGame();
