@@ -20,7 +20,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-	/// <summary>The armies on the map (jobs J14 to J19), played from the start as the player does.</summary>
+	/// <summary>The armies on the map, played from the start as the player does.</summary>
 	[Collection("Game")]
 	public class ArmyJobTests
 	{

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-	/// <summary>J34: the camera keys and the camera bookmarks, in the started game.</summary>
+	/// <summary>The camera keys and the camera bookmarks, in the started game.</summary>
 	[Collection("Game")]
 	public class CameraJobTests : IClassFixture<StartedGame>
 	{
@@ -58,7 +58,7 @@ namespace Game.Tests
 			Assert.Equal(Quaternion.Euler(bookmarks.bookmark1Rotation), Camera.main.transform.rotation);
 		});
 
-		/// <summary>J14: an army found from the Units list, then zoomed in on with the wheel, shows its soldiers as models under their unit banners.</summary>
+		/// <summary>An army found from the Units list, then zoomed in on with the wheel, shows its soldiers as models under their unit banners.</summary>
 		[Fact]
 		public void AnArmyFoundFromTheUnitsListShowsItsSoldiersAndBannersCloseUp() => game.Run(() =>
 		{

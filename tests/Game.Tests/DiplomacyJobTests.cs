@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-	/// <summary>J26: diplomacy and negotiation with a computer faction, from the HUD of the started game.</summary>
+	/// <summary>Diplomacy and negotiation with a computer faction, from the HUD of the started game.</summary>
 	[Collection("Game")]
 	public class DiplomacyJobTests : IClassFixture<StartedGame>
 	{

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-	/// <summary>J32: the help screen and the advisor, in the started game.</summary>
+	/// <summary>The help screen and the advisor, in the started game.</summary>
 	[Collection("Game")]
 	public class HelpJobTests : IClassFixture<StartedGame>
 	{

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-	/// <summary>J33: the map view's toggles and tooltips, in the started game.</summary>
+	/// <summary>The map view's toggles and tooltips, in the started game.</summary>
 	[Collection("Game")]
 	public class MapViewJobTests : IClassFixture<StartedGame>
 	{

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-	/// <summary>J28: the HUD's message list and the message panels, in the started game.</summary>
+	/// <summary>The HUD's message list and the message panels, in the started game.</summary>
 	[Collection("Game")]
 	public class MessageJobTests : IClassFixture<StartedGame>
 	{
@@ -93,7 +93,7 @@ namespace Game.Tests
 		});
 	}
 
-	/// <summary>J28: a leader's message (a game of its own: it adds a message the other tests would see first).</summary>
+	/// <summary>A leader's message (a game of its own: it adds a message the other tests would see first).</summary>
 	[Collection("Game")]
 	public class LeaderMessageJobTests : IClassFixture<StartedGame>
 	{

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-	/// <summary>J27: the empire's reports (finance, summary, charts), opened from the HUD of the started game.</summary>
+	/// <summary>The empire's reports (finance, summary, charts), opened from the HUD of the started game.</summary>
 	[Collection("Game")]
 	public class ReportJobTests : IClassFixture<StartedGame>
 	{

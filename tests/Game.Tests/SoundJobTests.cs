@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-	/// <summary>J35: music and UI sounds, in the started game (nothing is heard; the sets and sources are set).</summary>
+	/// <summary>Music and UI sounds, in the started game (nothing is heard; the sets and sources are set).</summary>
 	[Collection("Game")]
 	public class SoundJobTests : IClassFixture<StartedGame>
 	{

@@ -312,7 +312,7 @@ namespace Game.Tests
 		void OnLongPress(TBLongPress t) { Received.Add("LongPress " + t.FingerPos); }
 	}
 
-	/// <summary>The scene's visual helper scripts (J50), each on an object of the started game, running its frames.</summary>
+	/// <summary>The scene's visual helper scripts, each on an object of the started game, running its frames.</summary>
 	[Collection("Game")]
 	public class SceneHelperJobTests : IClassFixture<StartedGame>
 	{

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-	/// <summary>The turn cycle (jobs J9 to J13) as the player plays it from the started game.</summary>
+	/// <summary>The turn cycle as the player plays it from the started game.</summary>
 	static class Turn
 	{
 		/// <summary>
