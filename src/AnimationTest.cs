@@ -64,11 +64,11 @@ public class AnimationTest : MonoBehaviour
 			part.name = render.name;
 			part.transform.position = render.gameObject.transform.position;
 			part.transform.rotation = render.gameObject.transform.rotation;
-			MeshFilter mf = part.AddComponent<MeshFilter>() as MeshFilter;
+			MeshFilter mf = part.AddComponent<MeshFilter>();
 			// Each renderer needs a MeshFilter on the same object. Mesh and material are shared,
 			// not copied, so the parts outlive the destroyed instance.
 			mf.sharedMesh = render.GetComponent<MeshFilter>().sharedMesh;
-			MeshRenderer mr = part.AddComponent<MeshRenderer>() as MeshRenderer;
+			MeshRenderer mr = part.AddComponent<MeshRenderer>();
 			mr.sharedMaterial = render.sharedMaterial;
 
 			boneParts[i++] = part;

@@ -146,7 +146,7 @@ public class GUIDebugWindow : GUIWindowBase
 		GUI.Box(new Rect(25,100,m_guixsize-50,m_guiysize-125),string.Empty);
 		// Rough content height for the detail pane, at about 77 characters per 30 px line. For
 		// example, 154 characters gives 154*30/77+30 = 90.
-		int maxh = (int)dest.Length*30/77 + 30;
+		int maxh = dest.Length*30/77 + 30;
 		scrollViewVector2 = GUI.BeginScrollView(new Rect(25,270,m_guixsize-50,m_guiysize-295), scrollViewVector2, 
 				new Rect(25,270,400*(m_guixsize/410),maxh));
         GUI.Label(new Rect(25,275,340*(m_guixsize/410),2000), dest);

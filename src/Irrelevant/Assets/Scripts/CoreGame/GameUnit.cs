@@ -797,7 +797,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame {
             // Experience is the average weighted by size. For example, 10 at 20 XP plus 30 at 40
             // XP gives (200 + 1200) / 40 = 35. It is only applied when it is higher, so merging
             // never lowers XP.
-            int newXp = (int)((ExperiencePoints * NumExistingElements                  //Our xp
+            int newXp = ((ExperiencePoints * NumExistingElements                  //Our xp
                                     + other.ExperiencePoints * other.NumExistingElements)    //other unit xp
                                 / (totalExisting));                                     //divided by total.
             if(newXp > ExperiencePoints)
@@ -1344,7 +1344,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame {
             }
 
             if(bi.BattleReport != null) {
-                bi.BattleReport.UpdateUnitData(UniqueID, BattleAlliance != 0, (ushort)LostThisBattle, (ushort)killedThisBattle, levelRise);
+                bi.BattleReport.UpdateUnitData(UniqueID, BattleAlliance != 0, LostThisBattle, killedThisBattle, levelRise);
             }
             //morale
             Morale = MoraleRules.MoraleState.Ok;
@@ -1713,7 +1713,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame {
             }
             defVal *= 10;
             if(BattleLeader != null)
-                defVal += ((int)BattleLeader.Virtue) * CombatRules.LeaderVirtueMoraleFactor;
+                defVal += BattleLeader.Virtue * CombatRules.LeaderVirtueMoraleFactor;
             // For example, with morale 3 (defVal 30): 40 breaks, exactly 30 wavers (opVal > defVal
             // - 1 means equal or above), and 20 is Ok.
             if(opVal > defVal) {

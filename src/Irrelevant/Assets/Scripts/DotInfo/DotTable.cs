@@ -18,8 +18,8 @@ namespace Irrelevant.Assets.Scripts.DotInfo {
 		Dictionary<Color, List<CDot>> m_dict = new Dictionary<Color, List<CDot>>();
 
 		public DotColorDict(float texWidth, float texHeight) {
-			m_texSize.x = (float)texWidth;
-			m_texSize.y = (float)texHeight;
+			m_texSize.x = texWidth;
+			m_texSize.y = texHeight;
 		}
 
 		public Vector2 texSize {

@@ -380,18 +380,18 @@ namespace Irrelevant.Assets.Scripts.Models
         public GameObject  GetRandomReplacement(uint randomNumber, ArchitecturalStyle ar)
         {
 			MyDebug.Assert(ar != null, "Null architecture passed to SlotProxy");
-			return replacements[(int)ar.Index].Pick(randomNumber);
+			return replacements[ar.Index].Pick(randomNumber);
         }
 		
 		public GameObject GetRandomReplacement(FastRandom rand, ArchitecturalStyle ar)
         {
 			MyDebug.Assert(ar != null, "Null architecture passed to SlotProxy");
 			
-			int max = replacements[(int)ar.Index].PickMax;	
+			int max = replacements[ar.Index].PickMax;	
 			
 			// Draws within the list's PickMax, so the number passed to Pick is always in range for
 			// the weighted pick.
-			return replacements[(int)ar.Index].Pick((uint)rand.Range(max));
+			return replacements[ar.Index].Pick((uint)rand.Range(max));
         }
 	}
 	

@@ -284,10 +284,10 @@ namespace Irrelevant.Assets.Scripts.Terrain
             writer.Write(Areas.Count);
             for (int i = 0; i < Areas.Count; ++i) {
                 Rectangle r = Areas[i].bounds;
-                writer.Write((int)r.X);
-                writer.Write((int)r.Y);
-                writer.Write((int)r.Width);
-                writer.Write((int)r.Height);
+                writer.Write(r.X);
+                writer.Write(r.Y);
+                writer.Write(r.Width);
+                writer.Write(r.Height);
                 writer.Write(Areas[i].tag);
             }
             

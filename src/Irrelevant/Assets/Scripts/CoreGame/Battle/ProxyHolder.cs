@@ -688,7 +688,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
         {
             byte byteRadius = (byte)(radius * M2UNIT);
             byteRadius &= (byte)radiusMask;
-            uint res = (byte)byteRadius | allianceMask;
+            uint res = byteRadius | allianceMask;
             res |= blockingMask;
             res |= nonElementMask;
             return res;

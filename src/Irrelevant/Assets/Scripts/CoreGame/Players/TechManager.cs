@@ -288,7 +288,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
                 // leaving 7 turns.
                 float boosted_val = total * modifier;
                 boosted_val += 0.5f;
-                total -= (int)Mathf.FloorToInt(boosted_val);
+                total -= Mathf.FloorToInt(boosted_val);
                 // A modifier of 1 or more would bring the total to 0 or below. Only exactly 0 is
                 // lifted to 1, so a modifier above 1 can still give a negative result.
                 if (total == 0) {
@@ -298,7 +298,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
                 // With 10 turns and a modifier of -0.25, this adds 3 turns for a total of 13.
                 float slowed_val = -(total * modifier);
                 slowed_val += 0.5f;
-                total += (int)Mathf.FloorToInt(slowed_val);
+                total += Mathf.FloorToInt(slowed_val);
             }
                 
             

@@ -741,7 +741,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements {
             var grazingHexesNeeded = FoodSupplyHex.CalcGrazingHexesNeeded(GrazedHexes, Flocks);
             // The grazing demand is rounded up, so any part of a hex still needs a whole worker.
             result[(int) LabourTask.Grazing] = (short) Mathf.CeilToInt(
-                grazingHexesNeeded * (float) SettlementRules.LaborNeededPerGrazedHex);
+                grazingHexesNeeded * SettlementRules.LaborNeededPerGrazedHex);
 
             return result;
         }

@@ -68,7 +68,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl
 
 			Vector2 relPos = Formation.GetPosition( el.FormationRow, el.FormationColumn );
 			Vector3 pos = new Vector3( relPos.x, 0, relPos.y );
-			pos = (Vector3) (rotation * pos);
+			pos = rotation * pos;
 			pos += startPos;
 			// The ship always sits at sea level whatever the terrain height.
 			pos.y = HeightMapManager.SeaLevel;
@@ -108,7 +108,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl
 
 				Vector2 relPos = Formation.GetPosition( row, col );
 				Vector3 pos = new Vector3( relPos.x, 0, relPos.y );
-				pos = (Vector3) (rotation * pos);
+				pos = rotation * pos;
 				// Position y comes from the target, unlike layout which forces sea level.
 				pos += p.Pos3;
 

@@ -378,7 +378,7 @@ namespace Irrelevant.Assets.Scripts.Terrain.MapGeneration
                         }
 
                         // The pick draws from 0 to PickMax-1.
-                        int randomPick = rng.Next((int)rlFeatures.PickMax);
+                        int randomPick = rng.Next(rlFeatures.PickMax);
                         ClimateGeneratorData.Feature selectedFeature = rlFeatures.Pick((uint)randomPick);
                         MapGenerationData.TerrainFeature terrainFeatureApplier = MapGenerationData.GetFeature(selectedFeature.ID);
 

@@ -359,7 +359,7 @@ namespace Irrelevant.Assets.Scripts.UI.City {
 			// Handles any change of the active tab. The list is rebuilt for the new tab, and the
 			// scroll view is reset both before and after so the newly built content starts at the
 			// top.
-			activeTab = tabs.ActiveTab as UITabBase;
+			activeTab = tabs.ActiveTab;
 			// reset the position of the view port:
 			scrollPanel.GetComponent<UIScrollView>().ResetPosition();
 			scrollPanel.GetComponent<UIScrollView>().RestrictWithinBounds(false, false, true);

@@ -1191,7 +1191,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			for (int i = 0; i < Recruitment.activePools.Count; i++)
 			{
 				Assets.Scripts.UnityUtils.ObjectHelper.SetLocalY(Recruitment.activePools[i].RootObject, num);
-				num -= (float)Recruitment.activePools[i].Size.y;
+				num -= Recruitment.activePools[i].Size.y;
 				if (i == Recruitment.currentIDescriptionPool)
 				{
 					// The description is placed directly under its own pool and is moved by the
