@@ -310,7 +310,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
             // ProportionOver is elapsed logic frames over the frame limit; BattleMaxTime is
             // converted from seconds to frames by dividing by 1/15 s, so 60 s gives 900 frames and
             // 450 frames elapsed gives 0.5.
-            ProportionOver = (frame - startTime) / (CombatRules.BattleMaxTime / 0.06666667f);
+            ProportionOver = (frame - startTime) / (CombatRules.BattleMaxTime / GameController.LogicalStepTime);
 
             if (InMoppingUpPhase)
             {
@@ -719,12 +719,12 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
             // Despite its name, anyKills is true only when at least one kill has happened and none
             // for longer than BattleNoKillTimeout frames; a battle with no kills at all never ends
             // through this path, only through BattleMaxTime.
-            bool anyKills = lastKillTime != 0 && (frame - lastKillTime) > CombatRules.BattleNoKillTimeout / 0.06666667f;
-            bool lostTime = (frame - startTime) > CombatRules.BattleMaxTime / 0.06666667f;
+            bool anyKills = lastKillTime != 0 && (frame - lastKillTime) > CombatRules.BattleNoKillTimeout / GameController.LogicalStepTime;
+            bool lostTime = (frame - startTime) > CombatRules.BattleMaxTime / GameController.LogicalStepTime;
             
              // If time since start is exceeded or no kills are being made time, and there were recent joiners, end the battle. Otherwise wait and time out later.
             if (lostTime || anyKills)
-                if (frame - lastJoinerTime >= CombatRules.BattleMinTimeAfterJoiner / 0.06666667f)
+                if (frame - lastJoinerTime >= CombatRules.BattleMinTimeAfterJoiner / GameController.LogicalStepTime)
                 {
                     Over = true;
                     // A timeout never has a winner, so ForcedEnd reads true and PostBattle skips

@@ -215,7 +215,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl
 					FaceTargetAnimator.Target = target;
 				}
 				// The logical step is a fixed 1/15 s, independent of deltaTime.
-				crewAnimationController.UpdateLogical(0.06666667f);
+				crewAnimationController.UpdateLogical(GameController.LogicalStepTime);
 
 				// The sequence only advances while firing or reloading; it returns the next
 				// segment index to resume from.
