@@ -385,8 +385,8 @@ namespace Irrelevant.Assets.Scripts.Terrain
 
                 // The map is cut into 4x4 squares and rounded up. For example, a 30-wide map gives
                 // 8 patches across, and the last one extends 2 squares past the edge of the map.
-                patchesWide = Utils.DivideRoundingUp(sMap.Width, 4);
-                patchesDeep = Utils.DivideRoundingUp(sMap.Height, 4);
+                patchesWide = Utils.DivideRoundingUp(sMap.Width, WidthInSquares);
+                patchesDeep = Utils.DivideRoundingUp(sMap.Height, DepthInSquares);
                 // The array is indexed [row, column], that is [y/4, x/4]. GetPatch and the
                 // neighbour lookups use the same order.
                 patchMap = new MapPatch[patchesDeep, patchesWide];
@@ -398,7 +398,7 @@ namespace Irrelevant.Assets.Scripts.Terrain
                     {
                         // Pos is the top-left square of the patch, so the patch at column j and
                         // row i sits at square (4j, 4i).
-                        SPos pos = new SPos(j*4, i*4);
+                        SPos pos = new SPos(j*WidthInSquares, i*DepthInSquares);
                         patchMap[i, j] = new MapPatch(pos);
                     }
                 }
@@ -511,8 +511,8 @@ namespace Irrelevant.Assets.Scripts.Terrain
         /// </summary>
         public static MapPatch GetPatch(SPos p)
         {
-            int x = p.X / 4;
-            int y = p.Y / 4;
+            int x = p.X / WidthInSquares;
+            int y = p.Y / DepthInSquares;
 
             return (patchMap[y,x]);
         }
@@ -537,8 +537,8 @@ namespace Irrelevant.Assets.Scripts.Terrain
         /// <returns></returns>
         public static int GetCurrentLODLevel(SPos p)
         {
-            int x = p.X / 4;
-            int y = p.Y / 4;
+            int x = p.X / WidthInSquares;
+            int y = p.Y / DepthInSquares;
 
             MapPatch patch = patchMap[y, x];
             return patch.activeLod == 0xff ? -1 : (int)patch.activeLod;
@@ -914,8 +914,8 @@ namespace Irrelevant.Assets.Scripts.Terrain
         //These only need be edges that are in contact with this patch. Easiest to do all.
         private void InformNeighboursToCheckEdges()
         {
-            int x = Pos.X / 4;
-            int y = Pos.Y / 4;
+            int x = Pos.X / WidthInSquares;
+            int y = Pos.Y / DepthInSquares;
 
             if (x > 0)
                 patchMap[y,x - 1].mustCheckEdges = true;
@@ -941,8 +941,8 @@ namespace Irrelevant.Assets.Scripts.Terrain
 
             bool needRedo = false;
 
-            int x = Pos.X / 4;
-            int y = Pos.Y / 4;
+            int x = Pos.X / WidthInSquares;
+            int y = Pos.Y / DepthInSquares;
 
             //Check for left hand side neighbour
             if (x > 0)
@@ -1060,8 +1060,8 @@ namespace Irrelevant.Assets.Scripts.Terrain
             byte[] eastEdge = null;
             byte[] westEdge = null;
 
-            int x = mp.Pos.X / 4;
-            int y = mp.Pos.Y / 4;
+            int x = mp.Pos.X / WidthInSquares;
+            int y = mp.Pos.Y / DepthInSquares;
 
             if (x > 0)
             {
@@ -1541,7 +1541,7 @@ namespace Irrelevant.Assets.Scripts.Terrain
             MapPatch patch = visibleListHead;
             for (; patch != null; patch = patch.next)
             {
-                int index = (patch.Pos.X / 4) + ((patch.Pos.Y / 4) * patchesWide);
+                int index = (patch.Pos.X / WidthInSquares) + ((patch.Pos.Y / DepthInSquares) * patchesWide);
                 if (testArray[index])
                     IntegrityCheckFailed(caller, "visible not unique");
                 testArray[index] = true;
@@ -1582,7 +1582,7 @@ namespace Irrelevant.Assets.Scripts.Terrain
 
             for (; patch != null; patch = patch.next)
             {
-                int index = (patch.Pos.X / 4) + ((patch.Pos.Y / 4) * patchesWide);
+                int index = (patch.Pos.X / WidthInSquares) + ((patch.Pos.Y / DepthInSquares) * patchesWide);
                 if (testArray[index])
                     IntegrityCheckFailed(caller, "invisible not unique");
                 testArray[index] = true;
