@@ -160,13 +160,13 @@ namespace Irrelevant.Assets.Scripts.UI.Markers {
 				// The thresholds 800 and 760 give a 40-unit hysteresis, so hovering near one
 				// height does not restart the fade every frame. A fade only starts from a settled
 				// value of exactly 0 or 1.
-				if (height > 800 && fadeAmount == 1) {
+				if (height > fadeHeight && fadeAmount == 1) {
 					fadeDirection = -1;
 					fadeAmount = 1;
 					// Both renderers are enabled for the duration of a fade, so the close-up and
 					// zoomed-out looks can cross-fade through the global shader value.
 					ToggleAllRenderers(true, true);
-				} else if (height < 800 - 40 && fadeAmount == 0) {
+				} else if (height < fadeHeight - 40 && fadeAmount == 0) {
 					fadeDirection = 1;
 					fadeAmount = 0;
 					ToggleAllRenderers(true, true);
@@ -174,7 +174,7 @@ namespace Irrelevant.Assets.Scripts.UI.Markers {
 			} else {
 				// The fade moves at 2 units per second, so a full fade from 1 to 0 takes 0.5 s of
 				// the passed time.
-				fadeAmount += 2 * time * fadeDirection;
+				fadeAmount += fadeRate * time * fadeDirection;
 
                 // Once the fade has finished, only the renderer matching the end state stays on:
                 // the child renderer when zoomed out, the parent renderer when close.
