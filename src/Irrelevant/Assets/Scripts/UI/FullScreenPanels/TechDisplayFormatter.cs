@@ -18,8 +18,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
 		const int MAX_COLS = 7;
 
 		/// <summary>
-		/// Middle of the seven in-branch columns; GetPreferredSlot uses the literal 3 for the same
-		/// place.
+		/// Middle of the seven in-branch columns.
 		/// </summary>
 		const int CENTER_COL = 3;
 
@@ -424,7 +423,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
 			{
 				if (item.dependents.Count > 1)
 				{
-					ddesCol = descCol2 = 3; //Center
+					ddesCol = descCol2 = CENTER_COL; //Center
 				}
 				else
 				{
