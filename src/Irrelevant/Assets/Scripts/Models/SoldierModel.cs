@@ -675,7 +675,7 @@ namespace Irrelevant.Assets.Scripts.Models {
 		}
 		
 		static void ReadDefaultLODDistances(IXMLNode el) {
-			float[] LODDs = new float[4];
+			float[] LODDs = new float[MaxLODLevels];
 			int numLods = 1;
 			QualityManager.QualityLevel quality = QualityManager.QualityLevel.Fastest;
 			foreach (XMLAttribute xa in el.Attributes) {
@@ -707,7 +707,7 @@ namespace Irrelevant.Assets.Scripts.Models {
 			Pair<QualityManager.QualityLevel, float[][]> setForQuality = defaultLODDistanceSets.Find(x => x.first == quality);
 			if (setForQuality == null)
 			{
-				float[][] nalodd = new float[4][];
+				float[][] nalodd = new float[MaxLODLevels][];
 				setForQuality = new Pair<QualityManager.QualityLevel, float[][]>( quality, nalodd );
 				defaultLODDistanceSets.Add( setForQuality );
 			}
@@ -1404,7 +1404,7 @@ namespace Irrelevant.Assets.Scripts.Models {
 		
 		#region Static Data
 		static List<PartType>[] defaultHiddenParts;
-		static float[][] DefaultLODDistances = new float[4][];
+		static float[][] DefaultLODDistances = new float[MaxLODLevels][];
 		
 		static Dictionary<string, GameObject> prefabResources = new Dictionary<string, GameObject>();
 		static Dictionary<string, int> numNeedingPrefab = new Dictionary<string, int>();
