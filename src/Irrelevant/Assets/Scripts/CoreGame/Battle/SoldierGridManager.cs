@@ -644,17 +644,16 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
 
         /// <summary>
         /// This walks the cells the line passes through, from the start cell to the end cell, in
-        /// order. The first item any visited cell reports is returned. The names topStartGridY and
-        /// topEndGridY hold the x cell, and bottomStartGridY and bottomEndGridY hold the y cell.
+        /// order. The first item any visited cell reports is returned.
         /// </summary>
         public CollidableItem GetFirstIntersectionOnLine(Vector3 startPos3, Vector3 endPos3, GameUnit unitToIgnore)
         {
             Vector2 startPos = GameUtils.ToPos2(startPos3);
             Vector2 endPos = GameUtils.ToPos2(endPos3);
-            int topStartGridY = (int)Mathf.Floor(startPos.x / GRIDSQUARESIZE);
-            int bottomStartGridY = (int)Mathf.Floor(startPos.y / GRIDSQUARESIZE);
-            int topEndGridY = (int)Mathf.Floor(endPos.x / GRIDSQUARESIZE);
-            int bottomEndGridY = (int)Mathf.Floor(endPos.y / GRIDSQUARESIZE);
+            int startGridX = (int)Mathf.Floor(startPos.x / GRIDSQUARESIZE);
+            int startGridY = (int)Mathf.Floor(startPos.y / GRIDSQUARESIZE);
+            int endGridX = (int)Mathf.Floor(endPos.x / GRIDSQUARESIZE);
+            int endGridY = (int)Mathf.Floor(endPos.y / GRIDSQUARESIZE);
             Vector2 unitVec = endPos - startPos;
 
             unitVec.Normalize();
@@ -667,8 +666,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
             unitVec.y = Math.Abs(unitVec.y);
 
             Vector2 lastPos = startPos;
-            int ix = topStartGridY;
-            int iy = bottomStartGridY;
+            int ix = startGridX;
+            int iy = startGridY;
 
             ProxyHolder[,] grid = null;
             // int.MaxValue never equals a real block index, so the first pass always looks the
@@ -709,7 +708,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
 
                 // The walk ends when the end cell is reached. It relies on each step moving
                 // exactly one cell towards it.
-                if (ix == topEndGridY && iy == bottomEndGridY)
+                if (ix == endGridX && iy == endGridY)
                 {
                     break;
                 }
@@ -750,10 +749,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
             List<CollidableItem> ret = null;
             Vector2 startPos = GameUtils.ToPos2(startPos3);
             Vector2 endPos = GameUtils.ToPos2(endPos3);
-            int topStartGridY = (int)Mathf.Floor(startPos.x / GRIDSQUARESIZE);
-            int bottomStartGridY = (int)Mathf.Floor(startPos.y / GRIDSQUARESIZE);
-            int topEndGridY = (int)Mathf.Floor(endPos.x / GRIDSQUARESIZE);
-            int bottomEndGridY = (int)Mathf.Floor(endPos.y / GRIDSQUARESIZE);
+            int startGridX = (int)Mathf.Floor(startPos.x / GRIDSQUARESIZE);
+            int startGridY = (int)Mathf.Floor(startPos.y / GRIDSQUARESIZE);
+            int endGridX = (int)Mathf.Floor(endPos.x / GRIDSQUARESIZE);
+            int endGridY = (int)Mathf.Floor(endPos.y / GRIDSQUARESIZE);
             Vector2 unitVec = endPos - startPos;
 
             unitVec.Normalize();
@@ -764,8 +763,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
             unitVec.y = Math.Abs(unitVec.y);
 
             Vector2 lastPos = startPos;
-            int ix = topStartGridY;
-            int iy = bottomStartGridY;
+            int ix = startGridX;
+            int iy = startGridY;
 
             ProxyHolder[,] grid = null;
             int lastGridX = int.MaxValue;
@@ -812,7 +811,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
                     }
                 }
 
-                if (ix == topEndGridY && iy == bottomEndGridY)
+                if (ix == endGridX && iy == endGridY)
                 {
                     break;
                 }
