@@ -90,11 +90,10 @@ namespace Irrelevant.Assets.Scripts.AI {
         internal static string RespondToDeclaration(Player player, Negotiation neg) {
             string speech = TextManager.Translate("DR Default Declaration Reply");
             if (neg.OfferExists(x => x is Irrelevant.Assets.Scripts.CoreGame.Diplomacy.NegotiationDeclareWar)) {
-                // Despite the names, prop sums the listener's strength and list the proposer's, so
-                // the powerful reply is used when the listener outweighs the proposer.
-                int prop = IntellManager.GetMilitaryStrength(neg.Listener) + IntellManager.GetEconomicStrength(neg.Listener);
-                int list = IntellManager.GetMilitaryStrength(neg.Proposer) + IntellManager.GetEconomicStrength(neg.Proposer);
-                if (prop > list) {
+                // The powerful reply is used when the listener outweighs the proposer.
+                int listenerStrength = IntellManager.GetMilitaryStrength(neg.Listener) + IntellManager.GetEconomicStrength(neg.Listener);
+                int proposerStrength = IntellManager.GetMilitaryStrength(neg.Proposer) + IntellManager.GetEconomicStrength(neg.Proposer);
+                if (listenerStrength > proposerStrength) {
                     speech = TextManager.GetRandomTranslated("DR Powerful Receive War");
                 } else if(neg.Proposer.Relations.TurnsToKeepPeace(neg.Listener)>0) {
                     speech = TextManager.GetRandomTranslated("DR Betrayed Receive War");
