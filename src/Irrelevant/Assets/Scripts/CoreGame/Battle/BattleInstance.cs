@@ -716,14 +716,14 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
         {
             int frame = GameController.PhaseLogicFrame;
 
-            // Despite its name, anyKills is true only when at least one kill has happened and none
+            // killsStopped is true only when at least one kill has happened and none
             // for longer than BattleNoKillTimeout frames; a battle with no kills at all never ends
             // through this path, only through BattleMaxTime.
-            bool anyKills = lastKillTime != 0 && (frame - lastKillTime) > CombatRules.BattleNoKillTimeout / GameController.LogicalStepTime;
+            bool killsStopped = lastKillTime != 0 && (frame - lastKillTime) > CombatRules.BattleNoKillTimeout / GameController.LogicalStepTime;
             bool lostTime = (frame - startTime) > CombatRules.BattleMaxTime / GameController.LogicalStepTime;
             
              // If time since start is exceeded or no kills are being made time, and there were recent joiners, end the battle. Otherwise wait and time out later.
-            if (lostTime || anyKills)
+            if (lostTime || killsStopped)
                 if (frame - lastJoinerTime >= CombatRules.BattleMinTimeAfterJoiner / GameController.LogicalStepTime)
                 {
                     Over = true;
