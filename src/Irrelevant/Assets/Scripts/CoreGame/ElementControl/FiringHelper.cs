@@ -16,10 +16,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl {
         public static byte ProcessFiringSequence(ActionPath ap, byte currentSegment,
             SoldierGridManager grid, IActorController actor) {
             bool stopHere = false;
-            // Despite its name, this is false only for the segment resumed at the start of the
+            // This is false only for the segment resumed at the start of the
             // call. It becomes true after any advance, so a wait segment reached freshly starts
             // its timer, while a resumed one checks progress.
-            bool firstIteration = false;
+            bool freshSegment = false;
 
             float waitTime = 0;
 
@@ -110,7 +110,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl {
 
                         // On fresh entry a wait of Param1 is started and the step blocks; on
                         // resume the random threshold is checked.
-                        if (firstIteration) {
+                        if (freshSegment) {
                             actor.BeginWait(seg.Param1);
                             stopHere = true;
                         }
@@ -141,7 +141,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl {
                         if (seg.Param1 != 0) {
                             actor.SetMovingLogically(true);
 
-                            if (firstIteration) {
+                            if (freshSegment) {
                                 // The timer is started at double the delay and released at
                                 // progress 0.5, which takes the full delay. Example: FireDelay 2
                                 // gives a 4s timer released at 2s.
@@ -188,7 +188,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl {
                 // next call.
                 if (!stopHere) {
                     currentSegment++;
-                    firstIteration = true;
+                    freshSegment = true;
                 }
 
             } while (!stopHere);
