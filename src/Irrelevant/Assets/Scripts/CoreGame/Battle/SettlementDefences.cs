@@ -630,11 +630,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle {
 				// edge of range.
 				float checkRange = maxRange + 15f;
 				float checkRangeSq = checkRange * checkRange;
-				// Targets are the side that does not own the settlement, so the variable holds the
-				// enemy even though it is named defenders.
-				var defenders = battleInstance.AttackerOwnsSettlement ? battleInstance.Defenders : battleInstance.Attackers;
+				// Targets are the side that does not own the settlement.
+				var targets = battleInstance.AttackerOwnsSettlement ? battleInstance.Defenders : battleInstance.Attackers;
 
-				foreach (BattleUnit bu in defenders.BattleUnits()) {
+				foreach (BattleUnit bu in targets.BattleUnits()) {
 					GameUnit gu = bu.Unit;
 					Vector3 diff = gu.WorldPos - WallPiece.Pos3;
 					diff.y = 0f;
