@@ -179,8 +179,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
 
 		public static void Close()
 		{
-			GameObject[] array = queueCardDummies;
-			foreach (GameObject go in array)
+			foreach (GameObject go in queueCardDummies)
 			{
 				NGUIUtils.EnableObjectAndSprites(go, toggle: false);
 			}
@@ -256,8 +255,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			buildButton.gameObject.AddComponent<ButtonColorHelper>();
 			advancedDetailsButton = iDescriptionAnimator.GetComponentInChild<UIButton>("Image Button AdvancedDetails", true);
 			UISprite[] componentsInChildren = iDescriptionAnimator.GetComponentsInChildren<UISprite>();
-			UISprite[] array = componentsInChildren;
-			foreach (UISprite uISprite in array)
+			foreach (UISprite uISprite in componentsInChildren)
 			{
 				if (uISprite.name == "Sprite (Icon Effect)")
 				{
@@ -268,8 +266,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			iDescriptionAnimator.SetDepths<UILabel>(7);
 			IDPanelBorderSprite.depth = 5;
 			UISprite[] componentsInChildren2 = centralPanel.GetComponentsInChildren<UISprite>(includeInactive: true);
-			UISprite[] array2 = componentsInChildren2;
-			foreach (UISprite uISprite2 in array2)
+			foreach (UISprite uISprite2 in componentsInChildren2)
 			{
 				if (uISprite2.name == "Sprite (BuildingCounterPalace)")
 				{
