@@ -16,34 +16,34 @@ namespace Irrelevant.Assets.Scripts.UI.FG
 
 		private bool CheckTouchDirections(FingerGestures.IFingerList touches)
 		{
-			float distanceFromStart = touches[0].DistanceFromStart;
-			float distanceFromStart2 = touches[1].DistanceFromStart;
-			float num = MoveDistanceRatio;
+			float firstDistance = touches[0].DistanceFromStart;
+			float secondDistance = touches[1].DistanceFromStart;
+			float distanceRatio = MoveDistanceRatio;
 			// Each finger must have moved at least 0.8 times the other's distance; for example 10
 			// and 7 fails, 10 and 8 passes.
-			if (distanceFromStart < distanceFromStart2 * num)
+			if (firstDistance < secondDistance * distanceRatio)
 			{
 				return false;
 			}
-			if (distanceFromStart2 < distanceFromStart * num)
+			if (secondDistance < firstDistance * distanceRatio)
 			{
 				return false;
 			}
-			Vector2 a = touches[0].StartPosition - touches[0].Position;
-			Vector2 a2 = touches[1].StartPosition - touches[1].Position;
-			float magnitude = a.magnitude;
-			float magnitude2 = a2.magnitude;
+			Vector2 firstMove = touches[0].StartPosition - touches[0].Position;
+			Vector2 secondMove = touches[1].StartPosition - touches[1].Position;
+			float firstLength = firstMove.magnitude;
+			float secondLength = secondMove.magnitude;
 			// A finger back at its start has no direction, so the check fails rather than dividing
 			// by zero.
-			if (magnitude <= 0f || magnitude2 <= 0f)
+			if (firstLength <= 0f || secondLength <= 0f)
 			{
 				return false;
 			}
-			float num2 = Vector2.Dot(a, a2);
+			float dot = Vector2.Dot(firstMove, secondMove);
 			// Normalized dot product, the cosine of the angle between the two motions; 0.8 allows
 			// about 37 degrees of spread.
-			num2 /= magnitude * magnitude2;
-			return num2 >= MaxDirDotDelta;
+			dot /= firstLength * secondLength;
+			return dot >= MaxDirDotDelta;
 		}
 
 		private float MoveDistanceRatio = 0.8f;
