@@ -336,16 +336,16 @@ namespace Irrelevant.Assets.Scripts.UI.Markers {
 			// Indexed by the byte value of Dir6, with six directions starting at FirstDir. Size 7
 			// leaves room for index 0 when Dir6.None is 0.
 			bool[] adjacentRoads = new bool[7];
-			int num = GetAdjacentRoads(hex, adjacentRoads);
+			int numAdjacentRoads = GetAdjacentRoads(hex, adjacentRoads);
 
 			Dir6 startDir = Dir6.None;
 			Dir6 endDir = Dir6.None;
 			
 			//determine road entry and exit directions and junction count
-			if (num == 0) {		//no adjacent roads: add a straight segment from west to east
+			if (numAdjacentRoads == 0) {		//no adjacent roads: add a straight segment from west to east
 				startDir = Dir6.West;
 				endDir = Dir6.East;
-			} else if (num == 1) {	//one adjacent road: add a straight segment from the neighbor to its opposite direction
+			} else if (numAdjacentRoads == 1) {	//one adjacent road: add a straight segment from the neighbor to its opposite direction
 				startDir = FindFirstDirection(adjacentRoads);
 				endDir = SPos.GetOppositeDir(startDir);
 			} else {	//2+ adjacent roads
@@ -354,7 +354,7 @@ namespace Irrelevant.Assets.Scripts.UI.Markers {
 			// Up to 2 neighbours means a plain road. Exactly 3 means one junction. With 4 or more,
 			// the count is the largest number of branches on either side, found by
 			// CalcNumJunctions.
-			int numJunctions = num<3 ? 0 : num==3 ? 1 : CalcNumJunctions(adjacentRoads, startDir, endDir);
+			int numJunctions = numAdjacentRoads<3 ? 0 : numAdjacentRoads==3 ? 1 : CalcNumJunctions(adjacentRoads, startDir, endDir);
 
 			//calc entry and exit points (edge midpoints or gate entry points)
 			Vector3 endPoint, endDirVec, startPoint, startDirVec;
@@ -491,18 +491,18 @@ namespace Irrelevant.Assets.Scripts.UI.Markers {
 							perpOffset, 0f, uExtent, terrainLOD, yOffset, mVerts, mUVs, mTris[0]);
 					}
 					//straight connector segment
-					int num2 = 1;
+					int connectorSubmesh = 1;
 					// Both branches use submesh 2, the X piece. A CCW branch alone uses 3, the
 					// flipped T. A CW branch alone, or no branch, uses 1.
 					if (branchCCW != Dir6.None && branchCW != Dir6.None)
-						num2 = 2;
+						connectorSubmesh = 2;
 					else if (branchCW == Dir6.None)
-						num2 = 3;
+						connectorSubmesh = 3;
 					LineHelper.AddStraightSegement(outerEnd, outerStart, innerEnd, innerStart, 1f, 0f, terrainLOD, yOffset,
-												   mVerts, mUVs, mTris[num2]);
+												   mVerts, mUVs, mTris[connectorSubmesh]);
 					// Called right after the connector, because it adjusts the last rectangle
 					// added.
-					LineHelper.AdjustLastRectToClearTerrain(yOffset, mVerts, mTris[num2]);
+					LineHelper.AdjustLastRectToClearTerrain(yOffset, mVerts, mTris[connectorSubmesh]);
 					prevOuterComp = outerStart;
 					prevInnerComp = innerStart;
 				}
