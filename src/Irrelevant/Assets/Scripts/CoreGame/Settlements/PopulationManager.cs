@@ -99,10 +99,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements {
 
             // Subtracting a negative loss adds the surplus. The result is then capped at
             // MaxStoredFood using the new population and floored at 0.
-            var num = (int) (FoodStored - lostFoodStored);
-            Utils.ClampMax(ref num, MaxStoredFood);
-            Utils.ClampMin(ref num, 0);
-            FoodStored = num;
+            var newFoodStored = (int) (FoodStored - lostFoodStored);
+            Utils.ClampMax(ref newFoodStored, MaxStoredFood);
+            Utils.ClampMin(ref newFoodStored, 0);
+            FoodStored = newFoodStored;
 
             // The settler message fires only when the civilian pool goes from empty to non-empty
             // during this turn, not on every turn it stays available.
@@ -166,9 +166,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements {
                 SettlementRules.RecruitmentPool p = recPools[i];
 
                 if (p.AmountPerPop > 0f) {
-                    var num = (int) (TotalPopulation * p.AmountPerPop);
-                    if (p.Max > 0 && num > p.Max) num = p.Max;
-                    unitsInPools[i] = num;
+                    var unitsFromPop = (int) (TotalPopulation * p.AmountPerPop);
+                    if (p.Max > 0 && unitsFromPop > p.Max) unitsFromPop = p.Max;
+                    unitsInPools[i] = unitsFromPop;
                 }
 
                 foreach (var fac in Settlement.Facilities) {
@@ -197,10 +197,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements {
                     }
                     else {
                         float f = Flocks / (Flocks + closurePS.FarmImprovements.Count * 2f);
-                        var num = Mathf.CeilToInt(f * unitsInPools[tribalSplitIndex]);
-                        if (num > unitsInPools[tribalSplitIndex]) num = unitsInPools[tribalSplitIndex];
-                        unitsInPools[tribalProdIndex] = num;
-                        unitsInPools[tribalSplitIndex] -= num;
+                        var flockShare = Mathf.CeilToInt(f * unitsInPools[tribalSplitIndex]);
+                        if (flockShare > unitsInPools[tribalSplitIndex]) flockShare = unitsInPools[tribalSplitIndex];
+                        unitsInPools[tribalProdIndex] = flockShare;
+                        unitsInPools[tribalSplitIndex] -= flockShare;
                     }
                 }
             }
@@ -479,26 +479,26 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements {
 
             // wasn't enough to cover min for everything e.g. flocks limited by available land
             // so allocate any remainder 1 extra each to needed tasks
-            var flag = true;
+            var anyAllocated = true;
             // This pass hands out one extra worker per round to each task still short, until the
             // demands are met or the workers run out. A task limited by land still gets workers
             // here even though FoodSupplyHex.AllocateFlocks may not use them.
-            while (unallocated > 0 && flag) {
-                flag = false;
+            while (unallocated > 0 && anyAllocated) {
+                anyAllocated = false;
                 for (var task = LabourTask.Farming; task < LabourTask.Num; task++)
                     if (required[(int) task] > 0) {
                         LabourAllocation[(int) task]++;
                         required[(int) task]--;
                         unallocated--;
-                        flag = true;
+                        anyAllocated = true;
                         if (unallocated == 0) return;
                     }
             }
 
             // still enough left that we could just stick them on farms
-            var num = FoodSupplyHex.AllocateLabour(FarmedHexes, unallocated);
-            unallocated -= num;
-            LabourAllocation[(int) LabourTask.Farming] += (short) num;
+            var allocatedToFarms = FoodSupplyHex.AllocateLabour(FarmedHexes, unallocated);
+            unallocated -= allocatedToFarms;
+            LabourAllocation[(int) LabourTask.Farming] += (short) allocatedToFarms;
 
             // anyone left over is casual
             if (unallocated > 0) LabourAllocation[(int) LabourTask.None] = (short) unallocated;
@@ -527,32 +527,32 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements {
             }
 
             var i = 0;
-            var num = list.Count;
-            if (newValue > list[num - 1]) {
+            var count = list.Count;
+            if (newValue > list[count - 1]) {
                 list.Add(newValue);
                 return;
             }
 
-            for (i = num - 1; i > 0 && newValue <= list[i - 1]; i--) {
+            for (i = count - 1; i > 0 && newValue <= list[i - 1]; i--) {
             }
 
             list.Insert(i, newValue);
         }
 
         private void UpdateRecruitmentPools() {
-            var num = SettlementRules.RecruitmentPools.Count;
-            for (var i = 0; i < num; i++) {
-                var list = PoolRegenerationTimes[i];
+            var poolCount = SettlementRules.RecruitmentPools.Count;
+            for (var i = 0; i < poolCount; i++) {
+                var regenTimes = PoolRegenerationTimes[i];
                 var removeCount = 0;
 
                 // j advances inside the condition, so this counts the run of leading entries that
                 // have reached the current turn. Because the list is sorted, those are exactly the
                 // expired entries.
                 for (var j = 0;
-                    j < list.Count && list[j++] <= GameController.CurrentTurn;
+                    j < regenTimes.Count && regenTimes[j++] <= GameController.CurrentTurn;
                     ) removeCount++;
 
-                for (var j = 0; j < removeCount; j++) list.RemoveAt(0);
+                for (var j = 0; j < removeCount; j++) regenTimes.RemoveAt(0);
             }
         }
 
@@ -569,10 +569,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements {
 
             if (calc >= TotalPopulation) {
                 calc -= TotalPopulation;
-                var num = (int) Mathf.Floor(calc);
-                if (num > 0) {
-                    AddGrowth(num);
-                    calc -= num;
+                var growth = (int) Mathf.Floor(calc);
+                if (growth > 0) {
+                    AddGrowth(growth);
+                    calc -= growth;
                 }
 
                 fractionalPopulation = calc;
@@ -580,9 +580,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements {
             else {
                 // When the population shrinks, it drops to the floor of the new value. Whatever is
                 // below one person is kept as the fraction for the next turn.
-                var num = (int) Mathf.Floor(calc);
-                var num2 = TotalPopulation - num;
-                if (num2 > 0) RemoveNegativeGrowth(num2);
+                var newPopulation = (int) Mathf.Floor(calc);
+                var decline = TotalPopulation - newPopulation;
+                if (decline > 0) RemoveNegativeGrowth(decline);
 
                 calc -= TotalPopulation;
                 fractionalPopulation = calc;
@@ -611,9 +611,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements {
                 calc += calc * flockGrowthRate;
                 fractionalFlocks = calc - Mathf.Floor(calc);
 
-                var num = Mathf.FloorToInt(calc) - Flocks;
-                if (num > 0) {
-                    AddFlocks(num);
+                var growth = Mathf.FloorToInt(calc) - Flocks;
+                if (growth > 0) {
+                    AddFlocks(growth);
                     // New land is claimed only when the flocks outgrow both the grazed capacity
                     // and the grazing of the territory's non-farmed hexes.
                     if (Flocks > numGrazedFlocks && TestNeedToExpandGrazingTerritory())
@@ -621,10 +621,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements {
                 }
             }
             else {
-                var num = Flocks - numGrazedFlocks;
-                calc -= num * SettlementRules.FLockDeclineRate;
-                var num2 = Flocks - Mathf.FloorToInt(calc);
-                if (num2 > 0) RemoveFlocks(num2);
+                var ungrazedFlocks = Flocks - numGrazedFlocks;
+                calc -= ungrazedFlocks * SettlementRules.FLockDeclineRate;
+                var lostFlocks = Flocks - Mathf.FloorToInt(calc);
+                if (lostFlocks > 0) RemoveFlocks(lostFlocks);
                 fractionalFlocks = calc - Mathf.Floor(calc);
             }
         }
@@ -672,18 +672,18 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements {
                 // has unfrendly on it?
                 if (UnitStack.Map[pos] && UnitStack.Map.GetFirst(pos).Player != Settlement.Owner) continue;
 
-                var flag = false;
-                var flag2 = false;
-                foreach (var pos2 in pos.Neighbours(SMap.CurWidth, SMap.CurHeight)) {
-                    var num2 = ControlMap.SettlementID(pos2);
-                    if (num2 == -1 || num2 == Settlement.UniqueID) continue;
-                    var settlement = Settlement.FindFromID(num2, false);
-                    if (settlement.Owner == Settlement.Owner) flag = true;
-                    else flag2 = true;
+                var nextToOwn = false;
+                var nextToForeign = false;
+                foreach (var neighbour in pos.Neighbours(SMap.CurWidth, SMap.CurHeight)) {
+                    var settlementID = ControlMap.SettlementID(neighbour);
+                    if (settlementID == -1 || settlementID == Settlement.UniqueID) continue;
+                    var settlement = Settlement.FindFromID(settlementID, false);
+                    if (settlement.Owner == Settlement.Owner) nextToOwn = true;
+                    else nextToForeign = true;
                 }
 
-                if (flag) calc--;
-                else if (flag2) calc++;
+                if (nextToOwn) calc--;
+                else if (nextToForeign) calc++;
 
                 if (calc <= bestScore) continue;
                 bestScore = calc;
@@ -699,9 +699,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements {
         }
 
         private int GetNumGrazedFlocks() {
-            var num = 0;
-            foreach (var t in GrazedHexes) num += t.FlocksAllocated;
-            return num;
+            var numGrazedFlocks = 0;
+            foreach (var t in GrazedHexes) numGrazedFlocks += t.FlocksAllocated;
+            return numGrazedFlocks;
         }
 
         private short[] GetRequiredLabour() {
