@@ -30,13 +30,13 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 		/// </summary>
 		public static float GetProportionFull(UnitStack st)
 		{
-			float num = 0f;
+			float sum = 0f;
 			foreach (GameUnit gameUnit in st.Units)
 			{
-				float num2 = (float)gameUnit.NumLiveElements / (float)gameUnit.NumElementsFullStrength;
-				num += num2;
+				float fillRatio = (float)gameUnit.NumLiveElements / (float)gameUnit.NumElementsFullStrength;
+				sum += fillRatio;
 			}
-			return num;
+			return sum;
 		}
 
 		public static float GetAverageUnitStrength(UnitStack st)
@@ -46,20 +46,20 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 			{
 				return 0f;
 			}
-			float num = 0f;
+			float sum = 0f;
 			foreach (GameUnit gameUnit in st.Units)
 			{
 				// A unit's ratio, e.g. 30 live of 60 full gives 0.5.
-				float num2 = (float)gameUnit.NumLiveElements / (float)gameUnit.NumElementsFullStrength;
-				num += num2;
+				float fillRatio = (float)gameUnit.NumLiveElements / (float)gameUnit.NumElementsFullStrength;
+				sum += fillRatio;
 			}
-			return num / (float)st.NumUnits;
+			return sum / (float)st.NumUnits;
 		}
 
 		public static float GetBattleStrength(GameUnit gu)
 		{
-			float num = (float)gu.NumLiveElements / (float)gu.NumElementsFullStrength;
-			return num;
+			float battleStrength = (float)gu.NumLiveElements / (float)gu.NumElementsFullStrength;
+			return battleStrength;
 		}
 
 		public static int GetMilitaryStrength(UnitStack st)
@@ -74,12 +74,12 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 			{
 				return 1f;
 			}
-			float num = 0f;
+			float efficiencySum = 0f;
 			foreach (GameUnit gameUnit in st.Units)
 			{
-				num += gameUnit.CurrentEfficiency;
+				efficiencySum += gameUnit.CurrentEfficiency;
 			}
-			return num / (float)st.NumUnits;
+			return efficiencySum / (float)st.NumUnits;
 		}
 
 		/// <summary>
@@ -120,19 +120,19 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 		{
 			// Copies the units first, because removing them while enumerating st.Units would
 			// change the collection being walked.
-			List<GameUnit> list = new List<GameUnit>(st.Units);
-			foreach (GameUnit gameUnit in list)
+			List<GameUnit> units = new List<GameUnit>(st.Units);
+			foreach (GameUnit gameUnit in units)
 			{
 				st.RemoveUnit(gameUnit, false, false);
 			}
 			// The old stack is destroyed before the new one is made, but its LastMapPos,
 			// Settlement and Player are still read below.
 			st.Destroy();
-			foreach (GameUnit gameUnit2 in list)
+			foreach (GameUnit unit in units)
 			{
-				gameUnit2.ControllingPlayer = (gameUnit2.OwningPlayer = newPlayer);
+				unit.ControllingPlayer = (unit.OwningPlayer = newPlayer);
 			}
-			UnitStack result = StackHelper.CreateStack(list, newPlayer, st.LastMapPos, st.Settlement);
+			UnitStack result = StackHelper.CreateStack(units, newPlayer, st.LastMapPos, st.Settlement);
 			// st.Player still names the old owner here, so the leaders are moved from the previous
 			// side to newPlayer.
 			RebellionHelper.MakeLeadersRebel(st.Player, newPlayer, st.LastMapPos);
@@ -154,12 +154,12 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 
 		public static SPos CreateUnit(Player p, SPos pos, UnitType ut, int settlementID, int numUnits = 1)
 		{
-			bool flag = false;
+			bool isNewStack = false;
 			UnitStack unitStack = UnitStack.GetStackAt(pos);
 			if (unitStack == null)
 			{
 				unitStack = new UnitStack(p, pos, null, ut.IsNaval);
-				flag = true;
+				isNewStack = true;
 			}
 			// Units that CanAddUnit rejects are silently skipped, so fewer than numUnits may be
 			// created. The returned position does not say how many were added.
@@ -172,7 +172,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 				}
 			}
 			unitStack.ArrangeUnits();
-			if (flag)
+			if (isNewStack)
 			{
 				StackHelper.CreateAvatarIfVisible(unitStack);
 				// CreateAvatarIfVisible may not make an avatar. If the hex is unexplored for
@@ -191,8 +191,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 
 		public static void SubstituteUnitsBeforeUnitExecution(UnitStack st)
 		{
-			bool flag = false;
-			bool flag2 = false;
+			bool typeChanged = false;
+			bool dismounting = false;
 			// Dismounting applies when the destination is a fightable settlement at most two hexes
 			// away, or when a stationary stack sits in a garrison.
 			if (st.DestinationSquare != st.LastMapPos)
@@ -202,22 +202,22 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 					Settlement settlement = Settlement.Map.Get(st.DestinationSquare);
 					if (DipHelper.CanFight(st.Player, settlement.Owner))
 					{
-						flag2 = true;
+						dismounting = true;
 					}
 				}
 			}
 			else if (st.InGarrison)
 			{
-				flag2 = true;
+				dismounting = true;
 			}
-			if (flag2)
+			if (dismounting)
 			{
 				foreach (GameUnit gameUnit in st.Units)
 				{
 					if (gameUnit.UnitType.DismountedUnitType != null)
 					{
 						gameUnit.ChangeUnitType(gameUnit.UnitType.DismountedUnitType);
-						flag = true;
+						typeChanged = true;
 					}
 				}
 			}
@@ -225,20 +225,20 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 			// dismounting takes priority.
 			if (st.DestinationSquare != st.LastMapPos)
 			{
-				foreach (GameUnit gameUnit2 in st.Units)
+				foreach (GameUnit unit in st.Units)
 				{
-					if (gameUnit2.UnitType.MovementUnitType != null)
+					if (unit.UnitType.MovementUnitType != null)
 					{
-						if (!flag2)
+						if (!dismounting)
 						{
-							gameUnit2.ChangeUnitType(gameUnit2.UnitType.MovementUnitType);
-							flag = true;
+							unit.ChangeUnitType(unit.UnitType.MovementUnitType);
+							typeChanged = true;
 						}
 					}
 				}
 			}
 			// Layout and avatar are refreshed only when some unit's type really changed.
-			if (flag)
+			if (typeChanged)
 			{
 				st.ArrangeUnits();
 				st.UpdateAvatar();
@@ -247,17 +247,17 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 
 		public static void RevertToOriginalUnitTypes(UnitStack st)
 		{
-			bool flag = false;
+			bool typeChanged = false;
 			foreach (GameUnit gameUnit in st.Units)
 			{
 				if (gameUnit.UnitType != gameUnit.OriginalUnitType)
 				{
 					gameUnit.ChangeUnitType(gameUnit.OriginalUnitType);
-					flag = true;
+					typeChanged = true;
 				}
 				// This check sits inside the loop, so once one unit reverts, every later iteration
 				// arranges the stack again.
-				if (flag)
+				if (typeChanged)
 				{
 					st.ArrangeUnits();
 					st.UpdateAvatar();
@@ -269,17 +269,17 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 		{
 			// Index 0 is the current hex, and the path hexes for this turn follow it, so the count
 			// is the number of moves plus 1.
-			List<SPos> list = new List<SPos>();
-			list.Add(st.LastMapPos);
-			int num = st.NumHexesToMoveThisTurn();
-			if (num != 0)
+			List<SPos> hexes = new List<SPos>();
+			hexes.Add(st.LastMapPos);
+			int hexesToMove = st.NumHexesToMoveThisTurn();
+			if (hexesToMove != 0)
 			{
-				for (int i = 1; i <= num; i++)
+				for (int i = 1; i <= hexesToMove; i++)
 				{
-					list.Add(st.GetHexThisTurn(i - 1));
+					hexes.Add(st.GetHexThisTurn(i - 1));
 				}
 			}
-			return list;
+			return hexes;
 		}
 
 		internal static void ResetAllMovementCaps(Player player)
@@ -300,40 +300,40 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 		{
 			// Empty stacks are collected and destroyed after the loop, because Destroy would
 			// change UnitStack.Stacks during enumeration.
-			List<UnitStack> list = new List<UnitStack>();
+			List<UnitStack> emptyStacks = new List<UnitStack>();
 			foreach (UnitStack unitStack in UnitStack.Stacks)
 			{
-				bool flag = false;
-				flag |= StackHelper.AttemptToMergeUnits(unitStack);
-				flag |= StackHelper.CheckForDisolvingUnits(unitStack);
+				bool changed = false;
+				changed |= StackHelper.AttemptToMergeUnits(unitStack);
+				changed |= StackHelper.CheckForDisolvingUnits(unitStack);
 				// Empty garrison stacks are kept, since a settlement's garrison stack is not
 				// removed when it has no units.
 				if (!unitStack.InGarrison && unitStack.NumUnits == 0)
 				{
-					list.Add(unitStack);
+					emptyStacks.Add(unitStack);
 				}
-				if (flag && unitStack.NumUnits > 0)
+				if (changed && unitStack.NumUnits > 0)
 				{
 					unitStack.ArrangeUnits();
 					unitStack.UpdateAvatar();
 				}
 			}
-			foreach (UnitStack unitStack2 in list)
+			foreach (UnitStack emptyStack in emptyStacks)
 			{
-				if (unitStack2.Player.IsHuman)
+				if (emptyStack.Player.IsHuman)
 				{
-					StackMessage message = new StackMessage(unitStack2, "EV Stack Disolves", "EV Stack Disolves Desc");
-					unitStack2.Player.AddMessage(message);
+					StackMessage message = new StackMessage(emptyStack, "EV Stack Disolves", "EV Stack Disolves Desc");
+					emptyStack.Player.AddMessage(message);
 				}
-				MyDebug.Info("Units", "Stack disolves " + unitStack2.ToString() + " at " + unitStack2.LastMapPos.ToString());
-				unitStack2.Destroy();
+				MyDebug.Info("Units", "Stack disolves " + emptyStack.ToString() + " at " + emptyStack.LastMapPos.ToString());
+				emptyStack.Destroy();
 			}
 		}
 
 		private static bool CheckForDisolvingUnits(UnitStack st)
 		{
-			bool flag = false;
-			List<GameUnit> list = null;
+			bool anyDissolving = false;
+			List<GameUnit> dissolving = null;
 			// Candidates must be below half strength, have no leader, and have effective strength
 			// (efficiency times live men) under 10% of full. For example, with 100 full, 40 live
 			// and efficiency 0.2, the effective strength is 8 and the unit dissolves.
@@ -343,10 +343,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 				{
 					if (gameUnit.NumLiveElements < gameUnit.NumElementsFullStrength / 2)
 					{
-						int num = (list == null) ? 0 : list.Count;
+						int numDissolving = (dissolving == null) ? 0 : dissolving.Count;
 						// When this is the last remaining unit standing on a settlement the stack
 						// does not own, it is kept rather than dissolved.
-						if (num == st.NumUnits - 1)
+						if (numDissolving == st.NumUnits - 1)
 						{
 							Settlement settlement = Settlement.Map.Get(st.LastMapPos);
 							if (settlement != null && settlement.Owner != st.Player)
@@ -354,30 +354,30 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 								continue;
 							}
 						}
-						float num2 = gameUnit.CurrentEfficiency * (float)gameUnit.NumLiveElements;
-						if (num2 < (float)gameUnit.NumElementsFullStrength * 0.1f)
+						float effectiveStrength = gameUnit.CurrentEfficiency * (float)gameUnit.NumLiveElements;
+						if (effectiveStrength < (float)gameUnit.NumElementsFullStrength * 0.1f)
 						{
-							if (list == null)
+							if (dissolving == null)
 							{
-								list = new List<GameUnit>();
+								dissolving = new List<GameUnit>();
 							}
-							list.Add(gameUnit);
-							flag = true;
+							dissolving.Add(gameUnit);
+							anyDissolving = true;
 						}
 					}
 				}
 			}
 			// Units are removed after the scan so st.Units is not changed while it is being
 			// enumerated.
-			if (list != null)
+			if (dissolving != null)
 			{
-				foreach (GameUnit gameUnit2 in list)
+				foreach (GameUnit dissolvingUnit in dissolving)
 				{
-					MyDebug.Info("Units", "Unit disolves " + gameUnit2.ToString() + " at " + st.LastMapPos.ToString());
-					st.RemoveUnit(gameUnit2, false, false);
+					MyDebug.Info("Units", "Unit disolves " + dissolvingUnit.ToString() + " at " + st.LastMapPos.ToString());
+					st.RemoveUnit(dissolvingUnit, false, false);
 				}
 			}
-			return flag;
+			return anyDissolving;
 		}
 
 		private static bool AttemptToMergeUnits(UnitStack st)
@@ -387,59 +387,59 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 			{
 				return false;
 			}
-			List<GameUnit> list = new List<GameUnit>(st.Units);
+			List<GameUnit> weakestFirst = new List<GameUnit>(st.Units);
 			// Weakest first, ordered by live elements, so small remnants are folded into stronger
 			// units.
-			list.Sort((GameUnit x, GameUnit y) => (x.NumLiveElements >= y.NumLiveElements) ? ((x.NumLiveElements != y.NumLiveElements) ? 1 : 0) : -1);
-			// list2 holds the possible merge targets. Absorbed units leave it so they cannot take
+			weakestFirst.Sort((GameUnit x, GameUnit y) => (x.NumLiveElements >= y.NumLiveElements) ? ((x.NumLiveElements != y.NumLiveElements) ? 1 : 0) : -1);
+			// Absorbed units leave it so they cannot take
 			// in others later.
-			List<GameUnit> list2 = new List<GameUnit>(st.Units);
-			bool flag = false;
-			foreach (GameUnit gameUnit in list)
+			List<GameUnit> mergeTargets = new List<GameUnit>(st.Units);
+			bool merged = false;
+			foreach (GameUnit gameUnit in weakestFirst)
 			{
 				if (gameUnit.NumLiveElements * 2 < gameUnit.NumElementsFullStrength)
 				{
 					if (!gameUnit.HasLeader)
 					{
-						GameUnit gameUnit2 = null;
-						foreach (GameUnit gameUnit3 in list2)
+						GameUnit target = null;
+						foreach (GameUnit candidate in mergeTargets)
 						{
-							if (gameUnit3 != gameUnit)
+							if (candidate != gameUnit)
 							{
 								// A target must have at least as many live elements as the unit
 								// being absorbed.
-								if (gameUnit3.NumLiveElements < gameUnit.NumLiveElements)
+								if (candidate.NumLiveElements < gameUnit.NumLiveElements)
 								{
 									continue;
 								}
-								if (!StackHelper.CanMerge(gameUnit, gameUnit3))
+								if (!StackHelper.CanMerge(gameUnit, candidate))
 								{
 									continue;
 								}
-								gameUnit2 = gameUnit3;
+								target = candidate;
 								break;
 							}
 						}
-						if (gameUnit2 != null)
+						if (target != null)
 						{
 							MyDebug.Info("Units", string.Concat(new object[]
 							{
 								"Unit merges ",
 								gameUnit.ToString(),
 								" into ",
-								gameUnit2.ToString(),
+								target.ToString(),
 								" at ",
 								st.LastMapPos
 							}));
-							gameUnit2.Merge(gameUnit);
-							list2.Remove(gameUnit);
+							target.Merge(gameUnit);
+							mergeTargets.Remove(gameUnit);
 							st.RemoveUnit(gameUnit, false, false);
-							flag = true;
+							merged = true;
 						}
 					}
 				}
 			}
-			return flag;
+			return merged;
 		}
 
 		private static bool CanMerge(GameUnit gu, GameUnit mc)
@@ -477,8 +477,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 					{
 						// Pastoralists also gain flocks, e.g. 100 population at 40 labour per
 						// grazed hex gives floor(2.5), which is 2.
-						int num = Mathf.FloorToInt((float)populationCost / SettlementRules.LaborNeededPerGrazedHex);
-						settlement.PopManager.AddFlocks(num);
+						int flocks = Mathf.FloorToInt((float)populationCost / SettlementRules.LaborNeededPerGrazedHex);
+						settlement.PopManager.AddFlocks(flocks);
 					}
 					settlement.Unrest.UpdateForFood();
 					settlement.Unrest.UpdateForPopulation();
@@ -554,14 +554,14 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 			{
 				return -1;
 			}
-			int num = ControlMap.OwnerIndex(gu.Stack.LastMapPos);
-			if (num == -1)
+			int ownerIndex = ControlMap.OwnerIndex(gu.Stack.LastMapPos);
+			if (ownerIndex == -1)
 			{
 				return -1;
 			}
-			if (num != gu.OwningPlayer.Index)
+			if (ownerIndex != gu.OwningPlayer.Index)
 			{
-				Player player = Player.Players[num];
+				Player player = Player.Players[ownerIndex];
 				if (!DipHelper.IsAlly(gu.OwningPlayer, player))
 				{
 					return -1;
@@ -578,12 +578,12 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 			}
 			// The return delay is at least 2 turns. Otherwise it is distance over speed, rounded
 			// up, e.g. 7 hexes at 3 per turn gives 3.
-			int num2 = gu.Stack.LastMapPos.Distance(settlement.Square);
-			if (num2 < 2 * MovementRules.DisbandedUnitsReturnDistPerTurn)
+			int distance = gu.Stack.LastMapPos.Distance(settlement.Square);
+			if (distance < 2 * MovementRules.DisbandedUnitsReturnDistPerTurn)
 			{
 				return 2;
 			}
-			return Utils.DivideRoundingUp(num2, MovementRules.DisbandedUnitsReturnDistPerTurn);
+			return Utils.DivideRoundingUp(distance, MovementRules.DisbandedUnitsReturnDistPerTurn);
 		}
 
 		public static bool DisbandedUnitCanAddPopulation(GameUnit gu)
@@ -603,34 +603,34 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 
 		internal static void CreateStacksFromSplits()
 		{
-			List<UnitStack> list = new List<UnitStack>();
+			List<UnitStack> leavingStacks = new List<UnitStack>();
 			foreach (UnitStack unitStack in UnitStack.Stacks)
 			{
 				// Stacks are gathered first, since making stacks from splits adds to
 				// UnitStack.Stacks.
 				if (unitStack.Splits.Count > 0 || unitStack.IsLeavingGarrison())
 				{
-					list.Add(unitStack);
+					leavingStacks.Add(unitStack);
 				}
 			}
-			foreach (UnitStack unitStack2 in list)
+			foreach (UnitStack leavingStack in leavingStacks)
 			{
-				if (unitStack2.Splits.Count > 0)
+				if (leavingStack.Splits.Count > 0)
 				{
-					unitStack2.MakeStacksFromSplits();
+					leavingStack.MakeStacksFromSplits();
 				}
-				if (unitStack2.IsLeavingGarrison())
+				if (leavingStack.IsLeavingGarrison())
 				{
-					unitStack2.MakeStackToLeaveGarrison();
+					leavingStack.MakeStackToLeaveGarrison();
 				}
 			}
-			foreach (UnitStack unitStack3 in UnitStack.Stacks)
+			foreach (UnitStack stack in UnitStack.Stacks)
 			{
-				if (unitStack3.HexPath != null)
+				if (stack.HexPath != null)
 				{
-					if (Settlement.Map[unitStack3.LastMapPos])
+					if (Settlement.Map[stack.LastMapPos])
 					{
-						unitStack3.AttemptToAdvanceStackLeavingSettlement();
+						stack.AttemptToAdvanceStackLeavingSettlement();
 					}
 				}
 			}
@@ -644,22 +644,22 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 			}
 			// Both arrays are indexed by player. Loot is credited to the pillager, and hexes
 			// looted to the victim settlement's owner.
-			int[] array = new int[Player.Players.Count];
-			int[] array2 = new int[Player.Players.Count];
+			int[] lootGained = new int[Player.Players.Count];
+			int[] hexesLooted = new int[Player.Players.Count];
 			foreach (UnitStack unitStack in UnitStack.Stacks)
 			{
 				if (!unitStack.InGarrison)
 				{
 					if (unitStack.Units.Exists((GameUnit x) => !x.UnitType.NonCombat))
 					{
-						int num = ControlMap.OwnerIndex(unitStack.LastMapPos);
-						if (num != -1)
+						int ownerIndex = ControlMap.OwnerIndex(unitStack.LastMapPos);
+						if (ownerIndex != -1)
 						{
-							if (num != unitStack.Player.Index)
+							if (ownerIndex != unitStack.Player.Index)
 							{
-								if (DipHelper.CanLootCountryside(unitStack.Player, Player.Players[num]))
+								if (DipHelper.CanLootCountryside(unitStack.Player, Player.Players[ownerIndex]))
 								{
-									StackHelper.DoPillaging(unitStack, array, array2);
+									StackHelper.DoPillaging(unitStack, lootGained, hexesLooted);
 								}
 							}
 						}
@@ -670,18 +670,18 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 			{
 				if (player.IsLocalHuman)
 				{
-					if (array2[player.Index] > 0)
+					if (hexesLooted[player.Index] > 0)
 					{
-						string desc = TextManager.TranslateFormatted("EV Hexes Pillaged Msg", array2[player.Index]);
+						string desc = TextManager.TranslateFormatted("EV Hexes Pillaged Msg", hexesLooted[player.Index]);
 						string title = TextManager.Translate("EV Hexes Pillaged Title");
 						PlayerEventMessage message = new PlayerEventMessage(title, title, desc, "OE_Event_PillagedFarm_01", false);
 						player.AddMessage(message);
 					}
-					if (array[player.Index] > 0)
+					if (lootGained[player.Index] > 0)
 					{
-						string desc2 = TextManager.TranslateFormatted("EV Loot Gained Msg", array[player.Index]);
-						string title2 = TextManager.Translate("EV Loot Gained Title");
-						PlayerEventMessage message = new PlayerEventMessage(title2, title2, desc2, "OE_Event_PillagedFarm_01", true);
+						string lootDesc = TextManager.TranslateFormatted("EV Loot Gained Msg", lootGained[player.Index]);
+						string lootTitle = TextManager.Translate("EV Loot Gained Title");
+						PlayerEventMessage message = new PlayerEventMessage(lootTitle, lootTitle, lootDesc, "OE_Event_PillagedFarm_01", true);
 						player.AddMessage(message);
 					}
 				}
@@ -692,8 +692,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 		{
 			// A moving stack pillages only its own hex. A stationary one also reaches its
 			// neighbours.
-			bool flag = st.HexPath != null;
-			int num = 0;
+			bool ownHexOnly = st.HexPath != null;
+			int pillagePoints = 0;
 			foreach (GameUnit gameUnit in st.Units)
 			{
 				if (!gameUnit.UnitType.NonCombat)
@@ -703,32 +703,32 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 					// gives 5, so 2 hexes.
 					if (gameUnit.UnitType.Category == UnitType.UnitCategory.Cavalry)
 					{
-						num += 2;
+						pillagePoints += 2;
 					}
 					else if (gameUnit.UnitType.Category != UnitType.UnitCategory.Naval && gameUnit.UnitType.Category != UnitType.UnitCategory.Artillery)
 					{
-						num++;
+						pillagePoints++;
 					}
 				}
 			}
-			int num2 = num / 2;
+			int hexesAllowed = pillagePoints / 2;
 			// A single point still pillages one hex, but only the current one.
-			if (num2 == 0 && num > 0)
+			if (hexesAllowed == 0 && pillagePoints > 0)
 			{
-				num2 = 1;
-				flag = true;
+				hexesAllowed = 1;
+				ownHexOnly = true;
 			}
-			if (num2 == 0)
+			if (hexesAllowed == 0)
 			{
 				return;
 			}
-			List<SPos> list = new List<SPos>();
-			list.Add(st.LastMapPos);
-			if (!flag)
+			List<SPos> hexes = new List<SPos>();
+			hexes.Add(st.LastMapPos);
+			if (!ownHexOnly)
 			{
-				list.AddRange(st.LastMapPos.GetNeighbourList(SMap.CurWidth, SMap.CurHeight));
+				hexes.AddRange(st.LastMapPos.GetNeighbourList(SMap.CurWidth, SMap.CurHeight));
 			}
-			foreach (SPos spos in list)
+			foreach (SPos spos in hexes)
 			{
 				// Hexes held by another stack, and settlement hexes, are never pillaged.
 				if (!(UnitStack.Map[spos] && UnitStack.Map.GetFirst(spos) != st))
@@ -747,8 +747,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 								settlement.HadFarmsLootedLastTurn = true;
 								settlement.HasHadFarmsLooted = true;
 								hexesLooted[settlement.Owner.Index]++;
-								num2--;
-								if (num2 == 0)
+								hexesAllowed--;
+								if (hexesAllowed == 0)
 								{
 									break;
 								}
@@ -776,7 +776,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 
 		public static int GetTotalMen(UnitStack st)
 		{
-			int num = 0;
+			int totalMen = 0;
 			foreach (GameUnit gameUnit in st.Units)
 			{
 				UnitType unitType = gameUnit.UnitType;
@@ -787,15 +787,15 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 					{
 						// Crewed elements count every crew member, e.g. 4 chariots with 2 crew
 						// each give 8 men.
-						num += element.AllCrew.Length * gameUnit.LiveElementCounts[i];
+						totalMen += element.AllCrew.Length * gameUnit.LiveElementCounts[i];
 					}
 					else
 					{
-						num += gameUnit.LiveElementCounts[i];
+						totalMen += gameUnit.LiveElementCounts[i];
 					}
 				}
 			}
-			return num;
+			return totalMen;
 		}
 
 		public static UnitStack CreateStack(IEnumerable<GameUnit> units, Player p, SPos pos, Settlement set = null)
@@ -840,14 +840,14 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 					// and unrest checks.
 					if (ControlMap.OwnerIndex(unitStack.LastMapPos) == unitStack.Player.Index)
 					{
-						int num = ControlMap.SettlementID(unitStack.LastMapPos);
-						Settlement settlement = Settlement.FindFromID(num, false);
+						int settlementID = ControlMap.SettlementID(unitStack.LastMapPos);
+						Settlement settlement = Settlement.FindFromID(settlementID, false);
 						if (settlement.TurmoilTurnsLeft <= 0)
 						{
 							if (unitStack.Units.Exists((GameUnit x) => x.NumLiveElements != x.NumElementsFullStrength))
 							{
 								int[] availableInRecruitmentPools = settlement.PopManager.GetAvailableInRecruitmentPools();
-								bool flag = false;
+								bool recovered = false;
 								foreach (GameUnit gameUnit in unitStack.Units)
 								{
 									if (gameUnit.NumLiveElements != gameUnit.NumElementsFullStrength)
@@ -869,14 +869,14 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 											}
 										}
 										float unitReplenishmentRate = GeneralRules.UnitReplenishmentRate;
-										bool flag2 = StackHelper.RecoverElementsForUnit(gameUnit, unitReplenishmentRate);
-										if (flag2)
+										bool unitRecovered = StackHelper.RecoverElementsForUnit(gameUnit, unitReplenishmentRate);
+										if (unitRecovered)
 										{
-											flag = true;
+											recovered = true;
 										}
 									}
 								}
-								if (flag)
+								if (recovered)
 								{
 									unitStack.ArrangeUnits();
 									unitStack.UpdateAvatar();
@@ -890,45 +890,45 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 
 		public static bool RecoverElementsForUnit(GameUnit gu, float recoveryChance)
 		{
-			int[] array = null;
+			int[] addedElements = null;
 			if (recoveryChance > 0f)
 			{
 				for (int i = 0; i < gu.LiveElementCounts.Length; i++)
 				{
 					int number = gu.UnitType.Elements[i].Number;
-					int num = number - gu.LiveElementCounts[i];
-					if (num > 0)
+					int missing = number - gu.LiveElementCounts[i];
+					if (missing > 0)
 					{
 						// The expected gain is number times chance, capped at the number missing,
 						// and the fractional part is rolled. For example, 10 at 0.25 gives 2.5, so
 						// 2 plus a 50% chance of 3.
-						float num2 = (float)number * recoveryChance;
-						if (num2 > (float)num)
+						float expectedGain = (float)number * recoveryChance;
+						if (expectedGain > (float)missing)
 						{
-							num2 = (float)num;
+							expectedGain = (float)missing;
 						}
-						int num3 = Mathf.FloorToInt(num2);
-						float num4 = num2 - (float)num3;
-						if (GameController.GameRandom.NextFloat() < num4)
+						int gain = Mathf.FloorToInt(expectedGain);
+						float fraction = expectedGain - (float)gain;
+						if (GameController.GameRandom.NextFloat() < fraction)
 						{
-							num3++;
+							gain++;
 						}
-						if (num3 > 0)
+						if (gain > 0)
 						{
-							if (array == null)
+							if (addedElements == null)
 							{
-								array = new int[gu.LiveElementCounts.Length];
+								addedElements = new int[gu.LiveElementCounts.Length];
 							}
-							array[i] = num3;
+							addedElements[i] = gain;
 						}
 					}
 				}
 			}
-			if (array != null)
+			if (addedElements != null)
 			{
-				gu.AddElements(array);
+				gu.AddElements(addedElements);
 			}
-			return array != null;
+			return addedElements != null;
 		}
 
 		public static GameUnit FindUnitByID(Player p, int ID, bool considerEmbarked)
@@ -944,14 +944,14 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 					}
 					if (considerEmbarked && unitStack.IsNaval)
 					{
-						foreach (GameUnit gameUnit2 in unitStack.Units)
+						foreach (GameUnit ship in unitStack.Units)
 						{
-							if (gameUnit2.NumEmbarkedUnits != 0)
+							if (ship.NumEmbarkedUnits != 0)
 							{
-								GameUnit gameUnit3 = gameUnit2.EmbarkedUnits.Find((GameUnit x) => x.UniqueID == ID);
-								if (gameUnit3 != null)
+								GameUnit embarkedUnit = ship.EmbarkedUnits.Find((GameUnit x) => x.UniqueID == ID);
+								if (embarkedUnit != null)
 								{
-									return gameUnit3;
+									return embarkedUnit;
 								}
 							}
 						}
