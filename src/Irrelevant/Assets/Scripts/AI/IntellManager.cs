@@ -29,17 +29,17 @@ namespace Irrelevant.Assets.Scripts.AI
             // common analysis.
             this.ThreatsToSettlements.Clear();
             AICommonAnalysis.PlayerData playerData = AICommonAnalysis.PerPlayerData[player.Index];
-            foreach (AICommonAnalysis.ThreatData current in playerData.ThreatData)
+            foreach (AICommonAnalysis.ThreatData threatData in playerData.ThreatData)
             {
                 // Only settlements facing at least one close or distant rival stack get a summary,
                 // so a player absent from every list is near none of our settlements.
-                if (current.CloseThreats.Count > 0 || current.DistantThreats.Count != 0)
+                if (threatData.CloseThreats.Count > 0 || threatData.DistantThreats.Count != 0)
                 {
-                    IntellManager.SettlementThreatSummary settlementThreatSummary = new IntellManager.SettlementThreatSummary(current.Settlement);
+                    IntellManager.SettlementThreatSummary settlementThreatSummary = new IntellManager.SettlementThreatSummary(threatData.Settlement);
                     this.ThreatsToSettlements.Add(settlementThreatSummary);
-                    foreach (UnitStack current2 in current.CloseThreats)
+                    foreach (UnitStack closeThreat in threatData.CloseThreats)
                     {
-                        UnitStack st = current2;
+                        UnitStack st = closeThreat;
                         // Stacks are grouped per owning player, so several rival stacks sum into
                         // one ForceSummary per rival. The copy into st gives the lambda its own
                         // variable for each pass of the loop.
@@ -51,35 +51,35 @@ namespace Irrelevant.Assets.Scripts.AI
                         }
                         forceSummary.CloseStrength += AIValuer.GetCombatValue(st);
                     }
-                    foreach (UnitStack current3 in current.DistantThreats)
+                    foreach (UnitStack distantThreat in threatData.DistantThreats)
                     {
-                        UnitStack st2 = current3;
-                        IntellManager.ForceSummary forceSummary2 = settlementThreatSummary.ThreatenForces.Find((IntellManager.ForceSummary x) => x.OwnerIndex == st2.Player.Index);
-                        if (forceSummary2 == null)
+                        UnitStack st = distantThreat;
+                        IntellManager.ForceSummary forceSummary = settlementThreatSummary.ThreatenForces.Find((IntellManager.ForceSummary x) => x.OwnerIndex == st.Player.Index);
+                        if (forceSummary == null)
                         {
-                            forceSummary2 = new IntellManager.ForceSummary(st2.Player);
-                            settlementThreatSummary.ThreatenForces.Add(forceSummary2);
+                            forceSummary = new IntellManager.ForceSummary(st.Player);
+                            settlementThreatSummary.ThreatenForces.Add(forceSummary);
                         }
-                        forceSummary2.DistantStrength += AIValuer.GetCombatValue(st2);
+                        forceSummary.DistantStrength += AIValuer.GetCombatValue(st);
                     }
                     // OwnForce is created with the settlement's owner in the summary's
                     // constructor. Close and distant support sum separately, to match the rival
                     // fields that IsThreatenedBy and CanReasonablyBeAttackedBy compare against.
                     IntellManager.ForceSummary ownForce = settlementThreatSummary.OwnForce;
-                    foreach (UnitStack current4 in current.CloseSupport)
+                    foreach (UnitStack closeSupport in threatData.CloseSupport)
                     {
                         // Support lists can hold allied stacks. Only our own stacks count toward
                         // OwnForce.
-                        if (current4.Player == player)
+                        if (closeSupport.Player == player)
                         {
-                            ownForce.CloseStrength += AIValuer.GetCombatValue(current4);
+                            ownForce.CloseStrength += AIValuer.GetCombatValue(closeSupport);
                         }
                     }
-                    foreach (UnitStack current5 in current.DistantSupport)
+                    foreach (UnitStack distantSupport in threatData.DistantSupport)
                     {
-                        if (current5.Player == player)
+                        if (distantSupport.Player == player)
                         {
-                            ownForce.DistantStrength += AIValuer.GetCombatValue(current5);
+                            ownForce.DistantStrength += AIValuer.GetCombatValue(distantSupport);
                         }
                     }
                 }
@@ -88,15 +88,15 @@ namespace Irrelevant.Assets.Scripts.AI
 
         public int NumSettlementsPlayerCanAttack(Player p)
         {
-            int num = 0;
-            foreach (IntellManager.SettlementThreatSummary current in this.ThreatsToSettlements)
+            int count = 0;
+            foreach (IntellManager.SettlementThreatSummary summary in this.ThreatsToSettlements)
             {
-                if (current.CanReasonablyBeAttackedBy(p.Index))
+                if (summary.CanReasonablyBeAttackedBy(p.Index))
                 {
-                    num++;
+                    count++;
                 }
             }
-            return num;
+            return count;
         }
 
         /// <summary>
@@ -105,18 +105,18 @@ namespace Irrelevant.Assets.Scripts.AI
         /// </summary>
         public int ThreatFromPlayer(Player p, out int pop)
         {
-            int num = 0;
-            int num2 = 0;
-            foreach (IntellManager.SettlementThreatSummary current in this.ThreatsToSettlements)
+            int totalPopulation = 0;
+            int count = 0;
+            foreach (IntellManager.SettlementThreatSummary summary in this.ThreatsToSettlements)
             {
-                if (current.IsThreatenedBy(p.Index))
+                if (summary.IsThreatenedBy(p.Index))
                 {
-                    num2++;
-                    num += current.Population;
+                    count++;
+                    totalPopulation += summary.Population;
                 }
             }
-            pop = num;
-            return num2;
+            pop = totalPopulation;
+            return count;
         }
 
         /// <summary>
@@ -124,18 +124,18 @@ namespace Irrelevant.Assets.Scripts.AI
         /// </summary>
         public int ModerateThreatFromPlayer(Player p, out int pop)
         {
-            int num = 0;
-            int num2 = 0;
-            foreach (IntellManager.SettlementThreatSummary current in this.ThreatsToSettlements)
+            int totalPopulation = 0;
+            int count = 0;
+            foreach (IntellManager.SettlementThreatSummary summary in this.ThreatsToSettlements)
             {
-                if (current.CanReasonablyBeAttackedBy(p.Index))
+                if (summary.CanReasonablyBeAttackedBy(p.Index))
                 {
-                    num2++;
-                    num += current.Population;
+                    count++;
+                    totalPopulation += summary.Population;
                 }
             }
-            pop = num;
-            return num2;
+            pop = totalPopulation;
+            return count;
         }
 
         /// <summary>
@@ -143,18 +143,18 @@ namespace Irrelevant.Assets.Scripts.AI
         /// </summary>
         public int SettlementsOtherIsNear(Player p, out int pop)
         {
-            int num = 0;
-            int num2 = 0;
-            foreach (IntellManager.SettlementThreatSummary current in this.ThreatsToSettlements)
+            int totalPopulation = 0;
+            int count = 0;
+            foreach (IntellManager.SettlementThreatSummary summary in this.ThreatsToSettlements)
             {
-                if (current.AnywhereNear(p.Index))
+                if (summary.AnywhereNear(p.Index))
                 {
-                    num2++;
-                    num += current.Population;
+                    count++;
+                    totalPopulation += summary.Population;
                 }
             }
-            pop = num;
-            return num2;
+            pop = totalPopulation;
+            return count;
         }
 
         public int OurThreatTo(Player otherPlayer, out int pop)
@@ -174,39 +174,39 @@ namespace Irrelevant.Assets.Scripts.AI
 
         public List<Settlement> SettlementsUnderThreatFrom(Player p)
         {
-            List<Settlement> list = new List<Settlement>();
-            foreach (IntellManager.SettlementThreatSummary current in this.ThreatsToSettlements)
+            List<Settlement> settlements = new List<Settlement>();
+            foreach (IntellManager.SettlementThreatSummary summary in this.ThreatsToSettlements)
             {
-                if (current.IsThreatenedBy(p.Index))
+                if (summary.IsThreatenedBy(p.Index))
                 {
                     // Settlements are stored by ID and looked up again here. IDs that no longer
                     // resolve are skipped, so the list can be shorter than the count from
                     // ThreatFromPlayer.
-                    Settlement settlement = Settlement.FindFromID(current.SettlementID, false);
+                    Settlement settlement = Settlement.FindFromID(summary.SettlementID, false);
                     if (settlement != null)
                     {
-                        list.Add(settlement);
+                        settlements.Add(settlement);
                     }
                 }
             }
-            return list;
+            return settlements;
         }
 
         public List<Settlement> SettlementsUnderModerateThreatFrom(Player p)
         {
-            List<Settlement> list = new List<Settlement>();
-            foreach (IntellManager.SettlementThreatSummary current in this.ThreatsToSettlements)
+            List<Settlement> settlements = new List<Settlement>();
+            foreach (IntellManager.SettlementThreatSummary summary in this.ThreatsToSettlements)
             {
-                if (current.CanReasonablyBeAttackedBy(p.Index))
+                if (summary.CanReasonablyBeAttackedBy(p.Index))
                 {
-                    Settlement settlement = Settlement.FindFromID(current.SettlementID, false);
+                    Settlement settlement = Settlement.FindFromID(summary.SettlementID, false);
                     if (settlement != null)
                     {
-                        list.Add(settlement);
+                        settlements.Add(settlement);
                     }
                 }
             }
-            return list;
+            return settlements;
         }
 
         /// <summary>
