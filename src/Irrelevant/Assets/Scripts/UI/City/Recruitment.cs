@@ -136,22 +136,22 @@ namespace Irrelevant.Assets.Scripts.UI.City
 				else
 				{
 					Assets.Scripts.CoreGame.Settlements.Settlement currentSettlement = CityCommon.CurrentSettlement;
-					int num = currentSettlement.PopManager.TotalPopulation;
+					int population = currentSettlement.PopManager.TotalPopulation;
 					for (int j = 0; j < this.UnitTypes.Count; j++)
 					{
 						Assets.Scripts.CoreTypes.UnitType unitType = this.UnitTypes[j];
 						// A card stays enabled only if money, population, requirements and terrain
 						// all allow it. The cheaper checks run first.
-						bool flag = unitType.RecruitmentCost <= money;
-						if (flag && unitType.PopulationCost > num)
+						bool canRecruit = unitType.RecruitmentCost <= money;
+						if (canRecruit && unitType.PopulationCost > population)
 						{
-							flag = false;
+							canRecruit = false;
 						}
-						if (flag && !unitType.Requirements.Met(currentSettlement.Square, currentSettlement.Owner))
+						if (canRecruit && !unitType.Requirements.Met(currentSettlement.Square, currentSettlement.Owner))
 						{
-							flag = false;
+							canRecruit = false;
 						}
-						if (flag)
+						if (canRecruit)
 						{
 							Terrain.TerrainType terrain;
 							// Naval types are checked against the hex of the naval facility, and
@@ -169,10 +169,10 @@ namespace Irrelevant.Assets.Scripts.UI.City
 							// the unit cannot stand there.
 							if (unitType.MoveClass.TerrainCosts[terrain.MoveClassIndex] == 2147483647 || unitType.MoveClass.CrossingOnly[terrain.MoveClassIndex])
 							{
-								flag = false;
+								canRecruit = false;
 							}
 						}
-						this.unitCards[j].Greyed = !flag;
+						this.unitCards[j].Greyed = !canRecruit;
 					}
 				}
 			}
@@ -303,8 +303,8 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			}
 			private void uc_Clicked(Assets.Scripts.UI.HUD.UnitCard uc, bool modifier)
 			{
-				int num = this.unitCards.IndexOf(uc);
-				Recruitment.SelectRecruitmentType(this, num, !uc.Selected);
+				int typeIndex = this.unitCards.IndexOf(uc);
+				Recruitment.SelectRecruitmentType(this, typeIndex, !uc.Selected);
 			}
 		}
 		private static Recruitment Instance;
@@ -431,23 +431,23 @@ namespace Irrelevant.Assets.Scripts.UI.City
 		}
 		private static void LoadPanelPrefabs()
 		{
-			string prefabFilename = "UI/Panels/UI_Settlement_Management/Panel_CenterUnitPanel";
-			Recruitment.centralPanel = CreateHUD.LoadAndAttachPanel(prefabFilename, CreateHUD.anchor_CC);
+			string centralPrefabFilename = "UI/Panels/UI_Settlement_Management/Panel_CenterUnitPanel";
+			Recruitment.centralPanel = CreateHUD.LoadAndAttachPanel(centralPrefabFilename, CreateHUD.anchor_CC);
 			Assets.Scripts.UnityUtils.ObjectHelper.SetLocalZ(Recruitment.centralPanel, 0f);
-			string prefabFilename2 = "UI/Panels/UI_Settlement_Management/Panel_CenterUnitTabRecruit";
-			Recruitment.recruitPanel = CreateHUD.LoadAndAttachPanel(prefabFilename2, CreateHUD.anchor_CC);
+			string recruitPrefabFilename = "UI/Panels/UI_Settlement_Management/Panel_CenterUnitTabRecruit";
+			Recruitment.recruitPanel = CreateHUD.LoadAndAttachPanel(recruitPrefabFilename, CreateHUD.anchor_CC);
 			Assets.Scripts.UnityUtils.ObjectHelper.SetLocalZ(Recruitment.recruitPanel, -1f);
-			string prefabFilename3 = "UI/Panels/UI_Settlement_Management/Panel_CenterUnitTabDetails";
-			Recruitment.infoPanel = CreateHUD.LoadAndAttachPanel(prefabFilename3, CreateHUD.anchor_CC);
+			string infoPrefabFilename = "UI/Panels/UI_Settlement_Management/Panel_CenterUnitTabDetails";
+			Recruitment.infoPanel = CreateHUD.LoadAndAttachPanel(infoPrefabFilename, CreateHUD.anchor_CC);
 			Assets.Scripts.UnityUtils.ObjectHelper.SetLocalZ(Recruitment.infoPanel, -1f);
-			string prefabFilename4 = "UI/Panels/UI_UnitRecruitment_Template/Panel_TopRecruitmentSegment";
-			GameObject parent = CreateHUD.LoadTemplatePanel(prefabFilename4);
-			Recruitment.rpTemplate = Assets.Scripts.UnityUtils.ObjectHelper.GetChildByName(parent, "Dummy TopRecruitmentSegment", false);
-			string prefabFilename5 = "UI/Panels/UI_UnitRecruitment_Template/Panel_TopRecruitmentx2Segment";
-			GameObject parent2 = CreateHUD.LoadTemplatePanel(prefabFilename5);
-			Recruitment.rp2Template = Assets.Scripts.UnityUtils.ObjectHelper.GetChildByName(parent2, "Dummy TopRecruitmentx2Segment", false);
-			string prefabFilename6 = "UI/Panels/UI_UnitRecruitment_Template/Panel_TopRecruitmentInfoSegment";
-			Recruitment.iDescriptionTemplate = CreateHUD.LoadTemplatePanel(prefabFilename6);
+			string smallPoolPrefabFilename = "UI/Panels/UI_UnitRecruitment_Template/Panel_TopRecruitmentSegment";
+			GameObject smallPoolPanel = CreateHUD.LoadTemplatePanel(smallPoolPrefabFilename);
+			Recruitment.rpTemplate = Assets.Scripts.UnityUtils.ObjectHelper.GetChildByName(smallPoolPanel, "Dummy TopRecruitmentSegment", false);
+			string largePoolPrefabFilename = "UI/Panels/UI_UnitRecruitment_Template/Panel_TopRecruitmentx2Segment";
+			GameObject largePoolPanel = CreateHUD.LoadTemplatePanel(largePoolPrefabFilename);
+			Recruitment.rp2Template = Assets.Scripts.UnityUtils.ObjectHelper.GetChildByName(largePoolPanel, "Dummy TopRecruitmentx2Segment", false);
+			string descriptionPrefabFilename = "UI/Panels/UI_UnitRecruitment_Template/Panel_TopRecruitmentInfoSegment";
+			Recruitment.iDescriptionTemplate = CreateHUD.LoadTemplatePanel(descriptionPrefabFilename);
 			Recruitment.FindComponents();
 			Recruitment.AddComponents();
 			Recruitment.GetSizes();
@@ -490,8 +490,8 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			Recruitment.IDPanelBorderSprite = Assets.Scripts.UnityUtils.ObjectHelper.GetComponentInChild<UISprite>(Recruitment.iDescriptionAnimator, "SlicedSprite (G_SlicedScrollPosition)", true);
 			Recruitment.originalIDBorderHeight = Recruitment.IDPanelBorderSprite.height;
 			Recruitment.iDescriptionBaseOffset = Recruitment.IDPanelBorderSprite.transform.localPosition.y;
-			float num2 = Recruitment.IDPanelBorderSprite.height;
-			Recruitment.IDDescriptionMinHeight = (Recruitment.IDescriptionHeight = (Recruitment.IDescriptionHeightForPool = num2));
+			float borderHeight = Recruitment.IDPanelBorderSprite.height;
+			Recruitment.IDDescriptionMinHeight = (Recruitment.IDescriptionHeight = (Recruitment.IDescriptionHeightForPool = borderHeight));
 			Recruitment.labelArmour = Assets.Scripts.UnityUtils.ObjectHelper.GetComponentInChild<UILabel>(Recruitment.iDescriptionAnimator, "Label Armour", true);
 			Recruitment.labelAttack = Assets.Scripts.UnityUtils.ObjectHelper.GetComponentInChild<UILabel>(Recruitment.iDescriptionAnimator, "Label Attack", true);
 			Recruitment.labelMissile = Assets.Scripts.UnityUtils.ObjectHelper.GetComponentInChild<UILabel>(Recruitment.iDescriptionAnimator, "Label MissleStrenght", true);
@@ -530,12 +530,12 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			Custom.NGUI.OETooltip.AddSimpleToolTipToLabel(Recruitment.labelCost, "TT Cost To Recruit");
 			Assets.Scripts.UI.NGUI.NGUIUtils.AddCollider(Recruitment.labelUpkeep.gameObject);
 			Custom.NGUI.OETooltip.AddSimpleToolTipToLabel(Recruitment.labelUpkeep, "TT Upkeep");
-			UnityEngine.GameObject childByName = Assets.Scripts.UnityUtils.ObjectHelper.GetChildByName(Recruitment.iDescriptionAnimator, "Sprite (Icon Cost)", false);
-			Assets.Scripts.UI.NGUI.NGUIUtils.AddCollider(childByName);
-			Custom.NGUI.OETooltip.AddSimpleToolTipToObject(childByName, "TT Cost To Recruit");
-			UnityEngine.GameObject childByName2 = Assets.Scripts.UnityUtils.ObjectHelper.GetChildByName(Recruitment.iDescriptionAnimator, "Sprite (Icon Upkeep)", false);
-			Assets.Scripts.UI.NGUI.NGUIUtils.AddCollider(childByName2);
-			Custom.NGUI.OETooltip.AddSimpleToolTipToObject(childByName2, "TT Upkeep");
+			UnityEngine.GameObject costIcon = Assets.Scripts.UnityUtils.ObjectHelper.GetChildByName(Recruitment.iDescriptionAnimator, "Sprite (Icon Cost)", false);
+			Assets.Scripts.UI.NGUI.NGUIUtils.AddCollider(costIcon);
+			Custom.NGUI.OETooltip.AddSimpleToolTipToObject(costIcon, "TT Cost To Recruit");
+			UnityEngine.GameObject upkeepIcon = Assets.Scripts.UnityUtils.ObjectHelper.GetChildByName(Recruitment.iDescriptionAnimator, "Sprite (Icon Upkeep)", false);
+			Assets.Scripts.UI.NGUI.NGUIUtils.AddCollider(upkeepIcon);
+			Custom.NGUI.OETooltip.AddSimpleToolTipToObject(upkeepIcon, "TT Upkeep");
 		}
 		private static void CreateTabSet()
 		{
@@ -551,8 +551,8 @@ namespace Irrelevant.Assets.Scripts.UI.City
 		{
 			Assets.Scripts.CoreGame.Settlements.Settlement settlement = CityCommon.CurrentSettlement;
 			Assets.Scripts.Models.SettlementDescription.RecruitmentLocation recruitmentLocation = settlement.SettlementDescription.RecruitmentLocations[Recruitment.recLocationIndex];
-			string text = string.Empty + Neutronium.StringDB.LOC[1] + " : " + recruitmentLocation.ScreenName;
-			Recruitment.recLocationLabel.text = text;
+			string locationText = string.Empty + Neutronium.StringDB.LOC[1] + " : " + recruitmentLocation.ScreenName;
+			Recruitment.recLocationLabel.text = locationText;
 		}
 		private static void OpenRecruitmentLocation(int locationIndex)
 		{
@@ -619,17 +619,17 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			{
 				unitStack = Assets.Scripts.CoreGame.UnitStack.GetStackAt(stackHex);
 			}
-			int num = 0;
+			int cardCount = 0;
 			// Only the owner's units are shown. Cards for units recruited in earlier turns are
 			// greyed and cannot be dragged, so only this turn's recruits can be cancelled.
 			if (unitStack != null && unitStack.Player == settlement.Owner)
 			{
-				int num2 = num;
+				int cardIndex = cardCount;
 				foreach (Assets.Scripts.CoreGame.GameUnit gameUnit in unitStack.Units)
 				{
-					Assets.Scripts.UI.NGUI.NGUIUtils.EnableObjectAndSprites(Recruitment.recruitedCardDummies[num2], true);
-					Assets.Scripts.UI.HUD.UnitCardHelper.CustomizeCard(Recruitment.recruitedCardDummies[num2], gameUnit);
-					Assets.Scripts.UI.HUD.UnitCard unitCard = Recruitment.recruitedUnitCards[num2];
+					Assets.Scripts.UI.NGUI.NGUIUtils.EnableObjectAndSprites(Recruitment.recruitedCardDummies[cardIndex], true);
+					Assets.Scripts.UI.HUD.UnitCardHelper.CustomizeCard(Recruitment.recruitedCardDummies[cardIndex], gameUnit);
+					Assets.Scripts.UI.HUD.UnitCard unitCard = Recruitment.recruitedUnitCards[cardIndex];
 					unitCard.Unit = gameUnit;
 					if (gameUnit.TurnRecruited != Assets.Scripts.CoreGame.GameController.CurrentTurn)
 					{
@@ -641,13 +641,13 @@ namespace Irrelevant.Assets.Scripts.UI.City
 						unitCard.Greyed = false;
 						unitCard.CanDrag = true;
 					}
-					num2++;
+					cardIndex++;
 				}
-				num = num2;
+				cardCount = cardIndex;
 			}
 			// The remaining card slots are hidden and their units cleared, so a stale unit cannot
 			// be cancelled through them.
-			for (int i = num; i < Recruitment.recruitedCardDummies.Length; i++)
+			for (int i = cardCount; i < Recruitment.recruitedCardDummies.Length; i++)
 			{
 				Assets.Scripts.UI.NGUI.NGUIUtils.EnableObjectAndSprites(Recruitment.recruitedCardDummies[i], false);
 				Recruitment.recruitedUnitCards[i].Unit = null;
@@ -801,28 +801,28 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			{
 				return;
 			}
-			int num = Recruitment.recLocationIndex;
+			int locationIndex = Recruitment.recLocationIndex;
 			List<Assets.Scripts.Models.SettlementDescription.RecruitmentLocation> recruitmentLocations = CityCommon.CurrentSettlement.SettlementDescription.RecruitmentLocations;
 			// The location index wraps around in both directions. Left from 0 goes to the last
 			// index, and right from the last goes back to 0.
 			if (gu == Recruitment.changeLocationLeft.gameObject)
 			{
-				num--;
-				if (num < 0)
+				locationIndex--;
+				if (locationIndex < 0)
 				{
-					num = recruitmentLocations.Count - 1;
+					locationIndex = recruitmentLocations.Count - 1;
 				}
 			}
 			else
 			{
-				num++;
-				if (num >= recruitmentLocations.Count)
+				locationIndex++;
+				if (locationIndex >= recruitmentLocations.Count)
 				{
-					num = 0;
+					locationIndex = 0;
 				}
 			}
 			Sound.Sound2D.PlayUI("DefaultButton");
-			Recruitment.OpenRecruitmentLocation(num);
+			Recruitment.OpenRecruitmentLocation(locationIndex);
 		}
 		private static void RecruitButtonHandler(UnityEngine.GameObject go)
 		{
@@ -884,12 +884,12 @@ namespace Irrelevant.Assets.Scripts.UI.City
 		}
 		private static void InitRecruitmentPools()
 		{
-			Recruitment.RecruitPoolUI recruitPoolUI = new Recruitment.RecruitPoolUI(Recruitment.rpTemplate, Recruitment.recruitScrollPanel);
-			Recruitment.smallPools.Add(recruitPoolUI);
-			Recruitment.smallPoolSize = recruitPoolUI.NumSlots;
-			Recruitment.RecruitPoolUI recruitPoolUI2 = new Recruitment.RecruitPoolUI(Recruitment.rp2Template, Recruitment.recruitScrollPanel);
-			Recruitment.largePools.Add(recruitPoolUI2);
-			Recruitment.largePoolSize = recruitPoolUI2.NumSlots;
+			Recruitment.RecruitPoolUI smallPoolUI = new Recruitment.RecruitPoolUI(Recruitment.rpTemplate, Recruitment.recruitScrollPanel);
+			Recruitment.smallPools.Add(smallPoolUI);
+			Recruitment.smallPoolSize = smallPoolUI.NumSlots;
+			Recruitment.RecruitPoolUI largePoolUI = new Recruitment.RecruitPoolUI(Recruitment.rp2Template, Recruitment.recruitScrollPanel);
+			Recruitment.largePools.Add(largePoolUI);
+			Recruitment.largePoolSize = largePoolUI.NumSlots;
 		}
 		private static void ClearRecruitmentPools()
 		{
@@ -951,40 +951,40 @@ namespace Irrelevant.Assets.Scripts.UI.City
 				return;
 			}
 			List<Assets.Scripts.CoreGame.Rules.SettlementRules.RecruitmentPool> recruitmentPools = Assets.Scripts.CoreGame.Rules.SettlementRules.RecruitmentPools;
-			List<Assets.Scripts.CoreTypes.UnitType>[] array = new List<Assets.Scripts.CoreTypes.UnitType>[recruitmentPools.Count];
+			List<Assets.Scripts.CoreTypes.UnitType>[] typesByPool = new List<Assets.Scripts.CoreTypes.UnitType>[recruitmentPools.Count];
 			for (int i = 0; i < recruitmentPools.Count; i++)
 			{
-				array[i] = new List<Assets.Scripts.CoreTypes.UnitType>();
+				typesByPool[i] = new List<Assets.Scripts.CoreTypes.UnitType>();
 			}
 			Assets.Scripts.CoreGame.Settlements.Settlement settlement = CityCommon.CurrentSettlement;
-			int[] array2 = settlement.PopManager.GetUnitsInRecruitmentPools();
-			List<Assets.Scripts.CoreTypes.UnitType> unitTypesAvailable = Assets.Scripts.CoreGame.Settlements.SettlementHelper.GetUnitTypesAvailable(settlement, array2);
+			int[] unitsInRecruitmentPools = settlement.PopManager.GetUnitsInRecruitmentPools();
+			List<Assets.Scripts.CoreTypes.UnitType> unitTypesAvailable = Assets.Scripts.CoreGame.Settlements.SettlementHelper.GetUnitTypesAvailable(settlement, unitsInRecruitmentPools);
 			foreach (Assets.Scripts.CoreTypes.UnitType unitType in unitTypesAvailable)
 			{
 				int index = recruitmentPools.IndexOf(unitType.RecruitmentPool);
-				array[index].Add(unitType);
+				typesByPool[index].Add(unitType);
 			}
-			float num = Recruitment.scrollPanelTop;
+			float yPos = Recruitment.scrollPanelTop;
 			for (int j = 0; j < recruitmentPools.Count; j++)
 			{
-				if (array[j].Count != 0)
+				if (typesByPool[j].Count != 0)
 				{
-					Recruitment.RecruitPoolUI recruitPoolUI = Recruitment.CreateOrAllocatePool(array[j].Count);
+					Recruitment.RecruitPoolUI recruitPoolUI = Recruitment.CreateOrAllocatePool(typesByPool[j].Count);
 					// While unrest blocks recruiting, the pool is shown with no types and a count
 					// of zero. Only its message is shown.
-					string text = Recruitment.TestPoolUnavailable(recruitmentPools[j]);
-					if (text != null)
+					string unavailableMessage = Recruitment.TestPoolUnavailable(recruitmentPools[j]);
+					if (unavailableMessage != null)
 					{
-						recruitPoolUI.Activate(num, recruitmentPools[j].ScreenName, 0, new List<Assets.Scripts.CoreTypes.UnitType>(), j);
-						recruitPoolUI.ShowMessage(text);
+						recruitPoolUI.Activate(yPos, recruitmentPools[j].ScreenName, 0, new List<Assets.Scripts.CoreTypes.UnitType>(), j);
+						recruitPoolUI.ShowMessage(unavailableMessage);
 					}
 					else
 					{
-						recruitPoolUI.Activate(num, recruitmentPools[j].ScreenName, array2[j], array[j], j);
+						recruitPoolUI.Activate(yPos, recruitmentPools[j].ScreenName, unitsInRecruitmentPools[j], typesByPool[j], j);
 					}
 					// Pools are stacked downward from scrollPanelTop, each one its own height
 					// below the previous one.
-					num -= recruitPoolUI.Size.y;
+					yPos -= recruitPoolUI.Size.y;
 				}
 			}
 			Recruitment.DeductRecruitedUnitsFromPools();
@@ -1025,23 +1025,23 @@ namespace Irrelevant.Assets.Scripts.UI.City
 		}
 		private static void SetAvailableUnitsInPools()
 		{
-			bool spaceAvailable = true;
-			Assets.Scripts.CoreGame.UnitStack stackAt = Assets.Scripts.CoreGame.UnitStack.GetStackAt(Recruitment.currentRecruitmentHex);
+			bool landSpaceAvailable = true;
+			Assets.Scripts.CoreGame.UnitStack landStack = Assets.Scripts.CoreGame.UnitStack.GetStackAt(Recruitment.currentRecruitmentHex);
 			// A land hex is blocked when it holds a full stack or a stack that belongs to another
 			// player. An empty hex is always open.
-			if (stackAt != null && (stackAt.IsFull || stackAt.Player != Assets.Scripts.CoreGame.GameController.CurrentPlayer))
+			if (landStack != null && (landStack.IsFull || landStack.Player != Assets.Scripts.CoreGame.GameController.CurrentPlayer))
 			{
-				spaceAvailable = false;
+				landSpaceAvailable = false;
 			}
-			bool spaceAvailable2 = false;
+			bool navalSpaceAvailable = false;
 			// With no naval site, every naval pool is greyed.
 			if (Recruitment.navalRecruitmentHex.X != -1)
 			{
-				spaceAvailable2 = true;
-				Assets.Scripts.CoreGame.UnitStack stackAt2 = Assets.Scripts.CoreGame.UnitStack.GetStackAt(Recruitment.navalRecruitmentHex);
-				if (stackAt2 != null && (stackAt2.IsFull || stackAt2.Player != Assets.Scripts.CoreGame.GameController.CurrentPlayer))
+				navalSpaceAvailable = true;
+				Assets.Scripts.CoreGame.UnitStack navalStack = Assets.Scripts.CoreGame.UnitStack.GetStackAt(Recruitment.navalRecruitmentHex);
+				if (navalStack != null && (navalStack.IsFull || navalStack.Player != Assets.Scripts.CoreGame.GameController.CurrentPlayer))
 				{
-					spaceAvailable2 = false;
+					navalSpaceAvailable = false;
 				}
 			}
 			Assets.Scripts.CoreGame.Settlements.Settlement currentSettlement = CityCommon.CurrentSettlement;
@@ -1049,17 +1049,17 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			{
 				if (recruitPoolUI.IsNaval)
 				{
-					recruitPoolUI.SetAvailableUnits(currentSettlement.Owner.Money, spaceAvailable2);
+					recruitPoolUI.SetAvailableUnits(currentSettlement.Owner.Money, navalSpaceAvailable);
 				}
 				else
 				{
-					recruitPoolUI.SetAvailableUnits(currentSettlement.Owner.Money, spaceAvailable);
+					recruitPoolUI.SetAvailableUnits(currentSettlement.Owner.Money, landSpaceAvailable);
 				}
 			}
 		}
 		private static void SelectRecruitmentType(Recruitment.RecruitPoolUI pool, int typeIndex, bool toggle)
 		{
-			int num = Recruitment.activePools.IndexOf(pool);
+			int poolIndex = Recruitment.activePools.IndexOf(pool);
 			// The previous selection is cleared before the new one is applied. Clicking the
 			// selected card again sets toggle to false, which deselects it and closes the
 			// description.
@@ -1067,13 +1067,13 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			{
 				Recruitment.activePools[Recruitment.selectedPoolIndex].SetCardSelected(Recruitment.selectedTypeIndex, false);
 			}
-			if (num != -1)
+			if (poolIndex != -1)
 			{
-				Recruitment.activePools[num].SetCardSelected(typeIndex, toggle);
+				Recruitment.activePools[poolIndex].SetCardSelected(typeIndex, toggle);
 			}
-			if (toggle && num != -1)
+			if (toggle && poolIndex != -1)
 			{
-				Recruitment.selectedPoolIndex = num;
+				Recruitment.selectedPoolIndex = poolIndex;
 				Recruitment.selectedTypeIndex = typeIndex;
 			}
 			else
@@ -1113,7 +1113,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
 				return;
 			}
 			Sound.Sound2D.PlayUI("DefaultOpenPanel");
-			int currentIDescriptionPool = Recruitment.currentIDescriptionPool;
+			int previousIDescriptionPool = Recruitment.currentIDescriptionPool;
 			Recruitment.currentIDescriptionPool = poolIndex;
 			Recruitment.currentIDescriptionType = typeIndex;
 			Assets.Scripts.CoreTypes.UnitType ut = Recruitment.activePools[poolIndex].UnitTypes[typeIndex];
@@ -1121,7 +1121,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			// The height is measured again only when no description was open. Changing the type
 			// inside the same pool keeps the height, because the pool's height already fits its
 			// tallest description.
-			if (currentIDescriptionPool == -1)
+			if (previousIDescriptionPool == -1)
 			{
 				Recruitment.SetIDPanelHeightForPool(Recruitment.activePools[Recruitment.currentIDescriptionPool]);
 				Recruitment.IDescriptionTargetHeight = Recruitment.IDescriptionHeightForPool;
@@ -1135,7 +1135,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			}
 			// The open animation runs only when the pool changes. Picking another type in the same
 			// pool only changes the text.
-			if (currentIDescriptionPool != poolIndex)
+			if (previousIDescriptionPool != poolIndex)
 			{
 				Recruitment.IDPanelAnimatorInstance.Open(Recruitment.IDescriptionHeight, 0.25f);
 			}
@@ -1148,28 +1148,28 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			// never makes it resize.
 			Recruitment.labelDescription.UpdateNGUIText();
 			NGUIText.regionHeight = 9999;
-			int num = 0;
+			int tallestHeight = 0;
 			foreach (Assets.Scripts.CoreTypes.UnitType unitType in pool.UnitTypes)
 			{
-				string text = GameTextHelper.GetExtendedUnitDescription(unitType);
+				string description = GameTextHelper.GetExtendedUnitDescription(unitType);
 				string toPrint;
-				NGUIText.WrapText(text, out toPrint);
-				int num2 = (int)NGUIText.CalculatePrintedSize(toPrint).y;
-				if (num2 > num)
+				NGUIText.WrapText(description, out toPrint);
+				int printedHeight = (int)NGUIText.CalculatePrintedSize(toPrint).y;
+				if (printedHeight > tallestHeight)
 				{
-					num = num2;
+					tallestHeight = printedHeight;
 				}
 			}
-			if (num < Recruitment.originalDescriptionTextHeight)
+			if (tallestHeight < Recruitment.originalDescriptionTextHeight)
 			{
-				num = Recruitment.originalDescriptionTextHeight;
+				tallestHeight = Recruitment.originalDescriptionTextHeight;
 			}
 			// Only the extra height above the template's own description height is added to the
 			// panel and the border. Short descriptions keep the template size.
-			int num3 = num - Recruitment.originalDescriptionTextHeight;
-			Recruitment.IDescriptionHeightForPool = Recruitment.IDDescriptionMinHeight + (float)num3;
-			Recruitment.IDPanelBorderSprite.height = Recruitment.originalIDBorderHeight + num3;
-			Recruitment.labelDescription.height = num;
+			int extraHeight = tallestHeight - Recruitment.originalDescriptionTextHeight;
+			Recruitment.IDescriptionHeightForPool = Recruitment.IDDescriptionMinHeight + (float)extraHeight;
+			Recruitment.IDPanelBorderSprite.height = Recruitment.originalIDBorderHeight + extraHeight;
+			Recruitment.labelDescription.height = tallestHeight;
 		}
 		private static void ReopenInlineDescription(int poolIndex, int typeIndex)
 		{
@@ -1186,31 +1186,31 @@ namespace Irrelevant.Assets.Scripts.UI.City
 		}
 		private static void PostionPoolsAndDescription(float idPanelOffset)
 		{
-			bool flag = false;
-			float num = Recruitment.scrollPanelTop;
+			bool growing = false;
+			float yPos = Recruitment.scrollPanelTop;
 			for (int i = 0; i < Recruitment.activePools.Count; i++)
 			{
-				Assets.Scripts.UnityUtils.ObjectHelper.SetLocalY(Recruitment.activePools[i].RootObject, num);
-				num -= Recruitment.activePools[i].Size.y;
+				Assets.Scripts.UnityUtils.ObjectHelper.SetLocalY(Recruitment.activePools[i].RootObject, yPos);
+				yPos -= Recruitment.activePools[i].Size.y;
 				if (i == Recruitment.currentIDescriptionPool)
 				{
 					// The description is placed directly under its own pool and is moved by the
 					// animator offset. The base offset cancels the border sprite's own local
 					// position inside the template.
-					float y = num + idPanelOffset - Recruitment.iDescriptionBaseOffset;
+					float y = yPos + idPanelOffset - Recruitment.iDescriptionBaseOffset;
 					Assets.Scripts.UnityUtils.ObjectHelper.SetLocalY(Recruitment.iDescriptionAnimator, y);
 					// When the offset shrinks, the panel is growing into view, so the scroll
 					// position may need to follow it.
-					flag = (Recruitment.IDPanelOffset > idPanelOffset);
+					growing = (Recruitment.IDPanelOffset > idPanelOffset);
 					Recruitment.IDPanelOffset = idPanelOffset;
-					Recruitment.IDPanelTop = num;
+					Recruitment.IDPanelTop = yPos;
 					// The pools below the selected one are pushed down only by the part of the
 					// description that is already showing.
-					num -= Recruitment.IDescriptionHeight - idPanelOffset;
+					yPos -= Recruitment.IDescriptionHeight - idPanelOffset;
 				}
 			}
 			Recruitment.recruitScrollPanel.GetComponent<UIScrollView>().InvalidateBounds();
-			if (flag)
+			if (growing)
 			{
 				Recruitment.TestPushUpScrollPos();
 			}
@@ -1377,50 +1377,50 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			// The lower edge of the description panel in scroll-panel space is its top minus the
 			// part of its height already revealed. For example, top -100, height 200 and offset 0
 			// give an edge at -300.
-			float num = Recruitment.IDPanelTop - Recruitment.IDescriptionHeight + Recruitment.IDPanelOffset;
+			float panelBottom = Recruitment.IDPanelTop - Recruitment.IDescriptionHeight + Recruitment.IDPanelOffset;
 			UIPanel component = Recruitment.recruitScrollPanel.GetComponent<UIPanel>();
 			// The lower edge of the visible clip area is its centre minus half its height, shifted
 			// by the current clip offset. If the panel's edge is below this, the view is scrolled
 			// up by the difference so the whole panel comes into view.
-			float num2 = Recruitment.clippedArea.y - Recruitment.clippedArea.w / 2f + component.clipOffset.y;
-			if (num < num2)
+			float clipBottom = Recruitment.clippedArea.y - Recruitment.clippedArea.w / 2f + component.clipOffset.y;
+			if (panelBottom < clipBottom)
 			{
-				float d = num2 - num;
-				UIScrollView component2 = Recruitment.recruitScrollPanel.GetComponent<UIScrollView>();
-				component2.MoveRelative(new UnityEngine.Vector3(0f, d, 0f));
+				float d = clipBottom - panelBottom;
+				UIScrollView scrollView = Recruitment.recruitScrollPanel.GetComponent<UIScrollView>();
+				scrollView.MoveRelative(new UnityEngine.Vector3(0f, d, 0f));
 			}
 		}
 		private static void SetDescriptionPanelClipArea()
 		{
 			// The visible height of the description is the full height less the part still hidden
 			// by the animator offset. It never goes below zero.
-			float num = Recruitment.IDescriptionHeight - Recruitment.IDPanelOffset;
-			if (num < 0f)
+			float visibleHeight = Recruitment.IDescriptionHeight - Recruitment.IDPanelOffset;
+			if (visibleHeight < 0f)
 			{
-				num = 0f;
+				visibleHeight = 0f;
 			}
 			// NGUI clip regions are given by centre and size, so the centre sits half the visible
 			// height below the panel top.
-			float y = Recruitment.IDPanelTop - num / 2f;
-			float y2 = Recruitment.recruitScrollPanel.transform.localPosition.y;
-			float num2 = Recruitment.clippedArea.y + Recruitment.clippedArea.w / 2f;
-			float num3 = Recruitment.IDPanelTop + y2;
+			float y = Recruitment.IDPanelTop - visibleHeight / 2f;
+			float scrollY = Recruitment.recruitScrollPanel.transform.localPosition.y;
+			float clipTop = Recruitment.clippedArea.y + Recruitment.clippedArea.w / 2f;
+			float scrolledPanelTop = Recruitment.IDPanelTop + scrollY;
 			// When the panel top is scrolled above the upper clip edge, the overflow is cut from
 			// the clip height and the centre moves down by half of it. This keeps the clipped
 			// strip inside the scroll view.
-			if (num3 > num2)
+			if (scrolledPanelTop > clipTop)
 			{
-				float num4 = num3 - num2;
-				num -= num4;
-				y -= num4 / 2f;
-				if (num < 0f)
+				float overflow = scrolledPanelTop - clipTop;
+				visibleHeight -= overflow;
+				y -= overflow / 2f;
+				if (visibleHeight < 0f)
 				{
-					num = 0f;
+					visibleHeight = 0f;
 				}
 			}
 			// With nothing visible, the description is hidden instead of being given a zero-height
 			// clip region.
-			if (num == 0f)
+			if (visibleHeight == 0f)
 			{
 				NGUITools.SetActive(Recruitment.iDescriptionAnimator, false);
 				return;
@@ -1432,7 +1432,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			UIPanel component = Recruitment.scrollPanel2.GetComponent<UIPanel>();
 			UnityEngine.Vector4 baseClipRegion = component.baseClipRegion;
 			baseClipRegion.y = y;
-			baseClipRegion.w = num;
+			baseClipRegion.w = visibleHeight;
 			component.baseClipRegion = baseClipRegion;
 		}
 	}
