@@ -61,8 +61,8 @@ namespace Irrelevant.Assets.Scripts.Debugging
 			// Frame 1 is the caller of Info, so the recorded file, method and line are where the
 			// message came from.
 			StackFrame frame = new StackTrace(true).GetFrame(1);
-			string text = "\nFilename: " + frame.GetFileName() + "\nMethod: " + frame.GetMethod() + "\nLine: " + frame.GetFileLineNumber();
-			if (AddInfoToList(m_InfoList, area, msg, text, 1))
+			string callerLocation = "\nFilename: " + frame.GetFileName() + "\nMethod: " + frame.GetMethod() + "\nLine: " + frame.GetFileLineNumber();
+			if (AddInfoToList(m_InfoList, area, msg, callerLocation, 1))
 			{
 				m_numInfo++;
 			}
@@ -71,20 +71,20 @@ namespace Irrelevant.Assets.Scripts.Debugging
 		public static void Error(string area, string msg)
 		{
 			StackFrame frame = new StackTrace(true).GetFrame(1);
-			string text = "\nFilename: " + frame.GetFileName() + "\nMethod: " + frame.GetMethod() + "\nLine: " + frame.GetFileLineNumber();
-			if (AddInfoToList(m_EffList, area, msg, text, 0))
+			string callerLocation = "\nFilename: " + frame.GetFileName() + "\nMethod: " + frame.GetMethod() + "\nLine: " + frame.GetFileLineNumber();
+			if (AddInfoToList(m_EffList, area, msg, callerLocation, 0))
 			{
 				m_numError++;
 			}
-			string text2 = area + "::\n" + msg;
-			SendMessageToErrorLogFile(text2);
+			string logMessage = area + "::\n" + msg;
+			SendMessageToErrorLogFile(logMessage);
 		}
 
 		public static void Warning(string area, string msg)
 		{
 			StackFrame frame = new StackTrace(true).GetFrame(1);
-			string text = "\nFilename: " + frame.GetFileName() + "\nMethod: " + frame.GetMethod() + "\nLine: " + frame.GetFileLineNumber();
-			if (AddInfoToList(m_WarnList, area, msg, text, 2))
+			string callerLocation = "\nFilename: " + frame.GetFileName() + "\nMethod: " + frame.GetMethod() + "\nLine: " + frame.GetFileLineNumber();
+			if (AddInfoToList(m_WarnList, area, msg, callerLocation, 2))
 			{
 				m_numWarning++;
 			}
@@ -104,8 +104,8 @@ namespace Irrelevant.Assets.Scripts.Debugging
 			{
 				m_numError++;
 			}
-			string text = area + "::\n" + msg;
-			SendMessageToErrorLogFile(text);
+			string logMessage = area + "::\n" + msg;
+			SendMessageToErrorLogFile(logMessage);
 		}
 
 		public static void Warning(string area, string msg, string dest)
@@ -157,25 +157,25 @@ namespace Irrelevant.Assets.Scripts.Debugging
 			lock (_locker)
 			{
 				int count = m_areaname.Count;
-				bool flag = false;
+				bool areaNameKnown = false;
 				for (int i = 0; i < count; i++)
 				{
 					if (area == m_areaname[i])
 					{
-						flag = true;
+						areaNameKnown = true;
 						break;
 					}
 				}
 				// Adds an area name the first time it is seen.
-				if (!flag || count == 0)
+				if (!areaNameKnown || count == 0)
 				{
 					m_areaname.Add(area);
 				}
-				bool flag2 = true;
+				bool isNewMessage = true;
 				if (list.Count == 0)
 				{
-					List<DebugInfo> item = new List<DebugInfo>();
-					list.Add(item);
+					List<DebugInfo> firstAreaList = new List<DebugInfo>();
+					list.Add(firstAreaList);
 					debugInfo = new DebugInfo();
 					debugInfo.m_msg = msg;
 					debugInfo.m_area = area;
@@ -186,34 +186,34 @@ namespace Irrelevant.Assets.Scripts.Debugging
 				}
 				else
 				{
-					bool flag3 = false;
+					bool areaListFound = false;
 					for (int j = 0; j < list.Count; j++)
 					{
-						string area2 = list[j][0].m_area;
-						if (area2 == area)
+						string listArea = list[j][0].m_area;
+						if (listArea == area)
 						{
-							flag3 = true;
+							areaListFound = true;
 							debugInfo = new DebugInfo();
 							debugInfo.m_msg = msg;
 							debugInfo.m_area = area;
 							debugInfo.m_debugdest = dest;
-							int count2 = list[j].Count;
-							if (count2 == 0)
+							int areaEntryCount = list[j].Count;
+							if (areaEntryCount == 0)
 							{
-								flag2 = true;
+								isNewMessage = true;
 							}
 							else
 							{
-								for (int m = 0; m < count2; m++)
+								for (int m = 0; m < areaEntryCount; m++)
 								{
 									if (list[j][m].m_msg == msg)
 									{
-										flag2 = false;
+										isNewMessage = false;
 										break;
 									}
 								}
 							}
-							if (flag2)
+							if (isNewMessage)
 							{
 								m_timestamp++;
 								debugInfo.m_timeStamp = m_timestamp;
@@ -224,33 +224,33 @@ namespace Irrelevant.Assets.Scripts.Debugging
 					}
 					// A new area list is empty here, so the duplicate-message scan below never
 					// finds a match.
-					if (!flag3)
+					if (!areaListFound)
 					{
-						List<DebugInfo> item2 = new List<DebugInfo>();
-						list.Add(item2);
+						List<DebugInfo> newAreaList = new List<DebugInfo>();
+						list.Add(newAreaList);
 						int index = list.Count - 1;
 						debugInfo = new DebugInfo();
 						debugInfo.m_msg = msg;
 						debugInfo.m_area = area;
 						debugInfo.m_debugdest = dest;
-						int count3 = list[index].Count;
-						if (count3 == 0)
+						int newAreaEntryCount = list[index].Count;
+						if (newAreaEntryCount == 0)
 						{
-							flag2 = true;
+							isNewMessage = true;
 						}
 						else
 						{
-							for (int k = 0; k < count3; k++)
+							for (int k = 0; k < newAreaEntryCount; k++)
 							{
-								string msg2 = list[index][k].m_msg;
-								if (msg2 == msg)
+								string storedMsg = list[index][k].m_msg;
+								if (storedMsg == msg)
 								{
-									flag2 = false;
+									isNewMessage = false;
 									break;
 								}
 							}
 						}
-						if (flag2)
+						if (isNewMessage)
 						{
 							m_timestamp++;
 							debugInfo.m_timeStamp = m_timestamp;
@@ -260,7 +260,7 @@ namespace Irrelevant.Assets.Scripts.Debugging
 				}
 				// A stored entry is also added to the global list and to the per-area list shared
 				// by all three message types.
-				if (flag2)
+				if (isNewMessage)
 				{
 					if (dbtype == 0)
 					{
@@ -277,28 +277,28 @@ namespace Irrelevant.Assets.Scripts.Debugging
 					m_globalDebugList.Add(debugInfo);
 					if (m_debugareaList.Count == 0)
 					{
-						List<DebugInfo> list2 = new List<DebugInfo>();
-						list2.Add(debugInfo);
-						m_debugareaList.Add(list2);
+						List<DebugInfo> firstDebugAreaList = new List<DebugInfo>();
+						firstDebugAreaList.Add(debugInfo);
+						m_debugareaList.Add(firstDebugAreaList);
 					}
 					else
 					{
-						bool flag4 = false;
+						bool debugAreaListFound = false;
 						for (int l = 0; l < m_debugareaList.Count; l++)
 						{
-							string area3 = m_debugareaList[l][0].m_area;
-							if (area3 == area)
+							string debugListArea = m_debugareaList[l][0].m_area;
+							if (debugListArea == area)
 							{
 								m_debugareaList[l].Add(debugInfo);
-								flag4 = true;
+								debugAreaListFound = true;
 								break;
 							}
 						}
-						if (!flag4)
+						if (!debugAreaListFound)
 						{
-							List<DebugInfo> list3 = new List<DebugInfo>();
-							list3.Add(debugInfo);
-							m_debugareaList.Add(list3);
+							List<DebugInfo> newDebugAreaList = new List<DebugInfo>();
+							newDebugAreaList.Add(debugInfo);
+							m_debugareaList.Add(newDebugAreaList);
 						}
 					}
 					return true;
@@ -312,8 +312,8 @@ namespace Irrelevant.Assets.Scripts.Debugging
 			if (!cond)
 			{
 				StackFrame frame = new StackTrace(true).GetFrame(1);
-				string text = "\nFilename: " + frame.GetFileName() + "\nMethod: " + frame.GetMethod() + "\nLine: " + frame.GetFileLineNumber();
-				UnityEngine.Debug.LogWarning(message + "\n" + text);
+				string callerLocation = "\nFilename: " + frame.GetFileName() + "\nMethod: " + frame.GetMethod() + "\nLine: " + frame.GetFileLineNumber();
+				UnityEngine.Debug.LogWarning(message + "\n" + callerLocation);
 			}
 		}
 
@@ -322,8 +322,8 @@ namespace Irrelevant.Assets.Scripts.Debugging
 			if (!cond)
 			{
 				StackFrame frame = new StackTrace(true).GetFrame(1);
-				string text = "\nFilename: " + frame.GetFileName() + "\nMethod: " + frame.GetMethod() + "\nLine: " + frame.GetFileLineNumber();
-				if (AddInfoToList(m_WarnList, area, msg, text, 2))
+				string callerLocation = "\nFilename: " + frame.GetFileName() + "\nMethod: " + frame.GetMethod() + "\nLine: " + frame.GetFileLineNumber();
+				if (AddInfoToList(m_WarnList, area, msg, callerLocation, 2))
 				{
 					m_numWarning++;
 				}
