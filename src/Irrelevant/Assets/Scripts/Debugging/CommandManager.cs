@@ -36,13 +36,13 @@ namespace Irrelevant.Assets.Scripts.Debugging
 
 		public static void AddCommand(string cmdname, string help, ConsoleCommandMethod func)
 		{
-			CCommand item = new CCommand
+			CCommand command = new CCommand
 			{
 				Method = func,
 				m_helpmsg = help,
 				comname = cmdname
 			};
-			comList.Add(item);
+			comList.Add(command);
 		}
 
 		private static void RegisterCommands()
@@ -69,12 +69,12 @@ namespace Irrelevant.Assets.Scripts.Debugging
 		public static bool ProcessCommand(string cmd)
 		{
 			CCommand cCommand = null;
-			for (int num = 0; num < comList.Count; num++)
+			for (int i = 0; i < comList.Count; i++)
 			{
-				string comname = comList[num].comname;
+				string comname = comList[i].comname;
 				if (cmd.StartsWith(comname) && (cCommand == null || comname.Length > cCommand.comname.Length))
 				{
-					cCommand = comList[num];
+					cCommand = comList[i];
 				}
 			}
 			if (cCommand == null)
@@ -124,8 +124,8 @@ namespace Irrelevant.Assets.Scripts.Debugging
 					MyDebug.Error("Resources", "Can't find gameObject");
 					return false;
 				}
-				SettlementAtMouse item = gameObject.GetComponent("SettlementAtMouse") as SettlementAtMouse;
-				if (item == null)
+				SettlementAtMouse settlementAtMouse = gameObject.GetComponent("SettlementAtMouse") as SettlementAtMouse;
+				if (settlementAtMouse == null)
 				{
 					MyDebug.Error("Resources", "Can't find Script");
 					return false;
@@ -134,7 +134,7 @@ namespace Irrelevant.Assets.Scripts.Debugging
 				{
 					return false;
 				}
-				item.PlayerNumber = playerNumber;
+				settlementAtMouse.PlayerNumber = playerNumber;
 				return true;
 			}
 			catch
@@ -147,17 +147,17 @@ namespace Irrelevant.Assets.Scripts.Debugging
 		{
 			// Only the first four SeasonType values are accepted; the name must match ToString
 			// exactly even though the later parse ignores case.
-			int num = 4;
-			bool flag = false;
-			for (int i = 0; i < num; i++)
+			int seasonCount = 4;
+			bool knownSeason = false;
+			for (int i = 0; i < seasonCount; i++)
 			{
 				if (cmd == ((SeasonType)(0 + i)).ToString())
 				{
-					flag = true;
+					knownSeason = true;
 					break;
 				}
 			}
-			if (!flag)
+			if (!knownSeason)
 			{
 				msg = "Unknown season. Use one of:";
 				for (int j = 0; j < 4; j++)
@@ -177,22 +177,22 @@ namespace Irrelevant.Assets.Scripts.Debugging
 
 		private static bool ComCountWords(string cmd, out string msg)
 		{
-			int num = StringDB.CountWords();
-			msg = "Total Word Count = " + num;
+			int wordCount = StringDB.CountWords();
+			msg = "Total Word Count = " + wordCount;
 			return true;
 		}
 
 		private static bool ComEnableVideoCapture(string args, out string msg)
 		{
-			bool flag = true;
+			bool enable = true;
 			// "off" in any case disables capture; anything else enables it.
 			if (args.Trim().ToLower() == "off")
 			{
-				flag = false;
+				enable = false;
 			}
 			FrameCapture frameCapture = UnityEngine.Object.FindObjectOfType<FrameCapture>();
-			frameCapture.enabled = flag;
-			if (flag)
+			frameCapture.enabled = enable;
+			if (enable)
 			{
 				// A non-empty argument other than "off" becomes the sequence name, e.g.
 				// "EnableVideoCapture MyFrameSequence".
@@ -209,10 +209,10 @@ namespace Irrelevant.Assets.Scripts.Debugging
 
 		private static bool ComExportNamesAsCSV(string args, out string msg)
 		{
-			string path = Path.Combine(PathConfigManager.SaveGameFolder, "Place Names.csv");
-			string path2 = Path.Combine(PathConfigManager.SaveGameFolder, "Personal Names.csv");
+			string placeNamesPath = Path.Combine(PathConfigManager.SaveGameFolder, "Place Names.csv");
+			string personalNamesPath = Path.Combine(PathConfigManager.SaveGameFolder, "Personal Names.csv");
 			// File.Create replaces any existing file of the same name.
-			FileStream fileStream = File.Create(path);
+			FileStream fileStream = File.Create(placeNamesPath);
 			if (fileStream == null)
 			{
 				msg = "Unable to open file";
@@ -224,39 +224,39 @@ namespace Irrelevant.Assets.Scripts.Debugging
 			foreach (NameSet set in NameSet.Sets)
 			{
 				List<string> names = set.GetNames();
-				foreach (string item in names)
+				foreach (string placeName in names)
 				{
-					streamWriter.WriteLine(item + ",");
+					streamWriter.WriteLine(placeName + ",");
 				}
 			}
 			streamWriter.Close();
 			fileStream.Close();
-			FileStream fileStream2 = File.Create(path2);
-			if (fileStream2 == null)
+			FileStream personalNamesStream = File.Create(personalNamesPath);
+			if (personalNamesStream == null)
 			{
 				msg = "Unable to open file";
 				return false;
 			}
-			StreamWriter streamWriter2 = new StreamWriter(fileStream2);
-			foreach (PersonalNameSet set2 in PersonalNameSet.Sets)
+			StreamWriter personalNamesWriter = new StreamWriter(personalNamesStream);
+			foreach (PersonalNameSet personalNameSet in PersonalNameSet.Sets)
 			{
 				// Each personal name set is preceded by a heading line of its culture and name
 				// type.
-				if (set2.Type == PersonalNameSet.NameType.Family)
+				if (personalNameSet.Type == PersonalNameSet.NameType.Family)
 				{
-					streamWriter2.WriteLine(set2.Culture + " : Family Names");
+					personalNamesWriter.WriteLine(personalNameSet.Culture + " : Family Names");
 				}
 				else
 				{
-					streamWriter2.WriteLine(set2.Culture + " : Given Names");
+					personalNamesWriter.WriteLine(personalNameSet.Culture + " : Given Names");
 				}
-				foreach (string name in set2.names)
+				foreach (string name in personalNameSet.names)
 				{
-					streamWriter2.WriteLine(name + ",");
+					personalNamesWriter.WriteLine(name + ",");
 				}
 			}
-			streamWriter2.Close();
-			fileStream2.Close();
+			personalNamesWriter.Close();
+			personalNamesStream.Close();
 			msg = "Saved in save game folder as Personal Names.csv and Place Names.csv";
 			return true;
 		}
@@ -268,35 +268,35 @@ namespace Irrelevant.Assets.Scripts.Debugging
 		public static bool TryReadBool(ref string args, out bool value)
 		{
 			value = false;
-			string text = args;
-			int num = args.IndexOf(' ');
-			if (num != -1)
+			string word = args;
+			int spaceIndex = args.IndexOf(' ');
+			if (spaceIndex != -1)
 			{
-				text = args.Substring(0, num);
+				word = args.Substring(0, spaceIndex);
 			}
 			// Accepts true/false/on/off in any case.
-			text = text.ToLower();
-			if (text == "true")
+			word = word.ToLower();
+			if (word == "true")
 			{
 				value = true;
 			}
-			else if (text == "false")
+			else if (word == "false")
 			{
 				value = false;
 			}
-			else if (text == "on")
+			else if (word == "on")
 			{
 				value = true;
 			}
 			else
 			{
-				if (!(text == "off"))
+				if (!(word == "off"))
 				{
 					return false;
 				}
 				value = false;
 			}
-			args = args.Substring(text.Length).Trim();
+			args = args.Substring(word.Length).Trim();
 			return true;
 		}
 
@@ -307,22 +307,22 @@ namespace Irrelevant.Assets.Scripts.Debugging
 		/// </summary>
 		public static bool TryReadBuildingName(ref string args, out BuildingType bt)
 		{
-			int num = 0;
+			int start = 0;
 			bt = null;
 			while (true)
 			{
-				int num2 = args.IndexOf(' ', num);
-				string s = (num2 != -1) ? args.Substring(0, num2) : args;
-				BuildingType buildingType = BuildingType.IDToType(s);
+				int spaceIndex = args.IndexOf(' ', start);
+				string prefix = (spaceIndex != -1) ? args.Substring(0, spaceIndex) : args;
+				BuildingType buildingType = BuildingType.IDToType(prefix);
 				if (buildingType != null)
 				{
 					bt = buildingType;
 				}
-				if (num2 == -1)
+				if (spaceIndex == -1)
 				{
 					break;
 				}
-				num = num2 + 1;
+				start = spaceIndex + 1;
 			}
 			if (bt == null)
 			{
@@ -337,22 +337,22 @@ namespace Irrelevant.Assets.Scripts.Debugging
 		/// </summary>
 		public static bool TryReadTechName(ref string args, out Technology tech)
 		{
-			int num = 0;
+			int start = 0;
 			tech = null;
 			while (true)
 			{
-				int num2 = args.IndexOf(' ', num);
-				string name = (num2 != -1) ? args.Substring(0, num2) : args;
-				Technology item = Technology.GetItem(name);
-				if (item != null)
+				int spaceIndex = args.IndexOf(' ', start);
+				string name = (spaceIndex != -1) ? args.Substring(0, spaceIndex) : args;
+				Technology technology = Technology.GetItem(name);
+				if (technology != null)
 				{
-					tech = item;
+					tech = technology;
 				}
-				if (num2 == -1)
+				if (spaceIndex == -1)
 				{
 					break;
 				}
-				num = num2 + 1;
+				start = spaceIndex + 1;
 			}
 			if (tech == null)
 			{
@@ -363,46 +363,46 @@ namespace Irrelevant.Assets.Scripts.Debugging
 		}
 
 		/// <summary>
-		/// Longest-prefix scan over faction full names, falling back to short names; flag records
+		/// Longest-prefix scan over faction full names, falling back to short names; matchedShortName records
 		/// which form matched last so the right length is removed from args.
 		/// </summary>
 		public static bool TryReadPlayerName(ref string args, out Player player)
 		{
-			int num = 0;
+			int start = 0;
 			player = null;
-			bool flag = false;
+			bool matchedShortName = false;
 			while (true)
 			{
-				int num2 = args.IndexOf(' ', num);
-				string text = (num2 != -1) ? args.Substring(0, num2) : args;
-				Player playerFromFullName = GetPlayerFromFullName(text);
+				int spaceIndex = args.IndexOf(' ', start);
+				string prefix = (spaceIndex != -1) ? args.Substring(0, spaceIndex) : args;
+				Player playerFromFullName = GetPlayerFromFullName(prefix);
 				if (playerFromFullName == null)
 				{
-					playerFromFullName = GetPlayerFromShortName(text);
+					playerFromFullName = GetPlayerFromShortName(prefix);
 					if (playerFromFullName != null)
 					{
-						flag = true;
+						matchedShortName = true;
 					}
 				}
 				else
 				{
-					flag = false;
+					matchedShortName = false;
 				}
 				if (playerFromFullName != null)
 				{
 					player = playerFromFullName;
 				}
-				if (num2 == -1)
+				if (spaceIndex == -1)
 				{
 					break;
 				}
-				num = num2 + 1;
+				start = spaceIndex + 1;
 			}
 			if (player == null)
 			{
 				return false;
 			}
-			if (flag)
+			if (matchedShortName)
 			{
 				args = args.Substring(player.Faction.ShortName.Length).Trim();
 			}
@@ -430,27 +430,27 @@ namespace Irrelevant.Assets.Scripts.Debugging
 		public static bool TryReadInt(ref string args, out int value)
 		{
 			value = 0;
-			string text = args.Trim();
-			int num = 0;
-			List<char> list = new List<char>();
-			while (num < text.Length)
+			string trimmed = args.Trim();
+			int pos = 0;
+			List<char> digits = new List<char>();
+			while (pos < trimmed.Length)
 			{
-				char c = text[num];
-				if (!char.IsDigit(c) && (num != 0 || c != '-'))
+				char c = trimmed[pos];
+				if (!char.IsDigit(c) && (pos != 0 || c != '-'))
 				{
 					break;
 				}
-				list.Add(c);
-				num++;
+				digits.Add(c);
+				pos++;
 			}
-			string s = new string(list.ToArray());
+			string s = new string(digits.ToArray());
 			if (!int.TryParse(s, out value))
 			{
 				return false;
 			}
-			// list.Count is measured on the trimmed text but cut from args, so this relies on args
+			// digits.Count is measured on the trimmed text but cut from args, so this relies on args
 			// having no leading whitespace.
-			args = args.Substring(list.Count).Trim();
+			args = args.Substring(digits.Count).Trim();
 			return true;
 		}
 
@@ -460,14 +460,14 @@ namespace Irrelevant.Assets.Scripts.Debugging
 		public static bool TryReadColor(ref string args, out Color value)
 		{
 			value = Color.black;
-			string text = args;
+			string remaining = args;
 			int r, g, b;
-			if (!TryReadInt(ref text, out r) || !TryReadInt(ref text, out g) || !TryReadInt(ref text, out b))
+			if (!TryReadInt(ref remaining, out r) || !TryReadInt(ref remaining, out g) || !TryReadInt(ref remaining, out b))
 			{
 				return false;
 			}
 			value = new Color(r / 255f, g / 255f, b / 255f);
-			args = text;
+			args = remaining;
 			return true;
 		}
 	}
