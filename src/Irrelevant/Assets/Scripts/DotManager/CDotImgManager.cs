@@ -50,11 +50,11 @@ namespace Irrelevant.Assets.Scripts.DotManager
 			// Rebuilding a texture replaces its earlier entry; otherwise Dictionary.Add would
 			// throw on the duplicate key.
 			RemoveDotList(texname);
-			DotColorDict item = new DotColorDict(tex.width, tex.height);
-			m_dotDict.Add(texname, item);
+			DotColorDict dotColorDict = new DotColorDict(tex.width, tex.height);
+			m_dotDict.Add(texname, dotColorDict);
 			int width = tex.width;
 			int height = tex.height;
-			bool[,] array = new bool[width, height];
+			bool[,] kept = new bool[width, height];
 			for (int i = 0; i < width; i++)
 			{
 				for (int j = 0; j < height; j++)
@@ -65,21 +65,21 @@ namespace Irrelevant.Assets.Scripts.DotManager
 					{
 						continue;
 					}
-					bool flag = true;
+					bool keep = true;
 					// With skipping on, a pixel is dropped when the pixel to its left or below was
 					// kept, so a run of coloured pixels yields one dot.
 					if (m_skipAdjacent)
 					{
-						flag &= (i == 0 || (i > 0 && !array[i - 1, j]));
-						flag &= (j == 0 || (j > 0 && !array[i, j - 1]));
+						keep &= (i == 0 || (i > 0 && !kept[i - 1, j]));
+						keep &= (j == 0 || (j > 0 && !kept[i, j - 1]));
 					}
-					if (flag)
+					if (keep)
 					{
 						CDot cDot = new CDot();
 						cDot.row = i;
 						cDot.col = j;
-						item.Add(pixel, cDot);
-						array[i, j] = true;
+						dotColorDict.Add(pixel, cDot);
+						kept[i, j] = true;
 					}
 				}
 			}
@@ -105,13 +105,13 @@ namespace Irrelevant.Assets.Scripts.DotManager
 				return;
 			}
 			StreamWriter streamWriter = File.CreateText(filepath);
-			foreach (KeyValuePair<string, DotColorDict> item in m_dotDict)
+			foreach (KeyValuePair<string, DotColorDict> entry in m_dotDict)
 			{
-				DotColorDict value = item.Value;
+				DotColorDict dotColorDict = entry.Value;
 				// Header line: "TEXNAME: name width height", followed by the dots written by
 				// DotColorDict.
-				streamWriter.WriteLine("TEXNAME: " + item.Key + " " + (int)value.texSize.x + " " + (int)value.texSize.y);
-				item.Value.Write(streamWriter);
+				streamWriter.WriteLine("TEXNAME: " + entry.Key + " " + (int)dotColorDict.texSize.x + " " + (int)dotColorDict.texSize.y);
+				entry.Value.Write(streamWriter);
 			}
 			streamWriter.Close();
 		}
@@ -141,63 +141,63 @@ namespace Irrelevant.Assets.Scripts.DotManager
 			};
 			Color col = new Color(0f, 0f, 0f, 0f);
 			// Converts 0-255 channel values to 0-1; e.g. 128 becomes about 0.502.
-			float num = 1f / 255f;
-			int num2 = 0;
-			string text;
-			while ((text = stringReader.ReadLine()) != null)
+			float channelScale = 1f / 255f;
+			int lineNumber = 0;
+			string line;
+			while ((line = stringReader.ReadLine()) != null)
 			{
-				num2++;
-				text = text.Trim();
-				if (text == string.Empty)
+				lineNumber++;
+				line = line.Trim();
+				if (line == string.Empty)
 				{
 					continue;
 				}
-				if (text.Contains("TEXNAME:"))
+				if (line.Contains("TEXNAME:"))
 				{
-					text = DotInfoTag.RemoveTag("TEXNAME:", text).TrimStart(new char[0]);
-					string[] array = text.Split(separator);
+					line = DotInfoTag.RemoveTag("TEXNAME:", line).TrimStart(new char[0]);
+					string[] headerFields = line.Split(separator);
 					// The name is followed by width and height; a missing field throws here.
-					if (!string.IsNullOrEmpty(array[0]))
+					if (!string.IsNullOrEmpty(headerFields[0]))
 					{
-						float x = float.Parse(array[1]);
-						float y = float.Parse(array[2]);
+						float x = float.Parse(headerFields[1]);
+						float y = float.Parse(headerFields[2]);
 						dotColorDict = new DotColorDict(x, y);
-						m_dotDict.Add(array[0], dotColorDict);
+						m_dotDict.Add(headerFields[0], dotColorDict);
 					}
 					continue;
 				}
-				if (text.Contains("RGB:"))
+				if (line.Contains("RGB:"))
 				{
-					MyDebug.Assert(dotColorDict != null, "DotInfo", "CDotImgManager: Error parsing dot data at line " + num2 + ". Invalid file format.");
-					text = DotInfoTag.RemoveTag("RGB:", text).TrimStart(new char[0]);
-					if (!string.IsNullOrEmpty(text))
+					MyDebug.Assert(dotColorDict != null, "DotInfo", "CDotImgManager: Error parsing dot data at line " + lineNumber + ". Invalid file format.");
+					line = DotInfoTag.RemoveTag("RGB:", line).TrimStart(new char[0]);
+					if (!string.IsNullOrEmpty(line))
 					{
-						string[] array2 = text.Split(separator);
-						col.r = Mathf.Clamp01((float)int.Parse(array2[0]) * num);
-						col.g = Mathf.Clamp01((float)int.Parse(array2[1]) * num);
-						col.b = Mathf.Clamp01((float)int.Parse(array2[2]) * num);
+						string[] rgbFields = line.Split(separator);
+						col.r = Mathf.Clamp01((float)int.Parse(rgbFields[0]) * channelScale);
+						col.g = Mathf.Clamp01((float)int.Parse(rgbFields[1]) * channelScale);
+						col.b = Mathf.Clamp01((float)int.Parse(rgbFields[2]) * channelScale);
 						// Alpha 1 marks that an RGB line has been read; before that col.a is 0 and
 						// the assert on dot lines fires.
 						col.a = 1f;
 					}
 					continue;
 				}
-				if (text.Contains("COLOR:"))
+				if (line.Contains("COLOR:"))
 				{
 					continue;
 				}
-				if (text.Contains("NUMDOT:"))
+				if (line.Contains("NUMDOT:"))
 				{
 					continue;
 				}
 				// Any other non-empty line is a dot "row col" using the latest colour and texture.
 				// The assert only records a warning, so parsing continues.
-				MyDebug.Assert(dotColorDict != null && col.a != 0f, "DotInfo", "CDotImgManager: Error parsing dot data at line " + num2 + ". Invalid file format.");
-				string[] array3 = text.Split(separator);
+				MyDebug.Assert(dotColorDict != null && col.a != 0f, "DotInfo", "CDotImgManager: Error parsing dot data at line " + lineNumber + ". Invalid file format.");
+				string[] dotFields = line.Split(separator);
 				CDot cDot = new CDot();
 				cDot.color = col;
-				cDot.row = int.Parse(array3[0]);
-				cDot.col = int.Parse(array3[1]);
+				cDot.row = int.Parse(dotFields[0]);
+				cDot.col = int.Parse(dotFields[1]);
 				dotColorDict.Add(col, cDot);
 			}
 		}
