@@ -17,38 +17,38 @@ internal class CreatePanels : MonoBehaviour
 		// root, but the calls after it still use the value.
 		uiRoot = GameObject.Find("UI Root (2D)");
 		MyDebug.Assert(uiRoot != null, "UI", "Unable to find UIRoot");
-		UICamera componentInChildren = uiRoot.GetComponentInChildren<UICamera>();
-		if (componentInChildren != null)
+		UICamera uiCamera = uiRoot.GetComponentInChildren<UICamera>();
+		if (uiCamera != null)
 		{
-			cameraObject = componentInChildren.gameObject;
+			cameraObject = uiCamera.gameObject;
 		}
 		MyDebug.Assert(cameraObject != null, "UI", "Unable to find UICamera");
 		// New panels take the root's layer so the UI camera renders them.
 		layer2D_UI = uiRoot.layer;
-		UIAnchor uianchor = NGUITools.AddChild<UIAnchor>(cameraObject);
-		anchor_BR = uianchor.gameObject;
+		UIAnchor bottomRightAnchor = NGUITools.AddChild<UIAnchor>(cameraObject);
+		anchor_BR = bottomRightAnchor.gameObject;
 		anchor_BR.name = "Anchor BR";
-		uianchor.side = UIAnchor.Side.BottomRight;
-		UIAnchor uianchor2 = NGUITools.AddChild<UIAnchor>(cameraObject);
-		anchor_TC = uianchor2.gameObject;
+		bottomRightAnchor.side = UIAnchor.Side.BottomRight;
+		UIAnchor topCenterAnchor = NGUITools.AddChild<UIAnchor>(cameraObject);
+		anchor_TC = topCenterAnchor.gameObject;
 		anchor_TC.name = "Anchor TC";
-		uianchor2.side = UIAnchor.Side.Top;
-		UIAnchor uianchor3 = NGUITools.AddChild<UIAnchor>(cameraObject);
-		anchor_TL = uianchor3.gameObject;
+		topCenterAnchor.side = UIAnchor.Side.Top;
+		UIAnchor topLeftAnchor = NGUITools.AddChild<UIAnchor>(cameraObject);
+		anchor_TL = topLeftAnchor.gameObject;
 		anchor_TL.name = "Anchor TL";
-		uianchor3.side = UIAnchor.Side.TopLeft;
-		UIAnchor uianchor4 = NGUITools.AddChild<UIAnchor>(cameraObject);
-		anchor_TR = uianchor4.gameObject;
+		topLeftAnchor.side = UIAnchor.Side.TopLeft;
+		UIAnchor topRightAnchor = NGUITools.AddChild<UIAnchor>(cameraObject);
+		anchor_TR = topRightAnchor.gameObject;
 		anchor_TR.name = "Anchor TR";
-		uianchor4.side = UIAnchor.Side.TopRight;
-		UIAnchor uianchor5 = NGUITools.AddChild<UIAnchor>(cameraObject);
-		anchor_MR = uianchor5.gameObject;
+		topRightAnchor.side = UIAnchor.Side.TopRight;
+		UIAnchor middleRightAnchor = NGUITools.AddChild<UIAnchor>(cameraObject);
+		anchor_MR = middleRightAnchor.gameObject;
 		anchor_MR.name = "Anchor MR";
-		uianchor5.side = UIAnchor.Side.Right;
-		UIAnchor uianchor6 = NGUITools.AddChild<UIAnchor>(cameraObject);
-		anchor_CC = uianchor6.gameObject;
+		middleRightAnchor.side = UIAnchor.Side.Right;
+		UIAnchor centerAnchor = NGUITools.AddChild<UIAnchor>(cameraObject);
+		anchor_CC = centerAnchor.gameObject;
 		anchor_CC.name = "Anchor CC";
-		uianchor6.side = UIAnchor.Side.Center;
+		centerAnchor.side = UIAnchor.Side.Center;
 		// Panels join panelList as they are created, and ConnectStoredLinks needs all of them, so
 		// every CreatePanel call must come before it.
 		panelList = new List<GameObject>();
@@ -67,29 +67,29 @@ internal class CreatePanels : MonoBehaviour
 	{
 		// A prefab missing from Resources gives null; this is logged and asserted but still passed
 		// to AddChild.
-		GameObject gameObject = (Resources.Load(panelName) as GameObject);
-		if (gameObject == null)
+		GameObject prefab = (Resources.Load(panelName) as GameObject);
+		if (prefab == null)
 		{
 			Debug.Log("Unable to load prefab " + panelName);
 		}
-		MyDebug.Assert(gameObject != null, "UI", "Unable to load " + panelName);
-		GameObject gameObject2 = NGUITools.AddChild(anchor, gameObject);
-		NGUITools.SetLayer(gameObject2, layer2D_UI);
+		MyDebug.Assert(prefab != null, "UI", "Unable to load " + panelName);
+		GameObject panel = NGUITools.AddChild(anchor, prefab);
+		NGUITools.SetLayer(panel, layer2D_UI);
 		// Hidden panels are instantiated now and deactivated, so links can still find them.
 		if (!enabled)
 		{
-			NGUITools.SetActive(gameObject2, false);
+			NGUITools.SetActive(panel, false);
 		}
-		string text = gameObject2.name;
+		string instanceName = panel.name;
 		// Strips Unity's "(Clone)" suffix, 7 characters, so panels keep the prefab's name for
 		// lookup by name.
-		if (text.EndsWith("(Clone)"))
+		if (instanceName.EndsWith("(Clone)"))
 		{
-			text = text.Substring(0, text.Length - 7);
-			gameObject2.name = text;
+			instanceName = instanceName.Substring(0, instanceName.Length - 7);
+			panel.name = instanceName;
 		}
-		panelList.Add(gameObject2);
-		return gameObject2;
+		panelList.Add(panel);
+		return panel;
 	}
 
 	private static void ConnectStoredLinks()
@@ -98,12 +98,12 @@ internal class CreatePanels : MonoBehaviour
 		{
 			while (enumerator.MoveNext())
 			{
-				GameObject gameObject = enumerator.Current;
+				GameObject panel = enumerator.Current;
 				// Only panels with a MakePanelPrefab component take part; the others are skipped.
-				MakePanelPrefab component = gameObject.GetComponent<MakePanelPrefab>();
-				if (!(component == null))
+				MakePanelPrefab linkMaker = panel.GetComponent<MakePanelPrefab>();
+				if (!(linkMaker == null))
 				{
-					component.ConnectLinks(panelList);
+					linkMaker.ConnectLinks(panelList);
 				}
 			}
 		}
@@ -111,17 +111,17 @@ internal class CreatePanels : MonoBehaviour
 
 	private void ConnectMainPanelControls()
 	{
-		string text = "Image Button NewGame";
+		string buttonName = "Image Button NewGame";
 		// GameObject.Find only sees active objects, so the button must be on an enabled panel such
 		// as the main menu panel.
-		GameObject gameObject = GameObject.Find(text);
-		if (gameObject != null)
+		GameObject newGameButton = GameObject.Find(buttonName);
+		if (newGameButton != null)
 		{
-			EventListenerEx.Get(gameObject).onClick += NewGameButtonHandler;
+			EventListenerEx.Get(newGameButton).onClick += NewGameButtonHandler;
 		}
 		else
 		{
-			MyDebug.Error("UI", "Not found " + text);
+			MyDebug.Error("UI", "Not found " + buttonName);
 		}
 	}
 
@@ -133,8 +133,8 @@ internal class CreatePanels : MonoBehaviour
 	private void DropNewGamePanel(ActiveAnimation caller)
 	{
 		Debug.Log("DropNewGamePanel Called");
-		Animation component = newGamePanel.GetComponent<Animation>();
-		ActiveAnimation.Play(component, string.Empty, AnimationOrTween.Direction.Forward, AnimationOrTween.EnableCondition.EnableThenPlay, AnimationOrTween.DisableCondition.DoNotDisable);
+		Animation panelAnimation = newGamePanel.GetComponent<Animation>();
+		ActiveAnimation.Play(panelAnimation, string.Empty, AnimationOrTween.Direction.Forward, AnimationOrTween.EnableCondition.EnableThenPlay, AnimationOrTween.DisableCondition.DoNotDisable);
 	}
 
 	public CreatePanels()
