@@ -192,21 +192,21 @@ namespace Irrelevant.Assets.Scripts.UI.City
 
 		private static void LoadPanelPrefabs()
 		{
-			string resourcePath = "UI/Panels/UI_Buildings_Template/Panel_TopBuildingTemplate";
-			GameObject gameObject = Resources.Load(resourcePath) as GameObject;
-			BuildingCardHelper.IdentifyCardTemplateElements(gameObject);
-			gameObject.SetActive(value: false);
-			string resourcePath2 = "UI/Panels/UI_Settlement_Management/Panel_CenterBuildingPanel";
-			centralPanel = CreateHUD.LoadAndAttachPanel(resourcePath2, CreateHUD.anchor_CC);
+			string cardTemplatePath = "UI/Panels/UI_Buildings_Template/Panel_TopBuildingTemplate";
+			GameObject cardTemplate = Resources.Load(cardTemplatePath) as GameObject;
+			BuildingCardHelper.IdentifyCardTemplateElements(cardTemplate);
+			cardTemplate.SetActive(value: false);
+			string centralPanelPath = "UI/Panels/UI_Settlement_Management/Panel_CenterBuildingPanel";
+			centralPanel = CreateHUD.LoadAndAttachPanel(centralPanelPath, CreateHUD.anchor_CC);
 			centralPanel.SetLocalZ(0f);
-			string resourcePath3 = "UI/Panels/UI_Settlement_Management/Panel_CenterBuildingTabBuild";
-			constructionPanel = CreateHUD.LoadAndAttachPanel(resourcePath3, CreateHUD.anchor_CC);
+			string constructionPanelPath = "UI/Panels/UI_Settlement_Management/Panel_CenterBuildingTabBuild";
+			constructionPanel = CreateHUD.LoadAndAttachPanel(constructionPanelPath, CreateHUD.anchor_CC);
 			constructionPanel.SetLocalZ(-1f);
-			string resourcePath4 = "UI/Panels/UI_Settlement_Management/Panel_CenterBuildingTabDetails";
-			detailsPanel = CreateHUD.LoadAndAttachPanel(resourcePath4, CreateHUD.anchor_CC);
+			string detailsPanelPath = "UI/Panels/UI_Settlement_Management/Panel_CenterBuildingTabDetails";
+			detailsPanel = CreateHUD.LoadAndAttachPanel(detailsPanelPath, CreateHUD.anchor_CC);
 			detailsPanel.SetLocalZ(-1f);
-			string resourcePath5 = "UI/Panels/UI_Buildings_Template/Panel_TopBuildingInfoSegment";
-			iDescriptionTemplate = CreateHUD.LoadTemplatePanel(resourcePath5);
+			string descriptionTemplatePath = "UI/Panels/UI_Buildings_Template/Panel_TopBuildingInfoSegment";
+			iDescriptionTemplate = CreateHUD.LoadTemplatePanel(descriptionTemplatePath);
 			FindComponents();
 			AddComponents();
 		}
@@ -220,12 +220,12 @@ namespace Irrelevant.Assets.Scripts.UI.City
 
 		private static void FindComponents()
 		{
-			UIButton componentInChild = centralPanel.GetComponentInChild<UIButton>("Button Exit", true);
-			CityCommon.SetAsCloseCenterPanelButton(componentInChild);
+			UIButton exitButton = centralPanel.GetComponentInChild<UIButton>("Button Exit", true);
+			CityCommon.SetAsCloseCenterPanelButton(exitButton);
 			constructionScrollPanel = constructionPanel.GetChildByName("Scroll Panel", true);
 			List<GameObject> listOfChildren = constructionScrollPanel.GetListOfChildren(false);
-			UIPanel component = constructionScrollPanel.GetComponent<UIPanel>();
-			clippedArea = component.finalClipRegion;
+			UIPanel scrollUIPanel = constructionScrollPanel.GetComponent<UIPanel>();
+			clippedArea = scrollUIPanel.finalClipRegion;
 			scrollPanel2 = constructionPanel.GetChildByName("Scroll Panel 2", true);
 			// The second scroll panel is moved under the first so the description scrolls with the
 			// pools while keeping its own clip region.
@@ -241,9 +241,9 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			iDescriptionBaseOffset = IDPanelBorderSprite.transform.localPosition.y;
 			// The border's authored height is the starting, minimum and target height of the
 			// description.
-			float iDDescriptionMinHeight = (IDescriptionTargetHeight = IDescriptionHeightForPool = (float)IDPanelBorderSprite.height);
-			IDDescriptionMinHeight = iDDescriptionMinHeight;
-			IDescriptionHeight = iDDescriptionMinHeight;
+			float borderHeight = (IDescriptionTargetHeight = IDescriptionHeightForPool = (float)IDPanelBorderSprite.height);
+			IDDescriptionMinHeight = borderHeight;
+			IDescriptionHeight = borderHeight;
 			labelCost = iDescriptionAnimator.GetComponentInChild<UILabel>("Label Cost", false);
 			labelUpkeep = iDescriptionAnimator.GetComponentInChild<UILabel>("Label Upkeep", false);
 			labelTurns = iDescriptionAnimator.GetComponentInChild<UILabel>("Label Turns", false);
@@ -254,37 +254,37 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			buildButtonLabel = iDescriptionAnimator.GetComponentInChild<UILabel>("Label Build", true);
 			buildButton.gameObject.AddComponent<ButtonColorHelper>();
 			advancedDetailsButton = iDescriptionAnimator.GetComponentInChild<UIButton>("Image Button AdvancedDetails", true);
-			UISprite[] componentsInChildren = iDescriptionAnimator.GetComponentsInChildren<UISprite>();
-			foreach (UISprite uISprite in componentsInChildren)
+			UISprite[] descriptionSprites = iDescriptionAnimator.GetComponentsInChildren<UISprite>();
+			foreach (UISprite descriptionSprite in descriptionSprites)
 			{
-				if (uISprite.name == "Sprite (Icon Effect)")
+				if (descriptionSprite.name == "Sprite (Icon Effect)")
 				{
-					effectSprites.Add(uISprite);
+					effectSprites.Add(descriptionSprite);
 				}
 			}
 			iDescriptionAnimator.SetDepths<UISprite>(6);
 			iDescriptionAnimator.SetDepths<UILabel>(7);
 			IDPanelBorderSprite.depth = 5;
-			UISprite[] componentsInChildren2 = centralPanel.GetComponentsInChildren<UISprite>(includeInactive: true);
-			foreach (UISprite uISprite2 in componentsInChildren2)
+			UISprite[] panelSprites = centralPanel.GetComponentsInChildren<UISprite>(includeInactive: true);
+			foreach (UISprite panelSprite in panelSprites)
 			{
-				if (uISprite2.name == "Sprite (BuildingCounterPalace)")
+				if (panelSprite.name == "Sprite (BuildingCounterPalace)")
 				{
-					palaceSlotMarker = uISprite2;
+					palaceSlotMarker = panelSprite;
 					palaceSlotMarker.gameObject.AddCollider();
 					palaceSlotMarker.gameObject.Get().onTooltip += SlotMarkerToolTipHandler;
 				}
-				else if (uISprite2.name == "Sprite (BuildingCounterTemple)")
+				else if (panelSprite.name == "Sprite (BuildingCounterTemple)")
 				{
-					templeSlotMarker = uISprite2;
+					templeSlotMarker = panelSprite;
 					templeSlotMarker.gameObject.AddCollider();
 					templeSlotMarker.gameObject.Get().onTooltip += SlotMarkerToolTipHandler;
 				}
-				else if (uISprite2.name.StartsWith("Sprite (BuildingCounter"))
+				else if (panelSprite.name.StartsWith("Sprite (BuildingCounter"))
 				{
-					slotMarkers.Add(uISprite2);
-					uISprite2.gameObject.AddCollider();
-					uISprite2.gameObject.Get().onTooltip += SlotMarkerToolTipHandler;
+					slotMarkers.Add(panelSprite);
+					panelSprite.gameObject.AddCollider();
+					panelSprite.gameObject.Get().onTooltip += SlotMarkerToolTipHandler;
 				}
 			}
 			// The counter sprites are sorted by name so that index i matches slot i. The free and
@@ -298,11 +298,11 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			buildButton.gameObject.Get().onClick += BuildButtonHandler;
 			buildButton.gameObject.Get().onTooltip += BuildButtonTTHandler;
 			advancedDetailsButton.gameObject.Get().onClick += AdvancedDetailsButtonHandler;
-			DragDropContainer[] componentsInChildren = centralPanel.GetComponentsInChildren<DragDropContainer>(includeInactive: true);
-			if (componentsInChildren != null && componentsInChildren.Length > 0)
+			DragDropContainer[] dropContainers = centralPanel.GetComponentsInChildren<DragDropContainer>(includeInactive: true);
+			if (dropContainers != null && dropContainers.Length > 0)
 			{
-				DragDropContainer obj = componentsInChildren[0];
-				obj.Adaptor = new QueueDnDAdaptor();
+				DragDropContainer queueDropContainer = dropContainers[0];
+				queueDropContainer.Adaptor = new QueueDnDAdaptor();
 			}
 			else
 			{
@@ -314,15 +314,15 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			labelUpkeep.AddSimpleToolTipToLabel("TT Upkeep");
 			labelTurns.gameObject.AddCollider();
 			labelTurns.AddSimpleToolTipToLabel("TT Turns To Constrct");
-			GameObject childByName = iDescriptionAnimator.GetChildByName("Sprite (Icon cost)", false);
-			childByName.AddCollider();
-			childByName.AddSimpleToolTipToObject("TT Cost To Construct");
-			GameObject childByName2 = iDescriptionAnimator.GetChildByName("Sprite (Icon turns)", false);
-			childByName2.AddCollider();
-			childByName2.AddSimpleToolTipToObject("TT Turns To Constrct");
-			GameObject childByName3 = iDescriptionAnimator.GetChildByName("Sprite (Icon upkeep)", false);
-			childByName3.AddCollider();
-			childByName3.AddSimpleToolTipToObject("TT Upkeep");
+			GameObject costIcon = iDescriptionAnimator.GetChildByName("Sprite (Icon cost)", false);
+			costIcon.AddCollider();
+			costIcon.AddSimpleToolTipToObject("TT Cost To Construct");
+			GameObject turnsIcon = iDescriptionAnimator.GetChildByName("Sprite (Icon turns)", false);
+			turnsIcon.AddCollider();
+			turnsIcon.AddSimpleToolTipToObject("TT Turns To Constrct");
+			GameObject upkeepIcon = iDescriptionAnimator.GetChildByName("Sprite (Icon upkeep)", false);
+			upkeepIcon.AddCollider();
+			upkeepIcon.AddSimpleToolTipToObject("TT Upkeep");
 		}
 
 		private static void CreateTabSet()
@@ -353,49 +353,49 @@ namespace Irrelevant.Assets.Scripts.UI.City
 		private static void CreateQueueCardDummies()
 		{
 			// The trailing space is part of the child name being looked up.
-			GameObject childByName = centralPanel.GetChildByName("Dummy CenterBuildingPanel ", true);
-			foreach (Transform item in childByName.transform)
+			GameObject queueParent = centralPanel.GetChildByName("Dummy CenterBuildingPanel ", true);
+			foreach (Transform child in queueParent.transform)
 			{
-				switch (item.name)
+				switch (child.name)
 				{
 				case "Sprite (BuildingPosition1)":
-					queueBlanks[0] = item.gameObject;
+					queueBlanks[0] = child.gameObject;
 					break;
 				case "Sprite (BuildingPosition2)":
-					queueBlanks[1] = item.gameObject;
+					queueBlanks[1] = child.gameObject;
 					break;
 				case "Sprite (BuildingPosition3)":
-					queueBlanks[2] = item.gameObject;
+					queueBlanks[2] = child.gameObject;
 					break;
 				case "Sprite (BuildingPosition4)":
-					queueBlanks[3] = item.gameObject;
+					queueBlanks[3] = child.gameObject;
 					break;
 				case "Sprite (BuildingPosition5)":
-					queueBlanks[4] = item.gameObject;
+					queueBlanks[4] = child.gameObject;
 					break;
 				case "Sprite (BuildingPosition6)":
-					queueBlanks[5] = item.gameObject;
+					queueBlanks[5] = child.gameObject;
 					break;
 				case "Sprite (BuildingPosition7)":
-					queueBlanks[6] = item.gameObject;
+					queueBlanks[6] = child.gameObject;
 					break;
 				case "Sprite (BuildingPosition8)":
-					queueBlanks[7] = item.gameObject;
+					queueBlanks[7] = child.gameObject;
 					break;
 				}
 			}
 			for (int i = 0; i < queueBlanks.Length; i++)
 			{
-				GameObject gameObject = NGUITools.AddChild(childByName);
-				gameObject.name = "Queue Building Card " + i;
+				GameObject cardDummy = NGUITools.AddChild(queueParent);
+				cardDummy.name = "Queue Building Card " + i;
 				// Each queue card sits on its blank position marker. All eight markers must exist,
 				// or this indexing fails.
-				gameObject.transform.localPosition = queueBlanks[i].transform.localPosition;
-				BoxCollider boxCollider = gameObject.AddComponent<BoxCollider>();
+				cardDummy.transform.localPosition = queueBlanks[i].transform.localPosition;
+				BoxCollider boxCollider = cardDummy.AddComponent<BoxCollider>();
 				boxCollider.size = new Vector3(BuildingCardHelper.CardWidth, BuildingCardHelper.CardHeight, 0f);
-				BuildingCardHelper.AddCardSprites(gameObject, 15, true);
-				queueCardDummies[i] = gameObject;
-				BuildingCard buildingCard = gameObject.AddComponent<BuildingCard>();
+				BuildingCardHelper.AddCardSprites(cardDummy, 15, true);
+				queueCardDummies[i] = cardDummy;
+				BuildingCard buildingCard = cardDummy.AddComponent<BuildingCard>();
 				buildingCard.Init(true);
 				buildingCard.DefaultDropReceiver = DefaultCardDropped;
 				buildingCard.CanDrag = true;
@@ -413,23 +413,23 @@ namespace Irrelevant.Assets.Scripts.UI.City
 
 		private static void ShowBuildingQueue(BuildingQueue queue)
 		{
-			int num = 0;
-			int num2 = 0;
-			foreach (BuildingQueue.QueueItem item in queue.Items)
+			int firstHiddenCard = 0;
+			int cardCount = 0;
+			foreach (BuildingQueue.QueueItem queueItem in queue.Items)
 			{
-				NGUIUtils.EnableObjectAndSprites(queueCardDummies[num2], toggle: true);
+				NGUIUtils.EnableObjectAndSprites(queueCardDummies[cardCount], toggle: true);
 				// The turns estimate and fill level are for display only. The fill level is labour
 				// spent over labour needed, so 30 of 120 gives 0.25.
-				int turnsLeft = item.GetTurnsLeft(4f);
-				float level = item.LabourSpent / item.LabourNeeded;
-				BuildingCardHelper.CustomizeCard(queueCardDummies[num2], item.Building, turnsLeft, level, false);
-				queueCards[num2].Building = item.Building;
-				queueCards[num2].QueueItem = item;
-				num2++;
+				int turnsLeft = queueItem.GetTurnsLeft(4f);
+				float level = queueItem.LabourSpent / queueItem.LabourNeeded;
+				BuildingCardHelper.CustomizeCard(queueCardDummies[cardCount], queueItem.Building, turnsLeft, level, false);
+				queueCards[cardCount].Building = queueItem.Building;
+				queueCards[cardCount].QueueItem = queueItem;
+				cardCount++;
 			}
 			// Cards beyond the queue length are hidden and their Building cleared.
-			num = num2;
-			for (int i = num; i < queueCardDummies.Length; i++)
+			firstHiddenCard = cardCount;
+			for (int i = firstHiddenCard; i < queueCardDummies.Length; i++)
 			{
 				NGUIUtils.EnableObjectAndSprites(queueCardDummies[i], toggle: false);
 				queueCards[i].Building = null;
@@ -547,72 +547,72 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			{
 				return;
 			}
-			List<BuildingType> list = new List<BuildingType>();
-			List<BuildingType> list2 = new List<BuildingType>();
-			List<BuildingType> list3 = new List<BuildingType>();
-			List<BuildingType> list4 = new List<BuildingType>();
+			List<BuildingType> templeTypes = new List<BuildingType>();
+			List<BuildingType> specialTypes = new List<BuildingType>();
+			List<BuildingType> militaryTypes = new List<BuildingType>();
+			List<BuildingType> civicTypes = new List<BuildingType>();
 			List<BuildingType> typesBuildable = ConstructionHelper.GetTypesBuildable(currentSettlement, currentSettlement.InternalBuildQueue);
 			List<BuildingType> typesToDisplayForConstruction = ConstructionHelper.GetTypesToDisplayForConstruction(currentSettlement, currentSettlement.InternalBuildQueue);
 			// Queued types are added even when no longer listed as buildable, so their cards still
 			// show.
-			foreach (BuildingQueue.QueueItem item3 in currentSettlement.InternalBuildQueue.Items)
+			foreach (BuildingQueue.QueueItem queueItem in currentSettlement.InternalBuildQueue.Items)
 			{
-				if (!typesToDisplayForConstruction.Contains(item3.Building))
+				if (!typesToDisplayForConstruction.Contains(queueItem.Building))
 				{
-					typesToDisplayForConstruction.Add(item3.Building);
+					typesToDisplayForConstruction.Add(queueItem.Building);
 				}
 			}
-			foreach (BuildingType item4 in typesToDisplayForConstruction)
+			foreach (BuildingType buildingType in typesToDisplayForConstruction)
 			{
 				// Temple and palace/virtual pools are capped at the group's maximum size and any
 				// extra types are dropped. Military and civic pools have no cap.
-				if (item4.TempleSlot)
+				if (buildingType.TempleSlot)
 				{
-					if (list.Count < BuildingGroup.MaxPoolSize)
+					if (templeTypes.Count < BuildingGroup.MaxPoolSize)
 					{
-						list.Add(item4);
+						templeTypes.Add(buildingType);
 					}
 				}
-				else if (item4.PalaceSlot || item4.IsVirtualBuilding)
+				else if (buildingType.PalaceSlot || buildingType.IsVirtualBuilding)
 				{
-					if (list2.Count < BuildingGroup.MaxPoolSize)
+					if (specialTypes.Count < BuildingGroup.MaxPoolSize)
 					{
-						list2.Add(item4);
+						specialTypes.Add(buildingType);
 					}
 				}
-				else if (item4.IsMilitary)
+				else if (buildingType.IsMilitary)
 				{
-					list3.Add(item4);
+					militaryTypes.Add(buildingType);
 				}
 				else
 				{
-					list4.Add(item4);
+					civicTypes.Add(buildingType);
 				}
 			}
-			float num = scrollPanelTop;
+			float groupTop = scrollPanelTop;
 			SpecialBuildingGroup specialBuildingGroup = BuildingGroup.AllocateSpecialGroup(constructionScrollPanel);
 			activePools.Add(specialBuildingGroup);
-			specialBuildingGroup.Activate(num, list2);
+			specialBuildingGroup.Activate(groupTop, specialTypes);
 			// Groups are stacked downward from the top of the scroll panel, each starting where
 			// the last one ended.
-			num -= specialBuildingGroup.Size.y;
-			BuildingGroup buildingGroup = BuildingGroup.CreateOrAllocateGroup(list.Count, constructionScrollPanel);
-			activePools.Add(buildingGroup);
-			buildingGroup.Activate(num, TextManager.Translate("BP Temples and Schools"), list);
-			num -= buildingGroup.Size.y;
-			if (list3.Count > 0)
+			groupTop -= specialBuildingGroup.Size.y;
+			BuildingGroup templeGroup = BuildingGroup.CreateOrAllocateGroup(templeTypes.Count, constructionScrollPanel);
+			activePools.Add(templeGroup);
+			templeGroup.Activate(groupTop, TextManager.Translate("BP Temples and Schools"), templeTypes);
+			groupTop -= templeGroup.Size.y;
+			if (militaryTypes.Count > 0)
 			{
-				BuildingGroup buildingGroup2 = BuildingGroup.CreateOrAllocateGroup(list3.Count, constructionScrollPanel);
-				activePools.Add(buildingGroup2);
-				buildingGroup2.Activate(num, TextManager.Translate("BP Military Buildings"), list3);
-				num -= buildingGroup2.Size.y;
+				BuildingGroup militaryGroup = BuildingGroup.CreateOrAllocateGroup(militaryTypes.Count, constructionScrollPanel);
+				activePools.Add(militaryGroup);
+				militaryGroup.Activate(groupTop, TextManager.Translate("BP Military Buildings"), militaryTypes);
+				groupTop -= militaryGroup.Size.y;
 			}
-			if (list4.Count > 0)
+			if (civicTypes.Count > 0)
 			{
-				BuildingGroup buildingGroup3 = BuildingGroup.CreateOrAllocateGroup(list4.Count, constructionScrollPanel);
-				activePools.Add(buildingGroup3);
-				buildingGroup3.Activate(num, TextManager.Translate("BP Civic Buildings"), list4);
-				num -= buildingGroup3.Size.y;
+				BuildingGroup civicGroup = BuildingGroup.CreateOrAllocateGroup(civicTypes.Count, constructionScrollPanel);
+				activePools.Add(civicGroup);
+				civicGroup.Activate(groupTop, TextManager.Translate("BP Civic Buildings"), civicTypes);
+				groupTop -= civicGroup.Size.y;
 			}
 			SetAvailableTypes(typesBuildable);
 			constructionScrollPanel.GetComponent<UIScrollView>().ResetPosition();
@@ -621,26 +621,26 @@ namespace Irrelevant.Assets.Scripts.UI.City
 		public static void SelectBuildingType(BuildingGroup buildingGroup, int typeIndex, bool toggle)
 		{
 			queueLabel.text = defaultQueueText;
-			int num = activePools.IndexOf(buildingGroup);
+			int groupIndex = activePools.IndexOf(buildingGroup);
 			// The previous selection is unmarked before the new one is marked, so at most one card
 			// is ever highlighted.
 			if (selectedGroupIndex != -1)
 			{
 				activePools[selectedGroupIndex].SetCardSelected(selectedTypeIndex, false);
 			}
-			if (num != -1)
+			if (groupIndex != -1)
 			{
-				activePools[num].SetCardSelected(typeIndex, toggle);
+				activePools[groupIndex].SetCardSelected(typeIndex, toggle);
 			}
 			// Deselecting a card, or passing a group that is not active, clears the selection and
 			// closes the description.
-			if (toggle && num != -1)
+			if (toggle && groupIndex != -1)
 			{
-				selectedGroupIndex = num;
+				selectedGroupIndex = groupIndex;
 				selectedTypeIndex = typeIndex;
 				if (activeTab == buildTab)
 				{
-					TriggerHelper.BuildingSelected(CityCommon.CurrentSettlement, activePools[num].BuildingTypes[selectedTypeIndex]);
+					TriggerHelper.BuildingSelected(CityCommon.CurrentSettlement, activePools[groupIndex].BuildingTypes[selectedTypeIndex]);
 				}
 			}
 			else
@@ -668,9 +668,9 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			foreach (BuildingGroup activePool in activePools)
 			{
 				List<BuildingType> buildingTypes = activePool.BuildingTypes;
-				foreach (BuildingType item in buildingTypes)
+				foreach (BuildingType buildingType in buildingTypes)
 				{
-					if (item == null)
+					if (buildingType == null)
 					{
 						continue;
 					}
@@ -680,29 +680,29 @@ namespace Irrelevant.Assets.Scripts.UI.City
 					{
 						available = false;
 					}
-					else if (!buildableTypes.Contains(item))
+					else if (!buildableTypes.Contains(buildingType))
 					{
 						available = false;
 					}
 					else
 					{
-						int constructionCost = item.ConstructionCost;
+						int constructionCost = buildingType.ConstructionCost;
 						// Affordability is checked only during a game.
 						if (GameController.InGame && !currentSettlement.Owner.CanAfford(constructionCost))
 						{
 							available = false;
 						}
 					}
-					activePool.SetAvailable(item, available);
+					activePool.SetAvailable(buildingType, available);
 				}
 			}
 		}
 
 		private static void BuildItem(BuildingGroup rp, int typeIndex)
 		{
-			BuildingType arg = rp.BuildingTypes[typeIndex];
+			BuildingType buildingType = rp.BuildingTypes[typeIndex];
 			Settlement currentSettlement = CityCommon.CurrentSettlement;
-			currentSettlement.InternalBuildQueue.AddToQueue(arg);
+			currentSettlement.InternalBuildQueue.AddToQueue(buildingType);
 			CityCommon.UpdateSettlementAfterLaborChange();
 			ShowBuildingQueue();
 			CityCommon.UpdateDetails();
@@ -729,10 +729,10 @@ namespace Irrelevant.Assets.Scripts.UI.City
 		{
 			for (int i = 0; i < activePools.Count; i++)
 			{
-				int num = activePools[i].BuildingTypes.IndexOf(bt);
-				if (num != -1)
+				int typeIndex = activePools[i].BuildingTypes.IndexOf(bt);
+				if (typeIndex != -1)
 				{
-					SelectBuildingType(activePools[i], num, toggle: true);
+					SelectBuildingType(activePools[i], typeIndex, toggle: true);
 					break;
 				}
 			}
@@ -742,10 +742,10 @@ namespace Irrelevant.Assets.Scripts.UI.City
 		{
 			for (int i = 0; i < activePools.Count; i++)
 			{
-				int num = activePools[i].Buildings.IndexOf(f);
-				if (num != -1)
+				int buildingIndex = activePools[i].Buildings.IndexOf(f);
+				if (buildingIndex != -1)
 				{
-					SelectBuildingType(activePools[i], num, toggle: true);
+					SelectBuildingType(activePools[i], buildingIndex, toggle: true);
 					break;
 				}
 			}
@@ -783,14 +783,14 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			{
 				// The previous pool is kept so the code can tell a fresh open (-1) from a change
 				// of card within the same pool.
-				int currentIDescriptionPool2 = InternalBuildings.currentIDescriptionPool;
+				int previousPool = InternalBuildings.currentIDescriptionPool;
 				InternalBuildings.currentIDescriptionPool = poolIndex;
 				currentIDescriptionType = typeIndex;
 				BuildingType type = activePools[poolIndex].BuildingTypes[typeIndex];
 				SetIDescriptionForType(type);
 				// The height is measured only on a fresh open. Switching cards inside one pool
 				// keeps the height, which already fits the tallest description in that pool.
-				if (currentIDescriptionPool2 == -1)
+				if (previousPool == -1)
 				{
 					SetIDPanelHeightForPool(activePools[currentIDescriptionPool]);
 					IDescriptionTargetHeight = IDescriptionHeightForPool;
@@ -804,7 +804,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
 				}
 				// Only a change of pool starts the slide-open animation; a change of card only
 				// swaps the text.
-				if (currentIDescriptionPool2 != poolIndex)
+				if (previousPool != poolIndex)
 				{
 					IDPanelAnimatorInstance.Open(IDescriptionHeight, 0.25f);
 				}
@@ -828,30 +828,30 @@ namespace Irrelevant.Assets.Scripts.UI.City
 
 		private static void PostionPoolsAndDescription(float idPanelOffset)
 		{
-			bool flag = false;
-			float num = scrollPanelTop;
+			bool slidingOpen = false;
+			float poolTop = scrollPanelTop;
 			for (int i = 0; i < activePools.Count; i++)
 			{
-				activePools[i].RootObject.SetLocalY(num);
-				num -= activePools[i].Size.y;
+				activePools[i].RootObject.SetLocalY(poolTop);
+				poolTop -= activePools[i].Size.y;
 				if (i == currentIDescriptionPool)
 				{
 					// The description sits directly under the pool it belongs to, shifted by the
 					// animator offset and by the border sprite's own local offset.
-					float num2 = num + idPanelOffset - iDescriptionBaseOffset;
-					iDescriptionAnimator.SetLocalY(num2);
+					float descriptionY = poolTop + idPanelOffset - iDescriptionBaseOffset;
+					iDescriptionAnimator.SetLocalY(descriptionY);
 					// A shrinking offset means the panel is sliding open, and only then does the
 					// view need to be pushed up to keep it visible.
-					flag = IDPanelOffset > idPanelOffset;
+					slidingOpen = IDPanelOffset > idPanelOffset;
 					IDPanelOffset = idPanelOffset;
-					IDPanelTop = num;
+					IDPanelTop = poolTop;
 					// Pools below the selected one are pushed down by the part of the description
 					// that is already revealed.
-					num -= IDescriptionHeight - idPanelOffset;
+					poolTop -= IDescriptionHeight - idPanelOffset;
 				}
 			}
 			constructionScrollPanel.GetComponent<UIScrollView>().InvalidateBounds();
-			if (flag)
+			if (slidingOpen)
 			{
 				TestPushUpScrollPos();
 			}
@@ -899,33 +899,33 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			// measured.
 			labelDescription.UpdateNGUIText();
 			NGUIText.regionHeight = 9999;
-			int num = 0;
+			int textHeight = 0;
 			List<BuildingType> typesInPool = GetTypesInPool(pool);
-			foreach (BuildingType item in typesInPool)
+			foreach (BuildingType buildingType in typesInPool)
 			{
-				if (item == null)
+				if (buildingType == null)
 				{
 					continue;
 				}
-				string text = item.Description;
-				NGUIText.WrapText(text, out var wrappedText);
-				int num2 = (int)NGUIText.CalculatePrintedSize(wrappedText).y;
-				if (num2 > num)
+				string description = buildingType.Description;
+				NGUIText.WrapText(description, out var wrappedText);
+				int printedHeight = (int)NGUIText.CalculatePrintedSize(wrappedText).y;
+				if (printedHeight > textHeight)
 				{
-					num = num2;
+					textHeight = printedHeight;
 				}
 			}
 			// The label never shrinks below its authored height. Only the extra lines grow the
 			// panel and the border together, for example a 140 px text against an authored 100 px
 			// adds 40 to both.
-			if (num < originalDescriptionTextHeight)
+			if (textHeight < originalDescriptionTextHeight)
 			{
-				num = originalDescriptionTextHeight;
+				textHeight = originalDescriptionTextHeight;
 			}
-			int num3 = num - originalDescriptionTextHeight;
-			IDescriptionHeightForPool = IDDescriptionMinHeight + (float)num3;
-			IDPanelBorderSprite.height = originalIDBorderHeight + num3;
-			labelDescription.height = num;
+			int extraHeight = textHeight - originalDescriptionTextHeight;
+			IDescriptionHeightForPool = IDDescriptionMinHeight + (float)extraHeight;
+			IDPanelBorderSprite.height = originalIDBorderHeight + extraHeight;
+			labelDescription.height = textHeight;
 		}
 
 		/// <summary>
@@ -938,19 +938,19 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			{
 				return pool.BuildingTypes;
 			}
-			List<BuildingType> list = pool.BuildingTypes;
-			if (list.Count == 0 && pool.Buildings != null)
+			List<BuildingType> types = pool.BuildingTypes;
+			if (types.Count == 0 && pool.Buildings != null)
 			{
-				list = new List<BuildingType>();
+				types = new List<BuildingType>();
 				foreach (Facility building in pool.Buildings)
 				{
 					if (building != null)
 					{
-						list.Add(building.Type);
+						types.Add(building.Type);
 					}
 				}
 			}
-			return list;
+			return types;
 		}
 
 		private void AnimateDescriptionPanelSize()
@@ -999,60 +999,60 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			ClearBuildingGroups();
 			constructionScrollPanel.GetComponent<UIScrollView>().ResetPosition();
 			selectedGroupIndex = (selectedTypeIndex = -1);
-			List<Facility> list = new List<Facility>();
-			List<Facility> list2 = new List<Facility>();
-			List<Facility> list3 = new List<Facility>();
-			List<Facility> list4 = new List<Facility>();
-			List<Facility> list5 = new List<Facility>();
+			List<Facility> templeFacilities = new List<Facility>();
+			List<Facility> specialFacilities = new List<Facility>();
+			List<Facility> militaryFacilities = new List<Facility>();
+			List<Facility> civicFacilities = new List<Facility>();
+			List<Facility> externalFacilities = new List<Facility>();
 			foreach (Facility facility in currentSettlement.Facilities)
 			{
 				if (facility.Type.PalaceSlot || facility.Type.IsVirtualBuilding)
 				{
-					list2.Add(facility);
+					specialFacilities.Add(facility);
 				}
 				else if (facility.Type.TempleSlot)
 				{
-					list.Add(facility);
+					templeFacilities.Add(facility);
 				}
 				else if (facility.Type.InSettlement)
 				{
 					if (facility.Type.IsMilitary)
 					{
-						list3.Add(facility);
+						militaryFacilities.Add(facility);
 					}
 					else
 					{
-						list4.Add(facility);
+						civicFacilities.Add(facility);
 					}
 				}
 				else
 				{
-					list5.Add(facility);
+					externalFacilities.Add(facility);
 				}
 			}
-			float num = scrollPanelTop;
+			float groupTop = scrollPanelTop;
 			SpecialBuildingGroup specialBuildingGroup = BuildingGroup.AllocateSpecialGroup(constructionScrollPanel);
 			activePools.Add(specialBuildingGroup);
-			specialBuildingGroup.Activate(num, list2);
-			num -= specialBuildingGroup.Size.y;
-			BuildingGroup buildingGroup = BuildingGroup.CreateOrAllocateGroup(list.Count, constructionScrollPanel);
-			activePools.Add(buildingGroup);
-			buildingGroup.Activate(num, TextManager.Translate("BP Temples and Schools"), list);
-			num -= buildingGroup.Size.y;
-			BuildingGroup buildingGroup2 = BuildingGroup.CreateOrAllocateGroup(list3.Count, constructionScrollPanel);
-			activePools.Add(buildingGroup2);
-			buildingGroup2.Activate(num, TextManager.Translate("BP Military Buildings"), list3);
-			num -= buildingGroup2.Size.y;
-			BuildingGroup buildingGroup3 = BuildingGroup.CreateOrAllocateGroup(list4.Count, constructionScrollPanel);
-			activePools.Add(buildingGroup3);
-			buildingGroup3.Activate(num, TextManager.Translate("BP Civic Buildings"), list4);
-			num -= buildingGroup3.Size.y;
-			if (list5.Count > 0)
+			specialBuildingGroup.Activate(groupTop, specialFacilities);
+			groupTop -= specialBuildingGroup.Size.y;
+			BuildingGroup templeGroup = BuildingGroup.CreateOrAllocateGroup(templeFacilities.Count, constructionScrollPanel);
+			activePools.Add(templeGroup);
+			templeGroup.Activate(groupTop, TextManager.Translate("BP Temples and Schools"), templeFacilities);
+			groupTop -= templeGroup.Size.y;
+			BuildingGroup militaryGroup = BuildingGroup.CreateOrAllocateGroup(militaryFacilities.Count, constructionScrollPanel);
+			activePools.Add(militaryGroup);
+			militaryGroup.Activate(groupTop, TextManager.Translate("BP Military Buildings"), militaryFacilities);
+			groupTop -= militaryGroup.Size.y;
+			BuildingGroup civicGroup = BuildingGroup.CreateOrAllocateGroup(civicFacilities.Count, constructionScrollPanel);
+			activePools.Add(civicGroup);
+			civicGroup.Activate(groupTop, TextManager.Translate("BP Civic Buildings"), civicFacilities);
+			groupTop -= civicGroup.Size.y;
+			if (externalFacilities.Count > 0)
 			{
-				BuildingGroup buildingGroup4 = BuildingGroup.CreateOrAllocateGroup(list5.Count, constructionScrollPanel);
-				activePools.Add(buildingGroup4);
-				buildingGroup4.Activate(num, TextManager.Translate("BP External Buildings"), list5);
-				num -= buildingGroup4.Size.y;
+				BuildingGroup externalGroup = BuildingGroup.CreateOrAllocateGroup(externalFacilities.Count, constructionScrollPanel);
+				activePools.Add(externalGroup);
+				externalGroup.Activate(groupTop, TextManager.Translate("BP External Buildings"), externalFacilities);
+				groupTop -= externalGroup.Size.y;
 			}
 			constructionScrollPanel.GetComponent<UIScrollView>().ResetPosition();
 		}
@@ -1096,32 +1096,32 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			}
 			// The visible height of the inline description is its animated height minus the part
 			// still hidden by the open/close slide offset, floored at zero.
-			float num = IDescriptionHeight - IDPanelOffset;
-			if (num < 0f)
+			float visibleHeight = IDescriptionHeight - IDPanelOffset;
+			if (visibleHeight < 0f)
 			{
-				num = 0f;
+				visibleHeight = 0f;
 			}
-			float num2 = IDPanelTop - num / 2f;
-			float num3 = constructionScrollPanel.transform.localPosition.y;
-			float num4 = clippedArea.y + clippedArea.w / 2f;
-			float num5 = IDPanelTop + num3;
+			float clipCentreY = IDPanelTop - visibleHeight / 2f;
+			float scrollY = constructionScrollPanel.transform.localPosition.y;
+			float clipTop = clippedArea.y + clippedArea.w / 2f;
+			float descriptionTop = IDPanelTop + scrollY;
 			// When the description's top edge has scrolled above the top of the scroll panel's
 			// clip region, the overhang is cut from the visible height. The clip centre moves down
 			// by half of it, so the bottom edge stays put. Example: top at 300, clip top at 280
 			// gives an overhang of 20, the height drops by 20 and the centre moves down by 10.
-			if (num5 > num4)
+			if (descriptionTop > clipTop)
 			{
-				float num6 = num5 - num4;
-				num -= num6;
-				num2 -= num6 / 2f;
-				if (num < 0f)
+				float overhang = descriptionTop - clipTop;
+				visibleHeight -= overhang;
+				clipCentreY -= overhang / 2f;
+				if (visibleHeight < 0f)
 				{
-					num = 0f;
+					visibleHeight = 0f;
 				}
 			}
 			// With nothing left visible, the description object is deactivated instead of given a
 			// zero-height clip region.
-			if (num == 0f)
+			if (visibleHeight == 0f)
 			{
 				NGUITools.SetActive(iDescriptionAnimator, active: false);
 				return;
@@ -1130,28 +1130,28 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			{
 				NGUITools.SetActive(iDescriptionAnimator, active: true);
 			}
-			UIPanel component = scrollPanel2.GetComponent<UIPanel>();
-			Vector4 baseClipRegion = component.baseClipRegion;
-			baseClipRegion.y = num2;
-			baseClipRegion.w = num;
-			component.baseClipRegion = baseClipRegion;
+			UIPanel descriptionUIPanel = scrollPanel2.GetComponent<UIPanel>();
+			Vector4 baseClipRegion = descriptionUIPanel.baseClipRegion;
+			baseClipRegion.y = clipCentreY;
+			baseClipRegion.w = visibleHeight;
+			descriptionUIPanel.baseClipRegion = baseClipRegion;
 		}
 
 		private static void TestPushUpScrollPos()
 		{
 			// Bottom edge of the description in scroll-panel space: its top, less its height, plus
 			// the slide offset still hidden.
-			float num = IDPanelTop - IDescriptionHeight + IDPanelOffset;
-			UIPanel component = constructionScrollPanel.GetComponent<UIPanel>();
+			float descriptionBottom = IDPanelTop - IDescriptionHeight + IDPanelOffset;
+			UIPanel scrollUIPanel = constructionScrollPanel.GetComponent<UIPanel>();
 			// Bottom of the visible clip region, shifted by the current scroll offset.
-			float num2 = clippedArea.y - clippedArea.w / 2f + component.clipOffset.y;
+			float visibleBottom = clippedArea.y - clippedArea.w / 2f + scrollUIPanel.clipOffset.y;
 			// If the description reaches below the visible area, the view scrolls up by exactly
 			// the overlap so the bottom edge becomes visible.
-			if (num < num2)
+			if (descriptionBottom < visibleBottom)
 			{
-				float y = num2 - num;
-				UIScrollView component2 = constructionScrollPanel.GetComponent<UIScrollView>();
-				component2.MoveRelative(new Vector3(0f, y, 0f));
+				float y = visibleBottom - descriptionBottom;
+				UIScrollView scrollView = constructionScrollPanel.GetComponent<UIScrollView>();
+				scrollView.MoveRelative(new Vector3(0f, y, 0f));
 			}
 		}
 
@@ -1200,22 +1200,22 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			}
 			else
 			{
-				BuildingGroup buildingGroup2 = activePools[currentIDescriptionPool];
-				BuildingType buildingType = buildingGroup2.BuildingTypes[currentIDescriptionType];
-				if (buildingGroup2.IsAvailable(buildingType))
+				BuildingGroup buildingGroup = activePools[currentIDescriptionPool];
+				BuildingType buildingType = buildingGroup.BuildingTypes[currentIDescriptionType];
+				if (buildingGroup.IsAvailable(buildingType))
 				{
 					OETooltip.ShowText(TextManager.Translate("TT Begin Construction"));
 					return;
 				}
 				List<string> resaonsBuildingCantBeConstructed = ConstructionHelper.GetResaonsBuildingCantBeConstructed(buildingType, CityCommon.CurrentSettlement, true);
-				string text = null;
-				foreach (string item in resaonsBuildingCantBeConstructed)
+				string tooltipText = null;
+				foreach (string reason in resaonsBuildingCantBeConstructed)
 				{
 					// All reasons are joined on separate lines; with none, the text passed stays
 					// null.
-					text = ((text != null) ? (text + "\n" + item) : item);
+					tooltipText = ((tooltipText != null) ? (tooltipText + "\n" + reason) : reason);
 				}
-				OETooltip.ShowText(text);
+				OETooltip.ShowText(tooltipText);
 			}
 		}
 
@@ -1227,9 +1227,9 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			if (CanBeDestroyed(facility) && CityCommon.CurrentSettlement.TurmoilTurnsLeft == 0)
 			{
 				Sound2D.PlayUI("DefaultButton");
-				string text = facility.Type.ScreenName;
-				string text2 = TextManager.Translate("UI Confirm Destroy Building Text");
-				ConfirmationBox.OpenSmallYesNo(text, text2, onYesButton);
+				string buildingName = facility.Type.ScreenName;
+				string message = TextManager.Translate("UI Confirm Destroy Building Text");
+				ConfirmationBox.OpenSmallYesNo(buildingName, message, onYesButton);
 			}
 		}
 
@@ -1259,7 +1259,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
 
 		private static void SetBuildButtonActive()
 		{
-			bool flag = false;
+			bool buttonEnabled = false;
 			if (selectedGroupIndex != -1)
 			{
 				if (activeTab == buildTab)
@@ -1268,32 +1268,32 @@ namespace Irrelevant.Assets.Scripts.UI.City
 					BuildingType buildingType = buildingGroup.BuildingTypes[selectedTypeIndex];
 					if (buildingGroup.IsAvailable(buildingType))
 					{
-						flag = true;
+						buttonEnabled = true;
 					}
 				}
 				else
 				{
-					BuildingGroup buildingGroup2 = activePools[selectedGroupIndex];
-					Facility f = buildingGroup2.Buildings[selectedTypeIndex];
+					BuildingGroup buildingGroup = activePools[selectedGroupIndex];
+					Facility f = buildingGroup.Buildings[selectedTypeIndex];
 					// A building can be demolished only when it is destroyable and the settlement
 					// has no turmoil turns left.
 					if (CanBeDestroyed(f) && CityCommon.CurrentSettlement.TurmoilTurnsLeft == 0)
 					{
-						flag = true;
+						buttonEnabled = true;
 					}
 				}
 			}
 			// The button colour changes only while the description is showing.
 			if (IDActive)
 			{
-				ButtonColorHelper component = buildButton.GetComponent<ButtonColorHelper>();
-				if (flag)
+				ButtonColorHelper colorHelper = buildButton.GetComponent<ButtonColorHelper>();
+				if (buttonEnabled)
 				{
-					component.RestoreColors();
+					colorHelper.RestoreColors();
 				}
 				else
 				{
-					component.SetDisabledColors();
+					colorHelper.SetDisabledColors();
 				}
 			}
 		}
@@ -1335,51 +1335,51 @@ namespace Irrelevant.Assets.Scripts.UI.City
 				return;
 			}
 			Settlement currentSettlement = CityCommon.CurrentSettlement;
-			string text = null;
-			UISprite component = go.GetComponent<UISprite>();
-			if (component == palaceSlotMarker)
+			string tooltip = null;
+			UISprite marker = go.GetComponent<UISprite>();
+			if (marker == palaceSlotMarker)
 			{
 				if (currentSettlement.Facilities.Exists((Facility x) => x.Type.PalaceSlot) || currentSettlement.InternalBuildQueue.Items.Exists((BuildingQueue.QueueItem x) => x.Building.PalaceSlot))
 				{
-					text = "TT Used Palace Slot";
+					tooltip = "TT Used Palace Slot";
 				}
 				else
 				{
-					text = "TT Free Palace Slot";
+					tooltip = "TT Free Palace Slot";
 				}
 			}
-			else if (component == templeSlotMarker)
+			else if (marker == templeSlotMarker)
 			{
 				if (currentSettlement.Facilities.Exists((Facility x) => x.Type.TempleSlot) || currentSettlement.InternalBuildQueue.Items.Exists((BuildingQueue.QueueItem x) => x.Building.TempleSlot))
 				{
-					text = "TT Used Temple Slot";
+					tooltip = "TT Used Temple Slot";
 				}
 				else
 				{
-					text = "TT Free Temple Slot";
+					tooltip = "TT Free Temple Slot";
 				}
 			}
 			else
 			{
-				int num = slotMarkers.IndexOf(component);
-				if (num != -1)
+				int slotIndex = slotMarkers.IndexOf(marker);
+				if (slotIndex != -1)
 				{
 					// Tooltips use the same split as the colouring: indices at or past (allowed -
 					// free) are free slots.
-					if (num >= currentSettlement.SettlementDescription.NumSlotBuildingsAllowed - currentSettlement.GetNumFreeSlots(true))
+					if (slotIndex >= currentSettlement.SettlementDescription.NumSlotBuildingsAllowed - currentSettlement.GetNumFreeSlots(true))
 					{
-						text = "TT Free Building Slot";
+						tooltip = "TT Free Building Slot";
 					}
 					else
 					{
-						text = "TT Used Building Slot";
+						tooltip = "TT Used Building Slot";
 					}
 				}
 			}
-			if (text != null)
+			if (tooltip != null)
 			{
-				text = TextManager.Translate(text);
-				OETooltip.ShowText(text);
+				tooltip = TextManager.Translate(tooltip);
+				OETooltip.ShowText(tooltip);
 			}
 		}
 
@@ -1424,13 +1424,13 @@ namespace Irrelevant.Assets.Scripts.UI.City
 			advanceDetailsPanelHeight = 0;
 			List<BuildingType> typesInPool = GetTypesInPool(pool);
 			bool existingBuilding = activeTab == alreadyConstructedTab;
-			foreach (BuildingType item in typesInPool)
+			foreach (BuildingType buildingType in typesInPool)
 			{
-				if (item == null)
+				if (buildingType == null)
 				{
 					continue;
 				}
-				int heightForType = BuildingDetailsPanel.GetHeightForType(CityCommon.CurrentSettlement, item, existingBuilding);
+				int heightForType = BuildingDetailsPanel.GetHeightForType(CityCommon.CurrentSettlement, buildingType, existingBuilding);
 				if (heightForType > advanceDetailsPanelHeight)
 				{
 					advanceDetailsPanelHeight = heightForType;
