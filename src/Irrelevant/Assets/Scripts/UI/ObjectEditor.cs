@@ -614,8 +614,8 @@ namespace Irrelevant.Assets.Scripts.UI
         {
             if (obj != null)
             {
-                GameObject obj2 = (GameObject) Instantiate(obj, placementPos, Quaternion.identity);
-                CameraFacingBillboard bb = obj2.GetComponent<CameraFacingBillboard>();
+                GameObject placedObject = (GameObject) Instantiate(obj, placementPos, Quaternion.identity);
+                CameraFacingBillboard bb = placedObject.GetComponent<CameraFacingBillboard>();
                 if (bb != null)
                     bb.m_Camera = Camera.main;
             }
