@@ -48,6 +48,15 @@ namespace Game.Tests
 			}
 		}
 
+		/// <summary>The pause menu's Load, the saved game's row, then Load on the file panel.</summary>
+		static void LoadFromThePauseMenu(string name)
+		{
+			Playing.Key(KeyCode.Escape);
+			Playing.Click("Image Button Load");
+			Playing.Click(ObjectHelper.GetChildByName(Playing.Label("Label Name", name).transform.parent.gameObject, "ButtonBG"));
+			Playing.Click("Image Button LoadSave");
+		}
+
 		[Fact]
 		public void TheGameSavedFromThePauseMenuLoadsBack() { FreshProgram.Run(typeof(SaveJobTests), nameof(SaveAndLoad)); }
 
@@ -70,10 +79,7 @@ namespace Game.Tests
 			Player.Players.Single(p => p.IsHuman).AddMoney(IncomeSummary.Source.Starting, 1000);
 			Assert.NotEqual(saved, GameState());
 
-			Playing.Key(KeyCode.Escape);
-			Playing.Click("Image Button Load");
-			Playing.Click(ObjectHelper.GetChildByName(Playing.Label("Label Name", name).transform.parent.gameObject, "ButtonBG"));
-			Playing.Click("Image Button LoadSave");
+			LoadFromThePauseMenu(name);
 
 			Assert.Equal(saved, GameState());
 			Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
@@ -102,10 +108,7 @@ namespace Game.Tests
 			Playing.Key(KeyCode.Escape);
 			Assert.Equal(QualityManager.QualityLevel.Fantastic, QualityManager.CurrentLevel);
 
-			Playing.Key(KeyCode.Escape);
-			Playing.Click("Image Button Load");
-			Playing.Click(ObjectHelper.GetChildByName(Playing.Label("Label Name", name).transform.parent.gameObject, "ButtonBG"));
-			Playing.Click("Image Button LoadSave");
+			LoadFromThePauseMenu(name);
 
 			Assert.Equal(saved, GameState());
 			Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
