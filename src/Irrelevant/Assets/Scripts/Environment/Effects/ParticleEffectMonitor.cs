@@ -87,8 +87,8 @@ namespace Irrelevant.Assets.Scripts.Environment.Effects
                         if (particleEmittersStarted[i])
                         {
                             effectStopCounter++;
+                            particleEmitters[i].emit = false;
                         }
-                        particleEmitters[i].emit = false;
                     }
                 }
             }
