@@ -74,14 +74,14 @@ namespace Neutronium
                 // Time.deltaTime is scaled, so a time scale of 0 stops the count.
                 m_counter -= dt;
 
-                // CountDown(0) fires on the next frame. The callback runs once, then the component
-                // disables itself.
+                // CountDown(0) fires on the next frame. The component disables itself, then the
+                // callback runs once, so a callback that restarts the count keeps it running.
                 if (m_counter <= 0f)
                 {
+                    this.enabled = false;
+
                     if (onCounterFinishCallback != null)
                         onCounterFinishCallback();
-
-                    this.enabled = false;
                 }
             }
             else
