@@ -134,11 +134,11 @@ public class AnimateTexture : MonoBehaviour {
 				m_loopCount++;
 
 				if (m_loopCount > m_numLoop) {
+					this.enabled = false;
+
 					if (null != onAnimEndCallback) {
 						onAnimEndCallback();
 					}
-
-					this.enabled = false;
 					return;
 				}
 			}

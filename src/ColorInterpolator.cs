@@ -59,11 +59,11 @@ public class ColorInterpolator : MonoBehaviour {
 		m_material.color = Color.Lerp(m_from, m_to, lerp);
 
 		if (lerp >= 1f) {
+			enabled = false;
+
 			if (null != onTweenEnd) {
 				onTweenEnd();
 			}
-
-			enabled = false;
 		}
 	}
 }
