@@ -1,11 +1,13 @@
 using System;
 using System.IO;
+using System.Runtime.Serialization;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Terrain;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
+using Newtonsoft.Json.Serialization;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Serialization
 {
@@ -123,6 +125,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Serialization
 				// Set flag on objects being serialised so they can be deserialized to correct type (base or derived)
 				TypeNameHandling = TypeNameHandling.Auto,
 				TypeNameAssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple,
+				// The type names read back from a file are bound only to the types a saved game is made of
+				SerializationBinder = new SavedGameBinder(),
 				ObjectCreationHandling = ObjectCreationHandling.Replace,
 				ConstructorHandling = ConstructorHandling.AllowNonPublicDefaultConstructor,
 				
@@ -135,6 +139,40 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Serialization
 				Converters = { new SaveGameConverter(), new SystemRandomCounstructor() }
 			};
 			return serialiser;
+		}
+
+		/// <summary>
+		/// Binds a type name read from a saved game only to a type that a save holds: the game's own and the engine's,
+		/// System.Random and its state, and the generic collections, objects, strings and primitives that hold them.
+		/// Any other type throws, so the file does not load.
+		/// </summary>
+		private sealed class SavedGameBinder : DefaultSerializationBinder
+		{
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				Type type = base.BindToType(assemblyName, typeName);
+				if (!IsSavedType(type))
+				{
+					throw new SerializationException("Type not allowed in a saved game: " + typeName);
+				}
+				return type;
+			}
+
+			private static bool IsSavedType(Type type)
+			{
+				if (type.IsArray)
+				{
+					return IsSavedType(type.GetElementType());
+				}
+				if (type.IsGenericType && !Array.TrueForAll(type.GetGenericArguments(), IsSavedType))
+				{
+					return false;
+				}
+				return type.Assembly == typeof(SavedGame).Assembly || type.Assembly == typeof(UnityEngine.Object).Assembly
+					|| type == typeof(Random) || type.DeclaringType == typeof(Random)
+					|| (type.Assembly == typeof(object).Assembly && type.Namespace == "System.Collections.Generic")
+					|| type == typeof(object) || type == typeof(string) || type.IsPrimitive;
+			}
 		}
 		
 		/// <summary>
