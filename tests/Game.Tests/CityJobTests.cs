@@ -173,6 +173,30 @@ namespace Game.Tests
 			Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
 		}
 
+		[Fact]
+		public void ADisbandedTownsGatesAreNoLongerMarkedOnTheMap()
+		{
+			new StartedGame().Run(DisbandATownWithGates);
+		}
+
+		/// <summary>The hexes outside a settlement's gates, where roads meet its walls, are marked while it stands.</summary>
+		static void DisbandATownWithGates()
+		{
+			Found();
+			Settlement town = Found();
+			List<SPos> gates = town.SettlementDescription.Gates.Select(g => g.GetOutsidePosition(town.Square)).ToList();
+			Assert.NotEmpty(gates);
+			Assert.All(gates, g => Assert.True(Settlement.OuterGates[g]));
+
+			Open(town);
+			Click("Image Button Relocate");
+			Click("Panel_ConfirmationOptionLrg(Clone)/Image Button PaperTick");
+			Frames(60);
+
+			Assert.DoesNotContain(town, Settlement.Settlements);
+			Assert.All(gates, g => Assert.False(Settlement.OuterGates[g]));
+		}
+
 		/// <summary>
 		/// A settlement in turmoil says so in an OK box when opened. Once that box is closed with its
 		/// button, Escape on a later question (disbanding a town) leaves the question on screen.

@@ -25,9 +25,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.HexMovement {
 
         public bool this[SPos p] {
             get { return presenceMap[p.Y*width + p.X]; }
-            // Assigning false still marks the hex; clearing is done only through
-            // AllItemsRemovedAt.
-            set { SetItemAt(p); }
+            // Assigning true marks the hex; assigning false clears it as AllItemsRemovedAt does.
+            set { if (value) SetItemAt(p); else AllItemsRemovedAt(p); }
         }
     }
 }
