@@ -121,11 +121,12 @@ namespace Neutronium
             }
             else
             {
-                // writewait is taken before mainlock is released. WriteUnlock must take writewait
-                // to PulseAll, so its pulse cannot land before this thread is in Wait.
+                // writewait is taken and this waiter counted before mainlock is released, so
+                // WriteUnlock, which reads the count under mainlock, cannot miss it, and must take
+                // writewait to PulseAll, so its pulse cannot land before this thread is in Wait.
                 Monitor.Enter(writewait);
-                mainlock = 0;
                 writewaitwaiters++;
+                mainlock = 0;
                 Monitor.Wait(writewait);
                 writewaitwaiters--;
                 Monitor.Exit(writewait);
