@@ -217,6 +217,37 @@ namespace Game.Tests
 			Assert.Equal(exported, Dev.MapColors());
 			Assert.Empty(StartedGame.Errors);
 		});
+
+		/// <summary>
+		/// A map file whose width is corrupt (its top byte set, so the width reads negative) fails to
+		/// load: the error is logged and the editor goes on with the map it had, whose squares a tap paints.
+		/// </summary>
+		[Fact]
+		public void AMapFileThatFailsToLoadIsReportedAndTheEditorKeepsItsMap() => new StartedGame().Run(() =>
+		{
+			File.Delete("ChinaCorrupt.bytes");
+			Gui.Click(360f, 50f);   // Map Editor
+			SMap map = SMap.Current;
+			Gui.Click(60f, 112f);    // Save Map
+			Gui.Click(100f, 377f);
+			Gui.Type("Corrupt");
+			Dev.ConfirmFileDialog();
+			byte[] bytes = File.ReadAllBytes("ChinaCorrupt.bytes");
+			byte[] size = System.BitConverter.GetBytes(map.Width).Concat(System.BitConverter.GetBytes(map.Height)).ToArray();
+			int at = Enumerable.Range(0, bytes.Length - size.Length).First(i => bytes.Skip(i).Take(size.Length).SequenceEqual(size));
+			bytes[at + 3] = 0xFF;
+			File.WriteAllBytes("ChinaCorrupt.bytes", bytes);
+
+			Gui.Click(60f, 142f);    // Load Map
+			Dev.PickFile(Path.Combine(".", "ChinaCorrupt.bytes"));
+			Dev.ConfirmFileDialog();
+			Assert.Contains(StartedGame.Errors, e => e.Contains("ChinaCorrupt.bytes"));
+			Assert.Same(map, SMap.Current);
+			var screenPos = new Vector3(800f, 400f, 0f);
+			SPos square = map.GetRayIntersectionSquare(Camera.main.ScreenPointToRay(screenPos));
+			Dev.Tap(screenPos);
+			Assert.Same(TerrainType.DefaultTypes[1], map.GetTerrain(square));
+		});
 	}
 
 	[Collection("Game")]

@@ -624,10 +624,10 @@ namespace Irrelevant.Assets.Scripts.UI {
 
         void LoadMapCallback(string action, string filepath) {
             if (!string.IsNullOrEmpty(filepath)) {
+                SMap oldMap = CurrentMap;
                 try {
-                    // The old map is disposed before the new one is read. If the SMap constructor
-                    // throws, the empty catch leaves CurrentMap pointing at the disposed map.
-                    CurrentMap.Dispose();
+                    // The old map is disposed only once the new one is read and set up. If that
+                    // throws, the error is logged and the old map is made current again.
                     CurrentMap = new SMap(filepath);
                     SMap.SetCurrent(CurrentMap);
                     // Order matters here: the new map must be current before the world controller
@@ -639,8 +639,14 @@ namespace Irrelevant.Assets.Scripts.UI {
                     undoStack.Clear();
                     redoStack.Clear();
                     editTools = new EditorTools(CurrentMap);
+                    oldMap.Dispose();
                 }
-                catch { }
+                catch (System.Exception e) {
+                    Debug.LogError("Error loading map " + filepath + " " + e);
+                    CurrentMap = oldMap;
+                    SMap.SetCurrent(CurrentMap);
+                    GameWorldController.InitForNewMap(GameWorldController.CurrentSeason);
+                }
             }
 
             dialogOpen = false;
