@@ -31,9 +31,10 @@ namespace Irrelevant.Assets.Scripts.UI.Panels
 
             NGUITools.SetActive(baseObject, true);
 
-            // Having an UpgradeTo is taken to mean the building already exists. That makes
-            // GetTextData skip the build-blocking reasons and list all capabilities.
-            bool isConstructed = (bt.UpgradeTo != null);
+            // The panel opens only for cards of buildings not yet built (available, queued or
+            // stalled), so GetTextData lists the build-blocking reasons and, for an upgrade, only
+            // the capabilities it adds to its UpgradeTo.
+            bool isConstructed = false;
             string text = BuildingDetailsPanel.GetTextData(set, bt, isConstructed);
             // The height is measured before the label text is set, using the same baseline
             // arithmetic as BuildingDetailsPanel.
