@@ -212,7 +212,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy {
         public override bool HasEditableAmount => true;
 
         /// <summary>
-        /// Ranked only when amount or turns match; with equal amounts fewer turns ranks Greater,
+        /// Ranked only when amount or turns match; with equal amounts more turns ranks Greater,
         /// and differing in both gives NEquiv.
         /// </summary>
         public override Comparison Compare(NegotiationItem other) {
@@ -225,7 +225,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy {
             if (otherMoney == this.EditableAmount && otherTurns == NumTurns)
                 return Comparison.Equal;
             else if (otherMoney == this.EditableAmount) {
-                if (NumTurns < otherTurns)
+                if (NumTurns > otherTurns)
                     return Comparison.Greater;
                 else
                     return Comparison.Less;
