@@ -54,7 +54,7 @@ namespace Irrelevant.Assets.Scripts.DotManager
 			m_dotDict.Add(texname, dotColorDict);
 			int width = tex.width;
 			int height = tex.height;
-			bool[,] kept = new bool[width, height];
+			bool[,] coloured = new bool[width, height];
 			for (int i = 0; i < width; i++)
 			{
 				for (int j = 0; j < height; j++)
@@ -66,20 +66,20 @@ namespace Irrelevant.Assets.Scripts.DotManager
 						continue;
 					}
 					bool keep = true;
-					// With skipping on, a pixel is dropped when the pixel to its left or below was
-					// kept, so a run of coloured pixels yields one dot.
+					// With skipping on, a pixel is dropped when the pixel to its left or below is
+					// coloured, so a run of coloured pixels yields one dot.
 					if (m_skipAdjacent)
 					{
-						keep &= (i == 0 || (i > 0 && !kept[i - 1, j]));
-						keep &= (j == 0 || (j > 0 && !kept[i, j - 1]));
+						keep &= (i == 0 || (i > 0 && !coloured[i - 1, j]));
+						keep &= (j == 0 || (j > 0 && !coloured[i, j - 1]));
 					}
+					coloured[i, j] = true;
 					if (keep)
 					{
 						CDot cDot = new CDot();
 						cDot.row = i;
 						cDot.col = j;
 						dotColorDict.Add(pixel, cDot);
-						kept[i, j] = true;
 					}
 				}
 			}
