@@ -216,6 +216,36 @@ namespace Game.Tests
 			Assert.True(human.Money > money);
 		}
 
+		[Fact]
+		public void AnArmysBannerSeenCloseUpThenReusedForAGarrisonSeenFromAfarShowsItsFarLook()
+		{
+			FreshProgram.Run(typeof(ArmyJobTests), nameof(FoundASettlementFromAfar));
+		}
+
+		/// <summary>
+		/// The army seen close up for two seconds, its banner faded to the near look; then, from high
+		/// above, the army founds a settlement: its banner goes back to the pool and the new garrison
+		/// takes it up, far from the view, where the banner's panel shows the far texture whole.
+		/// </summary>
+		static void FoundASettlementFromAfar()
+		{
+			Player human = StartGame();
+			UnitStack stack = UnitStack.OfPlayer(human).First(s => s.LastMapPos == new SPos(80, 100));
+			CameraController.Instance.LookAt(stack.WorldPos, Vector3.zero, 100f, true);
+			for (int i = 0; i < 60; i++)
+				UnityHost.RunFrame();
+			Click(stack.Avatar.GetBannerWorldPos(), 0);
+			LookAt(stack.WorldPos);
+			Press("Image Button Settlement");
+			for (int i = 0; i < 60; i++)
+				UnityHost.RunFrame();
+
+			Vector3 at = Settlement.Map.Get(new SPos(80, 100)).GarrisonStack.Avatar.GetBannerWorldPos();
+			MeshRenderer banner = Object.FindObjectsOfType(typeof(MeshRenderer)).Cast<MeshRenderer>()
+				.Single(r => r.name.StartsWith("Stack Banner") && r.gameObject.activeInHierarchy && r.transform.position == at);
+			Assert.Equal(1f, banner.sharedMaterials[1].GetFloat("_FarTextureAmount"));
+		}
+
 		static int Soldiers(UnitStack st) { return st.Units.Sum(u => u.NumLiveElements); }
 
 		[Fact]

@@ -517,16 +517,16 @@ namespace Irrelevant.Assets.Scripts.Avatars {
 		void InitForNewStack(UnitStack us) {
 			UnitStack = us;
 			Banners.SetDataForNewStack(banner, UnitStack.Player, UnitStack.InGarrison, UnitStack.Player.Capital == UnitStack.Settlement);
-			// farTextureAmount is pushed to the material before it is reset to 1. A reused avatar
-			// therefore briefly shows the value left from its previous stack.
+			// farTextureAmount is reset to 1 before it is pushed to the material, so a reused avatar
+			// does not keep the value left from its previous stack.
 			Banners.UpdateStackBannerMaterialsForDistance(banner, 2, UnitStack.Player);
 			SetBannerStrength();
 			Banners.ConfigureStackForLeader(banner, Leader.StackLeader(UnitStack), UnitStack.InGarrison);
 			Banners.ConfigureStackForBattle(banner, UnitStack.CurrentBattle != null);
 			ObjectHelper.Activate(banner);
+			farTextureAmount = 1;
 			banner.GetComponent<MeshRenderer>().sharedMaterials[1].SetFloat("_FarTextureAmount", farTextureAmount);
 			bannerFadeDir = 0;
-			farTextureAmount = 1;
 			PositionBanner();
 			// Garrisoned stacks use no icon. A pooled icon left active from an earlier stack is
 			// never deactivated here.
