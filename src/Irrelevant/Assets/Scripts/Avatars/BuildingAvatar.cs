@@ -65,10 +65,8 @@ namespace Irrelevant.Assets.Scripts.Avatars
             var climate = SMap.Current.GetClimate(set.Square);
             FastRandom generalRand = null;
             Index = index;
-            // A bridge is only shown when the settlement has a moat. crossingVisible is never set
-            // here, so the crossing stays hidden in SetVisible unless that flag is set somewhere
-            // else.
-            bridgeVisible = sa.Settlement.HasMoat;
+            // A bridge or a moat crossing is only shown when the settlement has a moat.
+            bridgeVisible = crossingVisible = sa.Settlement.HasMoat;
             // If the prefab has an LODGroup, no non-proxy (medium-level) objects need to be created (they are already included in the LODGroup hierarchy).
             var hasLOD = prefab.GetComponent<LODGroup>() != null;
             foreach (Transform t in prefab.transform)
