@@ -1165,8 +1165,9 @@ namespace Irrelevant.Assets.Scripts.Models {
 			
 			for (int i = 0; i < numConfigs; i++) {
 				// An explicit Config override replaces the default hidden parts for that
-				// configuration.
-				byte[] oConf = configOverrides.Find(x => x[0] == i);
+				// configuration. The last one wins: a variant reads its own overrides after those it
+				// copies from its templates, so its own are taken.
+				byte[] oConf = configOverrides.FindLast(x => x[0] == i);
 				if (oConf != null) {
 					Vector4 v = new Vector4(oConf[1], oConf[2], oConf[3], oConf[4]);
 					actualConfigurations[i] = v;
