@@ -71,10 +71,6 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl {
 			if (!this.facingDefinedByParent) {
 				this.Facing = nextFacing;
 			}
-			// Cleared after the action update, so the Moving state's flag is reset before the
-			// result is returned.
-			this.StillMovingLogically = false;
-
 			if (this.parentElement != null) {
 				SetPosition();
             }
